@@ -1,0 +1,188 @@
+using ZalvoFen.Application.Interfaces;
+using ZalvoFen.Domain.Entities;
+using ZalvoFen.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
+
+namespace ZalvoFen.Application.Features.Accounting;
+
+public partial class AccountingEngine : IAccountingEngine
+{
+    public async Task CreateScrapPurchaseEntryAsync(decimal amountGold, int goldKarat, decimal goldPurity, Supplier supplier, decimal amountIQD, decimal amountUSD, bool isScrapGold, decimal goldPricePerGram, bool isReceiving, string? notes, CancellationToken ct)
+    {
+        // 👑 البيئة المحاسبية التوزيعية المركزية لشراء ودفع ذمم موردي الخرقة وتسجيل القبض أو الدفع المشترك للذهب
+        var accountPayableId = await GetAccountIdAsync("2100", ct);
+        var accountCashId = await GetAccountIdAsync("1100", ct);
+            
+        Guid accountGoldStockId;
+        // Received scrap goes to its own stock account only when gold is actually moved. Otherwise
+        // the 1300 account is used.
+        if (isScrapGold && amountGold > 0)
+        {
+            accountGoldStockId = await GetOrCreateScrapGoldAccountIdAsync(ct);
+        }
+        else
+        {
+            accountGoldStockId = await GetAccountIdAsync("1300", ct);
+        }
+
+        // 👑 حماية الصندوق النقدي عند سداد دفعات موردين الذمم النقدية الدائنة
+        if (!isReceiving && (amountIQD > 0 || amountUSD > 0))
+        {
+            // The cash box balance is summed over every journal line posted to it. When there are
+            // no lines the result is null, and the balance then counts as zero.
+            var cashAccountLines = await _unitOfWork.Repository<JournalEntryLine>().Query()
+                .Where(l => l.AccountId == accountCashId)
+                .GroupBy(l => 1)
+                .Select(g => new 
+                {
+                    IQD = g.Sum(l => l.DebitIQD - l.CreditIQD),
+                    USD = g.Sum(l => l.DebitUSD - l.CreditUSD)
+                })
+                .FirstOrDefaultAsync(ct);
+
+            decimal currentCashIQD = cashAccountLines?.IQD ?? 0m;
+            decimal currentCashUSD = cashAccountLines?.USD ?? 0m;
+
+            // Each currency is checked on its own, so a dollar surplus cannot cover a dinar
+            // shortfall.
+            if (amountIQD > 0 && amountIQD > currentCashIQD)
+            {
+                throw new InvalidOperationException($"رصيد الصندوق (1100) بالدينار غير كافٍ لتسديد المورد. المطلوب: {amountIQD:N0} د.ع، المتوفر: {currentCashIQD:N0} د.ع.");
+            }
+            if (amountUSD > 0 && amountUSD > currentCashUSD)
+            {
+                throw new InvalidOperationException($"رصيد الصندوق (1100) بالدولار غير كافٍ لتسديد المورد. المطلوب: {amountUSD:N2} $، المتوفر: {currentCashUSD:N2} $.");
+            }
+        }
+
+        var entry = new JournalEntry(
+            $"PAY-{DateTime.UtcNow:yyyyMMdd}-{Guid.NewGuid().ToString("N")[..4].ToUpper()}",
+            notes,
+            "Supplier");
+
+        if (isReceiving)
+        {
+            // إثبات استلامنا لنقود نقية من المورد الدائن (تصفير ذمته موردي الخرقة المالية):
+            // مدين الصندوق النقدي بمبلغ الدينار المستلم بالعيار 875
+            entry.AddLine(accountCashId, amountIQD, 0, amountUSD, 0, 0, 0, 0, 0, 21, 875, notes, null);
+            // دائن موردي الخرقة بمبلغ الدينار
+            entry.AddLine(accountPayableId, 0, amountIQD, 0, amountUSD, 0, 0, 0, 0, goldKarat, goldPurity, notes, supplier.Id);
+
+            if (amountGold > 0)
+            {
+                await AddDistributedGoldLinesAsync(entry, accountPayableId, supplier.Id, amountGold, goldKarat, goldPurity, true, notes, ct);
+                // إضافة وتسجيل وزن الخرقة الذهبية المستلم حصرياً في السجل الذهبي الموزع مع تفعيل ضمان التوازن الذهبي لبنود خرقة الذهب:
+                entry.AddLine(accountGoldStockId, 0, 0, 0, 0, 0, 0, amountGold, 0, goldKarat, goldPurity, notes, null);
+            }
+        }
+        else
+        {
+            // حساب الخرقات المورد المدين ذمم موردي الخرقة مباشرة في سجلاتنا (حسم الخرقات الذهبية والمالية مباشرة):
+            decimal settledGoldFromScrap = 0m;
+            decimal settledIQDFromScrap = 0m;
+            decimal settledUSDFromScrap = 0m;
+
+            if (goldPricePerGram > 0 && (amountIQD > 0 || amountUSD > 0))
+            {
+                var supplierScrapLines = await _unitOfWork.Repository<JournalEntryLine>().Query()
+                    .Where(l => l.AccountId == accountPayableId && l.EntityId == supplier.Id)
+                    .GroupBy(l => 1)
+                    .Select(g => new 
+                    {
+                        IQD = g.Sum(l => l.CreditIQD - l.DebitIQD),
+                        USD = g.Sum(l => l.CreditUSD - l.DebitUSD),
+                        Pure = g.Sum(l => (l.CreditGold - l.DebitGold) * l.Purity / 1000m)
+                    })
+                    .FirstOrDefaultAsync(ct);
+
+                decimal outstandingIQD = Math.Max(0, (supplierScrapLines?.IQD ?? 0m));
+                decimal outstandingUSD = Math.Max(0, (supplierScrapLines?.USD ?? 0m));
+                decimal outstandingPure = supplierScrapLines?.Pure ?? 0m;
+
+                // Only cash beyond the supplier's outstanding balance in the same currency counts
+                // as excess. A negative balance has already been raised to zero, so a supplier in
+                // credit makes the whole amount excess.
+                decimal excessIQD = amountIQD - Math.Min(amountIQD, outstandingIQD);
+                decimal excessUSD = amountUSD - Math.Min(amountUSD, outstandingUSD);
+                // This is the pure gold still owed after this payment's own gold is counted. If
+                // the payment's gold covers the whole balance it is clamped to zero, and no cash
+                // is then converted.
+                decimal settledPuretFromScrap = Math.Max(0m, outstandingPure - (amountGold * goldPurity / 1000m));
+
+                if (settledPuretFromScrap > 0 && goldPurity > 0 && (excessIQD > 0 || excessUSD > 0))
+                {
+                    var appConfig = await _unitOfWork.Repository<AppConfiguration>().Query().FirstOrDefaultAsync(ct);
+                    // When there is no configuration, or its rate is zero or negative, 1500 IQD
+                    // per USD is assumed.
+                    decimal currentUsdToIqdRate = appConfig != null && appConfig.UsdToIqdRate > 0 ? appConfig.UsdToIqdRate : 1500m;
+
+                    // USD excess is priced in IQD before dividing by the per-gram price, because
+                    // goldPricePerGram is treated as IQD per gram.
+                    decimal equivalentGoldQty = (excessIQD + excessUSD * currentUsdToIqdRate) / goldPricePerGram;
+
+                    // The gold converted is the smaller of the cash excess priced in grams and the
+                    // pure gold still owed scaled back to this purity. For example, an excess of
+                    // 3,000,000 IQD at 100,000 per gram gives 30 g, and 12 pure grams owed at
+                    // purity 875 gives 13.714 g, so 13.714 g is settled.
+                    settledGoldFromScrap = Math.Round(Math.Min(equivalentGoldQty, (settledPuretFromScrap * 1000m) / goldPurity), 3);
+                    // This is the share of the excess actually turned into gold. It is used to
+                    // take the same fraction of each currency's excess, so IQD and USD shrink
+                    // together.
+                    decimal goldProcessRatio = equivalentGoldQty > 0 ? (settledGoldFromScrap / equivalentGoldQty) : 0m;
+
+                    settledIQDFromScrap = Math.Round(excessIQD * goldProcessRatio, 2);
+                    settledUSDFromScrap = Math.Round(excessUSD * goldProcessRatio, 2);
+                }
+            }
+
+            // تسوية العهدة مالية الثنائية: تخفيض العهدة المدين (من الدائن) عبر المتبقي + مبالغ نقانا المسددة (مدين)
+            decimal remainingIQD = amountIQD - settledIQDFromScrap;
+            decimal remainingUSD = amountUSD - settledUSDFromScrap;
+
+            // The payable debit is written whenever money remains or nothing was converted. It is
+            // skipped only when all the cash went into gold.
+            if (remainingIQD > 0 || remainingUSD > 0 || settledGoldFromScrap <= 0)
+            {
+                entry.AddLine(accountPayableId, remainingIQD, 0, remainingUSD, 0, 0, 0, 0, 0, goldKarat, goldPurity, notes, supplier.Id);
+            }
+
+            if (amountGold > 0)
+            {
+                await AddDistributedGoldLinesAsync(entry, accountPayableId, supplier.Id, amountGold, goldKarat, goldPurity, false, notes, ct);
+            }
+
+            if (settledGoldFromScrap > 0)
+            {
+                string settlementNote = $"تسكير نقد إلى ذهب: {settledGoldFromScrap:N3}غ عيار {goldKarat} بسعر {goldPricePerGram:N0} د.ع/غ";
+                if (!string.IsNullOrWhiteSpace(notes))
+                {
+                    settlementNote += $" - {notes}";
+                }
+                await AddDistributedGoldLinesAsync(entry, accountPayableId, supplier.Id, settledGoldFromScrap, goldKarat, goldPurity, false, settlementNote, ct);
+
+                var clearingAccountId = await GetAccountIdAsync("1402", ct);
+                // The clearing account takes the converted cash on the debit side and gives out
+                // the same grams of gold on the credit side. This lets the converted portion post
+                // against the payable as gold instead of money.
+                entry.AddLine(clearingAccountId, settledIQDFromScrap, 0, settledUSDFromScrap, 0, 0, 0, 0, 0, 21, 875, settlementNote, null);
+                entry.AddLine(clearingAccountId, 0, 0, 0, 0, 0, 0, 0, settledGoldFromScrap, goldKarat, goldPurity, settlementNote, null);
+            }
+
+            // The cash box is always credited with the full amounts paid, including any converted
+            // portion.
+            entry.AddLine(accountCashId, 0, amountIQD, 0, amountUSD, 0, 0, 0, 0, 21, 875, notes, null);
+            if (amountGold > 0)
+            {
+                entry.AddLine(accountGoldStockId, 0, 0, 0, 0, 0, 0, 0, amountGold, goldKarat, goldPurity, notes, null);
+            }
+        }
+
+        var rounding = await GetAccountIdAsync("5900", ct);
+        // Any small leftover from rounding to 3 and 2 decimals is pushed into 5900 before the
+        // balance check. ValidateBalance runs after this adjustment.
+        entry.AutoBalanceWithRoundingAccount(rounding);
+        entry.ValidateBalance();
+
+        await _unitOfWork.Repository<JournalEntry>().AddAsync(entry);
+    }
+}

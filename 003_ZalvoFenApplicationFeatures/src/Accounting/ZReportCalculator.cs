@@ -1,0 +1,112 @@
+using ZalvoFen.Domain.Entities;
+using ZalvoFen.Domain.Repositories;
+using Microsoft.EntityFrameworkCore;
+
+namespace ZalvoFen.Application.Features.Accounting;
+
+public static class ZReportCalculator
+{
+    public static readonly string[] CashAccountCodes = { "1100", "1101" };
+
+    public static async Task<(ZReportSnapshot Snapshot, ZReportPendingDocuments Docs)> ComputeAsync(
+        IUnitOfWork unitOfWork,
+        DateTime cutoffUtc,
+        CancellationToken ct)
+    {
+        var (cashBalanceTl, cashBalanceUsd) = await GetCashBalanceAsync(unitOfWork, ct);
+
+        // The newest closure by ClosureDate supplies the previous counted cash; with no closure
+        // yet both figures are 0.
+        var lastClosure = await unitOfWork.Repository<DailyClosure>().Query()
+            .AsNoTracking()
+            .OrderByDescending(c => c.ClosureDate)
+            .Select(c => new { c.ActualCashInRegister, c.ActualCashInRegisterUSD })
+            .FirstOrDefaultAsync(ct);
+
+        // Only documents not yet in a Z report and dated strictly before the cutoff are collected,
+        // and they are returned so the caller can mark them.
+        var docs = new ZReportPendingDocuments
+        {
+            Invoices = await unitOfWork.Repository<Invoice>().Query()
+                .Where(x => !x.IsIncludedInZReport && x.InvoiceDate < cutoffUtc)
+                .ToListAsync(ct),
+            Returns = await unitOfWork.Repository<ReturnReceipt>().Query()
+                .Where(x => !x.IsIncludedInZReport && x.ReturnDate < cutoffUtc)
+                .ToListAsync(ct),
+            TradeIns = await unitOfWork.Repository<TradeInReceipt>().Query()
+                .Where(x => !x.IsIncludedInZReport && x.TransactionDate < cutoffUtc)
+                .ToListAsync(ct),
+            Expenses = await unitOfWork.Repository<Expense>().Query()
+                .Where(x => !x.IsIncludedInZReport && x.CreatedAt < cutoffUtc)
+                .ToListAsync(ct)
+        };
+
+        var totalSales = docs.Invoices.Sum(x => x.GrandTotal);
+
+        var totalRounding = docs.Invoices.Sum(x => x.CalculateRoundingDifference());
+
+        // Trade-ins with a negative net settlement mean the shop paid out, so their paid amount
+        // counts as a return alongside return receipts.
+        var totalReturns = docs.Returns.Sum(x => x.AmountPaid)
+                         + docs.TradeIns
+                             .Where(x => x.NetSettlement < 0)
+                             .Sum(x => x.AmountPaid);
+
+        // For a trade-in owed to the shop, the unpaid part is receivable; a negative AmountPaid is
+        // treated as 0. Example: settlement 1000, paid 300 gives 700.
+        var totalRecv = docs.Invoices.Sum(x => x.OutstandingAmount)
+                      + docs.TradeIns
+                          .Where(x => x.NetSettlement > 0 && x.AmountPaid < x.NetSettlement)
+                          .Sum(x => x.NetSettlement - Math.Max(0, x.AmountPaid));
+
+        // Any currency other than "USD", including null, is counted as local currency using
+        // Amount, while USD expenses use AmountInCurrency.
+        var expenseTl = docs.Expenses.Where(x => x.Currency != "USD").Sum(x => x.Amount);
+        var expenseUsd = docs.Expenses.Where(x => x.Currency == "USD").Sum(x => x.AmountInCurrency);
+
+        var snapshot = new ZReportSnapshot(
+            ActualCashBalanceTl: cashBalanceTl,
+            ActualCashBalanceUsd: cashBalanceUsd,
+            LastActualCashInRegisterTl: lastClosure?.ActualCashInRegister ?? 0,
+            LastActualCashInRegisterUsd: lastClosure?.ActualCashInRegisterUSD ?? 0,
+            TotalSales: totalSales,
+            TotalReturns: totalReturns,
+            TotalExpenses: expenseTl,
+            TotalExpensesUsd: expenseUsd,
+            TotalReceivables: totalRecv,
+            TotalRounding: totalRounding);
+
+        return (snapshot, docs);
+    }
+
+    public static async Task<(decimal TL, decimal USD)> GetCashBalanceAsync(
+        IUnitOfWork unitOfWork,
+        CancellationToken ct)
+    {
+        var cashAccountIds = await unitOfWork.Repository<CashAccount>().Query()
+            .Where(a => CashAccountCodes.Contains(a.Code) && a.IsActive)
+            .Select(a => a.Id)
+            .ToListAsync(ct);
+
+        // GroupBy on a constant folds every matching movement into one group, so both sums come
+        // from a single query; with no movements the result is null and both totals fall back to
+        // 0.
+        var totals = await unitOfWork.Repository<CashMovement>().Query()
+            .Where(m =>
+                !m.IsDeleted &&
+                cashAccountIds.Contains(m.CashAccountId))
+            .GroupBy(m => 1)
+            .Select(g => new
+            {
+                TL = g.Sum(m => m.Currency == "USD"
+                    ? 0
+                    : (m.MovementType == CashMovementType.Deposit ? m.Amount : -m.Amount)),
+                USD = g.Sum(m => m.Currency == "USD"
+                    ? (m.MovementType == CashMovementType.Deposit ? m.Amount : -m.Amount)
+                    : 0)
+            })
+            .FirstOrDefaultAsync(ct);
+
+        return (totals?.TL ?? 0, totals?.USD ?? 0);
+    }
+}

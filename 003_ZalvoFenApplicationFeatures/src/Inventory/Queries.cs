@@ -1,0 +1,94 @@
+using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Domain.Entities;
+using ZalvoFen.Domain.Repositories;
+using ZalvoFen.Domain.ValueObjects;
+using MediatR;
+using Microsoft.EntityFrameworkCore;
+
+namespace ZalvoFen.Application.Features.Inventory;
+
+public record GoldItemDto(
+    string Barcode,
+    decimal Weight,
+    int Karat,
+    string Status,
+    string Type = "Gold",
+    string ProductName = "",
+    decimal GrossWeight = 0,
+    decimal LaborCost = 0);
+
+public record StickerLayout(
+    double WidthMm,
+    double HeightMm,
+    double FontSize,
+    double BarcodeHeightPercent,
+    bool ShowLabor,
+    double GapMm = 3,
+    double LeftMarginMm = 2,
+    double BarcodeWidthMm = 22)
+{
+    /// <summary>
+    /// Default layout is 75 by 13 mm, font 7, barcode at 55 percent of the height, with labour
+    /// shown.
+    /// </summary>
+    public static StickerLayout Default { get; } = new(75, 13, 7, 55, ShowLabor: true);
+}
+
+public record GetPrintableInventoryQuery() : IRequest<List<GoldItemDto>>;
+
+public record DismantleItemDto(
+    string Barcode,
+    string ProductName,
+    int Karat,
+    decimal Purity,
+    decimal NetWeight,
+    decimal LaborCost,
+    decimal StoneCost);
+
+public record GetItemsByBarcodesQuery(List<string> Barcodes) : IRequest<List<DismantleItemDto>>;
+
+public class GetItemsByBarcodesQueryHandler : IRequestHandler<GetItemsByBarcodesQuery, List<DismantleItemDto>>
+{
+    private readonly IUnitOfWork _unitOfWork;
+    private readonly IAuthorizationService _auth;
+
+    public GetItemsByBarcodesQueryHandler(IUnitOfWork unitOfWork, IAuthorizationService auth)
+    {
+        _unitOfWork = unitOfWork;
+        _auth = auth;
+    }
+
+    public async Task<List<DismantleItemDto>> Handle(GetItemsByBarcodesQuery request, CancellationToken cancellationToken)
+    {
+        // Only in-stock items whose barcode is in the list come back. Unknown, duplicate or
+        // not-in-stock barcodes add no rows, and an empty list yields an empty result.
+        var items = await _unitOfWork.InventoryItems.GetAll()
+            .Where(i => request.Barcodes.Contains(i.Barcode) && i.Status == InventoryStatus.InStock)
+            .Include(i => i.Product)
+            .ToListAsync(cancellationToken);
+
+        return items.Select(i =>
+        {
+            var netWeight = i.NetWeight.GetValueOrDefault();
+            // A stored net weight of zero is treated the same as a missing one, so the fallback
+            // also runs for items saved with an explicit 0.
+            if (netWeight == 0)
+            {
+                // Falls back to gross weight minus the product's stone cost amount. The
+                // subtraction mixes a weight with a money amount exactly as written, e.g. weight
+                // 12 and stone cost 2 give 10.
+                netWeight = i.Weight.GetValueOrDefault() - (i.Product?.BasePricing.StoneCost.Amount ?? 0);
+            }
+            // Missing product data maps to empty name and zero values, and net weight is clamped
+            // so it is never negative.
+            return new DismantleItemDto(
+                i.Barcode,
+                i.Product?.Name ?? "",
+                i.Product?.Karat ?? 0,
+                i.Product?.Purity ?? 0,
+                Math.Max(0, netWeight),
+                i.Product?.BasePricing.LaborCost.Amount ?? 0,
+                i.Product?.BasePricing.StoneCost.Amount ?? 0);
+        }).ToList();
+    }
+}

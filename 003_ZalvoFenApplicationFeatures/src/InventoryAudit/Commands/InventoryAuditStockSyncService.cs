@@ -1,0 +1,60 @@
+using FluentValidation;
+using ZalvoFen.Application.Features.Accounting.Commands;
+using ZalvoFen.Domain.Entities;
+using ZalvoFen.Domain.Enums;
+using ZalvoFen.Domain.Policies;
+using MediatR;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+
+namespace ZalvoFen.Application.Features.InventoryAudit.Commands;
+
+/// <summary>
+/// Unknown covers a commit whose result could not be confirmed, so callers must not treat it as
+/// NotCommitted.
+/// </summary>
+public enum InventoryAuditCommitOutcome { Committed, NotCommitted, Unknown }
+
+/// <summary>
+/// Each value names one reason an audit session cannot be completed.
+/// </summary>
+public enum InventoryAuditCompletionBlockReason
+{
+    SessionNotOpen,
+    ApprovalInProgress,
+    StockChangedSinceSnapshot,
+    CountNeedsReview,
+    VarianceRequiresBaseline,
+    SnapshotBaselineIncomplete,
+    StaleSessionInScreen,
+    ApprovalRulesNotEnabled
+}
+
+public interface IInventoryAuditStockSyncService
+{
+    /// <summary>
+    /// revision is the expected concurrency token of the session; a stale value means the session
+    /// changed since it was read.
+    /// </summary>
+    Task<InventoryAuditStockSyncReceipt> ApplyAsync(
+        Guid sessionId,
+        byte[] revision,
+        Guid operatorId,
+        string archive,
+        CancellationToken cancellationToken);
+
+    Task<IReadOnlyList<InventoryAuditTrayShortage>> ReadTrayShortagesAsync(
+        CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Both restore amounts are optional, so a restore may be given by pieces, by weight, by both,
+    /// or by neither.
+    /// </summary>
+    Task<int> RestoreTrayShortageAsync(
+        Guid auditLineId,
+        byte[] revision,
+        Guid operatorId,
+        int? piecesToRestore = null,
+        decimal? weightToRestore = null,
+        CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,8 @@
+using MediatR;
+
+namespace ZalvoFen.Application.Features.InventoryAudit.Queries;
+
+/// <summary>
+/// Returns null when no audit item info matches the barcode.
+/// </summary>
+public sealed record GetAuditItemInfoQuery(Guid SessionId, string Barcode) : IRequest<AuditItemInfo?>;

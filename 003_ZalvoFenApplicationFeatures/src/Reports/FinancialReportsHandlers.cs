@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Linq;
+using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Domain.Repositories;
+using ZalvoFen.Domain.Enums;
+using ZalvoFen.Domain.Entities;
+using Microsoft.EntityFrameworkCore;
+using MediatR;
+
+namespace ZalvoFen.Application.Features.Reports;
+
+public class FinancialReportsHandlers : IRequestHandler<GetFinancialSummaryReportQuery, FinancialSummaryDto>
+{
+    private readonly IUnitOfWork _unitOfWork;
+    private readonly IAuthorizationService _auth;
+
+    public FinancialReportsHandlers(IUnitOfWork unitOfWork, IAuthorizationService auth)
+    {
+        _unitOfWork = unitOfWork;
+        _auth = auth;
+    }
+
+
+    public async Task<FinancialSummaryDto> Handle(GetFinancialSummaryReportQuery request, CancellationToken cancellationToken)
+    {
+        // Only administrators may run this report. The role check comes before any data is read.
+        _auth.RequireRole(UserRole.Admin);
+        var range = Common.BusinessClock.ReportRangeUtc(request.StartDate, request.EndDate);
+        // From here on the query carries the UTC bounds returned by BusinessClock, so every date
+        // filter below compares against those bounds, not the raw input.
+        request = request with { StartDate = range.Start, EndDate = range.End };
+
+        decimal productionLaborCost = 0;
+        decimal productionWeightGram = 0;
+
+        var soldInvoices = await _unitOfWork.Repository<Invoice>().Query()
+            .AsNoTracking()
+            .Include(x => x.SaleItems)
+            .Where(x => x.InvoiceDate >= request.StartDate && x.InvoiceDate <= request.EndDate)
+            .ToListAsync(cancellationToken);
+            
+        // Labour cost and weight come from the sale items of invoices dated inside the range, with
+        // both bounds inclusive.
+        var saleItems = soldInvoices.SelectMany(x => x.SaleItems);
+        productionLaborCost = saleItems.Sum(x => x.LaborCost);
+        productionWeightGram = saleItems.Sum(x => x.Weight);
+
+        var scrapTransactions = await _unitOfWork.Repository<ScrapVaultTransaction>().Query()
+            .AsNoTracking()
+            .ToListAsync(cancellationToken);
+            
+        var primaryInventoryHoldings = await _unitOfWork.Repository<GoldItem>().Query()
+            .AsNoTracking()
+            .Where(x => x.LocationStatus == Domain.Enums.LocationStatus.InShowcase)
+            .ToListAsync(cancellationToken);
+            
+        // Scrap weights here are summed over all transactions regardless of the report range, and
+        // added to the net weight of items currently in the showcase.
+        decimal primaryInventoryValue = scrapTransactions.Sum(x => x.Weight) + primaryInventoryHoldings.Sum(x => x.NetWeight);
+
+        var cashAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "1100", cancellationToken);
+
+        List<JournalEntryLine> cashJournalLines = new();
+        // If no account has this code, the cash lines stay empty and inflow, outflow, balance and
+        // recent transactions all come out as zero.
+        if (cashAccount != null)
+        {
+            cashJournalLines = await _unitOfWork.Repository<JournalEntryLine>().Query()
+                .AsNoTracking()
+                .Include(x => x.JournalEntry)
+                .Where(x => x.AccountId == cashAccount.Id && x.CreatedAt >= request.StartDate && x.CreatedAt <= request.EndDate)
+                .OrderByDescending(x => x.CreatedAt)
+                .ToListAsync(cancellationToken);
+        }
+
+        decimal vaultCashInflow = cashJournalLines.Sum(x => x.DebitIQD);
+        decimal vaultCashOutflow = cashJournalLines.Sum(x => x.CreditIQD);
+        decimal vaultCashBalance = vaultCashInflow - vaultCashOutflow;
+
+        // The lines are already newest first, so this keeps the 50 most recent. A line with a
+        // debit is shown as that positive amount, and any other line as its credit negated, so a
+        // 200 credit shows as -200.
+        var recentTransactions = cashJournalLines.Take(50).Select(x => new VaultTransactionDto(
+            x.CreatedAt,
+            x.DebitIQD > 0 ? "إيداع" : "سحب",
+            x.DebitIQD > 0 ? x.DebitIQD : -x.CreditIQD,
+            x.Description
+        )).ToList();
+
+        var scrapWeights18k = await _unitOfWork.Repository<GoldItem>().Query().AsNoTracking().Where(x => x.LocationStatus == LocationStatus.ReservedForProduction || x.LocationStatus == LocationStatus.InProduction).ToListAsync(cancellationToken);
+        // Each karat total combines items reserved for or in production with scrap transactions of
+        // the same karat. Karats other than 18, 21, 22 and 24 appear in no total.
+        decimal scarpWeight18k = scrapWeights18k.Where(x => x.Karat == 18).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 18).Sum(x => x.Weight);
+        decimal scarpWeight21k = scrapWeights18k.Where(x => x.Karat == 21).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 21).Sum(x => x.Weight);
+        decimal scarpWeight22k = scrapWeights18k.Where(x => x.Karat == 22).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 22).Sum(x => x.Weight);
+        decimal scarpWeight24k = scrapWeights18k.Where(x => x.Karat == 24).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 24).Sum(x => x.Weight);
+
+        var purchaseInvoices = await _unitOfWork.Repository<PurchaseInvoice>().Query()
+            .AsNoTracking()
+            .Where(x => x.InvoiceDate >= request.StartDate && x.InvoiceDate <= request.EndDate)
+            .ToListAsync(cancellationToken);
+        decimal totalPurchases = purchaseInvoices.Sum(x => x.TotalAmount);
+        decimal totalSales = soldInvoices.Sum(x => x.GrandTotal);
+        // This is sales minus purchases within the range, and it turns negative when purchases
+        // exceed sales.
+        decimal totalScarpGrossProfit = totalSales - totalPurchases;
+
+        var completedMfgOrders = await _unitOfWork.Repository<ManufacturingOrder>().Query()
+            .Include(x => x.Receipts)
+            .Where(x => x.Status == "Completed" && x.CreatedAt >= request.StartDate && x.CreatedAt <= request.EndDate)
+            .ToListAsync(cancellationToken);
+        // Loss per order is the weight sent minus all weight received back. For example, 100 g
+        // sent and 97.5 g received gives 2.5. An order with no receipts counts its whole sent
+        // weight.
+        decimal manufacturingLoss = completedMfgOrders.Sum(x => x.SentRawWeight - x.Receipts.Sum(r => r.ReceivedWeight));
+
+        var arAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "1200", cancellationToken);
+        decimal accountsReceivable = 0;
+        if (arAccount != null)
+        {
+            // This balance ignores the date range and sums every line ever posted to the account:
+            // debits minus credits, so 500 debit and 200 credit give 300.
+            accountsReceivable = await _unitOfWork.Repository<JournalEntryLine>().Query()
+                .Where(x => x.AccountId == arAccount.Id)
+                .SumAsync(x => x.DebitIQD - x.CreditIQD, cancellationToken);
+        }
+
+        return new FinancialSummaryDto(
+            ProductionLaborCost: productionLaborCost,
+            VaultCashInflow: vaultCashInflow,
+            VaultCashOutflow: vaultCashOutflow,
+            VaultCashBalance: vaultCashBalance,
+            ProductionWeightGram: productionWeightGram,
+            PrimaryInventoryValue: primaryInventoryValue,
+            RecentTransactions: recentTransactions,
+            ScarpWeight18k: scarpWeight18k,
+            ScarpWeight21k: scarpWeight21k,
+            ScarpWeight22k: scarpWeight22k,
+            ScarpWeight24k: scarpWeight24k,
+            TotalPurchases: totalPurchases,
+            TotalSales: totalSales,
+            TotalScarpGrossProfit: totalScarpGrossProfit,
+            ManufacturingLoss: manufacturingLoss,
+            AccountsReceivable: accountsReceivable
+        );
+    }
+}

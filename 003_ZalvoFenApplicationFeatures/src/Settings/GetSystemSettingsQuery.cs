@@ -1,0 +1,8 @@
+using MediatR;
+
+namespace ZalvoFen.Application.Features.Settings;
+
+/// <summary>
+/// Takes no parameters; MediatR dispatches it to whichever handler returns SystemSettingsDto.
+/// </summary>
+public record GetSystemSettingsQuery() : IRequest<SystemSettingsDto>;

@@ -1,0 +1,14 @@
+using ZalvoFen.Domain.Entities;
+using ZalvoFen.Domain.Enums;
+using ZalvoFen.Domain.Repositories;
+using ZalvoFen.Domain.Services;
+using MediatR;
+using Microsoft.EntityFrameworkCore;
+using System.Text.Json;
+
+namespace ZalvoFen.Application.Common.Interfaces;
+
+/// <summary>
+/// Amount is held as decimal, for currency precision.
+/// </summary>
+public sealed record InventoryAuditSettlementReceipt(Guid SettlementId, Guid JournalEntryId, decimal AmountIQD);

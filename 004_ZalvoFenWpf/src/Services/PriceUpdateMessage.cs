@@ -1,0 +1,6 @@
+namespace ZalvoFen.Wpf.Services;
+
+/// <summary>
+/// Carries one karat's price per message, compared by value.
+/// </summary>
+public record PriceUpdateMessage(string Karat, decimal Price);

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace ZalvoFen.Wpf.Views;
+
+public partial class ManualJournalEntryView : UserControl
+{
+    /// <summary>
+    /// Layout and bindings come from the XAML; this constructor only loads it.
+    /// </summary>
+    public ManualJournalEntryView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+    
+namespace ZalvoFen.Wpf.Views;
+
+public partial class VaultManagementView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; behaviour lives in bindings.
+    /// </summary>
+    public VaultManagementView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,6 @@
+namespace ZalvoFen.Domain.Events
+{
+    // begin Waste
+    public record ManufacturingWasteExceededEvent(Guid OrderId, decimal WastePercent);
+    // end Waste
+}
