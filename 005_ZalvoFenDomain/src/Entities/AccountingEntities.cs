@@ -4,20 +4,6 @@ using ZalvoFen.Domain.Enums;
 namespace ZalvoFen.Domain.Entities;
 
 /// <summary>
-/// ParentAccountId, when set, links an account under another account.
-/// </summary>
-public class Account : BaseEntity
-{
-    public string Code { get; set; } = null!;
-    public string Name { get; set; } = null!;
-    public AccountType Type { get; set; }
-    public bool IsSystemAccount { get; set; }
-    public bool IsActive { get; set; } = true;
-    public string? Description { get; set; }
-    public Guid? ParentAccountId { get; set; }
-}
-
-/// <summary>
 /// Reversal is two-way: the reversed entry points forward with ReversedByEntryId, and the reversing
 /// entry points back with ReversalOfEntryId.
 /// </summary>

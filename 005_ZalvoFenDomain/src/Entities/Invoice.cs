@@ -216,7 +216,7 @@ namespace ZalvoFen.Domain.Entities
             var activeTotal = ActiveGrandTotal;
             // Uses >= so an exact payment, or a zero active total, counts as Paid.
             PaymentStatus = AmountPaid >= activeTotal ? InvoicePaymentStatus.Paid :
-                            AmountPaid > 0m ? InvoicePaymentStatus.Partial : InvoicePaymentStatus.Unpaid;
+                            AmountPaid > 0m ? InvoicePaymentStatus.PartiallyPaid : InvoicePaymentStatus.Unpaid;
         }
 
         public void ApplyPartialReturn(decimal cashRefunded)
