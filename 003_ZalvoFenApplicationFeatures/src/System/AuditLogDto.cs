@@ -1,4 +1,4 @@
-namespace ZalvoFen.Application.Features.System;
+namespace ZalvoFen.Application.Features.SystemAdmin;
 
 /// <summary>
 /// Read-only view of one audit entry, built by the audit log query.

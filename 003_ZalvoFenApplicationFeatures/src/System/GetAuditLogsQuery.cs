@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 
 using ZalvoFen.Application.Common.Interfaces;
 
-namespace ZalvoFen.Application.Features.System;
+namespace ZalvoFen.Application.Features.SystemAdmin;
 
 public record GetAuditLogsQuery : IRequest<List<AuditLogDto>>;
 

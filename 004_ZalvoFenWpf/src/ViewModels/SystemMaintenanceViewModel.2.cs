@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ZalvoFen.Application.Features.System.Commands;
+using ZalvoFen.Application.Features.SystemAdmin.Commands;
 using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Wpf.Helpers;
 using MediatR;

@@ -15,7 +15,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Diagnostics;
 
-using ZalvoFen.Application.Features.System.Commands;
+using ZalvoFen.Application.Features.SystemAdmin.Commands;
 using MediatR;
 using System.Text.RegularExpressions;
 using ZalvoFen.Wpf.Helpers;

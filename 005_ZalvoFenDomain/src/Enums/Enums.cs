@@ -8,7 +8,8 @@ public enum UserRole
     Admin = 0,
     Cashier = 1,
     VaultManager = 2,
-    WorkshopManager = 3
+    WorkshopManager = 3,
+    Accountant = 4
 }
 
 public enum JobRole

@@ -8,7 +8,7 @@ using ZalvoFen.Domain.Entities;
 using ZalvoFen.Application.Common.Interfaces;
 using System.Linq;
  
-namespace ZalvoFen.Application.Features.System.Commands;
+namespace ZalvoFen.Application.Features.SystemAdmin.Commands;
 
 public class SeedMockDataCommand : IRequest<bool>
 {
