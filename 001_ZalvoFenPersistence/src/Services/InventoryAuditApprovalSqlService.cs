@@ -84,7 +84,7 @@ public sealed class InventoryAuditApprovalSqlService : IInventoryAuditApprovalSe
         catch (SqlException ex) when (ex.Number is 1205 or 1222)
         {
             throw new InventoryAuditCompletionBlockedException(
-                InventoryAuditCompletionBlockReason.Busy,
+                InventoryAuditCompletionBlockReason.ApprovalInProgress,
                 "تعذر إكمال فحوص التزامن ضمن المهلة؛ بقي الجرد مفتوحاً دون اعتماد.");
         }
         catch (Exception ex) when (commandStarted)
@@ -161,7 +161,7 @@ public sealed class InventoryAuditApprovalSqlService : IInventoryAuditApprovalSe
         catch (SqlException ex) when (ex.Number is 1205 or 1222)
         {
             throw new InventoryAuditCompletionBlockedException(
-                InventoryAuditCompletionBlockReason.Busy,
+                InventoryAuditCompletionBlockReason.ApprovalInProgress,
                 "تعذر حجز التسوية ضمن المهلة؛ لم يُغيّر الجرد.");
         }
         catch (Exception ex) when (commandStarted)
@@ -275,7 +275,7 @@ public sealed class InventoryAuditApprovalSqlService : IInventoryAuditApprovalSe
             catch (SqlException ex) when (ex.Number is 1205 or 1222)
             {
                 throw new InventoryAuditCompletionBlockedException(
-                    InventoryAuditCompletionBlockReason.Busy,
+                    InventoryAuditCompletionBlockReason.ApprovalInProgress,
                     "تعذر إكمال فحوص التزامن ضمن المهلة. بقي الجرد محفوظاً دون اعتماد؛ أعد تحميل الحالة قبل أي محاولة جديدة.");
             }
             catch (Exception ex) when (commandStarted)
@@ -380,7 +380,7 @@ public sealed class InventoryAuditApprovalSqlService : IInventoryAuditApprovalSe
             catch (SqlException ex) when (ex.Number is 1205 or 1222)
             {
                 throw new InventoryAuditCompletionBlockedException(
-                    InventoryAuditCompletionBlockReason.Busy,
+                    InventoryAuditCompletionBlockReason.ApprovalInProgress,
                     "تعذر حجز التسوية ضمن المهلة؛ لم يُغيّر الجرد.");
             }
             catch (Exception ex) when (commandStarted)
@@ -958,29 +958,29 @@ public sealed class InventoryAuditApprovalSqlService : IInventoryAuditApprovalSe
 
     private static InventoryAuditCompletionBlockedException MapSqlRefusal(int number)
     {
-        // 51108 and 51109 have no arm of their own and fall to the Busy default, as does any other
-        // number in the caught range.
+        // 51108 and 51109 have no arm of their own and fall to the ApprovalInProgress default, as
+        // does any other number in the caught range.
         var (reason, message) = number switch
         {
             51110 => (InventoryAuditCompletionBlockReason.InvalidAuthorization,
                 "مشغلات حماية GoldItems مفقودة أو معطلة؛ بقي الاعتماد محجوباً."),
-            51100 or 51101 => (InventoryAuditCompletionBlockReason.NotOpen,
+            51100 or 51101 => (InventoryAuditCompletionBlockReason.SessionNotOpen,
                 "جلسة الجرد غير موجودة أو لم تعد مفتوحة. لم يتغير المخزون ولم يُنشأ قيد."),
-            51102 => (InventoryAuditCompletionBlockReason.Untrusted,
+            51102 => (InventoryAuditCompletionBlockReason.SnapshotBaselineIncomplete,
                 "لقطة الجرد أو خط أساسها غير موثوق؛ بقي الاعتماد محجوباً."),
             51103 => (InventoryAuditCompletionBlockReason.InvalidAuthorization,
                 "Change Tracking غير صالح أو انتهت صلاحية خط الأساس؛ لم يُعتمد الجرد."),
             51104 => (InventoryAuditCompletionBlockReason.InvalidAuthorization,
                 "لا يمكن اعتماد جرد فارغ؛ يجب إثبات سلامة نطاق الجرد أولاً."),
-            51105 => (InventoryAuditCompletionBlockReason.Unresolved,
+            51105 => (InventoryAuditCompletionBlockReason.VarianceRequiresBaseline,
                 "توجد قطعة أو صينية غير مطابقة أو غير موثوقة؛ أُبقي الجرد محفوظاً للمراجعة."),
-            51106 => (InventoryAuditCompletionBlockReason.ScopeChanged,
+            51106 => (InventoryAuditCompletionBlockReason.StockChangedSinceSnapshot,
                 "تغير نطاق المخزون منذ بدء الجرد؛ أُوقف الاعتماد بأمان."),
-            51107 => (InventoryAuditCompletionBlockReason.StaleSessionRevision,
+            51107 => (InventoryAuditCompletionBlockReason.StaleSessionInScreen,
                 "بيانات الجلسة في الشاشة قديمة. أعد تحميل الجلسة قبل الاعتماد."),
             51111 => (InventoryAuditCompletionBlockReason.InvalidAuthorization,
                 "تعذر التحقق من حساب منفّذ الاعتماد."),
-            _ => (InventoryAuditCompletionBlockReason.Busy,
+            _ => (InventoryAuditCompletionBlockReason.ApprovalInProgress,
                 "تعذر الحصول على حاجز المخزون ضمن المهلة؛ لم يُعتمد الجرد.")
         };
         return new InventoryAuditCompletionBlockedException(reason, message);

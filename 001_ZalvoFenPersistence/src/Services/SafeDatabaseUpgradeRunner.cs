@@ -183,7 +183,7 @@ namespace ZalvoFen.Persistence.Services
                 if (isUpgradeFailed)
                 {
                     return new UpgradeCheckResult(
-                        UpgradeCheckStatus.DatabaseFailed,
+                        UpgradeCheckStatus.PreviousUpgradeFailed,
                         dbName,
                         currentSchemaVer,
                         _appVersion,
@@ -193,12 +193,12 @@ namespace ZalvoFen.Persistence.Services
                         canAdminister);
                 }
                 // The comparison is numeric per component. For example, app 1.6.0 against a
-                // minimum of 1.10 gives 1.6.0 < 1.10.0, so ClientTooOld, where a string comparison
+                // minimum of 1.10 gives 1.6.0 < 1.10.0, so IncompatibleOlderClient, where a string comparison
                 // would have passed it.
                 if (IsOlderThan(NormalizeVersion(_appVersion), NormalizeVersion(minClientVer)))
                 {
                     return new UpgradeCheckResult(
-                        UpgradeCheckStatus.ClientTooOld,
+                        UpgradeCheckStatus.IncompatibleOlderClient,
                         dbName,
                         currentSchemaVer,
                         _appVersion,
@@ -580,6 +580,115 @@ WHERE C.column_id IS NULL;";
                 cancellationToken);
         }
 
+        /// <summary>
+        /// Runs only when the readiness check found no database and the account may create one.
+        /// It creates the database and its schema through DatabaseAutoUpdater, the same path an
+        /// upgrade ends with, then records the schema version of the last applied migration and
+        /// one history row. There is no data yet, so no backup is taken, and no user is created.
+        /// </summary>
+        public async Task<UpgradeExecutionResult> PerformStartupDatabaseCreationAsync(CancellationToken cancellationToken = default)
+        {
+            var checkResult = await CheckStatusAsync(cancellationToken);
+            if (checkResult.Status != UpgradeCheckStatus.DatabaseNotFound ||
+                !checkResult.CanPerformAdministrativeUpgrade)
+            {
+                return new UpgradeExecutionResult(
+                    false,
+                    checkResult.CurrentSchemaVersion,
+                    checkResult.CurrentSchemaVersion,
+                    0,
+                    null,
+                    checkResult.Message);
+            }
+
+            using var ctx = _dbContextFactory.CreateDbContext();
+            var connection = ctx.Database.GetDbConnection();
+            var dbName = connection.Database;
+            var host = Environment.MachineName;
+            var stateInitialized = false;
+            var targetMigration = ctx.Database.GetMigrations().Last();
+
+            try
+            {
+                await DatabaseAutoUpdater.EnsureDatabaseExistsAsync(ctx, cancellationToken);
+                if (connection.State != ConnectionState.Open)
+                {
+                    await connection.OpenAsync(cancellationToken);
+                }
+
+                // Same session settings as an upgrade, so the guard triggers let this session
+                // write while the in-progress flag keeps other hosts out.
+                await SetRunnerSessionContextAsync(connection, cancellationToken);
+                await EnsureUpgradeTablesCreatedAsync(connection, cancellationToken);
+                stateInitialized = true;
+                await SetUpgradeInProgressAsync(connection, true, host, cancellationToken);
+                var historyId = await RecordHistoryStartAsync(
+                    connection, "0.0.0", _appVersion, targetMigration, host, null, cancellationToken);
+
+                try
+                {
+                    var created = await DatabaseAutoUpdater.EnsureDatabaseUpToDateAsync(ctx, cancellationToken);
+                    if (!created.Success)
+                    {
+                        throw new InvalidOperationException(created.Message);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    await RecordHistoryFailedAsync(connection, historyId, ex.Message, cancellationToken);
+                    throw;
+                }
+
+                var appliedMigrations = (await ctx.Database.GetAppliedMigrationsAsync(cancellationToken)).ToArray();
+                var lastAppliedMigrationId = appliedMigrations.LastOrDefault();
+                var resolvedMigrationId = lastAppliedMigrationId == null
+                    ? null
+                    : MigrationCatalog.GetMigrationInfo(lastAppliedMigrationId);
+                if (resolvedMigrationId == null)
+                {
+                    throw new InvalidOperationException(
+                        "تعذر تحديد إصدار المخطط من آخر ترحيل معتمد بعد الإنشاء؛ لم يُعلن إنشاء قاعدة البيانات مكتملاً.");
+                }
+
+                await RecordHistorySuccessAsync(connection, historyId, cancellationToken);
+                var newVersion = resolvedMigrationId.TargetAppVersion;
+                await CompleteUpgradeStateAsync(connection, newVersion, resolvedMigrationId.MinSupportedClientVersion, cancellationToken);
+                _logger.LogInformation("Database {DbName} created at schema version {Version} ({Count} migrations).", dbName, newVersion, appliedMigrations.Length);
+
+                return new UpgradeExecutionResult(
+                    true,
+                    "0.0.0",
+                    newVersion,
+                    appliedMigrations.Length,
+                    null,
+                    $"تم إنشاء قاعدة البيانات ({dbName}) وتهيئة مخططها بنجاح على الإصدار ({newVersion}) مع تفعيل حماية الجداول.");
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Database creation failed on database {DbName}", dbName);
+                try
+                {
+                    if (stateInitialized)
+                    {
+                        await MarkUpgradeFailedAsync(connection, ex.Message, targetMigration, cancellationToken);
+                    }
+                }
+                catch
+                {
+                    // ignore nested exception cleanup
+                }
+
+                return new UpgradeExecutionResult(
+                    false,
+                    "0.0.0",
+                    "0.0.0",
+                    0,
+                    null,
+                    "فشل إنشاء قاعدة البيانات: " + ex.Message,
+                    ex);
+            }
+        }
+
         private async Task<UpgradeExecutionResult> PerformUpgradeCoreAsync(
             string? backupDirectory,
             bool requireExclusiveMaintenance,
@@ -600,7 +709,7 @@ WHERE C.column_id IS NULL;";
             }
 
             if (checkResult.Status != UpgradeCheckStatus.UpgradeRequired &&
-                checkResult.Status != UpgradeCheckStatus.DatabaseFailed)
+                checkResult.Status != UpgradeCheckStatus.PreviousUpgradeFailed)
             {
                 return new UpgradeExecutionResult(
                     false,
@@ -681,11 +790,11 @@ WHERE C.column_id IS NULL;";
                         return new UpgradeExecutionResult(true, checkResult.CurrentSchemaVersion, checkResult.CurrentSchemaVersion, 0, null, "قاعدة البيانات محدثة بالفعل.");
                     }
                     // Without administrative rights nothing proceeds. Startup mode proceeds only
-                    // from UpgradeRequired. The manual path also accepts DatabaseFailed, so an
+                    // from UpgradeRequired. The manual path also accepts PreviousUpgradeFailed, so an
                     // administrator can re-run after a recorded failure.
                     if (!checkResult.CanPerformAdministrativeUpgrade ||
                         (checkResult.Status != UpgradeCheckStatus.UpgradeRequired &&
-                         (requireExclusiveMaintenance || checkResult.Status != UpgradeCheckStatus.DatabaseFailed)))
+                         (requireExclusiveMaintenance || checkResult.Status != UpgradeCheckStatus.PreviousUpgradeFailed)))
                     {
                         return new UpgradeExecutionResult(
                             false, checkResult.CurrentSchemaVersion, checkResult.CurrentSchemaVersion,

@@ -45,7 +45,7 @@ public class AuthorizationService : IAuthorizationService
         }
 
         // ADMIN has access to everything
-        if (_userSession.Role == UserRole.ADMIN)
+        if (_userSession.Role == UserRole.Admin)
         {
             return true;
         }

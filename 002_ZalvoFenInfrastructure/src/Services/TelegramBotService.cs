@@ -9,6 +9,7 @@ using Telegram.Bot.Types;
 using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using ZalvoFen.Domain.Entities;
+using ZalvoFen.Domain.Enums;
 using ZalvoFen.Domain.Repositories;
 using ZalvoFen.Application.Features.Accounting.Commands;
 using ZalvoFen.Application.Features.Accounting.Queries;
@@ -98,7 +99,7 @@ namespace ZalvoFen.Infrastructure.Services
 
                 // GetMeAsync runs after polling starts and serves as the token check. A bad token
                 // is logged by the catch below, and the host still starts normally.
-                var me = await _botClient.GetMeAsync(cancellationToken);
+                var me = await _botClient.GetMe(cancellationToken);
                 _logger.LogInformation($"Telegram Bot started successfully. Listening as @{me.Username}");
             }
             catch (Exception ex)
@@ -210,7 +211,7 @@ namespace ZalvoFen.Infrastructure.Services
                 // The rejection reply echoes the caller's own chat ID so it can be pasted into the
                 // program settings. It runs before any menu or report branch, so no report data is
                 // produced for an unknown chat.
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     chatId,
                     $"عفواً، حسابك غير مصرح له. الـ ID الرقمي الخاص بك هو: {chatId}\nالرجاء نسخه وإضافته في إعدادات البرنامج أولاً، ثم إرسال /start مجدداً.",
                     cancellationToken: cancellationToken);
@@ -221,7 +222,7 @@ namespace ZalvoFen.Infrastructure.Services
             if (messageText == "/start" || messageText == "🔙 القائمة الرئيسية")
             {
                 var storeName = !string.IsNullOrWhiteSpace(config.StoreName) ? config.StoreName : "المجوهرات";
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     chatId,
                     $"<b>مرحباً بك في نظام إدارة {storeName}</b> 💎\n\nالقائمة الرئيسية:",
                     parseMode: ParseMode.Html,
@@ -236,35 +237,35 @@ namespace ZalvoFen.Infrastructure.Services
 
             if (messageText == "📊 المبيعات والمشتريات")
             {
-                await botClient.SendTextMessageAsync(chatId, "قسم المبيعات والمشتريات:", replyMarkup: GetSalesPurchasesKeyboard(), cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "قسم المبيعات والمشتريات:", replyMarkup: GetSalesPurchasesKeyboard(), cancellationToken: cancellationToken);
             }
             else if (messageText == "📦 المخزون والذهب")
             {
-                await botClient.SendTextMessageAsync(chatId, "قسم المخزون والذهب:", replyMarkup: GetInventoryKeyboard(), cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "قسم المخزون والذهب:", replyMarkup: GetInventoryKeyboard(), cancellationToken: cancellationToken);
             }
             else if (messageText == "💰 الحسابات والمالية")
             {
-                await botClient.SendTextMessageAsync(chatId, "قسم الحسابات والمالية:", replyMarkup: GetFinancialsKeyboard(), cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "قسم الحسابات والمالية:", replyMarkup: GetFinancialsKeyboard(), cancellationToken: cancellationToken);
             }
             else if (messageText == "📋 التقارير الشاملة")
             {
-                await botClient.SendTextMessageAsync(chatId, "قسم التقارير الشاملة:", replyMarkup: GetReportsKeyboard(), cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "قسم التقارير الشاملة:", replyMarkup: GetReportsKeyboard(), cancellationToken: cancellationToken);
             }
             else if (messageText == "🛠️ النظام والصيانة")
             {
-                await botClient.SendTextMessageAsync(chatId, "قسم النظام والصيانة:", replyMarkup: GetSystemKeyboard(), cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "قسم النظام والصيانة:", replyMarkup: GetSystemKeyboard(), cancellationToken: cancellationToken);
             }
 
             else if (messageText == "📊 التقارير والإحصائيات")
             {
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     chatId,
                     "<i>جاري جلب إحصائيات الأرباح والميزانية...</i>",
                     parseMode: ParseMode.Html,
                     cancellationToken: cancellationToken);
                 
                 var financialDashboardReport = await GenerateFinancialDashboardSummaryAsync(mediator, cancellationToken);
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     chatId,
                     financialDashboardReport,
                     parseMode: ParseMode.Html,
@@ -273,47 +274,47 @@ namespace ZalvoFen.Infrastructure.Services
             }
             else if (messageText == "💼 الحسابات الختامية محاسبة")
             {
-                await botClient.SendTextMessageAsync(chatId, "قسم الحسابات الختامية المعمقة:", replyMarkup: GetAccountingReportsKeyboard(), cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "قسم الحسابات الختامية المعمقة:", replyMarkup: GetAccountingReportsKeyboard(), cancellationToken: cancellationToken);
             }
             else if (messageText == "📈 المبيعات اليومية" || messageText == "📊 تقرير المبيعات")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري تجميع بيانات المبيعات...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري تجميع بيانات المبيعات...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 var report = await GenerateSalesReportAsync(uow, window, cancellationToken);
-                await botClient.SendTextMessageAsync(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "📉 المشتريات اليومية")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري تجميع بيانات المشتريات...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري تجميع بيانات المشتريات...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 var report = await GeneratePurchasesReportAsync(uow, window, cancellationToken);
-                await botClient.SendTextMessageAsync(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "📦 جرد المخزون الجاهز" || messageText == "📦 جرد المخزون والكسر")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري إجراء عملية الجرد للمخزون الجاهز...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري إجراء عملية الجرد للمخزون الجاهز...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 var report = await GenerateInventoryReportAsync(uow, cancellationToken);
-                await botClient.SendTextMessageAsync(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "🧱 جرد الذهب الكسر")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري حساب أرصدة الذهب الكسر...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري حساب أرصدة الذهب الكسر...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 var report = await GenerateScrapReportAsync(uow, cancellationToken);
-                await botClient.SendTextMessageAsync(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "💵 المركز المالي (الخزينة)" || messageText == "💰 المركز المالي")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري حساب المركز المالي وحركة الخزينة...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري حساب المركز المالي وحركة الخزينة...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 var report = await GenerateFinancialPositionReportAsync(mediator, window, cancellationToken);
-                await botClient.SendTextMessageAsync(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "📝 إجمالي المصروفات")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري تجميع المصروفات...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري تجميع المصروفات...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 var report = await GenerateExpensesReportAsync(uow, window, cancellationToken);
-                await botClient.SendTextMessageAsync(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "📋 التقرير اليومي الشامل" || messageText == "📋 التقرير الشامل")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري إعداد التقرير اليومي الشامل (يرجى الانتظار)...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري إعداد التقرير اليومي الشامل (يرجى الانتظار)...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine($"<b>📋 التقرير الشامل لعمليات اليوم ({window.LocalStart:yyyy-MM-dd})</b>");
@@ -332,12 +333,12 @@ namespace ZalvoFen.Infrastructure.Services
                 sb.AppendLine("────────────────────");
                 sb.AppendLine("<i>ZalvoFen ERP System ✨</i>");
 
-                await botClient.SendTextMessageAsync(chatId, sb.ToString(), parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, sb.ToString(), parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "📅 التقرير الأسبوعي الشامل")
             {
                 var windowWeekly = BotReportCalculator.ComputeReportWindow(7); // last 7 days
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري إعداد التقرير الأسبوعي الشامل (يرجى الانتظار)...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري إعداد التقرير الأسبوعي الشامل (يرجى الانتظار)...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine("<b>📅 التقرير الشامل لآخر 7 أيام</b>");
@@ -354,12 +355,12 @@ namespace ZalvoFen.Infrastructure.Services
                 sb.AppendLine("────────────────────");
                 sb.AppendLine("<i>ZalvoFen ERP System ✨</i>");
 
-                await botClient.SendTextMessageAsync(chatId, sb.ToString(), parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, sb.ToString(), parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "🗓️ التقرير الشهري الشامل")
             {
                 var windowMonthly = BotReportCalculator.ComputeReportWindow(30); // last 30 days
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري إعداد التقرير الشهري الشامل (يرجى الانتظار)...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري إعداد التقرير الشهري الشامل (يرجى الانتظار)...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine("<b>🗓️ التقرير الشامل لآخر 30 يوماً</b>");
@@ -376,42 +377,42 @@ namespace ZalvoFen.Infrastructure.Services
                 sb.AppendLine("────────────────────");
                 sb.AppendLine("<i>ZalvoFen ERP System ✨</i>");
 
-                await botClient.SendTextMessageAsync(chatId, sb.ToString(), parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, sb.ToString(), parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "💾 النسخ الاحتياطي")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري إنشاء النسخة الاحتياطية وإرسالها...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري إنشاء النسخة الاحتياطية وإرسالها...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 await GenerateAndSendDatabaseBackupAsync(uow, chatId, botClient, cancellationToken);
             }
             else if (messageText == "📄 ميزان المراجعة (إحصائيات)" || messageText == "⚖️ ميزان المراجعة")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري تحضير ميزان المراجعة...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري تحضير ميزان المراجعة...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 var report = await GenerateTrialBalanceSummaryAsync(mediator, cancellationToken);
-                await botClient.SendTextMessageAsync(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "📄 قائمة الدخل (إحصائيات)" || messageText == "📈 قائمة الدخل")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري تحضير قائمة الدخل...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري تحضير قائمة الدخل...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 var report = await GenerateIncomeStatementSummaryAsync(mediator, cancellationToken);
-                await botClient.SendTextMessageAsync(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "📄 الميزانية العمومية (إحصائيات)" || messageText == "🏛️ المركز المالي")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري تحضير الميزانية العمومية...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري تحضير الميزانية العمومية...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 var report = await GenerateBalanceSheetSummaryAsync(mediator, cancellationToken);
-                await botClient.SendTextMessageAsync(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "📝 قيود اليومية")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري تحضير قيود اليومية...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري تحضير قيود اليومية...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 var report = await GenerateJournalEntriesSummaryAsync(mediator, window.UtcStart, window.UtcEndExclusive, cancellationToken);
-                await botClient.SendTextMessageAsync(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             else if (messageText == "💸 التدفقات النقدية")
             {
-                await botClient.SendTextMessageAsync(chatId, "<i>جاري تحضير قائمة التدفقات النقدية...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, "<i>جاري تحضير قائمة التدفقات النقدية...</i>", parseMode: ParseMode.Html, cancellationToken: cancellationToken);
                 var report = await GenerateCashFlowSummaryAsync(mediator, window.UtcStart, window.UtcEndExclusive, cancellationToken);
-                await botClient.SendTextMessageAsync(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await botClient.SendMessage(chatId, report, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
         }
 
@@ -463,7 +464,7 @@ namespace ZalvoFen.Infrastructure.Services
                             // disposed before the finally block tries to delete the file.
                             await using var fileStream = new System.IO.FileStream(backupFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                             var inputFile = InputFile.FromStream(fileStream, backupFileName);
-                            await botClient.SendDocumentAsync(
+                            await botClient.SendDocument(
                                 chatId,
                                 inputFile,
                                 caption: $"تم إنشاء النسخة الاحتياطية بنجاح 💾\nالتاريخ: {System.DateTime.Now:yyyy-MM-dd HH:mm}\nاحتفظ بهذا الملف في مكان آمن.",
@@ -477,7 +478,7 @@ namespace ZalvoFen.Infrastructure.Services
             {
                 _logger.LogError(ex, "Failed to generate database backup.");
                 // On failure the user gets a generic message, and details go only to the log.
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     chatId,
                     "حدث خطأ أثناء أخذ النسخة الاحتياطية. يرجى مراجعة سجلات النظام للمزيد من التفاصيل.",
                     cancellationToken: cancellationToken
@@ -582,7 +583,7 @@ namespace ZalvoFen.Infrastructure.Services
             // left out of the count and the weight. This report has no date window and always
             // reflects the current state.
             var items = await uow.Repository<GoldItem>().Query()
-                .Where(x => x.LocationStatus == LocationStatus.InStore || x.LocationStatus == LocationStatus.InVault)
+                .Where(x => x.LocationStatus == LocationStatus.InShowroom || x.LocationStatus == LocationStatus.InVault)
                 .ToListAsync(cancellationToken);
 
             decimal totalWeight = items.Sum(x => x.NetWeight);
@@ -652,7 +653,7 @@ namespace ZalvoFen.Infrastructure.Services
 
             // The chat ID is passed as the stored string. The daily report instead parses it as a
             // long and skips sending if parsing fails.
-            await _botClient.SendDocumentAsync(
+            await _botClient.SendDocument(
                 chatId: config.TelegramChatId, 
                 document: inputFile, 
                 caption: caption, 
@@ -674,7 +675,7 @@ namespace ZalvoFen.Infrastructure.Services
             // let them reach the caller.
             try
             {
-                await _botClient.SendTextMessageAsync(config.TelegramChatId, text, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
+                await _botClient.SendMessage(config.TelegramChatId, text, parseMode: ParseMode.Html, cancellationToken: cancellationToken);
             }
             catch (Exception ex)
             {
@@ -710,7 +711,7 @@ namespace ZalvoFen.Infrastructure.Services
 
             var window = BotReportCalculator.ComputeReportWindow(0);
 
-            await _botClient.SendTextMessageAsync(
+            await _botClient.SendMessage(
                 chatId,
                 "<i>جاري إعداد تقرير الإغلاق اليومي الشامل...</i>",
                 parseMode: ParseMode.Html,
@@ -730,7 +731,7 @@ namespace ZalvoFen.Infrastructure.Services
             sb.AppendLine(await GenerateFinancialPositionReportAsync(mediator, window, cancellationToken));
             sb.AppendLine("────────────────────\n<i>نهاية التقرير - سيتم أخذ نسخة احتياطية الآن ✨</i>");
 
-            await _botClient.SendTextMessageAsync(
+            await _botClient.SendMessage(
                 chatId,
                 sb.ToString(),
                 parseMode: ParseMode.Html,

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
-using ZalvoFen.Domain.Interfaces;
 using Microsoft.EntityFrameworkCore;
 
 namespace ZalvoFen.Application.Features.Accounting

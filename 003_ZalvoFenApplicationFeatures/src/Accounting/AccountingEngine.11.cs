@@ -1,8 +1,5 @@
-using ZalvoFen.Application.Features.Reports.DTOs;
-using ZalvoFen.Application.Features.Reports.Queries;
 using ZalvoFen.Domain.Common;
 using ZalvoFen.Domain.Entities;
-using ZalvoFen.Domain.Interfaces;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using System.Threading;
@@ -12,7 +9,7 @@ namespace ZalvoFen.Application.Features.Accounting;
 public partial class AccountingEngine : IAccountingEngine
 {
 
-    public async Task PostReturnJournalEntryAsync(ReturnReceipt receipt, bool isFullRefund, CancellationToken ct)
+    public async Task RecordSalesReturnAsync(ReturnReceipt receipt, bool isFullRefund, CancellationToken ct)
     {
         var entry = new JournalEntry(receipt.ReceiptNumber, $"إرجاع فاتورة رقم: {receipt.OriginalInvoiceId} - {(isFullRefund ? "مرتجع مبيعات" : "شراء ككسر")}", "Return");
 
@@ -121,7 +118,7 @@ public partial class AccountingEngine : IAccountingEngine
                     0,
                     isUsdInvoice ? discountAllowedRefunded : 0,
                     0, 0, 0, 0, 21, 875,
-                    note: $"عكس حصة الخصم المسموح به (مرتجع) - {receipt.OriginalInvoiceId}");
+                    description: $"عكس حصة الخصم المسموح به (مرتجع) - {receipt.OriginalInvoiceId}");
             }
 
             if (unallocatedDiscountRefunded > 0)
@@ -133,27 +130,27 @@ public partial class AccountingEngine : IAccountingEngine
                     0,
                     isUsdInvoice ? unallocatedDiscountRefunded : 0,
                     0, 0, 0, 0, 21, 875,
-                    note: $"فرق غير مسترد من قيمة المرتجع - {receipt.OriginalInvoiceId}");
+                    description: $"فرق غير مسترد من قيمة المرتجع - {receipt.OriginalInvoiceId}");
             }
 
             var stockAccId = await GetAccountIdAsync("1300", ct);
 
             if (totalGoldValueRefunded > 0)
             {
-                entry.AddLine(cashAccId, isUsdInvoice ? 0 : totalGoldValueRefunded, 0m, isUsdInvoice ? totalGoldValueRefunded : 0, 0, 0, 0, 0, 0, 21, 875, note: $"قيمة الذهب المرتجع (مركز الذهب) - {receipt.OriginalInvoiceId}");
+                entry.AddLine(cashAccId, isUsdInvoice ? 0 : totalGoldValueRefunded, 0m, isUsdInvoice ? totalGoldValueRefunded : 0, 0, 0, 0, 0, 0, 21, 875, description: $"قيمة الذهب المرتجع (مركز الذهب) - {receipt.OriginalInvoiceId}");
             }
 
             // 2.3 Reverse sales revenue and VAT (Debit)
             if (otherAdjustmentsRefunded > 0)
             {
                 var commissionRevenueAccId = await GetAccountIdAsync("4200", ct); // إيراد أجور الصياغة (4200)
-                entry.AddLine(commissionRevenueAccId, isUsdInvoice ? 0 : otherAdjustmentsRefunded, 0m, isUsdInvoice ? otherAdjustmentsRefunded : 0, 0, 0, 0, 0, 0, 21, 875, note: $"عكس إيراد أجور وأحجار (مرتجع) - {receipt.OriginalInvoiceId}");
+                entry.AddLine(commissionRevenueAccId, isUsdInvoice ? 0 : otherAdjustmentsRefunded, 0m, isUsdInvoice ? otherAdjustmentsRefunded : 0, 0, 0, 0, 0, 0, 21, 875, description: $"عكس إيراد أجور وأحجار (مرتجع) - {receipt.OriginalInvoiceId}");
             }
             
             if (profitMarginRefunded > 0)
             {
                 var marginRevenueAccId = await GetAccountIdAsync("4100", ct); // إيراد المبيعات = هامش الربح فقط
-                entry.AddLine(marginRevenueAccId, isUsdInvoice ? 0 : profitMarginRefunded, 0m, isUsdInvoice ? profitMarginRefunded : 0, 0, 0, 0, 0, 0, 21, 875, note: $"عكس إيراد هامش الربح (مرتجع) - {receipt.OriginalInvoiceId}");
+                entry.AddLine(marginRevenueAccId, isUsdInvoice ? 0 : profitMarginRefunded, 0m, isUsdInvoice ? profitMarginRefunded : 0, 0, 0, 0, 0, 0, 21, 875, description: $"عكس إيراد هامش الربح (مرتجع) - {receipt.OriginalInvoiceId}");
             }
             
             if (caratRevenueRefunded > 0)
@@ -161,7 +158,7 @@ public partial class AccountingEngine : IAccountingEngine
                 var vatAccId = await GetAccountIdAsync("2200", ct); // ضريبة القيمة المضافة المستحقة (2200)
                 entry.AddLine(vatAccId, isUsdInvoice ? 0 : caratRevenueRefunded, 0,
                     isUsdInvoice ? caratRevenueRefunded : 0, 0, 0, 0, 0, 0, 21, 875,
-                    note: $"عكس ضريبة القيمة المضافة (مرتجع) - {receipt.OriginalInvoiceId}");
+                    description: $"عكس ضريبة القيمة المضافة (مرتجع) - {receipt.OriginalInvoiceId}");
             }
 
             var obsoleteStockAccId = await GetAccountIdAsync("5100", ct); // تكلفة البضاعة المباعة (COGS)
@@ -179,9 +176,9 @@ public partial class AccountingEngine : IAccountingEngine
                 totalCogsAmount += GoldHelper.To24kEquivalent(groupWeight, group.Key.Purity > 0 ? group.Key.Purity : 875m);
                 
                 // Re-entering gold back into Stock - Debit weight
-                entry.AddLine(stockAccId, 0m, 0m, 0m, 0m, 0m, 0m, groupWeight, 0m, group.Key.Karat, group.Key.Purity, note: $"إعادة مشغولات للمخزون (مرتجع) - {receipt.OriginalInvoiceId}");
+                entry.AddLine(stockAccId, 0m, 0m, 0m, 0m, 0m, 0m, groupWeight, 0m, group.Key.Karat, group.Key.Purity, description: $"إعادة مشغولات للمخزون (مرتجع) - {receipt.OriginalInvoiceId}");
                 // Reversing the sold gold weight - Credit weight
-                entry.AddLine(cashAccId, 0m, 0m, 0m, 0m, 0m, 0m, 0m, groupWeight, group.Key.Karat, group.Key.Purity, note: $"عكس وزن الذهب المباع (مرتجع) - {receipt.OriginalInvoiceId}");
+                entry.AddLine(cashAccId, 0m, 0m, 0m, 0m, 0m, 0m, 0m, groupWeight, group.Key.Karat, group.Key.Purity, description: $"عكس وزن الذهب المباع (مرتجع) - {receipt.OriginalInvoiceId}");
             }
 
             // The labour cost returned to stock is derived from the original sale's invoice number
@@ -192,9 +189,9 @@ public partial class AccountingEngine : IAccountingEngine
                 // The same amounts are debited to stock and credited to 5100, so this pair of
                 // lines is balanced on its own.
                 entry.AddLine(stockAccId, returnedLaborInventoryCost, 0m, returnedLaborCogsReversal, 0m, 0, 0, 0, 0, 21, 875,
-                    note: $"إعادة كلفة أجور المرتجع للمخزون - {receipt.OriginalInvoiceId}");
+                    description: $"إعادة كلفة أجور المرتجع للمخزون - {receipt.OriginalInvoiceId}");
                 entry.AddLine(obsoleteStockAccId, 0m, returnedLaborInventoryCost, 0m, returnedLaborCogsReversal, 0, 0, 0, 0, 21, 875,
-                    note: $"عكس كلفة أجور البضاعة المباعة (مرتجع) - {receipt.OriginalInvoiceId}");
+                    description: $"عكس كلفة أجور البضاعة المباعة (مرتجع) - {receipt.OriginalInvoiceId}");
             }
         }
         else
@@ -207,13 +204,13 @@ public partial class AccountingEngine : IAccountingEngine
             {
                 decimal groupWeight = group.Sum(x => x.Weight);
                 // Scrap Gold Account - Debit weight
-                entry.AddLine(scrapGoldAccId, 0, 0, 0, 0, 0, 0, groupWeight, 0, group.Key.Karat, group.Key.Purity, note: $"شراء كسر من مرتجع فاتورة - {receipt.OriginalInvoiceId}");
+                entry.AddLine(scrapGoldAccId, 0, 0, 0, 0, 0, 0, groupWeight, 0, group.Key.Karat, group.Key.Purity, description: $"شراء كسر من مرتجع فاتورة - {receipt.OriginalInvoiceId}");
                 // Credit weight
-                entry.AddLine(cashAccId, 0, 0, 0, 0, 0, 0, 0, groupWeight, group.Key.Karat, group.Key.Purity, note: $"تسوية وزن المرتجع - {receipt.OriginalInvoiceId}");
+                entry.AddLine(cashAccId, 0, 0, 0, 0, 0, 0, 0, groupWeight, group.Key.Karat, group.Key.Purity, description: $"تسوية وزن المرتجع - {receipt.OriginalInvoiceId}");
             }
 
             entry.AddLine(cashAccId, isUsdInvoice ? 0 : receipt.TotalRefundAmount, 0, isUsdInvoice ? receipt.TotalRefundAmount : 0, 0, 0, 0, 0, 0, 21, 875,
-                note: isUsdInvoice ? $"تسوية نقدية للمرتجع (دولار) - {receipt.OriginalInvoiceId}" : $"تسوية نقدية للمرتجع - {receipt.OriginalInvoiceId}");
+                description: isUsdInvoice ? $"تسوية نقدية للمرتجع (دولار) - {receipt.OriginalInvoiceId}" : $"تسوية نقدية للمرتجع - {receipt.OriginalInvoiceId}");
         }
 
         // Cash paid to the customer is credited to 1100, and the rest of the refund goes to the
@@ -222,7 +219,7 @@ public partial class AccountingEngine : IAccountingEngine
         {
             var finalCashAccId = await GetAccountIdAsync("1100", ct); // Actual Cash Account (1100)
             entry.AddLine(finalCashAccId, 0, isUsdInvoice ? 0 : receipt.AmountPaid, 0, isUsdInvoice ? receipt.AmountPaid : 0, 0, 0, 0, 0, 21, 875,
-                note: isUsdInvoice ? $"دفع قيمة المرتجع نقداً (دولار) - {receipt.OriginalInvoiceId}" : $"دفع قيمة المرتجع نقداً - {receipt.OriginalInvoiceId}");
+                description: isUsdInvoice ? $"دفع قيمة المرتجع نقداً (دولار) - {receipt.OriginalInvoiceId}" : $"دفع قيمة المرتجع نقداً - {receipt.OriginalInvoiceId}");
         }
 
         // 3. Only the difference to/from the customer AR.
@@ -231,13 +228,80 @@ public partial class AccountingEngine : IAccountingEngine
         if (difference > 0)
         {
             entry.AddLine(customersAccId, 0, isUsdInvoice ? 0 : difference, 0, isUsdInvoice ? difference : 0, 0, 0, 0, 0, 21, 875,
-                note: isUsdInvoice ? $"تخفيض ذمم مدينة بقيمة المرتجع (دولار) - {receipt.OriginalInvoiceId}" : $"تخفيض ذمم مدينة بقيمة المرتجع - {receipt.OriginalInvoiceId}",
-                customerId: originalInvoice?.CustomerId);
+                description: isUsdInvoice ? $"تخفيض ذمم مدينة بقيمة المرتجع (دولار) - {receipt.OriginalInvoiceId}" : $"تخفيض ذمم مدينة بقيمة المرتجع - {receipt.OriginalInvoiceId}",
+                entityId: originalInvoice?.CustomerId);
         }
 
         // The balance is checked before the entry is added, so an unbalanced entry is not handed
         // to the unit of work.
         entry.ValidateBalance();
         await _unitOfWork.Repository<JournalEntry>().AddAsync(entry);
+    }
+
+    /// <summary>
+    /// References under which the sale of this invoice was posted: the plain invoice number
+    /// ("Sales") or "SALE-" plus it ("CompositeSale"), and the reversals of either, cut to 50
+    /// characters like ReverseJournalEntryAsync does.
+    /// </summary>
+    private static List<string> SaleEntryReferences(string invoiceNumber)
+    {
+        var references = new List<string> { invoiceNumber, $"SALE-{invoiceNumber}" };
+        foreach (var reference in references.ToList())
+        {
+            var reversalReference = $"Reversal of {reference}";
+            references.Add(reversalReference.Length > 50 ? reversalReference[..50] : reversalReference);
+        }
+        return references;
+    }
+
+    /// <summary>
+    /// The discount the sale entry of this invoice booked to 5400, net of any reversal. A sale
+    /// posts its discount in the invoice currency's column only, so both columns are added.
+    /// </summary>
+    private async Task<decimal> GetBookedSaleDiscountAsync(string invoiceNumber, CancellationToken ct)
+    {
+        if (string.IsNullOrEmpty(invoiceNumber)) return 0m;
+
+        var discountId = await GetAccountIdAsync("5400", ct);
+        var references = SaleEntryReferences(invoiceNumber);
+        var lines = await _unitOfWork.Repository<JournalEntryLine>().Query()
+            .AsNoTracking()
+            .Where(l => l.AccountId == discountId && !l.IsDeleted && !l.JournalEntry.IsDeleted &&
+                        references.Contains(l.JournalEntry.ReferenceNumber!) &&
+                        (l.JournalEntry.Source == "Sales" || l.JournalEntry.Source == "CompositeSale"))
+            .Select(l => new { l.DebitIQD, l.CreditIQD, l.DebitUSD, l.CreditUSD })
+            .ToListAsync(ct);
+
+        return Math.Max(0m, lines.Sum(l => (l.DebitIQD - l.CreditIQD) + (l.DebitUSD - l.CreditUSD)));
+    }
+
+    /// <summary>
+    /// The labour cost the sale entry of this invoice took out of the inventory account
+    /// (AddSoldGoldLinesAsync), in IQD and USD, prorated by the returned pure weight against the
+    /// pure weight that entry took out. The share is capped at 1.
+    /// </summary>
+    private async Task<(decimal LaborIQD, decimal LaborUSD)> GetSoldLaborCostAsync(string invoiceNumber, Guid inventoryAccountId, decimal returnedPure24k, CancellationToken ct)
+    {
+        if (string.IsNullOrEmpty(invoiceNumber) || returnedPure24k <= 0m) return (0m, 0m);
+
+        var references = SaleEntryReferences(invoiceNumber);
+        var sold = await _unitOfWork.Repository<JournalEntryLine>().Query()
+            .AsNoTracking()
+            .Where(l => l.AccountId == inventoryAccountId && !l.IsDeleted && !l.JournalEntry.IsDeleted &&
+                        references.Contains(l.JournalEntry.ReferenceNumber!) &&
+                        (l.JournalEntry.Source == "Sales" || l.JournalEntry.Source == "CompositeSale"))
+            .GroupBy(l => 1)
+            .Select(g => new
+            {
+                IQD = g.Sum(l => l.CreditIQD - l.DebitIQD),
+                USD = g.Sum(l => l.CreditUSD - l.DebitUSD),
+                Pure = g.Sum(l => (l.CreditGold - l.DebitGold) * (l.Purity > 0 ? l.Purity : 875m) / 1000m)
+            })
+            .FirstOrDefaultAsync(ct);
+
+        if (sold == null || sold.Pure <= 0m) return (0m, 0m);
+
+        var ratio = Math.Min(1m, returnedPure24k / sold.Pure);
+        return (decimal.Round(Math.Max(0m, sold.IQD) * ratio, 2), decimal.Round(Math.Max(0m, sold.USD) * ratio, 2));
     }
 }

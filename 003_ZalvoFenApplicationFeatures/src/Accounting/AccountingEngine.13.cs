@@ -13,37 +13,11 @@ public partial class AccountingEngine : IAccountingEngine
     {
         try
         {
-            AuditHelper.LogInfo($"[Accounting-Engine] Initiating liquidity entry. isDeposit: {isDeposit}, category: {category}, currency: {currency}, Amount: {amount}, Notes: {notes}", ct);
-
             string vaultAccountCode = "1110";
             var liquidityAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == vaultAccountCode, ct);
             if (liquidityAccount is null) throw new InvalidOperationException("حساب الصندوق غير موجود.");
 
-            // تحديد رمز حساب المذكور بناءً على النوع والفئة
-            string offsetAccountCode = "5200"; // سحب أخرى افتراضياً للسحب
-
-            if (isDeposit)
-            {
-                // Both spellings of each category are matched because callers may pass either; any
-                // deposit category not listed falls through to 4300.
-                if (category == "إيداع سيولة" || category == "إيداع رأس مال")
-                    offsetAccountCode = "3100"; // رأس المال
-                else if (category == "SalesRevenue" || category == "إيرادات مبيعات")
-                    offsetAccountCode = "4100"; // المبيعات
-                else if (category == "أخرى")
-                    offsetAccountCode = "4300"; // إيرادات أخرى
-                else
-                    offsetAccountCode = "4300"; // قيمة افتراضية للإيداعات الأخرى
-            }
-            else
-            {
-                // Only owner withdrawals are accepted; every other withdrawal throws here, so the
-                // 5200 default is never used on this path.
-                if (ExpenseAccountRouting.IsOwnerWithdrawal(category))
-                    offsetAccountCode = "3110"; // سحوبات الشريك 
-                else
-                    throw new InvalidOperationException("تسجيل المصروفات من الخزنة متوقف. يرجى استخدام شاشة المصروفات لتسجيل أي مصروف.");
-            }
+            string offsetAccountCode = GetLiquidityOffsetAccountCode(isDeposit, category);
 
             // The counter account is looked up after routing so a rejected withdrawal fails before
             // any query for it.
@@ -91,12 +65,44 @@ public partial class AccountingEngine : IAccountingEngine
             je.ValidateBalance();
             // The entry is only added to the unit of work here; nothing in this method saves it.
             await _unitOfWork.Repository<JournalEntry>().AddAsync(je);
-            AuditHelper.LogInfo($"[Accounting-Engine] Successfully tracked liquidity journal entry '{je.EntryNumber}'.", ct);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            AuditHelper.LogError("[Accounting-Engine] Failed generating liquidity ledger entry", ex, ct);
             throw;
         }
+    }
+
+    /// <summary>
+    /// Picks the counter account of a vault deposit or withdrawal from its category.
+    /// </summary>
+    private static string GetLiquidityOffsetAccountCode(bool isDeposit, string category)
+    {
+        // تحديد رمز حساب المذكور بناءً على النوع والفئة
+        string offsetAccountCode = "5200"; // سحب أخرى افتراضياً للسحب
+
+        if (isDeposit)
+        {
+            // Both spellings of each category are matched because callers may pass either; any
+            // deposit category not listed falls through to 4300.
+            if (category == "إيداع سيولة" || category == "إيداع رأس مال")
+                offsetAccountCode = "3100"; // رأس المال
+            else if (category == "SalesRevenue" || category == "إيرادات مبيعات")
+                offsetAccountCode = "4100"; // المبيعات
+            else if (category == "أخرى")
+                offsetAccountCode = "4300"; // إيرادات أخرى
+            else
+                offsetAccountCode = "4300"; // قيمة افتراضية للإيداعات الأخرى
+        }
+        else
+        {
+            // Only owner withdrawals are accepted; every other withdrawal throws here, so the
+            // 5200 default is never used on this path.
+            if (ExpenseAccountRouting.IsOwnerWithdrawal(category))
+                offsetAccountCode = "3110"; // سحوبات الشريك 
+            else
+                throw new InvalidOperationException("تسجيل المصروفات من الخزنة متوقف. يرجى استخدام شاشة المصروفات لتسجيل أي مصروف.");
+        }
+
+        return offsetAccountCode;
     }
 }

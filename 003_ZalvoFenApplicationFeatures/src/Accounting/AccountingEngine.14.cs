@@ -1,4 +1,3 @@
-using ZalvoFen.Application.Interfaces;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
@@ -184,5 +183,40 @@ public partial class AccountingEngine : IAccountingEngine
         entry.ValidateBalance();
 
         await _unitOfWork.Repository<JournalEntry>().AddAsync(entry);
+    }
+
+    /// <summary>
+    /// Posts gold on a party's account spread over the karat buckets already open there, higher
+    /// karats first: a credit settles buckets the party owes (debit balance), a debit settles
+    /// buckets held in its favour (credit balance). Each line carries the bucket's own karat at the
+    /// same pure weight; whatever the buckets do not absorb is posted in the given karat and purity.
+    /// </summary>
+    private async Task AddDistributedGoldLinesAsync(JournalEntry entry, Guid accountId, Guid? entityId, decimal amountGold, int karat, decimal purity, bool isCredit, string? notes, CancellationToken ct)
+    {
+        if (amountGold <= 0) return;
+
+        var buckets = await _unitOfWork.Repository<JournalEntryLine>().Query()
+            .Where(x => x.AccountId == accountId && x.EntityId == entityId && (x.DebitGold > 0 || x.CreditGold > 0))
+            .GroupBy(x => new { x.Karat, x.Purity })
+            .Select(g => new { g.Key.Karat, g.Key.Purity, Balance = g.Sum(x => x.CreditGold - x.DebitGold) })
+            .ToListAsync(ct);
+
+        // Purity is in parts per thousand, so 10 g at 875 is 8.75 g pure.
+        decimal remainingTo24k = amountGold * purity / 1000m;
+        foreach (var bucket in buckets.Where(b => isCredit ? b.Balance < 0 : b.Balance > 0).OrderByDescending(b => b.Karat))
+        {
+            if (remainingTo24k <= 0) break;
+
+            decimal usedTo24k = Math.Min(remainingTo24k, Math.Abs(bucket.Balance) * bucket.Purity / 1000m);
+            decimal usedGold = usedTo24k * 1000m / bucket.Purity;
+            entry.AddLine(accountId, 0, 0, 0, 0, 0, 0, isCredit ? 0 : usedGold, isCredit ? usedGold : 0, bucket.Karat, bucket.Purity, notes + $" (تحويل ذهب عيار {bucket.Karat})", entityId);
+            remainingTo24k -= usedTo24k;
+        }
+
+        if (remainingTo24k > 0)
+        {
+            decimal eqGold = remainingTo24k * 1000m / purity;
+            entry.AddLine(accountId, 0, 0, 0, 0, 0, 0, isCredit ? 0 : eqGold, isCredit ? eqGold : 0, karat, purity, notes, entityId);
+        }
     }
 }

@@ -7,7 +7,7 @@ namespace ZalvoFen.Application.Features.Accounting;
 
 public partial class AccountingEngine : IAccountingEngine
 {
-    public async Task CreateClosingEntryAsync(string fiscalYearId, CancellationToken ct = default)
+    public async Task CloseFiscalYearAsync(string fiscalYearId, CancellationToken ct = default)
     {
         // A random four-hex suffix lets several closing entries exist for the same fiscal year id.
         var closingEntry = new JournalEntry(

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using ZalvoFen.Application.Common.Interfaces.Repositories;
 using ZalvoFen.Domain.Entities;
 
 namespace ZalvoFen.Application.Features.Accounting;

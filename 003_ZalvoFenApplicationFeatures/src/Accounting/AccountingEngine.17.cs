@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
 using ZalvoFen.Domain.Entities;
-using ZalvoFen.Domain.Interfaces;
-using ZalvoFen.Domain.Constants;
 
 namespace ZalvoFen.Application.Features.Accounting;
 

@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using ZalvoFen.Application.Common.Constants;
 using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Domain.Common;
 using ZalvoFen.Domain.Entities;

@@ -1,11 +1,8 @@
 using ZalvoFen.Domain.Common;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
-using ZalvoFen.Domain.Interfaces;
 using ZalvoFen.Domain.Repositories;
-using ZalvoFen.Application.Interfaces.Accounting;
 using Microsoft.EntityFrameworkCore;
-using ZalvoFen.Application.Interfaces.Infrastructure;
 
 namespace ZalvoFen.Application.Features.Accounting;
 
@@ -29,15 +26,15 @@ public partial class AccountingEngine : IAccountingEngine
     {
         await ExecuteInTransactionAsync(async (cancellationToken) =>
         {
-            var journalEntry = new JournalEntry($"CNV-{barcode}", "تحويل ذهب كسر إلى مشغولات", TransactionSourceType.InventoryConversion.ToString());
+            var journalEntry = new JournalEntry($"CNV-{barcode}", "تحويل ذهب كسر إلى مشغولات", "InventoryConversion");
             
             // الوزن المنقول من رصيد مخزون الكسر إلى المخزون
             if (weight > decimal.Zero)
             {
                 // The gold lines go to 1300 (debit) and 1310 (credit) at the caller's karat and
                 // purity, so gold balances by weight within that karat.
-                journalEntry.AddLine(await GetAccountIdAsync("1300", ct), grams: weight, karat: karat, purity: purity, notes: $"وارد مشغولات من خزنة الكسر ({karat}K) - {barcode}");
-                journalEntry.AddLine(await GetOrCreateScrapGoldAccountIdAsync(ct), creditGold: weight, karat: karat, purity: purity, notes: $"صرف كسر للتحويل إلى مشغولات ({karat}K) - {barcode}");
+                journalEntry.AddLine(await GetAccountIdAsync("1300", ct), 0, 0, 0, 0, 0, 0, weight, 0, karat, purity, $"وارد مشغولات من خزنة الكسر ({karat}K) - {barcode}");
+                journalEntry.AddLine(await GetOrCreateScrapGoldAccountIdAsync(ct), 0, 0, 0, 0, 0, 0, 0, weight, karat, purity, $"صرف كسر للتحويل إلى مشغولات ({karat}K) - {barcode}");
             }
 
             // رسملة أجور الصياغة للقطعة
@@ -46,8 +43,8 @@ public partial class AccountingEngine : IAccountingEngine
                 // Labor is a cash amount, yet the lines are tagged 21K / 875 like the other
                 // cash-only lines in this class. Debit and credit carry the same tag, so they
                 // balance.
-                journalEntry.AddLine(await GetAccountIdAsync("1300", ct), debitLocal: laborCost, karat: 21, purity: 875, notes: $"رسملة أجور صياغة لقطعة محولة - {barcode}");
-                journalEntry.AddLine(await GetAccountIdAsync("1100", ct), creditLocal: laborCost, karat: 21, purity: 875, notes: $"أجور صياغة مدفوعة نقداً للقطعة - {barcode}");
+                journalEntry.AddLine(await GetAccountIdAsync("1300", ct), laborCost, 0, 0, 0, 0, 0, 0, 0, 21, 875, $"رسملة أجور صياغة لقطعة محولة - {barcode}");
+                journalEntry.AddLine(await GetAccountIdAsync("1100", ct), 0, laborCost, 0, 0, 0, 0, 0, 0, 21, 875, $"أجور صياغة مدفوعة نقداً للقطعة - {barcode}");
             }
 
             // When neither amount is positive, the entry has no lines, so it is neither validated
@@ -73,20 +70,20 @@ public partial class AccountingEngine : IAccountingEngine
             // 5000 and stones 2000 posts only the 7000 loss pair.
             if (totalLoss > decimal.Zero || weight > decimal.Zero)
             {
-                var journalEntry = new JournalEntry($"DSMTL-{barcode}", $"تفكيك مشغولات إلى كسر - {barcode}", TransactionSourceType.Dismantling.ToString());
+                var journalEntry = new JournalEntry($"DSMTL-{barcode}", $"تفكيك مشغولات إلى كسر - {barcode}", "Dismantling");
 
                 // إضافة وزن الذهب المسترد إلى خزنة الكسر
                 if (weight > decimal.Zero)
                 {
-                    journalEntry.AddLine(await GetOrCreateScrapGoldAccountIdAsync(ct), grams: weight, karat: karat, purity: purity, notes: $"وارد كسر من تفكيك ({karat}K) - {barcode}");
-                    journalEntry.AddLine(await GetAccountIdAsync("1300", ct), creditGold: weight, karat: karat, purity: purity, notes: $"إخراج قطعة مفككة من المخزون ({karat}K) - {barcode}");
+                    journalEntry.AddLine(await GetOrCreateScrapGoldAccountIdAsync(ct), 0, 0, 0, 0, 0, 0, weight, 0, karat, purity, $"وارد كسر من تفكيك ({karat}K) - {barcode}");
+                    journalEntry.AddLine(await GetAccountIdAsync("1300", ct), 0, 0, 0, 0, 0, 0, 0, weight, karat, purity, $"إخراج قطعة مفككة من المخزون ({karat}K) - {barcode}");
                 }
 
                 // خسارة تفكيك الأجور والأحجار
                 if (totalLoss > decimal.Zero)
                 {
-                    journalEntry.AddLine(await GetAccountIdAsync("5600", ct), debitLocal: totalLoss, karat: 21, purity: 875, notes: $"خسائر تفكيك (أجور وأحجار) للقطعة - {barcode}");
-                    journalEntry.AddLine(await GetAccountIdAsync("1300", ct), creditLocal: totalLoss, karat: 21, purity: 875, notes: $"تخفيض قيمة المخزون (أجور وأحجار) بسبب التفكيك - {barcode}");
+                    journalEntry.AddLine(await GetAccountIdAsync("5600", ct), totalLoss, 0, 0, 0, 0, 0, 0, 0, 21, 875, $"خسائر تفكيك (أجور وأحجار) للقطعة - {barcode}");
+                    journalEntry.AddLine(await GetAccountIdAsync("1300", ct), 0, totalLoss, 0, 0, 0, 0, 0, 0, 21, 875, $"تخفيض قيمة المخزون (أجور وأحجار) بسبب التفكيك - {barcode}");
                 }
 
                 journalEntry.ValidateBalance();
@@ -122,17 +119,17 @@ public partial class AccountingEngine : IAccountingEngine
             var journalEntry = new JournalEntry(
                 $"ADJ-{item.Id.ToString("N")[..16]}-{DateTime.UtcNow:yyyyMMddHHmmssfff}-{(isCut ? "C" : "A")}",
                 (isCut ? "قص وزن قطعة وتحويله لخزنة الكسر - " : "إضافة وزن لقطعة من خزنة الكسر - ") + item.Barcode + reasonSuffix,
-                TransactionSourceType.InventoryAdjustment.ToString());
+                "InventoryAdjustment");
 
             if (isCut)
             {
-                journalEntry.AddLine(scrapId, grams: weight, karat: karat, purity: purity, notes: $"ذهب مقصوص وارد لخزنة الكسر ({karat}K) - {item.Barcode}");
-                journalEntry.AddLine(inventoryId, creditGold: weight, karat: karat, purity: purity, notes: $"تخفيض المخزون بتكلفة الوزن المقصوص - {item.Barcode}");
+                journalEntry.AddLine(scrapId, 0, 0, 0, 0, 0, 0, weight, 0, karat, purity, $"ذهب مقصوص وارد لخزنة الكسر ({karat}K) - {item.Barcode}");
+                journalEntry.AddLine(inventoryId, 0, 0, 0, 0, 0, 0, 0, weight, karat, purity, $"تخفيض المخزون بتكلفة الوزن المقصوص - {item.Barcode}");
             }
             else
             {
-                journalEntry.AddLine(inventoryId, grams: weight, karat: karat, purity: purity, notes: $"زيادة وزن القطعة من الكسر - {item.Barcode}");
-                journalEntry.AddLine(scrapId, creditGold: weight, karat: karat, purity: purity, notes: $"صرف كسر لزيادة وزن قطعة ({karat}K) - {item.Barcode}");
+                journalEntry.AddLine(inventoryId, 0, 0, 0, 0, 0, 0, weight, 0, karat, purity, $"زيادة وزن القطعة من الكسر - {item.Barcode}");
+                journalEntry.AddLine(scrapId, 0, 0, 0, 0, 0, 0, 0, weight, karat, purity, $"صرف كسر لزيادة وزن قطعة ({karat}K) - {item.Barcode}");
             }
 
             journalEntry.ValidateBalance();
@@ -177,10 +174,10 @@ public partial class AccountingEngine : IAccountingEngine
             {
                 // The reference carries the UTC time to the second without a year, so two
                 // shrinkage postings in the same second share a reference.
-                var journalEntry = new JournalEntry($"SHR-{DateTime.UtcNow:MMddHHmmss}", $"عجز مخزون (Shrinkage) للصنف - {item.Barcode}{(string.IsNullOrWhiteSpace(sourceDocument) ? string.Empty : ShrinkageSourceTag(sourceDocument))}", TransactionSourceType.InventoryAdjustment.ToString());
+                var journalEntry = new JournalEntry($"SHR-{DateTime.UtcNow:MMddHHmmss}", $"عجز مخزون (Shrinkage) للصنف - {item.Barcode}{(string.IsNullOrWhiteSpace(sourceDocument) ? string.Empty : ShrinkageSourceTag(sourceDocument))}", "InventoryAdjustment");
                 
-                journalEntry.AddLine(await GetAccountIdAsync("5600", ct), grams: shrinkageWeight, karat: item.Karat, purity: item.Purity, notes: $"إثبات عجز (فقدان) ذهب أثناء بيع الصنف - {item.Barcode}");
-                journalEntry.AddLine(await GetAccountIdAsync("1300", ct), creditGold: shrinkageWeight, karat: item.Karat, purity: item.Purity, notes: $"تخفيض المخزون بقيمة العجز - {item.Barcode}");
+                journalEntry.AddLine(await GetAccountIdAsync("5600", ct), 0, 0, 0, 0, 0, 0, shrinkageWeight, 0, item.Karat, item.Purity, $"إثبات عجز (فقدان) ذهب أثناء بيع الصنف - {item.Barcode}");
+                journalEntry.AddLine(await GetAccountIdAsync("1300", ct), 0, 0, 0, 0, 0, 0, 0, shrinkageWeight, item.Karat, item.Purity, $"تخفيض المخزون بقيمة العجز - {item.Barcode}");
 
                 journalEntry.ValidateBalance();
                 await _unitOfWork.Repository<JournalEntry>().AddAsync(journalEntry);
@@ -205,20 +202,20 @@ public partial class AccountingEngine : IAccountingEngine
             // result only appears in the description text, not in any line.
             var pureWeight = GoldHelper.RoundGoldValue(GoldHelper.To24kEquivalent(Math.Abs(wasteWeight), purity), 3);
 
-            var je = new JournalEntry(bulkItemBarcode, $"تسجيل هدر تصنيع لصنف {bulkItemBarcode}. الوزن المفقود: {wasteWeight}g عيار {karat} ({pureWeight}g ذهب خالص). ملاحظات: {notes}", TransactionSourceType.Manufacturing.ToString());
+            var je = new JournalEntry(bulkItemBarcode, $"تسجيل هدر تصنيع لصنف {bulkItemBarcode}. الوزن المفقود: {wasteWeight}g عيار {karat} ({pureWeight}g ذهب خالص). ملاحظات: {notes}", "Manufacturing");
             
             // Positive waste means weight was lost: expense 5300 is debited and WIP 1320 is
             // credited. Negative waste is a gain, posted in reverse with the sign flipped so the
             // amounts stay positive.
             if (wasteWeight > decimal.Zero)
             {
-                je.AddLine(expenseAccId, grams: wasteWeight, karat: karat, purity: purity, notes: "خسارة هدر تصنيع (نقص وزن)");
-                je.AddLine(wipId, creditGold: wasteWeight, karat: karat, purity: purity, notes: "تخفيض بضاعة قيد التشغيل لدى الورشة بسبب الهدر");
+                je.AddLine(expenseAccId, 0, 0, 0, 0, 0, 0, wasteWeight, 0, karat, purity, "خسارة هدر تصنيع (نقص وزن)");
+                je.AddLine(wipId, 0, 0, 0, 0, 0, 0, 0, wasteWeight, karat, purity, "تخفيض بضاعة قيد التشغيل لدى الورشة بسبب الهدر");
             }
             else // زيادة وزن
             {
-                je.AddLine(wipId, grams: -wasteWeight, karat: karat, purity: purity, notes: "تسوية زيادة وزن مستلم من الورشة");
-                je.AddLine(expenseAccId, creditGold: -wasteWeight, karat: karat, purity: purity, notes: "تخفيض هدر التصنيع (زيادة وزن)");
+                je.AddLine(wipId, 0, 0, 0, 0, 0, 0, -wasteWeight, 0, karat, purity, "تسوية زيادة وزن مستلم من الورشة");
+                je.AddLine(expenseAccId, 0, 0, 0, 0, 0, 0, 0, -wasteWeight, karat, purity, "تخفيض هدر التصنيع (زيادة وزن)");
             }
 
             // Any residual imbalance goes to the rounding account 5900 before validation, so small
@@ -242,25 +239,25 @@ public partial class AccountingEngine : IAccountingEngine
             var sourceAccId = await GetAccountIdAsync(sourceAccountCode, ct);
             var destAccId = await GetAccountIdAsync(destAccountCode, ct);
 
-            var journalEntry = new JournalEntry($"TRFINT-{DateTime.UtcNow:yyyyMMddHHmmss}", notes, TransactionSourceType.Transfer.ToString());
+            var journalEntry = new JournalEntry($"TRFINT-{DateTime.UtcNow:yyyyMMddHHmmss}", notes, "VaultTransfer");
 
             // The currency names are compared case-insensitively, so "gold" and "GOLD" both select
             // the gold branch.
-            if (currency.Equals("LocalCurrency", StringComparison.OrdinalIgnoreCase))
+            if (currency.Equals("IQD", StringComparison.OrdinalIgnoreCase))
             {
-                journalEntry.AddLine(destAccId, debitLocal: amount);
-                journalEntry.AddLine(sourceAccId, creditLocal: amount);
+                journalEntry.AddLine(destAccId, amount, 0, 0, 0, 0, 0, 0, 0);
+                journalEntry.AddLine(sourceAccId, 0, amount, 0, 0, 0, 0, 0, 0);
             }
-            else if (currency.Equals("ForeignCurrency", StringComparison.OrdinalIgnoreCase))
+            else if (currency.Equals("USD", StringComparison.OrdinalIgnoreCase))
             {
-                journalEntry.AddLine(destAccId, debitForeign: amount);
-                journalEntry.AddLine(sourceAccId, creditForeign: amount);
+                journalEntry.AddLine(destAccId, 0, 0, amount, 0, 0, 0, 0, 0);
+                journalEntry.AddLine(sourceAccId, 0, 0, 0, amount, 0, 0, 0, 0);
             }
             else if (currency.Equals("Gold", StringComparison.OrdinalIgnoreCase))
             {
                 // المبلغ سيكون بالغرام في حالة حقل الذهب المباشر
-                journalEntry.AddLine(destAccId, grams: amount, karat: karat, purity: purity);
-                journalEntry.AddLine(sourceAccId, creditGold: amount, karat: karat, purity: purity);
+                journalEntry.AddLine(destAccId, 0, 0, 0, 0, 0, 0, amount, 0, karat, purity);
+                journalEntry.AddLine(sourceAccId, 0, 0, 0, 0, 0, 0, 0, amount, karat, purity);
             }
 
             journalEntry.ValidateBalance();
@@ -282,36 +279,36 @@ public partial class AccountingEngine : IAccountingEngine
             var journalEntry = new JournalEntry(
                 $"{(isReceipt ? "REV" : "VOU")}-{DateTime.UtcNow:yyyyMMddHHmmss}",
                 notes,
-                TransactionSourceType.Transfer.ToString());
+                "Transfer");
 
             var amt = amount;
             // A null currency is treated as local currency.
-            var cur = currency ?? "LocalCurrency";
+            var cur = currency ?? "IQD";
 
-            if (cur.Equals("LocalCurrency", StringComparison.OrdinalIgnoreCase))
+            if (cur.Equals("IQD", StringComparison.OrdinalIgnoreCase))
             {
                 if (isReceipt)
                 {
-                    journalEntry.AddLine(vaultId, debitLocal: amt);
-                    journalEntry.AddLine(offsetId, creditLocal: amt);
+                    journalEntry.AddLine(vaultId, amt, 0, 0, 0, 0, 0, 0, 0);
+                    journalEntry.AddLine(offsetId, 0, amt, 0, 0, 0, 0, 0, 0);
                 }
                 else
                 {
-                    journalEntry.AddLine(offsetId, debitLocal: amt);
-                    journalEntry.AddLine(vaultId, creditLocal: amt);
+                    journalEntry.AddLine(offsetId, amt, 0, 0, 0, 0, 0, 0, 0);
+                    journalEntry.AddLine(vaultId, 0, amt, 0, 0, 0, 0, 0, 0);
                 }
             }
-            else if (cur.Equals("ForeignCurrency", StringComparison.OrdinalIgnoreCase))
+            else if (cur.Equals("USD", StringComparison.OrdinalIgnoreCase))
             {
                 if (isReceipt)
                 {
-                    journalEntry.AddLine(vaultId, debitForeign: amt);
-                    journalEntry.AddLine(offsetId, creditForeign: amt);
+                    journalEntry.AddLine(vaultId, 0, 0, amt, 0, 0, 0, 0, 0);
+                    journalEntry.AddLine(offsetId, 0, 0, 0, amt, 0, 0, 0, 0);
                 }
                 else
                 {
-                    journalEntry.AddLine(offsetId, debitForeign: amt);
-                    journalEntry.AddLine(vaultId, creditForeign: amt);
+                    journalEntry.AddLine(offsetId, 0, 0, amt, 0, 0, 0, 0, 0);
+                    journalEntry.AddLine(vaultId, 0, 0, 0, amt, 0, 0, 0, 0);
                 }
             }
             else if (cur.Equals("Gold", StringComparison.OrdinalIgnoreCase))
@@ -320,13 +317,13 @@ public partial class AccountingEngine : IAccountingEngine
                 {
                     // A gold voucher is always posted at 21K / 875, whatever the metal's actual
                     // karat.
-                    journalEntry.AddLine(vaultId, grams: amt, karat: 21, purity: 875);
-                    journalEntry.AddLine(offsetId, creditGold: amt, karat: 21, purity: 875);
+                    journalEntry.AddLine(vaultId, 0, 0, 0, 0, 0, 0, amt, 0, 21, 875);
+                    journalEntry.AddLine(offsetId, 0, 0, 0, 0, 0, 0, 0, amt, 21, 875);
                 }
                 else
                 {
-                    journalEntry.AddLine(offsetId, grams: amt, karat: 21, purity: 875);
-                    journalEntry.AddLine(vaultId, creditGold: amt, karat: 21, purity: 875);
+                    journalEntry.AddLine(offsetId, 0, 0, 0, 0, 0, 0, amt, 0, 21, 875);
+                    journalEntry.AddLine(vaultId, 0, 0, 0, 0, 0, 0, 0, amt, 21, 875);
                 }
             }
             else if (cur.Equals("BaseValue", StringComparison.OrdinalIgnoreCase))
@@ -335,13 +332,13 @@ public partial class AccountingEngine : IAccountingEngine
                 {
                     // "BaseValue" posts to the base-value columns rather than cash or weight,
                     // still tagged 21K / 875.
-                    journalEntry.AddLine(vaultId, debitBase: amt, karat: 21, purity: 875);
-                    journalEntry.AddLine(offsetId, creditBase: amt, karat: 21, purity: 875);
+                    journalEntry.AddLine(vaultId, amt, 0, 0, 0, 0, 0, 0, 0, 21, 875);
+                    journalEntry.AddLine(offsetId, 0, amt, 0, 0, 0, 0, 0, 0, 21, 875);
                 }
                 else
                 {
-                    journalEntry.AddLine(offsetId, debitBase: amt, karat: 21, purity: 875);
-                    journalEntry.AddLine(vaultId, creditBase: amt, karat: 21, purity: 875);
+                    journalEntry.AddLine(offsetId, amt, 0, 0, 0, 0, 0, 0, 0, 21, 875);
+                    journalEntry.AddLine(vaultId, 0, amt, 0, 0, 0, 0, 0, 0, 21, 875);
                 }
             }
 
@@ -351,9 +348,10 @@ public partial class AccountingEngine : IAccountingEngine
     }
 
     /// <summary>
-    /// Only the vault side is posted here: a deposit debits it and a withdrawal credits it. Gold
-    /// amounts are grams at 21K / 875, and every other currency value, including null, is treated
-    /// as local cash.
+    /// A deposit debits the vault and a withdrawal credits it; the other side goes to the account
+    /// the category routes to (GetLiquidityOffsetAccountCode) and carries entityId. Gold amounts
+    /// are grams at 21K / 875, USD posts in the dollar columns, and every other currency value,
+    /// including null, is treated as local cash.
     /// </summary>
     public async Task RecordLiquidityTransactionAsync(string vaultAccountCode, decimal amount, string currency, bool isDeposit, string category, string notes, Guid? entityId = null, CancellationToken ct = default)
     {
@@ -365,34 +363,42 @@ public partial class AccountingEngine : IAccountingEngine
             var journalEntry = new JournalEntry(
                 $"LIQ-{DateTime.UtcNow:yyyyMMddHHmmss}",
                 notes, 
-                TransactionSourceType.Transfer.ToString());
+                "Transfer");
 
             // The null check comes first because the currency parameter is declared non-nullable
             // but is tested for null here.
             var isGold = currency != null && currency.Equals("Gold", StringComparison.OrdinalIgnoreCase);
+            var offsetId = await GetAccountIdAsync(GetLiquidityOffsetAccountCode(isDeposit, category), ct);
 
             if (isGold)
             {
                 // سيولة ذهبية: المبلغ هو الوزن بالغرام
                 if (isDeposit)
                 {
-                    journalEntry.AddLine(vaultId, grams: amount, karat: 21, purity: 875);
+                    journalEntry.AddLine(vaultId, 0, 0, 0, 0, 0, 0, amount, 0, 21, 875);
+                    journalEntry.AddLine(offsetId, 0, 0, 0, 0, 0, 0, 0, amount, 21, 875, notes, entityId);
                 }
                 else
                 {
-                    journalEntry.AddLine(vaultId, creditGold: amount, karat: 21, purity: 875);
+                    journalEntry.AddLine(vaultId, 0, 0, 0, 0, 0, 0, 0, amount, 21, 875);
+                    journalEntry.AddLine(offsetId, 0, 0, 0, 0, 0, 0, amount, 0, 21, 875, notes, entityId);
                 }
             }
             else
             {
                 // سيولة نقدية
+                var isUsd = currency != null && currency.Equals("USD", StringComparison.OrdinalIgnoreCase);
+                var iqd = isUsd ? 0 : amount;
+                var usd = isUsd ? amount : 0;
                 if (isDeposit)
                 {
-                    journalEntry.AddLine(vaultId, debitLocal: amount);
+                    journalEntry.AddLine(vaultId, iqd, 0, usd, 0, 0, 0, 0, 0);
+                    journalEntry.AddLine(offsetId, 0, iqd, 0, usd, 0, 0, 0, 0, 21, 875, notes, entityId);
                 }
                 else
                 {
-                    journalEntry.AddLine(vaultId, creditLocal: amount);
+                    journalEntry.AddLine(vaultId, 0, iqd, 0, usd, 0, 0, 0, 0);
+                    journalEntry.AddLine(offsetId, iqd, 0, usd, 0, 0, 0, 0, 0, 21, 875, notes, entityId);
                 }
             }
             
@@ -421,14 +427,14 @@ public partial class AccountingEngine : IAccountingEngine
             var (laborVal, laborForeign) = await GetAverageLaborCostAsync(accountInventoryId, GoldHelper.To24kEquivalent(item.NetWeight, item.Purity > 0 ? item.Purity : 875m), ct);
 
             // الطرف المدين: تخفيض ذمة المورد بالوزن
-            je.AddLine(accountPayableId, grams: item.NetWeight, karat: item.Karat, purity: item.Purity, notes: $"تسليم قطعة: {item.ProductName}", supplierId: supplier.Id);
+            je.AddLine(accountPayableId, 0, 0, 0, 0, 0, 0, item.NetWeight, 0, item.Karat, item.Purity, $"تسليم قطعة: {item.ProductName}", supplier.Id);
 
             // تسجيل كلفة أجور القطعة المسلّمة
             if (laborVal > decimal.Zero || laborForeign > decimal.Zero)
-                je.AddLine(accountCogsId, debitLocal: laborVal, debitForeign: laborForeign, karat: 21, purity: 875m, notes: $"كلفة أجور قطعة مسلّمة للمورد: {item.ProductName}");
+                je.AddLine(accountCogsId, laborVal, 0, laborForeign, 0, 0, 0, 0, 0, 21, 875m, $"كلفة أجور قطعة مسلّمة للمورد: {item.ProductName}");
 
             // الطرف الدائن: تقليل المخزون
-            je.AddLine(accountInventoryId, creditLocal: laborVal, creditForeign: laborForeign, creditGold: item.NetWeight, karat: item.Karat, purity: item.Purity, notes: $"تسليم قطعة إلى {supplier.Name}");
+            je.AddLine(accountInventoryId, 0, laborVal, 0, laborForeign, 0, 0, 0, item.NetWeight, item.Karat, item.Purity, $"تسليم قطعة إلى {supplier.Name}");
 
             je.ValidateBalance();
             await _unitOfWork.Repository<JournalEntry>().AddAsync(je);
@@ -436,8 +442,8 @@ public partial class AccountingEngine : IAccountingEngine
     }
 
     /// <summary>
-    /// The isReceiving flag selects the direction. Receiving debits the payable and debits the
-    /// cash, 1320 or scrap side; paying credits the payable and credits those accounts. Each of
+    /// The isReceiving flag selects the direction. Receiving credits the payable and debits the
+    /// cash, 1320 or scrap side; paying debits the payable and credits those accounts. Each of
     /// IQD, USD and gold is posted only when greater than zero.
     /// </summary>
     public async Task RecordSupplierPaymentAsync(Supplier supplier, decimal amountIQD, decimal amountUSD, decimal amountGold, int goldKarat, decimal goldPurity, string notes, bool isReceiving, CancellationToken ct = default, bool isScrapGold = false,
@@ -451,111 +457,102 @@ public partial class AccountingEngine : IAccountingEngine
             var accountIntermediaryBaseId = await GetAccountIdAsync("1402", ct); 
             var accountHandmadeGoldId = await GetAccountIdAsync("1320", ct);
 
-            var je = new JournalEntry($"PMT-{DateTime.UtcNow:yyyyMMdd}-{Guid.NewGuid().ToString("N")[..4].ToUpper()}", "تسجيل سند مورد: " + notes, "SupplierPayment");
+            var je = new JournalEntry($"PMT-{DateTime.UtcNow:yyyyMMdd}-{Guid.NewGuid().ToString("N")[..4].ToUpper()}", "تسجيل سند مورد: " + notes, "Supplier");
 
             if (isReceiving)
             {
                 // ─── استلام دفعة أو ذهب ───
 
-                // طرف مدين: تقليل ذمة المورد
-                // الحقل 'ذهب' يستقبل الوزن فقط (وليس الأجور أبداً). يتم تجاهل amountGold إذا كان صفراً.
+                // طرف دائن: زيادة ذمة المورد
                 if (amountGold > 0)
                 {
-                    je.AddLine(accountPayableId, debitGold: amountGold, karat: goldKarat, purity: goldPurity, notes: "تخفيض ذهب للمورد", supplierId: supplier.Id);
+                    je.AddLine(accountPayableId, 0, 0, 0, 0, 0, 0, 0, amountGold, goldKarat, goldPurity, "زيادة ذهب للمورد", supplier.Id);
                 }
                 
                 if (amountIQD > 0)
                 {
-                    je.AddLine(accountPayableId, debitLocal: amountIQD, notes: "تخفيض دينار للمورد", supplierId: supplier.Id);
+                    je.AddLine(accountPayableId, 0, amountIQD, 0, 0, 0, 0, 0, 0, 21, 875, "زيادة دينار للمورد", supplier.Id);
                 }
 
                 if (amountUSD > 0)
                 {
-                    je.AddLine(accountPayableId, debitForeign: amountUSD, notes: "تخفيض دولار للمورد", supplierId: supplier.Id);
+                    je.AddLine(accountPayableId, 0, 0, 0, amountUSD, 0, 0, 0, 0, 21, 875, "زيادة دولار للمورد", supplier.Id);
                 }
 
-                // طرف دائن: خزنة أو ذهب مصنع أو كسر
+                // طرف مدين: خزنة أو ذهب مصنع أو كسر
                 if (amountGold > 0)
                 {
                     if (isScrapGold)
                     {
-                        // The scrap vault here is found through GetOrCreateGoldVaultIdAsync by
-                        // karat, not through the 1310 account used by the conversion methods.
-                        var scrapVaultId = await GetOrCreateGoldVaultIdAsync(-1, goldKarat, "مخزن ذهب الكسر", ct);
-                        je.AddLine(scrapVaultId, grams: amountGold, karat: goldKarat, purity: goldPurity);
-                        // The base credit is the gold's priced value rounded to 4 places. For
-                        // example, 2.5 g at 95000 per gram gives 237500. With no price, the base
-                        // value is zero.
-                        je.AddLine(accountHandmadeGoldId, creditBase: goldPricePerGram > decimal.Zero ? Math.Round(amountGold * goldPricePerGram, 4) : decimal.Zero, creditGold: amountGold, karat: goldKarat, purity: goldPurity, notes: $"ذهب كسر من المورد: {supplier.Name}");
+                        // The scrap vault is the 1310 account used by the conversion methods; the
+                        // karat travels on the line.
+                        var scrapVaultId = await GetOrCreateScrapGoldAccountIdAsync(ct);
+                        je.AddLine(scrapVaultId, 0, 0, 0, 0, 0, 0, amountGold, 0, goldKarat, goldPurity, $"ذهب كسر من المورد: {supplier.Name}");
                     }
                     else
                     {
-                        je.AddLine(accountHandmadeGoldId, grams: amountGold, karat: goldKarat, purity: goldPurity);
+                        je.AddLine(accountHandmadeGoldId, 0, 0, 0, 0, 0, 0, amountGold, 0, goldKarat, goldPurity);
                     }
                 }
                 
                 if (amountIQD > 0)
                 {
-                    je.AddLine(accountCashId, debitLocal: amountIQD);
+                    je.AddLine(accountCashId, amountIQD, 0, 0, 0, 0, 0, 0, 0);
                 }
 
                 if (amountUSD > 0)
                 {
-                    je.AddLine(accountCashId, debitForeign: amountUSD);
-                    // A holding-profit calculation runs for every USD movement through cash, in
-                    // both directions.
-                    await CalculateHoldingProfitAsync(amountUSD, "USD", accountCashId, ct);
+                    je.AddLine(accountCashId, 0, 0, amountUSD, 0, 0, 0, 0, 0);
                 }
             }
             else
             {
                 // ─── دفع دفعة أو ذهب ───
 
-                // طرف دائن: زيادة ذمة المورد
+                // طرف مدين: تقليل ذمة المورد
+                // الحقل 'ذهب' يستقبل الوزن فقط (وليس الأجور أبداً). يتم تجاهل amountGold إذا كان صفراً.
                 if (amountGold > 0)
                 {
-                    je.AddLine(accountPayableId, creditGold: amountGold, karat: goldKarat, purity: goldPurity, notes: "زيادة ذهب للمورد", supplierId: supplier.Id);
+                    je.AddLine(accountPayableId, 0, 0, 0, 0, 0, 0, amountGold, 0, goldKarat, goldPurity, "تخفيض ذهب للمورد", supplier.Id);
                 }
                 
                 if (amountIQD > 0)
                 {
-                    je.AddLine(accountPayableId, creditLocal: amountIQD, notes: "زيادة دينار للمورد", supplierId: supplier.Id);
+                    je.AddLine(accountPayableId, amountIQD, 0, 0, 0, 0, 0, 0, 0, 21, 875, "تخفيض دينار للمورد", supplier.Id);
                 }
 
                 if (amountUSD > 0)
                 {
-                    je.AddLine(accountPayableId, creditForeign: amountUSD, notes: "زيادة دولار للمورد", supplierId: supplier.Id);
+                    je.AddLine(accountPayableId, 0, 0, amountUSD, 0, 0, 0, 0, 0, 21, 875, "تخفيض دولار للمورد", supplier.Id);
                 }
 
-                // طرف مدين: خزنة أو دفع ذهب
+                // طرف دائن: خزنة أو دفع ذهب
                 if (amountGold > 0)
                 {
                     if (isScrapGold)
                     {
-                        var scrapVaultId = await GetOrCreateGoldVaultIdAsync(-1, goldKarat, "مخزن ذهب الكسر", ct);
-                        je.AddLine(scrapVaultId, creditGold: amountGold, karat: goldKarat, purity: goldPurity);
-                        je.AddLine(accountHandmadeGoldId, debitBase: goldPricePerGram > decimal.Zero ? Math.Round(amountGold * goldPricePerGram, 4) : decimal.Zero, debitGold: amountGold, karat: goldKarat, purity: goldPurity, notes: $"دفع ذهب كسر للمورد: {supplier.Name}");
+                        var scrapVaultId = await GetOrCreateScrapGoldAccountIdAsync(ct);
+                        je.AddLine(scrapVaultId, 0, 0, 0, 0, 0, 0, 0, amountGold, goldKarat, goldPurity, $"دفع ذهب كسر للمورد: {supplier.Name}");
                     }
                     else
                     {
-                        je.AddLine(accountHandmadeGoldId, creditGold: amountGold, karat: goldKarat, purity: goldPurity);
+                        je.AddLine(accountHandmadeGoldId, 0, 0, 0, 0, 0, 0, 0, amountGold, goldKarat, goldPurity);
                     }
                 }
                 
                 if (amountIQD > 0)
                 {
-                    je.AddLine(accountCashId, creditLocal: amountIQD);
+                    je.AddLine(accountCashId, 0, amountIQD, 0, 0, 0, 0, 0, 0);
                 }
 
                 if (amountUSD > 0)
                 {
-                    je.AddLine(accountCashId, creditForeign: amountUSD);
-                    await CalculateHoldingProfitAsync(amountUSD, "USD", accountCashId, ct);
+                    je.AddLine(accountCashId, 0, 0, 0, amountUSD, 0, 0, 0, 0);
                 }
             }
 
-            // Every combination of IQD, USD and gold is closed through 5900, so partial
-            // combinations still pass validation.
+            // Both sides carry the same amounts, so 5900 only absorbs rounding residue before
+            // validation.
             var roundingAccId = await GetAccountIdAsync("5900", ct);
             je.AutoBalanceWithRoundingAccount(roundingAccId);
             je.ValidateBalance();
@@ -584,12 +581,12 @@ public partial class AccountingEngine : IAccountingEngine
             var je = new JournalEntry($"CC-{DateTime.UtcNow:yyyyMMdd}-{Guid.NewGuid().ToString("N")[..4].ToUpper()}", $"تسكير عملة (دولار→دينار): {notes}", "CurrencyConversion");
 
             // 1. تخفيض رصيد الدولار عبر حساب الوسيط
-            je.AddLine(accountPayableId, debitForeign: usdAmount, karat: 21, purity: 875, notes: $"تخفيض رصيد الدولار للمورد {supplier.Name}", supplierId: supplier.Id);
-            je.AddLine(accountIntermediaryBaseId, creditForeign: usdAmount, karat: 21, purity: 875, notes: $"وسيط تسكير عملة (دولار)");
+            je.AddLine(accountPayableId, 0, 0, usdAmount, 0, 0, 0, 0, 0, 21, 875, $"تخفيض رصيد الدولار للمورد {supplier.Name}", supplier.Id);
+            je.AddLine(accountIntermediaryBaseId, 0, 0, 0, usdAmount, 0, 0, 0, 0, 21, 875, $"وسيط تسكير عملة (دولار)");
 
             // 2. زيادة رصيد الدينار عبر حساب الوسيط
-            je.AddLine(accountIntermediaryBaseId, debitLocal: iqdAmount, karat: 21, purity: 875, notes: $"وسيط تسكير عملة (دينار)");
-            je.AddLine(accountPayableId, creditLocal: iqdAmount, karat: 21, purity: 875, notes: $"زيادة رصيد الدينار للمورد {supplier.Name} (تسكير عملة)", supplierId: supplier.Id);
+            je.AddLine(accountIntermediaryBaseId, iqdAmount, 0, 0, 0, 0, 0, 0, 0, 21, 875, $"وسيط تسكير عملة (دينار)");
+            je.AddLine(accountPayableId, 0, iqdAmount, 0, 0, 0, 0, 0, 0, 21, 875, $"زيادة رصيد الدينار للمورد {supplier.Name} (تسكير عملة)", supplier.Id);
 
             var roundingAccId = await GetAccountIdAsync("5900", ct);
             je.AutoBalanceWithRoundingAccount(roundingAccId);
@@ -616,10 +613,10 @@ public partial class AccountingEngine : IAccountingEngine
             var je = new JournalEntry($"WAI-{DateTime.UtcNow:yyyyMMdd}-{Guid.NewGuid().ToString("N")[..4].ToUpper()}", $"سماح (إسقاط): {notes}", "SupplierWaive");
 
             // ذمة المورد (مدين)
-            je.AddLine(accountPayableId, debitLocal: amountIQD, debitForeign: amountUSD, grams: amountGold, karat: karat, purity: purity, notes: $"سماح للمورد {supplier.Name}", supplierId: supplier.Id);
+            je.AddLine(accountPayableId, amountIQD, 0, amountUSD, 0, 0, 0, amountGold, 0, karat, purity, $"سماح للمورد {supplier.Name}", supplier.Id);
 
             // إيرادات السماح (دائن)
-            je.AddLine(accountWaiverRevenueId, creditLocal: amountIQD, creditForeign: amountUSD, creditGold: amountGold, karat: karat, purity: purity, notes: $"إسقاط/سماح للمورد {supplier.Name}");
+            je.AddLine(accountWaiverRevenueId, 0, amountIQD, 0, amountUSD, 0, 0, 0, amountGold, karat, purity, $"إسقاط/سماح للمورد {supplier.Name}");
 
             // The payable and revenue lines carry identical amounts, so 5900 only absorbs
             // differences that may arise inside the entry itself.

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using ZalvoFen.Application.Interfaces;
 using ZalvoFen.Domain.Common;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
@@ -69,9 +68,9 @@ public partial class AccountingEngine : IAccountingEngine
         if (usdRate <= 0) usdRate = 1500m;
 
         var journalEntry = new JournalEntry(
-            voucherNumber: purchaseInvoice.InvoiceNumber,
+            referenceNumber: purchaseInvoice.InvoiceNumber,
             description: $"فاتورة مشتريات رقم {purchaseInvoice.InvoiceNumber}",
-            sourceModule: "Purchases"
+            source: "Purchases"
         );
         // The entry takes the invoice's date, not the posting time.
         journalEntry.SetEntryDate(purchaseInvoice.InvoiceDate);
@@ -150,19 +149,21 @@ public partial class AccountingEngine : IAccountingEngine
                 // د/ مخزن الذهب بوزن الذهب الوارد
                 journalEntry.AddLine(
                     accountId: goldInventoryAccId,
+                    debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, creditGold: 0,
                     description: $"مشتريات ذهب عيار {g.Karat} (على الحساب)",
-                    goldWeightGottab: g.Weight,
-                    goldKarat: g.Karat,
-                    goldPurity: g.Purity
+                    debitGold: g.Weight,
+                    karat: g.Karat,
+                    purity: g.Purity
                 );
                 // د/ المورد (فصل الوزن الخام والقيمة المالية)
                 journalEntry.AddLine(
                     accountId: suppliersAccId,
+                    debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0,
                     description: $"فاتورة مشتريات (على الحساب): {purchaseInvoice.SupplierName}",
-                    creditGottab: g.Weight,
-                    goldKarat: g.Karat,
-                    goldPurity: g.Purity,
-                    supplierId: purchaseInvoice.SupplierId
+                    creditGold: g.Weight,
+                    karat: g.Karat,
+                    purity: g.Purity,
+                    entityId: purchaseInvoice.SupplierId
                 );
             }
 
@@ -180,10 +181,11 @@ public partial class AccountingEngine : IAccountingEngine
 
                     journalEntry.AddLine(
                         accountId: goldInventoryAccId,
+                        creditIQD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                         description: $"مصاريف مشتريات ({expense.ExpenseType}): {expense.Description}",
                         debitIQD: eIQD,
                         debitUSD: eUSD,
-                        goldKarat: 21, goldPurity: 875m
+                        karat: 21, purity: 875m
                     );
 
                     // A non-cash expense is added to what the shop owes the supplier instead of
@@ -193,10 +195,11 @@ public partial class AccountingEngine : IAccountingEngine
                         // تقييد صرف المصاريف الفورية نقداً من الصندوق
                         journalEntry.AddLine(
                             accountId: cashDrawerMainAccId,
+                            debitIQD: 0, debitUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                             description: $"سداد مصاريف مشتريات ({expense.ExpenseType}) نقداً",
                             creditIQD: eIQD,
                             creditUSD: eUSD,
-                            goldKarat: 21, goldPurity: 875m
+                            karat: 21, purity: 875m
                         );
                     }
                     else
@@ -204,11 +207,12 @@ public partial class AccountingEngine : IAccountingEngine
                         // زيادة ذمة المورد بالدين المقيد بالمصاريف المنقولة بالذمة
                         journalEntry.AddLine(
                             accountId: suppliersAccId,
+                            debitIQD: 0, debitUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                             description: $"مصاريف مشتريات ({expense.ExpenseType}) - {purchaseInvoice.SupplierName}",
                             creditIQD: eIQD,
                             creditUSD: eUSD,
-                            goldKarat: 21, goldPurity: 875m,
-                            supplierId: purchaseInvoice.SupplierId
+                            karat: 21, purity: 875m,
+                            entityId: purchaseInvoice.SupplierId
                         );
                     }
                 }
@@ -219,18 +223,20 @@ public partial class AccountingEngine : IAccountingEngine
             {
                 journalEntry.AddLine(
                     accountId: cashDrawerMainAccId,
+                    debitIQD: 0, debitUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                     description: $"تسديد دفعة نقدية للمورد (نقداً)",
                     creditIQD: paidIQD,
                     creditUSD: paidUSD,
-                    goldKarat: 21, goldPurity: 875m
+                    karat: 21, purity: 875m
                 );
                 journalEntry.AddLine(
                     accountId: suppliersAccId,
+                    creditIQD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                     description: $"تسديد دفعة نقدية: {purchaseInvoice.SupplierName}",
                     debitIQD: paidIQD,
                     debitUSD: paidUSD,
-                    goldKarat: 21, goldPurity: 875m,
-                    supplierId: purchaseInvoice.SupplierId
+                    karat: 21, purity: 875m,
+                    entityId: purchaseInvoice.SupplierId
                 );
             }
 
@@ -240,20 +246,22 @@ public partial class AccountingEngine : IAccountingEngine
                 // إخراج الذهب المدفوع من حساب ذهب الكسر
                 journalEntry.AddLine(
                     accountId: scrapGoldAccountId.Value,
+                    debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0,
                     description: $"تسديد ذهب للمورد (عيار {paidGoldKarat})",
-                    creditGottab: paidGold,
-                    goldKarat: paidGoldKarat,
-                    goldPurity: paidGoldPurity
+                    creditGold: paidGold,
+                    karat: paidGoldKarat,
+                    purity: paidGoldPurity
                 );
 
                 // خفض ذمة المورد الذهبية بالجزء المدفوع
                 journalEntry.AddLine(
                     accountId: suppliersAccId,
+                    debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, creditGold: 0,
                     description: $"تنزيل ذهب مشتريات للمورد: {purchaseInvoice.SupplierName} (عيار {paidGoldKarat})",
-                    goldWeightGottab: paidGold,
-                    goldKarat: paidGoldKarat,
-                    goldPurity: paidGoldPurity,
-                    supplierId: purchaseInvoice.SupplierId
+                    debitGold: paidGold,
+                    karat: paidGoldKarat,
+                    purity: paidGoldPurity,
+                    entityId: purchaseInvoice.SupplierId
                 );
             }
         }
@@ -279,20 +287,22 @@ public partial class AccountingEngine : IAccountingEngine
                 // تقييد الذهب الوارد بوزنه في المخزن
                 journalEntry.AddLine(
                     accountId: goldInventoryAccId,
+                    debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, creditGold: 0,
                     description: $"مشتريات ذهب عيار {g.Karat}",
-                    goldWeightGottab: g.Weight,
-                    goldKarat: g.Karat,
-                    goldPurity: g.Purity
+                    debitGold: g.Weight,
+                    karat: g.Karat,
+                    purity: g.Purity
                 );
 
                 // زيادة ذمة المورد الذهبية بوزن بضاعته
                 journalEntry.AddLine(
                     accountId: suppliersAccId,
+                    debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0,
                     description: $"فاتورة مشتريات من: {purchaseInvoice.SupplierName}",
-                    creditGottab: g.Weight,
-                    goldKarat: g.Karat,
-                    goldPurity: g.Purity,
-                    supplierId: purchaseInvoice.SupplierId
+                    creditGold: g.Weight,
+                    karat: g.Karat,
+                    purity: g.Purity,
+                    entityId: purchaseInvoice.SupplierId
                 );
             }
 
@@ -308,10 +318,11 @@ public partial class AccountingEngine : IAccountingEngine
 
                     journalEntry.AddLine(
                         accountId: goldInventoryAccId,
+                        creditIQD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                         description: $"مصاريف مشتريات ({expense.ExpenseType}): {expense.Description}",
                         debitIQD: eIQD,
                         debitUSD: eUSD,
-                        goldKarat: 21, goldPurity: 875m
+                        karat: 21, purity: 875m
                     );
 
                     if (expense.PaymentMethod == "Cash")
@@ -319,10 +330,11 @@ public partial class AccountingEngine : IAccountingEngine
                         // تقييد صرف المصاريف الفورية نقداً من الصندوق
                         journalEntry.AddLine(
                             accountId: cashDrawerMainAccId,
+                            debitIQD: 0, debitUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                             description: $"سداد مصاريف مشتريات ({expense.ExpenseType}) نقداً",
                             creditIQD: eIQD,
                             creditUSD: eUSD,
-                            goldKarat: 21, goldPurity: 875m
+                            karat: 21, purity: 875m
                         );
                     }
                     else
@@ -330,11 +342,12 @@ public partial class AccountingEngine : IAccountingEngine
                         // زيادة ذمة المورد بالدين المقيد بالمصاريف المنقولة بالذمة
                         journalEntry.AddLine(
                             accountId: suppliersAccId,
+                            debitIQD: 0, debitUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                             description: $"مصاريف مشتريات ({expense.ExpenseType}) - {purchaseInvoice.SupplierName}",
                             creditIQD: eIQD,
                             creditUSD: eUSD,
-                            goldKarat: 21, goldPurity: 875m,
-                            supplierId: purchaseInvoice.SupplierId
+                            karat: 21, purity: 875m,
+                            entityId: purchaseInvoice.SupplierId
                         );
                     }
                 }
@@ -351,10 +364,11 @@ public partial class AccountingEngine : IAccountingEngine
                     // خروج الدفعة النقدية من الصندوق
                     journalEntry.AddLine(
                         accountId: cashDrawerMainAccId,
+                        debitIQD: 0, debitUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                         description: "تسديد دفعة مشتريات الذهب (نقداً)",
                         creditIQD: paidIQD,
                         creditUSD: paidUSD,
-                        goldKarat: 21, goldPurity: 875m
+                        karat: 21, purity: 875m
                     );
 
                     decimal cashIQD = paidIQD;
@@ -409,11 +423,12 @@ public partial class AccountingEngine : IAccountingEngine
                             // not have.
                             journalEntry.AddLine(
                                 accountId: suppliersAccId,
+                                creditIQD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                                 description: $"دفعة نقدية زائدة على وزن الفاتورة (رصيد للمحل): {purchaseInvoice.SupplierName}",
                                 debitIQD: excessIQD,
                                 debitUSD: excessUSD,
-                                goldKarat: 21, goldPurity: 875m,
-                                supplierId: purchaseInvoice.SupplierId
+                                karat: 21, purity: 875m,
+                                entityId: purchaseInvoice.SupplierId
                             );
                         }
 
@@ -421,10 +436,11 @@ public partial class AccountingEngine : IAccountingEngine
                         {
                             journalEntry.AddLine(
                                 accountId: purchasedGoldAccId,
+                                creditIQD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                                 description: "تسديد نقدي لمشتريات الذهب",
                                 debitIQD: cashIQD,
                                 debitUSD: cashUSD,
-                                goldKarat: 21, goldPurity: 875m
+                                karat: 21, purity: 875m
                             );
 
                             decimal totalWeight = goldByKarat.Sum(g => g.Weight);
@@ -445,18 +461,20 @@ public partial class AccountingEngine : IAccountingEngine
                                         // side and the weight side of the conversion.
                                         journalEntry.AddLine(
                                             accountId: suppliersAccId,
+                                            debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, creditGold: 0,
                                             description: $"مشتريات ذهب للمورد: {purchaseInvoice.SupplierName} (عيار {g.Karat})",
-                                            goldWeightGottab: share,
-                                            goldKarat: g.Karat,
-                                            goldPurity: g.Purity,
-                                            supplierId: purchaseInvoice.SupplierId
+                                            debitGold: share,
+                                            karat: g.Karat,
+                                            purity: g.Purity,
+                                            entityId: purchaseInvoice.SupplierId
                                         );
                                         journalEntry.AddLine(
                                             accountId: purchasedGoldAccId,
+                                            debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0,
                                             description: $"مشتريات ذهب من المورد (عيار {g.Karat})",
-                                            creditGottab: share,
-                                            goldKarat: g.Karat,
-                                            goldPurity: g.Purity
+                                            creditGold: share,
+                                            karat: g.Karat,
+                                            purity: g.Purity
                                         );
                                     }
                                 }
@@ -467,18 +485,20 @@ public partial class AccountingEngine : IAccountingEngine
                                 // weight lines then use the paid-gold karat and purity as given.
                                 journalEntry.AddLine(
                                     accountId: suppliersAccId,
+                                    debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, creditGold: 0,
                                     description: $"تسديد ذهب للمورد: {purchaseInvoice.SupplierName}",
-                                    goldWeightGottab: cashGoldWeight,
-                                    goldKarat: paidGoldKarat,
-                                    goldPurity: paidGoldPurity,
-                                    supplierId: purchaseInvoice.SupplierId
+                                    debitGold: cashGoldWeight,
+                                    karat: paidGoldKarat,
+                                    purity: paidGoldPurity,
+                                    entityId: purchaseInvoice.SupplierId
                                 );
                                 journalEntry.AddLine(
                                     accountId: purchasedGoldAccId,
+                                    debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0,
                                     description: "تسديد ذهب من المورد",
-                                    creditGottab: cashGoldWeight,
-                                    goldKarat: paidGoldKarat,
-                                    goldPurity: paidGoldPurity
+                                    creditGold: cashGoldWeight,
+                                    karat: paidGoldKarat,
+                                    purity: paidGoldPurity
                                 );
                             }
                         }
@@ -490,11 +510,12 @@ public partial class AccountingEngine : IAccountingEngine
                             // balance.
                             journalEntry.AddLine(
                                 accountId: suppliersAccId,
+                                creditIQD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0, creditGold: 0,
                                 description: $"تسديد نقدي / فرق: {purchaseInvoice.SupplierName}",
                                 debitIQD: cashIQD,
                                 debitUSD: cashUSD,
-                                goldKarat: 21, goldPurity: 875m,
-                                supplierId: purchaseInvoice.SupplierId
+                                karat: 21, purity: 875m,
+                                entityId: purchaseInvoice.SupplierId
                             );
                         }
                     }
@@ -506,20 +527,22 @@ public partial class AccountingEngine : IAccountingEngine
                     // إخراج الذهب المدفوع من حساب ذهب الكسر
                     journalEntry.AddLine(
                         accountId: scrapGoldAccountId.Value,
+                        debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, debitGold: 0,
                         description: $"تسديد ذهب للمورد (عيار {paidGoldKarat})",
-                        creditGottab: paidGold,
-                        goldKarat: paidGoldKarat,
-                        goldPurity: paidGoldPurity
+                        creditGold: paidGold,
+                        karat: paidGoldKarat,
+                        purity: paidGoldPurity
                     );
 
                     // خفض ذمة المورد الذهبية بالجزء المدفوع
                     journalEntry.AddLine(
                         accountId: suppliersAccId,
+                        debitIQD: 0, creditIQD: 0, debitUSD: 0, creditUSD: 0, debitEUR: 0, creditEUR: 0, creditGold: 0,
                         description: $"تنزيل ذهب مشتريات للمورد: {purchaseInvoice.SupplierName} (عيار {paidGoldKarat})",
-                        goldWeightGottab: paidGold,
-                        goldKarat: paidGoldKarat,
-                        goldPurity: paidGoldPurity,
-                        supplierId: purchaseInvoice.SupplierId
+                        debitGold: paidGold,
+                        karat: paidGoldKarat,
+                        purity: paidGoldPurity,
+                        entityId: purchaseInvoice.SupplierId
                     );
                 }
             }

@@ -106,10 +106,10 @@ public partial class AccountingEngine : IAccountingEngine
             creditUSD: 0m,
             debitIQD:  isUsdExpense ? 0m : requestedAmount,
             creditIQD: 0m,
-            lineDebitIQD: 0m, lineCreditIQD: 0m,
-            lineDebitUSD: 0m, lineCreditUSD: 0m,
-            exchangeRate: 21,
-            goldPriceAtEntry: 875,
+            debitEUR: 0m, creditEUR: 0m,
+            debitGold: 0m, creditGold: 0m,
+            karat: 21,
+            purity: 875,
             description: expense.Notes ?? expense.Category);
 
         // Credit Cash (Reduce asset in the same currency)
@@ -119,10 +119,10 @@ public partial class AccountingEngine : IAccountingEngine
             creditUSD: isUsdExpense ? requestedAmount : 0m,
             debitIQD:  0m,
             creditIQD: isUsdExpense ? 0m : requestedAmount,
-            lineDebitIQD: 0m, lineCreditIQD: 0m,
-            lineDebitUSD: 0m, lineCreditUSD: 0m,
-            exchangeRate: 21,
-            goldPriceAtEntry: 875,
+            debitEUR: 0m, creditEUR: 0m,
+            debitGold: 0m, creditGold: 0m,
+            karat: 21,
+            purity: 875,
             description: isUsdExpense ? "دفع مصروفات نقدية (دولار)" : "دفع مصروفات نقدية (دينار)");
 
         // Both lines carry requestedAmount in one currency, one as a debit and one as a credit, so

@@ -108,10 +108,10 @@ public partial class AccountingEngine : IAccountingEngine
                 0m,
                 0m,
                 0m,
-                branchId: 21,
-                exchangeRate: 875m,
+                karat: 21,
+                purity: 875m,
                 description: $"إلغاء أثر دفعة لاحقة للزبون: {invoice.CustomerName}",
-                customerId: invoice.CustomerId
+                entityId: invoice.CustomerId
             );
 
             refundEntry.AddLine(
@@ -124,8 +124,8 @@ public partial class AccountingEngine : IAccountingEngine
                 0m,
                 0m,
                 0m,
-                branchId: 21,
-                exchangeRate: 875m,
+                karat: 21,
+                purity: 875m,
                 description: $"صرف استرداد نقدي للزبون: {invoice.CustomerName}"
             );
 

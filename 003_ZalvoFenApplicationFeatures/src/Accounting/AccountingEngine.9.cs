@@ -27,8 +27,8 @@ public partial class AccountingEngine : IAccountingEngine
         var isDebit = totalWip > 0;
         var wagesAccountId = await GetAccountIdAsync("2100", ct);
         var je = new JournalEntry(order.OrderNumber, $"تسوية أجور تقديرية لأمر تصنيع {order.OrderNumber}", "Manufacturing");
-        je.AddLine(wagesAccountId, isDebit ? amount : 0, isDebit ? 0 : amount, 0, 0, 0, 0, 0, 0, CurrencyType.IQD, 875, $"تسوية الأجور التقديرية مع الورشة - أمر {order.OrderNumber}", supplierId: order.WorkshopId);
-        je.AddLine(wipAccountId, isDebit ? 0 : amount, isDebit ? amount : 0, 0, 0, 0, 0, 0, 0, CurrencyType.IQD, 875, $"إقفال أجور تحت التشغيل - أمر {order.OrderNumber}");
+        je.AddLine(wagesAccountId, isDebit ? amount : 0, isDebit ? 0 : amount, 0, 0, 0, 0, 0, 0, 21, 875, $"تسوية الأجور التقديرية مع الورشة - أمر {order.OrderNumber}", entityId: order.WorkshopId);
+        je.AddLine(wipAccountId, isDebit ? 0 : amount, isDebit ? amount : 0, 0, 0, 0, 0, 0, 0, 21, 875, $"إقفال أجور تحت التشغيل - أمر {order.OrderNumber}");
         je.ValidateBalance();
         await _unitOfWork.Repository<JournalEntry>().AddAsync(je);
     }

@@ -71,10 +71,10 @@ public interface IAccountingEngine
     /// </summary>
     Task RecordInventoryAdditionAsync(GoldItem item, decimal laborCostIQD, CancellationToken cancellationToken, decimal laborCostUSD = 0);
     /// <summary>
-    /// The returned tuple reports the USD value and gold weight the deletion produced, for callers
-    /// that need them after posting.
+    /// The returned tuple reports the labour cost, in IQD and USD, that the deletion removed from
+    /// stock, for callers that need them after posting.
     /// </summary>
-    Task<(decimal UsdGenerated, decimal GoldConsumed)> RecordInventoryDeletionAsync(GoldItem item, CancellationToken cancellationToken);
+    Task<(decimal RemovedCostIQD, decimal RemovedCostUSD)> RecordInventoryDeletionAsync(GoldItem item, CancellationToken cancellationToken);
 
     /// <summary>
     /// sentPurity is optional and fromScrapVault defaults to false, so callers issuing metal from

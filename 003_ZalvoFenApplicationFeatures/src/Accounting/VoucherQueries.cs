@@ -1,3 +1,4 @@
+using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Repositories;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
@@ -54,25 +55,33 @@ public class GetVoucherAccountsQueryHandler : IRequestHandler<GetVoucherAccounts
     /// </summary>
     public async Task<List<VoucherAccountDto>> Handle(GetVoucherAccountsQuery request, CancellationToken cancellationToken)
     {
-        // The comparison is exact and case-sensitive in the query, so the stored Category values
-        // must match these strings exactly.
-        var categories = new[] { "Cash", "Bank", "CardMachine", "AccountsPayable" };
+        // The chart of accounts carries no category, so each of the four categories is the set of
+        // account codes that holds it.
+        var categories = new Dictionary<string, string>
+        {
+            [AccountCodes.Cash] = "Cash",
+            [AccountCodes.CashierDrawer] = "Cash",
+            [AccountCodes.BankAccount] = "Bank",
+            [AccountCodes.BankAccount2] = "Bank",
+            [AccountCodes.BankAccount3] = "Bank",
+            [AccountCodes.CardMachineAccount] = "CardMachine",
+            [AccountCodes.AccountsPayable] = "AccountsPayable",
+        };
+        var codes = categories.Keys.ToList();
         // IgnoreQueryFilters: the chart of accounts is shared across branches
         // and must remain visible to every voucher dialog regardless of which
         // branch the operator is currently signed into.
-        var accounts = await _unitOfWork.ChartOfAccounts.Query()
+        var accounts = await _unitOfWork.Repository<ChartOfAccount>().Query()
             .IgnoreQueryFilters()
-            .Where(c => categories.Contains(c.Category))
-            .OrderBy(c => c.Category)
-            .ThenBy(c => c.AccountCode)
+            .Where(c => codes.Contains(c.AccountCode))
             .Select(c => new VoucherAccountDto
             {
                 AccountCode = c.AccountCode,
-                AccountName = c.Name,
-                Category = c.Category,
+                AccountName = c.AccountName,
             })
             .ToListAsync(cancellationToken);
-        return accounts;
+        accounts.ForEach(a => a.Category = categories[a.AccountCode]);
+        return accounts.OrderBy(a => a.Category).ThenBy(a => a.AccountCode).ToList();
     }
 }
 

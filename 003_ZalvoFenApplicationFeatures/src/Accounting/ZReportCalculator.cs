@@ -65,16 +65,16 @@ public static class ZReportCalculator
         var expenseUsd = docs.Expenses.Where(x => x.Currency == "USD").Sum(x => x.AmountInCurrency);
 
         var snapshot = new ZReportSnapshot(
-            ActualCashBalanceTl: cashBalanceTl,
-            ActualCashBalanceUsd: cashBalanceUsd,
-            LastActualCashInRegisterTl: lastClosure?.ActualCashInRegister ?? 0,
-            LastActualCashInRegisterUsd: lastClosure?.ActualCashInRegisterUSD ?? 0,
+            ExpectedCashIQD: cashBalanceTl,
+            ExpectedCashUSD: cashBalanceUsd,
+            OpeningCashIQD: lastClosure?.ActualCashInRegister ?? 0,
+            OpeningCashUSD: lastClosure?.ActualCashInRegisterUSD ?? 0,
             TotalSales: totalSales,
-            TotalReturns: totalReturns,
+            TotalCashOut: totalReturns,
             TotalExpenses: expenseTl,
-            TotalExpensesUsd: expenseUsd,
-            TotalReceivables: totalRecv,
-            TotalRounding: totalRounding);
+            TotalExpensesUSD: expenseUsd,
+            TotalDeferredDebts: totalRecv,
+            RoundingDifference: totalRounding);
 
         return (snapshot, docs);
     }
@@ -83,27 +83,23 @@ public static class ZReportCalculator
         IUnitOfWork unitOfWork,
         CancellationToken ct)
     {
-        var cashAccountIds = await unitOfWork.Repository<CashAccount>().Query()
-            .Where(a => CashAccountCodes.Contains(a.Code) && a.IsActive)
+        var cashAccountIds = await unitOfWork.Repository<ChartOfAccount>().Query()
+            .Where(a => CashAccountCodes.Contains(a.AccountCode))
             .Select(a => a.Id)
             .ToListAsync(ct);
 
-        // GroupBy on a constant folds every matching movement into one group, so both sums come
-        // from a single query; with no movements the result is null and both totals fall back to
+        // GroupBy on a constant folds every matching journal line into one group, so both sums
+        // come from a single query; with no lines the result is null and both totals fall back to
         // 0.
-        var totals = await unitOfWork.Repository<CashMovement>().Query()
-            .Where(m =>
-                !m.IsDeleted &&
-                cashAccountIds.Contains(m.CashAccountId))
-            .GroupBy(m => 1)
+        var totals = await unitOfWork.Repository<JournalEntryLine>().Query()
+            .Where(l =>
+                !l.IsDeleted && !l.JournalEntry.IsDeleted &&
+                cashAccountIds.Contains(l.AccountId))
+            .GroupBy(l => 1)
             .Select(g => new
             {
-                TL = g.Sum(m => m.Currency == "USD"
-                    ? 0
-                    : (m.MovementType == CashMovementType.Deposit ? m.Amount : -m.Amount)),
-                USD = g.Sum(m => m.Currency == "USD"
-                    ? (m.MovementType == CashMovementType.Deposit ? m.Amount : -m.Amount)
-                    : 0)
+                TL = g.Sum(l => l.DebitIQD - l.CreditIQD),
+                USD = g.Sum(l => l.DebitUSD - l.CreditUSD)
             })
             .FirstOrDefaultAsync(ct);
 

@@ -27,7 +27,7 @@ public class AddToTrayHandler : IRequestHandler<AddToTrayCommand, bool>
 
     public async Task<bool> Handle(AddToTrayCommand request, CancellationToken cancellationToken)
     {
-        _auth.RequireRole(UserRole.Manager);
+        _auth.RequireRole(UserRole.Admin);
 
         if (request.GrossWeight < 0 || request.NetWeight < 0) throw new ArgumentException("الوزن لا يمكن أن يكون سالباً.");
         if (request.NetWeight > request.GrossWeight) throw new ArgumentException("الوزن الصافي أكبر من الإجمالي.");
@@ -41,7 +41,7 @@ public class AddToTrayHandler : IRequestHandler<AddToTrayCommand, bool>
             var tray = await _unitOfWork.Repository<GoldItem>().GetByIdAsync(request.TrayId);
             if (tray == null || !tray.IsBulkItem) throw new ArgumentException("الصينية غير صالحة.");
             // أضف القطع إلى الصينية — مسار مركزي يضبط الوزن/الحالة/التتبع.
-            tray.AddBulkRestock(request.AddedPieces, request.GrossWeight, request.NetWeight, request.AddedLaborCost, 0m, posting: true);
+            tray.AddBulkRestock(request.AddedPieces, request.GrossWeight, request.NetWeight, request.AddedLaborCost, 0m);
             _unitOfWork.Repository<GoldItem>().Update(tray);
 
             // A zero net weight still restocks the tray but deducts no gold from either source.

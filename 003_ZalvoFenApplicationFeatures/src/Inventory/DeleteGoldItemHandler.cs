@@ -40,15 +40,13 @@ public class DeleteGoldItemHandler : IRequestHandler<DeleteGoldItemCommand, bool
             if (item == null)
                 throw new Exception("القطعة غير موجودة.");
 
-            if (item.LocationStatus is ZalvoFen.Domain.Enums.LocationStatus.Repairing
-                or ZalvoFen.Domain.Enums.LocationStatus.Hidden
-                or ZalvoFen.Domain.Enums.LocationStatus.SalesCart
+            if (item.LocationStatus is ZalvoFen.Domain.Enums.LocationStatus.Reserved
                 or ZalvoFen.Domain.Enums.LocationStatus.Sold)
             {
                 var reason = item.LocationStatus switch
                 {
                     ZalvoFen.Domain.Enums.LocationStatus.Sold => "لا يمكن حذف قطعة مباعة.",
-                    ZalvoFen.Domain.Enums.LocationStatus.SalesCart => "القطعة محجوزة في سلة البيع. أخرجها من السلة أولاً ثم احذفها.",
+                    ZalvoFen.Domain.Enums.LocationStatus.Reserved => "القطعة محجوزة في سلة البيع. أخرجها من السلة أولاً ثم احذفها.",
                     _ => $"لا يمكن حذف القطعة لأن حالتها {item.LocationStatus}. الحذف للقطع الموجودة في الخزنة أو المعرض فقط."
                 };
                 throw new InvalidOperationException(reason);

@@ -68,7 +68,7 @@ public partial class InventoryCommandCenterHandlers :
         {
             // Only this exact tray type string places the piece in the scrap vault. Every other
             // value, including null, means display.
-            var locationStatus = request.TrayType == "كسر" ? LocationStatus.ScrapVault : LocationStatus.Display;
+            var locationStatus = request.TrayType == "كسر" ? LocationStatus.Scrap : LocationStatus.InShowroom;
             
             decimal goldRate = request.PurchaseGoldRate;
             // A zero or negative purchase rate falls back to the configured manual price for the
@@ -319,9 +319,8 @@ public partial class InventoryCommandCenterHandlers :
             var item = await _unitOfWork.Repository<GoldItem>().GetByIdAsync(request.ItemId);
             if (item == null) throw new InvalidOperationException("Item not found");
 
-            if (item.LocationStatus != LocationStatus.Display && 
-                item.LocationStatus != LocationStatus.OnConsignment &&
-                item.LocationStatus != LocationStatus.ScrapVault)
+            if (item.LocationStatus != LocationStatus.InShowroom && 
+                item.LocationStatus != LocationStatus.Scrap)
             {
                 throw new InvalidOperationException("Item is not available in vault.");
             }
@@ -352,7 +351,7 @@ public partial class InventoryCommandCenterHandlers :
             var item = await _unitOfWork.Repository<GoldItem>().GetByIdAsync(request.ItemId);
             if (item == null) return false;
 
-            if (item.LocationStatus == LocationStatus.ReservedForSale)
+            if (item.LocationStatus == LocationStatus.Reserved)
             {
                 // Force skips the session match but requires the Admin role. The role check throws
                 // inside the try block, so the transaction is rolled back.

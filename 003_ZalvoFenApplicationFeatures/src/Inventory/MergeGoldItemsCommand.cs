@@ -14,12 +14,6 @@ using ZalvoFen.Domain.Enums;
 
 namespace ZalvoFen.Application.Features.Inventory
 {
-    /// <summary>
-    /// Merges two or more stock items into one; when KeepOriginals is true the sources are kept as
-    /// Deleted rows instead of being removed.
-    /// </summary>
-    public record MergeGoldItemsCommand(List<Guid> SourceItemIds, string NewProductName, string NewItemType, string NewBarcode, bool KeepOriginals = false) : IRequest<bool>;
-
     public class MergeGoldItemsHandler : IRequestHandler<MergeGoldItemsCommand, bool>
     {
         private readonly IUnitOfWork _unitOfWork;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading;
@@ -14,6 +15,12 @@ using ZalvoFen.Application.Features.Accounting;
 
 namespace ZalvoFen.Application.Features.Inventory
 {
+    /// <summary>
+    /// Merges two or more stock items into one; when KeepOriginals is true the sources are kept as
+    /// Archived rows instead of being removed.
+    /// </summary>
+    public record MergeGoldItemsCommand(List<Guid> SourceItemIds, string NewProductName, string NewItemType, string NewBarcode, bool KeepOriginals = false) : IRequest<bool>;
+
     public class MergeGoldItemsHandler : IRequestHandler<MergeGoldItemsCommand, bool>
     {
         private readonly IUnitOfWork _unitOfWork;
@@ -52,7 +59,7 @@ namespace ZalvoFen.Application.Features.Inventory
                 throw new ArgumentException("لا يمكن دمج أصناف تختلف في العيار أو النقاوة.");
 
             // نظام الأمان (2): فحص الحالة
-            if (items.Any(x => x.LocationStatus != LocationStatus.InVault && x.LocationStatus != LocationStatus.InStore))
+            if (items.Any(x => x.LocationStatus != LocationStatus.InVault && x.LocationStatus != LocationStatus.InShowroom))
                 throw new ArgumentException("لا يمكن دمج أصناف إلا إذا كانت حالتها داخل الخزنة أو المعرض (غير مفقودة، غير محجوزة، وليست كسراً).");
 
             // Every write below, including ledger and scrap entries, commits or rolls back
@@ -88,10 +95,10 @@ namespace ZalvoFen.Application.Features.Inventory
                     grossWeight: totalGrossWeight,
                     laborCost: weightedLaborCost,
                     stoneCost: items.Sum(x => x.StoneCost),
-                    lifetimeLaborCost: 0,
+                    profitMargin: 0,
                     supplierName: firstItem.SupplierName, 
-                    supplierWastageCost: 0, 
-                    manufacturingCost: 0, 
+                    purchasePrice: 0, 
+                    purchaseGoldRate: 0, 
                     isBulkItem: true, 
                     pieceCount: totalPieceCount, 
                     locationStatus: LocationStatus.InVault
@@ -121,8 +128,8 @@ namespace ZalvoFen.Application.Features.Inventory
                     };
                     await _unitOfWork.Repository<AuditLog>().AddAsync(auditLog);
 
-                    // The book value and scrap cost released here are summed across all sources.
-                    // They then become the opening value of the merged piece.
+                    // The labour cost (IQD and USD) released here is summed across all sources.
+                    // It then becomes the opening value of the merged piece.
                     var (amt, scrap) = await _accountingEngine.RecordInventoryDeletionAsync(item, ct);
                     
                     // نقل حركات الكسر المرتبطة بالصنف إلى الباركود الجديد (للحفاظ على دقة دفاتر الكسر)
@@ -153,7 +160,7 @@ namespace ZalvoFen.Application.Features.Inventory
                                     karat: g.Key.Karat, 
                                     purity: g.Key.Purity, 
                                     weight: totalWeight, 
-                                    reason: "نقل كسر إلى قطعة مدمجة", 
+                                    transactionType: "نقل كسر إلى قطعة مدمجة", 
                                     reference: item.Barcode
                                 ));
 
@@ -161,7 +168,7 @@ namespace ZalvoFen.Application.Features.Inventory
                                     karat: g.Key.Karat, 
                                     purity: g.Key.Purity, 
                                     weight: -totalWeight, 
-                                    reason: "نقل كسر إلى قطعة مدمجة", 
+                                    transactionType: "نقل كسر إلى قطعة مدمجة", 
                                     reference: mergedBarcode
                                 ));
                             }
@@ -175,7 +182,7 @@ namespace ZalvoFen.Application.Features.Inventory
                     // them out of the vault and shop-floor states that a later merge accepts.
                     if (request.KeepOriginals)
                     {
-                        item.UpdateStatus(LocationStatus.Switched);
+                        item.UpdateStatus(LocationStatus.Archived);
                         _unitOfWork.Repository<GoldItem>().Update(item);
                     }
                     else

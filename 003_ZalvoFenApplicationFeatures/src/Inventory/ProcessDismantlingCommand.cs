@@ -1,7 +1,10 @@
 using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Application.Features.Accounting;
+using ZalvoFen.Domain.Entities;
+using ZalvoFen.Domain.Enums;
 using ZalvoFen.Domain.Repositories;
 using MediatR;
+using Microsoft.EntityFrameworkCore;
 
 namespace ZalvoFen.Application.Features.Inventory;
 
@@ -26,14 +29,14 @@ public class ProcessDismantlingCommandHandler : IRequestHandler<ProcessDismantli
 
     public async Task<bool> Handle(ProcessDismantlingCommand request, CancellationToken cancellationToken)
     {
-        _auth.RequirePermission(AppPermissions.InventoryProcess);
+        _auth.RequireRole(UserRole.VaultManager);
 
         var validStatuses = new[] { 
-            ZalvoFen.Domain.Enums.LocationStatus.InStock, 
-            ZalvoFen.Domain.Enums.LocationStatus.Displayed 
+            ZalvoFen.Domain.Enums.LocationStatus.InVault, 
+            ZalvoFen.Domain.Enums.LocationStatus.InShowroom 
         };
 
-        var validItems = (await _unitOfWork.GoldItems.GetByBarcodesAsync(request.Barcodes, cancellationToken))
+        var validItems = (await _unitOfWork.Repository<GoldItem>().Query().Where(i => request.Barcodes.Contains(i.Barcode)).ToListAsync(cancellationToken))
             .Where(i => validStatuses.Contains(i.LocationStatus)).ToList();
         // Returning here means nothing is written to the ledger and no save happens.
         if (validItems.Count == 0) return false;
@@ -42,22 +45,19 @@ public class ProcessDismantlingCommandHandler : IRequestHandler<ProcessDismantli
         {
             // Dismantled pieces are marked sold, so a repeat request with the same barcodes finds
             // nothing valid.
-            item.LocationStatus = ZalvoFen.Domain.Enums.LocationStatus.Sold;
-            item.IsSold = true;
-            item.SoldAt = DateTime.UtcNow;
+            item.MarkAsSold();
+            _unitOfWork.Repository<GoldItem>().Update(item);
         }
 
-        // Only 18 and 24 karat weights are booked. Weight of any other karat stays out of both
-        // gold totals, but its cost is still part of the value.
-        decimal totalGold18k = validItems.Where(g => g.Karat == 18).Sum(g => g.NetWeight);
-        decimal totalGoldGram = validItems.Where(g => g.Karat == 24).Sum(g => g.NetWeight);
-        decimal totalValueIQD = validItems.Sum(g => g.TotalCost);
-
         // This is logged before the save, so a failing save can leave a ledger entry without the
-        // matching item changes.
-        await _accountingEngine.LogTransactionAsync(
-            "DISMANTLE", totalValueIQD, 0, totalGold18k, totalGoldGram, totalValueIQD, 0,
-            $"Gold Dismantling: {request.Notes}");
+        // matching item changes. Each piece's net weight moves from inventory to the scrap vault
+        // at its own karat, and its labour (per gram) and stone value are written off.
+        foreach (var item in validItems)
+        {
+            await _accountingEngine.RecordInventoryToScrapConversionAsync(
+                item.Barcode, item.NetWeight, item.Karat, item.Purity,
+                item.LaborCost * item.NetWeight, item.StoneCost, cancellationToken);
+        }
 
         await _unitOfWork.SaveChangesAsync(cancellationToken);
 

@@ -1,7 +1,7 @@
 using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Domain.Entities;
+using ZalvoFen.Domain.Enums;
 using ZalvoFen.Domain.Repositories;
-using ZalvoFen.Domain.ValueObjects;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
@@ -62,33 +62,32 @@ public class GetItemsByBarcodesQueryHandler : IRequestHandler<GetItemsByBarcodes
     {
         // Only in-stock items whose barcode is in the list come back. Unknown, duplicate or
         // not-in-stock barcodes add no rows, and an empty list yields an empty result.
-        var items = await _unitOfWork.InventoryItems.GetAll()
-            .Where(i => request.Barcodes.Contains(i.Barcode) && i.Status == InventoryStatus.InStock)
-            .Include(i => i.Product)
+        var items = await _unitOfWork.Repository<GoldItem>().Query()
+            .Where(i => request.Barcodes.Contains(i.Barcode)
+                && (i.LocationStatus == LocationStatus.InVault || i.LocationStatus == LocationStatus.InShowroom))
             .ToListAsync(cancellationToken);
 
         return items.Select(i =>
         {
-            var netWeight = i.NetWeight.GetValueOrDefault();
+            var netWeight = i.NetWeight;
             // A stored net weight of zero is treated the same as a missing one, so the fallback
             // also runs for items saved with an explicit 0.
             if (netWeight == 0)
             {
-                // Falls back to gross weight minus the product's stone cost amount. The
+                // Falls back to gross weight minus the item's stone cost amount. The
                 // subtraction mixes a weight with a money amount exactly as written, e.g. weight
                 // 12 and stone cost 2 give 10.
-                netWeight = i.Weight.GetValueOrDefault() - (i.Product?.BasePricing.StoneCost.Amount ?? 0);
+                netWeight = i.GrossWeight - i.StoneCost;
             }
-            // Missing product data maps to empty name and zero values, and net weight is clamped
-            // so it is never negative.
+            // Net weight is clamped so it is never negative.
             return new DismantleItemDto(
                 i.Barcode,
-                i.Product?.Name ?? "",
-                i.Product?.Karat ?? 0,
-                i.Product?.Purity ?? 0,
+                i.ProductName,
+                i.Karat,
+                i.Purity,
                 Math.Max(0, netWeight),
-                i.Product?.BasePricing.LaborCost.Amount ?? 0,
-                i.Product?.BasePricing.StoneCost.Amount ?? 0);
+                i.LaborCost,
+                i.StoneCost);
         }).ToList();
     }
 }

@@ -12,7 +12,7 @@ namespace ZalvoFen.Application.Features.Inventory;
 
 public record RecordInventoryDeclarationCommand(
     string ProductName,
-    ItemType ItemType,
+    string ItemType,
     int Karat,
     decimal NetWeight,
     int PieceCount,
@@ -44,7 +44,7 @@ public class RecordInventoryDeclarationHandler : IRequestHandler<RecordInventory
     public async Task<bool> Handle(RecordInventoryDeclarationCommand request, CancellationToken ct)
     {
         // Only Managers can declare inventory
-        _auth.RequireRole(ZalvoFen.Domain.Enums.UserRole.Manager);
+        _auth.RequireRole(ZalvoFen.Domain.Enums.UserRole.Admin);
 
         // Serializable so the barcode lookup and the inserts below share one transaction. The
         // item, its ledger entry and the audit row commit or roll back together.
@@ -72,7 +72,7 @@ public class RecordInventoryDeclarationHandler : IRequestHandler<RecordInventory
                 0,
                 request.PieceCount > 1,
                 request.PieceCount > 0 ? request.PieceCount : 1,
-                ZalvoFen.Domain.Enums.LocationStatus.InStore
+                ZalvoFen.Domain.Enums.LocationStatus.InShowroom
             );
 
             await _unitOfWork.Repository<ZalvoFen.Domain.Entities.GoldItem>().AddAsync(goldItem);

@@ -35,7 +35,7 @@ public class UpdateGoldItemHandler : IRequestHandler<UpdateGoldItemCommand, bool
 
     public async Task<bool> Handle(UpdateGoldItemCommand request, CancellationToken ct)
     {
-        _auth.RequireRole(UserRole.Manager);
+        _auth.RequireRole(UserRole.Admin);
 
         // Net above gross is rejected before any database work.
         if (request.NewNetWeight > request.NewGrossWeight)
@@ -261,8 +261,11 @@ public class UpdateGoldItemHandler : IRequestHandler<UpdateGoldItemCommand, bool
                 grossWeight: request.NewGrossWeight,
                 netWeight: request.NewNetWeight,
                 karat: request.NewKarat,
+                purity: null,
                 laborCost: request.NewLaborCost,
                 stoneCost: request.NewStoneCost,
+                profitMargin: null,
+                purchasePrice: null,
                 productName: request.NewProductName,
                 itemType: request.NewItemType,
                 supplierName: request.NewSupplierName,
@@ -284,7 +287,7 @@ public class UpdateGoldItemHandler : IRequestHandler<UpdateGoldItemCommand, bool
                     netWeightDiff,
                     isDecrease ? oldKarat : item.Karat,
                     isDecrease ? oldPurity : item.Purity,
-                    useCash: true,
+                    counterpartIsScrapVault: true,
                     reason: request.Reason,
                     ct);
             }

@@ -133,9 +133,9 @@ namespace ZalvoFen.Application.Features.Manufacturing
                     // order.
                     await _accountingEngine.RecordManufacturingReceiptAsync(
                         receipt, order.WorkshopId, cancellationToken,
-                        issueKarat: order.SentKarat,
-                        issuePurity: sentPurity,
-                        receivedWipWeight: wipWeights[index]);
+                        wipKarat: order.SentKarat,
+                        wipPurity: sentPurity,
+                        wipWeight: wipWeights[index]);
 
                     index++;
                 }
@@ -153,10 +153,10 @@ namespace ZalvoFen.Application.Features.Manufacturing
                         order.SentRawWeight,
                         totalWipReceived,
                         wasteToPost,
-                        issueKarat: order.SentKarat,
-                        issuePurity: sentPurity,
-                        description: $"هدر تصنيع لأمر شغل {order.OrderNumber} - ورشة {order.Workshop.Name}",
-                        cancellationToken: cancellationToken);
+                        karat: order.SentKarat,
+                        purity: sentPurity,
+                        notes: $"هدر تصنيع لأمر شغل {order.OrderNumber} - ورشة {order.Workshop.Name}",
+                        ct: cancellationToken);
                 }
 
                 _unitOfWork.Repository<Workshop>().Update(order.Workshop);

@@ -1,5 +1,6 @@
+using ZalvoFen.Application.Common;
 using ZalvoFen.Application.Common.Interfaces;
-using ZalvoFen.Application.Common.Models;
+using ZalvoFen.Application.Features.Accounting;
 using ZalvoFen.Application.Features.Inventory;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
@@ -19,11 +20,20 @@ public class DashboardHandler : IRequestHandler<GetDashboardQuery, DashboardDto>
 
     public async Task<DashboardDto> Handle(GetDashboardQuery request, CancellationToken ct)
     {
-        var cashAccCodes = (await _unitOfWork.AppConfig.GetAccountingMappingsAsync()).CASHAccounts;
-        var cashAccounts = await _unitOfWork.AccountingRules.GetSubAccountIdsByPrefixesAsync(cashAccCodes);
+        // Cash accounts are the main cash box and the cashier drawer with their sub-accounts.
+        var cashAccCodes = new[] { AccountCodes.Cash, AccountCodes.CashierDrawer };
+        var cashAccounts = (await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking()
+                .Select(a => new { a.Id, a.AccountCode })
+                .ToListAsync(ct))
+            .Where(a => cashAccCodes.Any(c => a.AccountCode.StartsWith(c)))
+            .Select(a => a.Id)
+            .ToList();
 
-        var usdRate = await _unitOfWork.Exchange.GetLatestRateAsync("USD");
-        var eurRate = await _unitOfWork.Exchange.GetLatestRateAsync("EUR");
+        // The rates are the ones kept in the settings; 1500 and 1600 apply only when no
+        // configuration row exists.
+        var config = await _unitOfWork.Repository<AppConfiguration>().Query().AsNoTracking().FirstOrDefaultAsync(ct);
+        var usdRate = config?.UsdToIqdRate ?? 1500m;
+        var eurRate = config?.EurToIqdRate ?? 1600m;
 
         var today         = DateTime.Today;
         var tomorrow      = today.AddDays(1);
@@ -31,7 +41,7 @@ public class DashboardHandler : IRequestHandler<GetDashboardQuery, DashboardDto>
         // Every range ends at tomorrow, exclusive, so the whole of today counts.
         var sevenDaysAgo  = today.AddDays(-6);
 
-        var businessToday = _auth.GetBusinessDate();
+        var businessToday = BusinessClock.Today;
 
         // ـــ الأرصدة النقدية ـــ
         var cashLines = await _unitOfWork.Repository<JournalEntry>().Query().AsNoTracking()
@@ -46,10 +56,18 @@ public class DashboardHandler : IRequestHandler<GetDashboardQuery, DashboardDto>
             .Sum(l => l.DebitIQD - l.CreditIQD + (l.DebitUSD - l.CreditUSD) * usdRate + (l.DebitEUR - l.CreditEUR) * eurRate);
 
         var goldBoughtToday = await GoldBoughtAsync(today, tomorrow, ct);
-        var goldBoughtWeek  = await GoldBoughtAsync(sevenDaysAgo, tomorrow, ct);
 
         var goldOutToday = await GoldOutOfStoreAsync(today, tomorrow, ct);
-        var goldOutWeek  = await GoldOutOfStoreAsync(sevenDaysAgo, tomorrow, ct);
+
+        var scrapBoughtToday = await ScrapBoughtFromCustomersAsync(today, tomorrow, ct);
+
+        // Stock is what sits in the vault or the showroom.
+        var itemsInStore = await _unitOfWork.Repository<GoldItem>().Query().AsNoTracking()
+            .CountAsync(x => x.LocationStatus == LocationStatus.InVault || x.LocationStatus == LocationStatus.InShowroom, ct);
+
+        var todayExpenses = await _unitOfWork.Repository<Expense>().Query().AsNoTracking()
+            .Where(x => !x.IsDeleted && x.ExpenseDate >= today && x.ExpenseDate < tomorrow)
+            .SumAsync(x => x.Amount, ct);
 
         // ـــ رسم بياني: آخر 7 أيام ـــ
         var weekSalesData = new List<DailySalesPoint>();
@@ -70,18 +88,24 @@ public class DashboardHandler : IRequestHandler<GetDashboardQuery, DashboardDto>
                 .Where(x => x.InvoiceDate >= day && x.InvoiceDate < nextDay)
                 .Sum(x => x.GrandTotal);
 
-            weekSalesData.Add(new DailySalesPoint(dayLabel, daySales, day.Date));
+            weekSalesData.Add(new DailySalesPoint(dayLabel, daySales));
         }
 
+        // The last chart point is today.
+        var todaySales = weekSalesData[^1].Amount;
+
         return new DashboardDto(
-            CashBalanceIQD:       cashIqd,
-            GoldBoughtToday:      goldBoughtToday,
-            GoldBoughtThisWeek:   goldBoughtWeek,
-            GoldOutOfStoreToday:  goldOutToday.Weight,
-            GoldOutOfStoreWeek:   goldOutWeek.Weight,
-            WeekSalesData:        weekSalesData,
-            BuysTodayIQD:         0m,
-            BuysWeekIQD:          0m
+            VaultBalance:           cashIqd,
+            TodaySales:             todaySales,
+            ItemsInStore:           itemsInStore,
+            TodayExpenses:          todayExpenses,
+            TodayGoldBought:        goldBoughtToday,
+            TodayGoldSold:          goldOutToday.Weight,
+            NetGoldMovement:        goldBoughtToday - goldOutToday.Weight,
+            WeeklySalesChart:       weekSalesData,
+            Alerts:                 new List<string>(),
+            TodayScrapBoughtWeight: scrapBoughtToday.Weight,
+            TodayScrapBought21K:    scrapBoughtToday.Weight21K
         );
     }
 

@@ -43,11 +43,11 @@ public class FinancialReportsHandler : IRequestHandler<GetTaxAndZakatReportQuery
             .ToList();
 
         // Remaining available stock used for the Zakat calculation
-        // e.g. items that are in stock (InStock) or reserved (OnHold)
+        // e.g. items that are in stock (InVault/InShowroom) or reserved (Reserved)
         var remainingItems = await _unitOfWork.Repository<GoldItem>()
             .Query()
             .AsNoTracking()
-            .Where(x => x.LocationStatus == GoldItemStatus.InStock || x.LocationStatus == GoldItemStatus.OnHold)
+            .Where(x => x.LocationStatus == LocationStatus.InVault || x.LocationStatus == LocationStatus.InShowroom || x.LocationStatus == LocationStatus.Reserved)
             .ToListAsync(cancellationToken);
 
         // Counts only stock held at report time; the date range does not filter these items.

@@ -31,7 +31,7 @@ public class FinancialReportsHandlers : IRequestHandler<GetFinancialSummaryRepor
         var range = Common.BusinessClock.ReportRangeUtc(request.StartDate, request.EndDate);
         // From here on the query carries the UTC bounds returned by BusinessClock, so every date
         // filter below compares against those bounds, not the raw input.
-        request = request with { StartDate = range.Start, EndDate = range.End };
+        request = request with { StartDate = range.UtcStart, EndDate = range.UtcEnd };
 
         decimal productionLaborCost = 0;
         decimal productionWeightGram = 0;
@@ -54,7 +54,7 @@ public class FinancialReportsHandlers : IRequestHandler<GetFinancialSummaryRepor
             
         var primaryInventoryHoldings = await _unitOfWork.Repository<GoldItem>().Query()
             .AsNoTracking()
-            .Where(x => x.LocationStatus == Domain.Enums.LocationStatus.InShowcase)
+            .Where(x => x.LocationStatus == Domain.Enums.LocationStatus.InShowroom)
             .ToListAsync(cancellationToken);
             
         // Scrap weights here are summed over all transactions regardless of the report range, and
@@ -90,8 +90,8 @@ public class FinancialReportsHandlers : IRequestHandler<GetFinancialSummaryRepor
             x.Description
         )).ToList();
 
-        var scrapWeights18k = await _unitOfWork.Repository<GoldItem>().Query().AsNoTracking().Where(x => x.LocationStatus == LocationStatus.ReservedForProduction || x.LocationStatus == LocationStatus.InProduction).ToListAsync(cancellationToken);
-        // Each karat total combines items reserved for or in production with scrap transactions of
+        var scrapWeights18k = await _unitOfWork.Repository<GoldItem>().Query().AsNoTracking().Where(x => x.LocationStatus == LocationStatus.Scrap).ToListAsync(cancellationToken);
+        // Each karat total combines items in Scrap status with scrap transactions of
         // the same karat. Karats other than 18, 21, 22 and 24 appear in no total.
         decimal scarpWeight18k = scrapWeights18k.Where(x => x.Karat == 18).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 18).Sum(x => x.Weight);
         decimal scarpWeight21k = scrapWeights18k.Where(x => x.Karat == 21).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 21).Sum(x => x.Weight);
@@ -129,22 +129,22 @@ public class FinancialReportsHandlers : IRequestHandler<GetFinancialSummaryRepor
         }
 
         return new FinancialSummaryDto(
-            ProductionLaborCost: productionLaborCost,
-            VaultCashInflow: vaultCashInflow,
-            VaultCashOutflow: vaultCashOutflow,
-            VaultCashBalance: vaultCashBalance,
-            ProductionWeightGram: productionWeightGram,
-            PrimaryInventoryValue: primaryInventoryValue,
-            RecentTransactions: recentTransactions,
-            ScarpWeight18k: scarpWeight18k,
-            ScarpWeight21k: scarpWeight21k,
-            ScarpWeight22k: scarpWeight22k,
-            ScarpWeight24k: scarpWeight24k,
-            TotalPurchases: totalPurchases,
-            TotalSales: totalSales,
-            TotalScarpGrossProfit: totalScarpGrossProfit,
-            ManufacturingLoss: manufacturingLoss,
-            AccountsReceivable: accountsReceivable
+            TotalLaborRevenue: productionLaborCost,
+            TotalVaultCashIn: vaultCashInflow,
+            TotalVaultCashOut: vaultCashOutflow,
+            NetVaultCashFlow: vaultCashBalance,
+            GoldWeightSold: productionWeightGram,
+            GoldWeightBought: primaryInventoryValue,
+            RecentVaultTransactions: recentTransactions,
+            Weight18K: scarpWeight18k,
+            Weight21K: scarpWeight21k,
+            Weight22K: scarpWeight22k,
+            Weight24K: scarpWeight24k,
+            TotalPurchaseCosts: totalPurchases,
+            TotalSalesRevenue: totalSales,
+            NetProfit: totalScarpGrossProfit,
+            TotalManufacturingWaste: manufacturingLoss,
+            TotalDeferredDebts: accountsReceivable
         );
     }
 }

@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Domain.Repositories;
 using ZalvoFen.Domain.Entities;
+using ZalvoFen.Application.Features.Accounting;
 
 namespace ZalvoFen.Application.Features.Reports;
 
@@ -26,15 +27,16 @@ public class GetAiAnalyticsHandler : IRequestHandler<GetAiAnalyticsQuery, AiAnal
 
     public async Task<AiAnalyticsDto> Handle(GetAiAnalyticsQuery request, CancellationToken cancellationToken)
     {
-        _auth.RequireRole(UserRole.Manager);
+        _auth.RequireRole(UserRole.Admin);
 
         var today = DateTime.UtcNow.Date;
 
         // 1. Get Cash Balance (Real Cash Drawer)
-        var accRepo = _unitOfWork.Repository<Account>();
-        var cashAccCodes = new[] { IAccountingPostingService.AccIds.Cash, IAccountingPostingService.AccIds.CashUsd, IAccountingPostingService.AccIds.CashAed };
+        var accRepo = _unitOfWork.Repository<ChartOfAccount>();
+        // The cash box and the cashier drawer; each holds all currencies in its own columns.
+        var cashAccCodes = new[] { AccountCodes.Cash, AccountCodes.CashierDrawer };
         var cashAccountIds = await accRepo.Query()
-            .Where(a => cashAccCodes.Contains(a.Code))
+            .Where(a => cashAccCodes.Contains(a.AccountCode))
             .Select(a => a.Id)
             .ToListAsync(cancellationToken);
 
@@ -56,7 +58,7 @@ public class GetAiAnalyticsHandler : IRequestHandler<GetAiAnalyticsQuery, AiAnal
         {
             // The window covers the 30 full days before today, so today's entries are left out.
             var last30DaysCash = cashLines
-                .Where(x => x.EntryDate >= today.AddDays(-30) && x.EntryDate < today)
+                .Where(x => x.CreatedAt >= today.AddDays(-30) && x.CreatedAt < today)
                 .Sum(x => x.DebitIQD - x.CreditIQD);
                 
             // 9999 stands for "not reached": with no net inflow, the limit cannot be projected.
@@ -77,28 +79,29 @@ public class GetAiAnalyticsHandler : IRequestHandler<GetAiAnalyticsQuery, AiAnal
         // 2. Check VIP Customers (Last 90 days spent)
         var vipThreshold = today.AddDays(-90);
         // Spending is grouped by counterparty name, so different spellings of one customer count
-        // as separate customers. Cancelled invoices are excluded.
-        var customerSpending = await _unitOfWork.Repository<SalesInvoice>().Query()
-            .Where(x => x.Status != SalesInvoiceStatus.Cancelled && x.TransactionDate >= vipThreshold)
-            .GroupBy(x => x.CounterpartyName)
+        // as separate customers. Cancelled (deleted) invoices are excluded.
+        var customerSpending = await _unitOfWork.Repository<Invoice>().Query()
+            .Where(x => !x.IsDeleted && x.InvoiceDate >= vipThreshold)
+            .GroupBy(x => x.CustomerName)
             .Select(g => new
             {
                 CustomerName = g.Key,
                 TotalSpent = g.Sum(x => x.GrandTotal),
-                LastPurchase = g.Max(x => x.TransactionDate)
+                LastPurchase = g.Max(x => x.InvoiceDate)
             })
             .ToListAsync(cancellationToken);
 
-        var vipCustomers = customerSpending.Where(c => c.TotalSpent > ILedgerService.VipSpendingThreshold).ToList();
+        var vipCustomers = customerSpending.Where(c => c.TotalSpent > AiAnalyticsThresholds.VipSpendingThreshold).ToList();
         // LastPurchase falls within the last 90 days, so a customer counts as dormant only if
         // DormantVipDays is below 90.
         var dormantVips = vipCustomers
-            .Where(vip => (today - vip.LastPurchase).Days > ILedgerService.DormantVipDays)
+            .Where(vip => (today - vip.LastPurchase).Days > AiAnalyticsThresholds.DormantVipDays)
             .ToList();
 
         var result = new AiAnalyticsDto();
-        var approachingLimitCount = await _unitOfWork.Repository<SalesInvoice>().Query()
-            .Where(x => x.Status == SalesInvoiceStatus.ApproachingLimit)
+        // Invoices over the cash limit whose payment is not yet fully recorded.
+        var approachingLimitCount = await _unitOfWork.Repository<Invoice>().Query()
+            .Where(x => !x.IsDeleted && x.GrandTotal > AiAnalyticsThresholds.CashInvoiceLimit && x.PaymentStatus != InvoicePaymentStatus.Paid)
             .CountAsync(cancellationToken);
 
         // Alert 1: Hot Cash
@@ -148,4 +151,17 @@ public class GetAiAnalyticsHandler : IRequestHandler<GetAiAnalyticsQuery, AiAnal
 
         return result;
     }
+}
+
+/// <summary>
+/// Thresholds of the manager alerts; no setting holds them.
+/// </summary>
+internal static class AiAnalyticsThresholds
+{
+    // Spending over the last 90 days, in dinars, above which a customer counts as VIP.
+    public const decimal VipSpendingThreshold = 10_000_000m;
+    // Days without a purchase after which a VIP counts as dormant (the alert says "more than 30 days").
+    public const int DormantVipDays = 30;
+    // Invoice total, in dinars, above which the alert asks for cash (0-3M) plus bank transfer (3M+).
+    public const decimal CashInvoiceLimit = 3_000_000m;
 }

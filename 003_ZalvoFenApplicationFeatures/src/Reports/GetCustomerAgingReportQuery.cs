@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MediatR;
+using Microsoft.EntityFrameworkCore;
+using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Repositories;
 using ZalvoFen.Application.Common.Interfaces;
 
@@ -46,22 +48,29 @@ public class GetCustomerAgingReportQueryHandler : IRequestHandler<GetCustomerAgi
         var now = DateTime.UtcNow;
         
         // Get Receivables (Customers' debts to us)
-        var arAccount = await _unitOfWork.Accounts.GetByCodeAsync("1103"); // Trade Debtors
+        var arAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking()
+            .FirstOrDefaultAsync(a => a.AccountCode == "1103", cancellationToken); // Trade Debtors
         // Without the debtors account there is nothing to age, so an empty list is returned.
         if (arAccount == null) return new List<CustomerAgingDto>();
 
-        // 1. Fetch paid amounts per transaction
-        var paidMap = await _unitOfWork.Payments.GetPaidAmountsByAccountAsync(arAccount.Id);
+        // Fetch the account's journal lines; paid amounts net out in each customer's balance.
+        var lines = await _unitOfWork.Repository<JournalEntryLine>().Query().AsNoTracking()
+            .Include(l => l.JournalEntry)
+            .Where(l => l.AccountId == arAccount.Id)
+            .ToListAsync(cancellationToken);
 
-        // 2. Fetch unpaid journal lines
-        var lines = await _unitOfWork.Journal.GetUnpaidLinesAsync(arAccount.Id);
+        var customerIds = lines.Where(l => l.EntityId.HasValue).Select(l => l.EntityId!.Value).Distinct().ToList();
+        var customers = await _unitOfWork.Repository<CustomerLedger>().Query().AsNoTracking()
+            .Where(c => customerIds.Contains(c.Id))
+            .ToDictionaryAsync(c => c.Id, cancellationToken);
 
         // Group by customer to sum balances
-        var dtos = lines.GroupBy(l => l.CounterpartyId).Select(g => {
-            // Net position in the line currency: positive means the customer owes, negative means
+        var dtos = lines.GroupBy(l => l.EntityId).Select(g => {
+            var counterparty = g.Key.HasValue ? customers.GetValueOrDefault(g.Key.Value) : null;
+            // Net position in dinars: positive means the customer owes, negative means
             // an advance paid to the shop.
-            var custTotalBalance = g.Sum(l => l.DebitCurrency - l.CreditCurrency);
-            var oldestLine = g.OrderBy(x => x.JournalEntry.TransactionDate).First();
+            var custTotalBalance = g.Sum(l => l.DebitIQD - l.CreditIQD);
+            var oldestLine = g.OrderBy(x => x.JournalEntry.EntryDate).First();
             
             decimal remainingForCust = Math.Abs(custTotalBalance);
             var s30 = 0m; var s60 = 0m; var s90 = 0m; var s91 = 0m;
@@ -69,40 +78,40 @@ public class GetCustomerAgingReportQueryHandler : IRequestHandler<GetCustomerAgi
 
             // Oldest lines are consumed first, so the net balance is assigned to the oldest
             // periods.
-            foreach (var l in g.OrderBy(x => x.JournalEntry.TransactionDate)) // FIFO Distribution
+            foreach (var l in g.OrderBy(x => x.JournalEntry.EntryDate)) // FIFO Distribution
             {
                 // Stops once the net balance is fully placed; newer lines beyond it add nothing to
                 // any bucket.
                 if (remainingForCust <= 0) break;
-                decimal amt = Math.Abs(l.DebitCurrency - l.CreditCurrency);
+                decimal amt = Math.Abs(l.DebitIQD - l.CreditIQD);
                 if (amt == 0) continue;
                 // Only the part still unplaced is aged, e.g. net 150 over lines 100 then 80 gives
                 // 100 and 50.
                 decimal toSettle = Math.Min(amt, remainingForCust);
                 
                 // Whole days, truncated; 30.9 days still falls in the first period.
-                int days = (int)(now - l.JournalEntry.TransactionDate).TotalDays;
+                int days = (int)(now - l.JournalEntry.EntryDate).TotalDays;
                 // Gold weight is scaled by the settled share: weight 10 with 50 of 80 placed adds
                 // 6.25.
-                if (days <= 30) { s30 += toSettle; b30 += (l.Amount ?? 0) * (toSettle / amt); }
-                else if (days <= 60) { s60 += toSettle; b60 += (l.Amount ?? 0) * (toSettle / amt); }
-                else if (days <= 90) { s90 += toSettle; b90 += (l.Amount ?? 0) * (toSettle / amt); }
-                else { s91 += toSettle; b91 += (l.Amount ?? 0) * (toSettle / amt); }
+                if (days <= 30) { s30 += toSettle; b30 += (l.DebitGold - l.CreditGold) * (toSettle / amt); }
+                else if (days <= 60) { s60 += toSettle; b60 += (l.DebitGold - l.CreditGold) * (toSettle / amt); }
+                else if (days <= 90) { s90 += toSettle; b90 += (l.DebitGold - l.CreditGold) * (toSettle / amt); }
+                else { s91 += toSettle; b91 += (l.DebitGold - l.CreditGold) * (toSettle / amt); }
                 
                 remainingForCust -= toSettle;
             }
 
             var burdenWeight = b30 + b60 + b90 + b91;
             var dto = new CustomerAgingDto {
-                CustomerId = g.Key,
-                CustomerName = g.First().Counterparty?.Name ?? "عام / نقدي",
-                PhoneNumber = g.First().Counterparty?.PhoneNumber ?? "—",
+                CustomerId = g.Key ?? Guid.Empty,
+                CustomerName = counterparty?.CustomerName ?? "عام / نقدي",
+                PhoneNumber = counterparty?.PhoneNumber ?? "—",
                 BalanceIQD = s30 + s60 + s90 + s91,
                 BalanceUSD = s30 + s60 + s90 + s91,
                 BalanceGold = Math.Round(burdenWeight, 2),
                 BalanceType = custTotalBalance > 0 ? "مديونية" : "مقدم",
-                OldestTransactionDate = oldestLine.JournalEntry.TransactionDate,
-                DaysAged = (int)(now - oldestLine.JournalEntry.TransactionDate).TotalDays,
+                OldestTransactionDate = oldestLine.JournalEntry.EntryDate,
+                DaysAged = (int)(now - oldestLine.JournalEntry.EntryDate).TotalDays,
                 DisplayBalance = Math.Round(burdenWeight, 2) + " غرام"
             };
 

@@ -1,20 +1,10 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using ZalvoFen.Domain.Interfaces;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Application.Features.Invoices;
 using PaymentType = ZalvoFen.Application.Features.Invoices.PaymentType;
 
 namespace ZalvoFen.Application.Features.Reports;
-
-/// <summary>
-/// Query to get filtered invoices with date range and search
-/// </summary>
-public record GetFilteredInvoicesQuery(
-    string? SearchTerm,
-    DateTime StartDate,
-    DateTime EndDate)
-    : IRequest<List<InvoiceSummaryDto>>;
 
 /// <summary>
 /// Handler for GetFilteredInvoicesQuery

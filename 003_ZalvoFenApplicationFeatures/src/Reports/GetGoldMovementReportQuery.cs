@@ -131,7 +131,7 @@ public class GetGoldMovementReportQueryHandler : IRequestHandler<GetGoldMovement
         // 3. Scrap Purchases (من العملاء)
         var scrapPurchases = await _unitOfWork.Repository<GoldItem>().Query()
             .AsNoTracking()
-            .Where(x => x.LocationStatus == ItemStatus.Scrap)
+            .Where(x => x.LocationStatus == LocationStatus.Scrap)
             .Where(x => x.ItemType == "Scrap")
             .Where(x => x.CreatedAt >= fromDate && x.CreatedAt <= toDate)
             .ToListAsync(cancellationToken);

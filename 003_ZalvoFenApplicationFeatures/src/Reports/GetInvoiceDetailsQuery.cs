@@ -1,14 +1,7 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using ZalvoFen.Domain.Interfaces;
 
 namespace ZalvoFen.Application.Features.Reports;
-
-/// <summary>
-/// Query to get a single invoice with full details
-/// </summary>
-public record GetInvoiceDetailsQuery(Guid InvoiceId) 
-    : IRequest<InvoiceDetailsDto>;
 
 /// <summary>
 /// Handler for GetInvoiceDetailsQuery

@@ -1,9 +1,33 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using ZalvoFen.Domain.Interfaces;
-using ZalvoFen.Application.Features.Invoices;
 
 namespace ZalvoFen.Application.Features.Reports;
+
+/// <summary>
+/// Query to get filtered invoices with date range and search
+/// </summary>
+public record GetFilteredInvoicesQuery(
+    string? SearchTerm,
+    DateTime StartDate,
+    DateTime EndDate)
+    : IRequest<List<InvoiceSummaryDto>>;
+
+/// <summary>
+/// Query to get a single invoice with full details
+/// </summary>
+public record GetInvoiceDetailsQuery(Guid InvoiceId) 
+    : IRequest<InvoiceDetailsDto>;
+
+public record InvoicesLaborSummaryDto(decimal TotalSales, LaborProfitTotals Labor);
+
+/// <summary>
+/// Query to compute item-based labor profit for invoices in a date range.
+/// </summary>
+public record GetInvoicesLaborSummaryQuery(
+    string? SearchTerm,
+    DateTime StartDate,
+    DateTime EndDate)
+    : IRequest<InvoicesLaborSummaryDto>;
 
 /// <summary>
 /// Invoice details DTO (shared across handlers)

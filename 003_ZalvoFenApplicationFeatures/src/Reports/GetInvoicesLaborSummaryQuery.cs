@@ -1,19 +1,7 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using ZalvoFen.Domain.Interfaces;
 
 namespace ZalvoFen.Application.Features.Reports;
-
-public record InvoicesLaborSummaryDto(decimal TotalSales, LaborProfitTotals Labor);
-
-/// <summary>
-/// Query to compute item-based labor profit for invoices in a date range.
-/// </summary>
-public record GetInvoicesLaborSummaryQuery(
-    string? SearchTerm,
-    DateTime StartDate,
-    DateTime EndDate)
-    : IRequest<InvoicesLaborSummaryDto>;
 
 /// <summary>
 /// Handler for GetInvoicesLaborSummaryQuery

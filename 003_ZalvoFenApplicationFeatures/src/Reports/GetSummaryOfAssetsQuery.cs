@@ -94,3 +94,13 @@ public class GoldLocationDto {
         Pieces = a.Pieces + b.Pieces
     };
 }
+
+/// <summary>
+/// One line behind a summary figure: what it is, its 24k-equivalent gold and the document it comes from.
+/// </summary>
+public class DrillDownDetailDto
+{
+    public string Description { get; set; } = string.Empty;
+    public decimal AmountGold24K { get; set; }
+    public string? Reference { get; set; }
+}

@@ -49,16 +49,16 @@ public class GetSummaryOfAssetsQueryHandler : IRequestHandler<GetSummaryOfAssets
         // ── 1) جرد المخازن ────
         var goldItems = await _unitOfWork.Repository<GoldItem>().Query()
             .AsNoTracking()
-            .Where(x => x.LocationStatus == LocationStatus.Store 
-                     || x.LocationStatus == LocationStatus.StoreOld 
-                     || (x.LocationStatus == LocationStatus.WIP && x.IsBulkItem))
+            .Where(x => x.LocationStatus == LocationStatus.InShowroom 
+                     || x.LocationStatus == LocationStatus.InVault 
+                     || (x.LocationStatus == LocationStatus.Scrap && x.IsBulkItem))
             .Where(x => x.NetWeight > 0)
             .ToListAsync(ct);
 
-        var activeItems = goldItems.Where(x => x.LocationStatus != LocationStatus.WIP).ToList();
-        // Bulk items still in WIP count as scrap trays under ScrapTotal, not as store stock. The
-        // query only admits WIP items that are bulk, so this list never holds single WIP pieces.
-        var casting     = goldItems.Where(x => x.LocationStatus == LocationStatus.WIP).ToList();
+        var activeItems = goldItems.Where(x => x.LocationStatus != LocationStatus.Scrap).ToList();
+        // Bulk items still in Scrap count as scrap trays under ScrapTotal, not as store stock. The
+        // query only admits Scrap items that are bulk, so this list never holds single Scrap pieces.
+        var casting     = goldItems.Where(x => x.LocationStatus == LocationStatus.Scrap).ToList();
 
         dto.StoreNew = new GoldLocationDto
         {
@@ -120,7 +120,7 @@ public class GetSummaryOfAssetsQueryHandler : IRequestHandler<GetSummaryOfAssets
             .Where(x => x.Weight != 0)
             .ToList();
 
-        // Scrap weight is the net of the vault transactions plus the WIP bulk trays, so both
+        // Scrap weight is the net of the vault transactions plus the Scrap bulk trays, so both
         // weight and 21K combine the two sources.
         dto.ScrapTotal = new GoldLocationDto
         {

@@ -107,17 +107,17 @@ public class TodaySalesBreakdownHandler
         // gold 1,000, labour 200, discount 50, other 30, rounding 2 gives 1,182.
         return new TodaySalesBreakdownDto(
             InvoiceCount: count,
-            GrandTotal: gold + profit + other,
-            Gold: gold,
+            Total: gold + profit + other,
+            GoldValue: gold,
             Labor: labor,
             Discount: discount,
             Rounding: rounding,
             Profit: profit,
-            Coins: other,
-            Gram21: gram21,
-            Gram24: gram24,
-            Gold21Grams: Grams(profit, gram21),
-            Gold24Grams: Grams(profit, gram24));
+            Other: other,
+            Price21: gram21,
+            Price24: gram24,
+            ProfitGrams21: Grams(profit, gram21),
+            ProfitGrams24: Grams(profit, gram24));
     }
 
     private async Task<decimal> PriceAsync(int karat, CancellationToken ct)

@@ -123,10 +123,10 @@ public class InvoicesArchiveHandlers :
             {
                 var hasLabor = supplier.TryGetValue(item.GoldItemId, out var labor);
                 totals.Add(
-                    laborAmount: item.LaborCost,
+                    customerLabor: item.LaborCost,
                     isTray: trays.Contains(item.GoldItemId),
-                    supplierLaborAmount: hasLabor ? labor.Amount : null,
-                    supplierLaborCurrency: hasLabor ? labor.Currency : null);
+                    supplierAmount: hasLabor ? labor.Amount : null,
+                    supplierCurrency: hasLabor ? labor.Currency : null);
             }
         }
         return new InvoicesLaborSummaryDto(netSales, totals);
@@ -169,10 +169,10 @@ public class InvoicesArchiveHandlers :
         {
             var hasLabor = supplier.TryGetValue(item.GoldItemId, out var labor);
             totals.Add(
-                laborAmount: item.LaborCost,
+                customerLabor: item.LaborCost,
                 isTray: trays.Contains(item.GoldItemId),
-                supplierLaborAmount: hasLabor ? labor.Amount : null,
-                supplierLaborCurrency: hasLabor ? labor.Currency : null);
+                supplierAmount: hasLabor ? labor.Amount : null,
+                supplierCurrency: hasLabor ? labor.Currency : null);
         }
 
         // Pieces absent from the lookup, including any hidden by global query filters, fall back

@@ -20,10 +20,10 @@ public class TaxZakatHandlers(IUnitOfWork unitOfWork, IAuthorizationService auth
 
     public async Task<ZakatAssessmentDto> Handle(GetZakatAssessmentQuery request, CancellationToken cancellationToken)
     {
-        _auth.RequireRole(UserRole.FinancialAccountant);
+        _auth.RequireRole(UserRole.Accountant);
         var items = await _unitOfWork.Repository<GoldItem>().Query()
             .AsNoTracking()
-            .Where(x => x.LocationStatus == GoldLocationStatus.InStoreInventory || x.LocationStatus == GoldLocationStatus.InSafeVault || x.LocationStatus == GoldLocationStatus.OnDisplay)
+            .Where(x => x.LocationStatus == LocationStatus.InVault || x.LocationStatus == LocationStatus.InShowroom)
             .ToListAsync(cancellationToken);
 
         decimal total24kEquivalentWeight = items.Sum(x => GoldHelper.To24kEquivalent(x.NetWeight, GoldHelper.ResolvePurity(x.Karat, x.Purity)));
@@ -61,7 +61,7 @@ public class TaxZakatHandlers(IUnitOfWork unitOfWork, IAuthorizationService auth
 
     public async Task<TaxAssessmentDto> Handle(GetTaxAssessmentQuery request, CancellationToken cancellationToken)
     {
-        _auth.RequireRole(UserRole.FinancialAccountant);
+        _auth.RequireRole(UserRole.Accountant);
         var vatAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "2200", cancellationToken);
         var laborRevAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "4200", cancellationToken);
 

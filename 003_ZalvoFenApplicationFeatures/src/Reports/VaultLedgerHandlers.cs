@@ -22,10 +22,10 @@ public class VaultLedgerHandlers :
 
     private async Task<List<Guid>> GetCashAccountIdsAsync(CancellationToken ct)
     {
-        var cashAccounts = await _unitOfWork.Repository<Account>()
+        var cashAccounts = await _unitOfWork.Repository<ChartOfAccount>()
             .Query()
             .AsNoTracking()
-            .Where(a => a.AccountType == AccountType.Asset && a.Code.StartsWith("1001"))
+            .Where(a => a.AccountType == AccountType.Asset && a.AccountCode.StartsWith("1001"))
             .Select(a => a.Id)
             .ToListAsync(ct);
         return cashAccounts;

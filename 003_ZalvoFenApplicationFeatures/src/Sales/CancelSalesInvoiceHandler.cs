@@ -231,17 +231,17 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
                             restoreCount = Math.Max(1, (int)Math.Round(dto.Weight / avgPieceWeight));
                     }
 
-                    if (item.LocationStatus == Domain.Enums.LocationStatus.InPast)
-                        item.UpdateStatus(Domain.Enums.LocationStatus.InStore);
+                    if (item.LocationStatus == Domain.Enums.LocationStatus.Sold)
+                        item.UpdateStatus(Domain.Enums.LocationStatus.InShowroom);
 
                     // Both gross and net weight receive the line weight, because no separate gross
                     // figure is recorded on the sale line.
-                    item.AddBulkRestock(restoreCount, dto.Weight, dto.Weight, 0m, 0m, stockMovement: true);
+                    item.AddBulkRestock(restoreCount, dto.Weight, dto.Weight, 0m, 0m, reopenIfSold: true);
                     _unitOfWork.Repository<GoldItem>().Update(item);
                 }
                 else
                 {
-                    item.UpdateStatus(Domain.Enums.LocationStatus.InStore);
+                    item.UpdateStatus(Domain.Enums.LocationStatus.InShowroom);
                     _unitOfWork.Repository<GoldItem>().Update(item);
                 }
             }
@@ -318,17 +318,17 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
         gold.UpdateDetails(
             grossWeight: movement.GrossBefore,
             netWeight: movement.NetBefore,
-            ayar: null,
-            manufacturingFee: null,
-            stonesWeight: null,
-            idealPrice: null,
-            realKarat: null,
+            karat: null,
+            purity: null,
+            laborCost: null,
+            stoneCost: null,
+            profitMargin: null,
             purchasePrice: movement.PurchasePriceBefore);
 
-        // تُعاد القطعة إلى حالتها السابقة إن كانت InSafe أو MissingAlert، وإلا إلى الدكان.
-        var statusBefore = movement.StatusBefore == Domain.Enums.LocationStatus.InSafe || movement.StatusBefore == Domain.Enums.LocationStatus.MissingAlert
+        // تُعاد القطعة إلى حالتها السابقة إن كانت InVault أو Missing، وإلا إلى الدكان.
+        var statusBefore = movement.StatusBefore == Domain.Enums.LocationStatus.InVault || movement.StatusBefore == Domain.Enums.LocationStatus.Missing
             ? movement.StatusBefore
-            : Domain.Enums.LocationStatus.InStore;
+            : Domain.Enums.LocationStatus.InShowroom;
 
         gold.UpdateStatus(statusBefore);
     }
@@ -358,27 +358,24 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
         if (restoredPriceValue < 0) restoredPriceValue = 0;
 
         // الصينية لم تُسحب من الدكان (بل كان كسرها فقط يُحتسب) — تستعيد الدكانية.
-        if (gold.LocationStatus == Domain.Enums.LocationStatus.InPast && (restoredNetWeight > 0 || restoredCount > 0))
+        if (gold.LocationStatus == Domain.Enums.LocationStatus.Sold && (restoredNetWeight > 0 || restoredCount > 0))
         {
-            gold.UpdateStatus(Domain.Enums.LocationStatus.InStore);
+            gold.UpdateStatus(Domain.Enums.LocationStatus.InShowroom);
         }
 
         gold.UpdateDetails(
             grossWeight: restoredGrossWeight,
             netWeight: restoredNetWeight,
-            ayar: null,
-            manufacturingFee: null,
-            stonesWeight: null,
-            idealPrice: null,
-            realKarat: null,
+            karat: null,
+            purity: null,
+            laborCost: null,
+            stoneCost: null,
+            profitMargin: null,
             purchasePrice: restoredPriceValue,
-            barcode: null,
-            color: null,
-            size: null,
             pieceCount: restoredCount);
 
-        // A tray restored to zero weight and zero pieces is marked sold unless it is InPast.
-        if (restoredNetWeight == 0 && restoredCount == 0 && gold.LocationStatus != Domain.Enums.LocationStatus.InPast)
+        // A tray restored to zero weight and zero pieces is marked sold unless it is already Sold.
+        if (restoredNetWeight == 0 && restoredCount == 0 && gold.LocationStatus != Domain.Enums.LocationStatus.Sold)
         {
             gold.MarkAsSold();
         }

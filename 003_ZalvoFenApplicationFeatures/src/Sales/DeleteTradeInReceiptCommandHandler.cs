@@ -25,7 +25,7 @@ public class DeleteTradeInReceiptCommandHandler : IRequestHandler<DeleteTradeInR
 
     public async Task<Unit> Handle(DeleteTradeInReceiptCommand request, CancellationToken cancellationToken)
     {
-        _auth.RequireRole(ZalvoFen.Domain.Enums.UserRole.Administrator);
+        _auth.RequireRole(ZalvoFen.Domain.Enums.UserRole.Admin);
         // Serializable isolation keeps stock and vault balances from changing between the checks
         // below and the writes that depend on them.
         await _unitOfWork.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, cancellationToken);

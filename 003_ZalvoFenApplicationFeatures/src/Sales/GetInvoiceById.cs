@@ -1,5 +1,4 @@
 using ZalvoFen.Application.Common.Interfaces;
-using ZalvoFen.Application.Common.Exceptions;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Repositories;
 using MediatR;

@@ -26,7 +26,7 @@ public class GetInvoiceByIdHandler : IRequestHandler<GetInvoiceByIdQuery, Invoic
 
     public async Task<Invoice?> Handle(GetInvoiceByIdQuery request, CancellationToken cancellationToken)
     {
-        _auth.RequireRole(UserRole.أمين_خزنة);
+        _auth.RequireRole(UserRole.VaultManager);
         // Loaded untracked, so edits to the returned invoice are not saved through this unit of
         // work.
         return await _unitOfWork.Repository<Invoice>()

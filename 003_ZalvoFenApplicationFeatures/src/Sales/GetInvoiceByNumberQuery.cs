@@ -27,7 +27,7 @@ public class GetInvoiceByNumberHandler : IRequestHandler<GetInvoiceByNumberQuery
     public async Task<Invoice?> Handle(GetInvoiceByNumberQuery request, CancellationToken cancellationToken)
     {
         // Same role gate as the list query.
-        _auth.RequireRole(UserRole.أمين_خزنة);
+        _auth.RequireRole(UserRole.VaultManager);
         // Exact, whole-string match; if numbers repeat, the first row found is returned, with no
         // ordering.
         return await _unitOfWork.Repository<Invoice>()

@@ -34,7 +34,7 @@ public class GetInvoicesHandler : IRequestHandler<GetInvoicesQuery, List<Invoice
     {
         // Role check runs before any query is built, so an unauthorised caller never touches the
         // database.
-        _auth.RequireRole(UserRole.أمين_خزنة);
+        _auth.RequireRole(UserRole.VaultManager);
         var query = _unitOfWork.Repository<Invoice>()
             .Query()
             .Include(x => x.SaleItems)

@@ -152,7 +152,7 @@ public class ProcessReturnHandler : IRequestHandler<ProcessReturnCommand, string
                     var bulkItem = await _unitOfWork.Repository<GoldItem>().GetByIdAsync(itemInfo.TargetBulkItemId.Value);
                     if (bulkItem == null) throw new Exception($"Bulk Item {itemInfo.TargetBulkItemId.Value} not found.");
 
-                    if (bulkItem.LocationStatus == LocationStatus.Removed)
+                    if (bulkItem.LocationStatus == LocationStatus.Archived)
                         bulkItem.PrepareForRestock();
 
                     // The restocked weight is taken from the invoice line, not from the request's
@@ -168,7 +168,7 @@ public class ProcessReturnHandler : IRequestHandler<ProcessReturnCommand, string
                 {
                     if (goldItem.IsBulkItem)
                     {
-                        if (goldItem.LocationStatus == LocationStatus.Removed)
+                        if (goldItem.LocationStatus == LocationStatus.Archived)
                             goldItem.PrepareForRestock();
 
                         goldItem.AddBulkRestock(itemInfo.PiecesCount, invoiceItem.Weight, invoiceItem.Weight, 0, 0, true);
@@ -177,7 +177,7 @@ public class ProcessReturnHandler : IRequestHandler<ProcessReturnCommand, string
                     {
                         // Scrap keeps the piece Sold and records its weight in the scrap vault
                         // instead of putting it back on display.
-                        goldItem.UpdateStatus(itemInfo.IsScrap ? LocationStatus.Sold : LocationStatus.InStore);
+                        goldItem.UpdateStatus(itemInfo.IsScrap ? LocationStatus.Sold : LocationStatus.InShowroom);
 
                         if (itemInfo.IsScrap)
                         {

@@ -1,6 +1,5 @@
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
-using ZalvoFen.Domain.Interfaces;
 using MediatR;
 using FluentValidation;
 using System.Text.Json;

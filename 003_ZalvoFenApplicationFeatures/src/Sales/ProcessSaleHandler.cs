@@ -28,7 +28,7 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
     public async Task<Guid> Handle(ProcessSaleCommand request, CancellationToken cancellationToken)
     {
         // Domain validation before starting transaction
-        _auth.RequireRole(UserRole.Sales);
+        _auth.RequireRole(UserRole.Cashier);
         
         // Amounts are checked here, before any database work, so a bad request never opens a
         // transaction or enters the retry loop.
@@ -218,12 +218,11 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                     throw new InvalidOperationException($"الصنف {saleItem.ItemId} غير موجود.");
                 
                 // A piece already sold, for example from another terminal, is rejected by name;
-                // any other status outside the four sellable ones is rejected by the check below.
+                // any status other than InShowroom is rejected by the check below.
                 if (itemRef.LocationStatus == LocationStatus.Sold)
                     throw new InvalidOperationException($"هذه القطعة ({itemRef.Barcode}) تم بيعها للتو من جهاز آخر!");
 
-                if (itemRef.LocationStatus != LocationStatus.InStore && itemRef.LocationStatus != LocationStatus.TransferReceived &&
-                    itemRef.LocationStatus != LocationStatus.Deposited && itemRef.LocationStatus != LocationStatus.Exchanged)
+                if (itemRef.LocationStatus != LocationStatus.InShowroom)
                     throw new InvalidOperationException($"الصنف {itemRef.Barcode} في حالة غير صالحة للبيع: {itemRef.LocationStatus}");
 
                 // The snapshot is taken before any resize or deduction, so the audit log records
@@ -304,7 +303,7 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
 
                     // The deduction uses the sold weight before resizing, while the invoice line
                     // uses the net weight after resizing.
-                    var actualShrinkage = item.DeductBulkSale(saleItem.PiecesSold, grossSoldWeight, saleItem.WeightSold).ShrinkageWeight;
+                    var actualShrinkage = item.DeductBulkSale(saleItem.PiecesSold, grossSoldWeight, saleItem.WeightSold).leftoverWeight;
                     if (actualShrinkage > 0)
                     {
                         // Pass invoiceNumber as entityId to guarantee idempotency

@@ -174,7 +174,7 @@ namespace ZalvoFen.Application.Features.Sales
                 {
                     // Shrinkage is whatever the bulk item reports beyond the sold weight. It is
                     // booked only when positive.
-                    var shrinkage = item.DeductBulkSale(newItem.PiecesSold, newItem.WeightSold, newItem.WeightSold).Shrinkage;
+                    var shrinkage = item.DeductBulkSale(newItem.PiecesSold, newItem.WeightSold, newItem.WeightSold).leftoverWeight;
                     if (shrinkage > 0)
                     {
                         await _accountingEngine.RecordInventoryShrinkageAsync(item, shrinkage, cancellationToken);

@@ -142,7 +142,7 @@ public class ProcessWholesaleSettlementHandler : IRequestHandler<ProcessWholesal
                 wholesaleCustomerDebitIqd, wholesaleCustomerCreditIqd,
                 wholesaleCustomerDebitUsd, wholesaleCustomerCreditUsd,
                 0m, 0m, 0m, 0m,
-                21m, 875m,
+                21, 875m,
                 $"تسكير نقد (جملة): {request.SupplierName} - سعر الاونصة {request.PricePerOunceUsd:N2}$ بسعر صرف {request.ExchangeRate:N0}",
                 supplier.Id);
 
@@ -161,7 +161,7 @@ public class ProcessWholesaleSettlementHandler : IRequestHandler<ProcessWholesal
                 wholesaleCustomerCreditIqd, wholesaleCustomerDebitIqd,
                 wholesaleCustomerCreditUsd, wholesaleCustomerDebitUsd,
                 0m, 0m, 0m, 0m,
-                21m, 875m,
+                21, 875m,
                 "وسيط تسكير (نقد)");
 
             // Account 1402 (gold leg) — actual karat for statement and profit calculation.

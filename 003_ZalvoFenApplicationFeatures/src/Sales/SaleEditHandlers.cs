@@ -30,7 +30,7 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
     /// </summary>
     public async Task<SaleEditDto?> Handle(GetSaleForEditQuery request, CancellationToken cancellationToken)
     {
-        _auth.RequireRole(Domain.Enums.UserRole.Manager);
+        _auth.RequireRole(Domain.Enums.UserRole.Admin);
 
         var invoice = await _unitOfWork.Repository<Invoice>().Query()
             .AsNoTracking()
@@ -203,9 +203,9 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
                                 if (avgPieceGram > 0)
                                     piecesToRestock = Math.Max(1, (int)Math.Round(saleItem.Weight / avgPieceGram));
                             }
-                            // A bulk item already marked SoldFromArban cannot take stock back, and
+                            // A bulk item already marked Sold cannot take stock back, and
                             // the whole edit is aborted.
-                            if (item.LocationStatus != Domain.Enums.LocationStatus.SoldFromArban)
+                            if (item.LocationStatus != Domain.Enums.LocationStatus.Sold)
                             {
                                 // بازگشت وزن به خزانه از طریق متد Domain.
                                 // اگر کالا بعداً از طریق فاکتور دیگر کلاً فروخته شده باشد، ممنوع می‌شود.
@@ -218,7 +218,7 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
                         }
                         else
                         {
-                            item.UpdateStatus(Domain.Enums.LocationStatus.InStock);
+                            item.UpdateStatus(Domain.Enums.LocationStatus.InVault);
                         }
                     }
                 }
@@ -251,13 +251,12 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
                 if (!goldItemsDict.TryGetValue(reqItem.ItemId, out var item))
                     throw new InvalidOperationException($"الصنف {reqItem.ItemId} غير موجود.");
 
-                if (item.LocationStatus == Domain.Enums.LocationStatus.SoldFromArban)
+                if (item.LocationStatus == Domain.Enums.LocationStatus.Sold)
                     throw new InvalidOperationException($"هذه القطعة ({item.Barcode}) تم بيعها من جهاز آخر!");
 
-                // New items must be InStock, FromOldBuy or FromBulkSar.
-                if (item.LocationStatus != Domain.Enums.LocationStatus.InStock &&
-                    item.LocationStatus != Domain.Enums.LocationStatus.FromOldBuy &&
-                    item.LocationStatus != Domain.Enums.LocationStatus.FromBulkSar)
+                // New items must be InVault or InShowroom.
+                if (item.LocationStatus != Domain.Enums.LocationStatus.InVault &&
+                    item.LocationStatus != Domain.Enums.LocationStatus.InShowroom)
                     throw new InvalidOperationException($"الصنف {item.Barcode} في حالة غير صالحة للبيع: {item.LocationStatus}");
 
                 decimal realTimeGoldPrice = await _goldPriceService.GetCurrentPricePerGramAsync(item.Karat);
@@ -381,7 +380,7 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
                         {
                             if (target.Karat != sp.Karat || Math.Abs(target.Purity - purity) > 0.001m)
                                 throw new InvalidOperationException($"لا يمكن توجيه كسر عيار {sp.Karat} ونقاوة {purity:F3} إلى صينية بعيار {target.Karat} ونقاوة {target.Purity:F3}. يجب توجيهه إلى خزنة الكسر العامة.");
-                            target.UpdateDetails(newGrossWeight: target.GrossWeight + sp.Weight, newNetWeight: target.NetWeight + sp.Weight, newKarat: target.Karat, newPurity: target.Purity, newLaborCost: target.LaborCost, newStoneCost: target.StoneCost, newProfitMargin: target.ProfitMargin, newPurchasePrice: target.PurchasePrice, newPieceCount: target.PieceCount + sp.PiecesCount);
+                            target.UpdateDetails(grossWeight: target.GrossWeight + sp.Weight, netWeight: target.NetWeight + sp.Weight, karat: target.Karat, purity: target.Purity, laborCost: target.LaborCost, stoneCost: target.StoneCost, profitMargin: target.ProfitMargin, purchasePrice: target.PurchasePrice, pieceCount: target.PieceCount + sp.PiecesCount);
                             _unitOfWork.Repository<GoldItem>().Update(target);
                             targetAccountId = (await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking().FirstOrDefaultAsync(a => a.AccountCode == "1300", cancellationToken))?.Id;
                         }

@@ -30,7 +30,7 @@ public class UpdateTradeInCommandHandler : IRequestHandler<UpdateTradeInCommand,
 
     public async Task<string> Handle(UpdateTradeInCommand request, CancellationToken cancellationToken)
     {
-        _auth.RequireRole(UserRole.Manager); 
+        _auth.RequireRole(UserRole.Admin); 
 
         if (request.ScrapItems.Any(x => x.TargetBulkItemId.HasValue && x.PiecesCount <= 0))
             throw new InvalidOperationException("عدد قطع الكسر المضافة إلى الصينية يجب أن يكون موجباً.");
@@ -120,7 +120,7 @@ public class UpdateTradeInCommandHandler : IRequestHandler<UpdateTradeInCommand,
                          }
                          else
                          {
-                             goldItem.UpdateStatus(LocationStatus.InStock); 
+                             goldItem.UpdateStatus(LocationStatus.InVault); 
                              _unitOfWork.Repository<GoldItem>().Update(goldItem);
                          }
                      }
@@ -222,7 +222,7 @@ public class UpdateTradeInCommandHandler : IRequestHandler<UpdateTradeInCommand,
                 // receipt, but their prices still count in the totals computed above.
                 if (goldItem != null)
                 {
-                    // Items from the old receipt were set back to InStock earlier in this
+                    // Items from the old receipt were set back to InVault earlier in this
                     // transaction, so selling them again does not trip this check.
                     if (goldItem.LocationStatus == LocationStatus.Sold)
                         throw new InvalidOperationException($"القطعة {goldItem.Barcode} مباعة بالفعل في فاتورة أخرى.");

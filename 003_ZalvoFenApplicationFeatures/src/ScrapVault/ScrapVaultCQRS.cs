@@ -1,7 +1,6 @@
 using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Repositories;
-using ZalvoFen.Domain.ValueObjects;
 using MediatR;
 using System.Collections.Generic;
 

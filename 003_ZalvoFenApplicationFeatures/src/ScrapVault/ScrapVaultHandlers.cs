@@ -26,7 +26,7 @@ public class ScrapVaultHandlers :
 
     public async Task<List<ScrapVaultBalanceDto>> Handle(GetScrapVaultBalancesQuery request, CancellationToken cancellationToken)
     {
-        _auth.RequireRole(UserRole.Accounting);
+        _auth.RequireRole(UserRole.Accountant);
         var allTransactions = await _unitOfWork.Repository<ScrapVaultTransaction>()
             .Query()
             .AsNoTracking()
@@ -50,7 +50,7 @@ public class ScrapVaultHandlers :
 
     public async Task<List<ScrapVaultTransactionDto>> Handle(GetScrapVaultHistoryQuery request, CancellationToken cancellationToken)
     {
-        _auth.RequireRole(UserRole.Accounting);
+        _auth.RequireRole(UserRole.Accountant);
         var transactions = await _unitOfWork.Repository<ScrapVaultTransaction>()
             .Query()
             .AsNoTracking()
@@ -72,7 +72,7 @@ public class ScrapVaultHandlers :
     public async Task<bool> Handle(ConvertScrapToInventoryCommand request, CancellationToken cancellationToken)
     {
         // The closure guard stops conversions once the current day has been closed.
-        _auth.RequireRole(UserRole.Receptionist);
+        _auth.RequireRole(UserRole.Cashier);
         await ZalvoFen.Application.Common.DailyClosureGuard.EnsureTodayOpenAsync(_unitOfWork, cancellationToken);
         // Serializable isolation makes the balance check, the new item or tray restock, the vault
         // debit and the accounting entry commit together or not at all. Any exception rolls back
@@ -123,12 +123,11 @@ public class ScrapVaultHandlers :
                 // Each restock counts as one piece whose total and material weight both equal the
                 // scrap weight.
                 targetTray.AddBulkRestock(
-                    quantity: 1,
-                    totalWeight: request.Weight,
-                    materialWeight: request.Weight,
-                    laborCost: laborCostAmount,
-                    costPrice: 0, // FIFO will handle valuation
-                    recalculateFifo: true
+                    piecesAdded: 1,
+                    grossWeightAdded: request.Weight,
+                    netWeightAdded: request.Weight,
+                    laborCostAdded: laborCostAmount,
+                    purchasePriceAdded: 0 // FIFO will handle valuation
                 );
                 _unitOfWork.Repository<ZalvoFen.Domain.Entities.GoldItem>().Update(targetTray);
             }
@@ -144,13 +143,11 @@ public class ScrapVaultHandlers :
                     netWeight: request.Weight,
                     laborCost: request.LaborCost,
                     stoneCost: 0,
-                    consumableCost: 0,
+                    profitMargin: 0,
                     supplierName: "عميل مستخدم",
-                    salePrice: 0,
-                    costPrice: 0,
-                    isVatExempt: false,
-                    quantity: 1,
-                    location: Domain.Enums.LocationStatus.InStock);
+                    purchasePrice: 0,
+                    pieceCount: 1,
+                    locationStatus: Domain.Enums.LocationStatus.InVault);
 
                 await _unitOfWork.Repository<ZalvoFen.Domain.Entities.GoldItem>().AddAsync(item);
             }
@@ -211,7 +208,7 @@ public class ScrapVaultHandlers :
 
                 // 5b. Record accounting entry for the conversion
                 await _accountingEngine.RecordScrapToInventoryConversionAsync(
-                    sourceReference: typeStr,
+                    barcode: typeStr,
                     weight: request.Weight,
                     karat: request.Karat,
                     purity: request.Purity,

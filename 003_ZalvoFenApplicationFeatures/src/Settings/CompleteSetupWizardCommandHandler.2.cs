@@ -230,7 +230,7 @@ namespace ZalvoFen.Application.Features.Settings
                                 0m, 0m,
                                 true,
                                 item.PieceCount,
-                                LocationStatus.Vault
+                                LocationStatus.InVault
                             );
                             await _unitOfWork.Repository<GoldItem>().AddAsync(gold);
                         }
@@ -249,7 +249,7 @@ namespace ZalvoFen.Application.Features.Settings
                                 0m, 0m,
                                 item.PieceCount > 1,
                                 item.PieceCount,
-                                LocationStatus.Vault
+                                LocationStatus.InVault
                             );
                             await _unitOfWork.Repository<GoldItem>().AddAsync(gold);
                         }

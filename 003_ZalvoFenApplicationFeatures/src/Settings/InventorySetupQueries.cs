@@ -2,8 +2,6 @@ using System;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
 using ZalvoFen.Domain.Repositories;
-using ZalvoFen.Application.Features.Customers.Commands;
-using ZalvoFen.Application.Features.GoldItems.Commands;
 using ZalvoFen.Application.Features.Suppliers.Commands;
 using MediatR;
 using System.ComponentModel;

@@ -78,7 +78,7 @@ public class SaveSystemSettingsCommandHandler : IRequestHandler<SaveSystemSettin
 
         if (config == null)
         {
-            // The first save creates the configuration row with dark mode off. The update branch
+            // The first save creates the configuration row with setup not complete. The update branch
             // does not pass that flag, so an existing value is left as it is.
             config = new AppConfiguration(
                 request.StoreName, request.StoreAddress, request.TaxNumber, request.ContactPhone, 
@@ -86,7 +86,7 @@ public class SaveSystemSettingsCommandHandler : IRequestHandler<SaveSystemSettin
                 encryptedBotToken, request.TelegramChatId, request.ManualGoldPrice, 
                 request.ManualGoldPrice24K, request.ManualGoldPrice22K, request.ManualGoldPrice18K, 
                 request.IsManualGoldPrice, request.OunceWeight, request.InvoiceNote, 
-                request.AutoRoundDigits, isDarkMode: false, 
+                request.AutoRoundDigits, isSetupComplete: false, 
                 request.ScaleComPort, request.ScaleBaudRate, encryptedGeminiKey, request.FixedLaborPerGram, request.EnablePricingRules, request.StoreLogoBase64);
             
             await configRepo.AddAsync(config);

@@ -1,5 +1,4 @@
 using ZalvoFen.Domain.Entities;
-using ZalvoFen.Domain.Interfaces;
 using MediatR;
 
 namespace ZalvoFen.Application.Features.Suppliers;

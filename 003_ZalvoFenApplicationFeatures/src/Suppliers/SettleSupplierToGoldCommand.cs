@@ -1,6 +1,5 @@
 using ZalvoFen.Application;
 using ZalvoFen.Domain.Entities;
-using ZalvoFen.Domain.Interfaces;
 using MediatR;
 
 namespace ZalvoFen.Application.Features.Suppliers;

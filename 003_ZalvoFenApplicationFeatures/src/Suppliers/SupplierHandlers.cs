@@ -40,7 +40,7 @@ public class SupplierHandlers :
 
     public async Task<Guid> Handle(CreateSupplierCommand request, CancellationToken ct)
     {
-        _auth.RequireRole(UserRole.Branch);
+        _auth.RequireRole(UserRole.Admin);
         var supplier = new Supplier(request.Name, request.Phone, request.Address);
         await _unitOfWork.Repository<Supplier>().AddAsync(supplier);
         await _unitOfWork.SaveChangesAsync(ct);
@@ -49,7 +49,7 @@ public class SupplierHandlers :
 
     public async Task<bool> Handle(UpdateSupplierCommand request, CancellationToken ct)
     {
-        _auth.RequireRole(UserRole.Branch);
+        _auth.RequireRole(UserRole.Admin);
         // The null-forgiving operator does not guard anything. A missing supplier surfaces later
         // as a null dereference.
         var supplier = await _unitOfWork.Repository<Supplier>().GetByIdAsync(request.Id) !;
@@ -206,7 +206,7 @@ public class SupplierHandlers :
 
     public async Task<bool> Handle(PaySupplierCommand request, CancellationToken ct)
     {
-        _auth.RequireRole(UserRole.Branch);
+        _auth.RequireRole(UserRole.Admin);
 
         // Guard: can't pay on a closed day
         await Common.DailyClosureGuard.EnsureTodayOpenAsync(_unitOfWork, ct);
@@ -475,7 +475,7 @@ public class SupplierHandlers :
 
     public async Task<bool> Handle(ConvertSupplierCurrencyCommand request, CancellationToken ct)
     {
-        _auth.RequireRole(UserRole.Branch);
+        _auth.RequireRole(UserRole.Admin);
         await Common.DailyClosureGuard.EnsureTodayOpenAsync(_unitOfWork, ct);
 
         if (request.UsdAmount <= 0 || request.ExchangeRate <= 0)
@@ -507,7 +507,7 @@ public class SupplierHandlers :
 
     public async Task<bool> Handle(WaiveSupplierAmountCommand request, CancellationToken ct)
     {
-        _auth.RequireRole(UserRole.Branch);
+        _auth.RequireRole(UserRole.Admin);
         await Common.DailyClosureGuard.EnsureTodayOpenAsync(_unitOfWork, ct);
 
         if (request.AmountIQD < 0 || request.AmountUSD < 0 || request.AmountGold < 0)
@@ -540,7 +540,7 @@ public class SupplierHandlers :
 
     public async Task<(decimal weight, decimal iqd)> Handle(SettleSupplierToGoldCommand request, CancellationToken ct)
     {
-        _auth.RequireRole(UserRole.Branch);
+        _auth.RequireRole(UserRole.Admin);
         await Common.DailyClosureGuard.EnsureTodayOpenAsync(_unitOfWork, ct);
 
         if (request.Amount <= 0 || request.GoldPricePerGram <= 0)
@@ -706,8 +706,8 @@ public class SupplierHandlers :
 
             var item = await _unitOfWork.Repository<GoldItem>().Query().FirstOrDefaultAsync(x => x.Barcode == request.Barcode, ct);
             if (item == null) throw new Exception("القطعة غير موجودة في المخزن.");
-            // Shipped items cannot be handed back.
-            if (item.LocationStatus == LocationStatus.Shipped) throw new Exception("القطعة مباعة مسبقاً.");
+            // Sold items cannot be handed back.
+            if (item.LocationStatus == LocationStatus.Sold) throw new Exception("القطعة مباعة مسبقاً.");
 
             // The item is deleted before posting, and the engine still receives the same in-memory
             // item for its journal.

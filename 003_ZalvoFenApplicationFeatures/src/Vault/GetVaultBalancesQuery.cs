@@ -21,7 +21,7 @@ public class GetVaultBalancesQueryHandler : IRequestHandler<GetVaultBalancesQuer
     public async Task<Dictionary<string, decimal>> Handle(GetVaultBalancesQuery request, CancellationToken cancellationToken)
     {
         var accounts = await _unitOfWork.Repository<ZalvoFen.Domain.Entities.ChartOfAccount>().Query()
-            .Where(a => new[] { "1010", "1011", "1012", "1013", "1020", "1021" }.Contains(a.Code))
+            .Where(a => new[] { "1010", "1011", "1012", "1013", "1020", "1021" }.Contains(a.AccountCode))
             .ToListAsync(cancellationToken);
 
         var balances = new Dictionary<string, decimal>();
@@ -33,7 +33,7 @@ public class GetVaultBalancesQueryHandler : IRequestHandler<GetVaultBalancesQuer
                 .Where(l => l.AccountId == account.Id)
                 .ToListAsync(cancellationToken);
             
-            balances[account.Name] = lines.Sum(x => x.DebitIQD - x.CreditIQD);
+            balances[account.AccountName] = lines.Sum(x => x.DebitIQD - x.CreditIQD);
         }
 
         return balances;

@@ -35,7 +35,7 @@ public class GetVaultItemsHandler : IRequestHandler<GetVaultItemsQuery, List<Vau
         }
         else
         {
-            query = query.Where(x => x.LocationStatus == LocationStatus.InSafe || x.LocationStatus == LocationStatus.InShowcase);
+            query = query.Where(x => x.LocationStatus == LocationStatus.InVault || x.LocationStatus == LocationStatus.InShowroom);
         }
 
         var items = await query.ToListAsync(cancellationToken);

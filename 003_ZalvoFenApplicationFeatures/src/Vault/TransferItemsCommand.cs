@@ -45,8 +45,8 @@ public class TransferItemsCommandHandler : IRequestHandler<TransferItemsCommand,
         // Only the exact, case-sensitive strings "Showroom" and "Vault" are accepted.
         LocationStatus newStatus = request.TargetLocation switch
         {
-            "Showroom" => LocationStatus.Showroom,
-            "Vault" => LocationStatus.Vault,
+            "Showroom" => LocationStatus.InShowroom,
+            "Vault" => LocationStatus.InVault,
             _ => throw new ArgumentException($"موقع غير معروف: {request.TargetLocation}. القيم المسموحة: Showroom, Vault.")
         };
 
@@ -61,8 +61,8 @@ public class TransferItemsCommandHandler : IRequestHandler<TransferItemsCommand,
             // as missing below.
             var goldItems = await itemsRepo.Query()
                 .Where(x => request.Barcodes.Contains(x.Barcode) &&
-                            (x.LocationStatus == LocationStatus.Vault ||
-                             x.LocationStatus == LocationStatus.Showroom))
+                            (x.LocationStatus == LocationStatus.InVault ||
+                             x.LocationStatus == LocationStatus.InShowroom))
                 .ToListAsync(cancellationToken);
 
             // 2. التحقق من أن جميع الباركودات موجودة

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -5,6 +6,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace ZalvoFen.Persistence.Data.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(ZalvoFenDbContext))]
+    [Migration("20270601234567_AddLaborPricingSettings")]
     public class AddLaborPricingSettings : Migration
     {
         /// <inheritdoc />

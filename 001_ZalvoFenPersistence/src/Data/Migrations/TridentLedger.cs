@@ -9,5 +9,18 @@ namespace ZalvoFen.Persistence.Data.Migrations
     [Migration("20260627215115_TridentLedger")]
     public partial class TridentLedger : Migration
     {
+        // The body of this migration is not in the code base and nothing records what it
+        // changed, so it changes nothing. Its id stays so that databases which already list it in
+        // __EFMigrationsHistory keep the same chain.
+
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

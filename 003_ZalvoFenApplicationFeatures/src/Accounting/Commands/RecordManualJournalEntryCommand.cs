@@ -51,7 +51,7 @@ public class RecordManualJournalEntryCommandHandler : IRequestHandler<RecordManu
     public async Task<bool> Handle(RecordManualJournalEntryCommand request, CancellationToken cancellationToken)
     {
         // Manual journal entries are restricted to the owner.
-        _auth.RequireRole(UserRole.Owner);
+        _auth.RequireRole(UserRole.Admin);
         // ق٣: التاريخ بتوقيت العراق (نصف الليل لا يتحول ليوم آخر) + لا قيد بتاريخ مغلق.
         var entryDate = BusinessClock.DateOf(request.EntryDate);
         var lastClosed = await DailyClosureGuard.LastClosedDateAsync(_unitOfWork, cancellationToken);

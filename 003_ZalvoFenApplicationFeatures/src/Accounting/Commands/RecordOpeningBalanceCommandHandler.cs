@@ -1,6 +1,5 @@
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
-using ZalvoFen.Domain.Interfaces;
 using ZalvoFen.Domain.Repositories;
 using ZalvoFen.Application.Common;
 using MediatR;

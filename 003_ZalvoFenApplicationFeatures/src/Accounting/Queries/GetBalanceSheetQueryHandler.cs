@@ -29,7 +29,7 @@ namespace ZalvoFen.Application.Features.Accounting.Queries
         public async Task<BalanceSheetDto> Handle(GetBalanceSheetQuery request, CancellationToken cancellationToken)
         {
             // This check runs before any query, so a non-owner caller never touches the ledger.
-            _auth.RequireRole(UserRole.Owner); // Only Owner can view the balance sheet
+            _auth.RequireRole(UserRole.Admin); // Only Owner can view the balance sheet
 
             // The Where clause limits this query to balance-sheet account types. Revenue and
             // expense lines are handled separately as net income.

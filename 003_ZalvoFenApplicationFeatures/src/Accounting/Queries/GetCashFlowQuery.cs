@@ -1,4 +1,5 @@
 using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Repositories;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
@@ -59,11 +60,11 @@ public class GetCashFlowQueryHandler : IRequestHandler<GetCashFlowQuery, CashFlo
         // are left out.
         var cashAccountCodes = new[] { "1101", "1102", "1103", "1104", "1105" };
 
-        // Only lines whose journal entry has the status "Posted" are counted, so entries with any
-        // other status never affect the figures.
-        var cashEntries = _unitOfWork.JournalEntryLines.Query()
-            .Where(l => l.JournalEntry.Status == "Posted" &&
-                        cashAccountCodes.Contains(l.Account.Code));
+        // Lines of deleted journal entries are left out, so only entries still in force affect the
+        // figures.
+        var cashEntries = _unitOfWork.Repository<JournalEntryLine>().Query()
+            .Where(l => !l.JournalEntry.IsDeleted &&
+                        cashAccountCodes.Contains(l.Account.AccountCode));
 
         // Both date bounds are inclusive and are tested against the line's CreatedAt value;
         // leaving either bound null leaves that side of the range open.

@@ -20,8 +20,8 @@ public class GetTrialBalanceQueryHandler : IRequestHandler<GetTrialBalanceQuery,
 
     public async Task<List<TrialBalanceDto>> Handle(GetTrialBalanceQuery request, CancellationToken cancellationToken)
     {
-        // Viewing requires at least viewer rights, checked before any data is read.
-        _auth.RequireRole(UserRole.Viewer);
+        // Viewing requires accountant rights, checked before any data is read.
+        _auth.RequireRole(UserRole.Accountant);
 
         // Lines are dropped when either the line or its journal entry is deleted.
         var lines = _unitOfWork.Repository<JournalEntryLine>().Query()

@@ -40,7 +40,7 @@ public static class InventoryAuditSettlementPolicy
         if (!candidate.IsTrustedSnapshot)
             return Block("لقطة الجرد أو RowVersion غير موثوقة.");
 
-        if ((candidate.Status is AuditLineStatus.Missing or AuditLineStatus.Sold)
+        if ((candidate.Status is AuditLineStatus.Missing or AuditLineStatus.Pending)
             && !candidate.IsBulkItem
             && candidate.ExpectedPieces == 1
             && candidate.ScannedPieces == 0)
@@ -51,9 +51,10 @@ public static class InventoryAuditSettlementPolicy
                 return Block("لا تتوفر تكلفة شراء أو وزن صافٍ موثوق للصنف المفقود.");
             }
 
-            // A Sold line needs no further confirmation; a Missing line is still valued but
-            // carries a reason asking for confirmation before posting.
-            var confirmedByOperator = candidate.Status == AuditLineStatus.Sold;
+            // A Missing line (loss already recorded) needs no further confirmation; a Pending
+            // (unscanned) line is still valued but carries a reason asking for confirmation before
+            // posting.
+            var confirmedByOperator = candidate.Status == AuditLineStatus.Missing;
             return new(
                 true,
                 decimal.Round(candidate.SnapshotPurchasePrice.Value, 2),
@@ -63,7 +64,7 @@ public static class InventoryAuditSettlementPolicy
                     : "لم تُمسح القطعة؛ يلزم أن يؤكد المسؤول أنها مفقودة قبل الترحيل.");
         }
 
-        if (candidate.Status == AuditLineStatus.ShortageFound
+        if (candidate.Status == AuditLineStatus.Shortage
             && candidate.IsBulkItem)
         {
             if (!candidate.IsWeightMeasured || candidate.ActualGrossWeight is null)
@@ -117,7 +118,7 @@ public static class InventoryAuditSettlementPolicy
             return new(true, amount, shortageWeight, null);
         }
 
-        if (candidate.Status == AuditLineStatus.Surplus)
+        if (candidate.Status == AuditLineStatus.Extra)
             return Block("الزيادة تحتاج مادة موثقة وملكية وتقييماً معتمداً؛ لم تُنشأ قيمة تلقائية.");
 
         return Block("حالة الفرق لا تطابق سياسة تسوية آمنة معتمدة.");

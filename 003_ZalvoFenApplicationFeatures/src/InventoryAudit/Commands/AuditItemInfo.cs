@@ -1,4 +1,5 @@
 using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Application.Features.InventoryAudit.Queries;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Repositories;
 using MediatR;

@@ -105,7 +105,7 @@ public sealed class CloseInventoryAuditWithDifferencesCommandHandler
                 OldValues = request.SessionId.ToString("D"),
                 NewValues = JsonSerializer.Serialize(report with
                 {
-                    SessionRowVersion = null, Status = InventoryAuditSessionStatus.CompletedWithDifferences
+                    SessionRowVersion = null, Status = InventoryAuditSessionStatus.PendingSettlement
                 })
             });
             await _unitOfWork.SaveChangesAsync(cancellationToken);

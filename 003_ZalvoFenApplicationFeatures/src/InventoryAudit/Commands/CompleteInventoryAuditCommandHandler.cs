@@ -105,16 +105,16 @@ public class CompleteInventoryAuditCommandHandler : IRequestHandler<CompleteInve
                 ApprovalLockTimeoutMilliseconds,
                 cancellationToken);
             // A negative outcome means the lock was not obtained. The value is passed on as
-            // ApprovalLockAttemptsMade, so the caller can report it. Nothing has been written yet.
+            // SqlLockResult, so the caller can report it. Nothing has been written yet.
             if (lockOutcome < 0)
                 throw new InventoryAuditCompletionBlockedException(
                     InventoryAuditCompletionBlockReason.ApprovalInProgress,
                     "توجد عملية اعتماد أخرى لهذه الجلسة قيد التنفيذ أو تعذر حجزها. انتظر انتهاءها ثم أعد المحاولة؛ الجرد محفوظ ولم يتغير المخزون ولم يُنشأ أي قيد.",
-                    ApprovalLockAttemptsMade: lockOutcome);
+                    sqlLockResult: lockOutcome);
 
             var current = await _unitOfWork.Repository<InventoryAuditSession>().Query().AsNoTracking()
                 .FirstOrDefaultAsync(x => x.Id == request.SessionId, cancellationToken);
-            if (current is null || current.Status != ZalvoFen.Domain.Enums.InventoryAuditSessionStatus.Open)
+            if (current is null || current.Status != ZalvoFen.Domain.Enums.InventoryAuditSessionStatus.InProgress)
                 throw new InventoryAuditCompletionBlockedException(
                     InventoryAuditCompletionBlockReason.SessionNotOpen,
                     "جلسة الجرد غير موجودة أو لم تعد مفتوحة (ربما اعتُمدت من جهاز آخر). لم يُنفذ أي اعتماد أو تسوية.");
@@ -163,7 +163,7 @@ public class CompleteInventoryAuditCommandHandler : IRequestHandler<CompleteInve
 
             // لا ترحيل إذا وُجد فرق في العدد غير مؤكد (صينية ممسوحة بدون وزن).
             var pendingCountReview = lines
-                .Where(l => l.Status == AuditLineStatus.PendingCountReview)
+                .Where(l => l.Status == AuditLineStatus.CountOnlyNeedsReview)
                 .ToList();
             if (pendingCountReview.Any())
                 throw new InventoryAuditCompletionBlockedException(
@@ -218,7 +218,7 @@ public class CompleteInventoryAuditCommandHandler : IRequestHandler<CompleteInve
             // untracked read above, which proves nobody changed the session between the checks and
             // the writes. Any mismatch stops the approval before any write.
             if (trackedSession is null
-                || trackedSession.Status != ZalvoFen.Domain.Enums.InventoryAuditSessionStatus.Open
+                || trackedSession.Status != ZalvoFen.Domain.Enums.InventoryAuditSessionStatus.InProgress
                 || !trackedSession.RowVersion.AsSpan().SequenceEqual(current.RowVersion))
                 throw new InventoryAuditCompletionBlockedException(
                     InventoryAuditCompletionBlockReason.StaleSessionInScreen,
@@ -240,7 +240,7 @@ public class CompleteInventoryAuditCommandHandler : IRequestHandler<CompleteInve
                 // صنف مسجل مفقوداً وعُثر عليه في هذا الجرد يعود إلى المعرض.
                 if (line.Status != AuditLineStatus.Pending
                     && item is not null
-                    && item.LocationStatus == ZalvoFen.Domain.Enums.LocationStatus.Lost)
+                    && item.LocationStatus == ZalvoFen.Domain.Enums.LocationStatus.Missing)
                 {
                     item.UpdateStatus(ZalvoFen.Domain.Enums.LocationStatus.InShowroom);
                     _unitOfWork.Repository<GoldItem>().Update(item);
@@ -254,18 +254,18 @@ public class CompleteInventoryAuditCommandHandler : IRequestHandler<CompleteInve
                     if (item is not null)
                     {
                         lineVarianceAmount[line] = 0m;
-                        item.UpdateStatus(ZalvoFen.Domain.Enums.LocationStatus.Lost);
+                        item.UpdateStatus(ZalvoFen.Domain.Enums.LocationStatus.Missing);
                         _unitOfWork.Repository<GoldItem>().Update(item);
                     }
                     continue;
                 }
 
-                if (line.Status != AuditLineStatus.Shortage && line.Status != AuditLineStatus.Surplus)
+                if (line.Status != AuditLineStatus.Shortage && line.Status != AuditLineStatus.Extra)
                     continue;
 
                 // A surplus above 10 g is refused for a single item, or for a line with no item,
                 // as a guard against a wrong scale reading. Trays (bulk items) are exempt.
-                if (line.Status == AuditLineStatus.Surplus
+                if (line.Status == AuditLineStatus.Extra
                     && (item is null || !item.IsBulkItem)
                     && line.VarianceWeight > 10m)
                     throw new InvalidOperationException(
@@ -280,7 +280,7 @@ public class CompleteInventoryAuditCommandHandler : IRequestHandler<CompleteInve
                     // tray's full original totals.
                     var missingParts = await _unitOfWork.Repository<GoldItem>().Query()
                         .Where(x => x.Barcode.StartsWith(missingBarcode)
-                            && x.LocationStatus == ZalvoFen.Domain.Enums.LocationStatus.Lost)
+                            && x.LocationStatus == ZalvoFen.Domain.Enums.LocationStatus.Missing)
                         .ToListAsync(cancellationToken);
 
                     var totalGross = item.GrossWeight + missingParts.Sum(m => m.GrossWeight);
@@ -336,7 +336,7 @@ public class CompleteInventoryAuditCommandHandler : IRequestHandler<CompleteInve
                             item.PurchaseGoldRate,
                             true,
                             missingPieces,
-                            ZalvoFen.Domain.Enums.LocationStatus.Lost);
+                            ZalvoFen.Domain.Enums.LocationStatus.Missing);
                         await _unitOfWork.Repository<GoldItem>().AddAsync(missingItem);
                     }
 
@@ -382,7 +382,7 @@ public class CompleteInventoryAuditCommandHandler : IRequestHandler<CompleteInve
                 })
                 .ToList();
             var gains = lines
-                .Where(l => l.Status == AuditLineStatus.Surplus)
+                .Where(l => l.Status == AuditLineStatus.Extra)
                 .GroupBy(l => new { l.Karat, l.Purity })
                 .Select(g => new
                 {
@@ -481,16 +481,16 @@ public class CompleteInventoryAuditCommandHandler : IRequestHandler<CompleteInve
         {
             case ZalvoFen.Domain.Enums.LocationStatus.Sold:
                 return "بيع";
-            case ZalvoFen.Domain.Enums.LocationStatus.InCart:
+            case ZalvoFen.Domain.Enums.LocationStatus.Reserved:
                 return "محجوز في سلة بيع";
-            case ZalvoFen.Domain.Enums.LocationStatus.Lost:
+            case ZalvoFen.Domain.Enums.LocationStatus.Missing:
                 return "مسجل مفقوداً";
-            case ZalvoFen.Domain.Enums.LocationStatus.Broken:
+            case ZalvoFen.Domain.Enums.LocationStatus.Scrap:
                 return "حُوّل إلى كسر";
             case ZalvoFen.Domain.Enums.LocationStatus.Archived:
                 return "أُرشف/دُمج";
         }
-        if (current.LocationStatus != ZalvoFen.Domain.Enums.LocationStatus.InStore
+        if (current.LocationStatus != ZalvoFen.Domain.Enums.LocationStatus.InVault
             && current.LocationStatus != ZalvoFen.Domain.Enums.LocationStatus.InShowroom)
             return "خرج من المخزن/المعرض";
 

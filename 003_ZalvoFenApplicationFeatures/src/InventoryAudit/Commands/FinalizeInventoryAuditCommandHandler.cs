@@ -102,7 +102,7 @@ public sealed class FinalizeInventoryAuditCommandHandler : IRequestHandler<Final
                     missingCount += line.ExpectedPieces;
 
                     // Update physical GoldItem if accessible:
-                    if (item != null && (item.LocationStatus == LocationStatus.InVault || item.LocationStatus == LocationStatus.InTransit))
+                    if (item != null && item.LocationStatus == LocationStatus.InVault)
                     {
                         item.UpdateStatus(LocationStatus.Missing);
                         _unitOfWork.Repository<GoldItem>().Update(item);
@@ -144,6 +144,12 @@ public sealed class FinalizeInventoryAuditCommandHandler : IRequestHandler<Final
                             item.UpdateDetails(
                                 grossWeight: line.ScannedWeight,
                                 netWeight: newNetWeight,
+                                karat: null,
+                                purity: null,
+                                laborCost: null,
+                                stoneCost: null,
+                                profitMargin: null,
+                                purchasePrice: null,
                                 pieceCount: line.ScannedPieces);
 
 
@@ -186,6 +192,12 @@ public sealed class FinalizeInventoryAuditCommandHandler : IRequestHandler<Final
                             item.UpdateDetails(
                                 grossWeight: line.ScannedWeight,
                                 netWeight: newNetWeight,
+                                karat: null,
+                                purity: null,
+                                laborCost: null,
+                                stoneCost: null,
+                                profitMargin: null,
+                                purchasePrice: null,
                                 pieceCount: line.ScannedPieces);
                             changed = true;
                         }
@@ -473,11 +485,11 @@ IF @Impersonated = 1
             return new FinalizeInventoryAuditResult(
                 SessionId: session.Id,
                 SessionNumber: session.SessionNumber,
-                ExpectedPieces: totalExpectedPieces,
-                ScannedPieces: totalScannedPieces,
-                MatchedPieces: matchedCount,
-                MissingPieces: missingCount,
-                TrayShortageCount: trayShortageCount,
+                TotalItemsExpected: totalExpectedPieces,
+                TotalItemsScanned: totalScannedPieces,
+                MatchedItemsCount: matchedCount,
+                MissingItemsCount: missingCount,
+                TraysWithShortageCount: trayShortageCount,
                 TotalExpectedWeight: totalExpectedWeight,
                 TotalScannedWeight: totalScannedWeight);
         }

@@ -36,9 +36,9 @@ public sealed class GetFoundInventoryAuditItemQueryHandler
                 && !item.IsDeleted
                 && (!auditLineId.HasValue || line.Id == auditLineId.Value)
                 && line.ScannedPieces > 0
-                && line.Status != InventoryAuditLineStatus.Pending
-                && line.Status != InventoryAuditLineStatus.Matched
-                && item.LocationStatus == ItemLocationStatus.InExhibit
+                && line.Status != AuditLineStatus.Pending
+                && line.Status != AuditLineStatus.Matched
+                && item.LocationStatus == LocationStatus.InShowroom
             select new FoundItem(line, item)));
 
     /// <summary>

@@ -1,5 +1,6 @@
+using System.Text.Json;
 using ZalvoFen.Application.Common.Interfaces;
-using ZalvoFen.Application.Features.InventoryAudit.DTOs;
+using ZalvoFen.Application.Features.Accounting;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
 using ZalvoFen.Domain.Repositories;
@@ -20,54 +21,69 @@ public sealed class GetInventoryAuditDifferencesQueryHandler : IRequestHandler<G
 
     public async Task<InventoryAuditDifferenceReport> Handle(GetInventoryAuditDifferencesQuery request, CancellationToken cancellationToken)
     {
-        _authorization.ThrowIfUnauthorized(request.UserId, AppPermissions.ManageInventoryAudits, request.PrimaryWarehouseId);
-        var session = await request.SessionId.RequireLoadedSessionAsync(_unitOfWork.InventoryAuditSessions.GetByIdAsync(request.SessionId, cancellationToken), request.PrimaryWarehouseId);
+        _authorization.RequireAuthenticated();
+        var session = await _unitOfWork.Repository<InventoryAuditSession>().Query().AsNoTracking()
+            .FirstOrDefaultAsync(x => x.Id == request.SessionId, cancellationToken)
+            ?? throw new InvalidOperationException("جلسة الجرد غير موجودة.");
+        // A completed count has already changed the stock, so its differences are the result saved
+        // when it was closed or synchronized (the newest archive), not a new reading of the items.
+        if (session.Status == InventoryAuditSessionStatus.Completed)
+        {
+            var sessionKey = session.Id.ToString("D");
+            var archive = await _unitOfWork.Repository<AuditLog>().Query().AsNoTracking()
+                .Where(x => x.ActionType == CloseInventoryAuditWithDifferencesCommand.ArchiveAction && x.OldValues == sessionKey)
+                .OrderByDescending(x => x.CreatedAt)
+                .Select(x => x.NewValues)
+                .FirstOrDefaultAsync(cancellationToken);
+            if (archive is not null && JsonSerializer.Deserialize<InventoryAuditDifferenceReport>(archive) is { } saved)
+                return saved with { SessionRowVersion = null, Status = session.Status };
+        }
         ChangeTrackingRead change = await ReadChangeTrackingAsync(session, cancellationToken);
-        var lines = await _unitOfWork.InventoryAuditLines.GetBySessionAsync(request.SessionId, cancellationToken);
-        var line = request.AuditLineId is null ? null : lines.SingleOrDefault(x=>x.Id==request.AuditLineId.Value);
-        // Changed ids are added to the audited ids so that items changed since the start are
-        // loaded too, including items with no audit line.
-        var ids=(line?.GoldItemId is {} itemId ? [itemId] : lines.Select(x=>x.GoldItemId)).Concat(change.ChangedIds).Distinct().ToArray();
+        var lines = await _unitOfWork.Repository<InventoryAuditLine>().Query().AsNoTracking()
+            .Where(x => x.AuditSessionId == request.SessionId && !x.IsDeleted)
+            .OrderBy(x => x.ItemBarcode)
+            .ToListAsync(cancellationToken);
+        var ids = lines.Select(x => x.GoldItemId).Distinct().ToArray();
         // Filters are ignored so that soft-deleted items still load and are reported as deleted
         // rather than absent.
-        Dictionary<Guid, CurrentItem> items=await _unitOfWork.GoldItems.Query().IgnoreQueryFilters()
-            .Where(x=>ids.Contains(x.Id))
-            .Select(x=>new CurrentItem(x.Id,x.Barcode,x.ProductName,x.GrossWeight,x.NetWeight,x.PurchasePrice,x.LaborCost,x.StoneCost,x.PieceCount,x.IsBulkItem,x.LocationStatus,x.IsDeleted,x.RowVersion))
-            .ToDictionaryAsync(x=>x.Id,cancellationToken);
-        var rows = lines.Where(row => line?.Id is null || row.Id == line.Id).Select(row => {
-            // An item no longer in GoldItems, even past query filters, is given zero figures and
-            // treated as sold and deleted, so it counts as not existing.
-            CurrentItem current=items.TryGetValue(row.GoldItemId,out var found)?found:new(row.GoldItemId,row.ItemBarcode,row.SnapshotProductName,0,0,0,0,0,0,false,LocationStatus.Sold,true,null);
-            bool changed=change.ChangedIds.Contains(row.GoldItemId);
-            // A row with zero expected pieces and zero gross and net weight is taken as added
-            // after the start snapshot, so it is trusted only when the session includes
-            // system-added items.
-            bool postSnapshot=row.ExpectedPieceCount==0&&row.ExpectedGrossWeight==0&&row.ExpectedNetWeight==0;
-            bool untrusted=postSnapshot?!session.IncludeSystemAdded:row.SnapshotRowVersion is null;
-            // Mismatch flags are forced false for changed items, so a changed row is reported only
-            // as Modified or Missing.
-            bool pieceMismatch=!changed&&current.PieceCount!=row.ExpectedPieceCount, grossMismatch=!changed&&current.GrossWeight!=row.ExpectedGrossWeight, netMismatch=!changed&&current.NetWeight!=row.ExpectedNetWeight, exists=!current.IsDeleted&&current.LocationStatus!=LocationStatus.Sold;
-            // Order sets precedence: an unverified change history overrides everything, then
-            // changes since the start, then untrusted snapshots, and only then the counted status
-            // and piece or weight checks.
-            AuditVarianceType type= !change.Verified ? AuditVarianceType.Unverifiable : changed ? exists ? AuditVarianceType.Modified : AuditVarianceType.Missing : untrusted ? AuditVarianceType.Unresolved : row.Status is AuditLineStatus.Pending or AuditLineStatus.Missing ? AuditVarianceType.Missing : row.Status==AuditLineStatus.SurplusCandidate ? AuditVarianceType.UnexpectedAdded : pieceMismatch ? AuditVarianceType.CountMismatch : grossMismatch&&!row.IsBulkItem ? AuditVarianceType.WeightMismatch : row.Status==AuditLineStatus.ManualReview || netMismatch ? AuditVarianceType.ManualReview : AuditVarianceType.Matched;
-            return new InventoryAuditDifferenceRow(row.Id,current.Id,row.ItemBarcode,row.SnapshotProductName,row.ExpectedStatus,row.ExpectedLocationStatus,row.ExpectedGrossWeight,row.ExpectedNetWeight,row.ExpectedPurchasePrice,row.ExpectedLaborCost,row.ExpectedStoneCost,row.ExpectedPieceCount,row.ExpectedIsBulkItem,current.PieceCount,current.GrossWeight,current.NetWeight,current.PurchasePrice,current.LaborCost,current.StoneCost,current.LocationStatus,current.IsDeleted,row.SnapshotPieceCount-current.PieceCount,row.SnapshotGrossWeight-current.GrossWeight,row.SnapshotNetWeight-current.NetWeight,change.Verified==false?"غير موثوق":"الفرق الفعلي مقارنة بلقطة البدء",GetDisplayStatus(row,postSnapshot,untrusted,change.Verified,changed,!exists),row.CounterConfirmationQuantity,row.ExpectedGrossWeight==0,row.ExpectedNetWeight==0,!(row.ExpectedIsBulkItem&&row.ExpectedGrossWeight==0&&row.ExpectedNetWeight==0)&&current.NetWeight!=row.ExpectedNetWeight,type,false);
-        });
-        // Changed items with no loaded record form extra rows only in the full report, never when
-        // one audit line is requested.
-        var changedRows = change.ChangedIds.Where(id=>line is null && !items.ContainsKey(id))
-            .Select(id=>new InventoryAuditDifferenceRow(null,id,id.ToString(),"لم يعد العنصر موجوداً في لقطة الجرد",GoldItemStatus.Sold,LocationStatus.Sold,0,0,0,0,0,0,false,0,0,0,0,0,0,LocationStatus.Sold,true,0,0,0,"تم التحقق من Change Tracking أن العنصر حُذف أو خرج من المخزون بعد بدء الجرد.",GetDisplayStatus(new InventoryAuditLine(),false,false,change.Verified,true,true),null,false,false,false,AuditVarianceType.StockMutationAfterStart,false));
-        // When the change history is unverified, the full report appends an Unverifiable row for
-        // every line, showing snapshot figures as current and leaving differences null; a
-        // single-line request appends its rows a second time.
-        var sessionRows = await MarkFoundMissingItemsAsync(session.Id, rows.Concat(changedRows).Concat(change.Verified ? [] : (line is null ? lines.Select(x=>new InventoryAuditDifferenceRow(x.Id,x.GoldItemId,x.ItemBarcode,x.SnapshotProductName,x.ExpectedStatus,x.ExpectedLocationStatus,x.ExpectedGrossWeight,x.ExpectedNetWeight,x.ExpectedPurchasePrice,x.ExpectedLaborCost,x.ExpectedStoneCost,x.ExpectedPieceCount,x.ExpectedIsBulkItem,x.SnapshotPieceCount,x.SnapshotGrossWeight,x.SnapshotNetWeight,x.SnapshotPurchasePrice,x.SnapshotLaborCost,x.SnapshotStoneCost,x.SnapshotLocationStatus,false,null,null,null,"تعذر الإثبات التام لسلامة التغييرات فلم تُسوَّ أي فروقات.",GetDisplayStatus(x,false,false,false,false,false),null,false,false,false,AuditVarianceType.Unverifiable,false)) : rows)).ToArray(), cancellationToken);
-        bool missingAccountingMaps = await _unitOfWork.InventoryAuditLines.UnmappedPostableProductNamesAsync(request.SessionId, cancellationToken) is { Count: > 0 };
-        // Every row is flagged only when the session is postable and some postable product name
-        // has no accounting mapping.
-        var mapped=session.IsPostable && missingAccountingMaps ? sessionRows.Select(row=>row with{MissingPostingAccounts=true}).ToArray() : sessionRows;
-        // The report counts as complete only for a whole-session request with a verified history;
-        // a single-line request returns just the first row.
-        return new(session.Id,session.Status,session.StartedAt,session.ClosedAt,session.IsPostable,session.DifferenceSummary,session.StartGoldItemsObjectId,session.StartDatabaseId,session.StartChangeTrackingVersion,session.StartChangeTrackingMinVersion,session.StartChangeTrackingRetentionValue,session.StartChangeTrackingRetentionUnit,session.StartChangeTrackingAutoCleanupEnabled,session.StartChangeTrackingCapturedAt,session.StartTransactionIsolationLevel,session.StartCoverage,line is null&&change.Verified,change.Message,line is null?mapped:[mapped[0]],_unitOfWork.InventoryReasonCodes.GetAll().Select(x=>new InventoryReasonCodeDto(x.Code,x.EnglishName,x.ArabicName,x.EffectDirection,x.RequiresNote,x.RequiresManagerApproval,x.SystemOnly,x.RequiresWeight)).ToList());
+        Dictionary<Guid, GoldItem> items = await _unitOfWork.Repository<GoldItem>().Query().AsNoTracking().IgnoreQueryFilters()
+            .Where(x => ids.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, cancellationToken);
+        // A shortage can be posted only when the inventory (1300) and loss (5600) accounts each
+        // exist exactly once, as the settlement and stock-sync procedures require.
+        var postingCodes = await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking()
+            .Where(x => !x.IsDeleted
+                && ((x.AccountCode == AccountCodes.GoldInventory && x.AccountType == AccountType.Asset)
+                    || (x.AccountCode == AccountCodes.InventoryLossExpense && x.AccountType == AccountType.Expense)))
+            .Select(x => x.AccountCode)
+            .ToListAsync(cancellationToken);
+        bool postingAccountsAvailable = postingCodes.Count(x => x == AccountCodes.GoldInventory) == 1
+            && postingCodes.Count(x => x == AccountCodes.InventoryLossExpense) == 1;
+        var rows = lines.Select(line => {
+            items.TryGetValue(line.GoldItemId, out var current);
+            bool postSnapshot = line.IsAddedAfterSnapshot == true;
+            bool trusted = InventoryAuditSnapshotBaseline.HasCompleteBaseline(session, line);
+            bool changed = change.ChangedIds.Contains(line.GoldItemId);
+            // An item no longer in GoldItems, deleted, or out of the vault and showroom no longer
+            // exists as stock.
+            bool missing = current is null || current.IsDeleted || current.LocationStatus is not (LocationStatus.InVault or LocationStatus.InShowroom);
+            // A post-snapshot line had no expected quantity when the snapshot was taken.
+            int expectedPieces = postSnapshot ? 0 : line.ExpectedPieces;
+            decimal? measured = line.IsWeightMeasured == true ? line.ScannedWeight : null;
+            // Matched and post-snapshot lines have nothing to settle; every other line is valued by
+            // the settlement policy from its trusted snapshot.
+            var valuation = postSnapshot || line.Status == AuditLineStatus.Matched ? null : InventoryAuditSettlementPolicy.Evaluate(new InventoryAuditSettlementCandidate(
+                line.IsBulkItem, line.Status, line.ExpectedPieces, line.ScannedPieces, line.ExpectedWeight, measured, line.IsWeightMeasured == true,
+                line.SnapshotNetWeight, line.SnapshotPurchasePrice, current?.LaborCost, current?.StoneCost, current?.GrossWeight, current?.NetWeight,
+                trusted && change.Verified && !changed && !missing));
+            return new InventoryAuditDifferenceRow(line.GoldItemId,line.ItemBarcode,line.ProductName,line.IsBulkItem,expectedPieces,line.ScannedPieces,line.ScannedPieces-expectedPieces,line.ExpectedWeight,measured,measured-line.ExpectedWeight,line.Status,postSnapshot,trusted,changed,missing,
+                GetDisplayStatus(line,postSnapshot,!postSnapshot&&!trusted,change.Verified,changed,missing),valuation is { IsReviewValuable: true } ? valuation.AmountIQD : null,valuation?.BlockReason ?? string.Empty,line.Id,MissingPostingAccounts:!postingAccountsAvailable);
+        }).ToArray();
+        var sessionRows = await MarkFoundMissingItemsAsync(session.Id, rows, cancellationToken);
+        // Any change to GoldItems since the start counts as stock movement, as in the settlement
+        // and stock-sync procedures.
+        return new(session.Id,session.SessionNumber,session.SnapshotVersion,change.Verified,change.ChangedIds.Count>0,change.Message,sessionRows,
+            session.RowVersion is { Length: 8 } ? (byte[])session.RowVersion.Clone() : null,session.Status,PostingAccountsAvailable:postingAccountsAvailable);
     }
 
     private async Task<IReadOnlyList<InventoryAuditDifferenceRow>> MarkFoundMissingItemsAsync(Guid sessionId, IReadOnlyList<InventoryAuditDifferenceRow> rows, CancellationToken cancellationToken)
@@ -91,9 +107,9 @@ public sealed class GetInventoryAuditDifferencesQueryHandler : IRequestHandler<G
         line.Status switch {
             AuditLineStatus.Pending => "لم تُمسح — فرق محتمل: نقص",
             AuditLineStatus.Missing => "مفقودة في الجرد",
-            AuditLineStatus.CountOnlyLoss => "نقص عدد دون وزن فعلي — لا تسوية",
-            AuditLineStatus.ManualReview => "نقص عدد أو وزن — يحتاج مراجعة",
-            AuditLineStatus.SurplusCandidate => "زيادة وزن — تحتاج مراجعة",
+            AuditLineStatus.CountOnlyNeedsReview => "نقص عدد دون وزن فعلي — لا تسوية",
+            AuditLineStatus.Shortage => "نقص عدد أو وزن — يحتاج مراجعة",
+            AuditLineStatus.Extra => "زيادة وزن — تحتاج مراجعة",
             AuditLineStatus.Matched => "مطابق",
             _ => "حالة غير معروفة — الاعتماد محجوب"
         };
@@ -161,5 +177,4 @@ SELECT DB_ID(), OBJECT_ID(N'dbo.GoldItems'), CHANGE_TRACKING_CURRENT_VERSION(),
         finally { if(opened) await connection.CloseAsync(); }
     }
     private sealed record ChangeTrackingRead(bool Verified,HashSet<Guid> ChangedIds,string Message);
-    private sealed record CurrentItem(Guid Id,string Barcode,string ProductName,decimal GrossWeight,decimal NetWeight,decimal PurchasePrice,decimal LaborCost,decimal StoneCost,int PieceCount,bool IsBulkItem,LocationStatus LocationStatus,bool IsDeleted,byte[]? RowVersion);
 }

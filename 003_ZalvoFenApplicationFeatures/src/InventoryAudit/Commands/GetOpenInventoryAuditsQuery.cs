@@ -29,7 +29,7 @@ public sealed record OpenInventoryAudit(
 {
     // فهرسة ٢٦: أهل للاستئناف (فحص/اعتماد) فقط إن كانت جديدة المسار + baseline مكتملة.
     public bool IsTrustedForResume =>
-        Status == InventoryAuditSessionStatus.Pending &&
+        Status == InventoryAuditSessionStatus.InProgress &&
         SnapshotVersion >= 2 &&
         HasChangeTrackingBaseline;
 
@@ -41,10 +41,10 @@ public sealed record OpenInventoryAudit(
             // Approved session without them, or any Pending one, falls to the empty suffix.
             var statusSuffix = Status switch
             {
-                InventoryAuditSessionStatus.Closed => " — مغلق دون اعتماد",
-                InventoryAuditSessionStatus.MatchedForApproval => " — مكتمل مع فروقات — بانتظار التسوية",
+                InventoryAuditSessionStatus.Cancelled => " — مغلق دون اعتماد",
+                InventoryAuditSessionStatus.PendingSettlement => " — مكتمل مع فروقات — بانتظار التسوية",
                 // فهرسة ٢٧: جلسة موحّدة مكتملة = جُمّدت نتيجتُها (فروقات مقوّمة مؤرشفة).
-                InventoryAuditSessionStatus.Approved when HasArchivedDifferences => " — مكتمل — نتيجة محفوظة",
+                InventoryAuditSessionStatus.Completed when HasArchivedDifferences => " — مكتمل — نتيجة محفوظة",
                 _ => ""
             };
             // Example: "A-17 — 2024/03/05 14:30 — مغلق دون اعتماد".

@@ -12,7 +12,7 @@ public sealed record InventoryAuditDifferenceReport(
     string SafetyMessage,
     IReadOnlyList<InventoryAuditDifferenceRow> Rows,
     byte[]? SessionRowVersion = null,
-    InventoryAuditSessionStatus Status = InventoryAuditSessionStatus.Active,
+    InventoryAuditSessionStatus Status = InventoryAuditSessionStatus.InProgress,
     bool StockSynchronized = false,
     int AccountingPendingPieces = 0,
     int UnappliedLines = 0,
@@ -37,7 +37,7 @@ public sealed record InventoryAuditDifferenceReport(
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public bool CanSynchronizeStock =>
-        (Status == InventoryAuditSessionStatus.Active || Status == InventoryAuditSessionStatus.Closed)
+        (Status == InventoryAuditSessionStatus.InProgress || Status == InventoryAuditSessionStatus.PendingSettlement)
         && SnapshotVersion >= 2
         && ChangeTrackingVerified
         && !HasStockMovement
@@ -48,7 +48,7 @@ public sealed record InventoryAuditDifferenceReport(
             && !x.CurrentItemMissing)
         && Rows.Any(x => x.IsScopedShortage);
     public bool CanArchiveDifferences =>
-        Status == InventoryAuditSessionStatus.Active
+        Status == InventoryAuditSessionStatus.InProgress
         && SnapshotVersion >= 2
         && !IsFullyMatched
         && Rows.Any(x => x.AuditLineId.HasValue);

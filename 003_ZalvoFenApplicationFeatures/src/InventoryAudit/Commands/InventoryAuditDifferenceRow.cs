@@ -34,7 +34,7 @@ public sealed record InventoryAuditDifferenceRow(
     /// <summary>
     /// A shortage applies only to a pre-snapshot line with a trusted snapshot, no stock movement, a
     /// current item and an audit line id, whose pieces fell short (variance below zero, e.g. 3
-    /// expected, 1 scanned gives -2) while the status is UNCHECKED, RECOUNT or SHORTAGE.
+    /// expected, 1 scanned gives -2) while the status is Pending, CountOnlyNeedsReview or Shortage.
     /// </summary>
     [JsonIgnore]
     public bool IsScopedShortage =>
@@ -44,7 +44,7 @@ public sealed record InventoryAuditDifferenceRow(
         && !CurrentItemMissing
         && PieceVariance < 0
         && AuditLineId.HasValue
-        && LineStatus is AuditLineStatus.UNCHECKED or AuditLineStatus.RECOUNT or AuditLineStatus.SHORTAGE;
+        && LineStatus is AuditLineStatus.Pending or AuditLineStatus.CountOnlyNeedsReview or AuditLineStatus.Shortage;
 
     [JsonIgnore]
     public string StockUpdateMessage
@@ -53,7 +53,7 @@ public sealed record InventoryAuditDifferenceRow(
         {
             // MISSING is checked first, so a recorded loss keeps its message whatever the snapshot
             // flags say.
-            if (LineStatus == AuditLineStatus.MISSING)
+            if (LineStatus == AuditLineStatus.Missing)
                 return IsBulkItem
                     ? "سُجّل نقص العدد — التقييم المحاسبي معلّق"
                     : ReviewValueIQD is null
@@ -75,11 +75,11 @@ public sealed record InventoryAuditDifferenceRow(
                         ? "يُطبّق النقص — الوزن أو التكلفة غير موثوقين للتقييم"
                         : "يُنقل إلى المفقودات";
 
-            if (IsBulkItem && ExpectedPieces == 0 && LineStatus == AuditLineStatus.UNCHECKED)
+            if (IsBulkItem && ExpectedPieces == 0 && LineStatus == AuditLineStatus.Pending)
                 return "لا توجد قطع متوقعة لهذه الصينية — راجع رصيد الوزن";
             // Reached only when no shortage applies, so a RECOUNT line here has no piece shortfall
             // to act on.
-            if (LineStatus is AuditLineStatus.WEIGHT_MISMATCH or AuditLineStatus.RECOUNT)
+            if (LineStatus is AuditLineStatus.Shortage or AuditLineStatus.Extra or AuditLineStatus.CountOnlyNeedsReview)
                 return "فرق وزن دون نقص عددي — مراجعة مستقلة";
             // An empty string means no stock message for this row.
             return string.Empty;

@@ -5,13 +5,21 @@ namespace ZalvoFen.Application.Features.InventoryAudit.Commands;
 public enum InventoryAuditCommitOutcome
 {
     /// <summary>
+    /// Outcome for a change that is known to have been saved.
+    /// </summary>
+    Committed,
+    /// <summary>
     /// Outcome for a failure where the audit change is known not to have been saved.
     /// </summary>
     NotCommitted,
     /// <summary>
     /// Outcome for a failure where the audit change may or may not have been saved.
     /// </summary>
-    Unknown
+    Unknown,
+    /// <summary>
+    /// Outcome for a change that was saved differently from what was expected, by another writer.
+    /// </summary>
+    Conflict
 }
 
 /// <summary>

@@ -8,9 +8,6 @@ using System.Linq.Expressions;
 
 namespace ZalvoFen.Application.Features.InventoryAudit.Commands;
 
-public sealed record GetOpenInventoryAuditsQuery
-    : IRequest<IReadOnlyList<OpenInventoryAudit>>;
-
 public sealed class GetOpenInventoryAuditsQueryHandler
     : IRequestHandler<
         GetOpenInventoryAuditsQuery,
@@ -48,8 +45,7 @@ public sealed class GetOpenInventoryAuditsQueryHandler
             .Include(s => s.Lines)
             .Where(s =>
                 s.Status == InventoryAuditSessionStatus.InProgress
-                || s.Status == InventoryAuditSessionStatus.PendingUpload
-                || s.Status == InventoryAuditSessionStatus.PostUploadPending
+                || s.Status == InventoryAuditSessionStatus.PendingSettlement
                 || (s.Status == InventoryAuditSessionStatus.Completed
                     && archives.Any(x =>
                         x.OldValues == s.Id.ToString().ToLower())))
@@ -77,7 +73,7 @@ public sealed class GetOpenInventoryAuditsQueryHandler
                     l.IsAddedAfterSnapshot == false
                     && l.HasTrustedSnapshot
                     && l.IsWeightMeasured.HasValue
-                    && l.Status == AuditLineStatus.Scanned
+                    && l.Status == AuditLineStatus.Matched
                     && l.ScannedPieces == l.ExpectedPieces
                     && l.ScannedWeight == l.ExpectedWeight),
             s.SnapshotVersion,
@@ -85,6 +81,6 @@ public sealed class GetOpenInventoryAuditsQueryHandler
                 && s.StartGoldItemsObjectId.HasValue
                 && s.StartDatabaseId.HasValue,
             s.Status is InventoryAuditSessionStatus.Completed
-                or InventoryAuditSessionStatus.PostUploadPending)).ToArray();
+                or InventoryAuditSessionStatus.PendingSettlement)).ToArray();
     }
 }

@@ -2,18 +2,11 @@ using FluentValidation;
 using ZalvoFen.Application.Features.Accounting.Commands;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
-using ZalvoFen.Domain.Policies;
 using MediatR;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 
 namespace ZalvoFen.Application.Features.InventoryAudit.Commands;
-
-/// <summary>
-/// Unknown covers a commit whose result could not be confirmed, so callers must not treat it as
-/// NotCommitted.
-/// </summary>
-public enum InventoryAuditCommitOutcome { Committed, NotCommitted, Unknown }
 
 /// <summary>
 /// Each value names one reason an audit session cannot be completed.
@@ -27,7 +20,9 @@ public enum InventoryAuditCompletionBlockReason
     VarianceRequiresBaseline,
     SnapshotBaselineIncomplete,
     StaleSessionInScreen,
-    ApprovalRulesNotEnabled
+    ApprovalRulesNotEnabled,
+    InvalidAuthorization,
+    Unavailable
 }
 
 public interface IInventoryAuditStockSyncService

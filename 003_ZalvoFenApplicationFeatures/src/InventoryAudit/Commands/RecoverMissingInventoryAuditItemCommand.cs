@@ -5,17 +5,6 @@ using MediatR;
 
 namespace ZalvoFen.Application.Features.InventoryAudit.Commands;
 
-/// <summary>Restores a missing piece through SQL-credentialed approval.</summary>
-public sealed record RecoverMissingInventoryAuditItemCommand(
-    Guid GoldItemId,
-    byte[] ExpectedRowVersion,
-    string Barcode,
-    decimal MeasuredGrossWeight,
-    Guid RecoveryId,
-    string Reason,
-    string SqlLogin,
-    SecureString SqlPassword) : IRequest<InventoryAuditMissingRecoveryReceipt>;
-
 /// <summary>
 /// Performs the restore through the approval service, which receives the expected row version so a
 /// piece changed since the scan can be refused there.

@@ -1,9 +1,21 @@
+using System.Security;
 using ZalvoFen.Application.Common;
 using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Domain.Repositories;
 using MediatR;
 
 namespace ZalvoFen.Application.Features.InventoryAudit.Commands;
+
+/// <summary>Restores a missing piece through SQL-credentialed approval.</summary>
+public sealed record RecoverMissingInventoryAuditItemCommand(
+    Guid GoldItemId,
+    byte[] ExpectedRowVersion,
+    string Barcode,
+    decimal MeasuredGrossWeight,
+    Guid RecoveryId,
+    string Reason,
+    string SqlLogin,
+    SecureString SqlPassword) : IRequest<InventoryAuditMissingRecoveryReceipt>;
 
 /// <summary>
 /// Restores a missing piece. In single-shop mode the local operator restores it. Otherwise an admin

@@ -39,7 +39,7 @@ public sealed class ReviewMissingInventoryAuditItemQueryHandler
         authorization.RequireAuthenticated();
         // Owner role is required only outside single-shop mode; in that mode any authenticated
         // user may preview.
-        if (!approval.IsSingleShopMode) authorization.RequireRole(UserRole.Owner);
+        if (!approval.IsSingleShopMode) authorization.RequireRole(UserRole.Admin);
         // The password is handed on as the same SecureString; this handler neither copies nor
         // disposes it.
         return approval.ReadMissingRecoveryReviewAsync(

@@ -2,6 +2,7 @@ using MediatR;
 using ZalvoFen.Domain.Repositories;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
+using ZalvoFen.Application.Common;
 using ZalvoFen.Application.Common.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using System.Data;
@@ -71,7 +72,7 @@ public class ScanAuditItemCommandHandler : IRequestHandler<ScanAuditItemCommand,
                 .AsTracking()
                 .FirstOrDefaultAsync(
                     s => s.Id == request.SessionId
-                        && s.Status == InventoryAuditSessionStatus.Open,
+                        && s.Status == InventoryAuditSessionStatus.InProgress,
                     cancellationToken);
             if (session == null)
             {

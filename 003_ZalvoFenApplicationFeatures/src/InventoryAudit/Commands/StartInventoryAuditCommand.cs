@@ -3,6 +3,7 @@ using ZalvoFen.Domain.Repositories;
 using ZalvoFen.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 using System.Data;
+using ZalvoFen.Application.Common;
 using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Domain.Enums;
 
@@ -69,7 +70,7 @@ public class StartInventoryAuditCommandHandler : IRequestHandler<StartInventoryA
             if (await _unitOfWork.Repository<InventoryAuditSession>()
                 .Query()
                 .AnyAsync(
-                    s => s.Status == InventoryAuditSessionStatus.Open &&
+                    s => s.Status == InventoryAuditSessionStatus.InProgress &&
                          s.SnapshotVersion >= 2 &&
                          s.StartChangeTrackingVersion != null &&
                          s.StartGoldItemsObjectId != null &&
@@ -84,7 +85,7 @@ public class StartInventoryAuditCommandHandler : IRequestHandler<StartInventoryA
             var items = await _unitOfWork.Repository<GoldItem>().Query()
                 .AsNoTracking()
                 .Where(x => x.LocationStatus == LocationStatus.InVault ||
-                            x.LocationStatus == LocationStatus.Counter)
+                            x.LocationStatus == LocationStatus.InShowroom)
                 .ToListAsync(cancellationToken);
 
             // Create Session Snapshot

@@ -97,10 +97,10 @@ public sealed class InventoryAuditStockSyncHandler
         var reportAfter = report with
         {
             SessionRowVersion = null,
-            Status = InventoryAuditSessionStatus.Closed,
+            Status = InventoryAuditSessionStatus.Completed,
             StockSynchronized = true,
             Rows = report.Rows.Select(row => row.IsScopedShortage
-                ? row with { LineStatus = ZalvoFen.Domain.Entities.AuditLineStatus.Accepted }
+                ? row with { LineStatus = ZalvoFen.Domain.Entities.AuditLineStatus.Missing }
                 : row).ToArray()
         };
 

@@ -1,4 +1,5 @@
 using MediatR;
+using ZalvoFen.Application.Features.InventoryAudit.Commands;
 
 namespace ZalvoFen.Application.Features.InventoryAudit.Queries;
 

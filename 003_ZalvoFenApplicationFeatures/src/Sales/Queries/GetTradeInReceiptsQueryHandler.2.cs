@@ -23,7 +23,7 @@ public class GetTradeInReceiptsQueryHandler : IRequestHandler<GetTradeInReceipts
 
     public async Task<PagedTradeInReceiptsResult> Handle(GetTradeInReceiptsQuery request, CancellationToken cancellationToken)
     {
-        _auth.RequireRole(UserRole.Manager);
+        _auth.RequireRole(UserRole.Admin);
         var query = _unitOfWork.Repository<TradeInReceipt>().Query();
 
         if (request.FromDate.HasValue)

@@ -108,8 +108,8 @@ public class PurchaseScrapGoldHandler : IRequestHandler<PurchaseScrapGoldCommand
                     throw new Exception($"Bulk Item {request.TargetBulkItemId.Value} not found.");
 
                 // The gross weight is passed for both weight arguments and zero for the third;
-                // negative stock is allowed on this restock.
-                gold.AddBulkRestock(request.PiecesCount, request.GrossWeight, request.GrossWeight, 0, request.PurchasePrice, allowNegativeStock: true);
+                // a sold tray is reopened by this restock.
+                gold.AddBulkRestock(request.PiecesCount, request.GrossWeight, request.GrossWeight, 0, request.PurchasePrice, reopenIfSold: true);
             }
             else
             {

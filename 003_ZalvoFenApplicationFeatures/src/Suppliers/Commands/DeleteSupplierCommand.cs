@@ -67,7 +67,7 @@ namespace ZalvoFen.Application.Features.Suppliers.Commands
                             if (goldItem != null)
                             {
                                 // Only items still in inventory can be removed; otherwise throw an exception.
-                                if (goldItem.LocationStatus != LocationStatus.InInventory)
+                                if (goldItem.LocationStatus != LocationStatus.InVault)
                                 {
                                     // A single sold or returned piece blocks the entire supplier
                                     // removal, not just its own invoice.

@@ -12,16 +12,3 @@ public enum UpgradeCheckStatus
     RestoreRequired,
     Error
 }
-
-/// <summary>
-/// CanPerformAdministrativeUpgrade defaults to false, so a result must opt in to allow the upgrade.
-/// </summary>
-public record UpgradeCheckResult(
-    UpgradeCheckStatus Status,
-    string? DatabaseName,
-    string? CurrentSchemaVersion,
-    string? AppVersion,
-    string? UpgradingHost,
-    IReadOnlyList<string> PendingMigrations,
-    string? Message,
-    bool CanPerformAdministrativeUpgrade = false);

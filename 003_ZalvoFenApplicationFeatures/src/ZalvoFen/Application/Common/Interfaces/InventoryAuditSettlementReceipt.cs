@@ -1,7 +1,6 @@
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
 using ZalvoFen.Domain.Repositories;
-using ZalvoFen.Domain.Services;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;

@@ -1,0 +1,50 @@
+using Microsoft.EntityFrameworkCore;
+using ZalvoFen.Application.Features.Accounting.Commands;
+using ZalvoFen.Domain.Entities;
+using Xunit;
+
+namespace ZalvoFen.Tests;
+
+public class ManualJournalEntryTests
+{
+    [Fact]
+    public async Task Seeded_chart_takes_a_balanced_manual_entry_and_refuses_an_unbalanced_one()
+    {
+        using var app = new ProgramFixture();
+        await app.SeedChartOfAccountsAsync();
+        await app.SignInAsAdminAsync();
+
+        Guid cash, capital;
+        await using (var db = app.NewContext())
+        {
+            Assert.True(await db.ChartOfAccounts.CountAsync() > 10);
+            cash = (await db.ChartOfAccounts.SingleAsync(a => a.AccountCode == "1100")).Id;
+            capital = (await db.ChartOfAccounts.SingleAsync(a => a.AccountCode == "3100")).Id;
+        }
+
+        var entry = new RecordManualJournalEntryCommand
+        {
+            EntryDate = DateTime.Now,
+            ReferenceNumber = "MJ-1",
+            Description = "إيداع رأس مال",
+            Lines =
+            {
+                new ManualJournalEntryLine { AccountId = cash, DebitIQD = 1_000_000m },
+                new ManualJournalEntryLine { AccountId = capital, CreditIQD = 1_000_000m },
+            }
+        };
+        Assert.True(await app.SendAsync(entry));
+
+        await using (var db = app.NewContext())
+        {
+            var lines = await db.Set<JournalEntryLine>().Where(l => l.JournalEntry.ReferenceNumber == "MJ-1").ToListAsync();
+            Assert.Equal(2, lines.Count);
+            Assert.Equal(lines.Sum(l => l.DebitIQD), lines.Sum(l => l.CreditIQD));
+            Assert.Equal(1_000_000m, lines.Single(l => l.AccountId == cash).DebitIQD);
+        }
+
+        entry.ReferenceNumber = "MJ-2";
+        entry.Lines[1].CreditIQD = 900_000m;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(entry));
+    }
+}
