@@ -158,6 +158,7 @@ public partial class MainShellViewModel : ObservableObject
             {
                 var login = _navigationService.NavigateTo<ZalvoFen.Wpf.ViewModels.LoginViewModel>();
                 login.RequestShellLaunch += OnLoginSuccessInsideShell;
+                login.RequestSetupWizardLaunch += OnSetupWizardRequestedInsideShell;
                 CurrentViewModel = login;
             }
         }
@@ -166,6 +167,7 @@ public partial class MainShellViewModel : ObservableObject
             // Fallback to login view on database fetch failures
             var login = _navigationService.NavigateTo<ZalvoFen.Wpf.ViewModels.LoginViewModel>();
             login.RequestShellLaunch += OnLoginSuccessInsideShell;
+            login.RequestSetupWizardLaunch += OnSetupWizardRequestedInsideShell;
             CurrentViewModel = login;
         }
 
@@ -195,6 +197,28 @@ public partial class MainShellViewModel : ObservableObject
 
         // Return to home dashboard automatically
         Navigate("Home");
+    }
+
+    /// <summary>
+    /// A sign-in inside the shell while the shop's setup is not complete (the first run, right
+    /// after the first administrator was created) goes through the setup wizard, as the sign-in
+    /// window does. The wizard opens over the shell and hands back to it; closing it unfinished
+    /// ends the program.
+    /// </summary>
+    private void OnSetupWizardRequestedInsideShell()
+    {
+        if (CurrentViewModel is ZalvoFen.Wpf.ViewModels.LoginViewModel login)
+        {
+            login.RequestSetupWizardLaunch -= OnSetupWizardRequestedInsideShell;
+        }
+
+        var wizard = _navigationService.CreateWindow<ZalvoFen.Wpf.Views.Windows.SetupWizardWindow>();
+        wizard.Owner = System.Windows.Application.Current?.Windows.OfType<MainShellWindow>().FirstOrDefault();
+        wizard.ShowDialog();
+        if (wizard.DataContext is ZalvoFen.Wpf.ViewModels.SetupWizardViewModel { IsSetupCompleted: true })
+        {
+            OnLoginSuccessInsideShell();
+        }
     }
 
     [RelayCommand]

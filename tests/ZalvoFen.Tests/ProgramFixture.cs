@@ -66,6 +66,8 @@ public sealed class ProgramFixture : IDisposable
     {
         await using var context = NewContext();
         await AccountingSeeder.SeedChartOfAccountsAsync(context);
+        // The engine caches account ids per process; this database's chart has new ids.
+        ZalvoFen.Application.Features.Accounting.AccountingEngine.ClearAccountCache();
     }
 
     /// <summary>
@@ -93,6 +95,13 @@ public sealed class ProgramFixture : IDisposable
     {
         Services.Dispose();
         _connection.Dispose();
+    }
+
+    /// <summary>For requests with no result (IRequest), in a fresh DI scope like SendAsync.</summary>
+    public async Task SendAsync(IRequest request)
+    {
+        using var scope = Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
     }
 
     private sealed class TestCurrentUser : ICurrentUserService

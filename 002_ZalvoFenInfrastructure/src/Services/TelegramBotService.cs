@@ -1,5 +1,6 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -80,7 +81,8 @@ namespace ZalvoFen.Infrastructure.Services
                     return;
                 }
 
-                _botClient = new TelegramBotClient(decryptedToken);
+                // Telegram:ApiBaseUrl points the client at another Bot API server; unset, it is Telegram's own.
+                _botClient = new TelegramBotClient(new TelegramBotClientOptions(decryptedToken, scope.ServiceProvider.GetRequiredService<IConfiguration>()["Telegram:ApiBaseUrl"]));
                 _cts = new CancellationTokenSource();
 
                 // An empty AllowedUpdates array means the default update types are received, not

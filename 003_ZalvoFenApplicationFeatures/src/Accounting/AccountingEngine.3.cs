@@ -363,7 +363,7 @@ public partial class AccountingEngine : IAccountingEngine
             var journalEntry = new JournalEntry(
                 $"LIQ-{DateTime.UtcNow:yyyyMMddHHmmss}",
                 notes, 
-                "Transfer");
+                isDeposit ? "Deposit" : "Withdrawal");
 
             // The null check comes first because the currency parameter is declared non-nullable
             // but is tested for null here.

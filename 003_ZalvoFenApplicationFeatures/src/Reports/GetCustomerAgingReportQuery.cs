@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Repositories;
 using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Application.Features.Accounting;
 
 namespace ZalvoFen.Application.Features.Reports;
 
@@ -49,7 +50,7 @@ public class GetCustomerAgingReportQueryHandler : IRequestHandler<GetCustomerAgi
         
         // Get Receivables (Customers' debts to us)
         var arAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking()
-            .FirstOrDefaultAsync(a => a.AccountCode == "1103", cancellationToken); // Trade Debtors
+            .FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.AccountsReceivable, cancellationToken); // Trade Debtors
         // Without the debtors account there is nothing to age, so an empty list is returned.
         if (arAccount == null) return new List<CustomerAgingDto>();
 

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Application.Features.Accounting;
 using ZalvoFen.Domain.Enums;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Repositories;
@@ -25,7 +26,7 @@ public class VaultLedgerHandlers :
         var cashAccounts = await _unitOfWork.Repository<ChartOfAccount>()
             .Query()
             .AsNoTracking()
-            .Where(a => a.AccountType == AccountType.Asset && a.AccountCode.StartsWith("1001"))
+            .Where(a => a.AccountType == AccountType.Asset && (a.AccountCode == AccountCodes.Cash || a.AccountCode == AccountCodes.CashierDrawer))
             .Select(a => a.Id)
             .ToListAsync(ct);
         return cashAccounts;

@@ -127,16 +127,18 @@ public class SaveSystemSettingsCommandHandler : IRequestHandler<SaveSystemSettin
     }
 }
 
-// Handler النسخ الاحتياطي (مبسط للبيئة التطويرية)
+// Handler النسخ الاحتياطي: النسخة تُؤخذ عبر خدمة النسخ الاحتياطي لقاعدة البيانات (SQL Server)
 public class BackupDatabaseCommandHandler : IRequestHandler<BackupDatabaseCommand, string>
 {
     private readonly IUnitOfWork _unitOfWork;
     private readonly IAuthorizationService _auth;
+    private readonly IDatabaseBackupService _backupService;
 
-    public BackupDatabaseCommandHandler(IUnitOfWork unitOfWork, IAuthorizationService auth)
+    public BackupDatabaseCommandHandler(IUnitOfWork unitOfWork, IAuthorizationService auth, IDatabaseBackupService backupService)
     {
         _unitOfWork = unitOfWork;
         _auth = auth;
+        _backupService = backupService;
     }
 
     public async Task<string> Handle(BackupDatabaseCommand request, CancellationToken cancellationToken)
@@ -172,6 +174,11 @@ public class BackupDatabaseCommandHandler : IRequestHandler<BackupDatabaseComman
             }
         }
         Directory.CreateDirectory(safeDir);
+
+        // BACKUP DATABASE, then RESTORE VERIFYONLY, on the program's own connection; the file is
+        // written by the SQL Server service into this folder and its path is returned.
+        var connection = _unitOfWork.GetConnection();
+        var backupFile = await _backupService.CreateVerifiedBackupAsync(connection, connection.Database, safeDir, cancellationToken);
         
         var config = await _unitOfWork.Repository<AppConfiguration>().Query().FirstOrDefaultAsync(cancellationToken);
         if (config != null)
@@ -182,8 +189,6 @@ public class BackupDatabaseCommandHandler : IRequestHandler<BackupDatabaseComman
             await _unitOfWork.SaveChangesAsync(cancellationToken);
         }
 
-        // Only a path is returned. The name uses local time to the minute, so two calls within the
-        // same minute to the same folder return the same file name.
-        return Path.Combine(safeDir, $"ZalvoFen_Backup_{DateTime.Now:yyyyMMdd_HHmm}.bak");
+        return backupFile;
     }
 }

@@ -79,10 +79,10 @@ public class ExecuteInternalTransferCommandHandler : IRequestHandler<ExecuteInte
     internal static string GetAccountCode(string name) => name switch
     {
         "الخزنة الرئيسية" => "1100",
-        "حساب بنكي آيبان" => "1102",
-        "جهاز نقاط بيع" => "1103",
-        "حساب بنكي آيبان فرع 2" => "1104",
-        "حساب بنكي آيبان فرع 3" => "1105",
+        "الحساب البنكي" => "1102",
+        "كي كارد" => "1103",
+        "حساب بنكي إضافي 2" => "1104",
+        "حساب بنكي إضافي 3" => "1105",
         "درج الكاشير" => "1101",
         _ => "1100"
     };

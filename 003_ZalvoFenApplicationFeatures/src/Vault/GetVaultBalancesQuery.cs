@@ -20,8 +20,11 @@ public class GetVaultBalancesQueryHandler : IRequestHandler<GetVaultBalancesQuer
 
     public async Task<Dictionary<string, decimal>> Handle(GetVaultBalancesQuery request, CancellationToken cancellationToken)
     {
+        // Keyed by the names the transfer screen shows, each read from the account a transfer posts to.
+        var names = new[] { "الخزنة الرئيسية", "درج الكاشير", "الحساب البنكي", "كي كارد", "حساب بنكي إضافي 2", "حساب بنكي إضافي 3" };
+        var codes = names.Select(ExecuteInternalTransferCommandHandler.GetAccountCode).ToList();
         var accounts = await _unitOfWork.Repository<ZalvoFen.Domain.Entities.ChartOfAccount>().Query()
-            .Where(a => new[] { "1010", "1011", "1012", "1013", "1020", "1021" }.Contains(a.AccountCode))
+            .Where(a => codes.Contains(a.AccountCode))
             .ToListAsync(cancellationToken);
 
         var balances = new Dictionary<string, decimal>();
@@ -33,7 +36,7 @@ public class GetVaultBalancesQueryHandler : IRequestHandler<GetVaultBalancesQuer
                 .Where(l => l.AccountId == account.Id)
                 .ToListAsync(cancellationToken);
             
-            balances[account.AccountName] = lines.Sum(x => x.DebitIQD - x.CreditIQD);
+            balances[names[codes.IndexOf(account.AccountCode)]] = lines.Sum(x => x.DebitIQD - x.CreditIQD);
         }
 
         return balances;

@@ -16,7 +16,7 @@ namespace ZalvoFen.Wpf.Converters
             {
                 return role switch
                 {
-                    UserRole.Owner => "صاحب المحل",
+                    UserRole.Admin => "صاحب المحل",
                     UserRole.Cashier => "كاشير المبيعات (Cashier)",
                     UserRole.VaultManager => "أمين الخزنة (Vault Manager)",
                     UserRole.WorkshopManager => "مدير الورشة (Workshop Manager)",
@@ -28,7 +28,7 @@ namespace ZalvoFen.Wpf.Converters
                 // JobRole labels are Arabic only, without the English suffix.
                 return jRole switch
                 {
-                    JobRole.Owner => "صاحب المحل",
+                    JobRole.Admin => "صاحب المحل",
                     JobRole.Cashier => "كاشير المبيعات",
                     JobRole.VaultManager => "أمين الخزنة",
                     JobRole.WorkshopManager => "مدير الورشة",

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
+using System.IO;
 using System.Text.Json.Nodes;
 using Microsoft.Data.SqlClient;
 

@@ -32,7 +32,7 @@ public static class RuntimeDatabaseReadinessPolicy
         // UpgradeRequired with no pending migrations counts as current. An admin-capable
         // connection is accepted only on local SQL Server, whatever the status.
         return
-            (result.Status == UpgradeCheckStatus.Ready ||
+            (result.Status == UpgradeCheckStatus.UpToDate ||
              (result.Status == UpgradeCheckStatus.UpgradeRequired &&
               result.PendingMigrations.Count == 0)) &&
             (!result.CanPerformAdministrativeUpgrade ||
@@ -72,7 +72,7 @@ public static class RuntimeDatabaseReadinessPolicy
     {
         // This case covers a database that is ready but blocked only because admin rights are used
         // against a non-local server; it must be checked before the status switch.
-        if (result.Status == UpgradeCheckStatus.Ready &&
+        if (result.Status == UpgradeCheckStatus.UpToDate &&
             result.CanPerformAdministrativeUpgrade &&
             !DatabaseStartupModeResolver.IsLocalSqlServer(runtimeConnectionString))
         {
@@ -85,18 +85,18 @@ public static class RuntimeDatabaseReadinessPolicy
                 MigrationCatalog.CanApplyFromStartup(result.PendingMigrations)
                     ? "تلزم ترقية قاعدة البيانات قبل التشغيل. افتح البرنامج على حاسوب قاعدة البيانات باستخدام الاتصال الإداري المعتمد للمحل."
                     : "قاعدة البيانات أقدم من مسار التحديث المدعوم. اطلب من المسؤول فحص نسخة قاعدة المحل.",
-            UpgradeCheckStatus.UpgradeInProgress =>
+            UpgradeCheckStatus.UpgradeInProgressByOtherHost =>
                 "قاعدة البيانات قيد التحديث، أو توقف تحديث سابق قبل اكتماله. إذا استمرت الرسالة بعد انتهاء التحديث، راجع المسؤول.",
-            UpgradeCheckStatus.IncompatibleApplication =>
+            UpgradeCheckStatus.IncompatibleOlderClient =>
                 "إصدار البرنامج غير متوافق مع قاعدة البيانات. حدّث البرنامج قبل المتابعة.",
             UpgradeCheckStatus.PreviousUpgradeFailed =>
                 "توجد ترقية سابقة غير مكتملة. أوقفنا التشغيل لحماية البيانات؛ راجع المسؤول.",
-            UpgradeCheckStatus.SchemaMismatch =>
+            UpgradeCheckStatus.SchemaIncomplete =>
                 "بنية قاعدة البيانات الحالية لا تطابق نسخة مدعومة. لم يبدأ التحديث. اطلب من المسؤول مراجعة توافق قاعدة المحل.",
             UpgradeCheckStatus.DatabaseNotFound =>
                 $"قاعدة البيانات «{result.DatabaseName}» غير موجودة على الخادم، وحساب SQL الحالي لا يملك صلاحية إنشاء قاعدة بيانات جديدة. راجع مسؤول النظام لإنشاء القاعدة أو منح الصلاحيات.",
-            UpgradeCheckStatus.ConnectionUnavailable when !string.IsNullOrWhiteSpace(result.Message) => result.Message,
-            UpgradeCheckStatus.Ready when result.CanPerformAdministrativeUpgrade =>
+            UpgradeCheckStatus.CannotConnect when !string.IsNullOrWhiteSpace(result.Message) => result.Message,
+            UpgradeCheckStatus.UpToDate when result.CanPerformAdministrativeUpgrade =>
                 "قاعدة البيانات جاهزة. تنبيه: اتصال SQL الحالي يملك صلاحيات إدارية؛ احمِ بيانات الدخول ولا تستخدم ملف الإعدادات على جهاز غير موثوق.",
             _ => "تعذر التحقق من جاهزية قاعدة البيانات. أوقفنا التشغيل والعمليات التجارية لحماية البيانات. تحقق من الاتصال ثم أعد المحاولة."
         };

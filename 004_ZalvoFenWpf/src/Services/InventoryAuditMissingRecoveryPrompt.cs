@@ -321,7 +321,7 @@ public sealed class InventoryAuditMissingRecoveryPrompt : IInventoryAuditMissing
             $"تأكيد العثور على القطعة {review.Barcode}\n" +
             $"جلسة الفقد: {review.SessionNumber} بتاريخ {review.MissingRecordedAt:yyyy-MM-dd HH:mm}\n" +
             $"الوزن المقاس/المحفوظ: {input.MeasuredGrossWeight:N3} / {item.GrossWeight:N3} غ\n" +
-            $"العودة إلى: {(review.OriginalLocationStatus == Domain.Enums.ItemLocationStatus.Vault ? "الخزنة" : "صالة العرض")}\n" +
+            $"العودة إلى: {(review.OriginalLocationStatus == (int)Domain.Enums.LocationStatus.InVault ? "الخزنة" : "صالة العرض")}\n" +
             $"{accounting}\n" +
             $"سبب المراجعة: {input.Reason}\n" +
             "سيُعاد التحقق من البيانات والقيد داخل SQL قبل تغيير الحالة.";

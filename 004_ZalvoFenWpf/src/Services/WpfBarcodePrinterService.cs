@@ -30,7 +30,7 @@ public class WpfBarcodePrinterService : IBarcodePrinterService
     /// Returns (false, message) on any failure instead of throwing; the messages are user-facing
     /// Arabic text and the exception goes only to the log.
     /// </summary>
-    public async Task<(bool Success, string Error)> PrintTagsAsync(IEnumerable<GoldItemDto> items, string storeName, string printerName, StickerLayout? layout = null)
+    public async Task<(bool success, string message)> PrintTagsAsync(IEnumerable<GoldItemDto> items, string storeName, string? printerName, StickerLayout? layout = null)
     {
         layout ??= StickerLayout.Default;
         // The work runs on a pool thread, so the graphical branch must hop back to the dispatcher

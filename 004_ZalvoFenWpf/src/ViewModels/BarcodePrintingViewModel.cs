@@ -148,8 +148,7 @@ public partial class BarcodePrintingViewModel : ObservableObject
             var inStockItems = await _mediator.Send(new GetFilteredInventoryQuery());
             var filteredItems = inStockItems
                 .Where(x => x.LocationStatus != Domain.Enums.LocationStatus.Sold &&
-                            x.LocationStatus != Domain.Enums.LocationStatus.Lost &&
-                            x.LocationStatus != Domain.Enums.LocationStatus.Dirty)
+                            x.LocationStatus != Domain.Enums.LocationStatus.Missing)
                 .Select(x => new GoldItemDto(x.Barcode, x.NetWeight, x.Karat,
                     x.LocationStatus.ToString(), "Gold", x.ProductName, x.GrossWeight, x.LaborCost))
                 .ToList();

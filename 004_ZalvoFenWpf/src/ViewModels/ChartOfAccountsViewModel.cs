@@ -30,7 +30,7 @@ public partial class ChartOfAccountsViewModel : ObservableObject
     private string _newAccountName = string.Empty;
     
     [ObservableProperty]
-    private AccountType _newAccountType = AccountType.Assets;
+    private AccountType _newAccountType = AccountType.Asset;
 
     public Array AccountTypes => Enum.GetValues(typeof(AccountType));
 

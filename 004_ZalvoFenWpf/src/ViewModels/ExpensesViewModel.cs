@@ -10,7 +10,6 @@ using ZalvoFen.Application.Features.Expenses;
 using ZalvoFen.Application.Common.Interfaces;
 using MediatR;
 using ZalvoFen.Wpf.Services;
-using ZalvoFen.Wpf.Services.Notifications;
 
 namespace ZalvoFen.Wpf.ViewModels;
 

@@ -10,6 +10,7 @@ using CommunityToolkit.Mvvm.Input;
 using MediatR;
 using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Application.Features.InventoryAudit.Commands;
+using ZalvoFen.Application.Features.InventoryAudit.Queries;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
 using ZalvoFen.Wpf.Services;
@@ -341,7 +342,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
         && CanApproveAudit
         && _differenceReport is { ChangeTrackingVerified: true, HasStockMovement: false } report
         && ((IsAuditInProgress && report.SessionId == _currentSessionId)
-            || (report.Status == InventoryAuditSessionStatus.CompletedWithDifferences
+            || (report.Status == InventoryAuditSessionStatus.PendingSettlement
                 && report.SessionId == SelectedHistoricalAudit?.SessionId))
         && report.SnapshotVersion >= 2
         && report.Rows.Count > 0
@@ -394,7 +395,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
     public bool CanSynchronizeStock =>
         CanUseAudit() &&
         IsReviewStageVisible && !IsBusy && !_commitOutcomeUnknown &&
-        (IsAuditInProgress || SelectedHistoricalAudit?.Status == InventoryAuditSessionStatus.CompletedWithDifferences) &&
+        (IsAuditInProgress || SelectedHistoricalAudit?.Status == InventoryAuditSessionStatus.PendingSettlement) &&
         (_approvalService?.IsSingleShopMode ?? false) &&
         _differenceReport?.CanSynchronizeStock == true &&
         _differenceReport.SessionRowVersion is { Length: 8 } &&
@@ -451,7 +452,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
         {
             if (_differenceReport is null)
                 return "اضغط مراجعة وإنهاء لاحتساب النتيجة بأمان.";
-            if (_differenceReport.Status == InventoryAuditSessionStatus.CompletedWithDifferences)
+            if (_differenceReport.Status == InventoryAuditSessionStatus.PendingSettlement)
                 return "مكتمل مع فروقات — بانتظار التسوية.";
             if (_differenceReport.Status == InventoryAuditSessionStatus.Completed)
             {
@@ -797,7 +798,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
 
             // تُجلب النتيجة المحفوظة بعد التحديث.
             _differenceReport = await _mediator.Send(
-                new GetInventoryAuditDifferencesQuery(report.SessionId, IncludeUserNotCounted: false));
+                new GetInventoryAuditDifferencesQuery(report.SessionId, ForSettlementReview: false));
             AuditDifferences.Clear();
             foreach (var row in _differenceReport.Rows)
                 AuditDifferences.Add(row);
@@ -880,7 +881,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
         IsBusy = true;
         try
         {
-            var report = await _mediator.Send(new GetInventoryAuditDifferencesQuery(audit.SessionId, IncludeUserNotCounted: false));
+            var report = await _mediator.Send(new GetInventoryAuditDifferencesQuery(audit.SessionId, ForSettlementReview: false));
             _differenceReport = report;
             // A historical review takes the row version from the report as it is, because no live
             // session exists to provide one.
@@ -890,7 +891,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
             foreach (var row in report.Rows)
                 AuditDifferences.Add(row);
             IsReviewStageVisible = true;
-            SaveStatus = report.Status == InventoryAuditSessionStatus.CompletedWithDifferences
+            SaveStatus = report.Status == InventoryAuditSessionStatus.PendingSettlement
                 ? "مكتمل مع فروقات — بانتظار التسوية."
                 : "نتيجة العد المحفوظة.";
         }
@@ -934,7 +935,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
             try
             {
                 _differenceReport = await _mediator.Send(
-                    new GetInventoryAuditDifferencesQuery(report.SessionId, IncludeUserNotCounted: false));
+                    new GetInventoryAuditDifferencesQuery(report.SessionId, ForSettlementReview: false));
                 _expectedSessionRowVersion = _differenceReport.SessionRowVersion;
                 AuditDifferences.Clear();
                 foreach (var row in _differenceReport.Rows)
@@ -1071,7 +1072,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
         {
             var report = await _mediator.Send(new GetInventoryAuditDifferencesQuery(
                 _currentSessionId.Value,
-                IncludeUserNotCounted: false));
+                ForSettlementReview: false));
             _differenceReport = report;
             _expectedSessionRowVersion = report.SessionRowVersion is { Length: 8 } rowVersion
                 ? (byte[])report.SessionRowVersion.Clone()
@@ -1123,7 +1124,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
             // those lines.
             report = await _mediator.Send(new GetInventoryAuditDifferencesQuery(
                 sessionId,
-                IncludeUserNotCounted: !IsAuditInProgress), cancellationToken);
+                ForSettlementReview: !IsAuditInProgress), cancellationToken);
             var selected = report.Rows.FirstOrDefault(x => x.AuditLineId == lineId);
             // The settlement re-reads the report from the server and rebuilds the difference set
             // from that fresh copy, never from the one on screen. Every row whose display status
@@ -1633,7 +1634,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
             {
                 var currentReport = await _mediator.Send(new GetInventoryAuditDifferencesQuery(
                     _currentSessionId.Value,
-                    IncludeUserNotCounted: false));
+                    ForSettlementReview: false));
                 if (currentReport is { Rows.Count: > 0 } r)
                 {
                     expectedSnapshotCount = r.Rows.Sum(row => row.ExpectedPieces);
@@ -1794,7 +1795,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
         if (_commitOutcomeUnknown) return "جارٍ التحقق من النتيجة. لا تكرر المحاولة الآن.";
         if (IsBusy) return "جارٍ حفظ الجرد.";
         if (_differenceReport?.Status == InventoryAuditSessionStatus.Completed) return "التسوية مسجلة؛ نتيجة العد الأصلية محفوظة.";
-        if (!IsAuditInProgress && _differenceReport?.Status != InventoryAuditSessionStatus.CompletedWithDifferences)
+        if (!IsAuditInProgress && _differenceReport?.Status != InventoryAuditSessionStatus.PendingSettlement)
             return SelectedOpenAudit is null
                 ? "اختر جلسة معلّقة واستأنفها أولاً؛ المكتملة لا تظهر في قائمة الاستئناف."
                 : SelectedOpenAudit.IsTrustedForResume ? "استأنف الجلسة لعرض الفروقات." : GetLegacySessionExplanation();

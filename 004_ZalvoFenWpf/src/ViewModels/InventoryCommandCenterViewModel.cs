@@ -204,7 +204,7 @@ namespace ZalvoFen.Wpf.ViewModels
                 // جلب قائمة المخزون الفعلي
                 var items = await _mediator.Send(new GetFilteredInventoryQuery());
                 // Filter out ScrapGold from the main inventory list to prevent cluttering
-                InventoryList = new ObservableCollection<GoldItem>(items.Where(x => x.LocationStatus != LocationStatus.ScrapGold));
+                InventoryList = new ObservableCollection<GoldItem>(items.Where(x => x.LocationStatus != LocationStatus.Scrap));
 
                 // Load custom item types based on current inventory
                 foreach (var item in InventoryList)
@@ -223,7 +223,7 @@ namespace ZalvoFen.Wpf.ViewModels
                 // جلب قائمة الصواني
                 var bulkItems = await _mediator.Send(new GetFilteredInventoryQuery { IncludeOnlyBulk = true });
                 BulkItems.Clear();
-                foreach (var item in bulkItems.Where(x => x.LocationStatus != LocationStatus.ScrapGold))
+                foreach (var item in bulkItems.Where(x => x.LocationStatus != LocationStatus.Scrap))
                 {
                     BulkItems.Add(item);
                 }
@@ -287,8 +287,8 @@ namespace ZalvoFen.Wpf.ViewModels
                         "Inventory Edit",
                         InputPieceCount,
                         // تعديل أجور المورد لا يمس الصندوق: لا يُسجَّل إلا بمبلغ صريح.
-                        SupplierLaborAmount: supplierLaborChanged ? InputSupplierLaborAmount : null,
-                        SupplierLaborCurrency: supplierLaborChanged ? InputSupplierLaborCurrency : null);
+                        NewSupplierLaborAmount: supplierLaborChanged ? InputSupplierLaborAmount : null,
+                        NewSupplierLaborCurrency: supplierLaborChanged ? InputSupplierLaborCurrency : null);
 
                     var success = await _mediator.Send(updateCommand);
                     if (success)

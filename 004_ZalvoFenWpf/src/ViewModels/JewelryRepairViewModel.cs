@@ -135,13 +135,13 @@ public partial class JewelryRepairViewModel : ObservableObject
             // Delegate accounting strictly to the GL Engine
             if (AmountPaid > 0)
             {
-                await _accountingEngine.RecordRepairRevenueAsync(order.OrderNumber, CustomerName, AmountPaid);
+                await _accountingEngine.RecordRepairRevenueAsync(order.OrderNumber, CustomerName, AmountPaid, default);
             }
             
             if (Weight > 0)
             {
                 // Gold custody is recorded by weight and karat, and a zero weight posts nothing.
-                await _accountingEngine.RecordRepairAssetCustodyAsync(order.OrderNumber, CustomerName, Weight, Karat);
+                await _accountingEngine.RecordRepairAssetCustodyAsync(order.OrderNumber, CustomerName, Weight, Karat, default);
             }
 
             await _unitOfWork.Repository<JewelryRepairOrder>().AddAsync(order);
@@ -194,7 +194,7 @@ public partial class JewelryRepairViewModel : ObservableObject
         {
             if (remainingCost > 0)
             {
-                await _accountingEngine.RecordRepairRevenueAsync(SelectedOrder.OrderNumber, SelectedOrder.CustomerName, remainingCost);
+                await _accountingEngine.RecordRepairRevenueAsync(SelectedOrder.OrderNumber, SelectedOrder.CustomerName, remainingCost, default);
                 // Registering the payment brings AmountPaid up to ExpectedCost, so the delivery
                 // receipt shows the order as fully paid.
                 SelectedOrder.RegisterPayment(remainingCost);
@@ -203,7 +203,7 @@ public partial class JewelryRepairViewModel : ObservableObject
             if (SelectedOrder.Weight > 0)
             {
                 // This releases the same weight and karat that were put in custody at intake.
-                await _accountingEngine.ReleaseRepairAssetCustodyAsync(SelectedOrder.OrderNumber, SelectedOrder.CustomerName, SelectedOrder.Weight, SelectedOrder.Karat);
+                await _accountingEngine.ReleaseRepairAssetCustodyAsync(SelectedOrder.OrderNumber, SelectedOrder.CustomerName, SelectedOrder.Weight, SelectedOrder.Karat, default);
             }
 
             SelectedOrder.UpdateStatus("Delivered");

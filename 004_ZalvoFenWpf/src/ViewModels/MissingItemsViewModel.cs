@@ -168,9 +168,10 @@ public partial class MissingItemsViewModel : ObservableObject
                     item.UpdateDetails(
                         grossWeight: newGross,
                         netWeight: newNet,
+                        karat: null, purity: null, laborCost: null, stoneCost: null, profitMargin: null, purchasePrice: null,
                         pieceCount: newPieces);
 
-                    if (item.LocationStatus == LocationStatus.MissingDuringInventory)
+                    if (item.LocationStatus == LocationStatus.Missing)
                     {
                         item.UpdateStatus(LocationStatus.InVault);
                     }
@@ -283,7 +284,7 @@ public partial class MissingItemsViewModel : ObservableObject
     {
         // Only items still flagged MissingDuringInventory can be recovered. Any other item is
         // ignored.
-        if (!CanRecoverMissingItem || item == null || item.LocationStatus != LocationStatus.MissingDuringInventory)
+        if (!CanRecoverMissingItem || item == null || item.LocationStatus != LocationStatus.Missing)
         {
             return;
         }
@@ -464,6 +465,7 @@ public partial class MissingItemsViewModel : ObservableObject
                     refreshedItem.UpdateDetails(
                         grossWeight: prompt.Value.Weight,
                         netWeight: finalNetWeight,
+                        karat: null, purity: null, laborCost: null, stoneCost: null, profitMargin: null, purchasePrice: null,
                         pieceCount: prompt.Value.Pieces);
 
                     refreshedItem.UpdateStatus(LocationStatus.InVault);
@@ -839,7 +841,7 @@ public partial class MissingItemsViewModel : ObservableObject
         {
             // Load missing pieces from database
             var query = _unitOfWork.Repository<GoldItem>().Query().AsNoTracking()
-                .Where(g => g.LocationStatus == LocationStatus.MissingDuringInventory);
+                .Where(g => g.LocationStatus == LocationStatus.Missing);
 
             if (!string.IsNullOrWhiteSpace(SearchText))
             {

@@ -4,7 +4,6 @@ using MediatR;
 using ZalvoFen.Application.Features.Inventory.Commands;
 using ZalvoFen.Application.Features.Accounting.Queries;
 using System.Windows;
-using ZalvoFen.Domain.Helpers;
 using ZalvoFen.Wpf.Helpers;
 using System.Collections.ObjectModel;
 using ZalvoFen.Wpf.Services;

@@ -788,8 +788,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
             Description: resolvedDescription,
             Amount: ExpenseAmount,
             Currency: ExpenseCurrency,
-            PaidToParty: string.Empty,
-            PaymentAccountCode: "ShopExpense");
+            PaidToParty: string.Empty);
         Expenses.Add(expense);
         ExpenseAmount = 0m;
         ExpenseDescription = string.Empty;
@@ -1313,7 +1312,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
             }
 
             var settings = await _mediator.Send(new GetSystemSettingsQuery());
-            _printService.PrintPurchaseInvoice(invoice, settings, isOriginal: true);
+            _printService.PrintPurchaseInvoice(invoice, settings);
         }
         catch (Exception ex)
         {
@@ -1786,10 +1785,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
                 PaidAmountGold,
                 PaidGoldKarat,
                 DealType,
-                expenses,
-                ManualOffsetPure: null,
-                ManualMergedLaborIQD: null,
-                TakePurchasePosting: true
+                expenses
             );
 
                 newInvoiceId = await _mediator.Send(command);
@@ -1814,10 +1810,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
                     PaidAmountGold,
                     PaidGoldKarat,
                     DealType,
-                    expenses,
-                    ManualOffsetPure: null,
-                    ManualMergedLaborIQD: null,
-                    TakePurchasePosting: true
+                    expenses
                 );
 
                 // The command returns the invoice number, which is what the print lookup below
@@ -1835,7 +1828,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
                    var createdInvoice = await _mediator.Send(new GetPurchaseInvoiceByNumberQuery(newInvoiceId));
                    if (createdInvoice != null)
                    {
-                       _printService.PrintPurchaseInvoice(createdInvoice, settings, isOriginal: true);
+                       _printService.PrintPurchaseInvoice(createdInvoice, settings);
                    }
                    else
                    {

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using MediatR;
 using System;
 using ZalvoFen.Application.Features.Settings;
-using ZalvoFen.Application.Services.Printing;
 using ZalvoFen.Application.Common.Interfaces;
 using System.Threading.Tasks;
 using ZalvoFen.Wpf.Helpers;

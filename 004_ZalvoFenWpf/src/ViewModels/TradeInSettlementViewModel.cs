@@ -373,7 +373,7 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
 
         foreach (var item in OutgoingPurchasesCart)
         {
-            item.UpdatePrice(_priceService);
+            item.UpdatePrice(_priceService, null, false, new(), applyConfiguredLabor: false);
         }
         RecalculateSettlement();
         await Task.CompletedTask;
@@ -506,17 +506,17 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
             ItemType: "سبيكة / كسر ذهب", 
             Karat: SelectedKarat, 
             Purity: purity, 
-            Weight: 0, 
+            GrossWeight: 0, 
+            NetWeight: 0, 
             LaborCost: 0, 
             StoneCost: 0, 
-            SellingPrice: 0, 
-            CostOfGoods: 0, 
+            ProfitMargin: 0, 
+            PurchaseGoldRate: 0, 
             SupplierName: "TradeIn", 
-            MakingCharge: 0, 
             IsBulkItem: true, 
             PieceCount: 0, 
-            UnitsLabel: "صينية", 
-            AcquisitionDetails: "مشتريات من مورد (جديد)"
+            TrayType: "صينية", 
+            GoldSource: "مشتريات من مورد (جديد)"
         );
         
         var itemId = await _mediator.Send(cmd);
@@ -547,7 +547,7 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
             
             // Items marked Sold or Returned cannot be sold again. A barcode that is not found
             // falls into the same message.
-            if (item != null && item.LocationStatus != ZalvoFen.Domain.Enums.LocationStatus.Sold && item.LocationStatus != ZalvoFen.Domain.Enums.LocationStatus.Returned)
+            if (item != null && item.LocationStatus != ZalvoFen.Domain.Enums.LocationStatus.Sold)
             {
                 int soldQty = 1;
                 decimal soldWeight = item.NetWeight;
@@ -649,7 +649,7 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
                     StoneCost = item.StoneCost
                 };
                 // The price is taken from the live gold price before the row joins the totals.
-                await purchase.UpdatePrice(_priceService);
+                await purchase.UpdatePrice(_priceService, null, false, new(), applyConfiguredLabor: false);
                 
                 OutgoingPurchasesCart.Add(purchase);
                 RecalculateSettlement();

@@ -46,8 +46,7 @@ public partial class UserManagementViewModel : ObservableObject
     {
         UserRole.Admin,
         UserRole.Cashier,
-        UserRole.Manager,
-        UserRole.Inventory
+        UserRole.VaultManager
     };
 
     public UserManagementViewModel(IMediator mediator, ZalvoFen.Application.Common.Interfaces.ICurrentUserService currentUserService)

@@ -114,7 +114,7 @@ namespace ZalvoFen.Wpf.ViewModels
             // Entries marked as not reversible are ignored without feedback, before any role or
             // register check.
             if (item is null || !item.CanReverse) return;
-            if (_userSession.Role != UserRole.Admin && _userSession.Role != UserRole.Superadmin)
+            if (_userSession.Role != UserRole.Admin)
             {
                 System.Windows.MessageBox.Show("عذراً، ليس لديك صلاحية للقيام بهذه العملية.",
                     "صلاحيات غير كافية", System.Windows.MessageBoxButton.OK,
@@ -143,8 +143,8 @@ namespace ZalvoFen.Wpf.ViewModels
 
         private async Task ExecuteDepositAsync()
         {
-            // The same role gate, Admin or Superadmin, guards deposits, withdrawals and reversals.
-            if (_userSession.Role != UserRole.Admin && _userSession.Role != UserRole.Superadmin)
+            // The same role gate, Admin, guards deposits, withdrawals and reversals.
+            if (_userSession.Role != UserRole.Admin)
             {
                 System.Windows.MessageBox.Show("عذراً، ليس لديك صلاحية للقيام بهذه العملية.", "صلاحيات غير كافية", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 return;
@@ -201,7 +201,7 @@ namespace ZalvoFen.Wpf.ViewModels
 
         private async Task ExecuteWithdrawalAsync()
         {
-            if (_userSession.Role != UserRole.Admin && _userSession.Role != UserRole.Superadmin)
+            if (_userSession.Role != UserRole.Admin)
             {
                 System.Windows.MessageBox.Show("عذراً، ليس لديك صلاحية للقيام بهذه العملية.", "صلاحيات غير كافية", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 return;

@@ -62,13 +62,13 @@ public partial class QuickInventoryAuditWindow : Window
         switch (locationIndex)
         {
             case 0: // المخزون المتاح (في المحل + في الطريق)
-                filtered = filtered.Where(x => x.LocationStatus == ZalvoFen.Domain.Enums.LocationStatus.INSIDE || x.LocationStatus == ZalvoFen.Domain.Enums.LocationStatus.IN_TRANSIT);
+                filtered = filtered.Where(x => x.LocationStatus is ZalvoFen.Domain.Enums.LocationStatus.InVault or ZalvoFen.Domain.Enums.LocationStatus.InShowroom);
                 break;
             case 1: // داخل المحل فقط
-                filtered = filtered.Where(x => x.LocationStatus == ZalvoFen.Domain.Enums.LocationStatus.INSIDE);
+                filtered = filtered.Where(x => x.LocationStatus is ZalvoFen.Domain.Enums.LocationStatus.InVault or ZalvoFen.Domain.Enums.LocationStatus.InShowroom);
                 break;
             case 2: // في الطريق فقط
-                filtered = filtered.Where(x => x.LocationStatus == ZalvoFen.Domain.Enums.LocationStatus.IN_TRANSIT);
+                filtered = filtered.Where(x => false); // no location status means in transit, so no item is
                 break;
             case 3: // الكل
             default:

@@ -102,7 +102,7 @@ public sealed class FinalizeInventoryAuditCommandHandler : IRequestHandler<Final
                     missingCount += line.ExpectedPieces;
 
                     // Update physical GoldItem if accessible:
-                    if (item != null && item.LocationStatus == LocationStatus.InVault)
+                    if (item != null && (item.LocationStatus == LocationStatus.InVault || item.LocationStatus == LocationStatus.InShowroom))
                     {
                         item.UpdateStatus(LocationStatus.Missing);
                         _unitOfWork.Repository<GoldItem>().Update(item);

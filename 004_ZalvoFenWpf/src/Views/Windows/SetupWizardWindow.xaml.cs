@@ -60,6 +60,8 @@ public partial class SetupWizardWindow : Window
     /// </summary>
     private void LaunchMainShell()
     {
+        // Opened over the shell (first run), the wizard hands back to the shell, which is signed in.
+        if (Owner is MainShellWindow) return;
         LoginWindow loginWin = _navigationService.CreateWindow<LoginWindow>();
         loginWin.Show();
     }

@@ -6,4 +6,5 @@ public interface IAutoBackupService
     /// No arguments and no result, so a failed backup cannot be reported through the return value.
     /// </summary>
     Task ExecuteSilentBackupAsync();
+    Task<string> BackupNowAsync(string reason);
 }

@@ -1,0 +1,120 @@
+using ZalvoFen.Application.Features.Accounting.Commands;
+using ZalvoFen.Application.Features.Accounting.Queries;
+using ZalvoFen.Application.Features.Expenses;
+using ZalvoFen.Application.Features.Purchases;
+using ZalvoFen.Application.Features.Reports;
+using ZalvoFen.Application.Features.Suppliers;
+using ZalvoFen.Application.Features.SystemAdmin.Commands;
+using ZalvoFen.Application.Features.Vault;
+using Xunit;
+
+namespace ZalvoFen.Tests;
+
+public class ReportTests
+{
+    private static async Task<ProgramFixture> StartAsync()
+    {
+        var app = new ProgramFixture();
+        await app.SeedChartOfAccountsAsync();
+        await app.SignInAsAdminAsync();
+        return app;
+    }
+
+    // Capital 1,000,000 and other revenue 300,000 into the cash box, then a 100,000 expense out of it.
+    private static async Task PostDayAsync(ProgramFixture app)
+    {
+        await app.SendAsync(new ProcessManualVaultTransactionCommand(1_000_000m, "IQD", true, "إيداع رأس مال", "رأس مال", "الخزنة الرئيسية"));
+        await app.SendAsync(new ProcessManualVaultTransactionCommand(300_000m, "IQD", true, "أخرى", "إيراد صيانة", "الخزنة الرئيسية"));
+        await app.SendAsync(new CreateExpenseCommand("نثريات", 100_000m, DateTime.Now, null, "admin", "IQD"));
+    }
+
+    [Fact]
+    public async Task Trial_balance_income_statement_and_balance_sheet_agree_with_the_postings()
+    {
+        using var app = await StartAsync();
+        await PostDayAsync(app);
+
+        var trial = await app.SendAsync(new GetTrialBalanceQuery());
+        Assert.Equal(trial.Sum(r => r.TotalDebitIQD), trial.Sum(r => r.TotalCreditIQD));
+        Assert.Equal(1_200_000m, trial.Single(r => r.AccountCode == "1100").BalanceIQD);
+
+        var income = await app.SendAsync(new GetIncomeStatementQuery());
+        Assert.Equal((300_000m, 100_000m, 200_000m), (income.TotalRevenueIQD, income.TotalExpenseIQD, income.NetIncomeIQD));
+
+        var sheet = await app.SendAsync(new GetBalanceSheetQuery { AsOfDate = DateTime.Now });
+        Assert.Equal(1_200_000m, sheet.TotalAssetsIQD);
+        Assert.Equal(sheet.TotalAssetsIQD, sheet.TotalLiabilitiesIQD + sheet.TotalEquityIQD);
+    }
+
+    [Fact]
+    public async Task Dashboard_and_profit_and_loss_show_the_days_cash_expenses_and_net_profit()
+    {
+        using var app = await StartAsync();
+        await PostDayAsync(app);
+
+        var dashboard = await app.SendAsync(new GetDashboardQuery());
+        Assert.Equal((1_200_000m, 100_000m), (dashboard.VaultBalance, dashboard.TodayExpenses));
+        Assert.Equal(7, dashboard.WeeklySalesChart.Count);
+
+        var pl = await app.SendAsync(new GetProfitLossReportQuery(
+            DateTime.SpecifyKind(new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1), DateTimeKind.Unspecified),
+            DateTime.SpecifyKind(DateTime.Now.Date, DateTimeKind.Unspecified)));
+        Assert.Equal((300_000m, 100_000m, 200_000m), (pl.OtherRevenue, pl.TotalExpenses, pl.NetProfit));
+    }
+
+    [Fact]
+    public async Task Customer_aging_lists_a_customers_open_debt()
+    {
+        using var app = await StartAsync();
+        var added = await app.SendAsync(new AddCustomerWithOpeningBalanceCommand("سعد علي", "07701234567", "بغداد", 250_000m));
+        Assert.True(added.Success, added.Message);
+
+        var row = Assert.Single(await app.SendAsync(new GetCustomerAgingReportQuery()));
+        Assert.Equal(("سعد علي", 250_000m, "مديونية", 0), (row.CustomerName, row.BalanceIQD, row.BalanceType, row.DaysAged));
+    }
+
+    [Fact]
+    public async Task Gold_movement_shows_purchased_gold_coming_in()
+    {
+        using var app = await StartAsync();
+        var supplier = await app.SendAsync(new CreateSupplierCommand("مورد الذهب", "07709999999", "بغداد"));
+        await app.SendAsync(new CreatePurchaseInvoiceCommand(supplier, "مورد الذهب", "IQD", 0m, "",
+            new List<PurchaseItemInput> { new("Jewelry", 21, 875m, 50m, 0m) }, 0m, 0m, 0m));
+
+        var report = await app.SendAsync(new GetGoldMovementReportQuery
+        {
+            FromDate = DateTime.Today.AddDays(-1), ToDate = DateTime.Today.AddDays(1).AddTicks(-1), Currency = "الكل"
+        });
+        var line = Assert.Single(report.Lines);
+        Assert.Equal(("شراء", 50m), (line.Type, line.WeightIn));
+        Assert.Equal(50m, report.NetBalance);
+    }
+
+    [Fact]
+    public async Task Demo_data_loads_once_and_the_summary_of_assets_drills_down_to_its_pieces()
+    {
+        using var app = await StartAsync();
+        Assert.True(await app.SendAsync(new SeedMockDataCommand()));
+        Assert.True(await app.SendAsync(new SeedMockDataCommand()));
+
+        var summary = await app.SendAsync(new GetSummaryOfAssetsQuery
+        {
+            AsOfDate = DateTime.Now, CurrentGoldPrice21K = 100_000m, CurrentUsdToIqdRate = 1500m, CurrentEurToIqdRate = 1600m, IsManualGoldPrice = true
+        });
+        Assert.Equal((5, 116.1m), (summary.StoreNew.Pieces, summary.StoreNew.Weight));
+        Assert.Equal(5, summary.DrillDown["StoreNew"].Count);
+        Assert.Contains(summary.DrillDown["StoreNew"], d => d.Reference == "GOLD-21K-001");
+    }
+
+    [Fact]
+    public async Task Ai_analytics_warns_of_cash_over_the_safety_limit_and_the_chat_without_a_service_hands_over_to_the_screen_assistant()
+    {
+        using var app = await StartAsync();
+        await app.SendAsync(new ProcessManualVaultTransactionCommand(60_000_000m, "IQD", true, "إيداع رأس مال", "رأس مال", "الخزنة الرئيسية"));
+
+        var analytics = await app.SendAsync(new GetAiAnalyticsQuery());
+        Assert.Equal("Error", Assert.Single(analytics.Alerts).Type);
+
+        Assert.Contains("عذراً، لم أتمكن من العثور على إجابة", await app.SendAsync(new ProcessAiChatQuery("مبيعات اليوم")));
+    }
+}
