@@ -25,13 +25,11 @@ namespace ZalvoFen.Persistence.Repositories
             _dbSet = _dbContext.Set<T>();
         }
 
-        public async Task<T> GetByIdAsync(Guid id)
+        public async Task<T?> GetByIdAsync(Guid id)
         {
             // FindAsync returns a tracked instance first, before going to the database. A missing
-            // id throws instead of returning null.
+            // id gives null, as IRepository states and its callers check.
             var entity = await _dbSet.FindAsync(id);
-            if (entity == null)
-                throw new KeyNotFoundException($"Entity with id {id} was not found.");
             return entity;
         }
 

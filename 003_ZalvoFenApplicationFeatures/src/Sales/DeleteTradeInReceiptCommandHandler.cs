@@ -144,6 +144,9 @@ public class DeleteTradeInReceiptCommandHandler : IRequestHandler<DeleteTradeInR
                 .Where(x => x.ReferenceNumber == string.Format("TRD-{0}", receipt.ReceiptNumber)
                               || x.ReferenceNumber == receipt.ReceiptNumber
                               || x.ReferenceNumber.Contains(receipt.ReceiptNumber))
+                // Reversals left by an earlier edit also contain the number; reversing them again
+                // would post the old entry anew.
+                .Where(x => !x.ReferenceNumber.StartsWith(Accounting.Commands.JournalReversalRules.ReversalReferencePrefix))
                 .ToListAsync(cancellationToken);
             foreach (var entry in journals)
             {

@@ -75,7 +75,8 @@ public class GetInvoicesHandler : IRequestHandler<GetInvoicesQuery, List<Invoice
             i.CustomerName,
             i.GrandTotal,
             i.SaleItems.Select(item => new InvoiceItemDto(
-                item.Id,
+                // The returns screen sends this id back as ReturnedItemInfo.ItemId, a gold item id.
+                item.GoldItemId,
                 item.Barcode,
                 item.Weight,
                 item.Karat,

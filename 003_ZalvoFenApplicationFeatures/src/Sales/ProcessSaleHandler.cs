@@ -218,11 +218,11 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                     throw new InvalidOperationException($"الصنف {saleItem.ItemId} غير موجود.");
                 
                 // A piece already sold, for example from another terminal, is rejected by name;
-                // any status other than InShowroom is rejected by the check below.
+                // any status other than the two in-stock ones (vault, showroom) is rejected below.
                 if (itemRef.LocationStatus == LocationStatus.Sold)
                     throw new InvalidOperationException($"هذه القطعة ({itemRef.Barcode}) تم بيعها للتو من جهاز آخر!");
 
-                if (itemRef.LocationStatus != LocationStatus.InShowroom)
+                if (itemRef.LocationStatus is not (LocationStatus.InVault or LocationStatus.InShowroom))
                     throw new InvalidOperationException($"الصنف {itemRef.Barcode} في حالة غير صالحة للبيع: {itemRef.LocationStatus}");
 
                 // The snapshot is taken before any resize or deduction, so the audit log records

@@ -56,9 +56,11 @@ public class CustomerLedgerCommandHandlers :
         await _unitOfWork.BeginNonInventoryTransactionAsync(ct);
         try
         {
+            // The fourth argument is the credit limit (the default one, as the POS customer dialog
+            // gives); the opening balance is posted as an entry below.
             var customer = new CustomerLedger(
                 request.Name, request.Phone, request.Address,
-                request.OpeningBalanceIQD, "IQD", 0m, 0m, true, 0m, request.Notes);
+                5000000m, "IQD", 0m, 0m, true, 0m, request.Notes);
             await _unitOfWork.Repository<CustomerLedger>().AddAsync(customer);
             await _unitOfWork.SaveChangesAsync(ct);
 
