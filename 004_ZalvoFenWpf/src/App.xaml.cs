@@ -76,6 +76,7 @@ public partial class App : System.Windows.Application
             {
                 await AppHost.StartAsync();
                 _hostStarted = true;
+                AppHost.Services.GetRequiredService<IOtaUpdateService>().StartBackgroundChecks();
             }
 
             await AppHost.Services.GetRequiredService<IRegisterSessionService>().RefreshAsync();
@@ -131,9 +132,11 @@ public partial class App : System.Windows.Application
         services.AddSingleton<CartTransferService>();
         services.AddSingleton<ScreenRegistry>();
         services.AddSingleton<IAiScreenAssistantService, AiScreenAssistantService>();
-        // The shop's saved prices, injected as themselves into the screens that show them; one
-        // instance, so its subscribers hear every UpdatePriceAsync.
+        // The shop's saved prices serve the screens and the handlers alike (a till total must match the
+        // invoice the handler prices), in place of the library's fixed table; one instance, so its
+        // subscribers hear every UpdatePriceAsync after a save in the settings.
         services.AddSingleton<LocalLiveGoldPriceService>();
+        services.AddSingleton<IGoldPriceService>(sp => sp.GetRequiredService<LocalLiveGoldPriceService>());
         services.AddSingleton<IBarcodePrinterService, WpfBarcodePrinterService>();
         services.AddSingleton<IInventoryAuditApprovalCredentialStore>(_ => new DpapiInventoryAuditApprovalCredentialStore());
         services.AddScoped<IAutoBackupService, AutoBackupService>();
@@ -180,6 +183,8 @@ public partial class App : System.Windows.Application
         services.AddTransient<ExpensesViewModel>();
         services.AddTransient<WholesaleSettlementViewModel>();
         services.AddTransient<WorkshopsViewModel>();
+        services.AddTransient<InternalTransfersViewModel>();
+        services.AddTransient<ChartOfAccountsViewModel>();
         services.AddTransient<InventoryAuditViewModel>();
         services.AddTransient<TrayManagementViewModel>();
 

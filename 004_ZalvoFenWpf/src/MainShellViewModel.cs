@@ -473,6 +473,8 @@ public partial class MainShellViewModel : ObservableObject
         ["ScrapVault"] = typeof(ScrapVaultViewModel),
         ["Expenses"] = typeof(ExpensesViewModel),
         ["Wholesale"] = typeof(WholesaleSettlementViewModel),
-        ["Workshops"] = typeof(WorkshopsViewModel)
+        ["Workshops"] = typeof(WorkshopsViewModel),
+        ["VaultTransfer"] = typeof(InternalTransfersViewModel),
+        ["Accounting"] = typeof(ChartOfAccountsViewModel)
     };
 }

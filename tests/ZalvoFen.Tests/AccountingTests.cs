@@ -9,19 +9,12 @@ using ZalvoFen.Domain.Common;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
 using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
 public class AccountingTests
 {
-    private static async Task<ProgramFixture> StartAsync()
-    {
-        var app = new ProgramFixture();
-        await app.SeedChartOfAccountsAsync();
-        await app.SignInAsAdminAsync();
-        return app;
-    }
-
     private static async Task<List<ChartOfAccountDto>> ChartAsync(ProgramFixture app, bool showHidden = false)
     {
         var roots = await app.SendAsync(new GetChartOfAccountsQuery { IncludeBalances = true, ShowHidden = showHidden });
@@ -32,7 +25,7 @@ public class AccountingTests
     [Fact]
     public async Task Chart_of_accounts_takes_a_sub_account_that_is_renamed_and_hidden()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
         var current = (await ChartAsync(app)).Single(a => a.AccountCode == "11");
 
         var id = await app.SendAsync(new CreateAccountCommand { AccountCode = "1106", AccountName = "صندوق الفرع", AccountType = AccountType.Asset, ParentAccountId = current.Id });
@@ -49,7 +42,7 @@ public class AccountingTests
     [Fact]
     public async Task Opening_balances_post_one_balanced_entry_and_an_unbalanced_set_is_refused()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
         var chart = await ChartAsync(app);
         Guid Id(string code) => chart.Single(a => a.AccountCode == code).Id;
 
@@ -78,7 +71,7 @@ public class AccountingTests
     [Fact]
     public async Task Metal_account_is_created_with_its_opening_gold_and_a_nameless_one_is_refused()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
 
         var id = await app.SendAsync(new CreateMetalAccountCommand("مصنع الذهب", "Supplier", 0m, 250m, 21, GoldHelper.GetPurity(21)));
 
@@ -93,7 +86,7 @@ public class AccountingTests
     [Fact]
     public async Task Closing_the_fiscal_year_moves_the_net_income_to_retained_earnings()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
         await app.SendAsync(new ProcessManualVaultTransactionCommand(300_000m, "IQD", true, "أخرى", "إيراد صيانة", "الخزنة الرئيسية"));
         await app.SendAsync(new CreateExpenseCommand("نثريات", 100_000m, DateTime.Now, null, "admin", "IQD"));
 

@@ -14,11 +14,9 @@ public class CustomerAccountTests
     public async Task Payment_on_the_ledger_settles_the_debt_and_the_credit_invoice_it_came_from()
     {
         using var app = await OpenShopAsync();
-        await BuyGoldAsync(app, 20m);
-        var ring = await AddPieceAsync(app, "R-1", 5m);
+        var (ring, _) = await RingAndChainAsync(app);
         var customer = await AddCustomerAsync(app, "علي");
-        var invoiceId = await app.SendAsync(new ProcessSaleCommand("INV-5001",
-            new List<SaleItemRequest> { new(ring.Id, WeightSold: ring.NetWeight) }, "علي", "", "آجل", AmountPaid: 161_250m));
+        var invoiceId = await app.SendAsync(CreditSale("INV-5001", ring, "علي", 161_250m));
         Assert.Equal(500_000m, await DebtAsync(app, customer));
 
         var paid = await app.SendAsync(new SettleCustomerDebtCommand(customer, "IQD", 500_000m, 0m, 1500m, 0m, 21, 0m, "", ""));
@@ -58,11 +56,9 @@ public class CustomerAccountTests
     public async Task Reversing_one_movement_from_the_statement_restores_the_balance_but_a_sale_entry_is_left_to_the_archive()
     {
         using var app = await OpenShopAsync();
-        await BuyGoldAsync(app, 20m);
-        var ring = await AddPieceAsync(app, "R-1", 5m);
+        var (ring, _) = await RingAndChainAsync(app);
         var customer = await AddCustomerAsync(app, "علي");
-        await app.SendAsync(new ProcessSaleCommand("INV-6001",
-            new List<SaleItemRequest> { new(ring.Id, WeightSold: ring.NetWeight) }, "علي", "", "آجل", AmountPaid: 161_250m));
+        await app.SendAsync(CreditSale("INV-6001", ring, "علي", 161_250m));
         await app.SendAsync(new ProcessCustomerTransactionCommand(customer, "Charge", 50_000m, "", "أجرة تصليح"));
         Assert.Equal(550_000m, await DebtAsync(app, customer));
 
@@ -95,11 +91,6 @@ public class CustomerAccountTests
     }
 
     /// <summary>The statement the ledger screen loads: account 1200 for one customer, all dates.</summary>
-    private static async Task<List<GeneralLedgerLineDto>> StatementAsync(ProgramFixture app, Guid customer)
-    {
-        Guid receivables;
-        await using (var db = app.NewContext())
-            receivables = (await db.Set<ChartOfAccount>().SingleAsync(a => a.AccountCode == "1200")).Id;
-        return await app.SendAsync(new GetGeneralLedgerQuery { AccountId = receivables, EntityId = customer });
-    }
+    private static async Task<List<GeneralLedgerLineDto>> StatementAsync(ProgramFixture app, Guid customer) =>
+        await app.SendAsync(new GetGeneralLedgerQuery { AccountId = await AccountIdAsync(app, "1200"), EntityId = customer });
 }

@@ -5,27 +5,16 @@ using ZalvoFen.Application.Features.Expenses;
 using ZalvoFen.Application.Features.Reports;
 using ZalvoFen.Application.Features.Vault;
 using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
 public class ExpenseAndVaultTests
 {
-    private static async Task<ProgramFixture> StartAsync()
-    {
-        var app = new ProgramFixture();
-        await app.SeedChartOfAccountsAsync();
-        await app.SignInAsAdminAsync();
-        return app;
-    }
-
-    // As the vault screen sends them: amount, currency, deposit?, category, description, account name.
-    private static ProcessManualVaultTransactionCommand Deposit(decimal amount, string account = "الخزنة الرئيسية") =>
-        new(amount, "IQD", true, "إيداع رأس مال", "إيداع نقدي", account);
-
     [Fact]
     public async Task Expenses_are_paid_from_the_cash_box_edited_deleted_and_summed_by_category()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
         var monthStart = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
 
         var power = await app.SendAsync(new CreateExpenseCommand("كهرباء ومياه", 150_000m, DateTime.Now, "فاتورة", "admin", "IQD"));
@@ -49,7 +38,7 @@ public class ExpenseAndVaultTests
     [Fact]
     public async Task Vault_deposit_and_withdrawal_move_the_vault_balance_and_a_withdrawal_is_reversed_from_todays_log()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
 
         Assert.True(await app.SendAsync(Deposit(500_000m)));
         Assert.True(await app.SendAsync(new ProcessManualVaultTransactionCommand(200_000m, "IQD", false, "سحوبات شخصية", "سحب المالك", "الخزنة الرئيسية")));
@@ -74,7 +63,7 @@ public class ExpenseAndVaultTests
     [Fact]
     public async Task Internal_transfer_moves_cash_from_the_main_vault_to_the_bank()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
         await app.SendAsync(Deposit(1_000_000m));
 
         Assert.True(await app.SendAsync(new ExecuteInternalTransferCommand(400_000m, "IQD", "الخزنة الرئيسية", "الحساب البنكي", "إيداع في البنك")));
@@ -90,7 +79,7 @@ public class ExpenseAndVaultTests
     [Fact]
     public async Task Z_report_shows_the_expected_cash_and_closing_the_day_refuses_later_money_writes()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
         await app.SendAsync(Deposit(1_000_000m));
         await app.SendAsync(new CreateExpenseCommand("نثريات", 50_000m, DateTime.Now, null, "admin", "IQD"));
 

@@ -1,5 +1,4 @@
 using ZalvoFen.Domain.Common;
-using ZalvoFen.Domain.Entities;
 using Xunit;
 
 namespace ZalvoFen.Tests;

@@ -6,7 +6,7 @@ using ZalvoFen.Application.Features.InventoryAudit.Queries;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
 using Xunit;
-using static ZalvoFen.Tests.InventoryTests;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
@@ -35,11 +35,11 @@ public class InventoryAuditTests
     [Fact]
     public async Task An_open_count_is_scanned_reviewed_and_finalized_marking_unscanned_pieces_missing_and_trimming_short_trays()
     {
-        using var app = new ProgramFixture();
-        await OpenShopWithPurchasedGoldAsync(app);
-        var ring = await CreatePieceAsync(app, "خاتم", 5m);
-        var chain = await CreatePieceAsync(app, "سلسلة", 8m);
-        var tray = await ItemAsync(app, await CreateTrayAsync(app, "صينية محابس"));
+        using var app = await OpenShopAsync();
+        await BuyGoldAsync(app, 100m);
+        var ring = (await AddPieceAsync(app, "", 5m)).Barcode;
+        var chain = (await AddPieceAsync(app, "", 8m)).Barcode;
+        var tray = await AddTrayAsync(app, "صينية محابس");
         Assert.True(await app.SendAsync(new AddToTrayCommand(tray.Id, 10.4m, 10m, 4, 0m)));
         var sessionId = await SessionStartedAsOnSqlServerAsync(app);
 
@@ -83,9 +83,9 @@ public class InventoryAuditTests
     [Fact]
     public async Task Closing_or_cancelling_a_count_needs_single_shop_mode_and_a_closed_day_refuses_every_count_write()
     {
-        using var app = new ProgramFixture();
-        await OpenShopWithPurchasedGoldAsync(app);
-        var ring = await CreatePieceAsync(app, "خاتم", 5m);
+        using var app = await OpenShopAsync();
+        await BuyGoldAsync(app, 100m);
+        var ring = (await AddPieceAsync(app, "", 5m)).Barcode;
         var sessionId = await SessionStartedAsOnSqlServerAsync(app);
         var version = (await app.SendAsync(new GetInventoryAuditDifferencesQuery(sessionId))).SessionRowVersion!;
 

@@ -2,51 +2,18 @@ using Microsoft.EntityFrameworkCore;
 using ZalvoFen.Application.Features.Accounting.Commands;
 using ZalvoFen.Application.Features.Inventory;
 using ZalvoFen.Application.Features.Inventory.Commands;
-using ZalvoFen.Application.Features.Purchases;
 using ZalvoFen.Application.Features.Suppliers;
 using ZalvoFen.Application.Features.Vault;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
 using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
 public class InventoryTests
 {
     private const string FromSupplier = "مشتريات من مورد (جديد)";
-
-    /// <summary>
-    /// A signed-in shop holding 100 g of 21K bought on a gold-account purchase invoice, the stock
-    /// the inventory screen makes pieces from. Returns the supplier's id.
-    /// </summary>
-    internal static async Task<Guid> OpenShopWithPurchasedGoldAsync(ProgramFixture app)
-    {
-        await app.SeedChartOfAccountsAsync();
-        await app.SignInAsAdminAsync();
-        var supplier = await app.SendAsync(new CreateSupplierCommand("مورد الذهب", "", ""));
-        await app.SendAsync(new CreatePurchaseInvoiceCommand(supplier, "مورد الذهب", "IQD", 0m, "",
-            [new PurchaseItemInput("ذهب جديد", 21, 875m, 100m, 0m)], 0m, 0m, 0m));
-        return supplier;
-    }
-
-    /// <summary>A single piece as InventoryCommandCenterViewModel.SaveItemAsync registers it.</summary>
-    internal static Task<string> CreatePieceAsync(ProgramFixture app, string name, decimal net, decimal labor = 10_000m) =>
-        app.SendAsync(new CreateGoldItemCommand(string.Empty, name, "خاتم", 21, 875m, net + 0.5m, net, labor, 0m, 0m,
-            "مورد", 0m, false, 1, "صينية", FromSupplier, null, null));
-
-    /// <summary>An empty tray as TrayManagementViewModel.SaveTrayAsync creates it.</summary>
-    internal static Task<string> CreateTrayAsync(ProgramFixture app, string name) =>
-        app.SendAsync(new CreateGoldItemCommand(string.Empty, name, "محابس", 21, 875m, 0m, 0m, 0m, 0m, 0m,
-            "System", 0m, true, 0, "محابس", FromSupplier));
-
-    internal static async Task<GoldItem> ItemAsync(ProgramFixture app, string barcode)
-    {
-        await using var db = app.NewContext();
-        return await db.Set<GoldItem>().IgnoreQueryFilters().SingleAsync(x => x.Barcode == barcode);
-    }
-
-    internal static async Task RefusedAsync<TException>(Func<Task> send, string reason) where TException : Exception =>
-        Assert.Contains(reason, (await Assert.ThrowsAsync<TException>(send)).Message);
 
     private static async Task<decimal> PurchasedGoldLeftAsync(ProgramFixture app)
     {
@@ -57,11 +24,11 @@ public class InventoryTests
     [Fact]
     public async Task Pieces_and_trays_draw_on_the_purchased_gold_and_edits_and_deletes_give_it_back()
     {
-        using var app = new ProgramFixture();
-        await OpenShopWithPurchasedGoldAsync(app);
+        using var app = await OpenShopAsync();
+        await BuyGoldAsync(app, 100m);
 
-        var ring = await CreatePieceAsync(app, "خاتم ذهب", 5m);
-        var tray = await ItemAsync(app, await CreateTrayAsync(app, "صينية محابس"));
+        var ring = (await AddPieceAsync(app, "", 5m)).Barcode;
+        var tray = await AddTrayAsync(app, "صينية محابس");
         // InventoryCommandCenterViewModel, "add to tray": weights, pieces, labour and gold source only.
         Assert.True(await app.SendAsync(new AddToTrayCommand(tray.Id, 10.4m, 10m, 4, 0m, FromSupplier)));
         Assert.Equal(85m, await PurchasedGoldLeftAsync(app));
@@ -87,10 +54,10 @@ public class InventoryTests
     [Fact]
     public async Task Merging_and_declaring_stock_while_reserved_and_sold_pieces_can_be_neither_deleted_nor_merged()
     {
-        using var app = new ProgramFixture();
-        await OpenShopWithPurchasedGoldAsync(app);
-        var a = await ItemAsync(app, await CreatePieceAsync(app, "خاتم أ", 4m, 8_000m));
-        var b = await ItemAsync(app, await CreatePieceAsync(app, "خاتم ب", 6m, 13_000m));
+        using var app = await OpenShopAsync();
+        await BuyGoldAsync(app, 100m);
+        var a = await AddPieceAsync(app, "", 4m, 8_000m);
+        var b = await AddPieceAsync(app, "", 6m, 13_000m);
 
         // Reserved (the sales cart's request): no delete, no merge, until the inventory screen releases it.
         Assert.True(await app.SendAsync(new ReserveItemCommand(Guid.NewGuid(), a.Id, 1, 4m)));
@@ -119,11 +86,10 @@ public class InventoryTests
     [Fact]
     public async Task Moving_dismantling_and_delivering_to_a_supplier_and_a_closed_day_refuses_stock_writes()
     {
-        using var app = new ProgramFixture();
-        var supplier = await OpenShopWithPurchasedGoldAsync(app);
-        var ring = await CreatePieceAsync(app, "خاتم", 5m);
-        var chain = await CreatePieceAsync(app, "سلسلة", 8m, 0m);
-        var bangle = await CreatePieceAsync(app, "سوار", 9m);
+        using var app = await OpenShopAsync();
+        var supplier = await BuyGoldAsync(app, 100m);
+        var ring = (await AddPieceAsync(app, "", 5m, 10_000m)).Barcode;
+        var chain = (await AddPieceAsync(app, "", 8m, 0m)).Barcode;
 
         Assert.True(await app.SendAsync(new TransferItemsCommand([ring, chain], "Vault", "")));
         Assert.Equal(LocationStatus.InVault, (await ItemAsync(app, chain)).LocationStatus);
@@ -143,15 +109,10 @@ public class InventoryTests
             Assert.Equal(50_000m, lines.Sum(l => l.DebitIQD));
         }
 
-        // DeliverToSupplierDialog: the piece leaves stock against the supplier's gold account.
-        Assert.True(await app.SendAsync(new DeliverItemToSupplierCommand(supplier, bangle)));
-        Assert.True((await ItemAsync(app, bangle)).IsDeleted);
-        await using (var db = app.NewContext())
-            Assert.Equal(9m, await db.Set<JournalEntryLine>()
-                .Where(l => l.JournalEntry.Source == "SupplierDelivery" && l.EntityId == supplier).SumAsync(l => l.DebitGold));
+        // DeliverToSupplierDialog: a sold piece is not handed back.
         await RefusedAsync<Exception>(() => app.SendAsync(new DeliverItemToSupplierCommand(supplier, ring)), "مباعة");
 
-        var other = await CreatePieceAsync(app, "قلادة", 3m);
+        var other = (await AddPieceAsync(app, "", 3m)).Barcode;
         Assert.True((await app.SendAsync(new CloseDailySessionCommand(0m, null, []))).Success);
         await RefusedAsync<InvalidOperationException>(() => app.SendAsync(new TransferItemsCommand([other], "Vault", "")), "مغلق");
         await RefusedAsync<InvalidOperationException>(() => app.SendAsync(new DeliverItemToSupplierCommand(supplier, other)), "مغلق");

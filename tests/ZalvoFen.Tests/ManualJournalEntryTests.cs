@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using ZalvoFen.Application.Features.Accounting.Commands;
 using ZalvoFen.Domain.Entities;
 using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
@@ -10,9 +11,7 @@ public class ManualJournalEntryTests
     [Fact]
     public async Task Seeded_chart_takes_a_balanced_manual_entry_and_refuses_an_unbalanced_one()
     {
-        using var app = new ProgramFixture();
-        await app.SeedChartOfAccountsAsync();
-        await app.SignInAsAdminAsync();
+        using var app = await OpenShopAsync();
 
         Guid cash, capital;
         await using (var db = app.NewContext())

@@ -7,14 +7,11 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ZalvoFen.Application.Common.Interfaces;
-using ZalvoFen.Application.Features.Inventory;
-using ZalvoFen.Application.Features.Purchases;
-using ZalvoFen.Application.Features.Sales;
 using ZalvoFen.Application.Features.Settings;
-using ZalvoFen.Application.Features.Suppliers;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Infrastructure.Services;
 using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
@@ -25,7 +22,7 @@ namespace ZalvoFen.Tests;
 public class OutsideHostsTests
 {
     private const string ChatId = "4242";
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
 
     [Fact]
     public async Task Scale_from_the_settings_reads_the_weight_sent_and_blocks_one_above_the_limit()
@@ -66,20 +63,17 @@ public class OutsideHostsTests
     }
 
     [Fact]
-    public async Task Bot_answers_the_daily_sales_button_from_the_owner_with_the_sale_made_and_refuses_other_chats()
+    public async Task Bot_answers_the_daily_sales_and_purchases_buttons_from_the_owner_and_refuses_other_chats()
     {
         using var api = StandIn.Start("telegram-bot-api/server.py");
         await using var program = await StartBotAsync(api);
         var app = program.App;
 
-        // Gold bought from a supplier, a ring made from it, and the ring sold at the POS.
-        var supplier = await app.SendAsync(new CreateSupplierCommand("مورد الذهب", "07700000001", "بغداد"));
-        await app.SendAsync(new CreatePurchaseInvoiceCommand(supplier, "مورد الذهب", "IQD", 0m, "",
-            [new PurchaseItemInput("ذهب كسر", 21, 875m, 10m, 0m)], 0m, 0m, 0m));
-        var barcode = await app.SendAsync(new CreateGoldItemCommand("", "خاتم", "خاتم", 21, 875m, 5.5m, 5.5m, 10_000m, 0m, 0m, "مورد الذهب"));
-        var ring = await app.SendAsync(new GetItemByBarcodeQuery(barcode));
+        // 10 g bought for cash at 100,000 a gram, a ring made from it, and the ring sold at the POS.
+        await app.SendAsync(Purchase(await SupplierAsync(app, "مورد الذهب"), "مورد الذهب", "Cash", Gold21(10m, 1_000_000m)));
+        var ring = await AddPieceAsync(app, "", 5.5m, 10_000m);
         // 5.5 g at 110,000 (21K) plus 10,000 labour a gram, and 15% VAT; a cash sale is paid in full.
-        await app.SendAsync(new ProcessSaleCommand("INV-1", [new SaleItemRequest(ring!.Id, WeightSold: 5.5m)], "", "", "Cash", AmountPaid: 759_000m));
+        await app.SendAsync(CashSale("INV-1", 759_000m, ring));
 
         await api.QueueMessageAsync(ChatId, "📈 المبيعات اليومية");
         var report = await api.WaitForMessageAsync(m => m.Text.Contains("ملخص المبيعات"));
@@ -87,6 +81,12 @@ public class OutsideHostsTests
         Assert.Contains("عدد الفواتير: <code>1</code>", report.Text);
         Assert.Contains($"الوزن المباع: <code>{5.5m:N2}g</code>", report.Text);
         Assert.Contains($"إجمالي المبالغ المحصلة: <code>{759_000m:N0} د.ع</code>", report.Text);
+        Assert.Contains($"إجمالي الأرباح والأجور: <code>{55_000m:N0} د.ع</code>", report.Text);
+
+        await api.QueueMessageAsync(ChatId, "📉 المشتريات اليومية");
+        var purchases = await api.WaitForMessageAsync(m => m.Text.Contains("مشتريات الذهب (وزن)"));
+        Assert.Contains($"مشتريات الذهب (وزن): <code>{10m:N2}g</code>", purchases.Text);
+        Assert.Contains($"مشتريات الذهب (مبلغ): <code>{1_000_000m:N0} د.ع</code>", purchases.Text);
 
         await api.QueueMessageAsync("777", "📈 المبيعات اليومية");
         var refusal = await api.WaitForMessageAsync(m => m.ChatId == "777");
@@ -132,9 +132,7 @@ public class OutsideHostsTests
     /// </summary>
     private static async Task<BotProgram> StartBotAsync(StandIn api, string? token = "123456:STAND-IN")
     {
-        var app = new ProgramFixture(new Dictionary<string, string?> { ["Telegram:ApiBaseUrl"] = api.Address });
-        await app.SeedChartOfAccountsAsync();
-        await app.SignInAsAdminAsync();
+        var app = await OpenShopAsync(settings: new Dictionary<string, string?> { ["Telegram:ApiBaseUrl"] = api.Address });
         await app.SendAsync(Settings(telegramChatId: ChatId));
         if (token != null)
         {

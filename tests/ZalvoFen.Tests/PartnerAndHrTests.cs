@@ -3,19 +3,12 @@ using ZalvoFen.Application.Features.Hr;
 using ZalvoFen.Application.Features.Partners;
 using ZalvoFen.Domain.Entities;
 using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
 public class PartnerAndHrTests
 {
-    private static async Task<ProgramFixture> StartAsync()
-    {
-        var app = new ProgramFixture();
-        await app.SeedChartOfAccountsAsync();
-        await app.SignInAsAdminAsync();
-        return app;
-    }
-
     private static async Task<List<JournalEntryLine>> LinesAsync(ProgramFixture app, string accountCode)
     {
         await using var db = app.NewContext();
@@ -27,7 +20,7 @@ public class PartnerAndHrTests
     [Fact]
     public async Task Partners_take_capital_deposits_withdrawals_and_profit_shares_on_their_accounts_and_the_ledger()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
 
         var ali = await app.SendAsync(new CreatePartnerCommand("علي", "07700000001", 60m, 10_000_000m));
         var omar = await app.SendAsync(new CreatePartnerCommand("عمر", "07700000002", 40m));
@@ -44,8 +37,7 @@ public class PartnerAndHrTests
 
         // Capital: cash 1100 against 3101; deposit and withdrawal move cash against 3110; profit 3210 against 3110.
         Assert.Equal(10_000_000m, (await LinesAsync(app, "3101")).Single(l => l.EntityId == ali).CreditIQD);
-        var cash = await LinesAsync(app, "1100");
-        Assert.Equal(10_000_000m + 1_000_000m - 400_000m, cash.Sum(l => l.DebitIQD - l.CreditIQD));
+        Assert.Equal(10_000_000m + 1_000_000m - 400_000m, await CashAsync(app));
         var current = await LinesAsync(app, "3110");
         Assert.Equal(1_000_000m - 400_000m + 600_000m, current.Where(l => l.EntityId == ali).Sum(l => l.CreditIQD - l.DebitIQD));
         Assert.Equal(400_000m, current.Where(l => l.EntityId == omar).Sum(l => l.CreditIQD - l.DebitIQD));
@@ -55,7 +47,7 @@ public class PartnerAndHrTests
     [Fact]
     public async Task Employee_gets_a_loan_repays_part_and_the_salary_deducts_the_rest_then_logs_extra_hours_and_leave()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
 
         var id = await app.SendAsync(new RegisterEmployeeCommand("سارة", "sara", "Sara@123", "بائعة", "07701111111", "199012345678", 1_000_000m));
         Assert.True(await app.SendAsync(new IssueStaffLoanCommand(id, 300_000m)));
@@ -68,8 +60,8 @@ public class PartnerAndHrTests
         var salary = (await LinesAsync(app, "5210")).Single().JournalEntry;
         Assert.StartsWith("SAL-", salary.ReferenceNumber);
         Assert.Equal(1_050_000m, (await LinesAsync(app, "5210")).Single().DebitIQD);
-        Assert.Equal(300_000m - 100_000m - 200_000m, (await LinesAsync(app, "1210")).Sum(l => l.DebitIQD - l.CreditIQD));
-        Assert.Equal(-300_000m + 100_000m - 850_000m, (await LinesAsync(app, "1100")).Sum(l => l.DebitIQD - l.CreditIQD));
+        Assert.Equal(300_000m - 100_000m - 200_000m, (await AccountAsync(app, "1210")).IQD);
+        Assert.Equal(-300_000m + 100_000m - 850_000m, await CashAsync(app));
         // The same month's salary is not paid twice.
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(new ProcessSalaryCommand(id, 0m)));
 
@@ -84,7 +76,7 @@ public class PartnerAndHrTests
     [Fact]
     public async Task Withdrawal_past_the_partner_balance_and_salary_for_an_unknown_employee_are_refused_and_write_nothing()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
 
         var partner = await app.SendAsync(new CreatePartnerCommand("علي", "07700000001", 100m));
         Assert.True(await app.SendAsync(new RecordPartnerDepositCommand(partner, 500_000m, null)));

@@ -1,29 +1,19 @@
-using ZalvoFen.Application.Features.Accounting.Commands;
 using ZalvoFen.Application.Features.Accounting.Queries;
 using ZalvoFen.Application.Features.Expenses;
-using ZalvoFen.Application.Features.Purchases;
 using ZalvoFen.Application.Features.Reports;
-using ZalvoFen.Application.Features.Suppliers;
 using ZalvoFen.Application.Features.SystemAdmin.Commands;
 using ZalvoFen.Application.Features.Vault;
 using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
 public class ReportTests
 {
-    private static async Task<ProgramFixture> StartAsync()
-    {
-        var app = new ProgramFixture();
-        await app.SeedChartOfAccountsAsync();
-        await app.SignInAsAdminAsync();
-        return app;
-    }
-
     // Capital 1,000,000 and other revenue 300,000 into the cash box, then a 100,000 expense out of it.
     private static async Task PostDayAsync(ProgramFixture app)
     {
-        await app.SendAsync(new ProcessManualVaultTransactionCommand(1_000_000m, "IQD", true, "إيداع رأس مال", "رأس مال", "الخزنة الرئيسية"));
+        await app.SendAsync(Deposit(1_000_000m));
         await app.SendAsync(new ProcessManualVaultTransactionCommand(300_000m, "IQD", true, "أخرى", "إيراد صيانة", "الخزنة الرئيسية"));
         await app.SendAsync(new CreateExpenseCommand("نثريات", 100_000m, DateTime.Now, null, "admin", "IQD"));
     }
@@ -31,7 +21,7 @@ public class ReportTests
     [Fact]
     public async Task Trial_balance_income_statement_and_balance_sheet_agree_with_the_postings()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
         await PostDayAsync(app);
 
         var trial = await app.SendAsync(new GetTrialBalanceQuery());
@@ -49,7 +39,7 @@ public class ReportTests
     [Fact]
     public async Task Dashboard_and_profit_and_loss_show_the_days_cash_expenses_and_net_profit()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
         await PostDayAsync(app);
 
         var dashboard = await app.SendAsync(new GetDashboardQuery());
@@ -65,9 +55,8 @@ public class ReportTests
     [Fact]
     public async Task Customer_aging_lists_a_customers_open_debt()
     {
-        using var app = await StartAsync();
-        var added = await app.SendAsync(new AddCustomerWithOpeningBalanceCommand("سعد علي", "07701234567", "بغداد", 250_000m));
-        Assert.True(added.Success, added.Message);
+        using var app = await OpenShopAsync();
+        await AddCustomerAsync(app, "سعد علي", 250_000m);
 
         var row = Assert.Single(await app.SendAsync(new GetCustomerAgingReportQuery()));
         Assert.Equal(("سعد علي", 250_000m, "مديونية", 0), (row.CustomerName, row.BalanceIQD, row.BalanceType, row.DaysAged));
@@ -76,10 +65,8 @@ public class ReportTests
     [Fact]
     public async Task Gold_movement_shows_purchased_gold_coming_in()
     {
-        using var app = await StartAsync();
-        var supplier = await app.SendAsync(new CreateSupplierCommand("مورد الذهب", "07709999999", "بغداد"));
-        await app.SendAsync(new CreatePurchaseInvoiceCommand(supplier, "مورد الذهب", "IQD", 0m, "",
-            new List<PurchaseItemInput> { new("Jewelry", 21, 875m, 50m, 0m) }, 0m, 0m, 0m));
+        using var app = await OpenShopAsync();
+        await BuyGoldAsync(app, 50m);
 
         var report = await app.SendAsync(new GetGoldMovementReportQuery
         {
@@ -93,7 +80,7 @@ public class ReportTests
     [Fact]
     public async Task Demo_data_loads_once_and_the_summary_of_assets_drills_down_to_its_pieces()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
         Assert.True(await app.SendAsync(new SeedMockDataCommand()));
         Assert.True(await app.SendAsync(new SeedMockDataCommand()));
 
@@ -109,8 +96,8 @@ public class ReportTests
     [Fact]
     public async Task Ai_analytics_warns_of_cash_over_the_safety_limit_and_the_chat_without_a_service_hands_over_to_the_screen_assistant()
     {
-        using var app = await StartAsync();
-        await app.SendAsync(new ProcessManualVaultTransactionCommand(60_000_000m, "IQD", true, "إيداع رأس مال", "رأس مال", "الخزنة الرئيسية"));
+        using var app = await OpenShopAsync();
+        await app.SendAsync(Deposit(60_000_000m));
 
         var analytics = await app.SendAsync(new GetAiAnalyticsQuery());
         Assert.Equal("Error", Assert.Single(analytics.Alerts).Type);

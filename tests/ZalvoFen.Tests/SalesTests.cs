@@ -17,16 +17,12 @@ public class SalesTests
     public async Task Cash_sale_of_two_pieces_takes_them_out_of_stock_posts_a_balanced_entry_and_is_found_by_number()
     {
         using var app = await OpenShopAsync();
-        await BuyGoldAsync(app, 20m);
-        var ring = await AddPieceAsync(app, "R-1", 5m);
-        var chain = await AddPieceAsync(app, "C-1", 3m);
+        var (ring, chain) = await RingAndChainAsync(app);
 
         // The till scans each barcode, then sends the sale.
         var scanned = await app.SendAsync(new GetItemByBarcodeQuery("R-1"));
         Assert.Equal(LocationStatus.InShowroom, scanned!.LocationStatus);
-        var invoiceId = await app.SendAsync(new ProcessSaleCommand("INV-1001",
-            new List<SaleItemRequest> { new(ring.Id, WeightSold: ring.NetWeight), new(chain.Id, WeightSold: chain.NetWeight) },
-            "زبون نقدي", "", "نقدي", AmountPaid: 2_000_000m));
+        var invoiceId = await app.SendAsync(CashSale("INV-1001", 2_000_000m, ring, chain));
 
         Assert.Equal(LocationStatus.Sold, (await app.SendAsync(new GetItemByBarcodeQuery("R-1")))!.LocationStatus);
         Assert.Equal(LocationStatus.Sold, (await app.SendAsync(new GetItemByBarcodeQuery("C-1")))!.LocationStatus);
@@ -45,16 +41,11 @@ public class SalesTests
         Assert.Equal(invoiceId, Assert.Single(found).Id);
     }
 
-    // 5 g at 110,000 + 5,000 labour a gram, plus 15% VAT: 661,250.
-    private static ProcessSaleCommand CreditSale(string number, GoldItem piece, string customer, decimal paid) =>
-        new(number, new List<SaleItemRequest> { new(piece.Id, WeightSold: piece.NetWeight) }, customer, Phone(customer), "آجل", AmountPaid: paid);
-
     [Fact]
     public async Task Credit_limits_set_on_the_ledger_refuse_a_credit_sale_past_the_hard_limit_and_take_it_within()
     {
         using var app = await OpenShopAsync();
-        await BuyGoldAsync(app, 20m);
-        var ring = await AddPieceAsync(app, "R-1", 5m);
+        var (ring, _) = await RingAndChainAsync(app);
         var customer = await AddCustomerAsync(app, "علي");
         await app.SendAsync(new UpdateCustomerCreditLimitCommand(customer, 400_000m, 0m, 0m, true, 0m));
 
@@ -75,9 +66,7 @@ public class SalesTests
     public async Task Editing_a_credit_sale_adds_a_piece_and_reposts_the_debt_once()
     {
         using var app = await OpenShopAsync();
-        await BuyGoldAsync(app, 20m);
-        var ring = await AddPieceAsync(app, "R-1", 5m);
-        var chain = await AddPieceAsync(app, "C-1", 3m);
+        var (ring, chain) = await RingAndChainAsync(app);
         var customer = await AddCustomerAsync(app, "علي");
         var invoiceId = await app.SendAsync(CreditSale("INV-2001", ring, "علي", 161_250m));
 
@@ -100,10 +89,8 @@ public class SalesTests
     public async Task Cancelling_a_paid_sale_from_the_archive_refunds_it_and_puts_the_pieces_back()
     {
         using var app = await OpenShopAsync();
-        await BuyGoldAsync(app, 20m);
-        var ring = await AddPieceAsync(app, "R-1", 5m);
-        var invoiceId = await app.SendAsync(new ProcessSaleCommand("INV-3001",
-            new List<SaleItemRequest> { new(ring.Id, WeightSold: ring.NetWeight) }, "زبون نقدي", "", "نقدي", AmountPaid: 661_250m));
+        var (ring, _) = await RingAndChainAsync(app);
+        var invoiceId = await app.SendAsync(CashSale("INV-3001", 661_250m, ring));
         Assert.Equal(661_250m, await CashAsync(app));
 
         var listed = Assert.Single(await app.SendAsync(new GetFilteredInvoicesQuery("", DateTime.Today, DateTime.Today.AddDays(1).AddTicks(-1))));
@@ -120,9 +107,7 @@ public class SalesTests
     public async Task Archive_filters_by_customer_and_date_and_shows_an_invoices_lines_and_labour()
     {
         using var app = await OpenShopAsync();
-        await BuyGoldAsync(app, 20m);
-        var ring = await AddPieceAsync(app, "R-1", 5m);
-        var chain = await AddPieceAsync(app, "C-1", 3m);
+        var (ring, chain) = await RingAndChainAsync(app);
         await AddCustomerAsync(app, "علي");
         await AddCustomerAsync(app, "سارة");
         var first = await app.SendAsync(CreditSale("INV-4001", ring, "علي", 661_250m));
@@ -178,7 +163,7 @@ public class SalesTests
 
         var refused = new Func<Task>[]
         {
-            () => app.SendAsync(new ProcessSaleCommand("INV-8002", new List<SaleItemRequest> { new(chain.Id, WeightSold: 3m) }, "زبون نقدي", "", "نقدي", AmountPaid: 396_750m)),
+            () => app.SendAsync(CashSale("INV-8002", 396_750m, chain)),
             () => app.SendAsync(new UpdateSaleCommand(invoiceId, new List<SaleItemRequest> { new(ring.Id, WeightSold: 5m) }, "علي", "", "آجل", 0m)),
             () => app.SendAsync(new CancelSalesInvoiceCommand(invoiceId, "خطأ", 661_250m)),
             () => app.SendAsync(new ProcessReturnCommand(invoiceId, "RET-8001", new List<ReturnedItemInfo> { new(ring.Id, false, 661_250m, null, 1, 5m) }, 661_250m, "علي", "نقدي", 661_250m, true)),
@@ -192,6 +177,4 @@ public class SalesTests
         Assert.Equal(LocationStatus.InShowroom, (await app.SendAsync(new GetItemByBarcodeQuery("C-1")))!.LocationStatus);
         Assert.Equal(661_250m, (await app.SendAsync(new GetSaleForEditQuery(invoiceId))).AmountPaid);
     }
-
-    private static string Phone(string customer) => "0780" + customer.Length;
 }

@@ -7,9 +7,9 @@ using ZalvoFen.Application.Features.ScrapGold.Commands;
 using ZalvoFen.Application.Features.ScrapVault;
 using ZalvoFen.Application.Features.Workshops;
 using ZalvoFen.Domain.Entities;
-using ZalvoFen.Domain.Enums;
 using ZalvoFen.Domain.Repositories;
 using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
@@ -18,7 +18,7 @@ public class ScrapAndWorkshopTests
     [Fact]
     public async Task Scrap_bought_for_cash_fills_the_vault_by_karat_and_a_price_above_the_market_is_refused()
     {
-        using var app = await Shop.OpenAsync();
+        using var app = await OpenShopAsync(Capital);
 
         await app.SendAsync(new PurchaseScrapGoldCommand(10m, 21, 875m, 1_000_000m, "زبون"));
         await app.SendAsync(new PurchaseScrapGoldCommand(5m, 18, 750m, 400_000m, "زبون آخر"));
@@ -29,22 +29,18 @@ public class ScrapAndWorkshopTests
         var balances = await app.SendAsync(new GetScrapVaultBalancesQuery());
         Assert.Equal(new[] { (18, 5m), (21, 10m) }, balances.Select(b => (b.Karat, b.TotalWeight)));
         Assert.Equal(2, (await app.SendAsync(new GetScrapVaultHistoryQuery())).Count);
-        Assert.Equal(15m, (await Shop.AccountAsync(app, "1310")).Gold);
-        Assert.Equal(Shop.Capital - 1_400_000m, (await Shop.AccountAsync(app, "1100")).IQD);
-        await Shop.AssertJournalsBalancedAsync(app);
+        Assert.Equal(15m, (await AccountAsync(app, "1310")).Gold);
+        Assert.Equal(Capital - 1_400_000m, await CashAsync(app));
+        await AssertJournalBalancesAsync(app);
     }
 
     [Fact]
     public async Task Scrap_converted_into_a_tray_restocks_it_and_more_than_the_vault_holds_is_refused()
     {
-        using var app = await Shop.OpenAsync();
-        var supplier = await Shop.SupplierAsync(app, "مورد");
-        await app.SendAsync(Shop.Purchase(supplier, "مورد", "GoldAccount", Shop.Gold21(20m, 0m)));
-        // An empty tray as TrayManagementViewModel creates it.
-        await app.SendAsync(new CreateGoldItemCommand(string.Empty, "صينية مستعمل", "مستعمل", 21, 875m, 0m, 0m, 0m, 0m, 0m,
-            "System", 0m, true, 0, "مستعمل", "مشتريات من مورد (جديد)"));
+        using var app = await OpenShopAsync(Capital);
+        await BuyGoldAsync(app, 20m);
+        var tray = await AddTrayAsync(app, "صينية مستعمل");
         await app.SendAsync(new PurchaseScrapGoldCommand(10m, 21, 875m, 1_000_000m, "زبون"));
-        var tray = Assert.Single(await app.SendAsync(new GetFilteredInventoryQuery(null, (LocationStatus?)null, false) { IncludeOnlyBulk = true }));
 
         Assert.True(await app.SendAsync(new ConvertScrapToInventoryCommand("ذهب مستعمل", 21, 875m, 6m, "خاتم", 0m, null, tray.Id)));
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
@@ -54,14 +50,14 @@ public class ScrapAndWorkshopTests
         var restocked = await db.GoldItems.SingleAsync(i => i.Id == tray.Id);
         Assert.Equal((6m, 1), (restocked.NetWeight, restocked.PieceCount));
         Assert.Equal(4m, Assert.Single(await app.SendAsync(new GetScrapVaultBalancesQuery())).TotalWeight);
-        Assert.Equal(4m, (await Shop.AccountAsync(app, "1310")).Gold);
-        await Shop.AssertJournalsBalancedAsync(app);
+        Assert.Equal(4m, (await AccountAsync(app, "1310")).Gold);
+        await AssertJournalBalancesAsync(app);
     }
 
     [Fact]
     public async Task A_job_order_sends_vault_scrap_to_a_workshop_and_cancelling_it_brings_the_gold_and_the_fees_back()
     {
-        using var app = await Shop.OpenAsync();
+        using var app = await OpenShopAsync(Capital);
         var workshop = await app.SendAsync(new CreateWorkshopCommand("ورشة النجف", "07809999999"));
         await app.SendAsync(new PurchaseScrapGoldCommand(20m, 21, 875m, 2_000_000m, "زبون"));
 
@@ -78,14 +74,14 @@ public class ScrapAndWorkshopTests
         var shop = Assert.Single(await app.SendAsync(new GetWorkshopsQuery()));
         Assert.Equal((0m, 0m), (shop.TotalGoldWithWorkshop, shop.AccountBalance));
         Assert.Equal(20m, Assert.Single(await app.SendAsync(new GetScrapVaultBalancesQuery())).TotalWeight);
-        Assert.Equal(0m, (await Shop.AccountAsync(app, "1320")).Gold);
-        await Shop.AssertJournalsBalancedAsync(app);
+        Assert.Equal(0m, (await AccountAsync(app, "1320")).Gold);
+        await AssertJournalBalancesAsync(app);
     }
 
     [Fact]
     public async Task Pieces_received_with_labour_and_waste_close_the_order_and_the_workshop_is_paid()
     {
-        using var app = await Shop.OpenAsync();
+        using var app = await OpenShopAsync(Capital);
         var workshop = await app.SendAsync(new CreateWorkshopCommand("ورشة النجف", "07809999999"));
         await app.SendAsync(new PurchaseScrapGoldCommand(20m, 21, 875m, 2_000_000m, "زبون"));
         var order = await app.SendAsync(IssueOrder(workshop, 10m));
@@ -103,19 +99,19 @@ public class ScrapAndWorkshopTests
         var shop = Assert.Single(await app.SendAsync(new GetWorkshopsQuery()));
         Assert.Equal((0m, 0.5m), (shop.TotalGoldWithWorkshop, shop.TotalWaste));
         Assert.Equal(new[] { 4m, 5.5m }, (await app.SendAsync(new GetFilteredInventoryQuery())).Select(i => i.NetWeight).Order());
-        Assert.Equal((0m, 0m), ((await Shop.AccountAsync(app, "1320")).Gold, (await Shop.AccountAsync(app, "5500")).IQD));
+        Assert.Equal((0m, 0m), ((await AccountAsync(app, "1320")).Gold, (await AccountAsync(app, "5500")).IQD));
 
         // The estimated 50,000 owed; WorkshopsViewModel pays in cash.
         Assert.True(await app.SendAsync(new PayWorkshopDebtCommand(workshop, 50_000m, "Cash")));
         Assert.Equal(0m, Assert.Single(await app.SendAsync(new GetWorkshopsQuery())).AccountBalance);
-        Assert.Equal(Shop.Capital - 2_050_000m, (await Shop.AccountAsync(app, "1100")).IQD);
-        await Shop.AssertJournalsBalancedAsync(app);
+        Assert.Equal(Capital - 2_050_000m, await CashAsync(app));
+        await AssertJournalBalancesAsync(app);
     }
 
     [Fact]
     public async Task A_repair_taken_in_and_delivered_collects_its_cost_and_releases_the_customers_gold()
     {
-        using var app = await Shop.OpenAsync();
+        using var app = await OpenShopAsync(Capital);
         Guid id;
         // JewelryRepairViewModel.CreateOrder: the deposit and the custody go through the engine, then the order is saved.
         using (var scope = app.Services.CreateScope())
@@ -128,7 +124,7 @@ public class ScrapAndWorkshopTests
             await uow.SaveChangesAsync();
             id = order.Id;
         }
-        Assert.Equal(6m, (await Shop.AccountAsync(app, "9100")).Gold);
+        Assert.Equal(6m, (await AccountAsync(app, "9100")).Gold);
 
         // MarkAsDelivered on the order picked from the list (LoadOrders reads them all).
         using (var scope = app.Services.CreateScope())
@@ -147,10 +143,10 @@ public class ScrapAndWorkshopTests
         await using var db = app.NewContext();
         var delivered = await db.JewelryRepairOrders.SingleAsync();
         Assert.Equal(("Delivered", 50_000m), (delivered.Status, delivered.AmountPaid));
-        Assert.Equal(0m, (await Shop.AccountAsync(app, "9100")).Gold);
-        Assert.Equal(-50_000m, (await Shop.AccountAsync(app, "4301")).IQD);
-        Assert.Equal(Shop.Capital + 50_000m, (await Shop.AccountAsync(app, "1100")).IQD);
-        await Shop.AssertJournalsBalancedAsync(app);
+        Assert.Equal(0m, (await AccountAsync(app, "9100")).Gold);
+        Assert.Equal(-50_000m, (await AccountAsync(app, "4301")).IQD);
+        Assert.Equal(Capital + 50_000m, await CashAsync(app));
+        await AssertJournalBalancesAsync(app);
     }
 
     /// <summary>As ManufacturingCommandCenterViewModel.SendToWorkshop sends it: vault scrap, 50,000 IQD fees on the workshop's account.</summary>

@@ -1,9 +1,9 @@
 using Microsoft.EntityFrameworkCore;
-using ZalvoFen.Application.Features.Auth;
 using ZalvoFen.Application.Features.Security;
 using ZalvoFen.Application.Features.Settings;
 using ZalvoFen.Domain.Entities;
 using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
@@ -47,9 +47,7 @@ public class SetupWizardTests
     [Fact]
     public async Task Wizard_saves_profile_prices_admin_and_balanced_opening_balances()
     {
-        using var app = new ProgramFixture();
-        await app.SeedChartOfAccountsAsync();
-        await app.SignInAsAdminAsync();
+        using var app = await OpenShopAsync();
         Assert.False((await app.SendAsync(new GetSystemSettingsQuery())).IsSetupComplete);
         Assert.False(await app.SendAsync(new CheckUserExistsQuery("manager")));
 

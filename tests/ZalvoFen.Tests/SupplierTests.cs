@@ -1,11 +1,11 @@
 using ZalvoFen.Application.Features.Accounting.Queries;
-using ZalvoFen.Application.Features.Inventory;
 using ZalvoFen.Application.Features.Purchases;
 using ZalvoFen.Application.Features.ScrapGold.Commands;
 using ZalvoFen.Application.Features.ScrapVault;
 using ZalvoFen.Application.Features.Suppliers;
 using ZalvoFen.Application.Features.Suppliers.Commands;
 using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
@@ -14,8 +14,8 @@ public class SupplierTests
     [Fact]
     public async Task Suppliers_are_added_edited_found_and_deleted()
     {
-        using var app = await Shop.OpenAsync();
-        var id = await Shop.SupplierAsync(app, "مورد قديم");
+        using var app = await OpenShopAsync(Capital);
+        var id = await SupplierAsync(app, "مورد قديم");
 
         Assert.True(await app.SendAsync(new UpdateSupplierCommand(id, "مورد الرافدين", "07801111111", "البصرة")));
         var found = Assert.Single(await app.SendAsync(new GetAllSuppliersQuery("مورد الر")));
@@ -28,29 +28,28 @@ public class SupplierTests
     [Fact]
     public async Task Paying_a_supplier_in_cash_and_in_scrap_gold_lowers_the_debt_and_more_scrap_than_held_is_refused()
     {
-        using var app = await Shop.OpenAsync();
-        var supplier = await Shop.SupplierAsync(app, "مورد");
-        await app.SendAsync(Shop.Purchase(supplier, "مورد", "GoldAccount", Shop.Gold21(20m, 0m)));
+        using var app = await OpenShopAsync(Capital);
+        var supplier = await BuyGoldAsync(app, 20m);
         await app.SendAsync(new PurchaseScrapGoldCommand(10m, 21, 875m, 1_000_000m, "زبون"));
 
         Assert.True(await app.SendAsync(new PaySupplierCommand(supplier, 200_000m, 0m, 8m, "تسديد")));
 
-        var balance = await Shop.SupplierBalanceAsync(app, supplier);
+        var balance = await SupplierBalanceAsync(app, supplier);
         Assert.Equal((-200_000m, 12m), (balance.BalanceIQD, balance.BalanceGold));
         Assert.Equal(2m, Assert.Single(await app.SendAsync(new GetScrapVaultBalancesQuery())).TotalWeight);
-        Assert.Equal(Shop.Capital - 1_200_000m, (await Shop.AccountAsync(app, "1100")).IQD);
+        Assert.Equal(Capital - 1_200_000m, await CashAsync(app));
         Assert.Equal(8m, Assert.Single(await app.SendAsync(new GetPurchaseInvoicesQuery())).PaidAmountGold);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(new PaySupplierCommand(supplier, 0m, 0m, 3m, "تسديد")));
-        Assert.Equal(12m, (await Shop.SupplierBalanceAsync(app, supplier)).BalanceGold);
-        await Shop.AssertJournalsBalancedAsync(app);
+        Assert.Equal(12m, (await SupplierBalanceAsync(app, supplier)).BalanceGold);
+        await AssertJournalBalancesAsync(app);
     }
 
     [Fact]
     public async Task A_supplier_balance_is_converted_waived_and_settled_into_gold()
     {
-        using var app = await Shop.OpenAsync();
-        var supplier = await Shop.SupplierAsync(app, "مورد");
+        using var app = await OpenShopAsync(Capital);
+        var supplier = await SupplierAsync(app, "مورد");
         // The supplier lends the shop 1,000 USD: the shop now owes him dollars.
         await app.SendAsync(new PaySupplierCommand(supplier, 0m, 1_000m, 0m, "قرض", IsReceiving: true));
 
@@ -59,45 +58,43 @@ public class SupplierTests
         var (grams, deducted) = await app.SendAsync(new SettleSupplierToGoldCommand(supplier, "IQD", 1_100_000m, 110_000m, 21, 875m));
 
         Assert.Equal((10m, 1_100_000m), (grams, deducted));
-        var balance = await Shop.SupplierBalanceAsync(app, supplier);
+        var balance = await SupplierBalanceAsync(app, supplier);
         Assert.Equal((0m, 300_000m), (balance.BalanceUSD, balance.BalanceIQD));
-        Assert.Equal(-10m, (await Shop.AccountAsync(app, "1300")).Gold);
-        await Shop.AssertJournalsBalancedAsync(app);
+        Assert.Equal(-10m, (await AccountAsync(app, "1300")).Gold);
+        await AssertJournalBalancesAsync(app);
     }
 
     [Fact]
     public async Task A_piece_delivered_to_the_supplier_settles_weight_and_a_supplier_whose_gold_was_worked_cannot_be_deleted()
     {
-        using var app = await Shop.OpenAsync();
-        var supplier = await Shop.SupplierAsync(app, "مورد");
-        await app.SendAsync(Shop.Purchase(supplier, "مورد", "GoldAccount", Shop.Gold21(20m, 0m)));
+        using var app = await OpenShopAsync(Capital);
+        var supplier = await BuyGoldAsync(app, 20m);
         // A piece made from the purchased gold, as the inventory screen adds it.
-        await app.SendAsync(new CreateGoldItemCommand("R-100", "خاتم", "خاتم", 21, 875m, 5m, 5m, 0m, 0m, 0m, "مورد",
-            0m, false, 1, "جديد", "مشتريات من مورد (جديد)"));
+        await AddPieceAsync(app, "R-100", 5m, 0m);
 
         Assert.True(await app.SendAsync(new DeliverItemToSupplierCommand(supplier, "R-100")));
 
-        Assert.Equal(15m, (await Shop.SupplierBalanceAsync(app, supplier)).BalanceGold);
+        Assert.True((await ItemAsync(app, "R-100")).IsDeleted);
+        Assert.Equal(15m, (await SupplierBalanceAsync(app, supplier)).BalanceGold);
         Assert.Equal(15m, Assert.Single(await app.SendAsync(new GetUnconvertedPurchasesQuery())).RemainingWeight);
         await Assert.ThrowsAsync<Exception>(() => app.SendAsync(new DeliverItemToSupplierCommand(supplier, "R-100")));
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(new DeleteSupplierCommand(supplier)));
         Assert.Single(await app.SendAsync(new GetAllSuppliersQuery(null)));
-        await Shop.AssertJournalsBalancedAsync(app);
+        await AssertJournalBalancesAsync(app);
     }
 
     [Fact]
     public async Task The_supplier_ledger_lists_his_purchase_and_payment_with_a_running_balance()
     {
-        using var app = await Shop.OpenAsync();
-        var supplier = await Shop.SupplierAsync(app, "مورد");
-        await Shop.SupplierAsync(app, "مورد آخر");
-        await app.SendAsync(Shop.Purchase(supplier, "مورد", "GoldAccount", Shop.Gold21(20m, 0m)));
+        using var app = await OpenShopAsync(Capital);
+        var supplier = await BuyGoldAsync(app, 20m);
+        await SupplierAsync(app, "مورد آخر");
         await app.SendAsync(new PaySupplierCommand(supplier, 150_000m, 0m, 0m, "دفعة"));
 
         // As SupplierLedgerViewModel asks for it: account 2100, this supplier, gold shown at 21 karat.
         var ledger = await app.SendAsync(new GetGeneralLedgerQuery
         {
-            AccountId = await Shop.AccountIdAsync(app, "2100"), EntityId = supplier, GoldDisplayKarat = 21
+            AccountId = await AccountIdAsync(app, "2100"), EntityId = supplier, GoldDisplayKarat = 21
         });
 
         Assert.Equal(2, ledger.Count);

@@ -16,9 +16,7 @@ public class TradeInAndReturnTests
     // out at the live price plus labour; the customer pays the difference, 420,000, in cash.
     private static async Task<(string Number, GoldItem Ring, GoldItem Chain)> TradeInAsync(ProgramFixture app)
     {
-        await BuyGoldAsync(app, 20m);
-        var ring = await AddPieceAsync(app, "R-1", 5m);
-        var chain = await AddPieceAsync(app, "C-1", 3m);
+        var (ring, chain) = await RingAndChainAsync(app);
         var scrap = new List<IncomingScrapItem> { new(21, GoldHelper.GetPurity(21), 5m, 100_000m) };
         var sold = new List<OutgoingNewItem>
         {
@@ -88,11 +86,8 @@ public class TradeInAndReturnTests
     public async Task Returning_one_piece_of_a_cash_sale_puts_it_back_on_display_and_refunds_its_price()
     {
         using var app = await OpenShopAsync();
-        await BuyGoldAsync(app, 20m);
-        var ring = await AddPieceAsync(app, "R-1", 5m);
-        var chain = await AddPieceAsync(app, "C-1", 3m);
-        await app.SendAsync(new ProcessSaleCommand("INV-7001",
-            new List<SaleItemRequest> { new(ring.Id, WeightSold: 5m), new(chain.Id, WeightSold: 3m) }, "زبون نقدي", "", "نقدي", AmountPaid: 1_058_000m));
+        var (ring, chain) = await RingAndChainAsync(app);
+        await app.SendAsync(CashSale("INV-7001", 1_058_000m, ring, chain));
 
         // The returns screen finds the invoice by number and puts the chain's line in the cart;
         // a full refund in cash of the line's price, 396,750.
@@ -114,17 +109,12 @@ public class TradeInAndReturnTests
     public async Task A_sold_piece_cannot_be_sold_reserved_traded_or_added_again_and_a_returned_line_not_returned_twice()
     {
         using var app = await OpenShopAsync();
-        await BuyGoldAsync(app, 20m);
-        var ring = await AddPieceAsync(app, "R-1", 5m);
-        var chain = await AddPieceAsync(app, "C-1", 3m);
+        var (ring, chain) = await RingAndChainAsync(app);
         var bangle = await AddPieceAsync(app, "B-1", 4m);
-        var sold = await app.SendAsync(new ProcessSaleCommand("INV-9001",
-            new List<SaleItemRequest> { new(ring.Id, WeightSold: 5m), new(chain.Id, WeightSold: 3m) }, "زبون نقدي", "", "نقدي", AmountPaid: 1_058_000m));
-        var other = await app.SendAsync(new ProcessSaleCommand("INV-9002",
-            new List<SaleItemRequest> { new(bangle.Id, WeightSold: 4m) }, "زبون نقدي", "", "نقدي", AmountPaid: 529_000m));
+        var sold = await app.SendAsync(CashSale("INV-9001", 1_058_000m, ring, chain));
+        var other = await app.SendAsync(CashSale("INV-9002", 529_000m, bangle));
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(new ProcessSaleCommand("INV-9003",
-            new List<SaleItemRequest> { new(ring.Id, WeightSold: 5m) }, "زبون نقدي", "", "نقدي", AmountPaid: 661_250m)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(CashSale("INV-9003", 661_250m, ring)));
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(new ReserveItemCommand(Guid.NewGuid(), ring.Id, 1, 5m)));
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(new ProcessTradeInCommand(
             new List<IncomingScrapItem> { new(21, 875m, 1m, 100_000m) }, new List<OutgoingNewItem> { new(ring.Id, 575_000m, false, 1, 5m, 25_000m) },

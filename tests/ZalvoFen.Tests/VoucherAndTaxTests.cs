@@ -1,4 +1,3 @@
-using Microsoft.EntityFrameworkCore;
 using ZalvoFen.Application.Features.Accounting;
 using ZalvoFen.Application.Features.Accounting.Commands;
 using ZalvoFen.Application.Features.Inventory;
@@ -6,32 +5,16 @@ using ZalvoFen.Application.Features.Partners;
 using ZalvoFen.Application.Features.Reports;
 using ZalvoFen.Application.Features.SystemAdmin;
 using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
 
 namespace ZalvoFen.Tests;
 
 public class VoucherAndTaxTests
 {
-    private static async Task<ProgramFixture> StartAsync()
-    {
-        var app = new ProgramFixture();
-        await app.SeedChartOfAccountsAsync();
-        await app.SignInAsAdminAsync();
-        return app;
-    }
-
-    private static async Task<decimal> BalanceIqdAsync(ProgramFixture app, string accountCode)
-    {
-        await using var db = app.NewContext();
-        var lines = await db.JournalEntryLines
-            .Where(l => db.ChartOfAccounts.Any(a => a.Id == l.AccountId && a.AccountCode == accountCode))
-            .ToListAsync();
-        return lines.Sum(l => l.DebitIQD - l.CreditIQD);
-    }
-
     [Fact]
     public async Task Receipt_and_payment_vouchers_move_the_cashier_drawer_against_the_chosen_account()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
 
         var accounts = await app.SendAsync(new GetVoucherAccountsQuery());
         Assert.Contains(accounts, a => a.AccountCode == AccountCodes.CashierDrawer && a.Category == "Cash");
@@ -39,15 +22,15 @@ public class VoucherAndTaxTests
         Assert.True(await app.SendAsync(new ProcessVoucherCommand(true, "4300", 500_000m, "IQD", "أجور تصليح")));
         Assert.True(await app.SendAsync(new ProcessVoucherCommand(false, "5200", 200_000m, "IQD", "إيجار")));
 
-        Assert.Equal(300_000m, await BalanceIqdAsync(app, "1101"));
-        Assert.Equal(-500_000m, await BalanceIqdAsync(app, "4300"));
-        Assert.Equal(200_000m, await BalanceIqdAsync(app, "5200"));
+        Assert.Equal(300_000m, (await AccountAsync(app, "1101")).IQD);
+        Assert.Equal(-500_000m, (await AccountAsync(app, "4300")).IQD);
+        Assert.Equal(200_000m, (await AccountAsync(app, "5200")).IQD);
     }
 
     [Fact]
     public async Task Vouchers_are_refused_past_the_drawer_balance_against_a_system_account_and_on_a_closed_day()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
         Assert.True(await app.SendAsync(new ProcessVoucherCommand(true, "4300", 100_000m, "IQD", "قبض")));
 
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
@@ -58,13 +41,13 @@ public class VoucherAndTaxTests
         Assert.True((await app.SendAsync(new CloseDailySessionCommand(100_000m, null, []))).Success);
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             app.SendAsync(new ProcessVoucherCommand(true, "4300", 1_000m, "IQD", "بعد الإغلاق")));
-        Assert.Equal(100_000m, await BalanceIqdAsync(app, "1101"));
+        Assert.Equal(100_000m, (await AccountAsync(app, "1101")).IQD);
     }
 
     [Fact]
     public async Task Zakat_and_tax_are_assessed_on_the_stock_and_cash_posted_and_the_audit_log_lists_the_declaration()
     {
-        using var app = await StartAsync();
+        using var app = await OpenShopAsync();
 
         // 100 g of 24K declared into stock, 10,000,000 of partner capital into the cash box,
         // 300,000 of labour fees and 45,000 of VAT received.

@@ -201,7 +201,8 @@ public class ZalvoFenDbContext : DbContext
         Grams<ManufacturingReceipt>(nameof(ManufacturingReceipt.ReceivedWeight), nameof(ManufacturingReceipt.Purity));
         Grams<MetalAccount>(nameof(MetalAccount.GoldWeightBalance), nameof(MetalAccount.Purity));
         Grams<PricingRule>(nameof(PricingRule.MaxWeight));
-        Grams<PurchaseInvoice>(nameof(PurchaseInvoice.TotalWeight), nameof(PurchaseInvoice.PaidAmountGold));
+        Grams<PurchaseInvoice>(nameof(PurchaseInvoice.TotalWeight), nameof(PurchaseInvoice.PaidAmountGold),
+            nameof(PurchaseInvoice.GoldOffsetPure));
         Grams<PurchaseInvoiceItem>(nameof(PurchaseInvoiceItem.Weight), nameof(PurchaseInvoiceItem.RemainingWeight),
             nameof(PurchaseInvoiceItem.Purity));
         Grams<ScrapGoldTransaction>(nameof(ScrapGoldTransaction.GrossWeight), nameof(ScrapGoldTransaction.Purity));

@@ -4,7 +4,8 @@ namespace ZalvoFen.Application.Features.Purchases;
 
 /// <summary>
 /// MediatR request to record a supplier purchase invoice; when omitted, paid gold defaults to 21
-/// karat and the deal type to "GoldAccount".
+/// karat and the deal type to "GoldAccount". A ManualOffsetPure replaces the gold offset the
+/// handler otherwise works out for a cash deal.
 /// </summary>
 public record CreatePurchaseInvoiceCommand(
     Guid SupplierId,
@@ -20,5 +21,6 @@ public record CreatePurchaseInvoiceCommand(
     string DealType = "GoldAccount",
     List<PurchaseExpenseInput>? Expenses = null,
     decimal? LaborPaidIQD = null,
-    decimal? LaborPaidUSD = null)
+    decimal? LaborPaidUSD = null,
+    decimal? ManualOffsetPure = null)
     : IRequest<string>;

@@ -41,6 +41,29 @@ public record PurchaseInvoiceDto(
     public decimal? LaborPaidIQD { get; init; }
     public decimal? LaborPaidUSD { get; init; }
 
+    /// <summary>
+    /// Pure gold of a cash deal set off against the supplier's balance (PurchaseInvoice.GoldOffsetPure).
+    /// Invoices recorded before the offset existed carry null: their paid amounts leave out the
+    /// labour paid, while later invoices settle gold value and labour as one amount.
+    /// </summary>
+    public decimal? GoldOffsetPure { get; init; }
+    public bool IsAmountSettled => GoldOffsetPure.HasValue;
+
+    /// <summary>
+    /// The gold value still to be paid once the offset is taken out, in proportion to pure weight,
+    /// as the purchase screen works it out: 10,000 for 20 g pure with a 5 g offset leaves 7,500.
+    /// Dinar values are rounded with the labour to whole dinars; zero for gold-account deals.
+    /// </summary>
+    public decimal GoldValueDue
+    {
+        get
+        {
+            if (DealType != "Cash" || TotalPureWeight <= 0) return 0m;
+            var due = Math.Round(TotalAmount * (TotalPureWeight - (GoldOffsetPure ?? 0m)) / TotalPureWeight, 2);
+            return InvoiceCurrency == "USD" ? due : ZalvoFen.Domain.Common.GoldHelper.IqdCashGoldDue(due, TotalLaborIQD);
+        }
+    }
+
     // Merged Expense Helpers
     /// <summary>IQD expenses with WithLabor PaymentMethod (labor+expense combined)</summary>
     public decimal MergedExpensesIQD => Expenses?

@@ -259,6 +259,7 @@ namespace ZalvoFen.Application.Features.Purchases
 
                 // القيمة الافتراضية (null): تُعتبر الأجرة مدفوعة بالكامل.
                 invoice.SetLaborPayment(request.LaborPaidIQD ?? invoice.TotalChargesIQD, request.LaborPaidUSD ?? invoice.TotalChargesUSD);
+                invoice.SetGoldOffset(request.ManualOffsetPure ?? await GoldOffsetPureAsync(invoice, null, request.PaidAmountGold, request.PaidGoldKarat, ct));
 
                 await _unitOfWork.Repository<PurchaseInvoice>().AddAsync(invoice);
 
@@ -289,6 +290,26 @@ namespace ZalvoFen.Application.Features.Purchases
                 await RollbackQuietlyAsync(ct);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// المقاصة في الشراء النقدي: الذهب الخالص الذي يغطيه ما على المورد لنا من الذهب (حساب 2100)
+        /// مع الذهب المدفوع عيناً، فلا يُدفع ثمنه؛ بحد أقصى الوزن الخالص للفاتورة. صفر لصفقة الحساب الذهبي.
+        /// في التعديل تُؤخذ قيمة الفاتورة المحفوظة.
+        /// </summary>
+        private async Task<decimal> GoldOffsetPureAsync(PurchaseInvoice invoice, decimal? storedOffset, decimal paidGold, int paidGoldKarat, CancellationToken ct)
+        {
+            if (invoice.DealType != "Cash") return 0m;
+            if (storedOffset.HasValue) return Math.Min(invoice.TotalPureWeight, storedOffset.Value);
+
+            // The supplier's balance is credit minus debit in pure gold, as the supplier list
+            // shows it; a negative balance is gold the supplier owes the shop.
+            var balancePure = await _unitOfWork.Repository<JournalEntryLine>().Query()
+                .Where(x => x.Account.AccountCode == "2100" && x.EntityId == invoice.SupplierId)
+                .SumAsync(x => (x.CreditGold * x.Purity) / 1000m - (x.DebitGold * x.Purity) / 1000m, ct);
+            var paidPure = paidGold > 0 ? GoldHelper.To24kEquivalent(paidGold, GoldHelper.GetPurity(paidGoldKarat)) : 0m;
+
+            return Math.Min(invoice.TotalPureWeight, Math.Round(Math.Max(0m, -balancePure) + paidPure, 3));
         }
 
         private async Task RollbackQuietlyAsync(CancellationToken ct)
@@ -416,7 +437,8 @@ namespace ZalvoFen.Application.Features.Purchases
                 expenseDtos,
                 paidGoldKarat) { PurchaseTimePaidGold = purchaseTimePaidGold,
                     LaborPaidIQD = invoice.LaborPaidIQD,
-                    LaborPaidUSD = invoice.LaborPaidUSD };
+                    LaborPaidUSD = invoice.LaborPaidUSD,
+                    GoldOffsetPure = invoice.GoldOffsetPure };
         }
 
         public async Task<PurchaseInvoiceDto?> Handle(GetPurchaseInvoiceByNumberQuery request, CancellationToken ct)
@@ -473,7 +495,8 @@ namespace ZalvoFen.Application.Features.Purchases
                 expenseDtos,
                 paidGoldKarat) { PurchaseTimePaidGold = purchaseTimePaidGold,
                     LaborPaidIQD = invoice.LaborPaidIQD,
-                    LaborPaidUSD = invoice.LaborPaidUSD };
+                    LaborPaidUSD = invoice.LaborPaidUSD,
+                    GoldOffsetPure = invoice.GoldOffsetPure };
         }
 
         /// <summary>
@@ -649,6 +672,10 @@ namespace ZalvoFen.Application.Features.Purchases
                     request.PaidAmountGold + laterPaidGoldAmount);
 
                 invoice.SetLaborPayment(request.LaborPaidIQD ?? invoice.TotalChargesIQD, request.LaborPaidUSD ?? invoice.TotalChargesUSD);
+                // An edit keeps the offset stored on the invoice, as the purchase screen shows it
+                // while editing. An invoice from before the offset existed has it worked out from
+                // the supplier's balance, which no longer holds the entries reversed above.
+                invoice.SetGoldOffset(request.ManualOffsetPure ?? await GoldOffsetPureAsync(invoice, oldInvoice.GoldOffsetPure, request.PaidAmountGold, request.PaidGoldKarat, ct));
 
                 await _unitOfWork.Repository<PurchaseInvoice>().AddAsync(invoice);
 

@@ -4,7 +4,8 @@ namespace ZalvoFen.Application.Features.Purchases;
 
 /// <summary>
 /// Handled through MediatR, which returns a string. PaidGoldKarat defaults to 21, DealType to
-/// "GoldAccount"; Expenses and both labour amounts may be null.
+/// "GoldAccount"; Expenses and both labour amounts may be null. A ManualOffsetPure replaces the
+/// gold offset the handler otherwise works out for a cash deal.
 /// </summary>
 public record UpdatePurchaseInvoiceCommand(
     Guid Id,
@@ -21,4 +22,5 @@ public record UpdatePurchaseInvoiceCommand(
     string DealType = "GoldAccount",
     List<PurchaseExpenseInput>? Expenses = null,
     decimal? LaborPaidIQD = null,
-    decimal? LaborPaidUSD = null) : IRequest<string>;
+    decimal? LaborPaidUSD = null,
+    decimal? ManualOffsetPure = null) : IRequest<string>;

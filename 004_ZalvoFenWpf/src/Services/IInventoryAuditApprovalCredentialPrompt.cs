@@ -8,5 +8,5 @@ public interface IInventoryAuditApprovalCredentialPrompt
     /// <summary>
     /// The result is nullable, so callers must handle the case where no credentials come back.
     /// </summary>
-    InventoryAuditApprovalCredentials? RequestCredentials(Window owner);
+    InventoryAuditApprovalCredentials? RequestCredentials(Window? owner);
 }

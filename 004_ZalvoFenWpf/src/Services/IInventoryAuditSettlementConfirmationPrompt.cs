@@ -8,5 +8,5 @@ namespace ZalvoFen.Wpf.Services;
 public interface IInventoryAuditSettlementConfirmationPrompt
 {
     /// <returns>Optional note embedded with the approval justification; empty when none.</returns>
-    string? RequestConfirmation(Window owner, IReadOnlyList<InventoryAuditDifferenceRow> shortages);
+    string? RequestConfirmation(Window? owner, IReadOnlyList<InventoryAuditDifferenceRow> shortages);
 }

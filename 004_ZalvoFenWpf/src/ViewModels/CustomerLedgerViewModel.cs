@@ -774,8 +774,8 @@ namespace ZalvoFen.Wpf.ViewModels
                     storeSettings.StoreAddress,
                     storeSettings.ContactPhone,
                     storeSettings.TaxNumber,
+                    "د.ع",
                     storeSettings.InvoiceNote,
-                    "",
                     storeSettings.StoreLogoBase64);
             }
             catch (Exception ex)

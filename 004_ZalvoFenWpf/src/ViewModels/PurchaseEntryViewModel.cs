@@ -788,7 +788,8 @@ public partial class PurchaseEntryViewModel : ObservableValidator
             Description: resolvedDescription,
             Amount: ExpenseAmount,
             Currency: ExpenseCurrency,
-            PaidToParty: string.Empty);
+            PaidToParty: string.Empty,
+            PaymentMethod: "ShopExpense");
         Expenses.Add(expense);
         ExpenseAmount = 0m;
         ExpenseDescription = string.Empty;
@@ -1766,6 +1767,8 @@ public partial class PurchaseEntryViewModel : ObservableValidator
             
             // Prepare Shop Expenses (purchase-time charges not tied to a gold item).
             var expenses = Expenses.ToList();
+            // The paid amounts settle the labour together with the gold value (RequiredIQD/USD
+            // include it), so no labour is sent as paid apart from them.
 
             string newInvoiceId;
             // An update is sent only when both the edit flag and the loaded id are set; otherwise
@@ -1785,7 +1788,10 @@ public partial class PurchaseEntryViewModel : ObservableValidator
                 PaidAmountGold,
                 PaidGoldKarat,
                 DealType,
-                expenses
+                expenses,
+                LaborPaidIQD: 0m,
+                LaborPaidUSD: 0m,
+                ManualOffsetPure: null
             );
 
                 newInvoiceId = await _mediator.Send(command);
@@ -1810,7 +1816,10 @@ public partial class PurchaseEntryViewModel : ObservableValidator
                     PaidAmountGold,
                     PaidGoldKarat,
                     DealType,
-                    expenses
+                    expenses,
+                    LaborPaidIQD: 0m,
+                    LaborPaidUSD: 0m,
+                    ManualOffsetPure: null
                 );
 
                 // The command returns the invoice number, which is what the print lookup below

@@ -248,8 +248,12 @@ namespace ZalvoFen.Wpf.ViewModels
             if (!_currentUserService.IsAdmin) { MessageBox.Show("عذراً، هذه العملية تتطلب صلاحيات مدير النظام (Admin).", "صلاحيات غير كافية", MessageBoxButton.OK, MessageBoxImage.Error); return; }
             try
             {
+                // The backup handler accepts only this folder (or one under it), so the dialog opens there.
+                var backupFolder = @"C:\ProgramData\ZalvoFen\Backups";
+                Directory.CreateDirectory(backupFolder);
                 var saveFileDialog = new SaveFileDialog
                 {
+                    InitialDirectory = backupFolder,
                     FileName = $"ZalvoFen_Backup_{DateTime.Now:yyyyMMdd}",
                     DefaultExt = ".bak",
                     Filter = "Database Backup (.bak)|*.bak"
@@ -268,7 +272,7 @@ namespace ZalvoFen.Wpf.ViewModels
                     MessageBox.Show("تم إنشاء النسخة الاحتياطية بنجاح.", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
-            catch (Exception) { MessageBox.Show("حدث خطأ أثناء تنفيذ العملية.", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error); }
+            catch (Exception ex) { MessageBox.Show(UserErrorMessages.From(ex, "Settings.Backup"), "خطأ", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         [RelayCommand(CanExecute = nameof(CanExecuteAdmin))]

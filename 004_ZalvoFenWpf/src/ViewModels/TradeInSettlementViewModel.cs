@@ -1042,6 +1042,7 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
                     ScrapItems = scrapItems,
                     NewItems = newItems,
                     NetSettlementAmount = -NetBalance,
+                    CustomerId = CustomerId,
                     CustomerName = finalCustomerName,
                     CustomerPhone = CustomerPhone,
                     PaymentMethod = PaymentMethod,

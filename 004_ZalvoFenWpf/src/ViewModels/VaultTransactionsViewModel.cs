@@ -42,10 +42,12 @@ namespace ZalvoFen.Wpf.ViewModels
         {
             try
             {
-                // This yields before the view is created, so the view is built after the
-                // constructor has returned.
-                await Task.Delay(100); 
-                
+                // Every cash-box movement (accounts 1100/1101) from the journal, newest first,
+                // with the IQD amount signed by direction.
+                var lines = await _mediator.Send(new GetVaultTransactionsQuery(DateTime.MinValue, DateTime.MaxValue, TransactionTypeFilter.All));
+                Transactions = new ObservableCollection<VaultTransactionDto>(
+                    lines.Select(x => new VaultTransactionDto(x.Date, x.Direction, x.Amount, x.Description)));
+
                 // This is the shared default view of the collection, so the filter set on it
                 // applies to every control bound to that collection.
                 TransactionsView = CollectionViewSource.GetDefaultView(Transactions);

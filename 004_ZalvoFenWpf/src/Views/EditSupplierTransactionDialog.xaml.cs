@@ -160,7 +160,8 @@ public partial class EditSupplierTransactionDialog : Window
             await _mediator.Send(command);
             
             MessageBox.Show("تمت العملية بنجاح.", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
-            this.Close();
+            // A true result closes the dialog and tells the ledger to reload.
+            DialogResult = true;
         }
         catch (Exception ex)
         {

@@ -93,4 +93,22 @@ public static class GoldHelper
     {
         return System.Math.Round(value, decimals, System.MidpointRounding.ToEven);
     }
+
+    /// <summary>
+    /// Rounds an IQD amount to whole dinars, the cash the till pays out, halves away from zero
+    /// (as the trade-in handlers value scrap cash).
+    /// </summary>
+    public static decimal RoundToIqdCash(decimal amount)
+    {
+        return System.Math.Round(amount, 0, System.MidpointRounding.AwayFromZero);
+    }
+
+    /// <summary>
+    /// The gold value due on a dinar invoice, adjusted so that it and the labour together come to
+    /// whole dinars: 1,234,567.40 of gold with 25,000.35 of labour gives 1,234,567.65.
+    /// </summary>
+    public static decimal IqdCashGoldDue(decimal goldValue, decimal laborIQD)
+    {
+        return RoundToIqdCash(goldValue + laborIQD) - laborIQD;
+    }
 }

@@ -28,6 +28,13 @@ namespace ZalvoFen.Domain.Entities
         public decimal PaidAmountGold { get; private set; }
         public string Notes { get; private set; } = null!;
 
+        /// <summary>
+        /// Pure (24K) gold of a cash deal set off against the supplier's gold balance and the gold
+        /// paid, rather than paid for; 0 when there is none. Null on invoices recorded before the
+        /// column existed.
+        /// </summary>
+        public decimal? GoldOffsetPure { get; private set; }
+
         // Calculated properties
         public decimal TotalAmountIQD => InvoiceCurrency == "IQD" ? TotalAmount : SecondaryAmount;
         public decimal TotalAmountUSD => InvoiceCurrency == "USD" ? TotalAmount : SecondaryAmount;
@@ -173,6 +180,12 @@ namespace ZalvoFen.Domain.Entities
             // valid before saving.
             expense.SetInvoiceId(Id);
             Expenses.Add(expense);
+            UpdatedAt = DateTime.UtcNow;
+        }
+
+        public void SetGoldOffset(decimal goldOffsetPure)
+        {
+            GoldOffsetPure = goldOffsetPure;
             UpdatedAt = DateTime.UtcNow;
         }
 

@@ -1706,6 +1706,10 @@ namespace ZalvoFen.Persistence.Data.Migrations
                         .HasMaxLength(50)
                         .HasColumnType("nvarchar(50)");
 
+                    b.Property<decimal?>("GoldOffsetPure")
+                        .HasPrecision(18, 3)
+                        .HasColumnType("decimal(18,3)");
+
                     b.Property<decimal>("GoldRate")
                         .HasPrecision(18, 2)
                         .HasColumnType("decimal(18,2)");

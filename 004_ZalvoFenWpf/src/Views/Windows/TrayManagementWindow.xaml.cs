@@ -6,7 +6,8 @@ namespace ZalvoFen.Wpf.Views.Windows;
 public partial class TrayManagementWindow : Window
 {
     /// <summary>
-    /// The window has only an empty Grid, so there is no code-behind beyond InitializeComponent.
+    /// The controls bind to TrayManagementViewModel, so there is no code-behind beyond
+    /// InitializeComponent.
     /// </summary>
     public TrayManagementWindow()
     {

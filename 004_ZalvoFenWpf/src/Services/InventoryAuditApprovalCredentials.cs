@@ -1,8 +1,11 @@
-// PENDING (issue 8): placeholder until the real implementation lands.
 using System.Security;
 
 namespace ZalvoFen.Wpf.Services;
 
+/// <summary>
+/// The approver SQL login and password for one approval; the holder disposes it, which clears the
+/// password.
+/// </summary>
 public sealed class InventoryAuditApprovalCredentials : IDisposable
 {
     public InventoryAuditApprovalCredentials(string sqlLogin, SecureString password)

@@ -1,8 +1,8 @@
-// PENDING (issue 8): placeholder until the real implementation lands.
 using System.Windows;
 
 namespace ZalvoFen.Wpf.Services;
 
+/// <summary>Yes/No questions asked before leaving an open audit and before it changes the stock.</summary>
 public interface IInventoryAuditClosePrompt
 {
     bool ConfirmLeave(Window? owner);

@@ -1,0 +1,33 @@
+using ZalvoFen.Application.Features.Inventory;
+using ZalvoFen.Application.Features.Sales;
+using ZalvoFen.Domain.Enums;
+using Xunit;
+using static ZalvoFen.Tests.ShopSetup;
+
+namespace ZalvoFen.Tests;
+
+public class PosCartTests
+{
+    [Fact]
+    public async Task A_piece_held_in_the_cart_is_sold_under_the_till_session_and_refused_to_another()
+    {
+        using var app = await OpenShopAsync();
+        await BuyGoldAsync(app, 20m);
+        var ring = await AddPieceAsync(app, "R-1", 5m, laborPerGram: 10_000m);
+        var till = Guid.NewGuid();
+
+        // PosViewModel.ScanBarcodeAsync: the cart holds the piece under the register session.
+        Assert.True(await app.SendAsync(new ReserveItemCommand(till, ring.Id, 1, 5m)));
+        Assert.Equal(LocationStatus.Reserved, (await ItemAsync(app, ring.Barcode)).LocationStatus);
+
+        // 5 g at 110,000 (21K) plus 10,000 labour a gram, and 15% VAT; a cash sale is paid in full.
+        await RefusedAsync<InvalidOperationException>(() => app.SendAsync(
+            new ProcessSaleCommand("INV-1", [new SaleItemRequest(ring.Id, WeightSold: 5m)], "", "", "نقدي", AmountPaid: 690_000m, SessionId: Guid.NewGuid())), "غير صالحة للبيع");
+
+        // PosViewModel.CheckoutAsync: the till's own sale takes it.
+        Assert.NotEqual(Guid.Empty, await app.SendAsync(
+            new ProcessSaleCommand("INV-2", [new SaleItemRequest(ring.Id, WeightSold: 5m)], "", "", "نقدي", AmountPaid: 690_000m, SessionId: till)));
+        var sold = await ItemAsync(app, ring.Barcode);
+        Assert.Equal((LocationStatus.Sold, (Guid?)null), (sold.LocationStatus, sold.ReservedBySessionId));
+    }
+}
