@@ -3,9 +3,10 @@
 
 It speaks the one call the program makes, a Gemini-style generateContent:
   POST <any path>:generateContent, header x-goog-api-key, body {"contents":[{"parts":[{"text":...}]}]}
-and answers {"candidates":[{"content":{"parts":[{"text":...}]}}]} from its own rules below. When no
-rule fits it answers with no candidate, which the program takes as "no answer" (the screen then falls
-back to its local screen assistant). A request without a key is refused with 403.
+and answers {"candidates":[{"content":{"parts":[{"text":...}]}}]} when the question asks to convert a
+weight from one karat to another, worked out from the karats (purity is karat/24). Any other question
+gets no candidate, which the program takes as "no answer" (the screen then falls back to its local
+screen assistant). A request without a key is refused with 403.
 
 Run:  python3 stubs/ai-service/server.py [port]        (default port 8765)
 Point the program at it with the setting
@@ -17,37 +18,16 @@ import re
 import sys
 from http.server import BaseHTTPRequestHandler, HTTPServer
 
-KARAT_PURITY = {24: 999, 22: 916, 21: 875, 18: 750}
-
-# (words any of which must appear, reply) — the reply names where the program shows that figure.
-TOPICS = [
-    (("مبيعات", "المبيعات", "بيع"), "مبيعات اليوم ورسمها الأسبوعي في لوحة التحكم (Dashboard)، وتفاصيل الفواتير في أرشيف الفواتير."),
-    (("مخزون", "المخزون", "قطع", "جرد"), "المخزون المتوفر في مركز إدارة المخزون، وملخص الموجودات يعرض الوزن ومكافئ عيار 21 لكل موقع."),
-    (("أرباح", "الأرباح", "ربح", "خسائر"), "الأرباح والخسائر للفترة في لوحة التحكم (تبويب الأرباح)، وقائمة الدخل في التقارير المالية."),
-    (("عملاء", "العملاء", "زبائن", "ديون"), "حركة العملاء في دفتر العملاء، وأعمار الديون في تقرير أعمار الديون."),
-    (("نواقص", "النواقص", "تنبيهات"), "تنبيهات النواقص والسيولة تظهر في لوحة المساعد الذكي على يسار هذه الشاشة."),
-    (("مصروف", "مصروفات", "المصاريف"), "المصروفات حسب القسم في شاشة المصروفات مع ملخص الأقسام للفترة المختارة."),
-    (("خزنة", "الخزنة", "صندوق", "الصندوق"), "أرصدة الخزنة والدرج في شاشة إدارة الخزنة، وإغلاق اليوم في تقرير Z."),
-]
-
 
 def karat_answer(question):
     """'كم يساوي 10 غرام عيار 18 بعيار 21' -> the weight at the second karat, by purity."""
     weight = re.search(r"(\d+(?:\.\d+)?)\s*(?:غرام|غ|جرام)", question)
-    karats = [int(k) for k in re.findall(r"عيار\s*(\d{2})", question) if int(k) in KARAT_PURITY]
+    karats = [int(k) for k in re.findall(r"عيار\s*(\d{1,2})", question) if 0 < int(k) <= 24]
     if not weight or len(karats) < 2:
         return None
     grams = float(weight.group(1))
-    converted = grams * KARAT_PURITY[karats[0]] / KARAT_PURITY[karats[1]]
+    converted = grams * karats[0] / karats[1]
     return f"{grams:g} غرام عيار {karats[0]} تعادل {converted:.3f} غرام عيار {karats[1]}."
-
-
-def answer(question):
-    reply = karat_answer(question)
-    if reply:
-        return reply
-    hits = [text for words, text in TOPICS if any(w in question for w in words)]
-    return "\n".join(hits) if hits else None
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -61,7 +41,7 @@ class Handler(BaseHTTPRequestHandler):
             question = " ".join(p.get("text", "") for p in body["contents"][-1]["parts"])
         except (ValueError, KeyError, IndexError, TypeError):
             return self.reply(400, {"error": {"code": 400, "message": "bad request"}})
-        text = answer(question)
+        text = karat_answer(question)
         candidates = [{"content": {"role": "model", "parts": [{"text": text}]}, "finishReason": "STOP"}] if text else []
         self.reply(200, {"candidates": candidates})
 

@@ -41,6 +41,9 @@ def message(chat, text=None, **extra):
 
 
 class Handler(BaseHTTPRequestHandler):
+    # Persistent connections, as the real server keeps them; every reply carries its length.
+    protocol_version = "HTTP/1.1"
+
     def log_message(self, *args):
         pass
 

@@ -19,6 +19,9 @@ public class PosCartTests
         // PosViewModel.ScanBarcodeAsync: the cart holds the piece under the register session.
         Assert.True(await app.SendAsync(new ReserveItemCommand(till, ring.Id, 1, 5m)));
         Assert.Equal(LocationStatus.Reserved, (await ItemAsync(app, ring.Barcode)).LocationStatus);
+        // PosViewModel.RemoveItemAsync puts it back in the vault, and a second scan holds it again.
+        Assert.True(await app.SendAsync(new ReleaseItemCommand(till, ring.Id)));
+        Assert.True(await app.SendAsync(new ReserveItemCommand(till, ring.Id, 1, 5m)));
 
         // 5 g at 110,000 (21K) plus 10,000 labour a gram, and 15% VAT; a cash sale is paid in full.
         await RefusedAsync<InvalidOperationException>(() => app.SendAsync(

@@ -53,7 +53,7 @@ namespace ZalvoFen.Persistence.Services
             // An applied id is known when this build has the migration or the catalog approves it;
             // the missing historic migrations are only in the catalog.
             var knownMigrations = context.Database.GetMigrations().ToList();
-            var appliedMigrations = await ReadAppliedMigrationsAsync(connection, cancellationToken);
+            var appliedMigrations = await context.Database.GetAppliedMigrationsAsync(cancellationToken);
             foreach (var unknown in appliedMigrations.Where(id => !knownMigrations.Contains(id) && !MigrationCatalog.IsApproved(id)))
             {
                 differences.Add($"الترحيل ({unknown}) مطبق على قاعدة البيانات لكنه غير معروف لهذا الإصدار من البرنامج.");
@@ -66,17 +66,9 @@ namespace ZalvoFen.Persistence.Services
             // stored model to compare with.
             if (migrationId != null && knownMigrations.Count > 0 && migrationId == knownMigrations[^1])
             {
-                var existing = await ReadColumnsAsync(connection, cancellationToken);
-                foreach (var table in context.Model.GetRelationalModel().Tables)
+                foreach (var name in await SafeDatabaseUpgradeRunner.ReadMissingSchemaObjectsAsync(context, connection, cancellationToken))
                 {
-                    foreach (var column in table.Columns)
-                    {
-                        var name = $"{table.Schema ?? "dbo"}.{table.Name}.{column.Name}";
-                        if (!existing.Contains(name))
-                        {
-                            differences.Add($"العمود ({name}) غير موجود في قاعدة البيانات.");
-                        }
-                    }
+                    differences.Add($"العمود ({name}) غير موجود في قاعدة البيانات.");
                 }
             }
 
@@ -86,43 +78,6 @@ namespace ZalvoFen.Persistence.Services
             }
 
             return new Result(migrationId, differences, repairable);
-        }
-
-        private static async Task<List<string>> ReadAppliedMigrationsAsync(
-            DbConnection connection,
-            CancellationToken cancellationToken)
-        {
-            var applied = new List<string>();
-            await using var command = connection.CreateCommand();
-            command.CommandText = @"IF OBJECT_ID(N'dbo.__EFMigrationsHistory', N'U') IS NOT NULL
-    SELECT MigrationId FROM dbo.__EFMigrationsHistory ORDER BY MigrationId;";
-            await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-            while (await reader.ReadAsync(cancellationToken))
-            {
-                applied.Add(reader.GetString(0));
-            }
-
-            return applied;
-        }
-
-        private static async Task<HashSet<string>> ReadColumnsAsync(
-            DbConnection connection,
-            CancellationToken cancellationToken)
-        {
-            // SQL Server names compare without case under the default collation.
-            var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            await using var command = connection.CreateCommand();
-            command.CommandText = @"SELECT s.name + N'.' + t.name + N'.' + c.name
-FROM sys.columns AS c
-JOIN sys.tables AS t ON t.object_id=c.object_id
-JOIN sys.schemas AS s ON s.schema_id=t.schema_id;";
-            await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-            while (await reader.ReadAsync(cancellationToken))
-            {
-                columns.Add(reader.GetString(0));
-            }
-
-            return columns;
         }
 
         private static async Task<List<string>> ReadMissingProtectionObjectsAsync(

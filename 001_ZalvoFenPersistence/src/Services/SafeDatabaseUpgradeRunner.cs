@@ -515,7 +515,7 @@ SELECT CONVERT(bit, CASE WHEN NOT EXISTS
             return Convert.ToBoolean(value);
         }
 
-        private static async Task<List<string>> ReadMissingSchemaObjectsAsync(
+        internal static async Task<List<string>> ReadMissingSchemaObjectsAsync(
             ZalvoFenDbContext context,
             DbConnection connection,
             CancellationToken cancellationToken)
@@ -625,30 +625,18 @@ WHERE C.column_id IS NULL;";
                 var historyId = await RecordHistoryStartAsync(
                     connection, "0.0.0", _appVersion, targetMigration, host, null, cancellationToken);
 
-                try
+                // DatabaseAutoUpdater reports its own failures in the result rather than throwing.
+                var created = await DatabaseAutoUpdater.EnsureDatabaseUpToDateAsync(ctx, cancellationToken);
+                if (!created.Success)
                 {
-                    var created = await DatabaseAutoUpdater.EnsureDatabaseUpToDateAsync(ctx, cancellationToken);
-                    if (!created.Success)
-                    {
-                        throw new InvalidOperationException(created.Message);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    await RecordHistoryFailedAsync(connection, historyId, ex.Message, cancellationToken);
-                    throw;
+                    await RecordHistoryFailedAsync(connection, historyId, created.Message, cancellationToken);
+                    throw new InvalidOperationException(created.Message);
                 }
 
                 var appliedMigrations = (await ctx.Database.GetAppliedMigrationsAsync(cancellationToken)).ToArray();
-                var lastAppliedMigrationId = appliedMigrations.LastOrDefault();
-                var resolvedMigrationId = lastAppliedMigrationId == null
-                    ? null
-                    : MigrationCatalog.GetMigrationInfo(lastAppliedMigrationId);
-                if (resolvedMigrationId == null)
-                {
-                    throw new InvalidOperationException(
-                        "تعذر تحديد إصدار المخطط من آخر ترحيل معتمد بعد الإنشاء؛ لم يُعلن إنشاء قاعدة البيانات مكتملاً.");
-                }
+                var resolvedMigrationId = ResolveAppliedSchemaVersion(
+                    appliedMigrations,
+                    "تعذر تحديد إصدار المخطط من آخر ترحيل معتمد بعد الإنشاء؛ لم يُعلن إنشاء قاعدة البيانات مكتملاً.");
 
                 await RecordHistorySuccessAsync(connection, historyId, cancellationToken);
                 var newVersion = resolvedMigrationId.TargetAppVersion;
@@ -666,17 +654,7 @@ WHERE C.column_id IS NULL;";
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Database creation failed on database {DbName}", dbName);
-                try
-                {
-                    if (stateInitialized)
-                    {
-                        await MarkUpgradeFailedAsync(connection, ex.Message, targetMigration, cancellationToken);
-                    }
-                }
-                catch
-                {
-                    // ignore nested exception cleanup
-                }
+                await TryMarkUpgradeFailedAsync(connection, stateInitialized, ex.Message, targetMigration, cancellationToken);
 
                 return new UpgradeExecutionResult(
                     false,
@@ -907,18 +885,9 @@ WHERE C.column_id IS NULL;";
 
                     await DatabaseAutoUpdater.EnsureDatabaseUpToDateAsync(ctx, cancellationToken);
 
-                    // The recorded schema version comes from the last applied migration in the
-                    // catalog, not from the app version. An unknown or missing id aborts before
-                    // the state is marked complete.
-                    var lastAppliedMigrationId = (await ctx.Database.GetAppliedMigrationsAsync(cancellationToken)).ToArray().LastOrDefault();
-                    var resolvedMigrationId = lastAppliedMigrationId == null
-                        ? null
-                        : MigrationCatalog.GetMigrationInfo(lastAppliedMigrationId);
-                    if (resolvedMigrationId == null)
-                    {
-                        throw new InvalidOperationException(
-                            "تعذر تحديد إصدار المخطط من آخر ترحيل معتمد بعد التنفيذ؛ لم تُعلن الترقية مكتملة.");
-                    }
+                    var resolvedMigrationId = ResolveAppliedSchemaVersion(
+                        await ctx.Database.GetAppliedMigrationsAsync(cancellationToken),
+                        "تعذر تحديد إصدار المخطط من آخر ترحيل معتمد بعد التنفيذ؛ لم تُعلن الترقية مكتملة.");
                     // Startup mode requires the business totals after migration to equal those
                     // taken before the backup. Any difference fails the upgrade, and the failure
                     // is recorded in DbUpgradeStates.
@@ -960,17 +929,7 @@ WHERE C.column_id IS NULL;";
                     // recording it is swallowed, so the caller still gets the original exception
                     // and the backup path.
                     _logger.LogError(ex, "Upgrade failed on database {DbName}", dbName);
-                    try
-                    {
-                        if (stateInitialized)
-                        {
-                            await MarkUpgradeFailedAsync(connection, ex.Message, targetMigration, cancellationToken);
-                        }
-                    }
-                    catch
-                    {
-                        // ignore nested exception cleanup
-                    }
+                    await TryMarkUpgradeFailedAsync(connection, stateInitialized, ex.Message, targetMigration, cancellationToken);
 
                     return new UpgradeExecutionResult(
                         false,
@@ -1193,6 +1152,37 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER;";
             cmd.Parameters.Add(new SqlParameter("@reason", (object?)reason ?? DBNull.Value));
             cmd.Parameters.Add(new SqlParameter("@migrationId", (object?)migrationId ?? DBNull.Value));
             await cmd.ExecuteNonQueryAsync(cancellationToken);
+        }
+
+        /// <summary>
+        /// The failure is recorded only if the state tables were set up. An error while recording
+        /// it is swallowed, so the caller still reports the original exception.
+        /// </summary>
+        private static async Task TryMarkUpgradeFailedAsync(DbConnection conn, bool stateInitialized, string reason, string? migrationId, CancellationToken cancellationToken)
+        {
+            try
+            {
+                if (stateInitialized)
+                {
+                    await MarkUpgradeFailedAsync(conn, reason, migrationId, cancellationToken);
+                }
+            }
+            catch
+            {
+                // ignore nested exception cleanup
+            }
+        }
+
+        /// <summary>
+        /// The recorded schema version comes from the last applied migration in the catalog, not
+        /// from the app version. An unknown or missing id aborts before the state is marked
+        /// complete.
+        /// </summary>
+        private static ApprovedMigration ResolveAppliedSchemaVersion(IEnumerable<string> appliedMigrations, string failureMessage)
+        {
+            var lastAppliedMigrationId = appliedMigrations.LastOrDefault();
+            return (lastAppliedMigrationId == null ? null : MigrationCatalog.GetMigrationInfo(lastAppliedMigrationId))
+                ?? throw new InvalidOperationException(failureMessage);
         }
 
         private static async Task CompleteUpgradeStateAsync(DbConnection conn, string newVersion, string minSupportedVersion, CancellationToken cancellationToken)

@@ -32,7 +32,7 @@ public partial class AccountingEngine : IAccountingEngine
 
             // With no invoice, an empty invoice number is passed, and the base and VAT sums below
             // are 0.
-            var totalDiscountBase = await GetBookedSaleDiscountAsync(originalInvoice?.InvoiceNumber ?? string.Empty, ct);
+            var totalDiscountBase = await GetCompositeSaleRevenueReversalIQDAsync(originalInvoice?.InvoiceNumber ?? string.Empty, ct);
             decimal originalInvoiceBaseDisplay = originalInvoice?.SaleItems.Sum(x => x.TotalAmount - x.VATAmount) ?? 0;
             decimal originalTotalVat = originalInvoice?.SaleItems.Sum(x => x.VATAmount) ?? 0;
             // The VAT refund is scaled by the invoice header's TotalVAT against the sum of line
@@ -239,56 +239,21 @@ public partial class AccountingEngine : IAccountingEngine
     }
 
     /// <summary>
-    /// References under which the sale of this invoice was posted: the plain invoice number
-    /// ("Sales") or "SALE-" plus it ("CompositeSale"), and the reversals of either, cut to 50
-    /// characters like ReverseJournalEntryAsync does.
-    /// </summary>
-    private static List<string> SaleEntryReferences(string invoiceNumber)
-    {
-        var references = new List<string> { invoiceNumber, $"SALE-{invoiceNumber}" };
-        foreach (var reference in references.ToList())
-        {
-            var reversalReference = $"Reversal of {reference}";
-            references.Add(reversalReference.Length > 50 ? reversalReference[..50] : reversalReference);
-        }
-        return references;
-    }
-
-    /// <summary>
-    /// The discount the sale entry of this invoice booked to 5400, net of any reversal. A sale
-    /// posts its discount in the invoice currency's column only, so both columns are added.
-    /// </summary>
-    private async Task<decimal> GetBookedSaleDiscountAsync(string invoiceNumber, CancellationToken ct)
-    {
-        if (string.IsNullOrEmpty(invoiceNumber)) return 0m;
-
-        var discountId = await GetAccountIdAsync("5400", ct);
-        var references = SaleEntryReferences(invoiceNumber);
-        var lines = await _unitOfWork.Repository<JournalEntryLine>().Query()
-            .AsNoTracking()
-            .Where(l => l.AccountId == discountId && !l.IsDeleted && !l.JournalEntry.IsDeleted &&
-                        references.Contains(l.JournalEntry.ReferenceNumber!) &&
-                        (l.JournalEntry.Source == "Sales" || l.JournalEntry.Source == "CompositeSale"))
-            .Select(l => new { l.DebitIQD, l.CreditIQD, l.DebitUSD, l.CreditUSD })
-            .ToListAsync(ct);
-
-        return Math.Max(0m, lines.Sum(l => (l.DebitIQD - l.CreditIQD) + (l.DebitUSD - l.CreditUSD)));
-    }
-
-    /// <summary>
     /// The labour cost the sale entry of this invoice took out of the inventory account
-    /// (AddSoldGoldLinesAsync), in IQD and USD, prorated by the returned pure weight against the
-    /// pure weight that entry took out. The share is capped at 1.
+    /// (AddSoldGoldLinesAsync), in IQD and USD, net of any reversal of that entry, prorated by the
+    /// returned pure weight against the pure weight that entry took out. The share is capped at 1.
     /// </summary>
     private async Task<(decimal LaborIQD, decimal LaborUSD)> GetSoldLaborCostAsync(string invoiceNumber, Guid inventoryAccountId, decimal returnedPure24k, CancellationToken ct)
     {
         if (string.IsNullOrEmpty(invoiceNumber) || returnedPure24k <= 0m) return (0m, 0m);
 
-        var references = SaleEntryReferences(invoiceNumber);
+        // Cut to 50 characters, as ReverseJournalEntryAsync stores it.
+        var reversalReference = $"Reversal of {invoiceNumber}";
+        if (reversalReference.Length > 50) reversalReference = reversalReference[..50];
         var sold = await _unitOfWork.Repository<JournalEntryLine>().Query()
             .AsNoTracking()
             .Where(l => l.AccountId == inventoryAccountId && !l.IsDeleted && !l.JournalEntry.IsDeleted &&
-                        references.Contains(l.JournalEntry.ReferenceNumber!) &&
+                        (l.JournalEntry.ReferenceNumber == invoiceNumber || l.JournalEntry.ReferenceNumber == reversalReference) &&
                         (l.JournalEntry.Source == "Sales" || l.JournalEntry.Source == "CompositeSale"))
             .GroupBy(l => 1)
             .Select(g => new

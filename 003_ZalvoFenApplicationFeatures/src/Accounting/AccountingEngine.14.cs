@@ -69,7 +69,7 @@ public partial class AccountingEngine : IAccountingEngine
 
             if (amountGold > 0)
             {
-                await AddDistributedGoldLinesAsync(entry, accountPayableId, supplier.Id, amountGold, goldKarat, goldPurity, true, notes, ct);
+                await SettleGoldBucketsAsync(accountPayableId, supplier.Id, amountGold, goldPurity, goldKarat, true, entry, notes, ct);
                 // إضافة وتسجيل وزن الخرقة الذهبية المستلم حصرياً في السجل الذهبي الموزع مع تفعيل ضمان التوازن الذهبي لبنود خرقة الذهب:
                 entry.AddLine(accountGoldStockId, 0, 0, 0, 0, 0, 0, amountGold, 0, goldKarat, goldPurity, notes, null);
             }
@@ -147,7 +147,7 @@ public partial class AccountingEngine : IAccountingEngine
 
             if (amountGold > 0)
             {
-                await AddDistributedGoldLinesAsync(entry, accountPayableId, supplier.Id, amountGold, goldKarat, goldPurity, false, notes, ct);
+                await SettleGoldBucketsAsync(accountPayableId, supplier.Id, amountGold, goldPurity, goldKarat, false, entry, notes, ct);
             }
 
             if (settledGoldFromScrap > 0)
@@ -157,7 +157,7 @@ public partial class AccountingEngine : IAccountingEngine
                 {
                     settlementNote += $" - {notes}";
                 }
-                await AddDistributedGoldLinesAsync(entry, accountPayableId, supplier.Id, settledGoldFromScrap, goldKarat, goldPurity, false, settlementNote, ct);
+                await SettleGoldBucketsAsync(accountPayableId, supplier.Id, settledGoldFromScrap, goldPurity, goldKarat, false, entry, settlementNote, ct);
 
                 var clearingAccountId = await GetAccountIdAsync("1402", ct);
                 // The clearing account takes the converted cash on the debit side and gives out
@@ -185,38 +185,66 @@ public partial class AccountingEngine : IAccountingEngine
         await _unitOfWork.Repository<JournalEntry>().AddAsync(entry);
     }
 
-    /// <summary>
-    /// Posts gold on a party's account spread over the karat buckets already open there, higher
-    /// karats first: a credit settles buckets the party owes (debit balance), a debit settles
-    /// buckets held in its favour (credit balance). Each line carries the bucket's own karat at the
-    /// same pure weight; whatever the buckets do not absorb is posted in the given karat and purity.
-    /// </summary>
-    private async Task AddDistributedGoldLinesAsync(JournalEntry entry, Guid accountId, Guid? entityId, decimal amountGold, int karat, decimal purity, bool isCredit, string? notes, CancellationToken ct)
+    public async Task SettleGoldBucketsAsync(Guid accountId, Guid? entityId, decimal amountGold, decimal paymentPurity, int paymentKarat, bool isCredit, JournalEntry je, string notes, CancellationToken ct = default)
     {
+        // Zero or negative amounts add no lines.
         if (amountGold <= 0) return;
 
-        var buckets = await _unitOfWork.Repository<JournalEntryLine>().Query()
+        // The balance per karat and purity bucket is credit minus debit, taken only from lines
+        // that carry gold for this account and entity. A null entityId matches only lines whose
+        // entity is also null.
+        var aggregated = await _unitOfWork.Repository<JournalEntryLine>()
+            .Query()
             .Where(x => x.AccountId == accountId && x.EntityId == entityId && (x.DebitGold > 0 || x.CreditGold > 0))
             .GroupBy(x => new { x.Karat, x.Purity })
             .Select(g => new { g.Key.Karat, g.Key.Purity, Balance = g.Sum(x => x.CreditGold - x.DebitGold) })
             .ToListAsync(ct);
 
-        // Purity is in parts per thousand, so 10 g at 875 is 8.75 g pure.
-        decimal remainingTo24k = amountGold * purity / 1000m;
-        foreach (var bucket in buckets.Where(b => isCredit ? b.Balance < 0 : b.Balance > 0).OrderByDescending(b => b.Karat))
+        // Purity is in parts per thousand, so the payment is reduced to pure 24k gold before
+        // matching. For example, 10 g at purity 875 is 8.75 g pure.
+        decimal remainingTo24k = amountGold * paymentPurity / 1000;
+        // A credit settles buckets the party owes (negative balance), and a debit settles buckets
+        // held in the party's favour. Higher karats are consumed first.
+        var sortedBuckets = isCredit
+            ? aggregated.Where(b => b.Balance < 0).OrderByDescending(b => b.Karat).ToList()
+            : aggregated.Where(b => b.Balance > 0).OrderByDescending(b => b.Karat).ToList();
+
+        foreach (var bucket in sortedBuckets)
         {
             if (remainingTo24k <= 0) break;
 
-            decimal usedTo24k = Math.Min(remainingTo24k, Math.Abs(bucket.Balance) * bucket.Purity / 1000m);
-            decimal usedGold = usedTo24k * 1000m / bucket.Purity;
-            entry.AddLine(accountId, 0, 0, 0, 0, 0, 0, isCredit ? 0 : usedGold, isCredit ? usedGold : 0, bucket.Karat, bucket.Purity, notes + $" (تحويل ذهب عيار {bucket.Karat})", entityId);
+            decimal availableTo24k = Math.Abs(bucket.Balance) * bucket.Purity / 1000;
+            // Takes no more than the bucket holds, so a bucket is never pushed past zero in the
+            // opposite direction.
+            decimal usedTo24k = Math.Min(remainingTo24k, availableTo24k);
+            // Converts the pure-gold amount back into this bucket's own weight, so the line is
+            // booked in the bucket's karat. For example, 7 g pure at purity 750 gives 9.333 g.
+            decimal usedGold = usedTo24k * 1000 / bucket.Purity;
+
+            if (isCredit)
+            {
+                je.AddLine(accountId, 0, 0, 0, 0, 0, 0, 0, usedGold, bucket.Karat, bucket.Purity, notes + $" (تحويل ذهب عيار {bucket.Karat})", entityId);
+            }
+            else
+            {
+                je.AddLine(accountId, 0, 0, 0, 0, 0, 0, usedGold, 0, bucket.Karat, bucket.Purity, notes + $" (تحويل ذهب عيار {bucket.Karat})", entityId);
+            }
             remainingTo24k -= usedTo24k;
         }
 
+        // Any pure gold not absorbed by existing buckets is booked in the payment's own karat and
+        // purity, so the full amount always appears in the entry.
         if (remainingTo24k > 0)
         {
-            decimal eqGold = remainingTo24k * 1000m / purity;
-            entry.AddLine(accountId, 0, 0, 0, 0, 0, 0, isCredit ? 0 : eqGold, isCredit ? eqGold : 0, karat, purity, notes, entityId);
+            decimal eqGold = remainingTo24k * 1000 / paymentPurity;
+            if (isCredit)
+            {
+                je.AddLine(accountId, 0, 0, 0, 0, 0, 0, 0, eqGold, paymentKarat, paymentPurity, notes, entityId);
+            }
+            else
+            {
+                je.AddLine(accountId, 0, 0, 0, 0, 0, 0, eqGold, 0, paymentKarat, paymentPurity, notes, entityId);
+            }
         }
     }
 }

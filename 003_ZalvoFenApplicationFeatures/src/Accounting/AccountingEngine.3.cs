@@ -424,7 +424,7 @@ public partial class AccountingEngine : IAccountingEngine
 
             // When the item's purity is zero or less, the 24K equivalent falls back to 875. The
             // average labor cost is therefore looked up on pure-gold weight.
-            var (laborVal, laborForeign) = await GetAverageLaborCostAsync(accountInventoryId, GoldHelper.To24kEquivalent(item.NetWeight, item.Purity > 0 ? item.Purity : 875m), ct);
+            var (laborVal, laborForeign) = await GetCompositeScrapReimbursementAsync(accountInventoryId, GoldHelper.To24kEquivalent(item.NetWeight, item.Purity > 0 ? item.Purity : 875m), ct);
 
             // الطرف المدين: تخفيض ذمة المورد بالوزن
             je.AddLine(accountPayableId, 0, 0, 0, 0, 0, 0, item.NetWeight, 0, item.Karat, item.Purity, $"تسليم قطعة: {item.ProductName}", supplier.Id);

@@ -288,7 +288,7 @@ public partial class AccountingEngine : IAccountingEngine
         var soldPure24k = items.Sum(x => GoldHelper.To24kEquivalent(x.Weight, x.Purity > 0 ? x.Purity : 875m));
         // The average labour cost is computed from inventory account 1300 for the summed pure
         // weight. It is moved to 5100 only if some cost results, in the same IQD and USD columns.
-        var (laborIqd, laborUsd) = await GetAverageLaborCostAsync(inventoryId, soldPure24k, ct);
+        var (laborIqd, laborUsd) = await GetCompositeScrapReimbursementAsync(inventoryId, soldPure24k, ct);
         if (laborIqd > 0 || laborUsd > 0)
         {
             je.AddLine(cogsId, laborIqd, 0, laborUsd, 0, 0, 0, 0, 0, 21, 875, $"كلفة أجور الذهب المباع (متوسط مرجح){suffix}");

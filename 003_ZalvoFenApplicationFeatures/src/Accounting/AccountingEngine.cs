@@ -471,7 +471,7 @@ public partial class AccountingEngine : IAccountingEngine
 
             // The labor removed is the stock's average cost for this 24K weight, not the cost the
             // item was added with. This value is returned to the caller.
-            var (totalCostIQD, totalCostUSD) = await GetAverageLaborCostAsync(inventoryAccountId, target24kWeight, ct);
+            var (totalCostIQD, totalCostUSD) = await GetCompositeScrapReimbursementAsync(inventoryAccountId, target24kWeight, ct);
 
             journalEntry.AddLine(inventoryAccountId, 0, totalCostIQD, 0, totalCostUSD, 0, 0, 0, item.NetWeight, item.Karat, item.Purity, $"حذف مخزون: {item.ProductName} ({item.Karat}K)");
 
@@ -485,39 +485,6 @@ public partial class AccountingEngine : IAccountingEngine
         }, ct);
 
         return removedLabor;
-    }
-
-    /// <summary>
-    /// The labour cost, in IQD and USD, that a 24K-equivalent weight carries at the account's
-    /// weighted average: the account's net IQD/USD balance times the weight's share of its net 24K
-    /// gold balance. The share is capped at the whole balance; an account with no gold gives zero.
-    /// </summary>
-    private async Task<(decimal LaborIQD, decimal LaborUSD)> GetAverageLaborCostAsync(Guid accountId, decimal weight24k, CancellationToken ct)
-    {
-        if (weight24k <= 0m) return (0m, 0m);
-
-        // Summed per purity in the database, so the 24K conversion runs over a few rows only. A
-        // purity of zero or less is read as 875, as JournalEntry does.
-        var balances = await _unitOfWork.Repository<JournalEntryLine>().Query()
-            .AsNoTracking()
-            .Where(l => l.AccountId == accountId)
-            .GroupBy(l => l.Purity)
-            .Select(g => new
-            {
-                Purity = g.Key,
-                Gold = g.Sum(l => l.DebitGold - l.CreditGold),
-                IQD = g.Sum(l => l.DebitIQD - l.CreditIQD),
-                USD = g.Sum(l => l.DebitUSD - l.CreditUSD)
-            })
-            .ToListAsync(ct);
-
-        var gold24k = balances.Sum(b => GoldHelper.To24kEquivalent(b.Gold, b.Purity > 0m ? b.Purity : 875m));
-        if (gold24k <= 0m) return (0m, 0m);
-
-        var share = Math.Min(1m, weight24k / gold24k);
-        var laborIqd = Math.Max(0m, balances.Sum(b => b.IQD));
-        var laborUsd = Math.Max(0m, balances.Sum(b => b.USD));
-        return (Math.Round(laborIqd * share, 2), Math.Round(laborUsd * share, 2));
     }
 
     public async Task RecordManufacturingIssueAsync(ManufacturingOrder order, string paymentMethod, CancellationToken ct, decimal? sentPurity = null, bool fromScrapVault = false)

@@ -308,7 +308,7 @@ public partial class InventoryCommandCenterHandlers :
     }
 
     /// <summary>
-    /// Only pieces on display, on consignment or in the scrap vault can be reserved. A missing
+    /// Only pieces in the vault, on display or in the scrap vault can be reserved. A missing
     /// piece throws rather than returning false.
     /// </summary>
     public async Task<bool> Handle(ReserveItemCommand request, CancellationToken cancellationToken)
@@ -319,7 +319,8 @@ public partial class InventoryCommandCenterHandlers :
             var item = await _unitOfWork.Repository<GoldItem>().GetByIdAsync(request.ItemId);
             if (item == null) throw new InvalidOperationException("Item not found");
 
-            if (item.LocationStatus != LocationStatus.InShowroom && 
+            if (item.LocationStatus != LocationStatus.InVault &&
+                item.LocationStatus != LocationStatus.InShowroom && 
                 item.LocationStatus != LocationStatus.Scrap)
             {
                 throw new InvalidOperationException("Item is not available in vault.");

@@ -49,9 +49,9 @@ public class ProcessDismantlingCommandHandler : IRequestHandler<ProcessDismantli
             _unitOfWork.Repository<GoldItem>().Update(item);
         }
 
-        // This is logged before the save, so a failing save can leave a ledger entry without the
-        // matching item changes. Each piece's net weight moves from inventory to the scrap vault
-        // at its own karat, and its labour (per gram) and stone value are written off.
+        // Each posting commits in its own transaction, which also saves the pieces marked sold
+        // above. Each piece's net weight moves from inventory to the scrap vault at its own
+        // karat, and its labour (per gram) and stone value are written off.
         foreach (var item in validItems)
         {
             await _accountingEngine.RecordInventoryToScrapConversionAsync(

@@ -222,8 +222,8 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                 if (itemRef.LocationStatus == LocationStatus.Sold)
                     throw new InvalidOperationException($"هذه القطعة ({itemRef.Barcode}) تم بيعها للتو من جهاز آخر!");
 
-                // A piece held in this sale's own cart (ReserveItemCommand under the same session,
-                // taken on a piece on display) has its hold lifted and is sold from the showroom.
+                // A piece held in this sale's own cart (ReserveItemCommand under the same session)
+                // has its hold lifted and is sold from the showroom.
                 if (request.SessionId is Guid sessionId && itemRef.IsReservedBy(sessionId))
                 {
                     itemRef.ForceReleaseReservation();

@@ -12,7 +12,7 @@ namespace ZalvoFen.Wpf.Services;
 
 /// <summary>
 /// The trial runs on this machine: its first-run date and the last time seen are kept in the
-/// user's data folder (DPAPI-protected), and a clock set back before the last time seen counts as
+/// user's roaming AppData (DPAPI-protected), and a clock set back before the last time seen counts as
 /// tampering. Activating a key, or re-checking an activated one, asks the licence server whose
 /// address is the setting LicenseSettings:ServerUrl; only the server's yes activates.
 /// </summary>
@@ -37,7 +37,8 @@ public class LicenseService : ILicenseService
     public LicenseService(IConfiguration configuration)
     {
         _serverUrl = configuration["LicenseSettings:ServerUrl"];
-        _statePath = Path.Combine(ApplicationDataPaths.GetDataRoot(), "license.dat");
+        // Not under the data root, which the ROYALERP_DATA_ROOT variable can move (a fresh trial).
+        _statePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RoyalERP", "license.dat");
     }
 
     public string GetCpuId()

@@ -282,7 +282,7 @@ public partial class MissingItemsViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanRecoverMissingItem))]
     private async Task RecoverMissingItemAsync(GoldItem? item)
     {
-        // Only items still flagged MissingDuringInventory can be recovered. Any other item is
+        // Only items still flagged Missing can be recovered. Any other item is
         // ignored.
         if (!CanRecoverMissingItem || item == null || item.LocationStatus != LocationStatus.Missing)
         {

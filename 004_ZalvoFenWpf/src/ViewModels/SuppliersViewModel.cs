@@ -125,11 +125,7 @@ public partial class SuppliersViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanExecuteAdmin))]
     private async Task EditSupplierAsync()
     {
-        if (SelectedSupplier == null)
-        {
-            MessageBox.Show("يرجى اختيار مورد أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+        if (!IsSupplierSelected()) return;
         if (string.IsNullOrWhiteSpace(SupplierName))
         {
             MessageBox.Show("يرجى إدخال اسم المورد.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -151,11 +147,7 @@ public partial class SuppliersViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanExecuteAdmin))]
     private async Task DeleteSupplierAsync()
     {
-        if (SelectedSupplier == null)
-        {
-            MessageBox.Show("يرجى اختيار مورد أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+        if (!IsSupplierSelected()) return;
 
         // Deleting removes the supplier's purchase invoices and every entry that names him.
         var answer = MessageBox.Show(
@@ -182,11 +174,7 @@ public partial class SuppliersViewModel : ObservableObject
     [RelayCommand]
     private async Task OpenLedgerAsync()
     {
-        if (SelectedSupplier == null)
-        {
-            MessageBox.Show("يرجى اختيار مورد أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+        if (!IsSupplierSelected()) return;
 
         var dialog = new SupplierLedgerDialog(new SupplierLedgerViewModel(SelectedSupplier, _mediator, _unitOfWork))
         {
@@ -200,11 +188,7 @@ public partial class SuppliersViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanExecuteAdmin))]
     private async Task PaySupplierAsync()
     {
-        if (SelectedSupplier == null)
-        {
-            MessageBox.Show("يرجى اختيار مورد أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+        if (!IsSupplierSelected()) return;
 
         var dialog = new SupplierPaymentDialog(new SupplierPaymentViewModel(SelectedSupplier, _mediator, _printService))
         {
@@ -275,13 +259,19 @@ public partial class SuppliersViewModel : ObservableObject
         });
     }
 
+    /// <summary>
+    /// False, once the user has been told, when no supplier is selected.
+    /// </summary>
+    private bool IsSupplierSelected()
+    {
+        if (SelectedSupplier != null) return true;
+        MessageBox.Show("يرجى اختيار مورد أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+        return false;
+    }
+
     private bool CanSettle()
     {
-        if (SelectedSupplier == null)
-        {
-            MessageBox.Show("يرجى اختيار مورد أولاً.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return false;
-        }
+        if (!IsSupplierSelected()) return false;
         if (SettlementAmount <= 0)
         {
             MessageBox.Show("يرجى إدخال مبلغ أكبر من صفر.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -545,7 +545,7 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
             var query = new GetItemByBarcodeQuery(BarcodeInput);
             var item = await _mediator.Send(query);
             
-            // Items marked Sold or Returned cannot be sold again. A barcode that is not found
+            // Items marked Sold cannot be sold again. A barcode that is not found
             // falls into the same message.
             if (item != null && item.LocationStatus != ZalvoFen.Domain.Enums.LocationStatus.Sold)
             {
