@@ -32,7 +32,7 @@ public class ExpenseAndVaultTests
         Assert.True(await app.SendAsync(new DeleteExpenseCommand(power)));
         Assert.Equal(0m, (await app.SendAsync(new GetExpenseCashBalanceQuery())).BalanceIQD);
         Assert.Equal("إيجار", Assert.Single(await app.SendAsync(new GetExpensesQuery(monthStart, DateTime.Now))).Category);
-        await Assert.ThrowsAnyAsync<Exception>(() => app.SendAsync(new DeleteExpenseCommand(power)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(new DeleteExpenseCommand(power)));
     }
 
     [Fact]

@@ -84,7 +84,7 @@ public class PartnerAndHrTests
             app.SendAsync(new RecordPartnerWithdrawalCommand(partner, 500_001m, "أكثر من الرصيد")));
         Assert.Equal(500_000m, (await app.SendAsync(new GetPartnerByIdQuery(partner)))!.CurrentAccountBalance);
 
-        await Assert.ThrowsAnyAsync<Exception>(() => app.SendAsync(new ProcessSalaryCommand(Guid.NewGuid(), 0m)));
+        await Assert.ThrowsAsync<Exception>(() => app.SendAsync(new ProcessSalaryCommand(Guid.NewGuid(), 0m)));
 
         await using var db = app.NewContext();
         Assert.Equal(1, await db.JournalEntries.CountAsync());

@@ -28,16 +28,4 @@ public class SecurityRulesTests
         session.EndSession();
         Assert.False(auth.HasRole(UserRole.Admin));
     }
-
-    [Fact]
-    public void Passwords_are_stored_hashed_and_verify_only_when_exact()
-    {
-        using var app = new ProgramFixture();
-        var hasher = app.Services.GetRequiredService<IPasswordHasher>();
-
-        var hash = hasher.HashPassword("Secret#1");
-        Assert.NotEqual("Secret#1", hash);
-        Assert.True(hasher.VerifyPassword("Secret#1", hash));
-        Assert.False(hasher.VerifyPassword("secret#1", hash));
-    }
 }

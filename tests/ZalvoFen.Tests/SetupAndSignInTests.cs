@@ -1,5 +1,7 @@
+using Microsoft.EntityFrameworkCore;
 using ZalvoFen.Application.Features.Auth;
 using ZalvoFen.Application.Features.Security;
+using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
 using Xunit;
 
@@ -15,6 +17,8 @@ public class SetupAndSignInTests
         Assert.True(await app.SendAsync(new IsSetupRequiredQuery()));
         Assert.True(await app.SendAsync(new InitialSetupCommand("مدير النظام", "admin", "Admin@123")));
         Assert.False(await app.SendAsync(new IsSetupRequiredQuery()));
+        await using (var db = app.NewContext())
+            Assert.NotEqual("Admin@123", (await db.Set<SystemUser>().SingleAsync()).PasswordHash);
 
         var signedIn = await app.SendAsync(new AuthenticateUserCommand("admin", "Admin@123"));
         Assert.True(signedIn.IsSuccess);
