@@ -272,11 +272,10 @@ public partial class PosViewModel : ObservableObject, IDisposable, IRecipient<Ca
 
             // Another portion of a tray this cart already holds.
             bool heldHere = item.IsReservedBy(_registerSession.SessionId);
-            // A sale takes pieces on display (ProcessSaleHandler); an edited invoice also takes
-            // pieces from the vault (UpdateSaleCommand).
+            // A sale, new or edited, takes pieces in stock, in the vault or on display
+            // (ProcessSaleHandler, UpdateSaleCommand).
             bool forSale = heldHere
-                || item.LocationStatus == LocationStatus.InShowroom
-                || (IsEditMode && item.LocationStatus == LocationStatus.InVault);
+                || item.LocationStatus is LocationStatus.InShowroom or LocationStatus.InVault;
             if (!forSale)
             {
                 MessageBox.Show($"الصنف {item.Barcode} في حالة غير صالحة للبيع: {item.LocationStatus}", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
