@@ -46,6 +46,27 @@ public class SupplierTests
     }
 
     [Fact]
+    public async Task Editing_a_payment_in_cash_and_scrap_replaces_it_and_keeps_the_scrap_vault_with_its_account()
+    {
+        using var app = await OpenShopAsync(Capital);
+        var supplier = await BuyGoldAsync(app, 20m);
+        await app.SendAsync(new PurchaseScrapGoldCommand(10m, 21, 875m, 1_000_000m, "زبون"));
+        await app.SendAsync(new PaySupplierCommand(supplier, 300_000m, 0m, 4m, "تسديد"));
+
+        // SupplierLedgerViewModel.EditTransaction: the payment's line opens in EditSupplierTransactionDialog.
+        var ledger = await app.SendAsync(new GetGeneralLedgerQuery { AccountId = await AccountIdAsync(app, "2100"), EntityId = supplier });
+        var payment = ledger.First(l => l.IsSupplierSource);
+        Assert.True(await app.SendAsync(new EditSupplierPaymentCommand(payment.JournalEntryId, supplier, 250_000m, 0m, 4m, "تسديد معدل")));
+
+        var balance = await SupplierBalanceAsync(app, supplier);
+        Assert.Equal((-250_000m, 16m), (balance.BalanceIQD, balance.BalanceGold));
+        Assert.Equal(Capital - 1_250_000m, await CashAsync(app));
+        Assert.Equal(6m, Assert.Single(await app.SendAsync(new GetScrapVaultBalancesQuery())).TotalWeight);
+        Assert.Equal(6m, (await AccountAsync(app, "1310")).Gold);
+        await AssertJournalBalancesAsync(app);
+    }
+
+    [Fact]
     public async Task A_supplier_balance_is_converted_waived_and_settled_into_gold()
     {
         using var app = await OpenShopAsync(Capital);

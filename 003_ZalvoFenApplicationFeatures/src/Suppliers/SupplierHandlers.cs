@@ -242,8 +242,8 @@ public class SupplierHandlers :
             {
                 var desc = request.IsReceiving ? "استلام ذهب من المورد" : "تسديد ذهب للمورد";
                 var weight = request.IsReceiving ? payGold : -payGold;
-                // This reference text differs from the one that the payment edit searches for.
-                var scrap = new ScrapVaultTransaction(request.GoldKarat, request.GoldPurity, weight, desc, $"المورد: {supplier.Name}");
+                // The payment edit finds this row by its reference.
+                var scrap = new ScrapVaultTransaction(request.GoldKarat, request.GoldPurity, weight, desc, $"مورد: {supplier.Name}");
                 await _unitOfWork.Repository<ScrapVaultTransaction>().AddAsync(scrap);
             }
 

@@ -4,6 +4,7 @@ using ZalvoFen.Application.Features.Accounting.Queries;
 using ZalvoFen.Application.Features.Reports;
 using ZalvoFen.Application.Features.Suppliers;
 using ZalvoFen.Application.Features.Purchases;
+using ZalvoFen.Application.Features.ScrapVault;
 using ZalvoFen.Wpf.Helpers;
 using ZalvoFen.Wpf.Services;
 using MediatR;
@@ -30,13 +31,14 @@ public partial class EditSupplierTransactionDialog : Window
         SupplierNameText.Text = $"المورد: {supplier.Name}";
 
         // استخرج بيانات السطر الحالي وعرضها
+        // A payment to the supplier is a debit on his payable account, a receipt a credit.
         if (ledgerLine.DebitIQD > 0 || ledgerLine.DebitUSD > 0 || ledgerLine.DebitGold > 0)
         {
-            TransactionTypeComboBox.SelectedIndex = 0; // مقبوض من المورد
+            TransactionTypeComboBox.SelectedIndex = 1; // مدفوع للمورد
         }
         else
         {
-            TransactionTypeComboBox.SelectedIndex = 1; // مدفوع للمورد
+            TransactionTypeComboBox.SelectedIndex = 0; // مقبوض من المورد
         }
 
         // Only one of debit or credit should be non-zero, so the larger of the two is the amount
@@ -113,15 +115,11 @@ public partial class EditSupplierTransactionDialog : Window
             {
                 if (isScrapGold)
                 {
-                    var balances = await _mediator.Send(new GetCurrentVaultBalancesQuery());
-                    // Needed weight is turned into pure-gold grams, e.g. 10 g of 18k at 750 gives
-                    // 7.5 g.
-                    decimal needed24k = karat == 24 ? gold : (gold * purity / 1000m);
-                    if (balances.TotalGold < needed24k)
+                    // The scrap vault's rows of this karat and purity, as the payment handler checks them.
+                    var balances = await _mediator.Send(new GetScrapVaultBalancesQuery());
+                    decimal availableOriginal = balances.Where(b => b.Karat == karat && b.Purity == purity).Sum(b => b.TotalWeight);
+                    if (availableOriginal < gold)
                     {
-                        // The shortfall message turns the pure stock back into the chosen karat,
-                        // e.g. 7.5 g pure at 750 shows 10.000 g of 18k.
-                        decimal availableOriginal = karat == 24 ? balances.TotalGold : (balances.TotalGold * 1000m / purity);
                         MessageBox.Show($"الذهب الكسر في الخزنة غير كافٍ. المتوفر: {availableOriginal:N3} غرام عيار {karat}.", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
