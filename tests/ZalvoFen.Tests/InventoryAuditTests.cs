@@ -81,6 +81,30 @@ public class InventoryAuditTests
     }
 
     [Fact]
+    public async Task A_missing_piece_scanned_in_a_later_count_is_flagged_found_and_offered_for_restoring()
+    {
+        using var app = await OpenShopAsync();
+        await BuyGoldAsync(app, 100m);
+        var ring = (await AddPieceAsync(app, "", 5m)).Barcode;
+        var chain = await AddPieceAsync(app, "", 8m);
+        var first = await SessionStartedAsOnSqlServerAsync(app);
+        Assert.True(await app.SendAsync(new ScanAuditItemCommand { SessionId = first, Barcode = ring, ScannedPieces = 1, ScannedWeight = 5m }));
+        await app.SendAsync(new FinalizeInventoryAuditCommand(first));
+        Assert.Equal(LocationStatus.Missing, (await ItemAsync(app, chain.Barcode)).LocationStatus);
+
+        // The next count finds the chain again: InventoryAuditViewModel.CanRestoreFoundItem reads the flag,
+        // which a piece in stock never gets.
+        var next = await SessionStartedAsOnSqlServerAsync(app);
+        foreach (var (barcode, grams) in new[] { (chain.Barcode, 8m), (ring, 5m) })
+            Assert.True(await app.SendAsync(new ScanAuditItemCommand { SessionId = next, Barcode = barcode, ScannedPieces = 1, ScannedWeight = grams }));
+        var rows = (await app.SendAsync(new GetInventoryAuditDifferencesQuery(next))).Rows;
+        var found = rows.Single(x => x.Barcode == chain.Barcode);
+        Assert.True(found.FoundMissingItem);
+        Assert.False(rows.Single(x => x.Barcode == ring).FoundMissingItem);
+        Assert.Equal(chain.Id, (await app.SendAsync(new GetFoundInventoryAuditItemQuery(next, found.AuditLineId!.Value))).Id);
+    }
+
+    [Fact]
     public async Task Closing_or_cancelling_a_count_needs_single_shop_mode_and_a_closed_day_refuses_every_count_write()
     {
         using var app = await OpenShopAsync();

@@ -23,9 +23,9 @@ public sealed class GetFoundInventoryAuditItemQueryHandler
     }
 
     /// <summary>
-    /// Builds the query for lines in this session whose piece was scanned, is neither pending nor
-    /// matched, and sits back on display. Deleted lines or pieces are excluded; a null auditLineId
-    /// keeps every such line in the session.
+    /// Builds the query for lines in this session whose piece was scanned while it is still
+    /// recorded as missing. Deleted lines or pieces are excluded; a null auditLineId keeps every
+    /// such line in the session.
     /// </summary>
     internal static IQueryable<FoundItem> Candidates(IUnitOfWork unit, Guid sessionId, Guid? auditLineId = null) =>
         ((
@@ -37,8 +37,7 @@ public sealed class GetFoundInventoryAuditItemQueryHandler
                 && (!auditLineId.HasValue || line.Id == auditLineId.Value)
                 && line.ScannedPieces > 0
                 && line.Status != AuditLineStatus.Pending
-                && line.Status != AuditLineStatus.Matched
-                && item.LocationStatus == LocationStatus.InShowroom
+                && item.LocationStatus == LocationStatus.Missing
             select new FoundItem(line, item)));
 
     /// <summary>
