@@ -53,13 +53,31 @@ public class ReportTests
     }
 
     [Fact]
+    public async Task A_trading_day_shows_its_net_gold_movement_on_the_dashboard_and_its_cash_flow_to_the_bot()
+    {
+        using var app = await OpenShopAsync();
+        await PostDayAsync(app);
+        await BuyGoldAsync(app, 30m);
+        // 10 g of 21K sold at 110,000 + 5,000 labour a gram, plus 15% VAT: 1,322,500 in cash.
+        await app.SendAsync(CashSale("INV-1", 1_322_500m, await AddPieceAsync(app, "R-1", 6m), await AddPieceAsync(app, "C-1", 4m)));
+
+        // 30 g of 21K in, 10 g out: 20 g of 21K, 17.5 g pure, beside the pure 26.25 g bought.
+        var dashboard = await app.SendAsync(new GetDashboardQuery());
+        Assert.Equal((26.25m, 10m, 17.5m), (dashboard.TodayGoldBought, dashboard.TodayGoldSold, dashboard.NetGoldMovement));
+
+        // TelegramBotService's financial position: the day's window over the main cash box.
+        var flow = await app.SendAsync(new GetCashFlowQuery { FromDate = DateTime.UtcNow.Date, ToDate = DateTime.UtcNow.Date.AddDays(1) });
+        Assert.Equal((2_622_500m, 100_000m, 2_522_500m), (flow.CashInflowsIQD, flow.CashOutflowsIQD, flow.EndingBalanceIQD));
+    }
+
+    [Fact]
     public async Task Customer_aging_lists_a_customers_open_debt()
     {
         using var app = await OpenShopAsync();
         await AddCustomerAsync(app, "سعد علي", 250_000m);
 
         var row = Assert.Single(await app.SendAsync(new GetCustomerAgingReportQuery()));
-        Assert.Equal(("سعد علي", 250_000m, "مديونية", 0), (row.CustomerName, row.BalanceIQD, row.BalanceType, row.DaysAged));
+        Assert.Equal(("سعد علي", 250_000m, 0m, "مديونية", 0), (row.CustomerName, row.BalanceIQD, row.BalanceUSD, row.BalanceType, row.DaysAged));
     }
 
     [Fact]

@@ -101,7 +101,8 @@ public class DashboardHandler : IRequestHandler<GetDashboardQuery, DashboardDto>
             TodayExpenses:          todayExpenses,
             TodayGoldBought:        goldBoughtToday,
             TodayGoldSold:          goldOutToday.Weight,
-            NetGoldMovement:        goldBoughtToday - goldOutToday.Weight,
+            // Gold bought is pure; the gold out is turned from its 21-carat equivalent into pure (875).
+            NetGoldMovement:        goldBoughtToday - goldOutToday.Weight21K * 875m / 1000m,
             WeeklySalesChart:       weekSalesData,
             Alerts:                 new List<string>(),
             TodayScrapBoughtWeight: scrapBoughtToday.Weight,

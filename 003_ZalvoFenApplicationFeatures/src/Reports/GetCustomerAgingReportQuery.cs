@@ -108,7 +108,7 @@ public class GetCustomerAgingReportQueryHandler : IRequestHandler<GetCustomerAgi
                 CustomerName = counterparty?.CustomerName ?? "عام / نقدي",
                 PhoneNumber = counterparty?.PhoneNumber ?? "—",
                 BalanceIQD = s30 + s60 + s90 + s91,
-                BalanceUSD = s30 + s60 + s90 + s91,
+                BalanceUSD = g.Sum(l => l.DebitUSD - l.CreditUSD),
                 BalanceGold = Math.Round(burdenWeight, 2),
                 BalanceType = custTotalBalance > 0 ? "مديونية" : "مقدم",
                 OldestTransactionDate = oldestLine.JournalEntry.EntryDate,

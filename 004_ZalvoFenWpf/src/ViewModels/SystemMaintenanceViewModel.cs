@@ -146,7 +146,8 @@ namespace ZalvoFen.Wpf.ViewModels
                 string dbName = _dbContext.Database.GetDbConnection().DataSource;
                 StorageUsage = $"Host: {dbName} | Provider: SQL Server";
                 
-                LastBackupDate = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm");
+                var lastBackup = (await _mediator.Send(new ZalvoFen.Application.Features.Settings.GetSystemSettingsQuery())).LastBackup;
+                LastBackupDate = lastBackup?.ToString("yyyy-MM-dd HH:mm") ?? "غير متوفر";
             }
             catch (Exception)
             {

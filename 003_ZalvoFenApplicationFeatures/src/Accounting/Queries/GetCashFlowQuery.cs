@@ -56,9 +56,9 @@ public class GetCashFlowQueryHandler : IRequestHandler<GetCashFlowQuery, CashFlo
 
     public async Task<CashFlowDto> Handle(GetCashFlowQuery request, CancellationToken cancellationToken)
     {
-        // Only lines on these five account codes count as cash; journal lines on any other account
-        // are left out.
-        var cashAccountCodes = new[] { "1101", "1102", "1103", "1104", "1105" };
+        // Only lines on these six account codes (the main cash box, the drawer, the card machine and
+        // the banks) count as cash; journal lines on any other account are left out.
+        var cashAccountCodes = new[] { AccountCodes.Cash, "1101", "1102", "1103", "1104", "1105" };
 
         // Lines of deleted journal entries are left out, so only entries still in force affect the
         // figures.
