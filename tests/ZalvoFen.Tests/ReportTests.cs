@@ -112,6 +112,31 @@ public class ReportTests
     }
 
     [Fact]
+    public async Task The_summary_of_assets_counts_cash_customers_debts_both_ways_and_the_net_worth()
+    {
+        using var app = await OpenShopAsync(5_000_000m);
+        await BuyGoldAsync(app, 20m);
+        // 5 g at 110,000 + 5,000 labour a gram, plus 15% VAT: 661,250 into the cash box; 15 g stay unworked.
+        await app.SendAsync(CashSale("INV-1", 661_250m, await AddPieceAsync(app, "R-1", 5m)));
+        await AddCustomerAsync(app, "سعد علي", 250_000m);
+        await AddCustomerAsync(app, "حسن", 120_000m);
+        await AddCustomerAsync(app, "زينب", -80_000m);
+
+        // As SummaryOfAssetsViewModel.LoadAsync asks for it, with the shop's price and rates.
+        var summary = await app.SendAsync(new GetSummaryOfAssetsQuery
+        {
+            AsOfDate = DateTime.Now, CurrentGoldPrice21K = Price21, CurrentUsdToIqdRate = 1500m, CurrentEurToIqdRate = 1600m, IsManualGoldPrice = true
+        });
+
+        Assert.Equal((5_661_250m, 370_000m, 2, 80_000m, 1), (summary.CashIQD, summary.ReceivablesIQD, summary.ReceivablesCount, summary.PayablesIQD, summary.PayablesCount));
+        Assert.Equal(2, summary.DrillDown["Receivables"].Count);
+        // 5,661,250 + 370,000 - 80,000 dinars, and 15 g of 21K (13.125 g pure); in 21K: 15 + 5,951,250 / 110,000.
+        Assert.Equal((5_951_250m, 13.125m, 69.102m), (summary.NetIQD, summary.NetGold24K, Math.Round(summary.NetWorthIn21K, 3)));
+        // A day before anything was posted holds no cash.
+        Assert.Equal(0m, (await app.SendAsync(new GetSummaryOfAssetsQuery { AsOfDate = DateTime.Today.AddDays(-2) })).CashIQD);
+    }
+
+    [Fact]
     public async Task Ai_analytics_warns_of_cash_over_the_safety_limit_and_the_chat_without_a_service_hands_over_to_the_screen_assistant()
     {
         using var app = await OpenShopAsync();
