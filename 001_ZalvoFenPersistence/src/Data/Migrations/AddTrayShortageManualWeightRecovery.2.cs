@@ -35,6 +35,8 @@ IF NOT EXISTS (
 BEGIN
     ALTER TABLE dbo.InventoryAuditTrayShortages ADD MissingWeight decimal(18,3) NULL;
 END;
+""", suppressTransaction: false);
+        migrationBuilder.Sql("""
 
 UPDATE n 
 SET MissingWeight = ROUND(l.ExpectedWeight - l.ScannedWeight, 3) 
