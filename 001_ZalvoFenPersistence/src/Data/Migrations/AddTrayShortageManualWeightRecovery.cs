@@ -29,9 +29,8 @@ namespace ZalvoFen.Persistence.Data.Migrations
 )
 BEGIN
     ALTER TABLE dbo.InventoryAuditTrayShortages ADD MissingWeight decimal(18,3) NULL;
-END;
-
-UPDATE n 
+END;");
+            migrationBuilder.Sql(@"UPDATE n 
 SET MissingWeight = ROUND(l.ExpectedWeight - l.ScannedWeight, 3) 
 FROM dbo.InventoryAuditTrayShortages n 
 JOIN dbo.InventoryAuditLines l ON l.Id = n.AuditLineId 
