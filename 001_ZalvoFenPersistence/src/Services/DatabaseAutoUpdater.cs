@@ -860,19 +860,19 @@ BEGIN
     END TRY BEGIN CATCH END CATCH;
 END;
 
--- 3. منح الصلاحيات لـ public
+-- 3. سحب الصلاحيات من public
 IF OBJECT_ID(N'dbo.GoldItems', N'U') IS NOT NULL
 BEGIN
     BEGIN TRY
-        GRANT SELECT, INSERT, UPDATE, DELETE ON dbo.GoldItems TO public;
-        GRANT UPDATE (PieceCount, GrossWeight, NetWeight, LocationStatus, UpdatedAt) ON dbo.GoldItems TO public;
+        REVOKE SELECT, INSERT, UPDATE, DELETE ON dbo.GoldItems FROM public;
+        REVOKE UPDATE (PieceCount, GrossWeight, NetWeight, LocationStatus, UpdatedAt) ON dbo.GoldItems FROM public;
     END TRY BEGIN CATCH END CATCH;
 END;
 
 IF OBJECT_ID(N'dbo.InventoryAuditTrayShortages', N'U') IS NOT NULL
 BEGIN
     BEGIN TRY
-        GRANT SELECT, INSERT, UPDATE, DELETE ON dbo.InventoryAuditTrayShortages TO public;
+        REVOKE SELECT, INSERT, UPDATE, DELETE ON dbo.InventoryAuditTrayShortages FROM public;
     END TRY BEGIN CATCH END CATCH;
 END;
 
