@@ -308,7 +308,7 @@ IF NOT ((SELECT COUNT(*) FROM sys.triggers AS triggerInfo
         WHERE triggerInfo.parent_id=OBJECT_ID(N'dbo.GoldItems') AND triggerInfo.parent_class=1
           AND triggerInfo.is_disabled=0 AND triggerInfo.is_instead_of_trigger=1
           AND triggerInfo.name IN (N'TR_GoldItems_Fence_Insert',N'TR_GoldItems_Fence_Update',N'TR_GoldItems_Fence_Delete'))=3
-        OR OBJECT_ID(N'dbo.GoldItems',N'U') IS NOT NULL)
+        AND OBJECT_ID(N'dbo.GoldItems',N'U') IS NOT NULL)
     OR NOT EXISTS(SELECT 1 FROM sys.triggers WHERE object_id=OBJECT_ID(N'dbo.TR_GoldItems_PendingTrayValuation')
         AND is_disabled=0 AND parent_id=OBJECT_ID(N'dbo.GoldItems'))
     THROW 51403,N'INVENTORY_AUDIT_STOCK_SYNC_UNTRUSTED',1;
