@@ -126,15 +126,20 @@ namespace ZalvoFen.Persistence.Services
                 }
 
                 var schemaInspection = await DatabaseSchemaPreflightInspector.InspectAsync(ctx, conn, cancellationToken);
-                // Pending migrations decide the result before the upgrade-state tables are read. A
-                // database with pending work therefore reports UpgradeRequired even when a
-                // previous upgrade is flagged in progress or failed.
-                if (pendingMigrations.Count > 0)
+                // Pending migrations decide the result here unless a previous upgrade is flagged
+                // in progress or failed; those cases fall through to the upgrade-state checks
+                // below.
+                var priorUpgradeState = await IsUpgradeBootstrapSchemaReadyAsync(conn, cancellationToken)
+                    ? await ReadUpgradeStateAsync(conn, cancellationToken)
+                    : default;
+                if (pendingMigrations.Count > 0 && !priorUpgradeState.InProgress && !priorUpgradeState.IsFailed)
                 {
                     return new UpgradeCheckResult(
                         UpgradeCheckStatus.UpgradeRequired,
                         dbName,
-                        schemaInspection.MigrationId ?? "Unknown",
+                        schemaInspection.MigrationId == null
+                            ? "Unknown"
+                            : MigrationCatalog.GetMigrationInfo(schemaInspection.MigrationId)?.TargetAppVersion ?? "Unknown",
                         _appVersion,
                         null,
                         pendingMigrations,
@@ -862,10 +867,11 @@ WHERE C.column_id IS NULL;";
                         catch (Exception ex)
                         {
                             // An "already exists" error, in English or Arabic server text, is
-                            // treated as the step having already been applied. The history row is
-                            // marked Completed and the loop continues.
-                            if (ex.Message.Contains("already exists", StringComparison.OrdinalIgnoreCase) ||
-                                ex.Message.Contains("موجود بالفعل", StringComparison.OrdinalIgnoreCase))
+                            // treated as the step having already been applied only when EF history
+                            // lists it. The history row is then marked Completed and the loop continues.
+                            if ((ex.Message.Contains("already exists", StringComparison.OrdinalIgnoreCase) ||
+                                 ex.Message.Contains("موجود بالفعل", StringComparison.OrdinalIgnoreCase)) &&
+                                (await ctx.Database.GetAppliedMigrationsAsync(cancellationToken)).Contains(migrationId))
                             {
                                 await RecordHistorySuccessAsync(connection, historyId, cancellationToken);
                                 appliedCount++;
