@@ -123,7 +123,7 @@ SELECT
         WHERE triggerInfo.parent_id=OBJECT_ID(N'dbo.GoldItems') AND triggerInfo.parent_class=1
           AND triggerInfo.is_disabled=0 AND triggerInfo.is_instead_of_trigger=1
           AND triggerInfo.name IN (N'TR_GoldItems_Fence_Insert',N'TR_GoldItems_Fence_Update',N'TR_GoldItems_Fence_Delete'))=3
-        OR OBJECT_ID(N'dbo.GoldItems',N'U') IS NOT NULL) THEN 1 ELSE 0 END),
+        AND OBJECT_ID(N'dbo.GoldItems',N'U') IS NOT NULL) THEN 1 ELSE 0 END),
   CONVERT(nvarchar(40),CONNECTIONPROPERTY('auth_scheme'));
 """;
             await using var reader = await command.ExecuteReaderAsync(cancellationToken);
