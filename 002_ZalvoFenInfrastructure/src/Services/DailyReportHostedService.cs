@@ -31,8 +31,8 @@ public class DailyReportHostedService : BackgroundService
         {
             var now = DateTime.Now;
 
-            // Check if time is 23:00 and hasn't been triggered today
-            if (now.Hour == 23 && now.Minute == 0 && _lastRunDate.Date != now.Date)
+            // Check if time is 23:00 or later and hasn't been triggered today
+            if (now.Hour == 23 && _lastRunDate.Date != now.Date)
             {
                 _logger.LogInformation("Time is 23:00. Triggering daily comprehensive report.");
                 try
@@ -41,7 +41,7 @@ public class DailyReportHostedService : BackgroundService
                     var botService = scope.ServiceProvider.GetRequiredService<ITelegramBotService>();
                     await botService.TriggerDailyComprehensiveReportAsync(stoppingToken);
                     // The date is stored only after success, so a failure inside 23:00 retries on
-                    // the next tick of that same minute.
+                    // the next tick of that same hour.
                     _lastRunDate = now.Date;
                 }
                 catch (Exception ex)
