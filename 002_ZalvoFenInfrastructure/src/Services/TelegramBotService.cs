@@ -848,11 +848,11 @@ namespace ZalvoFen.Infrastructure.Services
                 summary.AppendLine($"دينار: <code>{balanceSheet.Equity.Sum(x => x.BalanceIQD):N0}</code>");
                 summary.AppendLine($"دولار: <code>{balanceSheet.Equity.Sum(x => x.BalanceUSD):N2}</code>\n");
 
-                // This line shows TotalLiabilitiesIQD/USD under a heading for liabilities plus
-                // equity. It is not computed here from the two sums shown above it.
+                // This line adds the equity totals to TotalLiabilitiesIQD/USD under a heading for
+                // liabilities plus equity.
                 summary.AppendLine("<b>إجمالي الخصوم + الملكية:</b>");
-                summary.AppendLine($"دينار: <code>{balanceSheet.TotalLiabilitiesIQD:N0}</code>");
-                summary.AppendLine($"دولار: <code>{balanceSheet.TotalLiabilitiesUSD:N2}</code>");
+                summary.AppendLine($"دينار: <code>{balanceSheet.TotalLiabilitiesIQD + balanceSheet.TotalEquityIQD:N0}</code>");
+                summary.AppendLine($"دولار: <code>{balanceSheet.TotalLiabilitiesUSD + balanceSheet.TotalEquityUSD:N2}</code>");
 
                 return summary.ToString();
             }
