@@ -153,12 +153,15 @@ namespace ZalvoFen.Application.Features.Accounting
                 else
                 {
                     // تحويل اليورو إلى دينار مباشرة بسعر الصرف الفعلي
-                    totalCashReceivedDebit += currencyValueEUR_IQD;
+                    decimal eurValueIQD = currencyValueEUR_IQD > 0
+                        ? currencyValueEUR_IQD
+                        : Math.Round(currencyValueEUR * (config?.EurToIqdRate > 0 ? config.EurToIqdRate : 1600m), 2);
+                    totalCashReceivedDebit += eurValueIQD;
 
                     // إثبات تسوية الفرق وتقييم اليورو إلى دينار
                     journal.AddLine(
                         accCurrencyAdjustment,
-                        currencyValueEUR_IQD, 0m, 0m, 0m,
+                        eurValueIQD, 0m, 0m, 0m,
                         0m, 0m, 0m, 0m,
                         21, 875m,
                         "تسوية يورو مقابل دينار");
@@ -185,7 +188,10 @@ namespace ZalvoFen.Application.Features.Accounting
                 else
                 {
                     // تحويل الدولار إلى دينار
-                    totalCashReceivedDebit += currencyValueUSD_IQD;
+                    decimal usdValueIQD = currencyValueUSD_IQD > 0
+                        ? currencyValueUSD_IQD
+                        : Math.Round(currencyValueUSD * iqdRate, 2);
+                    totalCashReceivedDebit += usdValueIQD;
 
                     // إثبات تسوية الفرق وتقييم الدولار إلى دينار
                     journal.AddLine(
@@ -197,7 +203,7 @@ namespace ZalvoFen.Application.Features.Accounting
 
                     journal.AddLine(
                         accCurrencyAdjustment,
-                        currencyValueUSD_IQD, 0m, 0m, 0m,
+                        usdValueIQD, 0m, 0m, 0m,
                         0m, 0m, 0m, 0m,
                         21, 875m,
                         "تسوية عملات مقابل دينار");
