@@ -144,12 +144,12 @@ public partial class AccountingEngine : IAccountingEngine
             // value.
             if (roundingDiff > 0)
             {
-                je.AddLine(fxAccountId, 0, isUsd ? 0 : roundingDiff, 0, isUsd ? roundingDiff : 0, 0m, 0m, 0, 0m, 21, 875m, roundingDesc);
+                je.AddLine(fxAccountId, 0, isUsd ? 0 : roundingDiff, 0, isUsd ? Math.Round(roundingDiff / exchangeRate, 2) : 0, 0m, 0m, 0, 0m, 21, 875m, roundingDesc);
             }
             else
             {
                 decimal absRoundingDiff = Math.Abs(roundingDiff);
-                je.AddLine(fxAccountId, isUsd ? 0 : absRoundingDiff, 0, isUsd ? absRoundingDiff : 0, 0, 0m, 0m, 0, 0m, 21, 875m, roundingDesc);
+                je.AddLine(fxAccountId, isUsd ? 0 : absRoundingDiff, 0, isUsd ? Math.Round(absRoundingDiff / exchangeRate, 2) : 0, 0, 0m, 0m, 0, 0m, 21, 875m, roundingDesc);
             }
         }
 
