@@ -10,7 +10,7 @@ public partial class AccountingEngine : IAccountingEngine
     public async Task ReverseInvoicePaymentAllocationsAsync(Guid journalEntryId, CancellationToken ct)
     {
         var allocations = await _unitOfWork.Repository<InvoicePaymentAllocation>().Query()
-            .Where(a => a.JournalEntryId == journalEntryId)
+            .Where(a => a.JournalEntryId == journalEntryId && !a.IsDeleted)
             .ToListAsync(ct);
 
         // No allocations for this entry means nothing to revert, so the invoice query is skipped.
