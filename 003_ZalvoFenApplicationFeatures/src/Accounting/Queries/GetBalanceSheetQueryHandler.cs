@@ -141,6 +141,9 @@ namespace ZalvoFen.Application.Features.Accounting.Queries
             var netIncomeUSD = incomeBalances.Where(x => x.AccountType == AccountType.Revenue).Sum(x => x.TotalCreditUSD - x.TotalDebitUSD) - 
                                incomeBalances.Where(x => x.AccountType == AccountType.Expense).Sum(x => x.TotalDebitUSD - x.TotalCreditUSD);
 
+            var netIncomeEUR = incomeBalances.Where(x => x.AccountType == AccountType.Revenue).Sum(x => x.TotalCreditEUR - x.TotalDebitEUR) - 
+                               incomeBalances.Where(x => x.AccountType == AccountType.Expense).Sum(x => x.TotalDebitEUR - x.TotalCreditEUR);
+
             var netIncomeGold = incomeBalances.Where(x => x.AccountType == AccountType.Revenue).Sum(x => x.TotalCreditGold - x.TotalDebitGold) - 
                                 incomeBalances.Where(x => x.AccountType == AccountType.Expense).Sum(x => x.TotalDebitGold - x.TotalCreditGold);
 
@@ -153,6 +156,7 @@ namespace ZalvoFen.Application.Features.Accounting.Queries
                 AccountName = "الأرباح المحتجزة / صافي الدخل",
                 BalanceIQD = netIncomeIQD,
                 BalanceUSD = netIncomeUSD,
+                BalanceEUR = netIncomeEUR,
                 BalanceGold = netIncomeGold
             });
 
