@@ -94,23 +94,38 @@ public class GetCashFlowQueryHandler : IRequestHandler<GetCashFlowQuery, CashFlo
         var goldInflows = entries.Sum(x => x.DebitGold * (x.Purity > 0 ? x.Purity / 875m : 1m));
         var goldOutflows = entries.Sum(x => x.CreditGold * (x.Purity > 0 ? x.Purity / 875m : 1m));
 
+        // ── Starting balances from the cash lines in force before the start date ──
+        decimal startIqd = 0, startUsd = 0, startEur = 0, startGold = 0;
+        if (request.FromDate.HasValue)
+        {
+            var prior = await _unitOfWork.Repository<JournalEntryLine>().Query()
+                .Where(l => !l.JournalEntry.IsDeleted &&
+                            cashAccountCodes.Contains(l.Account.AccountCode) &&
+                            l.CreatedAt < request.FromDate.Value)
+                .ToListAsync(cancellationToken);
+            startIqd = prior.Sum(x => x.DebitIQD - x.CreditIQD);
+            startUsd = prior.Sum(x => x.DebitUSD - x.CreditUSD);
+            startEur = prior.Sum(x => x.DebitEUR - x.CreditEUR);
+            startGold = prior.Sum(x => (x.DebitGold - x.CreditGold) * (x.Purity > 0 ? x.Purity / 875m : 1m));
+        }
+
         return new CashFlowDto
         {
             CashInflowsIQD = iqdInflows,
             CashOutflowsIQD = iqdOutflows,
-            StartingBalanceIQD = 0,
+            StartingBalanceIQD = startIqd,
 
             CashInflowsUSD = usdInflows,
             CashOutflowsUSD = usdOutflows,
-            StartingBalanceUSD = 0,
+            StartingBalanceUSD = startUsd,
 
             CashInflowsEUR = eurInflows,
             CashOutflowsEUR = eurOutflows,
-            StartingBalanceEUR = 0,
+            StartingBalanceEUR = startEur,
 
             CashInflowsGold = goldInflows,
             CashOutflowsGold = goldOutflows,
-            StartingBalanceGold = 0
+            StartingBalanceGold = startGold
         };
     }
 }
