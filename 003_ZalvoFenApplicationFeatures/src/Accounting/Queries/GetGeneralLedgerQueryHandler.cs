@@ -177,6 +177,7 @@ public class GetGeneralLedgerQueryHandler : IRequestHandler<GetGeneralLedgerQuer
                 {
                     IQD = g.Sum(x => x.DebitIQD - x.CreditIQD),
                     USD = g.Sum(x => x.DebitUSD - x.CreditUSD),
+                    EUR = g.Sum(x => x.DebitEUR - x.CreditEUR),
                     Gold = g.Sum(x => x.DebitGold - x.CreditGold),
                     PureGold = g.Sum(x => (x.DebitGold - x.CreditGold) * (x.Purity > 0 ? x.Purity : 875m))
                 })
@@ -187,6 +188,7 @@ public class GetGeneralLedgerQueryHandler : IRequestHandler<GetGeneralLedgerQuer
                 // Apply money balances
                 runningIQD = openingTotals.IQD;
                 runningUSD = openingTotals.USD;
+                runningEUR = openingTotals.EUR;
 
                 // Apply gold balance with optional display conversion
                 if (request.GoldDisplayKarat.HasValue)
@@ -237,9 +239,10 @@ public class GetGeneralLedgerQueryHandler : IRequestHandler<GetGeneralLedgerQuer
 
             // Update running balances
             runningIQD += line.DebitIQD - line.CreditIQD;
-            // Euro has no running update here, so the euro running balance only ever holds the
-            // opening value of zero.
             line.RunningBalanceIQD = runningIQD;
+
+            runningEUR += line.DebitEUR - line.CreditEUR;
+            line.RunningBalanceEUR = runningEUR;
 
             runningUSD += line.DebitUSD - line.CreditUSD;
             line.RunningBalanceUSD = runningUSD;
