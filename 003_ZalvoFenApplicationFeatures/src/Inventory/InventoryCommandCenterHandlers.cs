@@ -350,7 +350,11 @@ public partial class InventoryCommandCenterHandlers :
         try
         {
             var item = await _unitOfWork.Repository<GoldItem>().GetByIdAsync(request.ItemId);
-            if (item == null) return false;
+            if (item == null)
+            {
+                await _unitOfWork.RollbackTransactionAsync(cancellationToken);
+                return false;
+            }
 
             if (item.LocationStatus == LocationStatus.Reserved)
             {
