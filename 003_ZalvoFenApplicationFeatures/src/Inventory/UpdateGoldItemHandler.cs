@@ -81,6 +81,14 @@ public class UpdateGoldItemHandler : IRequestHandler<UpdateGoldItemCommand, bool
 
             // Calculate net weight change
             decimal netWeightDiff = request.NewNetWeight - item.NetWeight;
+            // On a karat change the difference is taken in fine gold and expressed at the purity
+            // that balances it: the new purity for an increase, the old purity for a decrease.
+            if (request.NewKarat != oldKarat)
+            {
+                decimal fineDiff24 = GoldHelper.To24kEquivalent(request.NewNetWeight, targetPurity) - GoldHelper.To24kEquivalent(item.NetWeight, oldPurity);
+                decimal basisPurity = fineDiff24 > 0 ? targetPurity : oldPurity;
+                netWeightDiff = GoldHelper.RoundGoldValue(fineDiff24 * 1000m / (basisPurity > 0 ? basisPurity : 1000m), 3);
+            }
 
             // Check if we already created the ledger entry for this item
             bool hasLedgerEntry = await _unitOfWork.Repository<ScrapVaultTransaction>().Query()
