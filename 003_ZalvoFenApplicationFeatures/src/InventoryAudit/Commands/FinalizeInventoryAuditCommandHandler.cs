@@ -366,6 +366,18 @@ WHERE AuditSessionId = @SessionId AND IsDeleted = 0 AND IsBulkItem = 1
   AND ScannedPieces < ExpectedPieces AND ScannedPieces > 0;
 
 -- 3. Matched items (ScannedPieces >= ExpectedPieces or single items scanned):
+-- Weighed bulk trays whose measured weight differs from the recorded gross take the scanned count and weight:
+UPDATE g
+SET g.PieceCount = l.ScannedPieces,
+    g.GrossWeight = l.ScannedWeight,
+    g.NetWeight = ROUND(l.ScannedWeight * (CASE WHEN g.GrossWeight > 0 THEN g.NetWeight / g.GrossWeight ELSE 1 END), 3),
+    g.UpdatedAt = SYSUTCDATETIME()
+FROM dbo.GoldItems g
+JOIN dbo.InventoryAuditLines l ON l.GoldItemId = g.Id
+WHERE l.AuditSessionId = @SessionId AND l.IsDeleted = 0 AND l.ScannedPieces >= l.ExpectedPieces
+  AND l.IsBulkItem = 1 AND l.IsWeightMeasured = 1 AND l.ScannedWeight > 0
+  AND l.ScannedWeight <> g.GrossWeight;
+
 -- Restore LocationStatus to InVault if it was previously Missing:
 UPDATE g
 SET g.LocationStatus = 0, g.UpdatedAt = SYSUTCDATETIME()
