@@ -118,9 +118,15 @@ namespace ZalvoFen.Application.Features.Manufacturing
                                     if (request.SentRawWeight > goldItem.NetWeight)
                                         throw new Exception($"الوزن المرسل ({request.SentRawWeight}g) أكبر من الوزن المتوفر للقطعة ({goldItem.NetWeight}g). لا يمكن تجاوز الكمية الموجودة.");
 
-                                    // Passes the item's full PieceCount together with the sent
-                                    // weight as both gross and net.
-                                    goldItem.DeductBulkSale(goldItem.PieceCount, request.SentRawWeight, request.SentRawWeight);
+                                    // Deducts the pieces only when the whole net weight is sent,
+                                    // passing the sent weight as both gross and net. A part sent
+                                    // takes only its weight, the gross in the item's gross-to-net
+                                    // ratio, and leaves the pieces.
+                                    if (request.SentRawWeight >= goldItem.NetWeight)
+                                        goldItem.DeductBulkSale(goldItem.PieceCount, request.SentRawWeight, request.SentRawWeight);
+                                    else
+                                        goldItem.UpdateDetails(goldItem.GrossWeight - request.SentRawWeight * goldItem.GrossWeight / goldItem.NetWeight,
+                                            goldItem.NetWeight - request.SentRawWeight, null, null, null, null, null, null);
                                     _unitOfWork.Repository<GoldItem>().Update(goldItem);
                                 }
                             }
