@@ -98,9 +98,12 @@ public class PartnerHandlers : IRequestHandler<CreatePartnerCommand, Guid>,
         try
         {
             var partner = await _unitOfWork.Repository<Partner>().GetByIdAsync(request.PartnerId);
-            // Returning here leaves the try without commit or rollback, so the open transaction is
-            // left to the unit of work.
-            if (partner == null) return false;
+            // Returning here rolls back the open transaction before leaving the try.
+            if (partner == null)
+            {
+                await _unitOfWork.RollbackTransactionAsync(ct);
+                return false;
+            }
 
             // 1. Update the relational object balance.
             partner.WithdrawFromCurrentAccount(request.AmountIQD);
@@ -133,7 +136,11 @@ public class PartnerHandlers : IRequestHandler<CreatePartnerCommand, Guid>,
         try
         {
             var partner = await _unitOfWork.Repository<Partner>().GetByIdAsync(request.PartnerId);
-            if (partner == null) return false;
+            if (partner == null)
+            {
+                await _unitOfWork.RollbackTransactionAsync(ct);
+                return false;
+            }
 
             partner.AddToCurrentAccount(request.AmountIQD);
             await _accountingEngine.RecordPartnerDepositAsync(partner, request.AmountIQD, request.Notes, ct);
@@ -164,12 +171,20 @@ public class PartnerHandlers : IRequestHandler<CreatePartnerCommand, Guid>,
                 .ToListAsync(ct);
 
             // With no active partners there is nothing to distribute and the method returns false.
-            if (!activePartners.Any()) return false;
+            if (!activePartners.Any())
+            {
+                await _unitOfWork.RollbackTransactionAsync(ct);
+                return false;
+            }
 
             var totalOwnership = activePartners.Sum(p => p.OwnershipPercentage);
             // A zero or negative total would make the division above meaningless, so nothing is
             // distributed.
-            if (totalOwnership <= 0) return false; // Can't divide
+            if (totalOwnership <= 0) // Can't divide
+            {
+                await _unitOfWork.RollbackTransactionAsync(ct);
+                return false;
+            }
 
             foreach (var partner in activePartners)
             {
