@@ -133,6 +133,7 @@ public class GetGoldMovementReportQueryHandler : IRequestHandler<GetGoldMovement
             .AsNoTracking()
             .Where(x => x.LocationStatus == LocationStatus.Scrap)
             .Where(x => x.ItemType == "Scrap")
+            .Where(x => string.IsNullOrWhiteSpace(request.CustomerName))
             .Where(x => x.CreatedAt >= fromDate && x.CreatedAt <= toDate)
             .ToListAsync(cancellationToken);
 
