@@ -130,7 +130,7 @@ public class DeleteTradeInReceiptCommandHandler : IRequestHandler<DeleteTradeInR
 
             // Scrap purchased from the customer was added to the scrap vault
             var scrapAdditions = await _unitOfWork.Repository<ZalvoFen.Domain.Entities.ScrapVaultTransaction>().Query()
-                .Where(x => x.Reference == string.Format("مقايضة: {0}", receipt.ReceiptNumber) || x.Reference == receipt.ReceiptNumber || x.Reference.Contains(receipt.ReceiptNumber))
+                .Where(x => x.Reference == string.Format("مقايضة: {0}", receipt.ReceiptNumber) || x.Reference == receipt.ReceiptNumber)
                 .ToListAsync(cancellationToken);
             foreach (var add in scrapAdditions)
             {
@@ -142,8 +142,7 @@ public class DeleteTradeInReceiptCommandHandler : IRequestHandler<DeleteTradeInR
             var journals = await _unitOfWork.Repository<ZalvoFen.Domain.Entities.JournalEntry>().Query()
                 .Include(j => j.Lines)
                 .Where(x => x.ReferenceNumber == string.Format("TRD-{0}", receipt.ReceiptNumber)
-                              || x.ReferenceNumber == receipt.ReceiptNumber
-                              || x.ReferenceNumber.Contains(receipt.ReceiptNumber))
+                              || x.ReferenceNumber == receipt.ReceiptNumber)
                 // Reversals left by an earlier edit also contain the number; reversing them again
                 // would post the old entry anew.
                 .Where(x => !x.ReferenceNumber.StartsWith(Accounting.Commands.JournalReversalRules.ReversalReferencePrefix))
