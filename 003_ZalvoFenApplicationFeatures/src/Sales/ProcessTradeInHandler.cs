@@ -68,7 +68,7 @@ namespace ZalvoFen.Application.Features.Sales
             // Validation for new items
             foreach (var newItem in request.NewItems)
             {
-                if (newItem.WeightSold <= 0 || newItem.RetailPrice < 0 || newItem.LaborCost < 0) throw new InvalidOperationException("لا يمكن بيع قطع بوزن أو سعر أو أجرة سالبة.");
+                if ((newItem.IsBulkItem ? newItem.WeightSold <= 0 : newItem.WeightSold < 0) || newItem.RetailPrice < 0 || newItem.LaborCost < 0) throw new InvalidOperationException("لا يمكن بيع قطع بوزن أو سعر أو أجرة سالبة.");
                 if (newItem.IsBulkItem && newItem.PiecesSold <= 0)
                     throw new InvalidOperationException("عدد القطع المباعة من الصينية يجب أن يكون موجباً.");
             }
