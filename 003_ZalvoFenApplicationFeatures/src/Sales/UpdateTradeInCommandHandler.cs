@@ -189,8 +189,9 @@ public class UpdateTradeInCommandHandler : IRequestHandler<UpdateTradeInCommand,
                 if (scrapItem.TargetBulkItemId.HasValue)
                 {
                     var bulkGold = await _unitOfWork.Repository<GoldItem>().GetByIdAsync(scrapItem.TargetBulkItemId.Value);
-                    // If the target tray is not found, the scrap is recorded on the receipt with
-                    // no stock link and no vault entry.
+                    // If the target tray is not found, the edit stops so the scrap stays accounted for.
+                    if (bulkGold == null)
+                        throw new InvalidOperationException("الصينية المحددة لإضافة الكسر غير موجودة.");
                     if (bulkGold != null)
                     {
                         bulkGold.AddBulkRestock(scrapItem.PiecesCount, scrapItem.Weight, scrapItem.Weight, 0, scrapItem.ScrapPrice * scrapItem.Weight, true);
@@ -218,8 +219,10 @@ public class UpdateTradeInCommandHandler : IRequestHandler<UpdateTradeInCommand,
             foreach (var newItem in request.NewItems)
             {
                 var goldItem = await _unitOfWork.Repository<GoldItem>().GetByIdAsync(newItem.ItemId);
-                // Requested items that are not found are skipped silently and do not appear on the
-                // receipt, but their prices still count in the totals computed above.
+                // Requested items that are not found stop the edit, since their prices already
+                // count in the totals computed above.
+                if (goldItem == null)
+                    throw new InvalidOperationException("إحدى القطع المطلوبة غير موجودة في المخزون.");
                 if (goldItem != null)
                 {
                     // Items from the old receipt were set back to InVault earlier in this
