@@ -181,18 +181,18 @@ public class SeedMockDataCommandHandler : IRequestHandler<SeedMockDataCommand, b
 
             // The account codes are looked up in the existing chart of accounts.
             var accounts = await _unitOfWork.Repository<ChartOfAccount>().GetAllAsync();
-            // When a code is missing, a new random id is used, so the journal line points to no
-            // existing account.
-            var cashAccId = accounts.FirstOrDefault(a => a.AccountCode == "1100")?.Id ?? Guid.NewGuid();
-            var discountAccId = accounts.FirstOrDefault(a => a.AccountCode == "5400")?.Id ?? Guid.NewGuid();
-            var salesAccId = accounts.FirstOrDefault(a => a.AccountCode == "4100")?.Id ?? Guid.NewGuid();
-            var laborAccId = accounts.FirstOrDefault(a => a.AccountCode == "4200")?.Id ?? Guid.NewGuid();
+            // When a code is missing, its id stays empty and no sample journals are written.
+            var cashAccId = accounts.FirstOrDefault(a => a.AccountCode == "1100")?.Id ?? Guid.Empty;
+            var discountAccId = accounts.FirstOrDefault(a => a.AccountCode == "5400")?.Id ?? Guid.Empty;
+            var salesAccId = accounts.FirstOrDefault(a => a.AccountCode == "4100")?.Id ?? Guid.Empty;
+            var laborAccId = accounts.FirstOrDefault(a => a.AccountCode == "4200")?.Id ?? Guid.Empty;
 
             var journalRepo = _unitOfWork.Repository<JournalEntry>();
             var existingJournals = await journalRepo.GetAllAsync();
             // Journals are seeded on their own empty check, not tied to whether invoices were just
             // added.
-            if (existingJournals.Count == 0)
+            if (existingJournals.Count == 0 && cashAccId != Guid.Empty && discountAccId != Guid.Empty
+                && salesAccId != Guid.Empty && laborAccId != Guid.Empty)
             {
                 // Both sides balance: debits 1,450,000 cash + 50,000 discount = 1,500,000, and
                 // credits 1,200,000 sales + 300,000 labour = 1,500,000.
