@@ -74,7 +74,7 @@ public class ExecuteInternalTransferCommandHandler : IRequestHandler<ExecuteInte
 
     /// <summary>
     /// Maps an exact display name to a ledger account code. Any other name, including an empty one,
-    /// falls back to 1100, the same code as the first name.
+    /// is refused with an exception.
     /// </summary>
     internal static string GetAccountCode(string name) => name switch
     {
@@ -84,6 +84,6 @@ public class ExecuteInternalTransferCommandHandler : IRequestHandler<ExecuteInte
         "حساب بنكي إضافي 2" => "1104",
         "حساب بنكي إضافي 3" => "1105",
         "درج الكاشير" => "1101",
-        _ => "1100"
+        _ => throw new InvalidOperationException("الحساب المحدد غير معروف.")
     };
 }
