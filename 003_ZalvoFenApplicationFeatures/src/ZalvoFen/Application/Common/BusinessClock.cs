@@ -42,7 +42,7 @@ public static class BusinessClock
     public static DateTime Now => TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, Zone);
 
     /// <summary>The current business day.</summary>
-    public static DateTime Today => (Now - DayStartOffset).Date;
+    public static DateTime Today => DateTime.SpecifyKind((Now - DayStartOffset).Date, DateTimeKind.Unspecified);
 
     /// <summary>Business day that owns a stored UTC instant.</summary>
     public static DateTime DateOfUtc(DateTime utc)
@@ -52,7 +52,7 @@ public static class BusinessClock
         var local = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Utc), Zone);
         // Example: 02:30 local on the 10th minus 04:00 is 22:30 on the 9th, so the sale belongs to
         // the 9th.
-        return (local - DayStartOffset).Date;
+        return DateTime.SpecifyKind((local - DayStartOffset).Date, DateTimeKind.Unspecified);
     }
 
     /// <summary>
