@@ -276,8 +276,7 @@ public static class DatabaseStartupModeResolver
             | FileSystemRights.AppendData
             | FileSystemRights.Delete
             | FileSystemRights.ChangePermissions
-            | FileSystemRights.TakeOwnership
-            | FileSystemRights.FullControl;
+            | FileSystemRights.TakeOwnership;
         EnsureNoBroadAllow(fileSecurity, broadSids, prohibitedRights, "ملف إعداد الترقية الإدارية متاح لمجموعة مستخدمين عامة.");
 
         string? directoryPath = Path.GetDirectoryName(Path.GetFullPath(path));
@@ -293,8 +292,7 @@ public static class DatabaseStartupModeResolver
                 | FileSystemRights.Delete
                 | FileSystemRights.DeleteSubdirectoriesAndFiles
                 | FileSystemRights.ChangePermissions
-                | FileSystemRights.TakeOwnership
-                | FileSystemRights.FullControl;
+                | FileSystemRights.TakeOwnership;
             EnsureNoBroadAllow(directorySecurity, broadSids, directoryProhibitedRights, "مجلد إعداد الترقية الإدارية قابل للتعديل من مجموعة مستخدمين عامة.");
         }
     }
