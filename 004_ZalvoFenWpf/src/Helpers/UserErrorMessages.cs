@@ -33,7 +33,7 @@ public static class UserErrorMessages
                 if (IsArabicUserMessage(sql.Message))
                     return sql.Message;
                 if (!string.IsNullOrWhiteSpace(sql.Message))
-                    return sql.Message;
+                    return Generic;
             }
 
             if (current is InvalidOperationException or ArgumentException or UnauthorizedAccessException
