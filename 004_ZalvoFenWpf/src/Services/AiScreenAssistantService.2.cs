@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace ZalvoFen.Wpf.Services
 {
@@ -28,7 +29,7 @@ namespace ZalvoFen.Wpf.Services
             }
 
             // 2. Greetings
-            if (normalized.Contains("مرحبا") || normalized.Contains("أهلا") || normalized.Contains("hi") || normalized.Contains("hello"))
+            if (normalized.Contains("مرحبا") || normalized.Contains("أهلا") || Regex.IsMatch(normalized, @"\bhi\b") || normalized.Contains("hello"))
             {
                 return "أهلاً بك! كيف يمكنني مساعدتك اليوم؟ يمكنك سؤالي عن أي شاشة في النظام، مثلاً:\n- كيف أستخدم نقطة البيع؟\n- اشرح لي شاشة المخزون\n- ما هي وظيفة لوحة المعلومات؟\n- ساعدني في الشاشة الحالية";
             }
