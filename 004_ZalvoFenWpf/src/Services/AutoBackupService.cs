@@ -104,12 +104,12 @@ namespace ZalvoFen.Wpf.Services
         public static bool IsAutomaticBackup(string fileName, string dbName)
         {
             // The name is escaped so dots and other regex characters match literally. Any reason
-            // text without a dot matches the current pattern, ReasonManual included, so manual
-            // copies in this folder are pruned as well.
+            // text without a dot matches the current pattern except ReasonManual, so manual
+            // copies in this folder are never pruned.
             var db = Regex.Escape(SafeName(dbName));
             // <قاعدة>_YYYY-MM-DD_HH-MM-SS_<سبب>.bak
             var current = Regex.IsMatch(fileName,
-                "^" + db + "_\\d{4}-\\d{2}-\\d{2}_\\d{2}-\\d{2}-\\d{2}_[^.]+\\.bak$",
+                "^" + db + "_\\d{4}-\\d{2}-\\d{2}_\\d{2}-\\d{2}-\\d{2}_(?!" + Regex.Escape(ReasonManual) + "\\.bak$)[^.]+\\.bak$",
                 RegexOptions.IgnoreCase);
             // <قاعدة>_AutoBackup_YYYYMMDD_HHMMSS.bak
             var legacy = Regex.IsMatch(fileName,
