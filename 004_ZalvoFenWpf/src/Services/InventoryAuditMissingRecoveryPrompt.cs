@@ -118,7 +118,7 @@ public sealed class InventoryAuditMissingRecoveryPrompt : IInventoryAuditMissing
 
         var weightBox = new TextBox
         {
-            Text     = shortage.MissingWeight.ToString("F2", CultureInfo.InvariantCulture),
+            Text     = shortage.MissingWeight.ToString(CultureInfo.InvariantCulture),
             FontSize = 15, FontWeight = FontWeights.Bold,
             Padding  = new Thickness(8, 6, 8, 6),
             Margin   = new Thickness(0, 0, 0, 10),
