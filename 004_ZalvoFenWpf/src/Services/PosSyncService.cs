@@ -135,9 +135,15 @@ namespace ZalvoFen.Wpf.Services
                 // further start attempt.
                 _connection.Closed += async ex =>
                 {
-                    OnConnectionStateChanged?.Invoke(false);
+                    _ = System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+                        OnConnectionStateChanged?.Invoke(false));
                     await Task.Delay(5000);
-                    try { await _connection.StartAsync(); }
+                    try
+                    {
+                        await _connection.StartAsync();
+                        _ = System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+                            OnConnectionStateChanged?.Invoke(true));
+                    }
                     catch (Exception ex2) { ApplicationDataPaths.AppendLog("pos_sync_error.txt", $"Reconnect failed: {ex2.Message}\n"); }
                 };
 
@@ -145,13 +151,15 @@ namespace ZalvoFen.Wpf.Services
                 // close.
                 _connection.Reconnecting += ex =>
                 {
-                    OnConnectionStateChanged?.Invoke(false);
+                    System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+                        OnConnectionStateChanged?.Invoke(false));
                     return Task.CompletedTask;
                 };
 
                 _connection.Reconnected += connectionId =>
                 {
-                    OnConnectionStateChanged?.Invoke(true);
+                    System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+                        OnConnectionStateChanged?.Invoke(true));
                     return Task.CompletedTask;
                 };
 
