@@ -64,20 +64,30 @@ public class WpfBarcodePrinterService : IBarcodePrinterService
                                 dialog.PrintQueue = queue;
                             }
 
+                            var pageSize = new System.Windows.Size(dialog.PrintableAreaWidth, dialog.PrintableAreaHeight);
+                            var document = new System.Windows.Documents.FixedDocument();
+                            document.DocumentPaginator.PageSize = pageSize;
+                            // The panel margin of 20 is taken from the top and bottom of each page.
+                            double usableHeight = pageSize.Height - 40;
+                            double usedHeight = 0;
                             var stack = new StackPanel { Margin = new Thickness(20) };
                             foreach (var item in items)
                             {
-                                stack.Children.Add(BuildStickerVisual(item, layout));
+                                var sticker = BuildStickerVisual(item, layout);
+                                sticker.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+                                double stickerHeight = sticker.DesiredSize.Height;
+                                if (stack.Children.Count > 0 && usedHeight + stickerHeight > usableHeight)
+                                {
+                                    AddStickerPage(document, stack, pageSize);
+                                    stack = new StackPanel { Margin = new Thickness(20) };
+                                    usedHeight = 0;
+                                }
+                                stack.Children.Add(sticker);
+                                usedHeight += stickerHeight;
                             }
+                            AddStickerPage(document, stack, pageSize);
 
-                            // Force WPF layout pass before printing to ensure barcode and text elements are fully measured and rendered
-                            stack.Measure(new System.Windows.Size(794, double.PositiveInfinity)); // A4 width assumption for printing area
-                            // Without Measure and Arrange the panel was never shown on screen and
-                            // would print with zero size.
-                            stack.Arrange(new System.Windows.Rect(new System.Windows.Point(0, 0), stack.DesiredSize));
-                            stack.UpdateLayout();
-
-                            dialog.PrintVisual(stack, "Barcode Labels");
+                            dialog.PrintDocument(document.DocumentPaginator, "Barcode Labels");
                             return (true, string.Empty);
                         }
                         catch (Exception ex)
@@ -112,6 +122,19 @@ public class WpfBarcodePrinterService : IBarcodePrinterService
                 return (false, "تعذرت الطباعة. تأكد من توصيل الطابعة ثم حاول مجدداً.");
             }
         });
+    }
+
+    private static void AddStickerPage(System.Windows.Documents.FixedDocument document, StackPanel stack, System.Windows.Size pageSize)
+    {
+        var page = new System.Windows.Documents.FixedPage { Width = pageSize.Width, Height = pageSize.Height };
+        page.Children.Add(stack);
+        // Force WPF layout pass before printing to ensure barcode and text elements are fully measured and rendered
+        page.Measure(pageSize);
+        page.Arrange(new System.Windows.Rect(pageSize));
+        page.UpdateLayout();
+        var content = new System.Windows.Documents.PageContent();
+        ((System.Windows.Markup.IAddChild)content).AddChild(page);
+        document.Pages.Add(content);
     }
 
     /// <summary>
