@@ -39,6 +39,7 @@ namespace ZalvoFen.Wpf.ViewModels
         private List<GeneralLedgerLineDto> _allTransactions = new();
         private bool _isSettingDateRange;
         private bool _isLoadingTransactions;
+        private bool _transactionsReloadPending;
         [ObservableProperty] private bool _isSummaryView;
         [ObservableProperty] private ObservableCollection<string> _currencyOptions = new(["الكل", "IQD", "USD", "ذهب"]);
         [ObservableProperty] private string _selectedCurrency = "الكل";
@@ -339,11 +340,16 @@ namespace ZalvoFen.Wpf.ViewModels
 
         private async Task LoadTransactionsAsync()
         {
-            // Reentrancy guard: date changes, summary toggles and reselection can all trigger a
-            // load, and a second call while one is running is dropped rather than queued, so the
-            // later filter values may not be applied until the next change.
-            if (SelectedCustomer == null || _isLoadingTransactions)
+            // Date changes, summary toggles and reselection can all trigger a load; a call made
+            // while one is running is queued and runs when that one ends, so the latest customer
+            // and filter values apply.
+            if (SelectedCustomer == null)
                 return;
+            if (_isLoadingTransactions)
+            {
+                _transactionsReloadPending = true;
+                return;
+            }
 
             _isLoadingTransactions = true;
             try
@@ -372,6 +378,11 @@ namespace ZalvoFen.Wpf.ViewModels
                 _isLoadingTransactions = false;
             }
 
+            if (_transactionsReloadPending)
+            {
+                _transactionsReloadPending = false;
+                await LoadTransactionsAsync();
+            }
         }
 
         /// <summary>
