@@ -297,10 +297,16 @@ public partial class FinancialReportsViewModel : ObservableObject
                 if (success)
                 {
                     var message = $"📅 <b>إغلاق السنة المالية</b>\nتم إغلاق السنة المالية: {fiscalYearId} بنجاح.\nتم تصفير جميع حسابات الإيرادات والمصروفات وترحيل الرصيد إلى الأرباح المحتجزة.";
-                    // The alert is sent before the success message and the reloads, so if sending
-                    // throws, the catch shows an error even though the year was closed, and the
-                    // reports are not refreshed.
-                    await _telegramBotService.SendAlertAsync($"🚨 <b>تنبيه نظام خطير:</b>\n{message}");
+                    // The alert is sent before the success message and the reloads; if sending
+                    // throws, it is ignored so the user is still told the year was closed and the
+                    // reports are refreshed.
+                    try
+                    {
+                        await _telegramBotService.SendAlertAsync($"🚨 <b>تنبيه نظام خطير:</b>\n{message}");
+                    }
+                    catch (Exception)
+                    {
+                    }
 
                     MessageBox.Show("تم إغلاق السنة المالية بنجاح وتصفير الإيرادات والمصروفات.", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
                     await LoadTrialBalanceAsync();
