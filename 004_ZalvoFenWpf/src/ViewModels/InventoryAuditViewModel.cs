@@ -122,7 +122,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
     /// الاعتماد النهائي يحتاج جلسة قائمة؛ لا يعتمد على المعاينة الظاهرة فقط.
     /// </summary>
     public bool CanFinalizeAndApproveAudit =>
-        CanInteract && _currentSessionId.HasValue && IsAuditInProgress && !IsBusy && !_commitOutcomeUnknown;
+        CanInteract && _currentSessionId.HasValue && IsAuditInProgress && !IsBusy && !_commitOutcomeUnknown && CanApproveAudit;
 
     public bool IsBulkAuditItem
     {
@@ -776,6 +776,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
             return;
 
         var report = _differenceReport;
+        var synced = false;
         IsBusy = true;
         try
         {
@@ -787,6 +788,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
             if (!(_closePrompt ?? new InventoryAuditClosePrompt()).ConfirmStockUpdate(owner, message)) return;
 
             var receipt = await _mediator.Send(new SynchronizeInventoryAuditStockCommand(report.SessionId, sessionVersion));
+            synced = true;
             // Local state is cleared only after the command returns. A later failure in the reload
             // below still leaves the audit marked as finished.
             _lastCompletedSessionNumber = SessionNumber;
@@ -816,10 +818,10 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
-            // IsAuditInProgress tells the two failure points apart. It is still true only if the
-            // sync command itself failed. Once it is false, the stock was already updated and only
+            // The synced flag tells the two failure points apart. It is still false only if the
+            // sync command itself failed. Once it is true, the stock was already updated and only
             // the reload failed.
-            SaveStatus = IsAuditInProgress
+            SaveStatus = !synced
                 ? Helpers.UserErrorMessages.From(ex, "InventoryAudit.StockSync")
                 : "حُدّث المخزون. أعد فتح شاشة الجرد لعرض النتيجة المحفوظة.";
         }
