@@ -271,9 +271,8 @@ public partial class InvoicesArchiveViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Reprints the selected invoice; line items come from the detail pane's SelectedInvoiceItems,
-    /// so they reflect the last loaded details rather than GetInvoiceByIdQuery. A null invoice
-    /// result prints nothing and shows no message.
+    /// Reprints the selected invoice; line items are loaded with GetInvoiceDetailsQuery for the
+    /// same invoice. A null invoice or details result prints nothing and shows no message.
     /// </summary>
     [RelayCommand]
     public async Task ReprintInvoiceAsync()
@@ -287,11 +286,13 @@ public partial class InvoicesArchiveViewModel : ObservableObject
         try
         {
             // Load full invoice details
-            var invoice = await _mediator.Send(new GetInvoiceByIdQuery(SelectedInvoice.Id));
-            if (invoice != null)
+            var invoiceId = SelectedInvoice.Id;
+            var invoice = await _mediator.Send(new GetInvoiceByIdQuery(invoiceId));
+            var details = invoice != null ? await _mediator.Send(new GetInvoiceDetailsQuery(invoiceId)) : null;
+            if (invoice != null && details != null)
             {
                 // Map to CartItemViewModels
-                var items = SelectedInvoiceItems.Select(x => new CartItemViewModel
+                var items = details.Items.Select(x => new CartItemViewModel
                 {
                     ProductName = x.ProductName,
                     ItemType = x.ItemType,
