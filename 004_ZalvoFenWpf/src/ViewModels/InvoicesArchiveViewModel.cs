@@ -318,12 +318,14 @@ namespace ZalvoFen.Wpf.ViewModels
 
             try
             {
-                var invoice = await _mediator.Send(new GetInvoiceByIdQuery(SelectedInvoice.Id));
-                if (invoice != null)
+                var invoiceId = SelectedInvoice.Id;
+                var invoice = await _mediator.Send(new GetInvoiceByIdQuery(invoiceId));
+                var details = await _mediator.Send(new GetInvoiceDetailsQuery(invoiceId));
+                if (invoice != null && details != null)
                 {
-                    // Line items come from the details pane, so they are whatever
-                    // LoadInvoiceDetailsAsync last loaded.
-                    var cartItems = SelectedInvoiceItems.Select(x => new CartItemViewModel
+                    // Line items are loaded for the same invoice as the header, independent of
+                    // the details pane.
+                    var cartItems = details.Items.Select(x => new CartItemViewModel
                     {
                         ProductName = x.ProductName,
                         ItemType = x.ItemType,
