@@ -300,10 +300,15 @@ namespace ZalvoFen.Wpf.ViewModels
                                 $"البيان: {Description}\n" +
                                 $"إجمالي المدين (IQD): <code>{TotalDebitIQD:N0}</code>\n" +
                                 $"إجمالي الدائن (IQD): <code>{TotalCreditIQD:N0}</code>";
-                    // The notification runs inside the try, so if sending fails after a successful
-                    // save the generic error is shown and the form is not reset, although the
-                    // entry is already recorded.
-                    await _telegramBotService.SendMessageAsync(tgMsg);
+                    // The entry is already recorded, so a failed notification does not stop the
+                    // success message or the form reset.
+                    try
+                    {
+                        await _telegramBotService.SendMessageAsync(tgMsg);
+                    }
+                    catch (Exception)
+                    {
+                    }
 
                     System.Windows.MessageBox.Show("تم حفظ القيد بنجاح.");
                     // Reset form
