@@ -204,9 +204,10 @@ namespace ZalvoFen.Wpf.ViewModels
                 Guid? purchaseItemId = SelectedPurchaseItem?.ItemId;
 
                 decimal decimalPurity = GoldHelper.GetPurity(SendKarat);
-                // The raw weight sent is recalculated as net gold plus stones, replacing the value
-                // that was checked above. For example, 10.5 g gold plus 1.5 g stone gives 12 g.
-                SendRawWeight = NetGoldWeight + StoneWeight;
+                // When net gold or stones are entered, the raw weight sent is recalculated as net gold
+                // plus stones, replacing the value that was checked above. For example, 10.5 g gold
+                // plus 1.5 g stone gives 12 g.
+                if (NetGoldWeight + StoneWeight > 0) SendRawWeight = NetGoldWeight + StoneWeight;
 
                 var command = new IssueJobOrderCommand(
                     SelectedWorkshop.Id,
@@ -223,8 +224,8 @@ namespace ZalvoFen.Wpf.ViewModels
                 );
 
                 // The order is already issued before the notification below is sent. An exception
-                // from the notification goes to the catch, shows an error, and leaves the inputs
-                // as they were.
+                // from the notification is ignored so the inputs are still reset and the dashboard
+                // reloaded.
                 await _mediator.Send(command);
 
                 // Send Telegram Notification
@@ -232,7 +233,8 @@ namespace ZalvoFen.Wpf.ViewModels
                              $"الورشة: <b>{SelectedWorkshop.Name}</b>\n" +
                              $"الوزن الخام المرسل: <code>{SendRawWeight:N2}g</code> (عيار {SendKarat})\n" +
                              $"الأجور المتفق عليها: <code>{finalFees:N0} د.ع</code>";
-                await _telegramBotService.SendMessageAsync(msg);
+                try { await _telegramBotService.SendMessageAsync(msg); }
+                catch (Exception notifyEx) { System.Diagnostics.Debug.WriteLine(notifyEx); }
 
                 System.Windows.MessageBox.Show("تم إصدار أمر الشغل بنجاح.", "نجاح", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                 
@@ -374,8 +376,9 @@ namespace ZalvoFen.Wpf.ViewModels
                              $"إجمالي أجور الصياغة المضافة: <code>{totalLabor:N0} د.ع</code>\n" +
                              $"عدد القطع: {itemsDto.Count}";
                 // The order is already closed before this notification is sent. An exception from
-                // the notification goes to the catch and skips the reset and reload.
-                await _telegramBotService.SendMessageAsync(msg);
+                // the notification is ignored so the reset and reload still follow.
+                try { await _telegramBotService.SendMessageAsync(msg); }
+                catch (Exception notifyEx) { System.Diagnostics.Debug.WriteLine(notifyEx); }
 
                 System.Windows.MessageBox.Show("تم إغلاق أمر الشغل واستلام المصاغ بنجاح.", "نجاح", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                 
