@@ -389,9 +389,10 @@ public partial class MissingItemsViewModel : ObservableObject
 
                     await cmd.ExecuteNonQueryAsync();
 
-                    // A shortage row is written only when both pieces and weight are still short.
-                    // If either is zero, the tray counts as fully recovered.
-                    if (missingPieces > 0 && missingWeight > 0)
+                    // A shortage row is written while pieces are still short, whatever the found
+                    // weight, as the count's finalize does. If none are, the tray counts as fully
+                    // recovered.
+                    if (missingPieces > 0)
                     {
                         using var cmdShortage = connection.CreateCommand();
                         cmdShortage.CommandText = @"
@@ -733,7 +734,7 @@ public partial class MissingItemsViewModel : ObservableObject
 
         var txtWeight = new TextBox
         {
-            Text = originalWeight > 0 ? originalWeight.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) : "0.00",
+            Text = originalWeight > 0 ? originalWeight.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0.00",
             Padding = new Thickness(8, 6, 8, 6),
             FontSize = 14,
             Margin = new Thickness(0, 0, 0, 6)
