@@ -242,10 +242,15 @@ public partial class OpeningBalancesViewModel : ObservableObject, IDisposable
                 // The chat message carries only the IQD totals. USD and gold are not reported.
                 string message = $"⚖️ <b>إثبات أرصدة افتتاحية جديدة</b>\nالبيان: {Description}\nإجمالي المدين (IQD): <code>{TotalDebitIQD:N0}</code>\nإجمالي الدائن (IQD): <code>{TotalCreditIQD:N0}</code>";
               
-                // Sent before the success box and the reset. If the notification throws, the catch
-                // shows the error box and the form keeps its amounts even though the entry was
-                // recorded.
-                await _telegramBotService.SendMessageAsync(message);
+                // Sent before the success box and the reset. A notification failure is ignored,
+                // since the entry is already recorded.
+                try
+                {
+                    await _telegramBotService.SendMessageAsync(message);
+                }
+                catch (Exception)
+                {
+                }
 
                 MessageBox.Show("تم حفظ الأرصدة الافتتاحية بنجاح.");
 
