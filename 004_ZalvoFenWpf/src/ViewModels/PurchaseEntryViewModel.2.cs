@@ -1057,6 +1057,7 @@ namespace ZalvoFen.Wpf.ViewModels
                     }
                     else if (_dealType == DealTypeCash)
                     {
+                        _ = RefreshPricePerGramAsync();
                         // Switching to Cash: enable gold payment if there is gold amount
                         if (PaidAmountGold > 0)
                         {
