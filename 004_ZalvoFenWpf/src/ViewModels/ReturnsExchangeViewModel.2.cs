@@ -333,6 +333,9 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
             decimal totalCartWeight = ReturnCart.Sum(c => c.Weight);
             decimal totalGross = OriginalInvoice?.TotalAmount ?? 0;
             decimal discount = OriginalInvoice?.DiscountAmount ?? 0;
+            decimal inStockTotal = ReturnCart.Sum(c => totalGross > 0 && discount > 0
+                ? Math.Min(c.TotalPrice, Math.Round(c.TotalPrice * ((totalGross - discount) / totalGross)))
+                : c.TotalPrice);
 
             var returnedItems = ReturnCart.Select(x => {
                 // For scrap, the single rounded refund is split across items by their share of the
@@ -350,6 +353,12 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
                 {
                     decimal pieceGross = Math.Round(x.TotalPrice * ((totalGross - discount) / totalGross));
                     proportionalAmount = Math.Min(x.TotalPrice, pieceGross);
+                }
+
+                // Share the return discount across in-stock items so they add up to SuggestedRefundAmount.
+                if (!IsScrapReturn && ReturnDiscount > 0 && inStockTotal > 0)
+                {
+                    proportionalAmount = SuggestedRefundAmount * (proportionalAmount / inStockTotal);
                 }
 
                 return new ReturnedItemInfo(
