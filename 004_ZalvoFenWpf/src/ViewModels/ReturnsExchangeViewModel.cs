@@ -263,7 +263,7 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
         // Paying out less cash than the refund, or settling on credit, leaves money on the
         // customer's account. That is allowed only when a CustomerLedger entry has the invoice's
         // customer name.
-        bool isAnySettlementTypeDebt = (PaymentMethod == "آجل" || AmountPaid < SuggestedRefundAmount);
+        bool isAnySettlementTypeDebt = (PaymentMethod == "آجل" || (AmountPaid > 0 && AmountPaid < SuggestedCashRefund));
         if (isAnySettlementTypeDebt)
         {
             bool isCustomerRegistered = await _unitOfWork.Repository<CustomerLedger>().Query()
@@ -359,10 +359,13 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
             decimal totalCartWeight = ReturnCart.Sum(c => c.Weight);
             decimal totalGross = OriginalInvoice?.TotalAmount ?? 0;
             decimal discount = OriginalInvoice?.DiscountAmount ?? 0;
+            decimal inStockTotal = ReturnCart.Sum(c => totalGross > 0 && discount > 0
+                ? Math.Min(c.TotalPrice, Math.Round(c.TotalPrice * ((totalGross - discount) / totalGross)))
+                : c.TotalPrice);
 
             // In scrap mode the confirmed total is split across pieces by original price, then by
             // weight if all prices are zero, else zero. Full mode applies the same discount ratio
-            // as CalculateTotalsAsync, but without ReturnDiscount.
+            // as CalculateTotalsAsync, and a ReturnDiscount is shared across the pieces by value.
             var items = ReturnCart.Select(x => {
                 decimal itemRefund = !IsScrapReturn
                     ? x.TotalPrice
@@ -374,6 +377,11 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
                     decimal netValue = totalGross - discount;
                     decimal adjustedPrice = Math.Round(x.TotalPrice * (netValue / totalGross));
                     itemRefund = Math.Min(x.TotalPrice, adjustedPrice);
+                }
+
+                if (!IsScrapReturn && ReturnDiscount > 0 && inStockTotal > 0)
+                {
+                    itemRefund = SuggestedRefundAmount * (itemRefund / inStockTotal);
                 }
 
                 return new ReturnedItemInfo(
@@ -407,7 +415,17 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
                              $"نوع الإرجاع: {returnType}\n" +
                              $"المبلغ المقدر: <code>{SuggestedRefundAmount:N0} د.ع</code>\n" +
                              $"المبلغ المدفوع: <code>{effectiveAmountPaid:N0} د.ع</code>";
-            await _telegramBotService.SendMessageAsync(message);
+            if (_telegramBotService != null)
+            {
+                try
+                {
+                    await _telegramBotService.SendMessageAsync(message);
+                }
+                catch (Exception ex)
+                {
+                    Helpers.ApplicationDataPaths.AppendLog("return_error.txt", $"Return notification Error: {ex.Message}\n");
+                }
+            }
 
             System.Windows.MessageBox.Show($"تمت عملية الإرجاع بنجاح.\nرقم سند الإرجاع: {receiptNumber}", "نجاح", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             // Reset after success so the same cart cannot be submitted twice against the cleared
