@@ -28,6 +28,8 @@ public partial class SummaryOfAssetsViewModel : ObservableObject
 
     [ObservableProperty] private bool _isLoading;
 
+    private int _loadVersion;
+
     [ObservableProperty] private bool _isDrillDownVisible;
     [ObservableProperty] private string _drillDownTitle = string.Empty;
     [ObservableProperty] private ObservableCollection<DrillDownDetailDto> _drillDownItems = new();
@@ -46,7 +48,7 @@ public partial class SummaryOfAssetsViewModel : ObservableObject
     partial void OnAsOfDateChanged(DateTime? value)
     {
         // Every date change, including clearing it to null, fires a separate unawaited reload; two
-        // overlapping loads can finish out of order, and the last to finish sets Summary.
+        // overlapping loads can finish out of order, and only the most recently started one sets Summary.
         LoadAsync();
     }
 
@@ -54,6 +56,7 @@ public partial class SummaryOfAssetsViewModel : ObservableObject
     public async Task LoadAsync()
     {
         IsLoading = true;
+        var version = ++_loadVersion;
         try
         {
             // Fetch latest settings
@@ -71,13 +74,15 @@ public partial class SummaryOfAssetsViewModel : ObservableObject
             };
 
             var result = await _mediator.Send(query);
-            Summary = result;
+            if (version == _loadVersion)
+                Summary = result;
         }
         finally
         {
             // Cleared in finally so the busy flag resets even when a query throws; the exception
             // itself still propagates.
-            IsLoading = false;
+            if (version == _loadVersion)
+                IsLoading = false;
         }
     }
 
