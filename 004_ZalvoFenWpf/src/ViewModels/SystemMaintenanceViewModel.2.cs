@@ -149,7 +149,19 @@ public partial class SystemMaintenanceViewModel : ObservableObject
             var dbPath = _dbContext.Database.GetDbConnection().DataSource;
             StorageUsage = $"Host: {dbPath} | Provider: SQL Server";
 
-            LastBackupDate = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm");
+            try
+            {
+                using var backupConn = new SqlConnection(_dbContext.Database.GetConnectionString());
+                await backupConn.OpenAsync();
+                using var backupCmd = new SqlCommand("SELECT MAX(backup_finish_date) FROM msdb.dbo.backupset WHERE database_name = @db", backupConn);
+                backupCmd.Parameters.AddWithValue("@db", backupConn.Database);
+                if (await backupCmd.ExecuteScalarAsync() is DateTime lastBackup)
+                    LastBackupDate = lastBackup.ToString("yyyy-MM-dd HH:mm");
+            }
+            catch (Exception ex)
+            {
+                UserErrorMessages.Log(ex, "SystemMaintenance.LastBackup");
+            }
         }
         catch (Exception)
         {
