@@ -366,8 +366,11 @@ namespace ZalvoFen.Wpf.ViewModels
                     }
                 }
 
-                // The success message appears even when the command returns false.
-                MessageBox.Show("تم حفظ قاعدة التسعير بنجاح.", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
+                // The success message appears only when the command returns true.
+                if (success)
+                    MessageBox.Show("تم حفظ قاعدة التسعير بنجاح.", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
+                else
+                    MessageBox.Show("حدث خطأ أثناء تنفيذ العملية.", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             catch (Exception) { MessageBox.Show("حدث خطأ أثناء تنفيذ العملية.", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
