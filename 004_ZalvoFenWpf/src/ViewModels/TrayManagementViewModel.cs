@@ -164,14 +164,19 @@ public partial class TrayManagementViewModel : ObservableObject
                 
                 if (result)
                 {
-                    // The bot message is sent before the success box, so an exception from it
-                    // skips the box and the reset and shows the generic error, even though the
-                    // update already succeeded.
-                    await _telegramBotService.SendMessageAsync(
-                        $"📝 <b>تم تعديل بيانات صينية</b>\n" +
-                        $"الاسم: <b>{NewTrayName}</b>\n" +
-                        $"النوع: {NewTrayType}\n" +
-                        $"العيار: {NewTrayKarat}");
+                    // The bot message is sent before the success box; the update already
+                    // succeeded, so a failed notification is ignored.
+                    try
+                    {
+                        await _telegramBotService.SendMessageAsync(
+                            $"📝 <b>تم تعديل بيانات صينية</b>\n" +
+                            $"الاسم: <b>{NewTrayName}</b>\n" +
+                            $"النوع: {NewTrayType}\n" +
+                            $"العيار: {NewTrayKarat}");
+                    }
+                    catch (Exception)
+                    {
+                    }
                     
                     MessageBox.Show("تم تعديل بيانات الصينية بنجاح.", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
@@ -207,11 +212,18 @@ public partial class TrayManagementViewModel : ObservableObject
 
                 if (result)
                 {
-                    await _telegramBotService.SendMessageAsync(
-                        $"🆕 <b>تم إنشاء صينية جديدة</b>\n" +
-                        $"الاسم: <b>{NewTrayName}</b>\n" +
-                        $"النوع: {NewTrayType}\n" +
-                        $"العيار: {NewTrayKarat}");
+                    try
+                    {
+                        await _telegramBotService.SendMessageAsync(
+                            $"🆕 <b>تم إنشاء صينية جديدة</b>\n" +
+                            $"الاسم: <b>{NewTrayName}</b>\n" +
+                            $"النوع: {NewTrayType}\n" +
+                            $"العيار: {NewTrayKarat}");
+                    }
+                    catch (Exception)
+                    {
+                        // The tray already exists; a failed notification must not undo the success path.
+                    }
 
                     MessageBox.Show("تم إنشاء الصينية بنجاح.", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
