@@ -129,7 +129,19 @@ namespace ZalvoFen.Wpf.ViewModels
                 CalculateTotals();
             };
 
-            _ = LoadDataAsync();
+            _ = InitialLoadAsync();
+        }
+
+        private async Task InitialLoadAsync()
+        {
+            try
+            {
+                await LoadDataAsync();
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ZalvoFen.Wpf.Helpers.UserErrorMessages.From(ex, "VaultLedger.Load"), "خطأ", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            }
         }
 
         private void Item_PropertyChanged(object? sender, PropertyChangedEventArgs e)
