@@ -178,9 +178,9 @@ namespace ZalvoFen.Wpf.ViewModels
                 if (await _mediator.Send(new ProcessManualVaultTransactionCommand(DepositAmount, DepositCurrency, true, SelectedDepositCategory, finalDescription, SelectedVaultAccount)))                
                 {
                     string tgMsg = $"🏦 <b>إيداع في الخزينة</b>\nالتصنيف: {SelectedDepositCategory}\nالمبلغ: <code>{DepositAmount:N0} {DepositCurrency}</code>\nالبيان: {DepositDescription}";
-                    // The chat notification is awaited before the success message, so an exception
-                    // here lands in the catch below even though the deposit is already recorded.
-                    await _telegramBotService.SendMessageAsync(tgMsg);
+                    // The chat notification is awaited before the success message; a failure to
+                    // send it is ignored because the deposit is already recorded.
+                    try { await _telegramBotService.SendMessageAsync(tgMsg); } catch (Exception) { }
                     System.Windows.MessageBox.Show("تم تنفيذ الإيداع بنجاح.", "عملية ناجحة", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                     // The form is cleared only after success. The category and account selections
                     // are kept for the next entry.
@@ -237,11 +237,15 @@ namespace ZalvoFen.Wpf.ViewModels
                     // A large withdrawal is sent as an alert instead of a normal message. The
                     // limit is 500,000 for IQD and 500 for USD, and reaching it exactly counts.
                     // Any other currency never raises an alert.
-                    if ((WithdrawalAmount >= 500_000m && WithdrawalCurrency == "IQD") ||
-                        (WithdrawalAmount >= 500m && WithdrawalCurrency == "USD"))
-                        await _telegramBotService.SendAlertAsync("⚠️ تنبيه: " + tgMsg);
-                    else
-                        await _telegramBotService.SendMessageAsync(tgMsg);
+                    try
+                    {
+                        if ((WithdrawalAmount >= 500_000m && WithdrawalCurrency == "IQD") ||
+                            (WithdrawalAmount >= 500m && WithdrawalCurrency == "USD"))
+                            await _telegramBotService.SendAlertAsync("⚠️ تنبيه: " + tgMsg);
+                        else
+                            await _telegramBotService.SendMessageAsync(tgMsg);
+                    }
+                    catch (Exception) { }
                     System.Windows.MessageBox.Show("تم تنفيذ السحب بنجاح.", "عملية ناجحة", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                     WithdrawalAmount = 0; WithdrawalDescription = ""; 
                     await LoadCurrentBalanceAsync();
