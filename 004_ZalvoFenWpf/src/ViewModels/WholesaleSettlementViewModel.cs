@@ -343,24 +343,40 @@ public partial class WholesaleSettlementViewModel : ObservableObject, IRecipient
     {
         if (value != null)
         {
-            // Fetch all journal lines for this supplier; compute gold balance in 24k equivalent
-            var lines = await _unitOfWork.Repository<JournalEntryLine>().Query()
-                .Where(l => l.EntityId == value.Id)
-                .ToListAsync();
-
-            // Balance is credit minus debit, each converted to 24k grams, so positive means the
-            // supplier has credited us gold. Lines with no purity are treated as 875. Example:
-            // credit 10 g at 875 gives 8.75 g pure.
-            _exactSupplierGoldBalance = lines.Sum(l =>
+            try
             {
-                decimal lp = l.Purity > 0 ? l.Purity : 875m;
-                return Domain.Common.GoldHelper.To24kEquivalent(l.CreditGold, lp)
-                     - Domain.Common.GoldHelper.To24kEquivalent(l.DebitGold,  lp);
-            });
+                // Fetch all journal lines for this supplier; compute gold balance in 24k equivalent
+                var lines = await _unitOfWork.Repository<JournalEntryLine>().Query()
+                    .Where(l => l.EntityId == value.Id)
+                    .ToListAsync();
 
-            SelectedSupplierGoldBalance = Math.Round(InChosenKarat(_exactSupplierGoldBalance),
-                                                     3, MidpointRounding.AwayFromZero);
-            Recalculate();
+                // Another supplier was selected while this query ran; its own load owns the balance.
+                if (!ReferenceEquals(value, SelectedSupplier)) return;
+
+                // Balance is credit minus debit, each converted to 24k grams, so positive means the
+                // supplier has credited us gold. Lines with no purity are treated as 875. Example:
+                // credit 10 g at 875 gives 8.75 g pure.
+                _exactSupplierGoldBalance = lines.Sum(l =>
+                {
+                    decimal lp = l.Purity > 0 ? l.Purity : 875m;
+                    return Domain.Common.GoldHelper.To24kEquivalent(l.CreditGold, lp)
+                         - Domain.Common.GoldHelper.To24kEquivalent(l.DebitGold,  lp);
+                });
+
+                SelectedSupplierGoldBalance = Math.Round(InChosenKarat(_exactSupplierGoldBalance),
+                                                         3, MidpointRounding.AwayFromZero);
+                Recalculate();
+            }
+            catch (Exception ex)
+            {
+                Helpers.ApplicationDataPaths.AppendLog("wholesale_error.txt", $"Supplier Balance Error: {ex.Message}\n");
+                // A failed load leaves no earlier supplier's balance on the screen.
+                if (ReferenceEquals(value, SelectedSupplier))
+                {
+                    _exactSupplierGoldBalance = 0;
+                    SelectedSupplierGoldBalance = 0;
+                }
+            }
         }
         else
         {
