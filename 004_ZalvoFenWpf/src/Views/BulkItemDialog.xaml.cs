@@ -10,9 +10,12 @@ namespace ZalvoFen.Wpf.Views
         public decimal WeightSold { get; private set; }
         public bool IsConfirmed { get; private set; } = false;
 
+        private readonly int _maxPieces;
+
         public BulkItemDialog(int maxPieces)
         {
             InitializeComponent();
+            _maxPieces = maxPieces;
             PiecesTextBox.Text = "1";
             WeightTextBox.Focus();
         }
@@ -30,6 +33,12 @@ namespace ZalvoFen.Wpf.Views
                 if (pieces <= 0 || weight <= 0m)
                 {
                     MessageBox.Show("يرجى إدخال قيم صحيحة أكبر من صفر.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+
+                if (pieces > _maxPieces)
+                {
+                    MessageBox.Show($"عدد القطع لا يمكن أن يتجاوز {_maxPieces}.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
                     
