@@ -189,8 +189,31 @@ public partial class QuickInventoryAuditWindow : Window
             wrapper.Arrange(new Rect(new Size(printableWidth, wrapper.DesiredSize.Height)));
             wrapper.UpdateLayout();
 
-            // PrintVisual sends this single visual as one page.
-            printDialog.PrintVisual(wrapper, $"QuickInventoryAudit_{DateTime.Now:yyyyMMdd_HHmm}");
+            // The laid-out visual is cut into page-high slices, one fixed page each.
+            double totalHeight = wrapper.DesiredSize.Height;
+            var document = new System.Windows.Documents.FixedDocument();
+            document.DocumentPaginator.PageSize = new Size(printableWidth, printableHeight);
+            for (double offset = 0; offset < totalHeight; offset += printableHeight)
+            {
+                double sliceHeight = Math.Min(printableHeight, totalHeight - offset);
+                var slice = new System.Windows.Shapes.Rectangle
+                {
+                    Width = printableWidth,
+                    Height = sliceHeight,
+                    Fill = new VisualBrush(wrapper)
+                    {
+                        Viewbox = new Rect(0, offset, printableWidth, sliceHeight),
+                        ViewboxUnits = BrushMappingMode.Absolute,
+                        Stretch = Stretch.None,
+                        AlignmentX = AlignmentX.Left,
+                        AlignmentY = AlignmentY.Top
+                    }
+                };
+                var page = new System.Windows.Documents.FixedPage { Width = printableWidth, Height = printableHeight };
+                page.Children.Add(slice);
+                document.Pages.Add(new System.Windows.Documents.PageContent { Child = page });
+            }
+            printDialog.PrintDocument(document.DocumentPaginator, $"QuickInventoryAudit_{DateTime.Now:yyyyMMdd_HHmm}");
         }
     }
 
