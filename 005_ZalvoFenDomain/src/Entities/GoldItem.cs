@@ -279,9 +279,12 @@ public class GoldItem : BaseEntity
         if (ReservedBySessionId != sessionId)
             throw new InvalidOperationException("لا يمكن تأكيد بيع حجز جلسة أخرى.");
 
-        // MarkAsSold already clears the reservation; the repeated clearing below has no further
-        // effect.
-        MarkAsSold();
+        // A bulk tray goes back to stock so DeductBulkSale can take the sold pieces and close it when
+        // empty; a single item is sold whole. The clearing below releases the reservation either way.
+        if (IsBulkItem)
+            LocationStatus = LocationStatus.InVault;
+        else
+            MarkAsSold();
         ReservedBySessionId = null;
         ReservedAt = null;
         ReservedQuantity = null;
