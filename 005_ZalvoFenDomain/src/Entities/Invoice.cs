@@ -458,7 +458,8 @@ namespace ZalvoFen.Domain.Entities
         /// إذا لم يحدد عند الإنشاء، يساوي TotalAmount.
         /// </summary>
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]
-        public decimal ExactTotal { get; set; }
+        public decimal ExactTotal { get => _exactTotal == 0m ? TotalAmount : _exactTotal; set => _exactTotal = value; }
+        private decimal _exactTotal;
 
         public InvoiceItem(Guid goldItemId, string barcode, decimal weight, int karat, decimal purity,
                            decimal goldValue, decimal labor, decimal stones, decimal profit,
