@@ -190,8 +190,8 @@ public class JournalEntry : BaseEntity
         // تحقق: الفرق يجب أن يكون ضئيلاً جدًا (تقريب فقط)
         // IQD: max 0.1 (rounding tolerance)
         // USD/EUR: max 0.001 (rathi precision)
-        // Gold 24k: max 0.0001g (jewelry precision)
-        if (Math.Abs(diffIQD) > 0.1m || Math.Abs(diffUSD) > 0.001m || Math.Abs(diffEUR) > 0.001m || Math.Abs(diffGold24k) > 0.0001m)
+        // Gold 24k: max 0.001g (the 3-decimal precision the 24k totals are rounded to)
+        if (Math.Abs(diffIQD) > 0.1m || Math.Abs(diffUSD) > 0.001m || Math.Abs(diffEUR) > 0.001m || Math.Abs(diffGold24k) > 0.001m)
         {
             throw new InvalidOperationException(
                 $"خلل في القيد المحاسبي: الفرق {diffIQD:N2} IQD, {diffUSD:N4} USD, {diffGold24k:N4}g Gold. " +
