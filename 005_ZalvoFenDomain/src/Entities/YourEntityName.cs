@@ -77,9 +77,9 @@ public class InvoiceItem : BaseEntity
         // 24k is given a purity of 1.0 so ResolvePurity returns a positive value without the table
         // lookup; other karats fall back to the table, and unknown ones give zero.
         var purity = GoldHelper.ResolvePurity(karat, karat == 24 ? 1.0m : 0m);
-        // For 24k this multiplies by 1.0 / 1000, so the result is a thousandth of
-        // DeclaredNetWeight. Example: a 21k line with 10 g declared gives 10 * 875 / 1000 = 8.75.
-        return purity > 0 ? DeclaredNetWeight * purity / 1000m : 0;
+        // For 24k the result is DeclaredNetWeight itself; other karats scale by the per-mille
+        // purity. Example: a 21k line with 10 g declared gives 10 * 875 / 1000 = 8.75.
+        return purity > 0 ? (karat == 24 ? DeclaredNetWeight : DeclaredNetWeight * purity / 1000m) : 0;
     }
 
     public decimal DisplayNetWeightBilled(int requestedKarat)
