@@ -28,6 +28,7 @@ public static class ZReportCalculator
         var docs = new ZReportPendingDocuments
         {
             Invoices = await unitOfWork.Repository<Invoice>().Query()
+                .Include(x => x.SaleItems)
                 .Where(x => !x.IsIncludedInZReport && x.InvoiceDate < cutoffUtc)
                 .ToListAsync(ct),
             Returns = await unitOfWork.Repository<ReturnReceipt>().Query()
