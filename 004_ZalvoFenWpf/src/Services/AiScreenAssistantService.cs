@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace ZalvoFen.Wpf.Services
 {
@@ -31,7 +32,7 @@ namespace ZalvoFen.Wpf.Services
             }
 
             // 2. Greetings
-            if (msg.Contains("مرحبا") || msg.Contains("أهلا") || msg.Contains("hi") || msg.Contains("hello"))
+            if (msg.Contains("مرحبا") || msg.Contains("أهلا") || Regex.IsMatch(msg, @"\bhi\b") || msg.Contains("hello"))
             {
                 return "أهلاً بك! كيف يمكنني مساعدتك اليوم؟ يمكنك سؤالي عن أي شاشة في النظام، مثلاً:\n- كيف أستخدم نقطة البيع؟\n- اشرح لي شاشة المخزون\n- ما هي وظيفة لوحة المعلومات؟\n- ساعدني في الشاشة الحالية";
             }
