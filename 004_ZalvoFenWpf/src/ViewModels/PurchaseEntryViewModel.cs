@@ -302,6 +302,10 @@ public partial class PurchaseEntryViewModel : ObservableValidator
                 OnPropertyChanged(nameof(EnableGoldPaymentInCashDeal));
             }
 
+            // A cash deal prices its items, so switching to it fetches the price per gram.
+            if (_dealType == DealTypeCash)
+                RefreshPricePerGramAsync();
+
             OnPropertyChanged(nameof(DealType));
             OnPropertyChanged(nameof(SelectedDealType));
             OnPropertyChanged(nameof(IsGoldAccountDeal));
