@@ -263,13 +263,20 @@ public partial class ExpensesViewModel : ObservableObject
 
             // The threshold is checked against the dinar figure. A 70 USD expense at a rate of
             // 1500 is 105,000 IQD, so it goes out as an alert rather than a plain message.
-            if (finalAmount >= 100000m)
+            // The expense is already recorded, so a failed notification is ignored.
+            try
             {
-                await _telegramBotService.SendAlertAsync($"⚠️ <b>تنبيه مصروف كبير!</b>\n{msg}");
+                if (finalAmount >= 100000m)
+                {
+                    await _telegramBotService.SendAlertAsync($"⚠️ <b>تنبيه مصروف كبير!</b>\n{msg}");
+                }
+                else
+                {
+                    await _telegramBotService.SendMessageAsync(msg);
+                }
             }
-            else
+            catch (Exception)
             {
-                await _telegramBotService.SendMessageAsync(msg);
             }
 
             // Only the amount, currency and notes are cleared. Category and date stay as they were
@@ -329,9 +336,9 @@ public partial class ExpensesViewModel : ObservableObject
         try
         {
             await _mediator.Send(new DeleteExpenseCommand(expense.Id));
-            // The alert is sent only after the delete succeeds. If sending it throws, the record
-            // is already deleted, the error box is shown, and the list is not reloaded.
-            await _telegramBotService.SendAlertAsync($"تم <b>حذف</b> مصروف من النظام!\nالمبلغ: <code>{expense.Amount:N0} د.ع</code>\nالقسم: <b>{expense.Category}</b>");
+            // The alert is sent only after the delete succeeds. If sending it throws, it is
+            // ignored, since the record is already deleted, and the list is still reloaded.
+            try { await _telegramBotService.SendAlertAsync($"تم <b>حذف</b> مصروف من النظام!\nالمبلغ: <code>{expense.Amount:N0} د.ع</code>\nالقسم: <b>{expense.Category}</b>"); } catch (Exception) { }
             await LoadExpensesAsync();
         }
         catch (Exception ex)
