@@ -140,9 +140,9 @@ namespace ZalvoFen.Wpf.ViewModels
                 {
                     // Send Telegram notification
                     var tgMsg = $"🔁 <b>تحويل داخلي</b>\nمن: <b>{SelectedSource}</b> ➡\uFE0F إلى: <b>{SelectedDestination}</b>\nالمبلغ: <code>{TransferAmount:N0} {SelectedCurrency}</code>\nالبيان: {TransferNotes}";
-                    // Sent only after the transfer is recorded. If sending throws, the transfer
-                    // stays saved but the success message, form reset and reload are skipped.
-                    await _telegramBotService.SendMessageAsync(tgMsg);
+                    // Sent only after the transfer is recorded. If sending throws, it is ignored,
+                    // so the success message, form reset and reload still follow.
+                    try { await _telegramBotService.SendMessageAsync(tgMsg); } catch (Exception) { }
 
                     MessageBox.Show("تم التحويل بنجاح.", "عملية ناجحة", MessageBoxButton.OK, MessageBoxImage.Information);
                     
