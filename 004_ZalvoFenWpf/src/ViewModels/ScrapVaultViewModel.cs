@@ -281,10 +281,9 @@ namespace ZalvoFen.Wpf.ViewModels
                               $"النوع: {ConvertItemType}\n" +
                               $"الوزن: <code>{ConvertWeight:N2}g</code> (عيار {ConvertKarat})\n" +
                               $"أجور الصياغة: <code>{ConvertLaborCost:N0} د.ع</code>";
-                    // The chat message is sent before the confirmation; if sending throws, the
-                    // catch below shows an error even though the conversion already succeeded, and
-                    // the inputs are not reset.
-                    await _telegramBotService.SendMessageAsync(msg);
+                    // The chat message is sent before the confirmation; if sending throws, it is
+                    // ignored, since the conversion already succeeded, and the inputs are reset.
+                    try { await _telegramBotService.SendMessageAsync(msg); } catch (Exception) { }
 
                     MessageBox.Show("تم تحويل القطعة إلى المخزن بنجاح وتم توليد باركود لها.", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
 
