@@ -1071,7 +1071,7 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
 
             // Send Telegram alert
             var studTelegramMessage = $"🔄 <b>عملية تبديل ذهب جديدة</b>\nالزبون: <b>{System.Net.WebUtility.HtmlEncode(finalCustomerName)}</b>\nإجمالي شراء الكسر: <code>{DisplayTotalScrapValue:N0} {DisplayCurrencyName}</code>\nإجمالي المبيعات الجديدة: <code>{DisplayTotalPurchasesValue:N0} {DisplayCurrencyName}</code>\nالرصيد الصافي: <code>{DisplayNetBalance:N0} {DisplayCurrencyName}</code>\nالمبلغ المدفوع: <code>{AmountPaid:N0} {DisplayCurrencyName}</code>";
-            await _telegramBotService.SendMessageAsync(studTelegramMessage);
+            try { await _telegramBotService.SendMessageAsync(studTelegramMessage); } catch (Exception) { }
 
             var successMessage = $"تم حفظ عملية تبديل الذهب بنجاح.\nرقم السند: {receiptId}\n\nهل تريد طباعة سند الاستبدال؟";
             
