@@ -74,6 +74,8 @@ public class ExpenseAndVaultTests
         Assert.Equal(400_000m, Assert.Single(await app.SendAsync(new GetRecentTransfersQuery())).Amount);
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(
             new ExecuteInternalTransferCommand(1m, "IQD", "درج الكاشير", "درج الكاشير", "x")));
+        await RefusedAsync<InvalidOperationException>(() => app.SendAsync(
+            new ExecuteInternalTransferCommand(1m, "IQD", "حساب مجهول", "الخزنة الرئيسية", "x")), "غير معروف");
     }
 
     [Fact]
@@ -82,9 +84,13 @@ public class ExpenseAndVaultTests
         using var app = await OpenShopAsync();
         await app.SendAsync(Deposit(1_000_000m));
         await app.SendAsync(new CreateExpenseCommand("نثريات", 50_000m, DateTime.Now, null, "admin", "IQD"));
+        await BuyGoldAsync(app, 20m);
+        // 5 g at 110,000 + 5,000 labour a gram, plus 15% VAT: 661,250, with nothing to round.
+        await app.SendAsync(CashSale("INV-1", 661_250m, await AddPieceAsync(app, "R-1", 5m)));
 
         var z = await app.SendAsync(new GetZReportSnapshotQuery());
-        Assert.Equal((950_000m, 50_000m), (z.ExpectedCashIQD, z.TotalExpenses));
+        Assert.Equal((1_611_250m, 50_000m), (z.ExpectedCashIQD, z.TotalExpenses));
+        Assert.Equal((661_250m, 0m), (z.TotalSales, z.RoundingDifference));
 
         var closed = await app.SendAsync(new CloseDailySessionCommand(940_000m, "جرد", new List<DailyClosureExpenseInput> { new("ماء", 10_000m) }));
         Assert.True(closed.Success, closed.Message);

@@ -44,6 +44,10 @@ public class InventoryTests
         var edited = await ItemAsync(app, ring);
         Assert.Equal(("خاتم معدل", 6m, 12_000m), (edited.ProductName, edited.NetWeight, edited.LaborCost));
         Assert.Equal(84m, await PurchasedGoldLeftAsync(app));
+        // Down to 18K at the same weight: the 0.75 g of pure gold it no longer holds goes back as 0.857 g of 21K.
+        Assert.True(await app.SendAsync(new UpdateGoldItemCommand(ring, "خاتم معدل", "خاتم", 18, 6.5m, 6m, 12_000m, 0m,
+            "مورد", "Inventory Edit", 1, null, null)));
+        Assert.Equal(84.857m, await PurchasedGoldLeftAsync(app));
 
         Assert.True(await app.SendAsync(new DeleteGoldItemCommand(ring, $"تصفير يدوي: خاتم معدل ({ring})")));
         Assert.True((await ItemAsync(app, ring)).IsDeleted);

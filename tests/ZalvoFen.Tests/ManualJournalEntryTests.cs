@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using ZalvoFen.Application.Features.Accounting.Commands;
+using ZalvoFen.Application.Features.Accounting.Queries;
 using ZalvoFen.Domain.Entities;
 using Xunit;
 using static ZalvoFen.Tests.ShopSetup;
@@ -45,5 +46,28 @@ public class ManualJournalEntryTests
         entry.ReferenceNumber = "MJ-2";
         entry.Lines[1].CreditIQD = 900_000m;
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(entry));
+    }
+
+    [Fact]
+    public async Task The_ledger_opens_a_period_on_the_earlier_euros_and_runs_the_euro_balance()
+    {
+        using var app = await OpenShopAsync();
+        var cash = await AccountIdAsync(app, "1100");
+        var capital = await AccountIdAsync(app, "3100");
+        Task<bool> EurosInAsync(string reference, DateTime date, decimal euros) => app.SendAsync(new RecordManualJournalEntryCommand
+        {
+            EntryDate = date, ReferenceNumber = reference, Description = "إيداع يورو",
+            Lines =
+            {
+                new ManualJournalEntryLine { AccountId = cash, DebitEUR = euros },
+                new ManualJournalEntryLine { AccountId = capital, CreditEUR = euros },
+            }
+        });
+        Assert.True(await EurosInAsync("EUR-1", DateTime.Now.AddDays(-2), 500m));
+        Assert.True(await EurosInAsync("EUR-2", DateTime.Now, 200m));
+
+        var ledger = await app.SendAsync(new GetGeneralLedgerQuery { AccountId = cash, FromDate = DateTime.Now.Date });
+        Assert.Equal(("OB", 500m), (ledger[0].EntryNumber, ledger[0].RunningBalanceEUR));
+        Assert.Equal(700m, ledger[^1].RunningBalanceEUR);
     }
 }

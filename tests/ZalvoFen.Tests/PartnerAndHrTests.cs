@@ -1,4 +1,6 @@
+using MediatR;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using ZalvoFen.Application.Features.Hr;
 using ZalvoFen.Application.Features.Partners;
 using ZalvoFen.Domain.Entities;
@@ -42,6 +44,13 @@ public class PartnerAndHrTests
         Assert.Equal(1_000_000m - 400_000m + 600_000m, current.Where(l => l.EntityId == ali).Sum(l => l.CreditIQD - l.DebitIQD));
         Assert.Equal(400_000m, current.Where(l => l.EntityId == omar).Sum(l => l.CreditIQD - l.DebitIQD));
         Assert.Equal(1_000_000m, (await LinesAsync(app, "3210")).Sum(l => l.DebitIQD));
+
+        // On the partners screen's one scope, a deposit for a partner that is gone answers false and
+        // the next deposit still goes through.
+        using var screen = app.Services.CreateScope();
+        var mediator = screen.ServiceProvider.GetRequiredService<IMediator>();
+        Assert.False(await mediator.Send(new RecordPartnerDepositCommand(Guid.NewGuid(), 1m, null)));
+        Assert.True(await mediator.Send(new RecordPartnerDepositCommand(omar, 100_000m, null)));
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using MediatR;
+using Microsoft.Extensions.DependencyInjection;
 using ZalvoFen.Application.Features.Inventory;
 using ZalvoFen.Application.Features.Sales;
 using ZalvoFen.Domain.Enums;
@@ -39,5 +41,12 @@ public class PosCartTests
         var sold = await ItemAsync(app, ring.Barcode);
         Assert.Equal((LocationStatus.Sold, (Guid?)null), (sold.LocationStatus, sold.ReservedBySessionId));
         Assert.Equal(LocationStatus.Sold, (await ItemAsync(app, chain.Barcode)).LocationStatus);
+
+        // PosViewModel.ReleaseReservationsAsync sends its releases through the screen's one scope: a
+        // piece that is gone answers false, and the next release on that scope still runs.
+        using var screen = app.Services.CreateScope();
+        var mediator = screen.ServiceProvider.GetRequiredService<IMediator>();
+        Assert.False(await mediator.Send(new ReleaseItemCommand(till, Guid.NewGuid())));
+        Assert.True(await mediator.Send(new ReleaseItemCommand(till, ring.Id)));
     }
 }

@@ -1,3 +1,4 @@
+using ZalvoFen.Application.Features.Accounting.Commands;
 using ZalvoFen.Application.Features.Accounting.Queries;
 using ZalvoFen.Application.Features.Expenses;
 using ZalvoFen.Application.Features.Reports;
@@ -23,6 +24,16 @@ public class ReportTests
     {
         using var app = await OpenShopAsync();
         await PostDayAsync(app);
+        // 500 euros of other revenue into the cash box.
+        await app.SendAsync(new RecordManualJournalEntryCommand
+        {
+            EntryDate = DateTime.Now, ReferenceNumber = "EUR-1", Description = "إيراد باليورو",
+            Lines =
+            {
+                new ManualJournalEntryLine { AccountId = await AccountIdAsync(app, "1100"), DebitEUR = 500m },
+                new ManualJournalEntryLine { AccountId = await AccountIdAsync(app, "4300"), CreditEUR = 500m },
+            }
+        });
 
         var trial = await app.SendAsync(new GetTrialBalanceQuery());
         Assert.Equal(trial.Sum(r => r.TotalDebitIQD), trial.Sum(r => r.TotalCreditIQD));
@@ -34,6 +45,7 @@ public class ReportTests
         var sheet = await app.SendAsync(new GetBalanceSheetQuery { AsOfDate = DateTime.Now });
         Assert.Equal(1_200_000m, sheet.TotalAssetsIQD);
         Assert.Equal(sheet.TotalAssetsIQD, sheet.TotalLiabilitiesIQD + sheet.TotalEquityIQD);
+        Assert.Equal((500m, 500m), (sheet.TotalAssetsEUR, sheet.TotalLiabilitiesEUR + sheet.TotalEquityEUR));
     }
 
     [Fact]
@@ -68,6 +80,9 @@ public class ReportTests
         // TelegramBotService's financial position: the day's window over the main cash box.
         var flow = await app.SendAsync(new GetCashFlowQuery { FromDate = DateTime.UtcNow.Date, ToDate = DateTime.UtcNow.Date.AddDays(1) });
         Assert.Equal((2_622_500m, 100_000m, 2_522_500m), (flow.CashInflowsIQD, flow.CashOutflowsIQD, flow.EndingBalanceIQD));
+        // A window that starts after the day opens and ends on the cash the box already holds.
+        flow = await app.SendAsync(new GetCashFlowQuery { FromDate = DateTime.UtcNow.AddMinutes(1), ToDate = DateTime.UtcNow.Date.AddDays(1) });
+        Assert.Equal((0m, 2_522_500m, 2_522_500m), (flow.CashInflowsIQD, flow.StartingBalanceIQD, flow.EndingBalanceIQD));
     }
 
     [Fact]

@@ -60,11 +60,16 @@ public class TradeInAndReturnTests
             .Select(i => new IncomingScrapItem(i.Karat, GoldHelper.GetPurity(i.Karat), i.Weight, i.Value / i.Weight, null, 1)).ToList();
         var kept = loaded.Items.Where(i => !i.IsIncoming && i.Weight == 5m)
             .Select(i => new OutgoingNewItem(i.GoldItemId!.Value, i.Value, i.IsBulkItem, 1, i.Weight, 0m)).ToList();
-        await app.SendAsync(new UpdateTradeInCommand
+        UpdateTradeInCommand Edit(List<OutgoingNewItem> items) => new()
         {
-            OldReceiptId = loaded.Id, ScrapItems = scrap, NewItems = kept, NetSettlementAmount = 75_000m,
+            OldReceiptId = loaded.Id, ScrapItems = scrap, NewItems = items, NetSettlementAmount = 75_000m,
             CustomerName = loaded.CustomerName, CustomerPhone = "", PaymentMethod = "نقدي", AmountPaid = 75_000m, CashierUsername = "admin",
-        });
+        };
+        // A piece that is no longer in stock is not charged for: the edit is refused and changes nothing.
+        await RefusedAsync<InvalidOperationException>(() => app.SendAsync(Edit([.. kept, new OutgoingNewItem(Guid.NewGuid(), 100_000m, false, 1, 1m, 0m)])),
+            "غير موجودة في المخزون");
+        Assert.Equal(LocationStatus.Sold, (await app.SendAsync(new GetItemByBarcodeQuery("C-1")))!.LocationStatus);
+        await app.SendAsync(Edit(kept));
 
         Assert.Equal(LocationStatus.InVault, (await app.SendAsync(new GetItemByBarcodeQuery("C-1")))!.LocationStatus);
         Assert.Equal(5m, await ScrapAsync(app));
