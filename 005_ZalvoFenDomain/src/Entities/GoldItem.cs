@@ -142,8 +142,8 @@ public class GoldItem : BaseEntity
     public decimal CalculatePriceForWeight(decimal currentGoldPricePerGram, decimal weight)
     {
         decimal goldValue = weight * currentGoldPricePerGram;
-        decimal laborAndProfit = LaborCost * weight;
-        return goldValue + laborAndProfit + StoneCost + ProfitMargin;
+        decimal laborValue = LaborCost * weight;
+        return goldValue + laborValue + StoneCost + ProfitMargin;
     }
 
     public void UpdateLaborCost(decimal newLaborCost)

@@ -331,7 +331,7 @@ namespace ZalvoFen.Domain.Entities
 
         /// <summary>
         /// إضافة سطر بيع بالجملة مباشرة إلى الفاتورة بالمقادير المحسوبة مسبقاً.
-        /// يستخدم لمنتجات تكلفة الأحجار — RULE BUS-08.
+        /// يستخدم لمنتجات تكلفة الأحجار.
         /// لا يُعدّل حالة أي GoldItem فردي.
         /// </summary>
         public void AddBulkItem(
@@ -388,7 +388,7 @@ namespace ZalvoFen.Domain.Entities
             var subtotalBeforeVAT = GoldHelper.RoundMonetaryValue(
                 SaleItems.Sum(x => x.TotalAmount - x.VATAmount));
 
-            var taxableSubtotal = GoldHelper.RoundMonetaryValue(
+            var vatBeforeDiscount = GoldHelper.RoundMonetaryValue(
                 SaleItems.Sum(x => x.VATAmount));
 
             // The discount is capped at the net subtotal, so GrandTotal cannot go below the
@@ -400,12 +400,12 @@ namespace ZalvoFen.Domain.Entities
 
             // When there is no VAT or no base, the discount comes off the net amount only and
             // TotalVAT is left as it is.
-            if (subtotalBeforeVAT > 0 && taxableSubtotal > 0)
+            if (subtotalBeforeVAT > 0 && vatBeforeDiscount > 0)
             {
                 // VAT is scaled by the share of the net amount that remains. Example: net 1000,
                 // VAT 150, discount 100 gives factor 0.9, VAT 135 and GrandTotal 1035.
                 var discountFactor = (subtotalBeforeVAT - discountAmount) / subtotalBeforeVAT;
-                TotalVAT = GoldHelper.RoundMonetaryValue(taxableSubtotal * discountFactor);
+                TotalVAT = GoldHelper.RoundMonetaryValue(vatBeforeDiscount * discountFactor);
                 // Each call starts again from the line totals, so repeated discounts replace one
                 // another rather than stacking.
                 GrandTotal = GoldHelper.RoundMonetaryValue(subtotalBeforeVAT - discountAmount + TotalVAT);

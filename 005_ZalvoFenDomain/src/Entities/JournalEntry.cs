@@ -62,11 +62,11 @@ public class JournalEntry : BaseEntity
 
     public JournalEntry(string referenceNumber, string description, string source)
     {
-        var timeStr = DateTime.UtcNow.ToString("yyyyMMdd");
+        var datePart = DateTime.UtcNow.ToString("yyyyMMdd");
         // Six hex characters of a new Guid make the entry number unlikely, though not certain, to
         // repeat on the same UTC day.
         var uniqueSuffix = Guid.NewGuid().ToString("N").Substring(0, 6).ToUpper();
-        EntryNumber = $"JE-{timeStr}-{uniqueSuffix}";
+        EntryNumber = $"JE-{datePart}-{uniqueSuffix}";
         EntryDate = DateTime.UtcNow;
         ReferenceNumber = referenceNumber;
         Description = description;
@@ -136,9 +136,9 @@ public class JournalEntry : BaseEntity
             debitEUR += line.DebitEUR;
             creditEUR += line.CreditEUR;
 
-            var lineKarat = line.Purity > 0 ? line.Purity : 875m;
-            debitGold24k += GoldHelper.To24kEquivalent(line.DebitGold, lineKarat);
-            creditGold24k += GoldHelper.To24kEquivalent(line.CreditGold, lineKarat);
+            var linePurity = line.Purity > 0 ? line.Purity : 875m;
+            debitGold24k += GoldHelper.To24kEquivalent(line.DebitGold, linePurity);
+            creditGold24k += GoldHelper.To24kEquivalent(line.CreditGold, linePurity);
         }
 
         // Both gold totals are rounded to 3 decimals before comparing, so differences under half a
@@ -171,9 +171,9 @@ public class JournalEntry : BaseEntity
             debitEUR += line.DebitEUR;
             creditEUR += line.CreditEUR;
 
-            var lineKarat = line.Purity > 0 ? line.Purity : 875m;
-            debitGold24k += GoldHelper.To24kEquivalent(line.DebitGold, lineKarat);
-            creditGold24k += GoldHelper.To24kEquivalent(line.CreditGold, lineKarat);
+            var linePurity = line.Purity > 0 ? line.Purity : 875m;
+            debitGold24k += GoldHelper.To24kEquivalent(line.DebitGold, linePurity);
+            creditGold24k += GoldHelper.To24kEquivalent(line.CreditGold, linePurity);
         }
 
         debitGold24k = decimal.Round(debitGold24k, 3);
@@ -189,7 +189,7 @@ public class JournalEntry : BaseEntity
 
         // تحقق: الفرق يجب أن يكون ضئيلاً جدًا (تقريب فقط)
         // IQD: max 0.1 (rounding tolerance)
-        // USD/EUR: max 0.001 (rathi precision)
+        // USD/EUR: max 0.001 (three-decimal precision)
         // Gold 24k: max 0.001g (the 3-decimal precision the 24k totals are rounded to)
         if (Math.Abs(diffIQD) > 0.1m || Math.Abs(diffUSD) > 0.001m || Math.Abs(diffEUR) > 0.001m || Math.Abs(diffGold24k) > 0.001m)
         {
@@ -241,9 +241,9 @@ public class JournalEntry : BaseEntity
             debitEUR += line.DebitEUR;
             creditEUR += line.CreditEUR;
 
-            var lineKarat = line.Purity > 0 ? line.Purity : 875m;
-            debitGold24k += GoldHelper.To24kEquivalent(line.DebitGold, lineKarat);
-            creditGold24k += GoldHelper.To24kEquivalent(line.CreditGold, lineKarat);
+            var linePurity = line.Purity > 0 ? line.Purity : 875m;
+            debitGold24k += GoldHelper.To24kEquivalent(line.DebitGold, linePurity);
+            creditGold24k += GoldHelper.To24kEquivalent(line.CreditGold, linePurity);
         }
 
         debitGold24k = decimal.Round(debitGold24k, 3);
