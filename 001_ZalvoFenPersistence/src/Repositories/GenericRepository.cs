@@ -29,8 +29,7 @@ namespace ZalvoFen.Persistence.Repositories
         {
             // FindAsync returns a tracked instance first, before going to the database. A missing
             // id gives null, as IRepository states and its callers check.
-            var entity = await _dbSet.FindAsync(id);
-            return entity;
+            return await _dbSet.FindAsync(id);
         }
 
         public async Task<IReadOnlyList<T>> GetAllAsync()

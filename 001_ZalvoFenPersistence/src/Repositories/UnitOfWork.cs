@@ -8,6 +8,7 @@ using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Domain.Common;
 using ZalvoFen.Domain.Repositories;
 using ZalvoFen.Persistence.Data;
+using ZalvoFen.Persistence.Services;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -54,8 +55,7 @@ namespace ZalvoFen.Persistence.Repositories
 
         public IRepository<T> Repository<T>() where T : BaseEntity
         {
-            var type = typeof(T).FullName!;
-            return (IRepository<T>)_repositories.GetOrAdd(type, _ => new GenericRepository<T>(_dbContext));
+            return (IRepository<T>)_repositories.GetOrAdd(typeof(T).FullName!, _ => new GenericRepository<T>(_dbContext));
         }
 
         public async Task<int> SaveChangesAsync(CancellationToken cancellationToken = default)
@@ -119,7 +119,7 @@ namespace ZalvoFen.Persistence.Repositories
                 // The fence runs only if the procedure is installed. On a database without it, the
                 // transaction proceeds with no fence.
                 await _dbContext.Database.ExecuteSqlRawAsync(
-                    "IF OBJECT_ID(N'dbo.AcquireGoldItemsWriteFenceShared',N'P') IS NOT NULL EXEC dbo.AcquireGoldItemsWriteFenceShared;");
+                    GoldItemsWriteFenceSql.AcquireEarlySharedLockIfInstalledSql);
             }
             catch
             {

@@ -43,15 +43,15 @@ public static class DatabaseAutoUpdater
 
             // التحقق بالاعتماد على الجداول الفعلية في قاعدة بيانات SQL
             // بدلاً من سجل دفتر الهجرات المشتق من نظام compiled_model
-            var historyTableExists = false;
+            var isNewDatabase = false;
             await using (var checkCmd = conn.CreateCommand())
             {
                 checkCmd.CommandText = "SELECT CONVERT(bit, CASE WHEN OBJECT_ID(N'dbo.GoldItems', N'U') IS NOT NULL THEN 1 ELSE 0 END);";
                 var result = await checkCmd.ExecuteScalarAsync(cancellationToken);
-                historyTableExists = result != null && !Convert.ToBoolean(result);
+                isNewDatabase = result != null && !Convert.ToBoolean(result);
             }
 
-            if (historyTableExists)
+            if (isNewDatabase)
             {
                 // قاعدة بيانات جديدة تماماً: تنفيذ الهجرة العادية لإنشاء الجداول
                 await dbContext.Database.MigrateAsync(cancellationToken);
@@ -804,9 +804,7 @@ END;
             await cmd.ExecuteNonQueryAsync(cancellationToken);
         }
 
-        var fenceStatementsWithSync = GoldItemsWriteFenceSql.InstallStatements.ToList();
-
-        foreach (var statement in fenceStatementsWithSync)
+        foreach (var statement in GoldItemsWriteFenceSql.InstallStatements)
         {
             try
             {
@@ -1080,12 +1078,11 @@ END;
         System.Data.Common.DbConnection conn,
         CancellationToken cancellationToken)
     {
-        var allKnown = dbContext.Database.GetMigrations();
-        foreach (var sig in allKnown)
+        foreach (var migrationId in dbContext.Database.GetMigrations())
         {
-            if (MigrationCatalog.IsApproved(sig))
+            if (MigrationCatalog.IsApproved(migrationId))
             {
-                await RecordMigrationHistoryAsync(conn, sig, cancellationToken);
+                await RecordMigrationHistoryAsync(conn, migrationId, cancellationToken);
             }
         }
     }

@@ -61,7 +61,7 @@ public sealed class InventoryAuditApprovalSqlService : IInventoryAuditApprovalSe
 
             await using var command = runtimeConnection.CreateCommand();
             command.CommandType = CommandType.StoredProcedure;
-            command.CommandText = "dbo.CompleteMatchedInventoryAudit";
+            command.CommandText = InventoryAuditApprovalSql.ProcedureName;
             command.CommandTimeout = 15;
             command.Parameters.Add("@SessionId", SqlDbType.UniqueIdentifier).Value = sessionId;
             command.Parameters.Add("@ExpectedSessionRowVersion", SqlDbType.Binary, 8).Value = expectedSessionRowVersion;
@@ -133,7 +133,7 @@ public sealed class InventoryAuditApprovalSqlService : IInventoryAuditApprovalSe
 
             await using var command = runtimeConnection.CreateCommand();
             command.CommandType = CommandType.StoredProcedure;
-            command.CommandText = "dbo.SettleIndividualInventoryAuditShortages";
+            command.CommandText = InventoryAuditVarianceSettlementSql.ProcedureName;
             command.CommandTimeout = 15;
             command.Parameters.Add("@SessionId", SqlDbType.UniqueIdentifier).Value = sessionId;
             command.Parameters.Add("@MissingLineItemId", SqlDbType.UniqueIdentifier).Value = missingLineId;
@@ -251,7 +251,7 @@ public sealed class InventoryAuditApprovalSqlService : IInventoryAuditApprovalSe
 
                 await using var command = connection.CreateCommand();
                 command.CommandType = CommandType.StoredProcedure;
-                command.CommandText = "dbo.CompleteMatchedInventoryAudit";
+                command.CommandText = InventoryAuditApprovalSql.ProcedureName;
                 command.CommandTimeout = 15;
                 command.Parameters.Add("@SessionId", SqlDbType.UniqueIdentifier).Value = sessionId;
                 command.Parameters.Add("@ExpectedSessionRowVersion", SqlDbType.Binary, 8).Value = expectedSessionRowVersion;
@@ -354,7 +354,7 @@ public sealed class InventoryAuditApprovalSqlService : IInventoryAuditApprovalSe
 
                 await using var command = connection.CreateCommand();
                 command.CommandType = CommandType.StoredProcedure;
-                command.CommandText = "dbo.SettleIndividualInventoryAuditShortages";
+                command.CommandText = InventoryAuditVarianceSettlementSql.ProcedureName;
                 command.CommandTimeout = 15;
                 command.Parameters.Add("@SessionId", SqlDbType.UniqueIdentifier).Value = sessionId;
                 command.Parameters.Add("@MissingLineItemId", SqlDbType.UniqueIdentifier).Value = missingLineId;
@@ -431,7 +431,7 @@ public sealed class InventoryAuditApprovalSqlService : IInventoryAuditApprovalSe
             var connection = approvalConnection ?? (SqlConnection)runtimeDb.Database.GetDbConnection();
             await using var command = connection.CreateCommand();
             command.CommandType = CommandType.StoredProcedure;
-            command.CommandText = "dbo.ReadInventoryAuditMissingRecoveryCandidate";
+            command.CommandText = InventoryAuditMissingRecoverySql.ReviewProcedure;
             command.CommandTimeout = 15;
             command.Parameters.Add("@GoldItemId", SqlDbType.UniqueIdentifier).Value = goldItemId;
             command.Parameters.Add("@ExpectedRowVersion", SqlDbType.Binary, 8).Value = expectedRowVersion;
@@ -515,7 +515,7 @@ public sealed class InventoryAuditApprovalSqlService : IInventoryAuditApprovalSe
                 await runtimeDb.Database.OpenConnectionAsync(cancellationToken);
             await using var command = connection.CreateCommand();
             command.CommandType = CommandType.StoredProcedure;
-            command.CommandText = "dbo.RestoreMissingInventoryAuditItem";
+            command.CommandText = InventoryAuditMissingRecoverySql.RestoreProcedure;
             command.CommandTimeout = 15;
             command.Parameters.Add("@GoldItemId", SqlDbType.UniqueIdentifier).Value = goldItemId;
             command.Parameters.Add("@ExpectedRowVersion", SqlDbType.Binary, 8).Value = expectedRowVersion;

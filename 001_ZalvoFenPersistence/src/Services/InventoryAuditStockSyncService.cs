@@ -18,7 +18,7 @@ public sealed partial class InventoryAuditStockSyncService : IInventoryAuditStoc
         // The id is made here, before the call, so it is the one value sent as @OperationId for
         // this apply.
         var operationId = Guid.NewGuid();
-        return ExecuteAsync("dbo.SynchronizeInventoryAuditStock", "@SessionId", sessionId, revision, operatorId, cmd =>
+        return ExecuteAsync(InventoryAuditStockSyncSql.ApplyName, "@SessionId", sessionId, revision, operatorId, cmd =>
         {
             cmd.Parameters.Add("@OperationId", SqlDbType.UniqueIdentifier).Value = operationId;
             // Size -1 maps to nvarchar(max), so a long archive is not cut short.
@@ -52,7 +52,7 @@ ORDER BY s.EndDate DESC,l.ItemBarcode").ToListAsync(cancellationToken);
     /// version.
     /// </summary>
     public Task<int> RestoreTrayShortageAsync(Guid auditLineId, byte[] revision, Guid operatorId, int? piecesToRestore = null, decimal? weightToRestore = null, CancellationToken cancellationToken = default)
-        => ExecuteAsync("dbo.RestoreInventoryAuditTrayShortage", "@AuditLineId", auditLineId, revision, operatorId, cmd =>
+        => ExecuteAsync(InventoryAuditStockSyncSql.RecoverName, "@AuditLineId", auditLineId, revision, operatorId, cmd =>
         {
             // Null, zero and negative counts add no parameter, so the procedure's own handling of
             // an absent amount applies.

@@ -449,8 +449,7 @@ namespace ZalvoFen.Persistence.Services
                    OR COALESCE(HAS_PERMS_BY_NAME(QUOTENAME(s.name)+N'.'+QUOTENAME(t.name),N'OBJECT',N'CONTROL'),0)=1
             )
             THEN 1 ELSE 0 END);";
-            var value = await command.ExecuteScalarAsync(cancellationToken);
-            return Convert.ToBoolean(value);
+            return Convert.ToBoolean(await command.ExecuteScalarAsync(cancellationToken));
         }
 
         private static async Task<bool> HasMigrationHistoryTableAsync(
@@ -459,8 +458,7 @@ namespace ZalvoFen.Persistence.Services
         {
             await using var command = connection.CreateCommand();
             command.CommandText = "SELECT CONVERT(bit, CASE WHEN OBJECT_ID(N'dbo.__EFMigrationsHistory',N'U') IS NULL THEN 0 ELSE 1 END);";
-            var value = await command.ExecuteScalarAsync(cancellationToken);
-            return Convert.ToBoolean(value);
+            return Convert.ToBoolean(await command.ExecuteScalarAsync(cancellationToken));
         }
 
         /// <summary>
@@ -516,8 +514,7 @@ SELECT CONVERT(bit, CASE WHEN NOT EXISTS
     LEFT JOIN sys.columns C ON C.object_id=T.object_id AND C.name=R.ColumnName
     WHERE C.column_id IS NULL
 ) THEN 1 ELSE 0 END);";
-            var value = await command.ExecuteScalarAsync(cancellationToken);
-            return Convert.ToBoolean(value);
+            return Convert.ToBoolean(await command.ExecuteScalarAsync(cancellationToken));
         }
 
         internal static async Task<List<string>> ReadMissingSchemaObjectsAsync(

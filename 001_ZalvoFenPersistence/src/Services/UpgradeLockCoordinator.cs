@@ -77,8 +77,7 @@ namespace ZalvoFen.Persistence.Services
             pTimeout.Value = timeoutMs;
             cmd.Parameters.Add(pTimeout);
 
-            var scalarResult = await cmd.ExecuteScalarAsync(cancellationToken);
-            var resultCode = Convert.ToInt32(scalarResult);
+            var resultCode = Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken));
 
             // sp_getapplock returns 0 or 1 when granted and a negative code on timeout, cancel,
             // deadlock or error. Only non-negative codes count as held.

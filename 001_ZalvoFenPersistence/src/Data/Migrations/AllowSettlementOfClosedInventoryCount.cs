@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace ZalvoFen.Persistence.Data.Migrations
 {
 [DbContext(typeof(ZalvoFenDbContext))]
-[Migration("20270602140000_AllowSettlementOfClosedInventoryCount")]
+[Migration(MigrationId)]
 public sealed class AllowSettlementOfClosedInventoryCount : Migration
 {
     public const string MigrationId = "20270602140000_AllowSettlementOfClosedInventoryCount";

@@ -7,7 +7,7 @@ using System.Text;
 namespace ZalvoFen.Persistence.Data.Migrations
 {
 [DbContext(typeof(ZalvoFenDbContext))]
-[Migration("20270602150000_UseProgramAccountsForLocalInventoryAudit")]
+[Migration(MigrationId)]
 public sealed class UseProgramAccountsForLocalInventoryAudit : Migration
 {
     public const string MigrationId = "20270602150000_UseProgramAccountsForLocalInventoryAudit";
