@@ -28,7 +28,7 @@ public static class BotReportCalculator
     /// Tags the stored value as UTC before converting, so a value read back with Unspecified kind
     /// is still shifted to local time.
     /// </summary>
-    public static DateTime ToLocalTimeUtc(DateTime utcStored) =>
+    public static DateTime UtcToLocalTime(DateTime utcStored) =>
         DateTime.SpecifyKind(DateTime.SpecifyKind(utcStored, DateTimeKind.Utc).ToLocalTime(), DateTimeKind.Unspecified);
 
     /// <summary>
@@ -36,10 +36,10 @@ public static class BotReportCalculator
     /// or less counts as 875.
     /// </summary>
     public static decimal NormalizePurityRatio(decimal purity) =>
-        purity > 0m ? purity / 875m : 1m;
+        purity > 0m ? purity / BasePurity : 1m;
 
     private static decimal SafeRate(decimal usdToIqdRate) =>
-        usdToIqdRate > 0m ? usdToIqdRate : 1500m;
+        usdToIqdRate > 0m ? usdToIqdRate : DefaultUsdToIqdRate;
 
     /// <summary>
     /// Skips returned invoices and invoices whose items are all returned; item amounts exclude

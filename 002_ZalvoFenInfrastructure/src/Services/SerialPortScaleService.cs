@@ -38,10 +38,9 @@ public class SerialPortScaleService : IScaleService, IDisposable
         _logger = logger;
         _configuration = configuration;
 
-        string? maxLimitStr = _configuration["ScaleSettings:MaxWeightLimit"];
         // A missing or unparsable setting falls back to 5000. It is parsed with the current
         // culture, unlike scale readings, which use the invariant culture.
-        _maxWeightLimit = decimal.TryParse(maxLimitStr, out decimal limit) ? limit : 5000m;
+        _maxWeightLimit = decimal.TryParse(_configuration["ScaleSettings:MaxWeightLimit"], out decimal limit) ? limit : 5000m;
     }
 
     public async Task ConnectAsync(string comPort, int baudRate)

@@ -512,7 +512,7 @@ namespace ZalvoFen.Infrastructure.Services
             var config = await uow.Repository<AppConfiguration>().Query().AsNoTracking().FirstOrDefaultAsync(cancellationToken);
             // If no configuration row exists, a default rate of 1500 IQD per USD is used. USD
             // amounts are then converted at that rate, not at a stored one.
-            decimal usdRate = config?.UsdToIqdRate ?? 1500m;
+            decimal usdRate = config?.UsdToIqdRate ?? BotReportCalculator.DefaultUsdToIqdRate;
 
             // Pull a small buffer around the window in UTC to avoid edge-case misses from
             // server timezone skew, then filter to the local-time window in memory.
@@ -525,8 +525,8 @@ namespace ZalvoFen.Infrastructure.Services
             // would give an empty range, so the bot relies on ComputeReportWindow(0) returning at
             // least one day.
             var invoices = invoicesRaw
-                .Where(i => BotReportCalculator.ToLocalTimeUtc(i.InvoiceDate) >= window.LocalStart &&
-                            BotReportCalculator.ToLocalTimeUtc(i.InvoiceDate) < window.LocalStart.AddDays(window.DayCount))
+                .Where(i => BotReportCalculator.UtcToLocalTime(i.InvoiceDate) >= window.LocalStart &&
+                            BotReportCalculator.UtcToLocalTime(i.InvoiceDate) < window.LocalStart.AddDays(window.DayCount))
                 .ToList();
 
             decimal netSalesIQD = BotReportCalculator.ComputeNetSalesIQD(invoices, usdRate);
@@ -544,7 +544,7 @@ namespace ZalvoFen.Infrastructure.Services
         private async Task<string> GeneratePurchasesReportAsync(IUnitOfWork uow, ReportWindow window, CancellationToken cancellationToken)
         {
             var config = await uow.Repository<AppConfiguration>().Query().AsNoTracking().FirstOrDefaultAsync(cancellationToken);
-            decimal usdRate = config?.UsdToIqdRate ?? 1500m;
+            decimal usdRate = config?.UsdToIqdRate ?? BotReportCalculator.DefaultUsdToIqdRate;
 
             // Purchases use the same widened UTC fetch and local-time filter as sales, so the two
             // sections cover identical days.
@@ -553,8 +553,8 @@ namespace ZalvoFen.Infrastructure.Services
                 .ToListAsync(cancellationToken);
 
             var purchases = purchasesRaw
-                .Where(x => BotReportCalculator.ToLocalTimeUtc(x.InvoiceDate) >= window.LocalStart &&
-                            BotReportCalculator.ToLocalTimeUtc(x.InvoiceDate) < window.LocalStart.AddDays(window.DayCount))
+                .Where(x => BotReportCalculator.UtcToLocalTime(x.InvoiceDate) >= window.LocalStart &&
+                            BotReportCalculator.UtcToLocalTime(x.InvoiceDate) < window.LocalStart.AddDays(window.DayCount))
                 .ToList();
 
             decimal purchaseAmountIQD = BotReportCalculator.ComputePurchaseAmountIQD(purchases, usdRate);
@@ -645,7 +645,6 @@ namespace ZalvoFen.Infrastructure.Services
 
             using var scope = _scopeFactory.CreateScope();
             var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
-            var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
             var config = await uow.Repository<AppConfiguration>().Query().FirstOrDefaultAsync(cancellationToken);
 
             if (config == null || string.IsNullOrEmpty(config.TelegramChatId)) return;
@@ -668,7 +667,6 @@ namespace ZalvoFen.Infrastructure.Services
 
             using var scope = _scopeFactory.CreateScope();
             var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
-            var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
             var config = await uow.Repository<AppConfiguration>().Query().FirstOrDefaultAsync(cancellationToken);
 
             if (config == null || string.IsNullOrEmpty(config.TelegramChatId)) return;
@@ -750,15 +748,13 @@ namespace ZalvoFen.Infrastructure.Services
                 var incomeStatement = await mediator.Send(new GetIncomeStatementQuery { FromDate = null, ToDate = null }, cancellationToken);
                 var balanceSheet = await mediator.Send(new GetBalanceSheetQuery { AsOfDate = null }, cancellationToken);
 
-                var summary = $"<b>📊 خلاصة التقارير والإحصائيات</b>\n\n" +
-                              $"<b>صافي الأرباح (Net Income):</b>\n" +
-                              $"دينار: <code>{incomeStatement.NetIncomeIQD:N0}</code> | دولار: <code>{incomeStatement.NetIncomeUSD:N2}</code> | ذهب: <code>{incomeStatement.NetIncomeGold:N3}g</code>\n\n" +
-                              $"<b>إجمالي الأصول (Total Assets):</b>\n" +
-                              $"دينار: <code>{balanceSheet.TotalAssetsIQD:N0}</code> | دولار: <code>{balanceSheet.TotalAssetsUSD:N2}</code> | ذهب: <code>{balanceSheet.TotalAssetsGold:N3}g</code>\n\n" +
-                              $"<b>إجمالي الخصوم (Liabilities):</b>\n" +
-                              $"دينار: <code>{balanceSheet.TotalLiabilitiesIQD:N0}</code> | دولار: <code>{balanceSheet.TotalLiabilitiesUSD:N2}</code> | ذهب: <code>{balanceSheet.TotalLiabilitiesGold:N3}g</code>";
-
-                return summary;
+                return $"<b>📊 خلاصة التقارير والإحصائيات</b>\n\n" +
+                       $"<b>صافي الأرباح (Net Income):</b>\n" +
+                       $"دينار: <code>{incomeStatement.NetIncomeIQD:N0}</code> | دولار: <code>{incomeStatement.NetIncomeUSD:N2}</code> | ذهب: <code>{incomeStatement.NetIncomeGold:N3}g</code>\n\n" +
+                       $"<b>إجمالي الأصول (Total Assets):</b>\n" +
+                       $"دينار: <code>{balanceSheet.TotalAssetsIQD:N0}</code> | دولار: <code>{balanceSheet.TotalAssetsUSD:N2}</code> | ذهب: <code>{balanceSheet.TotalAssetsGold:N3}g</code>\n\n" +
+                       $"<b>إجمالي الخصوم (Liabilities):</b>\n" +
+                       $"دينار: <code>{balanceSheet.TotalLiabilitiesIQD:N0}</code> | دولار: <code>{balanceSheet.TotalLiabilitiesUSD:N2}</code> | ذهب: <code>{balanceSheet.TotalLiabilitiesGold:N3}g</code>";
             }
             catch (Exception ex)
             {
@@ -780,17 +776,15 @@ namespace ZalvoFen.Infrastructure.Services
                 var totalDebitUSD = trialBalance.Sum(x => x.TotalDebitUSD);
                 var totalCreditUSD = trialBalance.Sum(x => x.TotalCreditUSD);
 
-                var summary = $"<b>⚖️ خلاصة ميزان المراجعة</b>\n\n" +
-                              $"عدد الحسابات الفعالة: <code>{trialBalance.Count}</code>\n\n" +
-                              $"<b>المجاميع (دينار):</b>\n" +
-                              $"إجمالي المدين: <code>{totalDebitIQD:N0}</code>\n" +
-                              $"إجمالي الدائن: <code>{totalCreditIQD:N0}</code>\n\n" +
-                              $"<b>المجاميع (دولار):</b>\n" +
-                              $"إجمالي المدين: <code>{totalDebitUSD:N2}</code>\n" +
-                              $"إجمالي الدائن: <code>{totalCreditUSD:N2}</code>\n\n" +
-                              $"<i>لمشاهدة الأرصدة التفصيلية لكل حساب يرجى الرجوع للبرنامج.</i>";
-
-                return summary;
+                return $"<b>⚖️ خلاصة ميزان المراجعة</b>\n\n" +
+                       $"عدد الحسابات الفعالة: <code>{trialBalance.Count}</code>\n\n" +
+                       $"<b>المجاميع (دينار):</b>\n" +
+                       $"إجمالي المدين: <code>{totalDebitIQD:N0}</code>\n" +
+                       $"إجمالي الدائن: <code>{totalCreditIQD:N0}</code>\n\n" +
+                       $"<b>المجاميع (دولار):</b>\n" +
+                       $"إجمالي المدين: <code>{totalDebitUSD:N2}</code>\n" +
+                       $"إجمالي الدائن: <code>{totalCreditUSD:N2}</code>\n\n" +
+                       $"<i>لمشاهدة الأرصدة التفصيلية لكل حساب يرجى الرجوع للبرنامج.</i>";
             }
             catch (Exception ex)
             {
@@ -870,18 +864,15 @@ namespace ZalvoFen.Infrastructure.Services
                 // The window is passed with its exclusive UTC end as ToDate. Whether the handler
                 // treats ToDate as inclusive decides whether entries at exactly midnight are
                 // counted.
-                var query = new GetJournalEntriesQuery { FromDate = startDate, ToDate = endDate };
-                var result = await mediator.Send(query, cancellationToken);
+                var result = await mediator.Send(new GetJournalEntriesQuery { FromDate = startDate, ToDate = endDate }, cancellationToken);
                 
                 var totalDebitIQD = result.Items.Sum(x => x.TotalDebitIQD);
                 var totalCreditIQD = result.Items.Sum(x => x.TotalCreditIQD);
                 
-                var summary = $"<b>📝 ملخص قيود اليومية (اليوم)</b>\n\n" +
-                              $"عدد القيود المسجلة اليوم: <code>{result.TotalCount}</code>\n\n" +
-                              $"إجمالي الحركات المدينة (دينار): <code>{totalDebitIQD:N0}</code>\n" +
-                              $"إجمالي الحركات الدائنة (دينار): <code>{totalCreditIQD:N0}</code>";
-                              
-                return summary;
+                return $"<b>📝 ملخص قيود اليومية (اليوم)</b>\n\n" +
+                       $"عدد القيود المسجلة اليوم: <code>{result.TotalCount}</code>\n\n" +
+                       $"إجمالي الحركات المدينة (دينار): <code>{totalDebitIQD:N0}</code>\n" +
+                       $"إجمالي الحركات الدائنة (دينار): <code>{totalCreditIQD:N0}</code>";
             }
             catch (Exception ex)
             {
@@ -894,16 +885,13 @@ namespace ZalvoFen.Infrastructure.Services
         {
             try
             {
-                var query = new GetCashFlowQuery { FromDate = startDate, ToDate = endDate };
-                var result = await mediator.Send(query, cancellationToken);
+                var result = await mediator.Send(new GetCashFlowQuery { FromDate = startDate, ToDate = endDate }, cancellationToken);
                 
-                var summary = $"<b>💸 التدفقات النقدية (اليوم)</b>\n\n" +
-                              $"الرصيد الافتتاحي: <code>{result.StartingBalanceIQD:N0} د.ع</code>\n" +
-                              $"إجمالي المقبوضات: <code>{result.CashInflowsIQD:N0} د.ع</code>\n" +
-                              $"إجمالي المدفوعات: <code>{result.CashOutflowsIQD:N0} د.ع</code>\n" +
-                              $"الرصيد الختامي المتوقع: <code>{result.EndingBalanceIQD:N0} د.ع</code>";
-                              
-                return summary;
+                return $"<b>💸 التدفقات النقدية (اليوم)</b>\n\n" +
+                       $"الرصيد الافتتاحي: <code>{result.StartingBalanceIQD:N0} د.ع</code>\n" +
+                       $"إجمالي المقبوضات: <code>{result.CashInflowsIQD:N0} د.ع</code>\n" +
+                       $"إجمالي المدفوعات: <code>{result.CashOutflowsIQD:N0} د.ع</code>\n" +
+                       $"الرصيد الختامي المتوقع: <code>{result.EndingBalanceIQD:N0} د.ع</code>";
             }
             catch (Exception ex)
             {
