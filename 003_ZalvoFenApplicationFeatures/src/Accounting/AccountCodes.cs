@@ -60,7 +60,7 @@ public static class AccountCodes
     public const string CashSurplusRevenue = "4500";        // Revenue: counted cash higher than expected
     public const string InventoryLossExpense = "5600";      // Operating Expense: gold inventory physically lost
     public const string CashShortageExpense = "5700";       // Operating Expense: counted cash lower than expected
-    public const string RoundingDifferences = "5900";       // Operating Expense: accounting rounding adjustments (P3 stabilization)
+    public const string RoundingDifferences = "5900";       // Operating Expense: accounting rounding adjustments
     public const string RetainedEarnings = "3200";          // Equity: accumulated profit/loss
 
     // ═══════════════════════════════════ CURRENCY & SYSTEM TRUTH ACCOUNTS

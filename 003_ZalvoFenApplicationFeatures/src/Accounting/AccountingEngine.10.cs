@@ -87,7 +87,7 @@ namespace ZalvoFen.Application.Features.Accounting
 
             decimal appliedDiscountsAmountLine = discountLine + allowanceLine;
 
-            Guid accFixedAssets = await GetAccountIdAsync("1100", ct);
+            Guid accCash = await GetAccountIdAsync("1100", ct);
             Guid accCurrencyAdjustment = await GetAccountIdAsync("1402", ct);
 
             // حساب النقدية المستلمة
@@ -99,7 +99,7 @@ namespace ZalvoFen.Application.Features.Accounting
             {
                 totalCashReceivedDebit += cashPaid;
                 journal.AddLine(
-                    accFixedAssets,
+                    accCash,
                     isUsdCurrency ? 0m : cashPaid,
                     0m,
                     isUsdCurrency ? cashPaid : 0m,
@@ -115,7 +115,7 @@ namespace ZalvoFen.Application.Features.Accounting
             {
                 // الطرف المدين لليورو المستلم
                 journal.AddLine(
-                    accFixedAssets,
+                    accCash,
                     0m, 0m, 0m, 0m,
                     currencyValueEUR, 0m, 0m, 0m,
                     21, 875m,
@@ -172,7 +172,7 @@ namespace ZalvoFen.Application.Features.Accounting
             {
                 // الطرف المدين للدولار المستلم
                 journal.AddLine(
-                    accFixedAssets,
+                    accCash,
                     0m, 0m, currencyValueUSD, 0m,
                     0m, 0m, 0m, 0m,
                     21, 875m,
@@ -287,12 +287,12 @@ namespace ZalvoFen.Application.Features.Accounting
             }
 
             // صافي المستحق على العميل
-            decimal customerFinalPriceUSD = isUsdCurrency ? Math.Round((invoice.GrandTotal - allowance) / iqdRate, 2) : (invoice.GrandTotal - allowance);
+            decimal customerAmountDue = isUsdCurrency ? Math.Round((invoice.GrandTotal - allowance) / iqdRate, 2) : (invoice.GrandTotal - allowance);
             // A positive result means the customer paid more than was due, and the excess is
             // credited to them. A negative result is booked as a debit for the remaining amount
             // owed. Zero adds no line. For example, 1,000,000 IQD received against 950,000 due
             // gives a 50,000 credit.
-            decimal surplus = totalCashReceivedDebit - customerFinalPriceUSD;
+            decimal surplus = totalCashReceivedDebit - customerAmountDue;
 
             // معالجة تسوية العميل وتوزيع المدين والدائن
             if (surplus > 0)
@@ -321,10 +321,10 @@ namespace ZalvoFen.Application.Features.Accounting
             {
                 // The shortfall is made positive so it can be booked as a debit.
                 decimal shortfall = -surplus;
-                Guid accCashDefault = await GetAccountIdAsync("1200", ct);
+                Guid accReceivable = await GetAccountIdAsync("1200", ct);
 
                 journal.AddLine(
-                    accCashDefault,
+                    accReceivable,
                     isUsdCurrency ? 0m : shortfall, 
                     0m, 
                     isUsdCurrency ? shortfall : 0m,

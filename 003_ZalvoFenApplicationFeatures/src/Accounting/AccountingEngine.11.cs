@@ -22,7 +22,7 @@ public partial class AccountingEngine : IAccountingEngine
         bool isUsdInvoice = originalInvoice?.InvoiceCurrency == "USD";
 
         // 1. Get required account IDs
-        var cashAccId = await GetAccountIdAsync("1402", ct);
+        var clearingAccId = await GetAccountIdAsync("1402", ct);
         var customersAccId = await GetAccountIdAsync("1200", ct);
 
         if (isFullRefund)
@@ -32,8 +32,8 @@ public partial class AccountingEngine : IAccountingEngine
 
             // With no invoice, an empty invoice number is passed, and the base and VAT sums below
             // are 0.
-            var totalDiscountBase = await GetCompositeSaleRevenueReversalIQDAsync(originalInvoice?.InvoiceNumber ?? string.Empty, ct);
-            decimal originalInvoiceBaseDisplay = originalInvoice?.SaleItems.Sum(x => x.TotalAmount - x.VATAmount) ?? 0;
+            var totalDiscountBase = await GetSaleDiscountBookedAsync(originalInvoice?.InvoiceNumber ?? string.Empty, ct);
+            decimal originalInvoiceBase = originalInvoice?.SaleItems.Sum(x => x.TotalAmount - x.VATAmount) ?? 0;
             decimal originalTotalVat = originalInvoice?.SaleItems.Sum(x => x.VATAmount) ?? 0;
             // The VAT refund is scaled by the invoice header's TotalVAT against the sum of line
             // VAT, and the ratio is capped at 1. For example, lines carrying 150 VAT under a
@@ -42,7 +42,7 @@ public partial class AccountingEngine : IAccountingEngine
             decimal vatRatio = originalTotalVat > 0 && originalInvoice != null ? Math.Min(1m, originalInvoice.TotalVAT / originalTotalVat) : 1m;
 
             decimal totalGoldValueRefunded = 0;
-            decimal caratRevenueRefunded = 0;
+            decimal vatRefunded = 0;
             decimal profitMarginRefunded = 0;
             decimal discountAllowedRefunded = 0;
             decimal otherAdjustmentsRefunded = 0;
@@ -60,11 +60,11 @@ public partial class AccountingEngine : IAccountingEngine
                         ? Math.Min(1m, returnItem.Weight / originalLine.Weight)
                         : 1m;
 
-                    // Despite its name, this holds only the VAT portion of the returned line,
-                    // scaled by both vatRatio and the weight share.
-                    decimal returnedAmountWithVat = Math.Round(originalLine.VATAmount * vatRatio * ratio, roundDecimals);
+                    // The VAT portion of the returned line, scaled by both vatRatio and the
+                    // weight share.
+                    decimal returnedVatAmount = Math.Round(originalLine.VATAmount * vatRatio * ratio, roundDecimals);
                     decimal returnedBaseAmount = Math.Round((originalLine.TotalAmount - originalLine.VATAmount) * ratio, roundDecimals);
-                    decimal returnedTotalAmount = returnedBaseAmount + returnedAmountWithVat;
+                    decimal returnedTotalAmount = returnedBaseAmount + returnedVatAmount;
 
                     // Gold value and margin are clamped so their sum never exceeds the returned
                     // base, and the margin is never negative. This keeps the residual in
@@ -74,8 +74,8 @@ public partial class AccountingEngine : IAccountingEngine
                     // The booked sale discount is prorated by this line's share of the invoice
                     // base. For example, a discount of 100 on a base of 2000, with a line base of
                     // 1000 and a ratio of 0.5, gives 25.
-                    decimal returnedDiscountAllowed = originalInvoiceBaseDisplay > 0
-                        ? Math.Round((totalDiscountBase * (originalLine.TotalAmount - originalLine.VATAmount) * ratio) / originalInvoiceBaseDisplay, roundDecimals)
+                    decimal returnedDiscountAllowed = originalInvoiceBase > 0
+                        ? Math.Round((totalDiscountBase * (originalLine.TotalAmount - originalLine.VATAmount) * ratio) / originalInvoiceBase, roundDecimals)
                         : 0;
 
                     // This is the part of the returned value that the customer is not refunded. Up
@@ -85,11 +85,11 @@ public partial class AccountingEngine : IAccountingEngine
                     decimal returnedDiscountCap = Math.Min(returnedDiscountAllowed, remainingReturnedRevenue);
 
                     totalGoldValueRefunded += returnedGoldValue;
-                    caratRevenueRefunded += returnedAmountWithVat;
+                    vatRefunded += returnedVatAmount;
                     profitMarginRefunded += returnedProfitMargin;
                     // This residual is whatever the line value holds beyond gold, VAT and margin,
                     // and it is reversed through 4200.
-                    otherAdjustmentsRefunded += (returnedTotalAmount - returnedGoldValue - returnedAmountWithVat - returnedProfitMargin);
+                    otherAdjustmentsRefunded += (returnedTotalAmount - returnedGoldValue - returnedVatAmount - returnedProfitMargin);
                     discountAllowedRefunded += returnedDiscountCap;
                     unallocatedDiscountRefunded += remainingReturnedRevenue - returnedDiscountCap;
 
@@ -123,8 +123,8 @@ public partial class AccountingEngine : IAccountingEngine
 
             if (unallocatedDiscountRefunded > 0)
             {
-                var manualDiscountAccId = await GetAccountIdAsync("4300", ct);
-                entry.AddLine(manualDiscountAccId,
+                var otherRevenueAccId = await GetAccountIdAsync("4300", ct);
+                entry.AddLine(otherRevenueAccId,
                     0,
                     isUsdInvoice ? 0 : unallocatedDiscountRefunded,
                     0,
@@ -137,14 +137,14 @@ public partial class AccountingEngine : IAccountingEngine
 
             if (totalGoldValueRefunded > 0)
             {
-                entry.AddLine(cashAccId, isUsdInvoice ? 0 : totalGoldValueRefunded, 0m, isUsdInvoice ? totalGoldValueRefunded : 0, 0, 0, 0, 0, 0, 21, 875, description: $"قيمة الذهب المرتجع (مركز الذهب) - {receipt.OriginalInvoiceId}");
+                entry.AddLine(clearingAccId, isUsdInvoice ? 0 : totalGoldValueRefunded, 0m, isUsdInvoice ? totalGoldValueRefunded : 0, 0, 0, 0, 0, 0, 21, 875, description: $"قيمة الذهب المرتجع (مركز الذهب) - {receipt.OriginalInvoiceId}");
             }
 
             // 2.3 Reverse sales revenue and VAT (Debit)
             if (otherAdjustmentsRefunded > 0)
             {
-                var commissionRevenueAccId = await GetAccountIdAsync("4200", ct); // إيراد أجور الصياغة (4200)
-                entry.AddLine(commissionRevenueAccId, isUsdInvoice ? 0 : otherAdjustmentsRefunded, 0m, isUsdInvoice ? otherAdjustmentsRefunded : 0, 0, 0, 0, 0, 0, 21, 875, description: $"عكس إيراد أجور وأحجار (مرتجع) - {receipt.OriginalInvoiceId}");
+                var laborRevenueAccId = await GetAccountIdAsync("4200", ct); // إيراد أجور الصياغة (4200)
+                entry.AddLine(laborRevenueAccId, isUsdInvoice ? 0 : otherAdjustmentsRefunded, 0m, isUsdInvoice ? otherAdjustmentsRefunded : 0, 0, 0, 0, 0, 0, 21, 875, description: $"عكس إيراد أجور وأحجار (مرتجع) - {receipt.OriginalInvoiceId}");
             }
             
             if (profitMarginRefunded > 0)
@@ -153,17 +153,17 @@ public partial class AccountingEngine : IAccountingEngine
                 entry.AddLine(marginRevenueAccId, isUsdInvoice ? 0 : profitMarginRefunded, 0m, isUsdInvoice ? profitMarginRefunded : 0, 0, 0, 0, 0, 0, 21, 875, description: $"عكس إيراد هامش الربح (مرتجع) - {receipt.OriginalInvoiceId}");
             }
             
-            if (caratRevenueRefunded > 0)
+            if (vatRefunded > 0)
             {
                 var vatAccId = await GetAccountIdAsync("2200", ct); // ضريبة القيمة المضافة المستحقة (2200)
-                entry.AddLine(vatAccId, isUsdInvoice ? 0 : caratRevenueRefunded, 0,
-                    isUsdInvoice ? caratRevenueRefunded : 0, 0, 0, 0, 0, 0, 21, 875,
+                entry.AddLine(vatAccId, isUsdInvoice ? 0 : vatRefunded, 0,
+                    isUsdInvoice ? vatRefunded : 0, 0, 0, 0, 0, 0, 21, 875,
                     description: $"عكس ضريبة القيمة المضافة (مرتجع) - {receipt.OriginalInvoiceId}");
             }
 
-            var obsoleteStockAccId = await GetAccountIdAsync("5100", ct); // تكلفة البضاعة المباعة (COGS)
+            var cogsAccId = await GetAccountIdAsync("5100", ct); // تكلفة البضاعة المباعة (COGS)
 
-            decimal totalCogsAmount = 0;
+            decimal returnedPure24k = 0;
             // Weight lines are posted once per karat and purity pair, so stock is restored at each
             // fineness separately.
             var groups = receipt.Items.GroupBy(x => new { x.Karat, x.Purity });
@@ -173,24 +173,24 @@ public partial class AccountingEngine : IAccountingEngine
                 decimal groupWeight = group.Sum(x => x.Weight);
                 // A purity of zero or less falls back to 875 for the 24k conversion. The summed
                 // 24k weight drives the labour cost split below.
-                totalCogsAmount += GoldHelper.To24kEquivalent(groupWeight, group.Key.Purity > 0 ? group.Key.Purity : 875m);
+                returnedPure24k += GoldHelper.To24kEquivalent(groupWeight, group.Key.Purity > 0 ? group.Key.Purity : 875m);
                 
                 // Re-entering gold back into Stock - Debit weight
                 entry.AddLine(stockAccId, 0m, 0m, 0m, 0m, 0m, 0m, groupWeight, 0m, group.Key.Karat, group.Key.Purity, description: $"إعادة مشغولات للمخزون (مرتجع) - {receipt.OriginalInvoiceId}");
                 // Reversing the sold gold weight - Credit weight
-                entry.AddLine(cashAccId, 0m, 0m, 0m, 0m, 0m, 0m, 0m, groupWeight, group.Key.Karat, group.Key.Purity, description: $"عكس وزن الذهب المباع (مرتجع) - {receipt.OriginalInvoiceId}");
+                entry.AddLine(clearingAccId, 0m, 0m, 0m, 0m, 0m, 0m, 0m, groupWeight, group.Key.Karat, group.Key.Purity, description: $"عكس وزن الذهب المباع (مرتجع) - {receipt.OriginalInvoiceId}");
             }
 
             // The labour cost returned to stock is derived from the original sale's invoice number
             // and the 24k weight being returned.
-            var (returnedLaborInventoryCost, returnedLaborCogsReversal) = await GetSoldLaborCostAsync(originalInvoice?.InvoiceNumber ?? string.Empty, stockAccId, totalCogsAmount, ct);
-            if (returnedLaborInventoryCost > 0 || returnedLaborCogsReversal > 0)
+            var (returnedLaborIQD, returnedLaborUSD) = await GetSoldLaborCostAsync(originalInvoice?.InvoiceNumber ?? string.Empty, stockAccId, returnedPure24k, ct);
+            if (returnedLaborIQD > 0 || returnedLaborUSD > 0)
             {
                 // The same amounts are debited to stock and credited to 5100, so this pair of
                 // lines is balanced on its own.
-                entry.AddLine(stockAccId, returnedLaborInventoryCost, 0m, returnedLaborCogsReversal, 0m, 0, 0, 0, 0, 21, 875,
+                entry.AddLine(stockAccId, returnedLaborIQD, 0m, returnedLaborUSD, 0m, 0, 0, 0, 0, 21, 875,
                     description: $"إعادة كلفة أجور المرتجع للمخزون - {receipt.OriginalInvoiceId}");
-                entry.AddLine(obsoleteStockAccId, 0m, returnedLaborInventoryCost, 0m, returnedLaborCogsReversal, 0, 0, 0, 0, 21, 875,
+                entry.AddLine(cogsAccId, 0m, returnedLaborIQD, 0m, returnedLaborUSD, 0, 0, 0, 0, 21, 875,
                     description: $"عكس كلفة أجور البضاعة المباعة (مرتجع) - {receipt.OriginalInvoiceId}");
             }
         }
@@ -206,10 +206,10 @@ public partial class AccountingEngine : IAccountingEngine
                 // Scrap Gold Account - Debit weight
                 entry.AddLine(scrapGoldAccId, 0, 0, 0, 0, 0, 0, groupWeight, 0, group.Key.Karat, group.Key.Purity, description: $"شراء كسر من مرتجع فاتورة - {receipt.OriginalInvoiceId}");
                 // Credit weight
-                entry.AddLine(cashAccId, 0, 0, 0, 0, 0, 0, 0, groupWeight, group.Key.Karat, group.Key.Purity, description: $"تسوية وزن المرتجع - {receipt.OriginalInvoiceId}");
+                entry.AddLine(clearingAccId, 0, 0, 0, 0, 0, 0, 0, groupWeight, group.Key.Karat, group.Key.Purity, description: $"تسوية وزن المرتجع - {receipt.OriginalInvoiceId}");
             }
 
-            entry.AddLine(cashAccId, isUsdInvoice ? 0 : receipt.TotalRefundAmount, 0, isUsdInvoice ? receipt.TotalRefundAmount : 0, 0, 0, 0, 0, 0, 21, 875,
+            entry.AddLine(clearingAccId, isUsdInvoice ? 0 : receipt.TotalRefundAmount, 0, isUsdInvoice ? receipt.TotalRefundAmount : 0, 0, 0, 0, 0, 0, 21, 875,
                 description: isUsdInvoice ? $"تسوية نقدية للمرتجع (دولار) - {receipt.OriginalInvoiceId}" : $"تسوية نقدية للمرتجع - {receipt.OriginalInvoiceId}");
         }
 

@@ -59,18 +59,18 @@ public partial class AccountingEngine : IAccountingEngine
         var entry = new JournalEntry($"TRF-{DateTime.UtcNow:MMddHHmmss}", $"تحويل داخلي - {notes}", "VaultTransfer");
 
         // طرف الدائن: سحب المبلغ من الحساب المصدر
-        decimal debitIQD = currency == "IQD" ? amount : 0;
-        decimal debitUSD = currency == "USD" ? amount : 0;
-        decimal debitGold = currency == "Gold" ? amount : 0;
+        decimal sourceCreditIQD = currency == "IQD" ? amount : 0;
+        decimal sourceCreditUSD = currency == "USD" ? amount : 0;
+        decimal sourceCreditGold = currency == "Gold" ? amount : 0;
 
-        entry.AddLine(sourceAcc.Id, 0, debitIQD, 0, debitUSD, 0, 0, 0, debitGold, karat, purity, $"محول إلى {destAcc.AccountName}");
+        entry.AddLine(sourceAcc.Id, 0, sourceCreditIQD, 0, sourceCreditUSD, 0, 0, 0, sourceCreditGold, karat, purity, $"محول إلى {destAcc.AccountName}");
 
         // طرف المدين: خصم المبلغ وإضافته إلى الحساب الوجهة
-        decimal creditIQD = currency == "IQD" ? amount : 0;
-        decimal creditUSD = currency == "USD" ? amount : 0;
-        decimal creditGold = currency == "Gold" ? amount : 0;
+        decimal destDebitIQD = currency == "IQD" ? amount : 0;
+        decimal destDebitUSD = currency == "USD" ? amount : 0;
+        decimal destDebitGold = currency == "Gold" ? amount : 0;
 
-        entry.AddLine(destAcc.Id, creditIQD, 0, creditUSD, 0, 0, 0, creditGold, 0, karat, purity, $"محول من {sourceAcc.AccountName}");
+        entry.AddLine(destAcc.Id, destDebitIQD, 0, destDebitUSD, 0, 0, 0, destDebitGold, 0, karat, purity, $"محول من {sourceAcc.AccountName}");
 
         // Rounding account "5900" must absorb any difference before ValidateBalance runs, or that
         // check would see the gap. The order of these two calls matters.
@@ -105,8 +105,7 @@ public partial class AccountingEngine : IAccountingEngine
 
         if (offsetAcc == null) throw new InvalidOperationException($"الحساب المقابل {offsetAccountCode} غير موجود.");
 
-        string descPrefix = isReceipt ? "سند قبض" : "سند دفع";
-        string fullDesc = $"[{descPrefix}] {notes}";
+        string fullDesc = $"[{(isReceipt ? "سند قبض" : "سند دفع")}] {notes}";
         // The reference holds month, day and time down to the second, with no year. Two vouchers
         // made in the same second get the same reference.
         var entry = new JournalEntry($"VOU-{DateTime.Now:MMddHHmmss}", fullDesc, isReceipt ? "ReceiptVoucher" : "PaymentVoucher");

@@ -77,13 +77,13 @@ public partial class AccountingEngine : IAccountingEngine
         else
         {
             // حساب الخرقات المورد المدين ذمم موردي الخرقة مباشرة في سجلاتنا (حسم الخرقات الذهبية والمالية مباشرة):
-            decimal settledGoldFromScrap = 0m;
-            decimal settledIQDFromScrap = 0m;
-            decimal settledUSDFromScrap = 0m;
+            decimal convertedGold = 0m;
+            decimal convertedIQD = 0m;
+            decimal convertedUSD = 0m;
 
             if (goldPricePerGram > 0 && (amountIQD > 0 || amountUSD > 0))
             {
-                var supplierScrapLines = await _unitOfWork.Repository<JournalEntryLine>().Query()
+                var supplierBalance = await _unitOfWork.Repository<JournalEntryLine>().Query()
                     .Where(l => l.AccountId == accountPayableId && l.EntityId == supplier.Id)
                     .GroupBy(l => 1)
                     .Select(g => new 
@@ -94,9 +94,9 @@ public partial class AccountingEngine : IAccountingEngine
                     })
                     .FirstOrDefaultAsync(ct);
 
-                decimal outstandingIQD = Math.Max(0, (supplierScrapLines?.IQD ?? 0m));
-                decimal outstandingUSD = Math.Max(0, (supplierScrapLines?.USD ?? 0m));
-                decimal outstandingPure = supplierScrapLines?.Pure ?? 0m;
+                decimal outstandingIQD = Math.Max(0, (supplierBalance?.IQD ?? 0m));
+                decimal outstandingUSD = Math.Max(0, (supplierBalance?.USD ?? 0m));
+                decimal outstandingPure = supplierBalance?.Pure ?? 0m;
 
                 // Only cash beyond the supplier's outstanding balance in the same currency counts
                 // as excess. A negative balance has already been raised to zero, so a supplier in
@@ -106,9 +106,9 @@ public partial class AccountingEngine : IAccountingEngine
                 // This is the pure gold still owed after this payment's own gold is counted. If
                 // the payment's gold covers the whole balance it is clamped to zero, and no cash
                 // is then converted.
-                decimal settledPuretFromScrap = Math.Max(0m, outstandingPure - (amountGold * goldPurity / 1000m));
+                decimal remainingPureOwed = Math.Max(0m, outstandingPure - (amountGold * goldPurity / 1000m));
 
-                if (settledPuretFromScrap > 0 && goldPurity > 0 && (excessIQD > 0 || excessUSD > 0))
+                if (remainingPureOwed > 0 && goldPurity > 0 && (excessIQD > 0 || excessUSD > 0))
                 {
                     var appConfig = await _unitOfWork.Repository<AppConfiguration>().Query().FirstOrDefaultAsync(ct);
                     // When there is no configuration, or its rate is zero or negative, 1500 IQD
@@ -123,24 +123,24 @@ public partial class AccountingEngine : IAccountingEngine
                     // pure gold still owed scaled back to this purity. For example, an excess of
                     // 3,000,000 IQD at 100,000 per gram gives 30 g, and 12 pure grams owed at
                     // purity 875 gives 13.714 g, so 13.714 g is settled.
-                    settledGoldFromScrap = Math.Round(Math.Min(equivalentGoldQty, (settledPuretFromScrap * 1000m) / goldPurity), 3);
+                    convertedGold = Math.Round(Math.Min(equivalentGoldQty, (remainingPureOwed * 1000m) / goldPurity), 3);
                     // This is the share of the excess actually turned into gold. It is used to
                     // take the same fraction of each currency's excess, so IQD and USD shrink
                     // together.
-                    decimal goldProcessRatio = equivalentGoldQty > 0 ? (settledGoldFromScrap / equivalentGoldQty) : 0m;
+                    decimal goldProcessRatio = equivalentGoldQty > 0 ? (convertedGold / equivalentGoldQty) : 0m;
 
-                    settledIQDFromScrap = Math.Round(excessIQD * goldProcessRatio, 2);
-                    settledUSDFromScrap = Math.Round(excessUSD * goldProcessRatio, 2);
+                    convertedIQD = Math.Round(excessIQD * goldProcessRatio, 2);
+                    convertedUSD = Math.Round(excessUSD * goldProcessRatio, 2);
                 }
             }
 
             // تسوية العهدة مالية الثنائية: تخفيض العهدة المدين (من الدائن) عبر المتبقي + مبالغ نقانا المسددة (مدين)
-            decimal remainingIQD = amountIQD - settledIQDFromScrap;
-            decimal remainingUSD = amountUSD - settledUSDFromScrap;
+            decimal remainingIQD = amountIQD - convertedIQD;
+            decimal remainingUSD = amountUSD - convertedUSD;
 
             // The payable debit is written whenever money remains or nothing was converted. It is
             // skipped only when all the cash went into gold.
-            if (remainingIQD > 0 || remainingUSD > 0 || settledGoldFromScrap <= 0)
+            if (remainingIQD > 0 || remainingUSD > 0 || convertedGold <= 0)
             {
                 entry.AddLine(accountPayableId, remainingIQD, 0, remainingUSD, 0, 0, 0, 0, 0, goldKarat, goldPurity, notes, supplier.Id);
             }
@@ -150,21 +150,21 @@ public partial class AccountingEngine : IAccountingEngine
                 await SettleGoldBucketsAsync(accountPayableId, supplier.Id, amountGold, goldPurity, goldKarat, false, entry, notes, ct);
             }
 
-            if (settledGoldFromScrap > 0)
+            if (convertedGold > 0)
             {
-                string settlementNote = $"تسكير نقد إلى ذهب: {settledGoldFromScrap:N3}غ عيار {goldKarat} بسعر {goldPricePerGram:N0} د.ع/غ";
+                string settlementNote = $"تسكير نقد إلى ذهب: {convertedGold:N3}غ عيار {goldKarat} بسعر {goldPricePerGram:N0} د.ع/غ";
                 if (!string.IsNullOrWhiteSpace(notes))
                 {
                     settlementNote += $" - {notes}";
                 }
-                await SettleGoldBucketsAsync(accountPayableId, supplier.Id, settledGoldFromScrap, goldPurity, goldKarat, false, entry, settlementNote, ct);
+                await SettleGoldBucketsAsync(accountPayableId, supplier.Id, convertedGold, goldPurity, goldKarat, false, entry, settlementNote, ct);
 
                 var clearingAccountId = await GetAccountIdAsync("1402", ct);
                 // The clearing account takes the converted cash on the debit side and gives out
                 // the same grams of gold on the credit side. This lets the converted portion post
                 // against the payable as gold instead of money.
-                entry.AddLine(clearingAccountId, settledIQDFromScrap, 0, settledUSDFromScrap, 0, 0, 0, 0, 0, 21, 875, settlementNote, null);
-                entry.AddLine(clearingAccountId, 0, 0, 0, 0, 0, 0, 0, settledGoldFromScrap, goldKarat, goldPurity, settlementNote, null);
+                entry.AddLine(clearingAccountId, convertedIQD, 0, convertedUSD, 0, 0, 0, 0, 0, 21, 875, settlementNote, null);
+                entry.AddLine(clearingAccountId, 0, 0, 0, 0, 0, 0, 0, convertedGold, goldKarat, goldPurity, settlementNote, null);
             }
 
             // The cash box is always credited with the full amounts paid, including any converted

@@ -17,7 +17,7 @@ public partial class AccountingEngine : IAccountingEngine
 
         // Balances are debit minus credit for each account, karat and purity, so a negative value
         // is a credit balance and a positive one a debit balance.
-        var incomeAccounts = await _unitOfWork
+        var accountBalances = await _unitOfWork
             .Repository<JournalEntryLine>()
             .Query()
             .Include(x => x.Account)
@@ -35,13 +35,13 @@ public partial class AccountingEngine : IAccountingEngine
             })
             .ToListAsync(ct);
 
-        var revenues = incomeAccounts.Where(b => b.AccountType == AccountType.Revenue).ToList();
-        var expenses = incomeAccounts.Where(b => b.AccountType == AccountType.Expense).ToList();
+        var revenues = accountBalances.Where(b => b.AccountType == AccountType.Revenue).ToList();
+        var expenses = accountBalances.Where(b => b.AccountType == AccountType.Expense).ToList();
 
-        var rauId = await GetAccountIdAsync("3200", ct);
+        var retainedEarningsId = await GetAccountIdAsync("3200", ct);
 
-        decimal totalNetIQD = 0;
-        decimal totalNetUSD = 0;
+        decimal totalRevenueIQD = 0;
+        decimal totalRevenueUSD = 0;
         decimal totalNetGoldIn24K = 0;
 
         foreach (var acc in revenues)
@@ -60,8 +60,8 @@ public partial class AccountingEngine : IAccountingEngine
 
             // Revenue with a credit balance adds to net income, and revenue with a debit balance
             // reduces it.
-            totalNetIQD += reverseIQD > 0 ? -reverseIQD : normalIQD;
-            totalNetUSD += reverseUSD > 0 ? -reverseUSD : normalUSD;
+            totalRevenueIQD += reverseIQD > 0 ? -reverseIQD : normalIQD;
+            totalRevenueUSD += reverseUSD > 0 ? -reverseUSD : normalUSD;
             // Gold is scaled to 24K by purity/1000, so 10 g at 875 counts as 8.75 g.
             totalNetGoldIn24K += (reverseGold > 0 ? -reverseGold : normalGold) * (acc.Purity / 1000m);
 
@@ -107,21 +107,21 @@ public partial class AccountingEngine : IAccountingEngine
         }
 
         // Net income is revenue minus expenses. For example, 1000 - 300 = 700 IQD profit.
-        var maxIQD = totalNetIQD - totalExpIQD;
-        var maxUSD = totalNetUSD - totalExpUSD;
+        var netIncomeIQD = totalRevenueIQD - totalExpIQD;
+        var netIncomeUSD = totalRevenueUSD - totalExpUSD;
 
         // A profit is credited to account 3200 and a loss is debited to it.
-        var netAbsIQD = maxIQD < 0 ? decimal.Abs(maxIQD) : 0;
-        var netPosIQD = maxIQD > 0 ? maxIQD : 0;
-        var netAbsUSD = maxUSD < 0 ? decimal.Abs(maxUSD) : 0;
-        var netPosUSD = maxUSD > 0 ? maxUSD : 0;
+        var netAbsIQD = netIncomeIQD < 0 ? decimal.Abs(netIncomeIQD) : 0;
+        var netPosIQD = netIncomeIQD > 0 ? netIncomeIQD : 0;
+        var netAbsUSD = netIncomeUSD < 0 ? decimal.Abs(netIncomeUSD) : 0;
+        var netPosUSD = netIncomeUSD > 0 ? netIncomeUSD : 0;
 
         if (netAbsIQD > 0 || netPosIQD > 0 || netAbsUSD > 0 || netPosUSD > 0)
         {
             // This line carries currency only, so the karat and purity values sit beside zero gold
             // amounts.
             closingEntry.AddLine(
-                rauId,
+                retainedEarningsId,
                 netAbsIQD, netPosIQD,
                 netAbsUSD, netPosUSD,
                 0, 0,
@@ -138,7 +138,7 @@ public partial class AccountingEngine : IAccountingEngine
             var goldPos = totalNetGoldIn24K > 0 ? totalNetGoldIn24K : 0;
             
             closingEntry.AddLine(
-                rauId,
+                retainedEarningsId,
                 0, 0, 0, 0,
                 0, 0,
                 goldAbs, goldPos,

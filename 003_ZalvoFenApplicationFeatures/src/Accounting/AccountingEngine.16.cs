@@ -28,7 +28,7 @@ public partial class AccountingEngine : IAccountingEngine
         decimal totalLaborRevenue = invoice.TotalLabor;
         decimal totalVATRevenue = invoice.TotalVAT;
         // Total sold weight decides whether the sold-gold weight lines are posted at all.
-        decimal totalGoldUnits = invoice.SaleItems.Sum(x => x.Weight);
+        decimal totalSoldWeight = invoice.SaleItems.Sum(x => x.Weight);
 
         bool isUsd = invoice.InvoiceCurrency == "USD";
         
@@ -51,18 +51,19 @@ public partial class AccountingEngine : IAccountingEngine
 
         decimal displayedGoldAmount = isUsd ? Math.Round(invoice.TotalGoldValue / exchangeRate, 2) : 0m;
         decimal localGoldAmount = isUsd ? 0m : invoice.TotalGoldValue;
-        // This is the gap left by rounding the combined figure and the gold figure separately. For
-        // example, gold 1,500,000 and stones 1,000 at 1500 give 1000.67 − 1000.00 = 0.67.
-        decimal displayedFxGoldGain = displayedTotalGold - displayedGoldAmount;
+        // The USD stones value is the gap left by rounding the combined figure and the gold figure
+        // separately. For example, gold 1,500,000 and stones 1,000 at 1500 give
+        // 1000.67 − 1000.00 = 0.67.
+        decimal displayedStones = displayedTotalGold - displayedGoldAmount;
 
-        decimal displayedStones = isUsd ? 0m : invoice.TotalStones;
+        decimal localStones = isUsd ? 0m : invoice.TotalStones;
         decimal displayedLabor = isUsd ? Math.Round(totalLaborRevenue / exchangeRate, 2) : 0m;
         decimal localLabor = isUsd ? 0m : totalLaborRevenue;
         decimal displayedVAT = isUsd ? Math.Round(totalVATRevenue / exchangeRate, 2) : 0m;
         decimal localVAT = isUsd ? 0m : totalVATRevenue;
-        decimal displayedTotalProfit = invoice.TotalProfitMargin;
-        decimal displayedPurchases = isUsd ? Math.Round(displayedTotalProfit / exchangeRate, 2) : 0m;
-        decimal localProfit = isUsd ? 0m : displayedTotalProfit;
+        decimal totalProfitRevenue = invoice.TotalProfitMargin;
+        decimal displayedProfit = isUsd ? Math.Round(totalProfitRevenue / exchangeRate, 2) : 0m;
+        decimal localProfit = isUsd ? 0m : totalProfitRevenue;
 
         // 2. تسجيل القيد الرئيسي
         if (cash > 0)
@@ -98,7 +99,7 @@ public partial class AccountingEngine : IAccountingEngine
         
         if (invoice.TotalStones > 0)
         {
-            je.AddLine(await GetAccountIdAsync("4200", ct), 0, displayedStones, 0, displayedFxGoldGain, 0m, 0m, 0, 0m, 21, 875m, "إيراد أحجار");
+            je.AddLine(await GetAccountIdAsync("4200", ct), 0, localStones, 0, displayedStones, 0m, 0m, 0, 0m, 21, 875m, "إيراد أحجار");
         }
         
         if (totalLaborRevenue > 0)
@@ -107,9 +108,9 @@ public partial class AccountingEngine : IAccountingEngine
             je.AddLine(await GetAccountIdAsync("4200", ct), 0, localLabor, 0, displayedLabor, 0m, 0m, 0, 0m, 21, 875m, laborDesc);
         }
 
-        if (displayedTotalProfit > 0)
+        if (totalProfitRevenue > 0)
         {
-            je.AddLine(await GetAccountIdAsync("4100", ct), 0, localProfit, 0, displayedPurchases, 0m, 0m, 0, 0m, 21, 875m, "إيراد هامش الربح");
+            je.AddLine(await GetAccountIdAsync("4100", ct), 0, localProfit, 0, displayedProfit, 0m, 0m, 0, 0m, 21, 875m, "إيراد هامش الربح");
         }
 
         if (totalVATRevenue > 0)
@@ -119,22 +120,22 @@ public partial class AccountingEngine : IAccountingEngine
         }
 
         // 8. خطوط تفاصيل الذهب المباع
-        if (totalGoldUnits > 0)
+        if (totalSoldWeight > 0)
         {
             await AddSoldGoldLinesAsync(je, invoice.SaleItems.Select(x => (x.Weight, x.Karat, x.Purity)), "", ct);
         }
 
         // 9. تسوية كسر الذهب (فرق العملة بين الفاتورة وقيمة القيود)
-        decimal calculatedGrandTotal = totalMetalsRevenue + totalLaborRevenue + displayedTotalProfit + totalVATRevenue - invoice.DiscountAmount;
+        decimal calculatedGrandTotal = totalMetalsRevenue + totalLaborRevenue + totalProfitRevenue + totalVATRevenue - invoice.DiscountAmount;
         // This is the part of the grand total not explained by the posted components. For example,
         // a grand total of 1,000,500 against components of 1,000,000 leaves 500, which is posted
         // to 5900 so the entry can balance.
         decimal roundingDiff = invoice.GrandTotal - calculatedGrandTotal;
         if (roundingDiff != 0)
         {
-            var fxAccountId = await GetAccountIdAsync("5900", ct);
+            var roundingAccountId = await GetAccountIdAsync("5900", ct);
             // Throws instead of posting the difference against an empty account id.
-            if (fxAccountId == Guid.Empty)
+            if (roundingAccountId == Guid.Empty)
             {
                 throw new InvalidOperationException("حساب تسوية كسر الذهب (5900) غير موجود! يرجى التأكد من دليل الحسابات لتجنب الأخطاء المحاسبية.");
             }
@@ -144,12 +145,12 @@ public partial class AccountingEngine : IAccountingEngine
             // value.
             if (roundingDiff > 0)
             {
-                je.AddLine(fxAccountId, 0, isUsd ? 0 : roundingDiff, 0, isUsd ? Math.Round(roundingDiff / exchangeRate, 2) : 0, 0m, 0m, 0, 0m, 21, 875m, roundingDesc);
+                je.AddLine(roundingAccountId, 0, isUsd ? 0 : roundingDiff, 0, isUsd ? Math.Round(roundingDiff / exchangeRate, 2) : 0, 0m, 0m, 0, 0m, 21, 875m, roundingDesc);
             }
             else
             {
                 decimal absRoundingDiff = Math.Abs(roundingDiff);
-                je.AddLine(fxAccountId, isUsd ? 0 : absRoundingDiff, 0, isUsd ? Math.Round(absRoundingDiff / exchangeRate, 2) : 0, 0, 0m, 0m, 0, 0m, 21, 875m, roundingDesc);
+                je.AddLine(roundingAccountId, isUsd ? 0 : absRoundingDiff, 0, isUsd ? Math.Round(absRoundingDiff / exchangeRate, 2) : 0, 0, 0m, 0m, 0, 0m, 21, 875m, roundingDesc);
             }
         }
 

@@ -9,7 +9,7 @@ namespace ZalvoFen.Application.Features.Accounting;
 
 public partial class AccountingEngine : IAccountingEngine
 {
-    public async Task<decimal> GetCompositeSaleRevenueReversalIQDAsync(string saleReference, CancellationToken ct = default)
+    public async Task<decimal> GetSaleDiscountBookedAsync(string saleReference, CancellationToken ct = default)
     {
         if (string.IsNullOrEmpty(saleReference)) return 0m;
 
@@ -30,11 +30,11 @@ public partial class AccountingEngine : IAccountingEngine
         return Math.Max(0m, lines.Sum(l => (l.DebitIQD - l.CreditIQD) + (l.DebitUSD - l.CreditUSD)));
     }
 
-    public async Task<(decimal ReimburseIQD, decimal ReimburseUSD)> GetCompositeScrapReimbursementAsync(Guid inventoryAccountId, decimal soldPure24k, CancellationToken ct = default)
+    public async Task<(decimal ReimburseIQD, decimal ReimburseUSD)> GetAverageInventoryLaborCostAsync(Guid inventoryAccountId, decimal soldPure24k, CancellationToken ct = default)
     {
         if (soldPure24k <= 0m) return (0m, 0m);
 
-        var eligibleLines = await _unitOfWork.Repository<JournalEntryLine>().Query()
+        var inventoryBalance = await _unitOfWork.Repository<JournalEntryLine>().Query()
             .Where(l => l.AccountId == inventoryAccountId)
             .GroupBy(l => 1)
             .Select(g => new {
@@ -44,13 +44,13 @@ public partial class AccountingEngine : IAccountingEngine
             })
             .FirstOrDefaultAsync(ct);
 
-        if (eligibleLines == null || eligibleLines.Pure <= 0m) return (0m, 0m);
+        if (inventoryBalance == null || inventoryBalance.Pure <= 0m) return (0m, 0m);
 
         // The ratio is capped at 1, so selling more pure gold than is held returns no more than
         // the whole balance.
-        var ratio = Math.Min(1m, soldPure24k / eligibleLines.Pure);
-        var reimburseIQD = decimal.Round(Math.Max(0m, eligibleLines.IQD) * ratio, 2);
-        var reimburseUSD = decimal.Round(Math.Max(0m, eligibleLines.USD) * ratio, 2);
+        var ratio = Math.Min(1m, soldPure24k / inventoryBalance.Pure);
+        var reimburseIQD = decimal.Round(Math.Max(0m, inventoryBalance.IQD) * ratio, 2);
+        var reimburseUSD = decimal.Round(Math.Max(0m, inventoryBalance.USD) * ratio, 2);
 
         return (reimburseIQD, reimburseUSD);
     }

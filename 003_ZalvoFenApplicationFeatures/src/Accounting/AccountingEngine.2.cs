@@ -16,7 +16,7 @@ public partial class AccountingEngine : IAccountingEngine
     /// </summary>
     public async Task RecordManufacturingReceiptAsync(Domain.Entities.ManufacturingReceipt receipt, Guid? workshopId, CancellationToken ct, int? wipKarat = null, decimal? wipPurity = null, decimal? wipWeight = null)
     {
-        await ExecuteInTransactionAsync(async (a) =>
+        await ExecuteInTransactionAsync(async (token) =>
         {
             var journalEntry = new Domain.Entities.JournalEntry(
                 receipt.ReceivedItemBarcode,
@@ -78,11 +78,11 @@ public partial class AccountingEngine : IAccountingEngine
     /// </summary>
     public async Task RecordManufacturingSettlementAsync(Domain.Entities.ManufacturingOrder order, CancellationToken ct)
     {
-        await ExecuteInTransactionAsync(async (a) =>
+        await ExecuteInTransactionAsync(async (token) =>
         {
             // The estimated labour booked to 5500 at issue is cleared against the workshop (2100).
             // The gold itself leaves 1320 through the receipt and waste postings of the order.
-            await ProcessManufacturingLaborCloseoutAsync(order, a);
+            await ProcessManufacturingLaborCloseoutAsync(order, token);
         }, ct);
     }
 
@@ -92,7 +92,7 @@ public partial class AccountingEngine : IAccountingEngine
     /// </summary>
     public async Task RecordStaffLoanIssueAsync(Domain.Entities.Employee employee, decimal amount, CancellationToken ct)
     {
-        await ExecuteInTransactionAsync(async (a) =>
+        await ExecuteInTransactionAsync(async (token) =>
         {
             var journalEntry = new Domain.Entities.JournalEntry(
                 $"LOAN-{DateTime.UtcNow.Ticks % 1000000}",
@@ -123,7 +123,7 @@ public partial class AccountingEngine : IAccountingEngine
     /// </summary>
     public async Task RecordStaffLoanRepaymentAsync(Domain.Entities.Employee employee, decimal amount, CancellationToken ct)
     {
-        await ExecuteInTransactionAsync(async (a) =>
+        await ExecuteInTransactionAsync(async (token) =>
         {
             var journalEntry = new Domain.Entities.JournalEntry(
                 $"REPAY-{DateTime.UtcNow.Ticks % 1000000}",
@@ -154,7 +154,7 @@ public partial class AccountingEngine : IAccountingEngine
     /// </summary>
     public async Task RecordSalaryPaymentAsync(Domain.Entities.Employee employee, decimal totalSalary, decimal loanDeducted, decimal netPaid, CancellationToken ct)
     {
-        await ExecuteInTransactionAsync(async (a) =>
+        await ExecuteInTransactionAsync(async (token) =>
         {
             var journalEntry = new Domain.Entities.JournalEntry(
                 $"SAL-{DateTime.Now:yyyyMM}-{employee.Id.ToString().Substring(0, 4)}",
@@ -198,7 +198,7 @@ public partial class AccountingEngine : IAccountingEngine
     /// </summary>
     public async Task RecordRepairRevenueAsync(string orderNumber, string customerName, decimal amount, CancellationToken ct)
     {
-        await ExecuteInTransactionAsync(async (a) =>
+        await ExecuteInTransactionAsync(async (token) =>
         {
             // A non-positive amount returns inside the transaction without posting anything.
             if (amount <= 0) return;
@@ -231,7 +231,7 @@ public partial class AccountingEngine : IAccountingEngine
     /// </summary>
     public async Task RecordRepairAssetCustodyAsync(string orderNumber, string customerName, decimal weight, int karat, CancellationToken ct)
     {
-        await ExecuteInTransactionAsync(async (a) =>
+        await ExecuteInTransactionAsync(async (token) =>
         {
             // The custody accounts 9100/9200 hold weight only. No money moves for items held for
             // repair.
@@ -266,7 +266,7 @@ public partial class AccountingEngine : IAccountingEngine
     /// </summary>
     public async Task ReleaseRepairAssetCustodyAsync(string orderNumber, string customerName, decimal weight, int karat, CancellationToken ct)
     {
-        await ExecuteInTransactionAsync(async (a) =>
+        await ExecuteInTransactionAsync(async (token) =>
         {
             if (weight <= 0) return;
 
@@ -342,7 +342,7 @@ public partial class AccountingEngine : IAccountingEngine
     /// </summary>
     public async Task RecordScrapPurchaseAsync(Domain.Entities.ScrapGoldTransaction transaction, CancellationToken ct)
     {
-        await ExecuteInTransactionAsync(async (a) =>
+        await ExecuteInTransactionAsync(async (token) =>
         {
             var journalEntry = new Domain.Entities.JournalEntry(
                 $"SCRP-{DateTime.UtcNow:yyyyMMddHHmmss}",
@@ -391,7 +391,7 @@ public partial class AccountingEngine : IAccountingEngine
     /// </summary>
     public async Task RecordTradeInAsync(Domain.Entities.TradeInReceipt receipt, CancellationToken ct)
     {
-        await ExecuteInTransactionAsync(async (a) =>
+        await ExecuteInTransactionAsync(async (token) =>
         {
             var journalEntry = new Domain.Entities.JournalEntry(
                 $"TRD-{receipt.ReceiptNumber}",

@@ -220,8 +220,7 @@ public partial class AccountingEngine : IAccountingEngine
 
             // Any residual imbalance goes to the rounding account 5900 before validation, so small
             // differences do not make ValidateBalance fail.
-            var roundingAccId = await GetAccountIdAsync("5900", ct);
-            je.AutoBalanceWithRoundingAccount(roundingAccId);
+            je.AutoBalanceWithRoundingAccount(await GetAccountIdAsync("5900", ct));
             je.ValidateBalance();
             await _unitOfWork.Repository<JournalEntry>().AddAsync(je);
 
@@ -424,7 +423,7 @@ public partial class AccountingEngine : IAccountingEngine
 
             // When the item's purity is zero or less, the 24K equivalent falls back to 875. The
             // average labor cost is therefore looked up on pure-gold weight.
-            var (laborVal, laborForeign) = await GetCompositeScrapReimbursementAsync(accountInventoryId, GoldHelper.To24kEquivalent(item.NetWeight, item.Purity > 0 ? item.Purity : 875m), ct);
+            var (laborVal, laborForeign) = await GetAverageInventoryLaborCostAsync(accountInventoryId, GoldHelper.To24kEquivalent(item.NetWeight, item.Purity > 0 ? item.Purity : 875m), ct);
 
             // الطرف المدين: تخفيض ذمة المورد بالوزن
             je.AddLine(accountPayableId, 0, 0, 0, 0, 0, 0, item.NetWeight, 0, item.Karat, item.Purity, $"تسليم قطعة: {item.ProductName}", supplier.Id);
@@ -553,8 +552,7 @@ public partial class AccountingEngine : IAccountingEngine
 
             // Both sides carry the same amounts, so 5900 only absorbs rounding residue before
             // validation.
-            var roundingAccId = await GetAccountIdAsync("5900", ct);
-            je.AutoBalanceWithRoundingAccount(roundingAccId);
+            je.AutoBalanceWithRoundingAccount(await GetAccountIdAsync("5900", ct));
             je.ValidateBalance();
             await _unitOfWork.Repository<JournalEntry>().AddAsync(je);
         }, ct);
@@ -588,8 +586,7 @@ public partial class AccountingEngine : IAccountingEngine
             je.AddLine(accountIntermediaryBaseId, iqdAmount, 0, 0, 0, 0, 0, 0, 0, 21, 875, $"وسيط تسكير عملة (دينار)");
             je.AddLine(accountPayableId, 0, iqdAmount, 0, 0, 0, 0, 0, 0, 21, 875, $"زيادة رصيد الدينار للمورد {supplier.Name} (تسكير عملة)", supplier.Id);
 
-            var roundingAccId = await GetAccountIdAsync("5900", ct);
-            je.AutoBalanceWithRoundingAccount(roundingAccId);
+            je.AutoBalanceWithRoundingAccount(await GetAccountIdAsync("5900", ct));
             je.ValidateBalance();
             await _unitOfWork.Repository<JournalEntry>().AddAsync(je);
 
@@ -620,8 +617,7 @@ public partial class AccountingEngine : IAccountingEngine
 
             // The payable and revenue lines carry identical amounts, so 5900 only absorbs
             // differences that may arise inside the entry itself.
-            var roundingAccId = await GetAccountIdAsync("5900", ct);
-            je.AutoBalanceWithRoundingAccount(roundingAccId);
+            je.AutoBalanceWithRoundingAccount(await GetAccountIdAsync("5900", ct));
             je.ValidateBalance();
             await _unitOfWork.Repository<JournalEntry>().AddAsync(je);
 

@@ -20,7 +20,7 @@ public partial class AccountingEngine : IAccountingEngine
         string currency, decimal amount, decimal goldPricePerGram, int karat, decimal purity,
         CancellationToken ct = default)
     {
-        await ExecuteInTransactionAsync(async a =>
+        await ExecuteInTransactionAsync(async token =>
         {
             if (amount <= 0 || goldPricePerGram <= 0) return;
             // The weight is the cash amount divided by the price per gram. For example, 1,500,000
@@ -44,12 +44,12 @@ public partial class AccountingEngine : IAccountingEngine
                 je.AddLine(clearingId, 0, 0, 0, 0, 0, 0, weight, 0, karat, purity, $"وسيط تسكير ذهب - {entityName}");
 
                 // الدين النقدي (2100) يُغلق في عملته الأصلية فقط — الثانية صفر.
-                var custId = await GetAccountIdAsync("2100", ct);
+                var payableId = await GetAccountIdAsync("2100", ct);
                 // Only "IQD" and "USD" fill a column. Any other currency code leaves both amounts
                 // at zero, so the cash lines post nothing.
                 var amtIqd = currency == "IQD" ? amount : 0;
                 var amtUsd = currency == "USD" ? amount : 0;
-                je.AddLine(custId, amtIqd, 0, amtUsd, 0, 0, 0, 0, 0, 21, 875, $"تسكير ذهب - {entityName}", entityId);
+                je.AddLine(payableId, amtIqd, 0, amtUsd, 0, 0, 0, 0, 0, 21, 875, $"تسكير ذهب - {entityName}", entityId);
                 // the clearing account settles in that same currency only
                 je.AddLine(clearingId, 0, amtIqd, 0, amtUsd, 0, 0, 0, 0, 21, 875, $"وسيط تسكير ({currency}) - {entityName}");
             }
@@ -60,10 +60,10 @@ public partial class AccountingEngine : IAccountingEngine
 
                 // ذمة الطرف (1200) تُغلق في عملتها الأصلية فقط.
                 je.AddLine(clearingId, currency == "IQD" ? amount : 0, 0, currency == "USD" ? amount : 0, 0, 0, 0, 0, 0, 21, 875, $"وسيط تسكير ({currency}) - {entityName}");
-                var suppId = await GetAccountIdAsync("1200", ct);
+                var receivableId = await GetAccountIdAsync("1200", ct);
                 var debtIqd = currency == "IQD" ? amount : 0;
                 var debtUsd = currency == "USD" ? amount : 0;
-                je.AddLine(suppId, 0, debtIqd, 0, debtUsd, 0, 0, 0, 0, 21, 875, $"تسكير ذهب - {entityName}", entityId);
+                je.AddLine(receivableId, 0, debtIqd, 0, debtUsd, 0, 0, 0, 0, 21, 875, $"تسكير ذهب - {entityName}", entityId);
             }
             // Any residual imbalance is pushed to 5900 before the balance check, so
             // ValidateBalance sees an entry that has already been squared.
@@ -76,7 +76,7 @@ public partial class AccountingEngine : IAccountingEngine
     // ==================== RECORD_WORKSHOP_PAYMENT - تسديد دفعة للورشة ====================
     public async Task RecordWorkshopPaymentAsync(Workshop workshop, decimal amount, string paymentMethod, CancellationToken ct = default)
     {
-        await ExecuteInTransactionAsync(async a =>
+        await ExecuteInTransactionAsync(async token =>
         {
             if (amount <= 0) return;
             var je = new JournalEntry($"WKPAY-{DateTime.UtcNow:yyyyMMddHHmmss}", $"تسديد دفعة للورشة: {workshop.Name}", "Workshop");
@@ -100,7 +100,7 @@ public partial class AccountingEngine : IAccountingEngine
         missingAmountIQD = Math.Round(Math.Max(0m, missingAmountIQD), 2);
         extraAmountIQD = Math.Round(Math.Max(0m, extraAmountIQD), 2);
 
-        await ExecuteInTransactionAsync(async a =>
+        await ExecuteInTransactionAsync(async token =>
         {
             // A zero in both weights skips posting entirely. Negative weights also pass this check
             // but do not match either branch below, so they yield an empty entry.
@@ -152,11 +152,11 @@ public partial class AccountingEngine : IAccountingEngine
         // No rounding line is added below, because each pair of lines is equal by construction.
         if (varianceIQD == 0 && varianceUSD == 0) return;   // balanced — nothing to post
 
-        await ExecuteInTransactionAsync(async a =>
+        await ExecuteInTransactionAsync(async token =>
         {
-            var t = BusinessClock.Today;
-            var je = new JournalEntry($"Z-{t:yyyyMMdd}-{Guid.NewGuid().ToString("N")[..4]}",
-                                      $"تسوية فروقات جرد الصندوق - {t:yyyy-MM-dd} - الكاشير: {closure.ClosedBy}", "Z-Report");
+            var today = BusinessClock.Today;
+            var je = new JournalEntry($"Z-{today:yyyyMMdd}-{Guid.NewGuid().ToString("N")[..4]}",
+                                      $"تسوية فروقات جرد الصندوق - {today:yyyy-MM-dd} - الكاشير: {closure.ClosedBy}", "Z-Report");
             var cashId = await GetAccountIdAsync("1100", ct);
             var surplusId = await GetAccountIdAsync("4500", ct);
             // The shortage goes either to the cashier receivable (1210) or to the expense account
@@ -184,7 +184,7 @@ public partial class AccountingEngine : IAccountingEngine
     // ==================== PARTNER_CAPITAL - رأس مال الشريك ====================
     public async Task RecordPartnerCapitalAsync(Partner partner, decimal amount, CancellationToken ct = default)
     {
-        await ExecuteInTransactionAsync(async a =>
+        await ExecuteInTransactionAsync(async token =>
         {
             // The reference is built only from the partner id, so a second capital posting for the
             // same partner repeats the same reference number.
@@ -206,7 +206,7 @@ public partial class AccountingEngine : IAccountingEngine
     // ==================== PARTNER_WITHDRAWAL - سحب شخصي للشريك ====================
     public async Task RecordPartnerWithdrawalAsync(Partner partner, decimal amountIQD, string notes, CancellationToken ct = default)
     {
-        await ExecuteInTransactionAsync(async a =>
+        await ExecuteInTransactionAsync(async token =>
         {
             var je = new JournalEntry($"WD-{partner.Id.ToString()[..8]}-{DateTime.UtcNow:MMddHHmmss}", $"سحب شخصي للشريك: {partner.FullName} - {notes}", "PartnerWithdrawal");
 
@@ -226,7 +226,7 @@ public partial class AccountingEngine : IAccountingEngine
     // ==================== PARTNER_DEPOSIT - إيداع للشريك ====================
     public async Task RecordPartnerDepositAsync(Partner partner, decimal amountIQD, string notes, CancellationToken ct = default)
     {
-        await ExecuteInTransactionAsync(async a =>
+        await ExecuteInTransactionAsync(async token =>
         {
             var je = new JournalEntry($"DEP-{partner.Id.ToString()[..8]}-{DateTime.UtcNow:MMddHHmmss}", $"إيداع للشريك: {partner.FullName} - {notes}", "PartnerDeposit");
 
@@ -245,7 +245,7 @@ public partial class AccountingEngine : IAccountingEngine
     // ==================== PROFIT_DISTRIBUTION - توزيع الأرباح ====================
     public async Task RecordProfitDistributionAsync(Partner partner, decimal profitShare, DateTime periodStart, DateTime periodEnd, CancellationToken ct = default)
     {
-        await ExecuteInTransactionAsync(async a =>
+        await ExecuteInTransactionAsync(async token =>
         {
             var je = new JournalEntry($"PRF-{partner.Id.ToString()[..8]}-{DateTime.UtcNow:MMddHHmmss}",
                                       $"توزيع أرباح للشريك: {partner.FullName} عن فترة {periodStart:yyyy-MM-dd} إلى {periodEnd:yyyy-MM-dd}", "ProfitDistribution");
@@ -288,7 +288,7 @@ public partial class AccountingEngine : IAccountingEngine
         var soldPure24k = items.Sum(x => GoldHelper.To24kEquivalent(x.Weight, x.Purity > 0 ? x.Purity : 875m));
         // The average labour cost is computed from inventory account 1300 for the summed pure
         // weight. It is moved to 5100 only if some cost results, in the same IQD and USD columns.
-        var (laborIqd, laborUsd) = await GetCompositeScrapReimbursementAsync(inventoryId, soldPure24k, ct);
+        var (laborIqd, laborUsd) = await GetAverageInventoryLaborCostAsync(inventoryId, soldPure24k, ct);
         if (laborIqd > 0 || laborUsd > 0)
         {
             je.AddLine(cogsId, laborIqd, 0, laborUsd, 0, 0, 0, 0, 0, 21, 875, $"كلفة أجور الذهب المباع (متوسط مرجح){suffix}");

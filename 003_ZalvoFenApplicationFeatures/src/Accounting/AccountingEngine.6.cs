@@ -272,7 +272,7 @@ public partial class AccountingEngine : IAccountingEngine
             // حساب القيمة الإجمالية للفاتورة لتخصيص المدفوعات السائلة بالتناسب
             decimal totalInvoiceAmountIQD = 0;
             decimal totalInvoiceAmountUSD = 0;
-            decimal totalInvoiceGoldASAR = 0;
+            decimal totalInvoiceGoldWeight = 0;
 
             foreach (var g in goldByKarat)
             {
@@ -282,7 +282,7 @@ public partial class AccountingEngine : IAccountingEngine
                 decimal gUSD = purchaseInvoice.InvoiceCurrency == "USD" ? g.Amount : 0;
                 totalInvoiceAmountIQD += gIQD;
                 totalInvoiceAmountUSD += gUSD;
-                totalInvoiceGoldASAR += g.Weight;
+                totalInvoiceGoldWeight += g.Weight;
 
                 // تقييد الذهب الوارد بوزنه في المخزن
                 journalEntry.AddLine(
@@ -383,9 +383,9 @@ public partial class AccountingEngine : IAccountingEngine
                         // 10,000,000 * 100 = 21.5 g. If InvoiceCurrency is neither IQD nor USD, or
                         // its total is zero, the weight stays 0.
                         if (purchaseInvoice.InvoiceCurrency == "IQD" && totalInvoiceAmountIQD > 0)
-                            cashGoldWeight = (cashIQD + cashUSD * usdRate) / totalInvoiceAmountIQD * totalInvoiceGoldASAR;
+                            cashGoldWeight = (cashIQD + cashUSD * usdRate) / totalInvoiceAmountIQD * totalInvoiceGoldWeight;
                         else if (purchaseInvoice.InvoiceCurrency == "USD" && totalInvoiceAmountUSD > 0)
-                            cashGoldWeight = (cashUSD + cashIQD / usdRate) / totalInvoiceAmountUSD * totalInvoiceGoldASAR;
+                            cashGoldWeight = (cashUSD + cashIQD / usdRate) / totalInvoiceAmountUSD * totalInvoiceGoldWeight;
 
                         // الحد الأقصى للوزن القابل للتسديد نقداً بعد خصم الذهب المدفوع (بمكافئ عيار 24)
                         decimal total24k = goldByKarat.Sum(g => GoldHelper.To24kEquivalent(g.Weight, g.Purity > 0 ? g.Purity : 875m));
@@ -393,7 +393,7 @@ public partial class AccountingEngine : IAccountingEngine
                         // Converts the remaining 24k back into invoice grams by the invoice's own
                         // ratio. Example: 100 g of karat 21 (875), with 40 g of 875 paid in gold,
                         // leaves a cap of 60 g.
-                        decimal maxCashGoldWeight = total24k > 0 ? remaining24k * totalInvoiceGoldASAR / total24k : 0;
+                        decimal maxCashGoldWeight = total24k > 0 ? remaining24k * totalInvoiceGoldWeight / total24k : 0;
 
                         decimal excessIQD = 0;
                         decimal excessUSD = 0;

@@ -95,8 +95,7 @@ public partial class AccountingEngine : IAccountingEngine
         entry.SetEntryDate(expense.ExpenseDate);
 
         // Route to the correct expense account
-        var expenseAccountCode = ExpenseAccountRouting.ResolveAccountCode(expense.Category);
-        var expenseAccountId   = await GetAccountIdAsync(expenseAccountCode, ct);
+        var expenseAccountId = await GetAccountIdAsync(ExpenseAccountRouting.ResolveAccountCode(expense.Category), ct);
 
         // Debit Expense in the SAME currency as the cash being paid out
         // This keeps the accounting equation balanced: debit = credit in correct currency

@@ -6,9 +6,9 @@ namespace ZalvoFen.Application.Features.Accounting;
 public partial class AccountingEngine : IAccountingEngine
 {
         /// <summary>
-        /// Clears the order's net work-in-progress labour balance against wages, linking the wages
-        /// line to the order's workshop as supplier. Entries are matched to the order only by
-        /// ReferenceNumber equal to OrderNumber.
+        /// Clears the order's net work-in-progress labour balance against the workshop payable
+        /// (2100), linking the payable line to the order's workshop as supplier. Entries are matched
+        /// to the order only by ReferenceNumber equal to OrderNumber.
         /// </summary>
         public async Task ProcessManufacturingLaborCloseoutAsync(ManufacturingOrder order, CancellationToken ct)
     {
@@ -25,9 +25,9 @@ public partial class AccountingEngine : IAccountingEngine
         // The sign picks the sides: a debit balance in 5500 is credited off and 2100 debited, and
         // the reverse for a credit balance.
         var isDebit = totalWip > 0;
-        var wagesAccountId = await GetAccountIdAsync("2100", ct);
+        var workshopPayableAccountId = await GetAccountIdAsync("2100", ct);
         var je = new JournalEntry(order.OrderNumber, $"تسوية أجور تقديرية لأمر تصنيع {order.OrderNumber}", "Manufacturing");
-        je.AddLine(wagesAccountId, isDebit ? amount : 0, isDebit ? 0 : amount, 0, 0, 0, 0, 0, 0, 21, 875, $"تسوية الأجور التقديرية مع الورشة - أمر {order.OrderNumber}", entityId: order.WorkshopId);
+        je.AddLine(workshopPayableAccountId, isDebit ? amount : 0, isDebit ? 0 : amount, 0, 0, 0, 0, 0, 0, 21, 875, $"تسوية الأجور التقديرية مع الورشة - أمر {order.OrderNumber}", entityId: order.WorkshopId);
         je.AddLine(wipAccountId, isDebit ? 0 : amount, isDebit ? amount : 0, 0, 0, 0, 0, 0, 0, 21, 875, $"إقفال أجور تحت التشغيل - أمر {order.OrderNumber}");
         je.ValidateBalance();
         await _unitOfWork.Repository<JournalEntry>().AddAsync(je);

@@ -144,9 +144,8 @@ public partial class AccountingEngine : IAccountingEngine
         }, ct, true);
     }
     /// <summary>
-    /// Each currency uses its own columns. In this loop "debit" holds the IQD amount and "credit"
-    /// holds the USD amount. Inventory is debited and the payable is credited for the expected
-    /// labor. The amount actually paid is then debited to the payable and credited to cash.
+    /// Each currency uses its own columns. Inventory is debited and the payable is credited for the
+    /// expected labor. The amount actually paid is then debited to the payable and credited to cash.
     /// </summary>
     private static void AddPurchaseLaborLines(JournalEntry journalEntry, PurchaseInvoice invoice, Guid inventoryAccountId, Guid payableAccountId, Guid cashAccountId)
     {
@@ -160,19 +159,19 @@ public partial class AccountingEngine : IAccountingEngine
             bool isUsd = currency == "USD";
             if (expectedLabor > 0)
             {
-                decimal debit = isUsd ? 0 : expectedLabor;
-                decimal credit = isUsd ? expectedLabor : 0;
-                journalEntry.AddLine(inventoryAccountId, debit, 0, credit, 0, 0, 0, 0, 0, 21, 875, $"أجور صياغة مشتريات ({currency})");
-                journalEntry.AddLine(payableAccountId, 0, debit, 0, credit, 0, 0, 0, 0, 21, 875, $"أجور صياغة مشتريات على حساب المورد ({currency}): {invoice.SupplierName}", invoice.SupplierId);
+                decimal iqd = isUsd ? 0 : expectedLabor;
+                decimal usd = isUsd ? expectedLabor : 0;
+                journalEntry.AddLine(inventoryAccountId, iqd, 0, usd, 0, 0, 0, 0, 0, 21, 875, $"أجور صياغة مشتريات ({currency})");
+                journalEntry.AddLine(payableAccountId, 0, iqd, 0, usd, 0, 0, 0, 0, 21, 875, $"أجور صياغة مشتريات على حساب المورد ({currency}): {invoice.SupplierName}", invoice.SupplierId);
             }
             
             // Labor with no payment stays open on the payable, because no settlement rows are
             // posted for it.
             if (effectiveLaborPaid <= 0) continue;
-            decimal paidDebit = isUsd ? 0 : effectiveLaborPaid;
-            decimal paidCredit = isUsd ? effectiveLaborPaid : 0;
-            journalEntry.AddLine(payableAccountId, paidDebit, 0, paidCredit, 0, 0, 0, 0, 0, 21, 875, $"تسديد {laborNote} مشتريات ({currency}): {invoice.SupplierName}", invoice.SupplierId);
-            journalEntry.AddLine(cashAccountId, 0, paidDebit, 0, paidCredit, 0, 0, 0, 0, 21, 875, $"تسديد {laborNote} مشتريات نقداً من الصندوق ({currency})");
+            decimal paidIqd = isUsd ? 0 : effectiveLaborPaid;
+            decimal paidUsd = isUsd ? effectiveLaborPaid : 0;
+            journalEntry.AddLine(payableAccountId, paidIqd, 0, paidUsd, 0, 0, 0, 0, 0, 21, 875, $"تسديد {laborNote} مشتريات ({currency}): {invoice.SupplierName}", invoice.SupplierId);
+            journalEntry.AddLine(cashAccountId, 0, paidIqd, 0, paidUsd, 0, 0, 0, 0, 21, 875, $"تسديد {laborNote} مشتريات نقداً من الصندوق ({currency})");
         }
     }
 
@@ -471,7 +470,7 @@ public partial class AccountingEngine : IAccountingEngine
 
             // The labor removed is the stock's average cost for this 24K weight, not the cost the
             // item was added with. This value is returned to the caller.
-            var (totalCostIQD, totalCostUSD) = await GetCompositeScrapReimbursementAsync(inventoryAccountId, target24kWeight, ct);
+            var (totalCostIQD, totalCostUSD) = await GetAverageInventoryLaborCostAsync(inventoryAccountId, target24kWeight, ct);
 
             journalEntry.AddLine(inventoryAccountId, 0, totalCostIQD, 0, totalCostUSD, 0, 0, 0, item.NetWeight, item.Karat, item.Purity, $"حذف مخزون: {item.ProductName} ({item.Karat}K)");
 

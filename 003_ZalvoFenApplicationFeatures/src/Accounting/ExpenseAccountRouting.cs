@@ -22,9 +22,9 @@ public static class ExpenseAccountRouting
     /// </summary>
     public static string ResolveAccountCode(string category) => category?.Trim() switch
     {
-        SalariesCategory          => "5210",
-        OwnerWithdrawalCategory   => "3110",
-        _                         => "5200",
+        SalariesCategory          => AccountCodes.SalariesExpense,
+        OwnerWithdrawalCategory   => AccountCodes.PartnerCurrentAccount,
+        _                         => AccountCodes.OperatingExpenses,
     };
 
     /// <summary>

@@ -34,13 +34,20 @@ public class ProcessVoucherCommandHandler : IRequestHandler<ProcessVoucherComman
         if (string.IsNullOrWhiteSpace(request.OffsetAccountCode))
             return false;
 
-        string[] forbiddenOffsetPrefixes = { "1100", "1101", "1102", "1300", "1402", "3200", "3999", "3210", "5900", "5100", "5300", "5600", "4400", "1104", "1105", "1103" };
+        string[] forbiddenOffsetCodes =
+        {
+            AccountCodes.Cash, AccountCodes.CashierDrawer, AccountCodes.BankAccount, AccountCodes.GoldInventory,
+            AccountCodes.ClearingAccount, AccountCodes.RetainedEarnings, AccountCodes.OpeningBalanceEquity,
+            AccountCodes.ProfitDistribution, AccountCodes.RoundingDifferences, AccountCodes.CostOfGoodsSold,
+            AccountCodes.ManufacturingWaste, AccountCodes.InventoryLossExpense, AccountCodes.InventoryGainRevenue,
+            AccountCodes.BankAccount2, AccountCodes.BankAccount3, AccountCodes.CardMachineAccount
+        };
         // This matches the whole code exactly, not a prefix: "1101" is refused but "11010" passes.
-        if (forbiddenOffsetPrefixes.Contains(request.OffsetAccountCode))
+        if (forbiddenOffsetCodes.Contains(request.OffsetAccountCode))
             throw new InvalidOperationException(
                 $"لا يمكن استخدام حساب {request.OffsetAccountCode} كحساب مقابل للسند. اختر حساب إيرادات/مصروفات.");
 
-        string vaultAccountCode = "1101"; // Cash vault account (الخزنة النقدية)
+        string vaultAccountCode = AccountCodes.CashierDrawer; // Cash vault account (الخزنة النقدية)
 
         // Reading the balance and writing the voucher share one serializable transaction, so two
         // concurrent payouts cannot both pass the drawer check against the same balance.

@@ -6,14 +6,14 @@ namespace ZalvoFen.Application.Features.Accounting;
 
 public static class ZReportCalculator
 {
-    public static readonly string[] CashAccountCodes = { "1100", "1101" };
+    public static readonly string[] CashAccountCodes = { AccountCodes.Cash, AccountCodes.CashierDrawer };
 
     public static async Task<(ZReportSnapshot Snapshot, ZReportPendingDocuments Docs)> ComputeAsync(
         IUnitOfWork unitOfWork,
         DateTime cutoffUtc,
         CancellationToken ct)
     {
-        var (cashBalanceTl, cashBalanceUsd) = await GetCashBalanceAsync(unitOfWork, ct);
+        var (cashBalanceIqd, cashBalanceUsd) = await GetCashBalanceAsync(unitOfWork, ct);
 
         // The newest closure by ClosureDate supplies the previous counted cash; with no closure
         // yet both figures are 0.
@@ -62,17 +62,17 @@ public static class ZReportCalculator
 
         // Any currency other than "USD", including null, is counted as local currency using
         // Amount, while USD expenses use AmountInCurrency.
-        var expenseTl = docs.Expenses.Where(x => x.Currency != "USD").Sum(x => x.Amount);
+        var expenseIqd = docs.Expenses.Where(x => x.Currency != "USD").Sum(x => x.Amount);
         var expenseUsd = docs.Expenses.Where(x => x.Currency == "USD").Sum(x => x.AmountInCurrency);
 
         var snapshot = new ZReportSnapshot(
-            ExpectedCashIQD: cashBalanceTl,
+            ExpectedCashIQD: cashBalanceIqd,
             ExpectedCashUSD: cashBalanceUsd,
             OpeningCashIQD: lastClosure?.ActualCashInRegister ?? 0,
             OpeningCashUSD: lastClosure?.ActualCashInRegisterUSD ?? 0,
             TotalSales: totalSales,
             TotalCashOut: totalReturns,
-            TotalExpenses: expenseTl,
+            TotalExpenses: expenseIqd,
             TotalExpensesUSD: expenseUsd,
             TotalDeferredDebts: totalRecv,
             RoundingDifference: totalRounding);
@@ -80,7 +80,7 @@ public static class ZReportCalculator
         return (snapshot, docs);
     }
 
-    public static async Task<(decimal TL, decimal USD)> GetCashBalanceAsync(
+    public static async Task<(decimal IQD, decimal USD)> GetCashBalanceAsync(
         IUnitOfWork unitOfWork,
         CancellationToken ct)
     {
@@ -99,11 +99,11 @@ public static class ZReportCalculator
             .GroupBy(l => 1)
             .Select(g => new
             {
-                TL = g.Sum(l => l.DebitIQD - l.CreditIQD),
+                IQD = g.Sum(l => l.DebitIQD - l.CreditIQD),
                 USD = g.Sum(l => l.DebitUSD - l.CreditUSD)
             })
             .FirstOrDefaultAsync(ct);
 
-        return (totals?.TL ?? 0, totals?.USD ?? 0);
+        return (totals?.IQD ?? 0, totals?.USD ?? 0);
     }
 }

@@ -189,7 +189,7 @@ public class CloseDailySessionCommandHandler : IRequestHandler<CloseDailySession
         try
         {
             // Label only describes where the shortage was booked; it does not change the posting.
-            var cashAccountLabel = request.ChargeShortageToCashier ? "على ذمة الكاشير" : "مصروف عجز";
+            var shortageBookingLabel = request.ChargeShortageToCashier ? "على ذمة الكاشير" : "مصروف عجز";
             var msg = $"🌙 <b>إغلاق الصندوق (Z-Report)</b>\n" +
                       $"المبيعات: <code>{snapshot.TotalSales:N0}</code>\n" +
                       $"المدفوع نقداً (مرتجعات/مبادلات): <code>{snapshot.TotalCashOut:N0}</code>\n" +
@@ -206,7 +206,7 @@ public class CloseDailySessionCommandHandler : IRequestHandler<CloseDailySession
             // A shortage in either currency sends an alert instead of a plain message.
             if (differenceIQD < 0 || differenceUSD < 0) // Alert on shortage
             {
-                await _telegramBotService.SendAlertAsync($"⚠️ <b>يوجد عجز في الصندوق ({cashAccountLabel})!</b>\n{msg}", ct);
+                await _telegramBotService.SendAlertAsync($"⚠️ <b>يوجد عجز في الصندوق ({shortageBookingLabel})!</b>\n{msg}", ct);
             }
             else
             {

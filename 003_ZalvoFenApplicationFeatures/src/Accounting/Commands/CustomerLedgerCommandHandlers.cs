@@ -48,7 +48,7 @@ public class CustomerLedgerCommandHandlers :
         if (string.IsNullOrWhiteSpace(request.Name) || string.IsNullOrWhiteSpace(request.Phone))
             return new CustomerLedgerCommandResult(false, "يرجى إدخال اسم العميل ورقم الهاتف.");
 
-        // فق٣: رصيد افتتاحي غير صفري في يوم مغلق → يدخل أرصدة الميزانية ويُعدّل لاحقاً.
+        // رصيد افتتاحي غير صفري في يوم مغلق → يدخل أرصدة الميزانية ويُعدّل لاحقاً.
         if (request.OpeningBalanceIQD != 0m)
             await DailyClosureGuard.EnsureTodayOpenAsync(_unitOfWork, ct);
         // The customer is saved before the opening entry so that customer.Id exists for the
@@ -254,10 +254,10 @@ public class CustomerLedgerCommandHandlers :
             var receivable      = await FindAccountAsync(ReceivablesAccount, ct);
             var cash            = await FindAccountAsync(CashAccount, ct);
             // Scrap is posted to account 1310, not GoldInventoryAccount (1300).
-            var goldInventory   = await FindAccountAsync("1310", ct);
+            var scrapGold       = await FindAccountAsync(AccountCodes.ScrapGoldInventory, ct);
             var clearingAccount = await FindAccountAsync(ClearingAccount, ct);
 
-            if (receivable == null || cash == null || goldInventory == null || clearingAccount == null)
+            if (receivable == null || cash == null || scrapGold == null || clearingAccount == null)
             {
                 await _unitOfWork.RollbackTransactionAsync(ct);
                 return new CustomerLedgerCommandResult(false, "لا يمكن تنفيذ العملية: هناك خطأ في شجرة الحسابات (حسابات غير موجودة).");
@@ -278,7 +278,7 @@ public class CustomerLedgerCommandHandlers :
             // debited to clearing and then credited to the receivable or converted below.
             if (scrapWeight > 0m)
             {
-                lines.Add(new OpeningBalanceItem { AccountId = goldInventory.Id, DebitGold  = scrapWeight, Karat = karat, Purity = purity });
+                lines.Add(new OpeningBalanceItem { AccountId = scrapGold.Id, DebitGold  = scrapWeight, Karat = karat, Purity = purity });
                 lines.Add(new OpeningBalanceItem { AccountId = clearingAccount.Id, CreditGold = scrapWeight, Karat = karat, Purity = purity });
                 // Carry the scrap's IQD value through the clearing account.
                 lines.Add(new OpeningBalanceItem { AccountId = clearingAccount.Id, DebitIQD = scrapIQD });
@@ -322,13 +322,13 @@ public class CustomerLedgerCommandHandlers :
                 lines.Add(new OpeningBalanceItem { AccountId = receivable.Id, CreditUSD = settledUSD, EntityId = customer.Id });
             }
 
-            var what = new List<string>();
-            if (cashIQD   > 0m) what.Add($"{cashIQD:N0} د.ع");
-            if (cashUSD   > 0m) what.Add($"{cashUSD:N2} $");
-            if (scrapWeight > 0m) what.Add($"كسر {scrapWeight:N3}غ عيار {karat} × {request.ScrapPricePerGram:N0}");
+            var paymentParts = new List<string>();
+            if (cashIQD   > 0m) paymentParts.Add($"{cashIQD:N0} د.ع");
+            if (cashUSD   > 0m) paymentParts.Add($"{cashUSD:N2} $");
+            if (scrapWeight > 0m) paymentParts.Add($"كسر {scrapWeight:N3}غ عيار {karat} × {request.ScrapPricePerGram:N0}");
             var rateText = needsRate ? $" | سعر الصرف {rate:N0}" : string.Empty;
             var settledText = debtCurrency == "IQD" ? $"{settledIQD:N0} د.ع" : $"{settledUSD:N2} $";
-            var description = $"تسديد مختلط من {customer.CustomerName}: {string.Join(" + ", what)} = {settledText}{rateText}";
+            var description = $"تسديد مختلط من {customer.CustomerName}: {string.Join(" + ", paymentParts)} = {settledText}{rateText}";
             if (!string.IsNullOrWhiteSpace(request.Reference)) description += " | مرجع: " + request.Reference.Trim();
             if (!string.IsNullOrWhiteSpace(request.Notes)) description += " | " + request.Notes.Trim();
 

@@ -52,7 +52,7 @@ public class RecordManualJournalEntryCommandHandler : IRequestHandler<RecordManu
     {
         // Manual journal entries are restricted to the owner.
         _auth.RequireRole(UserRole.Admin);
-        // ق٣: التاريخ بتوقيت العراق (نصف الليل لا يتحول ليوم آخر) + لا قيد بتاريخ مغلق.
+        // التاريخ بتوقيت العراق (نصف الليل لا يتحول ليوم آخر) + لا قيد بتاريخ مغلق.
         var entryDate = BusinessClock.DateOf(request.EntryDate);
         var lastClosed = await DailyClosureGuard.LastClosedDateAsync(_unitOfWork, cancellationToken);
         // The closing date itself is closed too. Entries are allowed only after lastClosed.

@@ -14,13 +14,13 @@ namespace ZalvoFen.Application.Features.Accounting.Commands;
 /// </summary>
 public class RecordOpeningBalanceCommandHandler : IRequestHandler<RecordOpeningBalanceCommand, bool>
 {
-    private readonly IAccountingEngine _IAccountingEngine;
+    private readonly IAccountingEngine _accountingEngine;
     private readonly IUnitOfWork _unitOfWork;
     private readonly ZalvoFen.Application.Common.Interfaces.IAuthorizationService _auth;
 
-    public RecordOpeningBalanceCommandHandler(IAccountingEngine IAccountingEngine, IUnitOfWork unitOfWork, ZalvoFen.Application.Common.Interfaces.IAuthorizationService auth)
+    public RecordOpeningBalanceCommandHandler(IAccountingEngine accountingEngine, IUnitOfWork unitOfWork, ZalvoFen.Application.Common.Interfaces.IAuthorizationService auth)
     {
-        _IAccountingEngine = IAccountingEngine;
+        _accountingEngine = accountingEngine;
         _unitOfWork = unitOfWork;
         _auth = auth;
     }
@@ -73,7 +73,7 @@ public class RecordOpeningBalanceCommandHandler : IRequestHandler<RecordOpeningB
 
         // Only the non-empty lines are posted, so blank rows never become zero-value journal
         // lines.
-        await _IAccountingEngine.RecordCustomJournalEntryAsync(
+        await _accountingEngine.RecordCustomJournalEntryAsync(
             request.EntryDate,
             "OP-BAL",
             "الأرصدة الافتتاحية",

@@ -96,7 +96,7 @@ public class ReverseJournalEntryCommandHandler : IRequestHandler<ReverseJournalE
         // "Reversal of" names this entry number in its description.
         var alreadyReversed = await _unitOfWork.Repository<JournalEntry>().Query()
             .AsNoTracking()
-            .AnyAsync(x => x.ReferenceNumber.StartsWith("Reversal of")
+            .AnyAsync(x => x.ReferenceNumber.StartsWith(JournalReversalRules.ReversalReferencePrefix)
                 && x.Description.Contains(entry.EntryNumber), cancellationToken);
 
         if (alreadyReversed)

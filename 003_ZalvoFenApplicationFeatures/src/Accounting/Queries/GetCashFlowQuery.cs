@@ -35,7 +35,7 @@ public class CashFlowDto
     public decimal StartingBalanceEUR { get; set; }
     public decimal EndingBalanceEUR => StartingBalanceEUR + NetCashFlowEUR;
 
-    // ── Gold (18K in grams) Cash Flow ──
+    // ── Gold (21K in grams) Cash Flow ──
     public decimal CashInflowsGold { get; set; }
     public decimal CashOutflowsGold { get; set; }
     public decimal NetCashFlowGold => CashInflowsGold - CashOutflowsGold;
@@ -58,7 +58,7 @@ public class GetCashFlowQueryHandler : IRequestHandler<GetCashFlowQuery, CashFlo
     {
         // Only lines on these six account codes (the main cash box, the drawer, the card machine and
         // the banks) count as cash; journal lines on any other account are left out.
-        var cashAccountCodes = new[] { AccountCodes.Cash, "1101", "1102", "1103", "1104", "1105" };
+        var cashAccountCodes = new[] { AccountCodes.Cash, AccountCodes.CashierDrawer, AccountCodes.BankAccount, AccountCodes.CardMachineAccount, AccountCodes.BankAccount2, AccountCodes.BankAccount3 };
 
         // Lines of deleted journal entries are left out, so only entries still in force affect the
         // figures.
@@ -79,7 +79,7 @@ public class GetCashFlowQueryHandler : IRequestHandler<GetCashFlowQuery, CashFlo
         var iqdNet = entries.Sum(x => x.DebitIQD - x.CreditIQD);
         var usdNet = entries.Sum(x => x.DebitUSD - x.CreditUSD);
         var eurNet = entries.Sum(x => x.DebitEUR - x.CreditEUR);
-        // Each line's gold weight is scaled to 18-carat grams by purity over 875; for example 10 g
+        // Each line's gold weight is scaled to 21-carat grams by purity over 875; for example 10 g
         // at purity 750 gives 10 × 750 / 875 ≈ 8.57 g. A purity of zero or below leaves the weight
         // as it is.
         var goldNet = entries.Sum(x => (x.DebitGold - x.CreditGold) * (x.Purity > 0 ? x.Purity / 875m : 1m));

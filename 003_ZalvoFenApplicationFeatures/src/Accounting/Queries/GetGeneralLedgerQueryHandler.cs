@@ -131,12 +131,12 @@ public class GetGeneralLedgerQueryHandler : IRequestHandler<GetGeneralLedgerQuer
             reversalDescriptions = await _unitOfWork.Repository<JournalEntry>().Query()
                 .AsNoTracking()
                 .Where(x => x.EntryDate >= earliestEntry
-                         && x.ReferenceNumber.StartsWith("Reversal of"))
+                         && x.ReferenceNumber.StartsWith(JournalReversalRules.ReversalReferencePrefix))
                 .Select(x => x.Description)
                 .ToListAsync(cancellationToken);
         }
 
-        var reversalEntryNumbersInPage = distinctEntryNumbers
+        var reversedEntryNumbers = distinctEntryNumbers
             .Where(n => reversalDescriptions.Any(d => d.Contains(n)))
             .ToHashSet();
 
@@ -145,7 +145,7 @@ public class GetGeneralLedgerQueryHandler : IRequestHandler<GetGeneralLedgerQuer
             // IsReversal comes from the reference rule, while IsReversed comes from the
             // description match above; one line can carry both flags.
             line.IsReversal = JournalReversalRules.IsReversalEntry(line.ReferenceNumber);
-            line.IsReversed = reversalEntryNumbersInPage.Contains(line.EntryNumber);
+            line.IsReversed = reversedEntryNumbers.Contains(line.EntryNumber);
         }
 
         // Calculate running balances

@@ -59,7 +59,7 @@ public class GetTodayJournalLogQueryHandler : IRequestHandler<GetTodayJournalLog
             }).ToListAsync(cancellationToken);
 
         // Mark Reversed: entries that have a reversal pair
-        var reversedRefs = entries.Where(e => JournalReversalRules.IsReversalEntry(e.ReferenceNumber)).Select(e => e.Description).ToList();
+        var reversalDescriptions = entries.Where(e => JournalReversalRules.IsReversalEntry(e.ReferenceNumber)).Select(e => e.Description).ToList();
         // Reversal entries are matched to originals by finding the original's entry number inside
         // the reversal's description.
         foreach (var e in entries)
@@ -69,7 +69,7 @@ public class GetTodayJournalLogQueryHandler : IRequestHandler<GetTodayJournalLog
             e.EntryDate = DateTime.SpecifyKind(e.EntryDate, DateTimeKind.Utc).ToLocalTime();
             e.IsReversal = JournalReversalRules.IsReversalEntry(e.ReferenceNumber);
             // A reversal entry is never itself marked reversed.
-            e.IsReversed = !e.IsReversal && reversedRefs.Any(d => d.Contains(e.EntryNumber));
+            e.IsReversed = !e.IsReversal && reversalDescriptions.Any(d => d.Contains(e.EntryNumber));
         }
 
         return entries;
