@@ -70,7 +70,7 @@ public class DeleteGoldItemHandler : IRequestHandler<DeleteGoldItemCommand, bool
                 // Net 24k equivalent over every matched row. Earlier restorations (positive rows)
                 // cancel earlier usage (negative rows), so scrap already returned is not restored
                 // again.
-                var scrapReceiptsLookup = -conversionRows
+                var usedScrapPure24k = -conversionRows
                     .Sum(x => GoldHelper.To24kEquivalent(x.Weight, x.Purity));
 
                 var scrapReceiptsToRemove = conversionRows
@@ -80,7 +80,7 @@ public class DeleteGoldItemHandler : IRequestHandler<DeleteGoldItemCommand, bool
                     .OrderByDescending(g => g.Net)
                     .ToList();
 
-                var remainingScrapReceiptToRemove = scrapReceiptsLookup;
+                var remainingScrapReceiptToRemove = usedScrapPure24k;
                 foreach (var rec in scrapReceiptsToRemove)
                 {
                     // A small tolerance stops the loop on rounding residue left by the 3-decimal
@@ -108,10 +108,10 @@ public class DeleteGoldItemHandler : IRequestHandler<DeleteGoldItemCommand, bool
                     remainingScrapReceiptToRemove -= GoldHelper.To24kEquivalent(weightToRemove, purity);
                 }
 
-                if (scrapReceiptsLookup > 0)
+                if (usedScrapPure24k > 0)
                 {
                     var usedScrapWeight = GoldHelper.RoundGoldValue(
-                        (scrapReceiptsLookup * 1000m) / (item.Purity > 0 ? item.Purity : 1000m),
+                        (usedScrapPure24k * 1000m) / (item.Purity > 0 ? item.Purity : 1000m),
                         3);
                     scrapReductionToRestore = usedScrapWeight;
                 }
@@ -132,32 +132,32 @@ public class DeleteGoldItemHandler : IRequestHandler<DeleteGoldItemCommand, bool
                     .OrderByDescending(x => x.CreatedAt)
                     .ToListAsync(ct);
 
-                var remainingUsedScrapToRestore = weightToReverse;
+                var remainingPureToRestore = weightToReverse;
                 foreach (var layer in purchaseLayers)
                 {
-                    if (remainingUsedScrapToRestore <= 0.0001m)
+                    if (remainingPureToRestore <= 0.0001m)
                         break;
 
-                    var restoredOnLayer = layer.Weight - layer.RemainingWeight;
-                    if (restoredOnLayer <= 0)
+                    var consumedOnLayer = layer.Weight - layer.RemainingWeight;
+                    if (consumedOnLayer <= 0)
                         continue;
 
                     var layerPurity = layer.Purity > 0 ? layer.Purity : 1000m;
-                    var layerWeightToRestore = GoldHelper.RoundGoldValue((remainingUsedScrapToRestore * 1000m) / layerPurity, 3);
+                    var layerWeightToRestore = GoldHelper.RoundGoldValue((remainingPureToRestore * 1000m) / layerPurity, 3);
                     // A lot never gets back more than was taken from it.
-                    layerWeightToRestore = Math.Min(layerWeightToRestore, restoredOnLayer);
+                    layerWeightToRestore = Math.Min(layerWeightToRestore, consumedOnLayer);
 
                     if (layerWeightToRestore > 0)
                     {
                         layer.RestoreWeight(layerWeightToRestore);
-                        remainingUsedScrapToRestore -= GoldHelper.To24kEquivalent(layerWeightToRestore, layerPurity);
+                        remainingPureToRestore -= GoldHelper.To24kEquivalent(layerWeightToRestore, layerPurity);
                     }
                 }
 
                 // Whatever the lots could not absorb becomes grams at the item's purity. A
                 // non-zero value triggers the deletion entry.
-                inventoryWeightLeftForVault = remainingUsedScrapToRestore > 0.0005m
-                    ? GoldHelper.RoundGoldValue((remainingUsedScrapToRestore * 1000m) / (item.Purity > 0 ? item.Purity : 1000m), 3)
+                inventoryWeightLeftForVault = remainingPureToRestore > 0.0005m
+                    ? GoldHelper.RoundGoldValue((remainingPureToRestore * 1000m) / (item.Purity > 0 ? item.Purity : 1000m), 3)
                     : 0m;
             }
 

@@ -94,7 +94,7 @@ public partial class InventoryCommandCenterHandlers :
             }
 
             // The stored value is net weight times rate. Stones and labour are passed separately.
-            decimal hym = request.NetWeight * goldRate;
+            decimal purchasePrice = request.NetWeight * goldRate;
 
             var item = new GoldItem(
                 finalBarcode,
@@ -108,7 +108,7 @@ public partial class InventoryCommandCenterHandlers :
                 request.StoneCost,
                 request.ProfitMargin,
                 request.SupplierName,
-                hym,
+                purchasePrice,
                 goldRate,
                 request.IsBulkItem,
                 request.PieceCount,
@@ -187,7 +187,7 @@ public partial class InventoryCommandCenterHandlers :
                     
                 // The vault balance is the signed sum of its transactions, grouped by karat and
                 // purity. Groups at zero or below are ignored.
-                var trayVolume = transactions
+                var scrapPools = transactions
                     .GroupBy(x => new { x.Karat, x.Purity })
                     .Select(g => new { g.Key.Karat, g.Key.Purity, Weight = g.Sum(x => x.Weight) })
                     .Where(x => x.Weight > 0)
@@ -195,21 +195,21 @@ public partial class InventoryCommandCenterHandlers :
 
                 decimal remainingPureGoldToDeduct = ZalvoFen.Domain.Common.GoldHelper.To24kEquivalent(request.NetWeight, request.Purity);
                 
-                decimal totalPureGoldInVault = trayVolume.Sum(x => 
+                decimal totalPureGoldInVault = scrapPools.Sum(x => 
                     ZalvoFen.Domain.Common.GoldHelper.To24kEquivalent(x.Weight, x.Purity));
 
                 if (totalPureGoldInVault < remainingPureGoldToDeduct - 0.01m)
                     throw new InvalidOperationException("رصيد الذهب الكسر في الخزنة غير كافِ لإضافة هذه القطعة بعد حساب فرق العيار. قم بشراء ذهب أولاً.");
 
-                foreach (var tray in trayVolume)
+                foreach (var pool in scrapPools)
                 {
                     if (remainingPureGoldToDeduct <= 0) break;
 
-                    decimal trayPureGold = ZalvoFen.Domain.Common.GoldHelper.To24kEquivalent(tray.Weight, tray.Purity);
-                    decimal pureGoldToDeduct = Math.Min(trayPureGold, remainingPureGoldToDeduct);
+                    decimal poolPureGold = ZalvoFen.Domain.Common.GoldHelper.To24kEquivalent(pool.Weight, pool.Purity);
+                    decimal pureGoldToDeduct = Math.Min(poolPureGold, remainingPureGoldToDeduct);
                     
-                    // Convert the required pure weight back to raw gross weight using the tray's purity rate
-                    decimal rawWeightToDeduct = (pureGoldToDeduct * 1000) / tray.Purity;
+                    // Convert the required pure weight back to raw gross weight using the pool's purity rate
+                    decimal rawWeightToDeduct = (pureGoldToDeduct * 1000) / pool.Purity;
                     rawWeightToDeduct = ZalvoFen.Domain.Common.GoldHelper.RoundGoldValue(rawWeightToDeduct, 3);
 
                     if (rawWeightToDeduct <= 0) continue;
@@ -217,7 +217,7 @@ public partial class InventoryCommandCenterHandlers :
                     // Usage is recorded as a negative-weight transaction linked to the new
                     // barcode, rather than by editing existing rows.
                     var scrapTx = new ScrapVaultTransaction(
-                        tray.Karat, tray.Purity, -rawWeightToDeduct, 
+                        pool.Karat, pool.Purity, -rawWeightToDeduct, 
                         "Scrap Usage (Converted)", item.Barcode);
                         
                     await _unitOfWork.Repository<ScrapVaultTransaction>().AddAsync(scrapTx);

@@ -109,8 +109,8 @@ namespace ZalvoFen.Application.Features.Inventory
                 await _unitOfWork.Repository<GoldItem>().AddAsync(mergedItem);
 
                 // 3. حساب القيمة المالية الإجمالية دفترياً
-                decimal totalMergedAmount = 0;
-                decimal totalMergedScrapCost = 0;
+                decimal totalMergedLaborIQD = 0;
+                decimal totalMergedLaborUSD = 0;
 
                 // 4. معالجة الأصناف المصدر
                 foreach (var item in items)
@@ -130,7 +130,7 @@ namespace ZalvoFen.Application.Features.Inventory
 
                     // The labour cost (IQD and USD) released here is summed across all sources.
                     // It then becomes the opening value of the merged piece.
-                    var (amt, scrap) = await _accountingEngine.RecordInventoryDeletionAsync(item, ct);
+                    var (removedLaborIQD, removedLaborUSD) = await _accountingEngine.RecordInventoryDeletionAsync(item, ct);
                     
                     // نقل حركات الكسر المرتبطة بالصنف إلى الباركود الجديد (للحفاظ على دقة دفاتر الكسر)
                     string conversionRef = "تحويل بضاعة مستعملة: " + item.Barcode;
@@ -175,10 +175,10 @@ namespace ZalvoFen.Application.Features.Inventory
                         }
                     }
 
-                    totalMergedAmount += amt;
-                    totalMergedScrapCost += scrap;
+                    totalMergedLaborIQD += removedLaborIQD;
+                    totalMergedLaborUSD += removedLaborUSD;
                     
-                    // Keeping originals marks them Switched instead of removing them. This keeps
+                    // Keeping originals marks them Archived instead of removing them. This keeps
                     // them out of the vault and shop-floor states that a later merge accepts.
                     if (request.KeepOriginals)
                     {
@@ -192,7 +192,7 @@ namespace ZalvoFen.Application.Features.Inventory
                 }
 
                 // 5. إضافة قيمة الدمج إلى الصنف الجديد وتسجيل دفتر الدمج
-                await _accountingEngine.RecordInventoryAdditionAsync(mergedItem, totalMergedAmount, ct, totalMergedScrapCost);
+                await _accountingEngine.RecordInventoryAdditionAsync(mergedItem, totalMergedLaborIQD, ct, totalMergedLaborUSD);
 
                 // Pending changes are saved inside the open transaction before it commits.
                 await _unitOfWork.SaveChangesAsync(ct);

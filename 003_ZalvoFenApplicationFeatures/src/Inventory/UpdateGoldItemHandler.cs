@@ -90,8 +90,8 @@ public class UpdateGoldItemHandler : IRequestHandler<UpdateGoldItemCommand, bool
                 netWeightDiff = GoldHelper.RoundGoldValue(fineDiff24 * 1000m / (basisPurity > 0 ? basisPurity : 1000m), 3);
             }
 
-            // Check if we already created the ledger entry for this item
-            bool hasLedgerEntry = await _unitOfWork.Repository<ScrapVaultTransaction>().Query()
+            // Check whether this barcode already has a scrap-vault withdrawal (a negative scrap row)
+            bool drewFromScrapVault = await _unitOfWork.Repository<ScrapVaultTransaction>().Query()
                 .AnyAsync(x => x.Reference == item.Barcode && x.Weight < 0, ct);
 
             if (netWeightDiff > 0)
@@ -101,7 +101,7 @@ public class UpdateGoldItemHandler : IRequestHandler<UpdateGoldItemCommand, bool
                 // The presence of a negative scrap transaction referencing this barcode decides
                 // which pool balances the change: purchases when there is none, the scrap vault
                 // when there is one. The same flag also gates the accounting posting further down.
-                if (!hasLedgerEntry)
+                if (!drewFromScrapVault)
                 {
                     // Validate purchased gold has sufficient balance before consuming
                     List<PurchaseInvoiceItem> availableItems = await _unitOfWork.Repository<PurchaseInvoiceItem>().Query()
@@ -216,7 +216,7 @@ public class UpdateGoldItemHandler : IRequestHandler<UpdateGoldItemCommand, bool
                 // karat the item had before this edit.
                 decimal diff24 = GoldHelper.To24kEquivalent(diff, oldPurity);
 
-                if (!hasLedgerEntry)
+                if (!drewFromScrapVault)
                 {
                     // Restore weight to purchase items (newest first)
                     List<PurchaseInvoiceItem>? items = await _unitOfWork.Repository<PurchaseInvoiceItem>().Query()
@@ -284,8 +284,8 @@ public class UpdateGoldItemHandler : IRequestHandler<UpdateGoldItemCommand, bool
                 _unitOfWork, item.Id,
                 request.NewSupplierLaborAmount, request.NewSupplierLaborCurrency, ct);
 
-            // Items already in the ledger get their weight change posted to accounting
-            if (hasLedgerEntry && netWeightDiff != 0)
+            // Items that drew from the scrap vault get their weight change posted to accounting
+            if (drewFromScrapVault && netWeightDiff != 0)
             {
                 // A decrease is posted at the old karat and purity and an increase at the new
                 // ones, matching how the weight moved in the vault above.

@@ -31,7 +31,7 @@ namespace ZalvoFen.Application.Features.Manufacturing
                     throw new Exception("لا يمكن استلام بضاعة بوزن أو أجرة صياغة سالبة.");
             }
 
-            // G1: items received without an explicit purity take the nominal purity
+            // Items received without an explicit purity take the nominal purity
             // of their karat.
             var receivedItems = request.ReceivedItems.Select(i => i.Purity > 0
                 ? i
@@ -47,7 +47,7 @@ namespace ZalvoFen.Application.Features.Manufacturing
                 if (order == null || order.Status != "Pending")
                     throw new Exception("أمر الشغل غير موجود أو مكتمل مسبقاً.");
 
-                // G1.2: every received item is converted to WIP weight at the purity the
+                // Every received item is converted to WIP weight at the purity the
                 // issue posted.
                 var sentPurity = await GetSentPurityAsync(order, cancellationToken);
                 // Each piece is restated in sent-purity grams, so gold of mixed karats can be
@@ -58,7 +58,7 @@ namespace ZalvoFen.Application.Features.Manufacturing
 
                 var totalWipReceived = wipWeights.Sum();
 
-                // G1.5/G1.7: the order can only be closed once all sent gold is either
+                // The order can only be closed once all sent gold is either
                 // received or declared as waste.
                 var remaining = order.SentRawWeight - totalWipReceived - request.WasteWeight;
                 // 0.01 g tolerance. For example, sent 100, received 95 WIP, waste 4.995 leaves
@@ -98,7 +98,7 @@ namespace ZalvoFen.Application.Features.Manufacturing
                     var receipt = new ManufacturingReceipt(order.Id, barcode, item.Weight, item.Karat, item.Purity, item.LaborCost);
                     await _unitOfWork.Repository<ManufacturingReceipt>().AddAsync(receipt);
 
-                    // G5.2: a restock adds the received pieces and weight to the existing bulk
+                    // A restock adds the received pieces and weight to the existing bulk
                     // item; otherwise a new item is created.
                     if (item.TargetBulkItemId.HasValue)
                     {
@@ -142,9 +142,9 @@ namespace ZalvoFen.Application.Features.Manufacturing
 
                 await _accountingEngine.RecordManufacturingSettlementAsync(order, cancellationToken);
 
-                // G1.5/G1.7: release the workshop's gold and post any waste for the order.
-                var savedOffset = Math.Max(0, wasteToPost);
-                order.Workshop.RemoveGold(order.SentRawWeight - savedOffset, savedOffset);
+                // Release the workshop's gold and post any waste for the order.
+                var clampedWaste = Math.Max(0, wasteToPost);
+                order.Workshop.RemoveGold(order.SentRawWeight - clampedWaste, clampedWaste);
 
                 if (wasteToPost != 0)
                 {

@@ -48,7 +48,7 @@ namespace ZalvoFen.Application.Features.Manufacturing
             if (request.EstimatedWorkshopFees < 0)
                 throw new Exception("لا يمكن أن تكون الأجور التقديرية سالبة.");
 
-            // G1: issue at the stock's real purity when it is given, otherwise at the
+            // Issue at the stock's real purity when it is given, otherwise at the
             // nominal purity of the sent karat.
             decimal sentPurity = request.SentPurity > 0 ? request.SentPurity : GoldHelper.GetPurity(request.SentKarat);
 
@@ -135,7 +135,7 @@ namespace ZalvoFen.Application.Features.Manufacturing
                 }
                 else
                 {
-                    // G1.4: deduct from the scrap vault by karat AND purity.
+                    // Deduct from the scrap vault by karat AND purity.
                     var availableToCut = await _unitOfWork.Repository<ScrapVaultTransaction>().Query()
                         .Where(x => x.Karat == request.SentKarat && x.Purity == sentPurity)
                         .SumAsync(x => x.Weight, cancellationToken);
@@ -164,7 +164,7 @@ namespace ZalvoFen.Application.Features.Manufacturing
         }
 
         /// <summary>
-        /// G1: the purity of the stock that a job order sent, read from the issue journal's
+        /// The purity of the stock that a job order sent, read from the issue journal's
         /// gold debit on account 1320. Falls back to the karat ratio when no purity was posted.
         /// </summary>
         private async Task<decimal> GetSentPurityAsync(
@@ -172,18 +172,18 @@ namespace ZalvoFen.Application.Features.Manufacturing
         {
             // Takes the first gold debit on 1320 under the order's reference number. No ordering
             // is applied, so with several such lines the choice is not fixed.
-            var issuePurities = await _unitOfWork.Repository<JournalEntry>().Query()
+            var issuePurity = await _unitOfWork.Repository<JournalEntry>().Query()
                 .AsNoTracking()
                 .Where(e => e.ReferenceNumber == order.OrderNumber)
                 .SelectMany(e => e.Lines)
-                .Where(l => l.Account!.AccountCode == "1320"
+                .Where(l => l.Account!.AccountCode == Accounting.AccountCodes.WorkshopTrusts
                             && l.DebitGold > 0)
                 .Select(l => l.Purity)
                 .FirstOrDefaultAsync(cancellationToken);
 
             // Zero means either no line matched or the posted purity was zero. In both cases the
             // nominal karat purity is used.
-            return issuePurities > 0 ? issuePurities : GoldHelper.GetPurity(order.SentKarat);
+            return issuePurity > 0 ? issuePurity : GoldHelper.GetPurity(order.SentKarat);
         }
 
         /// <summary>
@@ -206,7 +206,7 @@ namespace ZalvoFen.Application.Features.Manufacturing
             ).ToList();
         }
 
-        // G2.7: total gold currently held by all workshops.
+        // Total gold currently held by all workshops.
         public async Task<decimal> Handle(GetTotalGoldInWorkshopsQuery request, CancellationToken cancellationToken)
         {
             return await _unitOfWork.Repository<Workshop>().Query()

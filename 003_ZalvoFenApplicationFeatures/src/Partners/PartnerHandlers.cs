@@ -115,10 +115,10 @@ public class PartnerHandlers : IRequestHandler<CreatePartnerCommand, Guid>,
             var saved = await _unitOfWork.SaveChangesAsync(ct);
             // The result reflects whether any row was written, but the transaction is committed
             // either way.
-            var committed = saved > 0;
+            var anyRowWritten = saved > 0;
 
             await _unitOfWork.CommitTransactionAsync(ct);
-            return committed;
+            return anyRowWritten;
         }
         catch
         {
@@ -146,10 +146,10 @@ public class PartnerHandlers : IRequestHandler<CreatePartnerCommand, Guid>,
             await _accountingEngine.RecordPartnerDepositAsync(partner, request.AmountIQD, request.Notes, ct);
 
             var saved = await _unitOfWork.SaveChangesAsync(ct);
-            var committed = saved > 0;
+            var anyRowWritten = saved > 0;
 
             await _unitOfWork.CommitTransactionAsync(ct);
-            return committed;
+            return anyRowWritten;
         }
         catch
         {
@@ -204,10 +204,10 @@ public class PartnerHandlers : IRequestHandler<CreatePartnerCommand, Guid>,
             }
 
             var saved = await _unitOfWork.SaveChangesAsync(ct);
-            var committed = saved > 0;
+            var anyRowWritten = saved > 0;
 
             await _unitOfWork.CommitTransactionAsync(ct);
-            return committed;
+            return anyRowWritten;
         }
         catch
         {
@@ -237,14 +237,14 @@ public class PartnerHandlers : IRequestHandler<CreatePartnerCommand, Guid>,
 
     public async Task<PartnerDto?> Handle(GetPartnerByIdQuery request, CancellationToken ct)
     {
-        var x = await _unitOfWork.Repository<Partner>().Query()
+        var partner = await _unitOfWork.Repository<Partner>().Query()
             .AsNoTracking()
             .FirstOrDefaultAsync(x => x.Id == request.Id, ct);
 
-        if (x == null) return null;
+        if (partner == null) return null;
 
-        return new PartnerDto(x.Id, x.FullName, x.Phone,
-            x.OwnershipPercentage, x.CapitalBalance, x.IsActive,
-            x.CurrentAccountBalance, x.ProfitShareDue);
+        return new PartnerDto(partner.Id, partner.FullName, partner.Phone,
+            partner.OwnershipPercentage, partner.CapitalBalance, partner.IsActive,
+            partner.CurrentAccountBalance, partner.ProfitShareDue);
     }
 }

@@ -75,7 +75,7 @@ namespace ZalvoFen.Application.Features.Purchases
                     // Only expense names that resolve to account code 5200 are accepted as shop
                     // expenses. Any name that routes to another code is treated as a reserved
                     // section.
-                    if (ExpenseAccountRouting.ResolveAccountCode(exp.ExpenseType) != "5200")
+                    if (ExpenseAccountRouting.ResolveAccountCode(exp.ExpenseType) != AccountCodes.OperatingExpenses)
                         throw new InvalidOperationException(
                             $"لا يمكن تسجيل مصروف فاتورة شراء باسم \"{exp.ExpenseType.Trim()}\" لأنه قسم محجوز. اختر اسماً آخر.");
                 }
@@ -148,7 +148,7 @@ namespace ZalvoFen.Application.Features.Purchases
         }
 
         /// <summary>
-        /// يعكس (يلغي) PostJournalEntryAsync لمصروفات المحل المرتبطة بهذه الفاتورة ثم يحذف سجلات Expense،
+        /// يعكس (يلغي) عبر ReverseExpenseAsync قيود مصروفات المحل المرتبطة بهذه الفاتورة ثم يحذف سجلات Expense،
         /// حتى لا تبقى حركاتها المالية المؤكدة في القاعدة وعلى الكاش بعد إلغاء/تعديل الفاتورة.
         /// </summary>
         private async Task ReverseShopExpensesAsync(Guid invoiceId, CancellationToken ct)
@@ -305,7 +305,7 @@ namespace ZalvoFen.Application.Features.Purchases
             // The supplier's balance is credit minus debit in pure gold, as the supplier list
             // shows it; a negative balance is gold the supplier owes the shop.
             var balancePure = await _unitOfWork.Repository<JournalEntryLine>().Query()
-                .Where(x => x.Account.AccountCode == "2100" && x.EntityId == invoice.SupplierId)
+                .Where(x => x.Account.AccountCode == AccountCodes.AccountsPayable && x.EntityId == invoice.SupplierId)
                 .SumAsync(x => (x.CreditGold * x.Purity) / 1000m - (x.DebitGold * x.Purity) / 1000m, ct);
             var paidPure = paidGold > 0 ? GoldHelper.To24kEquivalent(paidGold, GoldHelper.GetPurity(paidGoldKarat)) : 0m;
 
@@ -510,7 +510,7 @@ namespace ZalvoFen.Application.Features.Purchases
             // If account 2100 is not found this yields Guid.Empty, so no legs will match and the
             // result is (21, 0).
             var payableId = await _unitOfWork.Repository<ChartOfAccount>().Query()
-                .Where(x => x.AccountCode == "2100")
+                .Where(x => x.AccountCode == AccountCodes.AccountsPayable)
                 .Select(x => x.Id)
                 .FirstOrDefaultAsync(ct);
 
@@ -577,13 +577,13 @@ namespace ZalvoFen.Application.Features.Purchases
                     throw new InvalidOperationException("لا يمكن تعديل فاتورة تعود ليوم تم إغلاق الصندوق فيه.");
 
                 // لا يُسمح بتغيير المورد لفاتورة حصل عليها تسديد ذهب لاحق.
-                var (_, laterPaidGold) = await GetPaidGoldPaymentAsync(oldInvoice.InvoiceNumber, ct);
-                var originalPaidGold = oldInvoice.PaidAmountGold;
+                var (_, purchaseTimePaidGold) = await GetPaidGoldPaymentAsync(oldInvoice.InvoiceNumber, ct);
+                var storedPaidGold = oldInvoice.PaidAmountGold;
                 // Gold settled on this invoice after purchase is the stored paid gold minus the
                 // gold from the original purchase legs. For example, 12 g stored minus 10 g from
                 // the original legs gives 2 g of later settlements. Math.Max keeps the result at
                 // zero or above when the stored value is the smaller one.
-                var laterPaidGoldAmount = Math.Max(0m, originalPaidGold - laterPaidGold);
+                var laterPaidGoldAmount = Math.Max(0m, storedPaidGold - purchaseTimePaidGold);
                 // The supplier cannot change while later gold settlements exist, because those
                 // settlements stay posted against the original supplier.
                 if (laterPaidGoldAmount > 0 && oldInvoice.SupplierId != request.SupplierId)

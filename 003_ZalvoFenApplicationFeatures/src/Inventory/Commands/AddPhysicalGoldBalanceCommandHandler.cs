@@ -66,12 +66,12 @@ public class AddPhysicalGoldBalanceCommandHandler : IRequestHandler<AddPhysicalG
             throw new InvalidOperationException("تم تسجيل هذا الرصيد مؤخراً. يرجى الانتظار قبل تكرار العملية.");
 
         // 1. Determine standard account (1300 for new, 1310 for scrap)
-        var goldAccountCode = request.GoldType == "كسر" ? "1310" : "1300";
+        var goldAccountCode = request.GoldType == "كسر" ? AccountCodes.ScrapGoldInventory : AccountCodes.GoldInventory;
         var goldAccount = await _unitOfWork.Repository<ChartOfAccount>().Query()
             .FirstOrDefaultAsync(a => a.AccountCode == goldAccountCode, cancellationToken);
             
         var capitalAccount = await _unitOfWork.Repository<ChartOfAccount>().Query()
-            .FirstOrDefaultAsync(a => a.AccountCode == "3100", cancellationToken);
+            .FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.Capital, cancellationToken);
 
         // Both accounts must exist before anything is added, so a missing account leaves no vault
         // or inventory record behind.

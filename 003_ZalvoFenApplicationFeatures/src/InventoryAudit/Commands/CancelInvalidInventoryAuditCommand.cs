@@ -61,20 +61,20 @@ public sealed class CancelInvalidInventoryAuditCommandHandler
                     "لا يمكن إغلاق الجرد خارج معاملة قاعدة البيانات.");
             // The same command object is reused for the lock check and the change tracking probe
             // so both run on this transaction.
-            await using DbCommand cas = _unitOfWork.GetConnection().CreateCommand();
-            cas.Transaction = transaction;
-            cas.CommandTimeout = 10;
+            await using DbCommand command = _unitOfWork.GetConnection().CreateCommand();
+            command.Transaction = transaction;
+            command.CommandTimeout = 10;
             // UPDLOCK with HOLDLOCK keeps the session row locked until commit, so a second close
             // or cancel racing on the same row version waits and then fails the match.
-            cas.CommandText = """
+            command.CommandText = """
                 SELECT 1 FROM dbo.InventoryAuditSessions WITH (UPDLOCK,HOLDLOCK)
                 WHERE Id=@id AND IsDeleted=0 AND Status=0 AND SnapshotVersion>=2 AND RowVersion=@version;
                 """;
-            AddParameter(cas, "@id", DbType.Guid, request.SessionId);
-            AddParameter(cas, "@version", DbType.Binary, request.ExpectedRowVersion);
+            AddParameter(command, "@id", DbType.Guid, request.SessionId);
+            AddParameter(command, "@version", DbType.Binary, request.ExpectedRowVersion);
             // ExecuteScalar returns null when no row matches, so stale row versions, closed,
             // deleted or older snapshot sessions all land here.
-            if (!Equals(await cas.ExecuteScalarAsync(cancellationToken), 1))
+            if (!Equals(await command.ExecuteScalarAsync(cancellationToken), 1))
                 throw new InvalidOperationException(
                     "تغيرت الجلسة أو لا يمكن إغلاقها بهذه العملية. أعد تحميل الجرد.");
 
@@ -91,10 +91,10 @@ public sealed class CancelInvalidInventoryAuditCommandHandler
                 throw new InvalidOperationException(
                     "لا يمكن استخدام هذا الإجراء على جلسة قديمة أو ناقصة.");
 
-            cas.Parameters.Clear();
+            command.Parameters.Clear();
             // The stored database and object ids guard against a restored or recreated GoldItems
             // table, where version numbers would no longer line up with the baseline.
-            cas.CommandText = """
+            command.CommandText = """
                 DECLARE @current bigint = CHANGE_TRACKING_CURRENT_VERSION(),
                         @minimum bigint = CHANGE_TRACKING_MIN_VALID_VERSION(OBJECT_ID(N'dbo.GoldItems'));
                 IF @databaseId <> DB_ID() OR @objectId <> OBJECT_ID(N'dbo.GoldItems')
@@ -107,12 +107,12 @@ public sealed class CancelInvalidInventoryAuditCommandHandler
                 ELSE
                     SELECT N'';
                 """;
-            AddParameter(cas, "@baseline", DbType.Int64, baseline);
-            AddParameter(cas, "@databaseId", DbType.Int32, databaseId);
-            AddParameter(cas, "@objectId", DbType.Int32, objectId);
+            AddParameter(command, "@baseline", DbType.Int64, baseline);
+            AddParameter(command, "@databaseId", DbType.Int32, databaseId);
+            AddParameter(command, "@objectId", DbType.Int32, objectId);
             // Only BaselineInvalid or StockMovement are non-empty, and that text becomes the proof
             // stored in the audit log.
-            string? reason = (string?)await cas.ExecuteScalarAsync(cancellationToken);
+            string? reason = (string?)await command.ExecuteScalarAsync(cancellationToken);
             if (string.IsNullOrWhiteSpace(reason))
                 throw new InvalidOperationException(
                     "لم يثبت أن الجرد غير قابل للاستكمال. بقيت الجلسة مفتوحة.");

@@ -55,23 +55,23 @@ public sealed class CloseInventoryAuditWithDifferencesCommandHandler
             IsolationLevel.Serializable, cancellationToken);
         try
         {
-            await using var cas = _unitOfWork.GetConnection().CreateCommand();
-            cas.Transaction = _unitOfWork.GetCurrentDbTransaction()
+            await using var lockCommand = _unitOfWork.GetConnection().CreateCommand();
+            lockCommand.Transaction = _unitOfWork.GetCurrentDbTransaction()
                 ?? throw new InvalidOperationException("تعذر بدء معاملة حفظ نتيجة الجرد.");
-            cas.CommandTimeout = 10;
+            lockCommand.CommandTimeout = 10;
             // Locks the session row until commit so the report read below and the close act on the
             // same unchanged session.
-            cas.CommandText = """
+            lockCommand.CommandText = """
                 SELECT 1 FROM dbo.InventoryAuditSessions WITH (UPDLOCK,HOLDLOCK)
                 WHERE Id=@id AND RowVersion=@revision AND Status=0 AND SnapshotVersion>=2 AND IsDeleted=0;
                 """;
-            var id = cas.CreateParameter(); id.ParameterName = "@id"; id.DbType = DbType.Guid; id.Value = request.SessionId;
-            cas.Parameters.Add(id);
-            var revision = cas.CreateParameter(); revision.ParameterName = "@revision";
+            var id = lockCommand.CreateParameter(); id.ParameterName = "@id"; id.DbType = DbType.Guid; id.Value = request.SessionId;
+            lockCommand.Parameters.Add(id);
+            var revision = lockCommand.CreateParameter(); revision.ParameterName = "@revision";
             // Size 8 matches the rowversion width; other lengths were already rejected above.
             revision.DbType = DbType.Binary; revision.Size = 8; revision.Value = request.ExpectedRowVersion;
-            cas.Parameters.Add(revision);
-            if (!Equals(await cas.ExecuteScalarAsync(cancellationToken), 1))
+            lockCommand.Parameters.Add(revision);
+            if (!Equals(await lockCommand.ExecuteScalarAsync(cancellationToken), 1))
                 throw new InvalidOperationException("تغيّر الجرد أو انتهى العد بالفعل. أعد تحميل الجلسة.");
 
             SystemUser actor = await InventoryAuditOperator.RequireAsync(

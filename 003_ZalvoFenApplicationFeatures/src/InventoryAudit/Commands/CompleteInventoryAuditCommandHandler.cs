@@ -172,16 +172,16 @@ public class CompleteInventoryAuditCommandHandler : IRequestHandler<CompleteInve
                     pendingCountReview.Select(l => l.ItemBarcode).ToList());
 
             // أي بند غير مطابق يُوقف الاعتماد لأن اللقطة لا تحفظ أساساً يثبت سلامة التسوية.
-            var unverifiableLines = lines
+            var unmatchedBarcodes = lines
                 .Where(l => l.Status != AuditLineStatus.Matched)
                 .Select(l => l.ItemBarcode)
                 .ToList();
-            if (unverifiableLines.Count > 0)
+            if (unmatchedBarcodes.Count > 0)
                 throw new InventoryAuditCompletionBlockedException(
                     InventoryAuditCompletionBlockReason.VarianceRequiresBaseline,
                     "لا يمكن اعتماد تسوية لهذه الجلسة: اللقطة لا تحتوي أساس الوزن الصافي والتكلفة والموقع الأصلي للتحقق من سلامتها. " +
                     "الجرد محفوظ ويمكن استئنافه للمراجعة؛ لم تُجر أي تسوية.",
-                    unverifiableLines);
+                    unmatchedBarcodes);
 
             // كل بند يحتاج أساساً كاملاً في اللقطة؛ الجلسة القديمة (v1) تُعطى رسالة خاصة
             // لأن المعيب فيها غياب حقول الأساس من اللقطة نفسها.

@@ -150,8 +150,8 @@ SELECT DB_ID(), OBJECT_ID(N'dbo.GoldItems'), CHANGE_TRACKING_CURRENT_VERSION(),
             int databaseId=Convert.ToInt32(baseReader.GetValue(0)); int objectId=baseReader.IsDBNull(1)?0:Convert.ToInt32(baseReader.GetValue(1));
             long? current=baseReader.IsDBNull(2)?null:Convert.ToInt64(baseReader.GetValue(2)); long? minimum=baseReader.IsDBNull(3)?null:Convert.ToInt64(baseReader.GetValue(3));
             int retention=Convert.ToInt32(baseReader.GetValue(4)); string? unit=baseReader.IsDBNull(5)?null:baseReader.GetString(5);
-            bool enabled=Convert.ToInt32(baseReader.GetValue(6))!=0; bool tracking=Convert.ToInt32(baseReader.GetValue(7))!=0;
-            bool auto=Convert.ToInt32(baseReader.GetValue(8))!=0;
+            bool autoCleanupOn=Convert.ToInt32(baseReader.GetValue(6))!=0; bool databaseTracked=Convert.ToInt32(baseReader.GetValue(7))!=0;
+            bool tableTracked=Convert.ToInt32(baseReader.GetValue(8))!=0;
             // The first reader is disposed before the second command runs, because one connection
             // cannot keep two open readers by default.
             await baseReader.DisposeAsync();
@@ -159,10 +159,10 @@ SELECT DB_ID(), OBJECT_ID(N'dbo.GoldItems'), CHANGE_TRACKING_CURRENT_VERSION(),
             // The stored start version stays usable only while it lies between the server's
             // minimum valid version and current version for the same database and table id; below
             // the minimum, CHANGETABLE can no longer list every change since the count began.
-            bool baselineValid=tracking&&auto&&current is not null&&minimum is not null&&databaseId==session.StartDatabaseId!.Value&&objectId==session.StartGoldItemsObjectId!.Value&&current.Value>=baselineVersion&&minimum.Value<=baselineVersion;
+            bool baselineValid=databaseTracked&&tableTracked&&current is not null&&minimum is not null&&databaseId==session.StartDatabaseId!.Value&&objectId==session.StartGoldItemsObjectId!.Value&&current.Value>=baselineVersion&&minimum.Value<=baselineVersion;
             // Retention must be at least MinimumRetentionDays in DAYS units; a 30-hour setting
             // fails here even though 30 passes the number check.
-            if(!(baselineValid&&enabled&&retention>=MinimumRetentionDays&&string.Equals(unit,"DAYS",StringComparison.OrdinalIgnoreCase)))
+            if(!(baselineValid&&autoCleanupOn&&retention>=MinimumRetentionDays&&string.Equals(unit,"DAYS",StringComparison.OrdinalIgnoreCase)))
                 return new(false,[],"خط أساس Change Tracking غير صالح أو انتهت صلاحيته؛ الفروقات غير موثوقة والاعتماد محجوب.");
             await using var command = connection.CreateCommand();
             command.Transaction = _unitOfWork.GetCurrentDbTransaction();

@@ -19,15 +19,15 @@ public sealed record OpenInventoryAudit(
     InventoryAuditSessionStatus Status,
     byte[]? RowVersion = null,
     bool IsMatchedForApproval = false,
-    // فهرسة ٢٦: إصدار اللقطة في الجلسة (افتراض الحقل لقيمة قديمة).
+    // إصدار اللقطة في الجلسة (افتراض الحقل لقيمة قديمة).
     int SnapshotVersion = 1,
-    // فهرسة ٢٦: هل مرآة change-tracking مكتملة (baseline + tick scan) -- false = baseline قديم.
+    // هل مرآة change-tracking مكتملة (baseline + tick scan) -- false = baseline قديم.
     bool HasChangeTrackingBaseline = false,
-    // فهرسة ٢٧: هل الجلسة حاملة لمجموعة فروقات مقوّمة مؤرشفة (نتيجة محفوظة) --
+    // هل الجلسة حاملة لمجموعة فروقات مقوّمة مؤرشفة (نتيجة محفوظة) --
     // تُميّز جلسة الكتالوج الموحّد المكتملة (جُمّدت نتيجتُها) عن جلسة قديمة مغلقة بلا نتيجة.
     bool HasArchivedDifferences = false)
 {
-    // فهرسة ٢٦: أهل للاستئناف (فحص/اعتماد) فقط إن كانت جديدة المسار + baseline مكتملة.
+    // أهل للاستئناف (فحص/اعتماد) فقط إن كانت جديدة المسار + baseline مكتملة.
     public bool IsTrustedForResume =>
         Status == InventoryAuditSessionStatus.InProgress &&
         SnapshotVersion >= 2 &&
@@ -43,7 +43,7 @@ public sealed record OpenInventoryAudit(
             {
                 InventoryAuditSessionStatus.Cancelled => " — مغلق دون اعتماد",
                 InventoryAuditSessionStatus.PendingSettlement => " — مكتمل مع فروقات — بانتظار التسوية",
-                // فهرسة ٢٧: جلسة موحّدة مكتملة = جُمّدت نتيجتُها (فروقات مقوّمة مؤرشفة).
+                // جلسة موحّدة مكتملة = جُمّدت نتيجتُها (فروقات مقوّمة مؤرشفة).
                 InventoryAuditSessionStatus.Completed when HasArchivedDifferences => " — مكتمل — نتيجة محفوظة",
                 _ => ""
             };

@@ -35,7 +35,7 @@ public sealed class GetOpenInventoryAuditsQueryHandler
         var archives = _unitOfWork.Repository<AuditLog>()
             .Query()
             .Where(x => x.ActionType
-                == "InventoryAuditCountClosedWithDifferences");
+                == CloseInventoryAuditWithDifferencesCommand.ArchiveAction);
 
         // Completed sessions appear only when an audit log closed them with differences, matched
         // by the session id as lowercase text in OldValues.
