@@ -269,14 +269,12 @@ public class ExpenseHandlers :
             .AsNoTracking()
             .Where(x => !x.IsDeleted && x.ExpenseDate >= request.StartDate && x.ExpenseDate <= request.EndDate);
 
-        var grouped = await query
+        return await query
             .GroupBy(x => x.Category)
             .Select(g => new CategorySummaryDto(
                 g.Key,
                 g.Sum(x => x.Amount),
                 g.Count()))
             .ToListAsync(ct);
-
-        return grouped;
     }
 }

@@ -1,4 +1,5 @@
 using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Application.Features.Accounting;
 using ZalvoFen.Domain.Enums;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Repositories;
@@ -25,7 +26,7 @@ public class GetExpenseCashBalanceQueryHandler(
         // Join with Accounts to get the account code
         var result = await _unitOfWork.Repository<JournalEntryLine>().Query()
             .AsNoTracking()
-            .Where(l => l.Account.AccountCode == "1100") // Cash on Hand
+            .Where(l => l.Account.AccountCode == AccountCodes.Cash) // Cash on Hand
             .GroupBy(l => 1)
             .Select(g => new 
             { 

@@ -23,13 +23,11 @@ public class GetExpenseCategoriesQueryHandler : IRequestHandler<GetExpenseCatego
     public async Task<List<string>> Handle(GetExpenseCategoriesQuery request, CancellationToken ct)
     {
         // Read-only query that projects just the Category column
-        var categories = await _unitOfWork.Repository<Expense>().Query()
+        return await _unitOfWork.Repository<Expense>().Query()
             .AsNoTracking()
             .Where(x => x.Category != null && x.Category != "")
             .Select(x => x.Category!)
             .Distinct()
             .ToListAsync(ct);
-            
-        return categories;
     }
 }

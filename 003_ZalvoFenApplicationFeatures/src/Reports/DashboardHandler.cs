@@ -39,7 +39,7 @@ public class DashboardHandler : IRequestHandler<GetDashboardQuery, DashboardDto>
         var tomorrow      = today.AddDays(1);
         // Six days back rather than seven, so that with today included the range holds seven days.
         // Every range ends at tomorrow, exclusive, so the whole of today counts.
-        var sevenDaysAgo  = today.AddDays(-6);
+        var firstChartDay = today.AddDays(-6);
 
         var businessToday = BusinessClock.Today;
 
@@ -72,7 +72,7 @@ public class DashboardHandler : IRequestHandler<GetDashboardQuery, DashboardDto>
         // ـــ رسم بياني: آخر 7 أيام ـــ
         var weekSalesData = new List<DailySalesPoint>();
         var weekInvoices = await _unitOfWork.Repository<Invoice>().Query().AsNoTracking()
-            .Where(x => !x.IsDeleted && x.InvoiceDate >= sevenDaysAgo && x.InvoiceDate < tomorrow)
+            .Where(x => !x.IsDeleted && x.InvoiceDate >= firstChartDay && x.InvoiceDate < tomorrow)
             .ToListAsync(ct);
 
         // Runs from the oldest day to today, so the chart points come out in date order. A day

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Application.Features.Accounting;
 using ZalvoFen.Domain.Repositories;
 using ZalvoFen.Domain.Enums;
 using ZalvoFen.Domain.Entities;
@@ -59,9 +60,9 @@ public class FinancialReportsHandlers : IRequestHandler<GetFinancialSummaryRepor
             
         // Scrap weights here are summed over all transactions regardless of the report range, and
         // added to the net weight of items currently in the showcase.
-        decimal primaryInventoryValue = scrapTransactions.Sum(x => x.Weight) + primaryInventoryHoldings.Sum(x => x.NetWeight);
+        decimal scrapAndShowroomWeight = scrapTransactions.Sum(x => x.Weight) + primaryInventoryHoldings.Sum(x => x.NetWeight);
 
-        var cashAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "1100", cancellationToken);
+        var cashAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.Cash, cancellationToken);
 
         List<JournalEntryLine> cashJournalLines = new();
         // If no account has this code, the cash lines stay empty and inflow, outflow, balance and
@@ -90,13 +91,13 @@ public class FinancialReportsHandlers : IRequestHandler<GetFinancialSummaryRepor
             x.Description
         )).ToList();
 
-        var scrapWeights18k = await _unitOfWork.Repository<GoldItem>().Query().AsNoTracking().Where(x => x.LocationStatus == LocationStatus.Scrap).ToListAsync(cancellationToken);
+        var scrapStatusItems = await _unitOfWork.Repository<GoldItem>().Query().AsNoTracking().Where(x => x.LocationStatus == LocationStatus.Scrap).ToListAsync(cancellationToken);
         // Each karat total combines items in Scrap status with scrap transactions of
         // the same karat. Karats other than 18, 21, 22 and 24 appear in no total.
-        decimal scarpWeight18k = scrapWeights18k.Where(x => x.Karat == 18).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 18).Sum(x => x.Weight);
-        decimal scarpWeight21k = scrapWeights18k.Where(x => x.Karat == 21).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 21).Sum(x => x.Weight);
-        decimal scarpWeight22k = scrapWeights18k.Where(x => x.Karat == 22).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 22).Sum(x => x.Weight);
-        decimal scarpWeight24k = scrapWeights18k.Where(x => x.Karat == 24).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 24).Sum(x => x.Weight);
+        decimal scrapWeight18k = scrapStatusItems.Where(x => x.Karat == 18).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 18).Sum(x => x.Weight);
+        decimal scrapWeight21k = scrapStatusItems.Where(x => x.Karat == 21).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 21).Sum(x => x.Weight);
+        decimal scrapWeight22k = scrapStatusItems.Where(x => x.Karat == 22).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 22).Sum(x => x.Weight);
+        decimal scrapWeight24k = scrapStatusItems.Where(x => x.Karat == 24).Sum(x => x.NetWeight) + scrapTransactions.Where(x => x.Karat == 24).Sum(x => x.Weight);
 
         var purchaseInvoices = await _unitOfWork.Repository<PurchaseInvoice>().Query()
             .AsNoTracking()
@@ -106,7 +107,7 @@ public class FinancialReportsHandlers : IRequestHandler<GetFinancialSummaryRepor
         decimal totalSales = soldInvoices.Sum(x => x.GrandTotal);
         // This is sales minus purchases within the range, and it turns negative when purchases
         // exceed sales.
-        decimal totalScarpGrossProfit = totalSales - totalPurchases;
+        decimal grossProfit = totalSales - totalPurchases;
 
         var completedMfgOrders = await _unitOfWork.Repository<ManufacturingOrder>().Query()
             .Include(x => x.Receipts)
@@ -117,7 +118,7 @@ public class FinancialReportsHandlers : IRequestHandler<GetFinancialSummaryRepor
         // weight.
         decimal manufacturingLoss = completedMfgOrders.Sum(x => x.SentRawWeight - x.Receipts.Sum(r => r.ReceivedWeight));
 
-        var arAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "1200", cancellationToken);
+        var arAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.AccountsReceivable, cancellationToken);
         decimal accountsReceivable = 0;
         if (arAccount != null)
         {
@@ -134,15 +135,15 @@ public class FinancialReportsHandlers : IRequestHandler<GetFinancialSummaryRepor
             TotalVaultCashOut: vaultCashOutflow,
             NetVaultCashFlow: vaultCashBalance,
             GoldWeightSold: productionWeightGram,
-            GoldWeightBought: primaryInventoryValue,
+            GoldWeightBought: scrapAndShowroomWeight,
             RecentVaultTransactions: recentTransactions,
-            Weight18K: scarpWeight18k,
-            Weight21K: scarpWeight21k,
-            Weight22K: scarpWeight22k,
-            Weight24K: scarpWeight24k,
+            Weight18K: scrapWeight18k,
+            Weight21K: scrapWeight21k,
+            Weight22K: scrapWeight22k,
+            Weight24K: scrapWeight24k,
             TotalPurchaseCosts: totalPurchases,
             TotalSalesRevenue: totalSales,
-            NetProfit: totalScarpGrossProfit,
+            NetProfit: grossProfit,
             TotalManufacturingWaste: manufacturingLoss,
             TotalDeferredDebts: accountsReceivable
         );

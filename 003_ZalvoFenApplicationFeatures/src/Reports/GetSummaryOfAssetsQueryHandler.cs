@@ -167,7 +167,7 @@ public class GetSummaryOfAssetsQueryHandler : IRequestHandler<GetSummaryOfAssets
         var activeItems = goldItems.Where(x => x.LocationStatus != LocationStatus.Scrap).ToList();
         // Bulk items still in Scrap count as scrap trays under ScrapTotal, not as store stock. The
         // query only admits Scrap items that are bulk, so this list never holds single Scrap pieces.
-        var casting     = goldItems.Where(x => x.LocationStatus == LocationStatus.Scrap).ToList();
+        var scrapTrays  = goldItems.Where(x => x.LocationStatus == LocationStatus.Scrap).ToList();
 
         dto.StoreNew = new GoldLocationDto
         {
@@ -247,9 +247,9 @@ public class GetSummaryOfAssetsQueryHandler : IRequestHandler<GetSummaryOfAssets
         // weight and 21K combine the two sources.
         dto.ScrapTotal = new GoldLocationDto
         {
-            Weight  = scrapByGrade.Sum(x => x.Weight) + casting.Sum(x => x.NetWeight),
+            Weight  = scrapByGrade.Sum(x => x.Weight) + scrapTrays.Sum(x => x.NetWeight),
             Gold21K = scrapByGrade.Sum(x => To21K(x.Weight, x.Karat, x.Purity))
-                    + casting.Sum(x => To21K(x.NetWeight, x.Karat, x.Purity))
+                    + scrapTrays.Sum(x => To21K(x.NetWeight, x.Karat, x.Purity))
         };
 
         // Scrap grade lines carry no reference because they are totals; only tray lines point to a
@@ -261,7 +261,7 @@ public class GetSummaryOfAssetsQueryHandler : IRequestHandler<GetSummaryOfAssets
                 Description = $"ذهب كسر عيار {x.Karat} - {x.Weight:N3} غ",
                 AmountGold24K = GoldHelper.To24kEquivalent(x.Weight, GoldHelper.ResolvePurity(x.Karat, x.Purity))
             })
-            .Concat(casting.Select(x => new DrillDownDetailDto
+            .Concat(scrapTrays.Select(x => new DrillDownDetailDto
             {
                 Description = $"صينية كسر: {x.ProductName} - عيار {x.Karat} - {x.NetWeight:N3} غ",
                 AmountGold24K = GoldHelper.To24kEquivalent(x.NetWeight, GoldHelper.ResolvePurity(x.Karat, x.Purity)),

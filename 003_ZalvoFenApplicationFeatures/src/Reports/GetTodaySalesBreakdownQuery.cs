@@ -100,8 +100,8 @@ public class TodaySalesBreakdownHandler
         // counts as profit.
         decimal profit = labor - discount + rounding;
 
-        var gram21 = await PriceAsync(21, ct);
-        var gram24 = await PriceAsync(24, ct);
+        var price21 = await PriceAsync(21, ct);
+        var price24 = await PriceAsync(24, ct);
 
         // gold + profit + other equals the summed GrandTotal of fully unreturned invoices; e.g.
         // gold 1,000, labour 200, discount 50, other 30, rounding 2 gives 1,182.
@@ -114,10 +114,10 @@ public class TodaySalesBreakdownHandler
             Rounding: rounding,
             Profit: profit,
             Other: other,
-            Price21: gram21,
-            Price24: gram24,
-            ProfitGrams21: Grams(profit, gram21),
-            ProfitGrams24: Grams(profit, gram24));
+            Price21: price21,
+            Price24: price24,
+            ProfitGrams21: Grams(profit, price21),
+            ProfitGrams24: Grams(profit, price24));
     }
 
     private async Task<decimal> PriceAsync(int karat, CancellationToken ct)
@@ -127,16 +127,16 @@ public class TodaySalesBreakdownHandler
         if (live > 0) return live;
 
         // Fall back to the manual price from the app configuration.
-        var c = await _unitOfWork.Repository<AppConfiguration>()
+        var config = await _unitOfWork.Repository<AppConfiguration>()
             .Query()
             .AsNoTracking()
             .FirstOrDefaultAsync(ct);
 
         // With no configuration row this yields 0, which Grams turns into 0 grams; any karat other
         // than 24 uses ManualGoldPrice.
-        return c is null ? 0
-             : karat == 24 ? c.ManualGoldPrice24K
-             : c.ManualGoldPrice;
+        return config is null ? 0
+             : karat == 24 ? config.ManualGoldPrice24K
+             : config.ManualGoldPrice;
     }
 
     /// <summary>

@@ -145,13 +145,13 @@ public class InvoicesArchiveHandlers :
         if (invoice == null) return null!;
         
         var goldItemIds = invoice.SaleItems.Select(x => x.GoldItemId).ToList();
-        var goldItemsDict = await _unitOfWork.Repository<GoldItem>()
+        var goldItems = await _unitOfWork.Repository<GoldItem>()
             .Query().AsNoTracking()
             .Where(x => goldItemIds.Contains(x.Id))
             .Select(x => new { x.Id, x.ItemType, x.ProductName })
             .ToListAsync(cancellationToken);
 
-        var dictMap = goldItemsDict.ToDictionary(
+        var goldItemInfoById = goldItems.ToDictionary(
             x => x.Id, 
             x => (x.ItemType, ProductName: x.ProductName ?? "غير محدد")
         );
@@ -182,7 +182,7 @@ public class InvoicesArchiveHandlers :
             string productName = "غير محدد";
             string itemType = "مصاغ ذهبي";
 
-            if (dictMap.TryGetValue(x.GoldItemId, out var val))
+            if (goldItemInfoById.TryGetValue(x.GoldItemId, out var val))
             {
                 productName = val.ProductName;
                 itemType = val.ItemType;

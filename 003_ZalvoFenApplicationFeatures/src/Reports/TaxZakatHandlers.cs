@@ -1,6 +1,7 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Application.Features.Accounting;
 using ZalvoFen.Domain.Common;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Domain.Enums;
@@ -34,7 +35,7 @@ public class TaxZakatHandlers(IUnitOfWork unitOfWork, IAuthorizationService auth
         // counts toward reaching it.
         bool isNisabReached = total24kEquivalentWeight >= nisabGrams;
 
-        var cashAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "1100", cancellationToken);
+        var cashAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.Cash, cancellationToken);
         decimal totalCash = 0;
         if (cashAccount != null)
         {
@@ -62,8 +63,8 @@ public class TaxZakatHandlers(IUnitOfWork unitOfWork, IAuthorizationService auth
     public async Task<TaxAssessmentDto> Handle(GetTaxAssessmentQuery request, CancellationToken cancellationToken)
     {
         _auth.RequireRole(UserRole.Accountant);
-        var vatAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "2200", cancellationToken);
-        var laborRevAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "4200", cancellationToken);
+        var vatAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.VATPayable, cancellationToken);
+        var laborRevAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.LaborRevenue, cancellationToken);
 
         decimal calculatedVAT = 0m;
         if (vatAccount != null)

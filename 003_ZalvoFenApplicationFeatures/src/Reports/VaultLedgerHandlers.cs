@@ -23,13 +23,12 @@ public class VaultLedgerHandlers :
 
     private async Task<List<Guid>> GetCashAccountIdsAsync(CancellationToken ct)
     {
-        var cashAccounts = await _unitOfWork.Repository<ChartOfAccount>()
+        return await _unitOfWork.Repository<ChartOfAccount>()
             .Query()
             .AsNoTracking()
             .Where(a => a.AccountType == AccountType.Asset && (a.AccountCode == AccountCodes.Cash || a.AccountCode == AccountCodes.CashierDrawer))
             .Select(a => a.Id)
             .ToListAsync(ct);
-        return cashAccounts;
     }
 
     public async Task<List<VaultLedgerTransactionDto>> Handle(GetVaultTransactionsQuery request, CancellationToken cancellationToken)
@@ -65,7 +64,7 @@ public class VaultLedgerHandlers :
         }
 
         // Newest first; lines sharing a CreatedAt have no further ordering.
-        var lines = await linesQuery
+        return await linesQuery
             .OrderByDescending(x => x.CreatedAt)
             .Select(x => new VaultLedgerTransactionDto(
                 x.Id,
@@ -80,8 +79,6 @@ public class VaultLedgerHandlers :
                 (x.DebitIQD > 0 || x.DebitUSD > 0 || x.DebitGold > 0) ? "إيداع/استلام" : "سحب/دفع"
             ))
             .ToListAsync(cancellationToken);
-
-        return lines;
     }
 
     public async Task<VaultBalancesDto> Handle(GetCurrentVaultBalancesQuery request, CancellationToken cancellationToken)

@@ -38,7 +38,7 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
         if (await DailyClosureGuard.IsTodayClosedAsync(_unitOfWork, cancellationToken))
             throw new InvalidOperationException("لا يمكن إلغاء الفاتورة لأن الصندوق مغلق لهذا اليوم.");
 
-        // بدء المعاملة قبل القراءة داخلها، والعزل Serializable لمنع قراءة لم تُلتزم (PEND-06).
+        // بدء المعاملة قبل القراءة داخلها، والعزل Serializable لمنع قراءة لم تُلتزم.
         await _unitOfWork.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, cancellationToken);
 
         try
@@ -71,31 +71,28 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
             if (hasReturn)
                 throw new InvalidOperationException("لا يمكن إلغاء هذه الفاتورة من الأرشيف لوجود مرتجع (كلي أو جزئي) مسجل عليها مسبقاً. تم منع الإلغاء لحماية المخزون والقيود ودفتر الأستاذ من التكرار أو التلاعب، ويرجى استخدام شاشة المرتجعات الرسمية.");
 
-            // MF-SAL-026/027: لا يجوز الإلغاء إذا دُفع مبلغ بذهب كسر لأجل هذه الفاتورة
+            // لا يجوز الإلغاء إذا دُفع مبلغ بذهب كسر لأجل هذه الفاتورة
             var hasReceivedScrap = await _unitOfWork.Repository<ScrapVaultTransaction>().Query()
                 .AnyAsync(x => x.Reference == string.Format("فاتورة: {0}", invoice.InvoiceNumber) && x.TransactionType == "استلام كسر مبيعات" && !x.IsDeleted, cancellationToken);
 
             if (hasReceivedScrap)
                 throw new InvalidOperationException("لا يمكن إلغاء هذه الفاتورة من الأرشيف لأنها تتضمن دفعات بذهب كسر. يرجى استخدام شاشة المرتجعات الرسمية لمعالجة أوزان الذهب المسترجع بدقة.");
 
-            // MF-ACC-005.1: يُمنع الإلغاء من الأرشيف إذا تضمنت قيود الفاتورة دفعات بعملة اليورو.
-            var hasNonIqdPayment = await _unitOfWork.Repository<JournalEntry>()
+            // يُمنع الإلغاء من الأرشيف إذا تضمنت قيود الفاتورة دفعات بعملة اليورو.
+            var saleJournalEntries = await _unitOfWork.Repository<JournalEntry>()
                 .Query()
                 .Include(x => x.Lines)
                 .Where(x => x.ReferenceNumber == invoice.InvoiceNumber && (x.Source == "Sales" || x.Source == "CompositeSale"))
                 .ToListAsync(cancellationToken);
 
-            // Despite its name, this list holds every Sales and CompositeSale journal entry for
-            // the invoice number; it is reused below for the currency checks and as the set of
-            // entries to reverse.
-            if (hasNonIqdPayment.Any(j => j.Lines.Any(l => l.DebitEUR > 0 || l.CreditEUR > 0)))
+            if (saleJournalEntries.Any(j => j.Lines.Any(l => l.DebitEUR > 0 || l.CreditEUR > 0)))
                 throw new InvalidOperationException("لا يمكن إلغاء هذه الفاتورة من الأرشيف لاحتوائها على دفعات بعملة اليورو. يرجى مراجعة الإدارة المالية.");
 
-            // PEND-29: تحديد عملة الفاتورة قبل القبول بأي قيد مدفوعات.
-            var cashAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "1100", cancellationToken);
+            // تحديد عملة الفاتورة قبل القبول بأي قيد مدفوعات.
+            var cashAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.Cash, cancellationToken);
             Guid? cashAccountId = cashAccount?.Id;
 
-            var clearingAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "1402", cancellationToken);
+            var clearingAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.ClearingAccount, cancellationToken);
             Guid? clearingAccountId = clearingAccount?.Id;
 
             bool isUsd = string.Equals(invoice.InvoiceCurrency, "USD", StringComparison.OrdinalIgnoreCase);
@@ -108,17 +105,17 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
                 // payment needs an exchange rate this path does not apply.
                 if (isUsd)
                 {
-                    if (hasNonIqdPayment.Any(j => j.Lines.Any(l => l.AccountId == cashAccountId.Value && (l.DebitIQD > 0 || l.CreditIQD > 0))))
+                    if (saleJournalEntries.Any(j => j.Lines.Any(l => l.AccountId == cashAccountId.Value && (l.DebitIQD > 0 || l.CreditIQD > 0))))
                         throw new InvalidOperationException("لا يمكن إلغاء الفاتورة من الأرشيف لوجود دفعات مسددة بالدينار على فاتورة بالدولار (تحويل عملات). يرجى استخدام شاشة المرتجعات الرسمية.");
                 }
                 else
                 {
-                    if (hasNonIqdPayment.Any(j => j.Lines.Any(l => l.AccountId == cashAccountId.Value && (l.DebitUSD > 0 || l.CreditUSD > 0))))
+                    if (saleJournalEntries.Any(j => j.Lines.Any(l => l.AccountId == cashAccountId.Value && (l.DebitUSD > 0 || l.CreditUSD > 0))))
                         throw new InvalidOperationException("لا يمكن إلغاء الفاتورة من الأرشيف لوجود دفعات مسددة بالدولار على فاتورة بالدينار (تحويل عملات). يرجى استخدام شاشة المرتجعات الرسمية.");
                 }
             }
 
-            // MF-SAL-028: فحص الدفعات اللاحقة المسجلة على هذه الفاتورة من شاشة ديون الزبائن.
+            // فحص الدفعات اللاحقة المسجلة على هذه الفاتورة من شاشة ديون الزبائن.
             var allocations = await _unitOfWork.Repository<InvoicePaymentAllocation>()
                 .Query().Where(a => a.InvoiceId == invoice.Id && !a.IsDeleted).ToListAsync(cancellationToken);
 
@@ -162,7 +159,7 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
             // عناصر الفاتورة والسجل معاً؛ ثم لكل قطعة بيعٌ مباشر قيدُ المسلك المحسوم ومعه الكسرُ المستلم المرتبط.
             var itemIds = invoice.SaleItems.Select(x => x.GoldItemId).Distinct().ToList();
 
-            var gold = await _unitOfWork.Repository<GoldItem>()
+            var goldItemsById = await _unitOfWork.Repository<GoldItem>()
                 .Query()
                 .Where(x => itemIds.Contains(x.Id))
                 .ToDictionaryAsync(x => x.Id, cancellationToken);
@@ -171,7 +168,7 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
             // are read newest first, so later withdrawals are undone before earlier ones.
             var logs = await _unitOfWork.Repository<AuditLog>()
                 .Query()
-                .Where(x => x.TableName == "InvoiceStockMovement" && x.ActionType == invoice.InvoiceNumber)
+                .Where(x => x.TableName == InvoiceStockMovementLog.TableName && x.ActionType == invoice.InvoiceNumber)
                 .OrderByDescending(x => x.CreatedAt)
                 .ToListAsync(cancellationToken);
 
@@ -192,7 +189,7 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
                 if (item == null) continue;
                 // Only "Sale" movements mark a piece as directly restored; other kinds still
                 // restore trays and scrap but leave the invoice line to the fallback loop.
-                if (movement.Kind == "Sale") directPieceIds.Add(movement.ItemId);
+                if (movement.Kind == InvoiceStockMovementLog.SaleKind) directPieceIds.Add(movement.ItemId);
 
                 if (item.IsBulkItem)
                     RestoreTray(item, movement);
@@ -212,15 +209,15 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
                 }
             }
 
-            // MF-SAL-006 (v0 — RULE-SAL-01025): احتساب الوزن لإعادة تأهيل صينية تاريخيّة لم يُسجَّل وزن سحبها (وزن الإرجاع = قطعة صالحة واحدة).
-            foreach (var dto in invoice.SaleItems)
+            // احتساب الوزن لإعادة تأهيل صينية تاريخيّة لم يُسجَّل وزن سحبها (وزن الإرجاع = قطعة صالحة واحدة).
+            foreach (var saleItem in invoice.SaleItems)
             {
-                if (directPieceIds.Contains(dto.GoldItemId))
+                if (directPieceIds.Contains(saleItem.GoldItemId))
                     continue; // قطعة مباشرة: أُعيدت حالتها وCount=1 من المسار أعلاه — لا تُمسّ أوزان الصينية ولا يُنشأ سجل حركة صينية.
-                if (!gold.TryGetValue(dto.GoldItemId, out var item)) continue;
+                if (!goldItemsById.TryGetValue(saleItem.GoldItemId, out var item)) continue;
                 if (item.IsBulkItem)
                 {
-                    if (dto.Weight <= 0) continue; // لا كمية مستردة سابقة = لا رصيد — ثبات Count=0.
+                    if (saleItem.Weight <= 0) continue; // لا كمية مستردة سابقة = لا رصيد — ثبات Count=0.
                     int restoreCount = 1;
                     if (item.PieceCount > 0 && item.NetWeight > 0)
                     {
@@ -228,7 +225,7 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
                         // 12 g line restores round(2.4) = 2 pieces; the result is never below 1.
                         decimal avgPieceWeight = item.NetWeight / item.PieceCount;
                         if (avgPieceWeight > 0)
-                            restoreCount = Math.Max(1, (int)Math.Round(dto.Weight / avgPieceWeight));
+                            restoreCount = Math.Max(1, (int)Math.Round(saleItem.Weight / avgPieceWeight));
                     }
 
                     if (item.LocationStatus == Domain.Enums.LocationStatus.Sold)
@@ -236,7 +233,7 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
 
                     // Both gross and net weight receive the line weight, because no separate gross
                     // figure is recorded on the sale line.
-                    item.AddBulkRestock(restoreCount, dto.Weight, dto.Weight, 0m, 0m, reopenIfSold: true);
+                    item.AddBulkRestock(restoreCount, saleItem.Weight, saleItem.Weight, 0m, 0m, reopenIfSold: true);
                     _unitOfWork.Repository<GoldItem>().Update(item);
                 }
                 else
@@ -246,7 +243,7 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
                 }
             }
 
-            // MF-SAL-013: عكس سجلات استلام الكسر (لمنع عدها مرتين عند إعادة البيع)
+            // عكس سجلات استلام الكسر (لمنع عدها مرتين عند إعادة البيع)
             var scrapTransactions = await _unitOfWork.Repository<ScrapVaultTransaction>()
                 .Query()
                 .Where(x => x.Reference == string.Format("فاتورة: {0}", invoice.InvoiceNumber) && x.TransactionType == "استلام كسر مبيعات")
@@ -257,8 +254,8 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
                 _unitOfWork.Repository<ScrapVaultTransaction>().Update(scrap);
             }
 
-            // MF-SAL-008: عكس قيود اليومية المرتبطة بالفاتورة لإبقاء الأستاذ متوازناً
-            var saleReversalJeIds = hasNonIqdPayment.Select(x => x.Id).ToList();
+            // عكس قيود اليومية المرتبطة بالفاتورة لإبقاء الأستاذ متوازناً
+            var saleReversalJeIds = saleJournalEntries.Select(x => x.Id).ToList();
             // Sale entries are reversed before the later-payment refunds and the shrinkage
             // reversals, in the order the comments below describe.
             foreach (var jeId in saleReversalJeIds)
@@ -266,10 +263,10 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
                 await _accountingEngine.ReverseJournalEntryAsync(jeId, $"إلغاء فاتورة المبيعات {invoice.InvoiceNumber} - السبب: {request.Reason.Trim()}", cancellationToken);
             }
 
-            // PEND-30: ثم عكسُ دفعات الفاتورة اللاحقة (مخصصات التسديد) بقيود عكسية.
+            // ثم عكسُ دفعات الفاتورة اللاحقة (مخصصات التسديد) بقيود عكسية.
             await _accountingEngine.RefundInvoiceAllocatedPaymentsAsync(invoice, request.Reason.Trim(), cancellationToken);
 
-            // MF-ACC-009: عكس قيود عجز الصينية المرتبطة بهذه الفاتورة، كي لا يبقى مصروف عجزٍ زائف في P&L.
+            // عكس قيود عجز الصينية المرتبطة بهذه الفاتورة، كي لا يبقى مصروف عجزٍ زائف في P&L.
             var shrinkageTag = AccountingEngine.ShrinkageSourceTag(invoice.InvoiceNumber);
             // Shrinkage entries are found by source, an SHR- or ADJ- reference prefix, and a
             // description ending in the tag that AccountingEngine builds from the invoice number.
@@ -314,7 +311,7 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
     /// </summary>
     private static void RestorePiece(GoldItem gold, InvoiceStockMovement movement)
     {
-        if (movement.Kind != "Sale") return; // شحنة/استجابة: لا أثر ملموساً على القطعة
+        if (movement.Kind != InvoiceStockMovementLog.SaleKind) return; // شحنة/استجابة: لا أثر ملموساً على القطعة
         gold.UpdateDetails(
             grossWeight: movement.GrossBefore,
             netWeight: movement.NetBefore,

@@ -4,6 +4,7 @@ using ZalvoFen.Domain.Repositories;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Application.Features.Accounting;
 
 namespace ZalvoFen.Application.Features.Sales;
 
@@ -61,19 +62,19 @@ public class CustomerCreditHandlers :
         if (customer is null) return new CustomerCreditInfoDto();
 
         // Calculate current debt from Journal Entries for this customer
-        var depositAccount = await _unitOfWork.Repository<ChartOfAccount>().Query()
-            .FirstOrDefaultAsync(a => a.AccountCode == "1200", ct);
+        var receivablesAccount = await _unitOfWork.Repository<ChartOfAccount>().Query()
+            .FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.AccountsReceivable, ct);
 
         decimal debtIQD = 0, debtUSD = 0, debtGold = 0;
 
         // If no account with code "1200" exists, all three debts stay zero and only the limits are
         // reported.
-        if (depositAccount != null)
+        if (receivablesAccount != null)
         {
             // Filtering on a single customer leaves at most one group, so FirstOrDefault returns
             // null only when that customer has no lines.
             var calculatedBalances = await _unitOfWork.Repository<JournalEntryLine>().Query()
-                .Where(x => x.AccountId == depositAccount.Id && x.EntityId == request.CustomerId)
+                .Where(x => x.AccountId == receivablesAccount.Id && x.EntityId == request.CustomerId)
                 .GroupBy(x => x.EntityId)
                 .Select(g => new
                 {
@@ -92,7 +93,7 @@ public class CustomerCreditHandlers :
             }
         }
 
-        var dto = new CustomerCreditInfoDto
+        return new CustomerCreditInfoDto
         {
             CustomerId = customer.Id,
             CustomerName = customer.CustomerName,
@@ -105,7 +106,5 @@ public class CustomerCreditHandlers :
             HardLimitEnabled = customer.HardLimitEnabled,
             MonthlyInterestRate = customer.MonthlyInterestRate
         };
-
-        return dto;
     }
 }

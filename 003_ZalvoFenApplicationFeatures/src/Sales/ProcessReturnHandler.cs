@@ -102,7 +102,7 @@ public class ProcessReturnHandler : IRequestHandler<ProcessReturnCommand, string
                 bool isUsd = invoice.InvoiceCurrency == "USD";
 
                 var cashAccount = await _unitOfWork.Repository<ChartOfAccount>().Query()
-                    .FirstOrDefaultAsync(a => a.AccountCode == "1100", cancellationToken);
+                    .FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.Cash, cancellationToken);
 
                 // If account "1100" is not found, no balance check happens and the refund
                 // continues.
@@ -274,7 +274,7 @@ public class ProcessReturnHandler : IRequestHandler<ProcessReturnCommand, string
             .Where(l =>
                 l.JournalEntry.ReferenceNumber == invoice.InvoiceNumber &&
                 l.JournalEntry.Source == "CompositeSale" &&
-                l.Account.AccountCode == "5400")
+                l.Account.AccountCode == AccountCodes.SalesDiscount)
             .SumAsync(l => (decimal?)(l.DebitIQD + l.DebitUSD), cancellationToken) ?? 0m;
 
         // This sums the debits posted under this invoice's "CompositeSale" entry to account

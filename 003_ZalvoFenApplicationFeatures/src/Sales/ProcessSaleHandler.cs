@@ -90,7 +90,7 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
     /// </summary>
     private async Task<Guid> HandleCore(ProcessSaleCommand request, CancellationToken cancellationToken)
     {
-        // 9.2 — منع البيع بعد إقفال اليوم: لا حركات تجارية على يوم أُقفل.
+        // منع البيع بعد إقفال اليوم: لا حركات تجارية على يوم أُقفل.
         if (await DailyClosureGuard.IsTodayClosedAsync(_unitOfWork, cancellationToken))
             throw new InvalidOperationException("لا يمكن تنفيذ المبيعات لأن الصندوق مغلق لهذا اليوم.");
 
@@ -139,9 +139,8 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                     ledger = queryResult.FirstOrDefault();
                 }
             }
-            var ledgerId = ledger?.Id;
 
-            var invoice = new Invoice(invoiceNumber, request.CustomerName, request.CustomerPhone, ledgerId);
+            var invoice = new Invoice(invoiceNumber, request.CustomerName, request.CustomerPhone, ledger?.Id);
             
             // Load Store Details and Labor Rule
             var config = await _unitOfWork.Repository<AppConfiguration>().Query().FirstOrDefaultAsync(cancellationToken);
@@ -168,10 +167,10 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
             foreach (var s in scraps)
             {
                 if (s.Weight <= 0) continue;
-                var marketKarat24 = await _goldPriceService.GetCurrentPricePerGramAsync(s.Karat);
+                var marketPricePerGram = await _goldPriceService.GetCurrentPricePerGramAsync(s.Karat);
                 // Scrap may be bought at up to 120% of the market price per gram for its karat;
                 // for example, a market price of 100,000 gives a ceiling of 120,000.
-                var maxScrapPrice = marketKarat24 * 1.20m; // 20% markup allowance
+                var maxScrapPrice = marketPricePerGram * 1.20m; // 20% markup allowance
                 if (s.PricePerGram > maxScrapPrice)
                 {
                     throw new InvalidOperationException($"سعر شراء الكسر ({s.PricePerGram:N2}) يتجاوز الحد الأقصى المسموح ({maxScrapPrice:N2}).");
@@ -258,9 +257,7 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                                        ?? item.LaborCost;
                 if (laborPerGram < 0) laborPerGram = 0;
 
-                var marketKarat24 = await _goldPriceService.GetCurrentPricePerGramAsync(item.Karat);
-                
-                var saleMarketKarat = marketKarat24;
+                var marketPricePerGram = await _goldPriceService.GetCurrentPricePerGramAsync(item.Karat);
                 
                 // Pricing Calculation
                 decimal itemGoldValue;
@@ -270,8 +267,6 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
 
                 if (saleItem.IsBulkItem)
                 {
-                    decimal itemNetSoldWeight = netWeightToSell; // الوزن الصافي النهائي بعد العمليات
-
                     // Cut (Removed weight) and Add (Added weight)
                     if (saleItem.ResizeCutWeight > 0)
                     {
@@ -296,8 +291,8 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                         await _accountingEngine.RecordInventoryWeightAdjustmentAsync(item, saleItem.ResizeAddWeight, item.Karat, item.Purity, true, "فاتورة: " + invoiceNumber, cancellationToken);
                     }
 
-                    itemGoldValue = itemNetSoldWeight * saleMarketKarat;
-                    itemLaborTotal = (laborPerGram * itemNetSoldWeight) + saleItem.ResizeLaborCost;
+                    itemGoldValue = netWeightToSell * marketPricePerGram;
+                    itemLaborTotal = (laborPerGram * netWeightToSell) + saleItem.ResizeLaborCost;
                     itemStoneTotal = item.StoneCost;
                     itemProfit = item.ProfitMargin; 
                     decimal itemTotal = GoldHelper.RoundMonetaryValue(itemGoldValue + itemLaborTotal + itemStoneTotal + itemProfit, 2);
@@ -318,7 +313,7 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                         await _accountingEngine.RecordInventoryShrinkageAsync(item, actualShrinkage, cancellationToken, invoiceNumber);
                     }
 
-                    invoice.AddBulkItem(item, saleItem.PiecesSold, itemNetSoldWeight, itemGoldValue, itemLaborTotal, itemStoneTotal, itemTotal, _goldPriceService.VatRate);
+                    invoice.AddBulkItem(item, saleItem.PiecesSold, netWeightToSell, itemGoldValue, itemLaborTotal, itemStoneTotal, itemTotal, _goldPriceService.VatRate);
                 }
                 else
                 {
@@ -330,7 +325,7 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                         // null is passed so the cost is left unchanged.
                         decimal? newPurchasePrice = (item.NetWeight > 0 && item.PurchasePrice > 0)
                             ? GoldHelper.RoundMonetaryValue((item.PurchasePrice * (newNetWeight / item.NetWeight)), 2)
-                            : (decimal?)null;
+                            : null;
                         item.UpdateDetails(item.GrossWeight - saleItem.ResizeCutWeight, newNetWeight, null, null, null, null, null, newPurchasePrice, null, null, null, null);
 
                         var scrapEntry = new ScrapVaultTransaction(item.Karat, item.Purity, saleItem.ResizeCutWeight, "قص قياس مباع", item.Barcode);
@@ -348,7 +343,7 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                         var newNetWeight = item.NetWeight + saleItem.ResizeAddWeight;
                         decimal? newPurchasePrice = (item.NetWeight > 0 && item.PurchasePrice > 0)
                             ? GoldHelper.RoundMonetaryValue((item.PurchasePrice * (newNetWeight / item.NetWeight)), 2)
-                            : (decimal?)null;
+                            : null;
                         item.UpdateDetails(item.GrossWeight + saleItem.ResizeAddWeight, newNetWeight, null, null, null, null, null, newPurchasePrice, null, null, null, null);
 
                         var scrapEntry = new ScrapVaultTransaction(item.Karat, item.Purity, -saleItem.ResizeAddWeight, "اضافة ذهب للقياس", item.Barcode);
@@ -357,10 +352,10 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                         await _accountingEngine.RecordInventoryWeightAdjustmentAsync(item, saleItem.ResizeAddWeight, item.Karat, item.Purity, true, "فاتورة: " + invoiceNumber, cancellationToken);
                     }
 
-                    invoice.AddItem(item, saleMarketKarat, _goldPriceService.VatRate, laborPerGram);
+                    invoice.AddItem(item, marketPricePerGram, _goldPriceService.VatRate, laborPerGram);
                 }
 
-                var movement = InvoiceStockMovementLog.Capture("Sale", item, beforeSale, causedScrapLogIds);
+                var movement = InvoiceStockMovementLog.Capture(InvoiceStockMovementLog.SaleKind, item, beforeSale, causedScrapLogIds);
                 await _unitOfWork.Repository<AuditLog>().AddAsync(InvoiceStockMovementLog.ToAuditLog(invoiceNumber, movement));
             }
 
@@ -410,7 +405,7 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                     // A purity of zero or less falls back to the standard purity for the karat.
                     decimal spPurity = sp.Purity > 0 ? sp.Purity : GoldHelper.GetPurity(sp.Karat);
 
-                    Guid? targetBulkId = null;
+                    Guid? targetAccountId = null;
                     // Scrap sent to a tray that is missing or not a bulk item falls through
                     // without going to the vault or the tray, yet its value is still counted
                     // toward payment.
@@ -444,14 +439,14 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                                 targetItem.PieceCount + sp.PiecesCount);
 
                             _unitOfWork.Repository<GoldItem>().Update(targetItem);
-                            var bulkScrapMovement = InvoiceStockMovementLog.Capture("ScrapIntoTray", targetItem, beforeTargetAdj, new List<Guid>());
+                            var bulkScrapMovement = InvoiceStockMovementLog.Capture(InvoiceStockMovementLog.ScrapIntoTrayKind, targetItem, beforeTargetAdj, new List<Guid>());
                             await _unitOfWork.Repository<AuditLog>().AddAsync(InvoiceStockMovementLog.ToAuditLog(invoiceNumber, bulkScrapMovement));
 
-                            var arAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking()
-                                .FirstOrDefaultAsync(a => a.AccountCode == "1300", cancellationToken); // INV_BULK_GOLD
+                            var bulkGoldAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking()
+                                .FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.GoldInventory, cancellationToken); // INV_BULK_GOLD
                             // For tray scrap the ledger line targets the account with code 1300;
                             // for vault scrap it stays null.
-                            targetBulkId = arAccount?.Id;
+                            targetAccountId = bulkGoldAccount?.Id;
                         }
                     }
                     else
@@ -470,7 +465,7 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                         Karat: sp.Karat,
                         Purity: spPurity,
                         Weight: sp.Weight,
-                        TargetAccountId: targetBulkId));
+                        TargetAccountId: targetAccountId));
                 }
             }
 
@@ -532,10 +527,9 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
 
             // The balance stored on the invoice is the value covered after the cash adjustment, so
             // it is the amount paid, not the amount owed.
-            decimal remainingBalance = totalValue;
+            decimal amountCovered = totalValue;
             
-            var effectiveBalance = remainingBalance;
-            invoice.SetPaymentDetails(request.PaymentMethod, effectiveBalance, request.InvoiceCurrency);
+            invoice.SetPaymentDetails(request.PaymentMethod, amountCovered, request.InvoiceCurrency);
             
             // Accounting entry is moved to end
             
@@ -543,7 +537,7 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
             if (ledger != null && (ledger.CreditLimit > 0 || ledger.CreditLimitUSD > 0 || ledger.CreditLimitGold > 0))
             {
                 var arAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking()
-                    .FirstOrDefaultAsync(a => a.AccountCode == "1200", cancellationToken);
+                    .FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.AccountsReceivable, cancellationToken);
 
                 decimal currentIqdDebt = 0m;
                 decimal currentUsdDebt = 0m;
@@ -569,12 +563,11 @@ public class ProcessSaleHandler : IRequestHandler<ProcessSaleCommand, Guid>
                     }
                 }
                 // المبالغ الآجلة في هذه الفاتورة تقع ضمن العملة التي اختارها المستخدم للفاتورة
-                var deferredDebtIqd = Math.Max(0m, invoice.GrandTotal - effectiveBalance);
+                var deferredDebtIqd = Math.Max(0m, invoice.GrandTotal - amountCovered);
                 var newInvoiceIqdDebt = request.InvoiceCurrency == "IQD" ? deferredDebtIqd : 0m;
-                var appConfig = config; // حمّلناه سابقاً (configurationRepo)
                 // A zero or missing configured USD rate falls back to 1500 to avoid dividing by
                 // zero.
-                var usdRate = (appConfig?.UsdToIqdRate is decimal r && r > 0) ? appConfig.UsdToIqdRate : 1500m;
+                var usdRate = (config?.UsdToIqdRate is decimal r && r > 0) ? config.UsdToIqdRate : 1500m;
                 var newInvoiceUsdDebt = request.InvoiceCurrency == "USD" ? (deferredDebtIqd / usdRate) : 0m;
                 var newInvoiceGoldDebt = 0m;
                 

@@ -102,9 +102,6 @@ namespace ZalvoFen.Application.Features.Sales
             if (request.NetSettlementAmount > maxRequired + 0.01m) 
                 throw new InvalidOperationException($"المبلغ الصافي غير متطابق. المتوقع كحد أقصى: {maxRequired:N2}، المدخل: {request.NetSettlementAmount:N2}.");
             
-            // Determine actual amount paid
-            decimal amountPaid = request.AmountPaid;
-
             // Create Receipt
             var receipt = new ZalvoFen.Domain.Entities.TradeInReceipt(
                 receiptNumber,
@@ -114,7 +111,7 @@ namespace ZalvoFen.Application.Features.Sales
                 totalOutgoingLabor,
                 request.NetSettlementAmount,
                 request.PaymentMethod,
-                amountPaid,
+                request.AmountPaid,
                 request.CustomerId,
                 request.CashierUsername
             );

@@ -51,13 +51,13 @@ public class ProcessWholesaleSettlementHandler : IRequestHandler<ProcessWholesal
             throw new InvalidOperationException("عيار الذهب غير صالح.");
         }
 
-        // F3-3: Validate price against internal market (must be within ±10% of market rate)
+        // Validate price against internal market (must be within ±10% of market rate)
         if (request.PricePerOunceUsd > 0)
         {
             var marketGramUsd = await _goldPriceService.GetCurrentPricePerGramAsync(24);
             var marketOunceUsd = marketGramUsd * 31.1035m;
-            var cfg = request.ExchangeRate > 0 ? request.ExchangeRate : 1500m;
-            var marketOunceLocal = marketOunceUsd / cfg;
+            var exchangeRate = request.ExchangeRate > 0 ? request.ExchangeRate : 1500m;
+            var marketOunceLocal = marketOunceUsd / exchangeRate;
             var maxAllowed = marketOunceLocal * 1.10m;
             var minAllowed = marketOunceLocal * 0.90m;
             if (request.PricePerOunceUsd < minAllowed || request.PricePerOunceUsd > maxAllowed)
@@ -67,7 +67,7 @@ public class ProcessWholesaleSettlementHandler : IRequestHandler<ProcessWholesal
             }
         }
 
-        // F3-3: Validate exchange rate against system configuration (±20% range)
+        // Validate exchange rate against system configuration (±20% range)
         if (request.SupplierCurrency == "IQD" && request.ExchangeRate > 0)
         {
             var config = await _unitOfWork.Repository<AppConfiguration>().Query().FirstOrDefaultAsync(cancellationToken);
@@ -115,8 +115,8 @@ public class ProcessWholesaleSettlementHandler : IRequestHandler<ProcessWholesal
                 "WholesaleSettlement");
 
             // Missing account codes throw inside the try, so the transaction is rolled back.
-            var supplierAccId = await GetAccountIdAsync("2100", cancellationToken);
-            var goldWholesaleAccId = await GetAccountIdAsync("1402", cancellationToken);
+            var supplierAccId = await GetAccountIdAsync(AccountCodes.AccountsPayable, cancellationToken);
+            var goldWholesaleAccId = await GetAccountIdAsync(AccountCodes.ClearingAccount, cancellationToken);
 
             // Only the exact string "USD" posts to the USD columns; any other currency goes to the
             // IQD columns.
@@ -173,7 +173,7 @@ public class ProcessWholesaleSettlementHandler : IRequestHandler<ProcessWholesal
                 "وسيط تسكير (ذهب)");
 
             // Auto-balance to rounding account (5900)
-            var roundAccId = await GetAccountIdAsync("5900", cancellationToken);
+            var roundAccId = await GetAccountIdAsync(AccountCodes.RoundingDifferences, cancellationToken);
             // Runs before ValidateBalance so that any leftover difference is absorbed into 5900
             // first.
             journal.AutoBalanceWithRoundingAccount(roundAccId);

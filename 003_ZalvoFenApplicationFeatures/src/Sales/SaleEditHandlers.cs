@@ -232,7 +232,7 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
                 .GroupBy(x => x.GoldItemId)
                 .ToDictionary(g => g.Key, g => g.FirstOrDefault(x => !x.IsReturned) ?? g.First());
 
-            var goldPrice = _goldPriceService.VatRate;
+            var vatRate = _goldPriceService.VatRate;
 
             foreach (var reqItem in request.Items)
             {
@@ -301,11 +301,11 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
                     decimal grossWeightSold = item.GrossWeight > 0 ? reqItem.WeightSold * (item.GrossWeight / item.NetWeight) : reqItem.WeightSold;
                     // DeductBulkSale reports any shrinkage as its second value, and the code books
                     // it as an inventory loss.
-                    var shrinkage = item.DeductBulkSale(reqItem.PiecesSold, grossWeightSold, reqItem.WeightSold).Item2;
+                    var shrinkage = item.DeductBulkSale(reqItem.PiecesSold, grossWeightSold, reqItem.WeightSold).leftoverWeight;
                     if (shrinkage > 0)
                         await _accountingEngine.RecordInventoryShrinkageAsync(item, shrinkage, cancellationToken, null);
 
-                    invoice.AddBulkItem(item, reqItem.PiecesSold, resizedWeight, finalGoldValue, finalLaborCost, stoneCost, finalSubTotal, goldPrice);
+                    invoice.AddBulkItem(item, reqItem.PiecesSold, resizedWeight, finalGoldValue, finalLaborCost, stoneCost, finalSubTotal, vatRate);
                 }
                 else
                 {
@@ -340,7 +340,7 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
                         await _accountingEngine.RecordInventoryWeightAdjustmentAsync(item, reqItem.ResizeAddWeight, item.Karat, item.Purity, true, $"فاتورة: {invoice.InvoiceNumber}", cancellationToken);
                     }
 
-                    invoice.AddItem(item, realTimeGoldPrice, goldPrice, reqItem.AdjustedLaborCost);
+                    invoice.AddItem(item, realTimeGoldPrice, vatRate, reqItem.AdjustedLaborCost);
                 }
             }
 
@@ -382,7 +382,7 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
                                 throw new InvalidOperationException($"لا يمكن توجيه كسر عيار {sp.Karat} ونقاوة {purity:F3} إلى صينية بعيار {target.Karat} ونقاوة {target.Purity:F3}. يجب توجيهه إلى خزنة الكسر العامة.");
                             target.UpdateDetails(grossWeight: target.GrossWeight + sp.Weight, netWeight: target.NetWeight + sp.Weight, karat: target.Karat, purity: target.Purity, laborCost: target.LaborCost, stoneCost: target.StoneCost, profitMargin: target.ProfitMargin, purchasePrice: target.PurchasePrice, pieceCount: target.PieceCount + sp.PiecesCount);
                             _unitOfWork.Repository<GoldItem>().Update(target);
-                            targetAccountId = (await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking().FirstOrDefaultAsync(a => a.AccountCode == "1300", cancellationToken))?.Id;
+                            targetAccountId = (await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.GoldInventory, cancellationToken))?.Id;
                         }
                     }
                     else
@@ -456,14 +456,14 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
             if (ledger != null && (ledger.CreditLimit > 0 || ledger.CreditLimitUSD > 0 || ledger.CreditLimitGold > 0) && remainingAmount > 0)
             {
                 decimal currentIqdBalance = 0, currentUsdBalance = 0, currentGoldBalance = 0;
-                var arAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking().FirstOrDefaultAsync(a => a.AccountCode == "1200", cancellationToken);
+                var arAccount = await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.AccountsReceivable, cancellationToken);
                 if (arAccount != null)
                 {
                     // The customer's existing balance on this account excludes entries referenced
                     // to this invoice and to its reversal, so the invoice being edited is not
                     // counted twice. Gold is normalised to 24K via purity/1000. For example, 10 g
                     // at purity 875 counts as 8.75 g.
-                    var lines = await _unitOfWork.Repository<JournalEntryLine>().Query().AsNoTracking()
+                    var existingBalance = await _unitOfWork.Repository<JournalEntryLine>().Query().AsNoTracking()
                         .Where(x => x.AccountId == arAccount.Id && x.EntityId == ledger.Id && x.JournalEntry.ReferenceNumber != invoice.InvoiceNumber && x.JournalEntry.ReferenceNumber != "Reversal of " + invoice.InvoiceNumber)
                         .GroupBy(x => x.EntityId)
                         .Select(g => new { 
@@ -474,21 +474,21 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
                         .FirstOrDefaultAsync(cancellationToken);
                     // A negative net balance, meaning the customer is in credit, is floored to
                     // zero and cannot offset the new debt.
-                    currentIqdBalance = lines != null ? Math.Max(0, lines.IQD) : 0;
-                    currentUsdBalance = lines != null ? Math.Max(0, lines.USD) : 0;
-                    currentGoldBalance = lines != null ? Math.Max(0, lines.Gold24K) : 0;
+                    currentIqdBalance = existingBalance != null ? Math.Max(0, existingBalance.IQD) : 0;
+                    currentUsdBalance = existingBalance != null ? Math.Max(0, existingBalance.USD) : 0;
+                    currentGoldBalance = existingBalance != null ? Math.Max(0, existingBalance.Gold24K) : 0;
                 }
 
                 // دریافت نرخ تبدیل دلار
                 var sysConfig = await _unitOfWork.Repository<AppConfiguration>().Query().FirstOrDefaultAsync(cancellationToken);
                 // Falls back to 1500 when no configuration row exists or the stored rate is zero
                 // or negative.
-                decimal dRate = sysConfig != null && sysConfig.UsdToIqdRate > 0 ? sysConfig.UsdToIqdRate : 1500m;
+                decimal usdRate = sysConfig != null && sysConfig.UsdToIqdRate > 0 ? sysConfig.UsdToIqdRate : 1500m;
 
                 // Only the invoice's own currency adds to the new debt. An invoice in any other
                 // currency adds nothing to either limit.
                 decimal newIqdAmount = request.InvoiceCurrency == "IQD" ? remainingAmount : 0;
-                decimal newUsdAmount = request.InvoiceCurrency == "USD" ? (remainingAmount / dRate) : 0; // نرخ فعلی ارز
+                decimal newUsdAmount = request.InvoiceCurrency == "USD" ? (remainingAmount / usdRate) : 0; // نرخ فعلی ارز
 
                 bool iqdExceeded = ledger.CreditLimit > 0 && (currentIqdBalance + newIqdAmount) > ledger.CreditLimit;
                 bool usdExceeded = ledger.CreditLimitUSD > 0 && (currentUsdBalance + newUsdAmount) > ledger.CreditLimitUSD;

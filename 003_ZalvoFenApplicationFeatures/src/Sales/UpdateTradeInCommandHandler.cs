@@ -92,14 +92,14 @@ public class UpdateTradeInCommandHandler : IRequestHandler<UpdateTradeInCommand,
             }
 
             // 3. Clear the scrap vault transactions recorded for this trade-in
-            var oldScrapVaults = await _unitOfWork.Repository<ScrapVaultTransaction>().Query()
+            var oldScrapTransactions = await _unitOfWork.Repository<ScrapVaultTransaction>().Query()
                 .Where(x => x.Reference == $"مقايضة: {receiptNumber}")
                 .ToListAsync(cancellationToken);
 
-            foreach (var vault in oldScrapVaults)
+            foreach (var scrapTransaction in oldScrapTransactions)
             {
-                vault.SoftDelete();
-                _unitOfWork.Repository<ScrapVaultTransaction>().Update(vault);
+                scrapTransaction.SoftDelete();
+                _unitOfWork.Repository<ScrapVaultTransaction>().Update(scrapTransaction);
             }
 
             // 4. التراجع عن مخزون الذهب (Rollback Stock)
@@ -162,8 +162,6 @@ public class UpdateTradeInCommandHandler : IRequestHandler<UpdateTradeInCommand,
             if (request.NetSettlementAmount > maxAllowedSettlement + 0.01m)
                 throw new InvalidOperationException("قيمة التسوية المدخلة غير صحيحة.");
 
-            Guid? cleanedCustomerId = request.CustomerId;
-
             var receipt = new TradeInReceipt(
                 receiptNumber,
                 request.CustomerName,
@@ -173,7 +171,7 @@ public class UpdateTradeInCommandHandler : IRequestHandler<UpdateTradeInCommand,
                 request.NetSettlementAmount,
                 request.PaymentMethod,
                 request.AmountPaid,
-                cleanedCustomerId,
+                request.CustomerId,
                 oldReceipt.CreatedBy ?? request.CashierUsername
             );
             
@@ -200,8 +198,8 @@ public class UpdateTradeInCommandHandler : IRequestHandler<UpdateTradeInCommand,
                 }
                 else
                 {
-                    var vault = new ScrapVaultTransaction(scrapItem.Karat, scrapItem.Purity, scrapItem.Weight, "مقبوضات استبدال (كسر)", $"مقايضة: {receiptNumber}");
-                    await _unitOfWork.Repository<ScrapVaultTransaction>().AddAsync(vault);
+                    var scrapTransaction = new ScrapVaultTransaction(scrapItem.Karat, scrapItem.Purity, scrapItem.Weight, "مقبوضات استبدال (كسر)", $"مقايضة: {receiptNumber}");
+                    await _unitOfWork.Repository<ScrapVaultTransaction>().AddAsync(scrapTransaction);
                 }
 
                 receipt.Items.Add(new TradeInItem(

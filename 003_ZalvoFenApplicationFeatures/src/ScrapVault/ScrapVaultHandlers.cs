@@ -34,7 +34,7 @@ public class ScrapVaultHandlers :
 
         // Grouping and summing happen in memory over all vault movements. Groups whose movements
         // cancel out to zero are left out of the result.
-        var balances = allTransactions
+        return allTransactions
             .GroupBy(x => new { x.Karat, x.Purity })
             .Select(g => new ScrapVaultBalanceDto(
                 g.Key.Karat,
@@ -44,14 +44,12 @@ public class ScrapVaultHandlers :
             .Where(x => x.TotalWeight != 0)
             .OrderBy(x => x.Karat)
             .ToList();
-
-        return balances;
     }
 
     public async Task<List<ScrapVaultTransactionDto>> Handle(GetScrapVaultHistoryQuery request, CancellationToken cancellationToken)
     {
         _auth.RequireRole(UserRole.Accountant);
-        var transactions = await _unitOfWork.Repository<ScrapVaultTransaction>()
+        return await _unitOfWork.Repository<ScrapVaultTransaction>()
             .Query()
             .AsNoTracking()
             .OrderByDescending(x => x.TransactionDate)
@@ -65,8 +63,6 @@ public class ScrapVaultHandlers :
                 x.TransactionDate
             ))
             .ToListAsync(cancellationToken);
-
-        return transactions;
     }
 
     public async Task<bool> Handle(ConvertScrapToInventoryCommand request, CancellationToken cancellationToken)
@@ -196,19 +192,19 @@ public class ScrapVaultHandlers :
             else
             {
                 // 5. Create transaction to debit vault using Karat and Purity directly
-                var typeStr = request.TargetTrayId.HasValue ? "للصينية" : barcode;
+                var referenceLabel = request.TargetTrayId.HasValue ? "للصينية" : barcode;
                 var trans = new ScrapVaultTransaction(
                     request.Karat,
                     request.Purity,
                     -request.Weight,
                     "تحويل للمخزن",
-                    $"تحويل بضاعة مستعملة: {typeStr}"
+                    $"تحويل بضاعة مستعملة: {referenceLabel}"
                 );
                 await _unitOfWork.Repository<ScrapVaultTransaction>().AddAsync(trans);
 
                 // 5b. Record accounting entry for the conversion
                 await _accountingEngine.RecordScrapToInventoryConversionAsync(
-                    barcode: typeStr,
+                    barcode: referenceLabel,
                     weight: request.Weight,
                     karat: request.Karat,
                     purity: request.Purity,

@@ -50,7 +50,7 @@ namespace ZalvoFen.Application.Features.Security
         {
             _auth.RequireRole(UserRole.Admin);
 
-            var users = await _unitOfWork.Repository<SystemUser>()
+            return await _unitOfWork.Repository<SystemUser>()
                 .Query()
                 .Select(x => new UserDto(
                     x.Id,
@@ -59,8 +59,6 @@ namespace ZalvoFen.Application.Features.Security
                     x.IsActive,
                     x.LastLoginDate
                 )).ToListAsync(cancellationToken);
-
-            return users;
         }
 
         /// <summary>
@@ -91,11 +89,9 @@ namespace ZalvoFen.Application.Features.Security
             // them.
             if (string.IsNullOrWhiteSpace(request.Username)) return false;
             
-            var exists = await _unitOfWork.Repository<SystemUser>()
+            return await _unitOfWork.Repository<SystemUser>()
                 .Query()
                 .AnyAsync(x => x.Username.ToLower() == request.Username.ToLower(), cancellationToken);
-                
-            return exists;
         }
     }
 }

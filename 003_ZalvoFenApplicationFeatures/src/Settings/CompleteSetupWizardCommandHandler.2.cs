@@ -66,14 +66,14 @@ namespace ZalvoFen.Application.Features.Settings
                         0.0m, // Default VAT
                         85.0m, // Default Zakat Nisab
                         "",
-                        (decimal)request.UsdToIqdRate,
+                        request.UsdToIqdRate,
                         1600m, // Default EUR to IQD
                         "",
                         "",
-                        (decimal)request.ManualGoldPrice21K,
-                        (decimal)request.ManualGoldPrice24K,
-                        (decimal)request.ManualGoldPrice22K,
-                        (decimal)request.ManualGoldPrice18K,
+                        request.ManualGoldPrice21K,
+                        request.ManualGoldPrice24K,
+                        request.ManualGoldPrice22K,
+                        request.ManualGoldPrice18K,
                         true, // IsManualGoldPrice
                         31.1034768m, // OunceWeight (Troy ounce)
                         "ملاحظة: البضاعة المباعة لا ترد ولا تستبدل إلا ضمن الشروط المحددة.", // InvoiceNote
@@ -99,14 +99,14 @@ namespace ZalvoFen.Application.Features.Settings
                         config.VatPercentage,
                         config.ZakatNisabGrams,
                         config.GoldApiKey,
-                        (decimal)request.UsdToIqdRate,
+                        request.UsdToIqdRate,
                         config.EurToIqdRate,
                         config.TelegramBotToken,
                         config.TelegramChatId,
-                        (decimal)request.ManualGoldPrice21K,
+                        request.ManualGoldPrice21K,
                         config.ManualGoldPrice24K,
-                        (decimal)request.ManualGoldPrice22K,
-                        (decimal)request.ManualGoldPrice18K,
+                        request.ManualGoldPrice22K,
+                        request.ManualGoldPrice18K,
                         config.IsManualGoldPrice,
                         config.OunceWeight,
                         config.InvoiceNote,
@@ -182,10 +182,10 @@ namespace ZalvoFen.Application.Features.Settings
                 }
 
                 // 4. Create GoldItems & record initial inventory value
-                decimal totalGold21KEquivalent = (decimal)request.InitialGoldInVaultWeight;
+                decimal totalGold21KEquivalent = request.InitialGoldInVaultWeight;
                 // Vault gold is valued at the 21K price and counted as 21K weight without
                 // conversion, e.g. 100 g at 80000 gives 8000000 IQD and 100 g of 21K equivalent.
-                decimal totalGoldValue = (decimal)request.InitialGoldInVaultWeight * (decimal)request.ManualGoldPrice21K;
+                decimal totalGoldValue = request.InitialGoldInVaultWeight * request.ManualGoldPrice21K;
                 
                 if (request.InitialItems != null)
                 {
@@ -200,11 +200,11 @@ namespace ZalvoFen.Application.Features.Settings
                         // the 21K-equivalent weight below still uses the item's own karat.
                         decimal priceForKarat = item.Karat switch
                         {
-                            18 => (decimal)request.ManualGoldPrice18K,
-                            21 => (decimal)request.ManualGoldPrice21K,
-                            22 => (decimal)request.ManualGoldPrice22K,
-                            24 => (decimal)request.ManualGoldPrice24K,
-                            _ => (decimal)request.ManualGoldPrice21K
+                            18 => request.ManualGoldPrice18K,
+                            21 => request.ManualGoldPrice21K,
+                            22 => request.ManualGoldPrice22K,
+                            24 => request.ManualGoldPrice24K,
+                            _ => request.ManualGoldPrice21K
                         };
 
                         totalGoldValue += (item.Weight * priceForKarat);
@@ -270,12 +270,12 @@ namespace ZalvoFen.Application.Features.Settings
                 async Task<Guid> getAccountId(string code) => 
                     (await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == code, cancellationToken))?.Id ?? Guid.Empty;
 
-                var capitalAccountId = await getAccountId("3100"); // رأس المال
-                var cashAccountId = await getAccountId("1101"); // الصندوق
-                var bankAccountId = await getAccountId("1102"); // البنك
-                var goldAccountId = await getAccountId("1300"); // مخزون الذهب
-                var arAccountId = await getAccountId("1200"); // ذمم مدينة
-                var apAccountId = await getAccountId("2100"); // ذمم دائنة
+                var capitalAccountId = await getAccountId(AccountCodes.Capital); // رأس المال
+                var cashAccountId = await getAccountId(AccountCodes.CashierDrawer); // الصندوق
+                var bankAccountId = await getAccountId(AccountCodes.BankAccount); // البنك
+                var goldAccountId = await getAccountId(AccountCodes.GoldInventory); // مخزون الذهب
+                var arAccountId = await getAccountId(AccountCodes.AccountsReceivable); // ذمم مدينة
+                var apAccountId = await getAccountId(AccountCodes.AccountsPayable); // ذمم دائنة
 
                 // Capital is the balancing side of every opening line, so without it no entry
                 // could balance and the whole setup is rolled back.
@@ -290,23 +290,23 @@ namespace ZalvoFen.Application.Features.Settings
                     // Every opening asset is recorded as a debit-and-credit pair against capital,
                     // so the list stays balanced per currency and per gold weight however many
                     // pairs are skipped.
-                    openingBalances.Add(new OpeningBalanceItem { AccountId = cashAccountId, DebitIQD = (decimal)request.InitialCashInDrawer });
-                    openingBalances.Add(new OpeningBalanceItem { AccountId = capitalAccountId, CreditIQD = (decimal)request.InitialCashInDrawer });
+                    openingBalances.Add(new OpeningBalanceItem { AccountId = cashAccountId, DebitIQD = request.InitialCashInDrawer });
+                    openingBalances.Add(new OpeningBalanceItem { AccountId = capitalAccountId, CreditIQD = request.InitialCashInDrawer });
                 }
                 if (request.InitialCashInDrawerUSD > 0 && cashAccountId != Guid.Empty)
                 {
-                    openingBalances.Add(new OpeningBalanceItem { AccountId = cashAccountId, DebitUSD = (decimal)request.InitialCashInDrawerUSD });
-                    openingBalances.Add(new OpeningBalanceItem { AccountId = capitalAccountId, CreditUSD = (decimal)request.InitialCashInDrawerUSD });
+                    openingBalances.Add(new OpeningBalanceItem { AccountId = cashAccountId, DebitUSD = request.InitialCashInDrawerUSD });
+                    openingBalances.Add(new OpeningBalanceItem { AccountId = capitalAccountId, CreditUSD = request.InitialCashInDrawerUSD });
                 }
                 if (request.InitialCashInBank > 0 && bankAccountId != Guid.Empty)
                 {
-                    openingBalances.Add(new OpeningBalanceItem { AccountId = bankAccountId, DebitIQD = (decimal)request.InitialCashInBank });
-                    openingBalances.Add(new OpeningBalanceItem { AccountId = capitalAccountId, CreditIQD = (decimal)request.InitialCashInBank });
+                    openingBalances.Add(new OpeningBalanceItem { AccountId = bankAccountId, DebitIQD = request.InitialCashInBank });
+                    openingBalances.Add(new OpeningBalanceItem { AccountId = capitalAccountId, CreditIQD = request.InitialCashInBank });
                 }
                 if (request.InitialCashInBankUSD > 0 && bankAccountId != Guid.Empty)
                 {
-                    openingBalances.Add(new OpeningBalanceItem { AccountId = bankAccountId, DebitUSD = (decimal)request.InitialCashInBankUSD });
-                    openingBalances.Add(new OpeningBalanceItem { AccountId = capitalAccountId, CreditUSD = (decimal)request.InitialCashInBankUSD });
+                    openingBalances.Add(new OpeningBalanceItem { AccountId = bankAccountId, DebitUSD = request.InitialCashInBankUSD });
+                    openingBalances.Add(new OpeningBalanceItem { AccountId = capitalAccountId, CreditUSD = request.InitialCashInBankUSD });
                 }
                 if (totalGold21KEquivalent > 0 && goldAccountId != Guid.Empty)
                 {

@@ -70,13 +70,13 @@ public class SupplierHandlers :
 
         // The old entry's date must also lie in an open day. Editing must not change a closed day
         // through a soft delete. If the entry is not found, only today is checked.
-        var origJournal = await _unitOfWork.Repository<JournalEntry>()
+        var originalEntryDate = await _unitOfWork.Repository<JournalEntry>()
             .Query().AsNoTracking()
             .Where(x => x.Id == request.JournalEntryId)
             .Select(x => (DateTime?)x.EntryDate)
             .FirstOrDefaultAsync(ct);
-        if (origJournal.HasValue)
-            await Common.DailyClosureGuard.EnsureUtcTimestampOpenAsync(_unitOfWork, origJournal.Value, ct);
+        if (originalEntryDate.HasValue)
+            await Common.DailyClosureGuard.EnsureUtcTimestampOpenAsync(_unitOfWork, originalEntryDate.Value, ct);
 
         await _unitOfWork.BeginNonInventoryTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         try
@@ -151,13 +151,13 @@ public class SupplierHandlers :
             // lines and the soft deletes of the old entry would not be seen by the query.
             await _unitOfWork.SaveChangesAsync(ct);
 
-            var payableAcc = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(x => x.AccountCode == "2100");
+            var payableAcc = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(x => x.AccountCode == AccountCodes.AccountsPayable);
             if (payableAcc != null)
             {
                 // Purchase-time settlements are left out here by excluding the Purchases source.
                 // They are added back per invoice through GetPurchaseTimePaymentsAsync, so they
                 // are not counted twice.
-                var lines2 = await _unitOfWork.Repository<JournalEntryLine>().Query().Where(x =>
+                var payableLines = await _unitOfWork.Repository<JournalEntryLine>().Query().Where(x =>
                     x.AccountId == payableAcc.Id && x.EntityId == request.SupplierId
                     && x.JournalEntry.Source != "Purchases"
                     && !x.IsDeleted
@@ -167,22 +167,22 @@ public class SupplierHandlers :
                 // The net of debits minus credits on the account with code 2100 is the pool of
                 // payments left to spread over invoices. For example, debits of 500 and credits of
                 // 200 give 300 to allocate.
-                decimal netIQD = lines2.Sum(x => x.DebitIQD - x.CreditIQD);
-                decimal netUSD = lines2.Sum(x => x.DebitUSD - x.CreditUSD);
-                decimal netGold = lines2.Sum(x => x.DebitGold - x.CreditGold);
+                decimal netIQD = payableLines.Sum(x => x.DebitIQD - x.CreditIQD);
+                decimal netUSD = payableLines.Sum(x => x.DebitUSD - x.CreditUSD);
+                decimal netGold = payableLines.Sum(x => x.DebitGold - x.CreditGold);
 
                 // Invoices are filled oldest first. Each one starts from what was paid at purchase
                 // time, then takes from the pool up to its total. Dinar and dollar pools only go
                 // to invoices in the same currency. Gold goes to any invoice, up to its
                 // TotalWeight.
                 var suppInvoices = invoices.OrderBy(x => x.InvoiceDate).ToList();
-                var tsPaid = await GetPurchaseTimePaymentsAsync(suppInvoices, ct);
+                var purchaseTimePayments = await GetPurchaseTimePaymentsAsync(suppInvoices, ct);
                 foreach (var inv in suppInvoices)
                 {
-                    tsPaid.TryGetValue(inv.InvoiceNumber, out var tp);
+                    purchaseTimePayments.TryGetValue(inv.InvoiceNumber, out var paidAtPurchase);
                     // Negative purchase-time sums, which can come from reversals, are clamped to
                     // zero.
-                    decimal iqdP = Math.Max(0, tp.iqd), usdP = Math.Max(0, tp.usd), gldP = Math.Max(0, tp.gold);
+                    decimal iqdP = Math.Max(0, paidAtPurchase.iqd), usdP = Math.Max(0, paidAtPurchase.usd), gldP = Math.Max(0, paidAtPurchase.gold);
                     if (inv.InvoiceCurrency == "IQD" && netIQD > 0) { var c = Math.Min(netIQD, Math.Max(0, inv.TotalAmount - iqdP)); iqdP += c; netIQD -= c; }
                     if (inv.InvoiceCurrency == "USD" && netUSD > 0) { var c = Math.Min(netUSD, Math.Max(0, inv.TotalAmount - usdP)); usdP += c; netUSD -= c; }
                     if (netGold > 0) { var c = Math.Min(netGold, Math.Max(0, inv.TotalWeight - gldP)); gldP += c; netGold -= c; }
@@ -351,9 +351,9 @@ public class SupplierHandlers :
         var res = new Dictionary<string, (decimal iqd, decimal usd, decimal gold)>();
         if (invoices.Count == 0) return res;
 
-        var cashAccId = await _unitOfWork.Repository<ChartOfAccount>().Query().Where(x => x.AccountCode == "1100").Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct);
-        var inventoryAccId = await _unitOfWork.Repository<ChartOfAccount>().Query().Where(x => x.AccountCode == "1300").Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct);
-        var scrapAccId = await _unitOfWork.Repository<ChartOfAccount>().Query().Where(x => x.AccountCode == "1310").Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct);
+        var cashAccId = await _unitOfWork.Repository<ChartOfAccount>().Query().Where(x => x.AccountCode == AccountCodes.Cash).Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct);
+        var inventoryAccId = await _unitOfWork.Repository<ChartOfAccount>().Query().Where(x => x.AccountCode == AccountCodes.GoldInventory).Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct);
+        var scrapAccId = await _unitOfWork.Repository<ChartOfAccount>().Query().Where(x => x.AccountCode == AccountCodes.ScrapGoldInventory).Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct);
 
         // Each invoice is keyed both by its own number and by its reversal text, so that a
         // reversal line maps back to the same invoice.
@@ -361,9 +361,9 @@ public class SupplierHandlers :
         foreach (var inv in invoices)
         {
             refMap[inv.InvoiceNumber] = (inv.InvoiceNumber, false);
-            // ReversalDescription cuts the text to 50 characters. Two long invoice numbers can
+            // ReversalReference cuts the text to 50 characters. Two long invoice numbers can
             // therefore produce the same key, and the later one wins.
-            refMap[ReversalDescription(inv.InvoiceNumber)] = (inv.InvoiceNumber, true);
+            refMap[ReversalReference(inv.InvoiceNumber)] = (inv.InvoiceNumber, true);
         }
 
         var refs = refMap.Keys.ToList();
@@ -431,8 +431,8 @@ public class SupplierHandlers :
             .ToList();
 
         // Purity is in parts per thousand. For example, 10 g at purity 875 is 8.75 g in 24k terms.
-        decimal purity_ = ZalvoFen.Domain.Common.GoldHelper.ResolvePurity(karat, purity);
-        decimal weight24k = ZalvoFen.Domain.Common.GoldHelper.To24kEquivalent(weight, purity_);
+        decimal resolvedPurity = ZalvoFen.Domain.Common.GoldHelper.ResolvePurity(karat, purity);
+        decimal weight24k = ZalvoFen.Domain.Common.GoldHelper.To24kEquivalent(weight, resolvedPurity);
 
         decimal totalAvailable24k = purchaseItems.Sum(x => ZalvoFen.Domain.Common.GoldHelper.To24kEquivalent(x.Item.RemainingWeight, ZalvoFen.Domain.Common.GoldHelper.ResolvePurity(x.Item.Karat, x.Item.Purity)));
         // The check for enough gold is made before anything is consumed, so a shortfall throws
@@ -441,7 +441,7 @@ public class SupplierHandlers :
         {
             // The amount available is shown back in the requested purity. A purity of zero shows
             // as zero rather than dividing by it.
-            decimal totalAvailable = purity_ > 0 ? totalAvailable24k * 1000m / purity_ : 0m;
+            decimal totalAvailable = resolvedPurity > 0 ? totalAvailable24k * 1000m / resolvedPurity : 0m;
             throw new InvalidOperationException(
                 $"لا يوجد ذهب أصول غير مسجل بباركود يكفي لهذه العملية. " +
                 $"المطلوب: {weight:N3} غرام عيار {karat}، المتوفر: {totalAvailable:N3} غرام.");
@@ -591,14 +591,14 @@ public class SupplierHandlers :
         }
 
         var supplierAccount = await _unitOfWork.Repository<ChartOfAccount>().Query()
-            .FirstOrDefaultAsync(a => a.AccountCode == "2100");
+            .FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.AccountsPayable);
 
         var balances = new Dictionary<Guid, (decimal IQD, decimal USD, decimal Gold24K, decimal TotalCreditIQD)>();
         if (supplierAccount != null)
         {
             // Balances are credit minus debit, so a positive balance means the shop owes the
             // supplier. Deleted lines are not filtered out here, unlike in the payment edit.
-            var grouped = await _unitOfWork.Repository<JournalEntryLine>()
+            balances = await _unitOfWork.Repository<JournalEntryLine>()
                 .Query()
                 .Where(x => x.AccountId == supplierAccount.Id && x.EntityId != null)
                 .GroupBy(x => x.EntityId)
@@ -611,8 +611,6 @@ public class SupplierHandlers :
                 })
                 .ToDictionaryAsync(x => x.Id, x =>
                     (x.IQD, x.USD, x.Gold24K, x.TotalCreditIQD), ct);
-
-            balances = grouped;
         }
 
         return await supplierQuery
@@ -651,7 +649,7 @@ public class SupplierHandlers :
             .FirstOrDefaultAsync(x => x.Id == request.Id, ct);
 
         var account = await _unitOfWork.Repository<ChartOfAccount>().Query()
-            .FirstOrDefaultAsync(a => a.AccountCode == "2100");
+            .FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.AccountsPayable);
 
         decimal iqd = 0, usd = 0, gold = 0, gold24k = 0;
         if (account != null)
@@ -737,7 +735,7 @@ public class SupplierHandlers :
     /// The result is cut to 50 characters so that it stays comparable with stored reference numbers
     /// that use the same rule.
     /// </summary>
-    internal static string ReversalDescription (string invoiceNumber) {
+    internal static string ReversalReference (string invoiceNumber) {
         var desc = $"Reversal of {invoiceNumber}";
         return desc.Length <= 50 ? desc : desc.Substring(0, 50);
     }

@@ -78,12 +78,12 @@ public class ExecuteInternalTransferCommandHandler : IRequestHandler<ExecuteInte
     /// </summary>
     internal static string GetAccountCode(string name) => name switch
     {
-        "الخزنة الرئيسية" => "1100",
-        "الحساب البنكي" => "1102",
-        "كي كارد" => "1103",
-        "حساب بنكي إضافي 2" => "1104",
-        "حساب بنكي إضافي 3" => "1105",
-        "درج الكاشير" => "1101",
+        "الخزنة الرئيسية" => AccountCodes.Cash,
+        "الحساب البنكي" => AccountCodes.BankAccount,
+        "كي كارد" => AccountCodes.CardMachineAccount,
+        "حساب بنكي إضافي 2" => AccountCodes.BankAccount2,
+        "حساب بنكي إضافي 3" => AccountCodes.BankAccount3,
+        "درج الكاشير" => AccountCodes.CashierDrawer,
         _ => throw new InvalidOperationException("الحساب المحدد غير معروف.")
     };
 }

@@ -45,13 +45,13 @@ namespace ZalvoFen.Application.Features.Vault
             // posts there rather than failing.
             string vaultAccountCode = request.VaultAccountName switch
             {
-                "درج الكاشير" => "1101",
-                "الخزنة الرئيسية" => "1100",
-                "الحساب البنكي" => "1102",
-                "كي كارد" => "1103",
-                "حساب بنكي إضافي 2" => "1104",
-                "حساب بنكي إضافي 3" => "1105",
-                _ => "1100"
+                "درج الكاشير" => AccountCodes.CashierDrawer,
+                "الخزنة الرئيسية" => AccountCodes.Cash,
+                "الحساب البنكي" => AccountCodes.BankAccount,
+                "كي كارد" => AccountCodes.CardMachineAccount,
+                "حساب بنكي إضافي 2" => AccountCodes.BankAccount2,
+                "حساب بنكي إضافي 3" => AccountCodes.BankAccount3,
+                _ => AccountCodes.Cash
             };
 
             // Serializable isolation keeps the balance read and the new journal lines in one

@@ -6,6 +6,7 @@ using ZalvoFen.Domain.Repositories;
 using ZalvoFen.Domain.Enums;
 using ZalvoFen.Domain.Entities;
 using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Application.Features.Accounting;
 using System.Linq;
  
 namespace ZalvoFen.Application.Features.SystemAdmin.Commands;
@@ -182,10 +183,10 @@ public class SeedMockDataCommandHandler : IRequestHandler<SeedMockDataCommand, b
             // The account codes are looked up in the existing chart of accounts.
             var accounts = await _unitOfWork.Repository<ChartOfAccount>().GetAllAsync();
             // When a code is missing, its id stays empty and no sample journals are written.
-            var cashAccId = accounts.FirstOrDefault(a => a.AccountCode == "1100")?.Id ?? Guid.Empty;
-            var discountAccId = accounts.FirstOrDefault(a => a.AccountCode == "5400")?.Id ?? Guid.Empty;
-            var salesAccId = accounts.FirstOrDefault(a => a.AccountCode == "4100")?.Id ?? Guid.Empty;
-            var laborAccId = accounts.FirstOrDefault(a => a.AccountCode == "4200")?.Id ?? Guid.Empty;
+            var cashAccId = accounts.FirstOrDefault(a => a.AccountCode == AccountCodes.Cash)?.Id ?? Guid.Empty;
+            var discountAccId = accounts.FirstOrDefault(a => a.AccountCode == AccountCodes.SalesDiscount)?.Id ?? Guid.Empty;
+            var salesAccId = accounts.FirstOrDefault(a => a.AccountCode == AccountCodes.SalesRevenue)?.Id ?? Guid.Empty;
+            var laborAccId = accounts.FirstOrDefault(a => a.AccountCode == AccountCodes.LaborRevenue)?.Id ?? Guid.Empty;
 
             var journalRepo = _unitOfWork.Repository<JournalEntry>();
             var existingJournals = await journalRepo.GetAllAsync();

@@ -89,9 +89,9 @@ public static class BusinessClock
     /// </summary>
     public static (DateTime UtcStart, DateTime UtcEnd) ReportRangeUtc(DateTime startDate, DateTime endDate)
     {
-        var r = DayRangeUtc(DateOf(startDate)).UtcStart;
-        var e = DayRangeUtc(DateOf(endDate)).UtcEnd;
+        var start = DayRangeUtc(DateOf(startDate)).UtcStart;
+        var end = DayRangeUtc(DateOf(endDate)).UtcEnd;
         // One tick is removed so callers can filter with an inclusive <= on the end.
-        return (r, e.AddTicks(-1));
+        return (start, end.AddTicks(-1));
     }
 }

@@ -45,7 +45,7 @@ public static class ConcurrencyHelper
         Func<Task<T>> operation,
         int maxRetries = 3)
     {
-        // Stops one short so the final call at line 291 runs unguarded and its exception,
+        // Stops one short so the final call after the loop runs unguarded and its exception,
         // transient or not, reaches the caller. With maxRetries 3 there are three calls in total,
         // with waits of 100 and 200 ms between them.
         for (int retry = 0; retry < maxRetries - 1; retry++)

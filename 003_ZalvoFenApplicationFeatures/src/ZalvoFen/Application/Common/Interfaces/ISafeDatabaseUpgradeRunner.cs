@@ -12,7 +12,7 @@ public interface ISafeDatabaseUpgradeRunner
     Task<UpgradeExecutionResult> PerformUpgradeAsync(string? backupDirectory = null, CancellationToken cancellationToken = default);
     
     /// <summary>
-    /// SEC-03 REMEDIATION: Startup database creation — schema creation and baseline recording only.
+    /// Startup database creation — schema creation and baseline recording only.
     /// Does NOT include business data seeding. Business accounts are seeded via CreateAdminUserCommand.
     /// </summary>
     Task<UpgradeExecutionResult> PerformStartupDatabaseCreationAsync(CancellationToken cancellationToken = default);

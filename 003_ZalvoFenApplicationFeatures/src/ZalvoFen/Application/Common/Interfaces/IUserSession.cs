@@ -3,7 +3,7 @@ using ZalvoFen.Domain.Enums;
 namespace ZalvoFen.Application.Common.Interfaces;
 
 /// <summary>
-/// BAK-04 ENTERPRISE AUTH: Provides access to the currently authenticated user's session identity and role.
+/// Provides access to the currently authenticated user's session identity and role.
 /// This is the single source of truth for authorization decisions across all handlers.
 /// </summary>
 public interface IUserSession
