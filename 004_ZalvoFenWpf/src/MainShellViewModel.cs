@@ -79,7 +79,7 @@ public partial class MainShellViewModel : ObservableObject
         _licenseService = licenseService;
         _currentScreenService = currentScreenService;
 
-        // ✅ P0 #2 FIX: Subscribe to OpenFixationMessage messenger broadcast
+        // Subscribe to the OpenFixationMessage broadcast.
         // This handles navigation to Wholesale when a daily fixation is clicked in PosViewModel
         WeakReferenceMessenger.Default.Register<OpenFixationMessage>(this, static (recipient, message) => ((MainShellViewModel)recipient).OnOpenFixation(message));
 
@@ -226,7 +226,7 @@ public partial class MainShellViewModel : ObservableObject
     {
         try
         {
-        // ✅ إصلاح صارم: منع التنقل اللاشرعي لغير الموظفين المكرود
+        // منع التنقل إلى الجرد والمفقودات لغير المستخدمين المسجلين
         if (parameter == "InventoryAudit" || parameter == "MissingItems")
         {
             if (!_userSession.IsAuthenticated)
@@ -306,7 +306,7 @@ public partial class MainShellViewModel : ObservableObject
     }
 
     /// <summary>
-    /// P1-1: Called by PosViewModel when user clicks "تعديل" on a sales invoice.
+    /// Called by PosViewModel when user clicks "تعديل" on a sales invoice.
     /// Sequence: Create ViewModel → Hydrate Data → Update UI.
     /// This ensures PosViewModel is always in a valid state when displayed.
     /// </summary>

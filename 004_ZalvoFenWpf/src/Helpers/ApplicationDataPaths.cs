@@ -176,10 +176,9 @@ public static class DatabaseStartupModeResolver
         ArgumentNullException.ThrowIfNull(administrativeRunner);
         // Outside upgrade mode the admin runner is wrapped so a normal start-up only checks
         // readiness.
-        Application.Common.Interfaces.ISafeDatabaseUpgradeRunner result = mode == DatabaseStartupMode.AdministrativeUpgrade
+        return mode == DatabaseStartupMode.AdministrativeUpgrade
             ? administrativeRunner
             : new RuntimeReadinessOnlyUpgradeRunner(administrativeRunner);
-        return result;
     }
 
     public static string? ResolveConnectionString(

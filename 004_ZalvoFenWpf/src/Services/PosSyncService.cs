@@ -144,7 +144,7 @@ namespace ZalvoFen.Wpf.Services
                         _ = System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                             OnConnectionStateChanged?.Invoke(true));
                     }
-                    catch (Exception ex2) { ApplicationDataPaths.AppendLog("pos_sync_error.txt", $"Reconnect failed: {ex2.Message}\n"); }
+                    catch (Exception reconnectEx) { ApplicationDataPaths.AppendLog("pos_sync_error.txt", $"Reconnect failed: {reconnectEx.Message}\n"); }
                 };
 
                 // Listeners see "disconnected" during automatic retries, not only after a final

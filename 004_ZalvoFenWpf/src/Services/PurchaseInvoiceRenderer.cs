@@ -299,8 +299,8 @@ public static class PurchaseInvoiceRenderer
                 var row = new TableRow { Background = i % 2 == 1 ? RowAltBg : System.Windows.Media.Brushes.White };
 
                 totalWeight += item.Weight;
-                var pureSilver = item.PureWeight;
-                totalPure += pureSilver;
+                var pureWeight = item.PureWeight;
+                totalPure += pureWeight;
                 totalPieces += item.PieceCount > 0 ? item.PieceCount : 1;
                 if (item.LaborCurrency == "USD") totalLaborUSD += item.EffectiveLabor;
                 else totalLaborIQD += item.EffectiveLabor;
@@ -336,7 +336,7 @@ public static class PurchaseInvoiceRenderer
                 row.Cells.Add(CreateDataCell(item.ItemType, System.Windows.TextAlignment.Right, isBold: true));
                 row.Cells.Add(CreateDataCell($"{item.Karat}K", System.Windows.TextAlignment.Center));
                 row.Cells.Add(CreateDataCell(item.Weight.ToString("N3"), System.Windows.TextAlignment.Right, isBold: true));
-                row.Cells.Add(CreateDataCell(pureSilver.ToString("N3"), System.Windows.TextAlignment.Right));
+                row.Cells.Add(CreateDataCell(pureWeight.ToString("N3"), System.Windows.TextAlignment.Right));
                 row.Cells.Add(CreateDataCell(item.PieceCount > 0 ? item.PieceCount.ToString() : "1", System.Windows.TextAlignment.Center));
                 row.Cells.Add(CreateDataCell(laborTypeText, System.Windows.TextAlignment.Center));
                 row.Cells.Add(CreateDataCell(laborPerUnit, System.Windows.TextAlignment.Right));
@@ -576,8 +576,8 @@ public static class PurchaseInvoiceRenderer
             }
             if (paidGold > 0)
             {
-                var goldPurityVal = GoldHelper.To24kEquivalent(invoice.PurchaseTimePaidGold ?? invoice.PaidAmountGold, Math.Round(GoldHelper.GetPurity(invoice.PaidGoldKarat), 3));
-                var pill = CreatePaymentPill("الذهب المسلّم للمورد:", $"{(invoice.PurchaseTimePaidGold ?? invoice.PaidAmountGold):N3} غ ({invoice.PaidGoldKarat}K)  |  خالص 24: {goldPurityVal:N3} غ", "#D97706");
+                var paidGoldPure = GoldHelper.To24kEquivalent(invoice.PurchaseTimePaidGold ?? invoice.PaidAmountGold, Math.Round(GoldHelper.GetPurity(invoice.PaidGoldKarat), 3));
+                var pill = CreatePaymentPill("الذهب المسلّم للمورد:", $"{(invoice.PurchaseTimePaidGold ?? invoice.PaidAmountGold):N3} غ ({invoice.PaidGoldKarat}K)  |  خالص 24: {paidGoldPure:N3} غ", "#D97706");
                 System.Windows.Controls.Grid.SetColumn(pill, colIndex++);
                 grid.Children.Add(pill);
             }
@@ -708,12 +708,12 @@ public static class PurchaseInvoiceRenderer
         var totalCashOutUSD = paidUSD + laborPaidUSD + expCashUSD;
 
         // Gold paid scenarios
-        var convertedPaidGoldPurity = paidGoldUsed > 0
+        var paidGoldPure = paidGoldUsed > 0
             ? GoldHelper.To24kEquivalent(paidGoldUsed, Math.Round(GoldHelper.GetPurity(invoice.PaidGoldKarat), 3))
             : 0m;
 
-        var commissionerRemainingGoldPure = isCashDeal ? 0m : Math.Max(0m, totalPure - convertedPaidGoldPurity);
-        var commissionerRemainingGoldOrig = purityDecimal > 0 ? (commissionerRemainingGoldPure * 1000m) / purityDecimal : 0m;
+        var remainingGoldPure = isCashDeal ? 0m : Math.Max(0m, totalPure - paidGoldPure);
+        var remainingGoldInBaseKarat = purityDecimal > 0 ? (remainingGoldPure * 1000m) / purityDecimal : 0m;
 
         var remainingDebtIQD = invoice.SupplierRemainingDebtIQD;
         var remainingDebtUSD = invoice.SupplierRemainingDebtUSD;
@@ -743,65 +743,65 @@ public static class PurchaseInvoiceRenderer
         var groupData = new TableRowGroup();
 
         // 1. Value / base weight of items
-        var thLabel = isCashDeal ? "قيمة الذهب المشترى:" : "وزن الذهب المستحق:";
+        var goldLabel = isCashDeal ? "قيمة الذهب المشترى:" : "وزن الذهب المستحق:";
 
-        string thValStr = isCashDeal
+        string goldText = isCashDeal
             ? (invoice.InvoiceCurrency == "USD" ? $"{totalGoldVal:N2} $" : $"{totalGoldVal:N0} د.ع")
             : $"{totalWeight:N3} غ قائم  |  {totalPure:N3} غ خالص (24K)";
 
         if (isCashDeal && invoice.GoldOffsetPure is > 0m)
-            thValStr += $"  |  مقاصة {invoice.GoldOffsetPure:N3} غ خالص من ذمة المورد، المطلوب ثمنه: {(invoice.InvoiceCurrency == "USD" ? $"{invoice.GoldValueDue:N2} $" : $"{invoice.GoldValueDue:N0} د.ع")}";
+            goldText += $"  |  مقاصة {invoice.GoldOffsetPure:N3} غ خالص من ذمة المورد، المطلوب ثمنه: {(invoice.InvoiceCurrency == "USD" ? $"{invoice.GoldValueDue:N2} $" : $"{invoice.GoldValueDue:N0} د.ع")}";
 
-        groupData.Rows.Add(CreateSummaryRow(thLabel, thValStr));
+        groupData.Rows.Add(CreateSummaryRow(goldLabel, goldText));
 
         // 2. Labor total and Remaining
-        string theLaborValText;
-        if (combinedTotalLaborUSD > 0 && combinedTotalLaborIQD > 0) theLaborValText = $"{combinedTotalLaborUSD:N2} $  |  {combinedTotalLaborIQD:N0} د.ع";
-        else if (combinedTotalLaborUSD > 0) theLaborValText = $"{combinedTotalLaborUSD:N2} $";
-        else if (combinedTotalLaborIQD > 0) theLaborValText = $"{combinedTotalLaborIQD:N0} د.ع";
-        else theLaborValText = "0 د.ع";
+        string laborText;
+        if (combinedTotalLaborUSD > 0 && combinedTotalLaborIQD > 0) laborText = $"{combinedTotalLaborUSD:N2} $  |  {combinedTotalLaborIQD:N0} د.ع";
+        else if (combinedTotalLaborUSD > 0) laborText = $"{combinedTotalLaborUSD:N2} $";
+        else if (combinedTotalLaborIQD > 0) laborText = $"{combinedTotalLaborIQD:N0} د.ع";
+        else laborText = "0 د.ع";
 
-        var theLaborLabel = invoice.IsAmountSettled ? "إجمالي أجور الصياغة:" : (hasMergedExp ? "مجموع الأجور والمصاريف المدفوع:" : "إجمالي أجور الصياغة المدفوعة:");
+        var laborLabel = invoice.IsAmountSettled ? "إجمالي أجور الصياغة:" : (hasMergedExp ? "مجموع الأجور والمصاريف المدفوع:" : "إجمالي أجور الصياغة المدفوعة:");
 
         if (remainingLaborUSD > 0 || remainingLaborIQD > 0)
         {
-            theLaborLabel = hasMergedExp ? "الأجور والمصاريف (المدفوع والمتبقي):" : "أجور الصياغة (المدفوع والمتبقي):";
+            laborLabel = hasMergedExp ? "الأجور والمصاريف (المدفوع والمتبقي):" : "أجور الصياغة (المدفوع والمتبقي):";
             var parts = new List<string>();
             if (combinedTotalLaborUSD > 0) parts.Add($"{combinedTotalLaborUSD:N2} $ — المدفوع {laborPaidUSD:N2} $ — المتبقي {remainingLaborUSD:N2} $");
             if (combinedTotalLaborIQD > 0) parts.Add($"{combinedTotalLaborIQD:N0} د.ع — المدفوع {laborPaidIQD:N0} د.ع — المتبقي {remainingLaborIQD:N0} د.ع");
-            theLaborValText = string.Join("  |  ", parts);
+            laborText = string.Join("  |  ", parts);
         }
 
-        groupData.Rows.Add(CreateSummaryRow(theLaborLabel, theLaborValText, false, null, null, RowAltBg));
+        groupData.Rows.Add(CreateSummaryRow(laborLabel, laborText, false, null, null, RowAltBg));
 
         // 3. Shop Additional Expenses
-        var theExpValText = (expUSD > 0 && expIQD > 0)
+        var expensesText = (expUSD > 0 && expIQD > 0)
             ? $"{expUSD:N2} $  |  {expIQD:N0} د.ع"
             : (expUSD > 0 ? $"{expUSD:N2} $" : (expIQD > 0 ? $"{expIQD:N0} د.ع" : "-"));
 
         if (expUSD > 0 || expIQD > 0)
         {
-            groupData.Rows.Add(CreateSummaryRow(hasMergedExp ? "المصاريف الإضافية (ضمن المجموع أعلاه):" : "المصاريف الإضافية:", theExpValText));
+            groupData.Rows.Add(CreateSummaryRow(hasMergedExp ? "المصاريف الإضافية (ضمن المجموع أعلاه):" : "المصاريف الإضافية:", expensesText));
         }
 
         // 4. Paid amounts
-        var paidInitial = "";
+        var paidText = "";
         if (paidGoldUsed > 0)
-            paidInitial = $"{paidGoldUsed:N3} غ ({invoice.PaidGoldKarat}K)";
+            paidText = $"{paidGoldUsed:N3} غ ({invoice.PaidGoldKarat}K)";
 
-        var paidFiscal = "";
+        var paidCashText = "";
         if (paidUSD > 0 && paidIQD > 0)
-            paidFiscal = $"{paidUSD:N2} $  |  {paidIQD:N0} د.ع";
-        else if (paidUSD > 0) paidFiscal = $"{paidUSD:N2} $";
-        else if (paidIQD > 0) paidFiscal = $"{paidIQD:N0} د.ع";
+            paidCashText = $"{paidUSD:N2} $  |  {paidIQD:N0} د.ع";
+        else if (paidUSD > 0) paidCashText = $"{paidUSD:N2} $";
+        else if (paidIQD > 0) paidCashText = $"{paidIQD:N0} د.ع";
 
-        if (!string.IsNullOrEmpty(paidFiscal))
+        if (!string.IsNullOrEmpty(paidCashText))
         {
-            paidInitial = string.IsNullOrEmpty(paidInitial) ? paidFiscal : paidInitial + "  |  " + paidFiscal;
+            paidText = string.IsNullOrEmpty(paidText) ? paidCashText : paidText + "  |  " + paidCashText;
         }
 
-        if (string.IsNullOrEmpty(paidInitial)) paidInitial = "0 د.ع";
-        groupData.Rows.Add(CreateSummaryRow("المبلغ المدفوع للمورد:", paidInitial, false, null, null, RowAltBg));
+        if (string.IsNullOrEmpty(paidText)) paidText = "0 د.ع";
+        groupData.Rows.Add(CreateSummaryRow("المبلغ المدفوع للمورد:", paidText, false, null, null, RowAltBg));
 
         // 5. Final disbursements (out of cashboxes)
         string disbursedStr;
@@ -815,28 +815,28 @@ public static class PurchaseInvoiceRenderer
         groupData.Rows.Add(CreateSummaryRow("إجمالي النقد الخارج من الصندوق:", disbursedStr, true, cashOutBrush, cashOutBrush, cashOutBg, 11.0));
 
         // 6. Gold Debt / Settlement Summary at Creation
-        string dhGoldStr;
+        string remainingText;
         if (!isCashDeal)
         {
-            dhGoldStr = $"{commissionerRemainingGoldPure:N3} غ خالص (24K)  |  {commissionerRemainingGoldOrig:N3} غ ({baseKarat}K) — رصيد الذهب عند تسجيل الفاتورة";
+            remainingText = $"{remainingGoldPure:N3} غ خالص (24K)  |  {remainingGoldInBaseKarat:N3} غ ({baseKarat}K) — رصيد الذهب عند تسجيل الفاتورة";
             if (remainingDebtUSD != 0 || remainingDebtIQD != 0)
             {
                 var moneyRemStr = (remainingDebtUSD != 0 && remainingDebtIQD != 0)
                     ? $"{remainingDebtUSD:N2} $  |  {remainingDebtIQD:N0} د.ع"
                     : (remainingDebtUSD != 0 ? $"{remainingDebtUSD:N2} $" : $"{remainingDebtIQD:N0} د.ع");
-                dhGoldStr += "  |  نقد: " + moneyRemStr;
+                remainingText += "  |  نقد: " + moneyRemStr;
             }
         }
         else
         {
-            dhGoldStr = (remainingDebtUSD != 0 && remainingDebtIQD != 0)
+            remainingText = (remainingDebtUSD != 0 && remainingDebtIQD != 0)
                 ? $"{remainingDebtUSD:N2} $  |  {remainingDebtIQD:N0} د.ع"
                 : (remainingDebtUSD != 0 ? $"{remainingDebtUSD:N2} $" : $"{remainingDebtIQD:N0} د.ع");
         }
 
-        var goldBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(220, 38, 38));
-        var goldBg = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(254, 226, 226));
-        groupData.Rows.Add(CreateSummaryRow("المتبقي بذمة المحل للمورد:", dhGoldStr, true, goldBrush, goldBrush, goldBg, 11.0));
+        var debtBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(220, 38, 38));
+        var debtBg = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(254, 226, 226));
+        groupData.Rows.Add(CreateSummaryRow("المتبقي بذمة المحل للمورد:", remainingText, true, debtBrush, debtBrush, debtBg, 11.0));
 
         table.RowGroups.Add(groupData);
         section.Blocks.Add(table);
@@ -1135,8 +1135,8 @@ public static class PurchaseInvoiceRenderer
             {
                 var it = itemsList[idx];
                 thTotalWt += it.Weight;
-                var silver = it.PureWeight;
-                thTotalPure += silver;
+                var pureWeight = it.PureWeight;
+                thTotalPure += pureWeight;
 
                 if (it.LaborCurrency == "USD") thTotalLaborUSD += it.EffectiveLabor;
                 else thTotalLaborIQD += it.EffectiveLabor;
@@ -1162,7 +1162,7 @@ public static class PurchaseInvoiceRenderer
                 });
                 itemStack.Children.Add(CreateThermalLine("العيار:", $"{it.Karat}K  |  القطع: {it.PieceCount}"));
                 itemStack.Children.Add(CreateThermalLine("الوزن القائم:", $"{it.Weight:N3} غ", isBold: true));
-                itemStack.Children.Add(CreateThermalLine("الصافي (24K):", $"{silver:N3} غ"));
+                itemStack.Children.Add(CreateThermalLine("الصافي (24K):", $"{pureWeight:N3} غ"));
                 var laborPerUnit = it.IsPerPieceLabor ? $"{it.PieceLaborCost:N2} {it.LaborCurrency}/قطعة" : (it.Weight > 0 ? $"{it.EffectiveLabor / it.Weight:N2} {it.LaborCurrency}/غ" : "مقطوعة");
                 itemStack.Children.Add(CreateThermalLine("الأجرة:", $"{laborPerUnit}  (المجموع: {it.EffectiveLabor:N2} {it.LaborCurrency})"));
                 if (isCashDeal)
@@ -1227,43 +1227,43 @@ public static class PurchaseInvoiceRenderer
 
         var totalGoldVal = invoice.TotalGoldValue > 0 ? invoice.TotalGoldValue : (isCashDeal ? invoice.TotalAmount : (invoice.Items != null ? invoice.Items.Sum(i => i.Amount) : 0m));
 
-        decimal ishExpIQD = 0, ishExpUSD = 0;
-        decimal ishExpCashIQD = 0, ishExpCashUSD = 0;
+        decimal expIQD = 0, expUSD = 0;
+        decimal expCashIQD = 0, expCashUSD = 0;
         if (invoice.Expenses != null)
         {
             foreach (var exp in invoice.Expenses)
             {
                 if (exp.Currency == "USD")
                 {
-                    ishExpUSD += exp.Amount;
-                    if (exp.PaymentMethod == "Cash") ishExpCashUSD += exp.Amount;
+                    expUSD += exp.Amount;
+                    if (exp.PaymentMethod == "Cash") expCashUSD += exp.Amount;
                 }
                 else
                 {
-                    ishExpIQD += exp.Amount;
-                    if (exp.PaymentMethod == "Cash") ishExpCashIQD += exp.Amount;
+                    expIQD += exp.Amount;
+                    if (exp.PaymentMethod == "Cash") expCashIQD += exp.Amount;
                 }
             }
         }
 
-        bool ishHasMergedExp = invoice.MergedExpensesIQD > 0 || invoice.MergedExpensesUSD > 0;
-        decimal ishCombinedTotalLaborIQD = thTotalLaborIQD + invoice.MergedExpensesIQD;
-        decimal ishCombinedTotalLaborUSD = thTotalLaborUSD + invoice.MergedExpensesUSD;
+        bool hasMergedExp = invoice.MergedExpensesIQD > 0 || invoice.MergedExpensesUSD > 0;
+        decimal combinedTotalLaborIQD = thTotalLaborIQD + invoice.MergedExpensesIQD;
+        decimal combinedTotalLaborUSD = thTotalLaborUSD + invoice.MergedExpensesUSD;
 
-        decimal ishLaborPaidIQD = invoice.LaborPaidIQD ?? ishCombinedTotalLaborIQD;
-        decimal ishLaborPaidUSD = invoice.LaborPaidUSD ?? ishCombinedTotalLaborUSD;
+        decimal laborPaidIQD = invoice.LaborPaidIQD ?? combinedTotalLaborIQD;
+        decimal laborPaidUSD = invoice.LaborPaidUSD ?? combinedTotalLaborUSD;
 
-        decimal ishRemainingLaborIQD = Math.Max(0, ishCombinedTotalLaborIQD - ishLaborPaidIQD);
-        decimal ishRemainingLaborUSD = Math.Max(0, ishCombinedTotalLaborUSD - ishLaborPaidUSD);
+        decimal remainingLaborIQD = Math.Max(0, combinedTotalLaborIQD - laborPaidIQD);
+        decimal remainingLaborUSD = Math.Max(0, combinedTotalLaborUSD - laborPaidUSD);
 
         if (invoice.IsAmountSettled)
         {
-            ishRemainingLaborIQD = 0m;
-            ishRemainingLaborUSD = 0m;
+            remainingLaborIQD = 0m;
+            remainingLaborUSD = 0m;
         }
 
-        var thFinalCommDebtIQD = invoice.PaidAmountIQD + ishLaborPaidIQD + ishExpCashIQD;
-        var thFinalCommDebtUSD = invoice.PaidAmountUSD + ishLaborPaidUSD + ishExpCashUSD;
+        var cashOutIQD = invoice.PaidAmountIQD + laborPaidIQD + expCashIQD;
+        var cashOutUSD = invoice.PaidAmountUSD + laborPaidUSD + expCashUSD;
 
         stack.Children.Add(CreateDashedSeparator());
 
@@ -1290,81 +1290,81 @@ public static class PurchaseInvoiceRenderer
         }
 
         // Labor recap (Paid + Remaining)
-        var thLaborValText = (ishCombinedTotalLaborUSD > 0 && ishCombinedTotalLaborIQD > 0)
-            ? $"{ishCombinedTotalLaborUSD:N2} $ | {ishCombinedTotalLaborIQD:N0} د.ع"
-            : (ishCombinedTotalLaborUSD > 0 ? $"{ishCombinedTotalLaborUSD:N2} $" : $"{ishCombinedTotalLaborIQD:N0} د.ع");
+        var thLaborValText = (combinedTotalLaborUSD > 0 && combinedTotalLaborIQD > 0)
+            ? $"{combinedTotalLaborUSD:N2} $ | {combinedTotalLaborIQD:N0} د.ع"
+            : (combinedTotalLaborUSD > 0 ? $"{combinedTotalLaborUSD:N2} $" : $"{combinedTotalLaborIQD:N0} د.ع");
 
-        var thLabelTag = ishHasMergedExp ? "الأجور والمصاريف" : "الأجور";
+        var thLabelTag = hasMergedExp ? "الأجور والمصاريف" : "الأجور";
 
-        if (ishRemainingLaborIQD > 0 || ishRemainingLaborUSD > 0)
+        if (remainingLaborIQD > 0 || remainingLaborUSD > 0)
         {
-            stack.Children.Add(CreateThermalLine(ishHasMergedExp ? "مجموع الأجور والمصاريف:" : "إجمالي أجور الصياغة:", thLaborValText));
+            stack.Children.Add(CreateThermalLine(hasMergedExp ? "مجموع الأجور والمصاريف:" : "إجمالي أجور الصياغة:", thLaborValText));
 
             stack.Children.Add(CreateThermalLine(
                 $"المدفوع من {thLabelTag}:",
-                $"{ishLaborPaidUSD:N2} $ | {ishLaborPaidIQD:N0} د.ع"));
+                $"{laborPaidUSD:N2} $ | {laborPaidIQD:N0} د.ع"));
             stack.Children.Add(CreateThermalLine(
                 $"المتبقي من {thLabelTag}:",
-                $"{ishRemainingLaborUSD:N2} $ | {ishRemainingLaborIQD:N0} د.ع",
+                $"{remainingLaborUSD:N2} $ | {remainingLaborIQD:N0} د.ع",
                 isBold: true));
         }
         else
         {
             stack.Children.Add(CreateThermalLine(
-                invoice.IsAmountSettled ? "إجمالي أجور الصياغة:" : (ishHasMergedExp ? "مجموع الأجور والمصاريف المدفوع:" : "إجمالي أجور الصياغة المدفوعة:"),
+                invoice.IsAmountSettled ? "إجمالي أجور الصياغة:" : (hasMergedExp ? "مجموع الأجور والمصاريف المدفوع:" : "إجمالي أجور الصياغة المدفوعة:"),
                 thLaborValText));
         }
 
         // Expenses recap
-        var thExpValText = (ishExpUSD > 0 && ishExpIQD > 0)
-            ? $"{ishExpUSD:N2} $ | {ishExpIQD:N0} د.ع"
-            : (ishExpUSD > 0 ? $"{ishExpUSD:N2} $" : (ishExpIQD > 0 ? $"{ishExpIQD:N0} د.ع" : "-"));
+        var thExpValText = (expUSD > 0 && expIQD > 0)
+            ? $"{expUSD:N2} $ | {expIQD:N0} د.ع"
+            : (expUSD > 0 ? $"{expUSD:N2} $" : (expIQD > 0 ? $"{expIQD:N0} د.ع" : "-"));
 
-        if (ishExpUSD > 0 || ishExpIQD > 0)
+        if (expUSD > 0 || expIQD > 0)
         {
-            stack.Children.Add(CreateThermalLine(ishHasMergedExp ? "منها مصاريف إضافية:" : "المصاريف الإضافية:", thExpValText));
+            stack.Children.Add(CreateThermalLine(hasMergedExp ? "منها مصاريف إضافية:" : "المصاريف الإضافية:", thExpValText));
         }
 
         // Paid amounts
         var paidGoldDisplayValue = invoice.PurchaseTimePaidGold ?? invoice.PaidAmountGold;
-        var initPaidStr = "";
+        var paidText = "";
         if (invoice.PaidAmountGold > 0)
-            initPaidStr = $"{paidGoldDisplayValue:N3} غ ({invoice.PaidGoldKarat}K)";
+            paidText = $"{paidGoldDisplayValue:N3} غ ({invoice.PaidGoldKarat}K)";
 
-        var fiscalPaidStr = "";
+        var paidCashText = "";
         if (invoice.PaidAmountUSD > 0 && invoice.PaidAmountIQD > 0)
-            fiscalPaidStr = $"{invoice.PaidAmountUSD:N2} $ | {invoice.PaidAmountIQD:N0} د.ع";
-        else if (invoice.PaidAmountUSD > 0) fiscalPaidStr = $"{invoice.PaidAmountUSD:N2} $";
-        else if (invoice.PaidAmountIQD > 0) fiscalPaidStr = $"{invoice.PaidAmountIQD:N0} د.ع";
+            paidCashText = $"{invoice.PaidAmountUSD:N2} $ | {invoice.PaidAmountIQD:N0} د.ع";
+        else if (invoice.PaidAmountUSD > 0) paidCashText = $"{invoice.PaidAmountUSD:N2} $";
+        else if (invoice.PaidAmountIQD > 0) paidCashText = $"{invoice.PaidAmountIQD:N0} د.ع";
 
-        if (!string.IsNullOrEmpty(fiscalPaidStr))
+        if (!string.IsNullOrEmpty(paidCashText))
         {
-            initPaidStr = string.IsNullOrEmpty(initPaidStr) ? fiscalPaidStr : initPaidStr + " | " + fiscalPaidStr;
+            paidText = string.IsNullOrEmpty(paidText) ? paidCashText : paidText + " | " + paidCashText;
         }
 
-        if (string.IsNullOrEmpty(initPaidStr)) initPaidStr = "0 د.ع";
-        stack.Children.Add(CreateThermalLine("المبلغ المدفوع للمورد:", initPaidStr));
+        if (string.IsNullOrEmpty(paidText)) paidText = "0 د.ع";
+        stack.Children.Add(CreateThermalLine("المبلغ المدفوع للمورد:", paidText));
 
         // FISCAL OUTFLOW
         stack.Children.Add(CreateDashedSeparator());
-        var disPaidStr = (thFinalCommDebtUSD > 0 && thFinalCommDebtIQD > 0)
-            ? $"{thFinalCommDebtUSD:N2} $ | {thFinalCommDebtIQD:N0} د.ع"
-            : (thFinalCommDebtUSD > 0 ? $"{thFinalCommDebtUSD:N2} $" : $"{thFinalCommDebtIQD:N0} د.ع");
+        var cashOutText = (cashOutUSD > 0 && cashOutIQD > 0)
+            ? $"{cashOutUSD:N2} $ | {cashOutIQD:N0} د.ع"
+            : (cashOutUSD > 0 ? $"{cashOutUSD:N2} $" : $"{cashOutIQD:N0} د.ع");
 
         stack.Children.Add(CreateThermalLine(
             "إجمالي النقد الخارج من الصندوق:",
-            disPaidStr,
+            cashOutText,
             isBold: true));
 
         var isOnInstallment = !string.Equals(invoice.DealType, "Cash", StringComparison.OrdinalIgnoreCase);
         if (isOnInstallment)
         {
             // Recompute gold debt using full purchase-time gold settlement
-            var thPaidGoldPurity = invoice.PaidAmountGold > 0
+            var thPaidGoldPure = invoice.PaidAmountGold > 0
                 ? GoldHelper.To24kEquivalent(invoice.PurchaseTimePaidGold ?? invoice.PaidAmountGold,
                     Math.Round(GoldHelper.GetPurity(invoice.PaidGoldKarat), 3))
                 : 0m;
-            var thGoldDebtPure = Math.Max(0m, thTotalPure - thPaidGoldPurity);
+            var thGoldDebtPure = Math.Max(0m, thTotalPure - thPaidGoldPure);
             var thGoldDebtOrig = purityDecimal > 0m ? (thGoldDebtPure * 1000m) / purityDecimal : thGoldDebtPure / 0.875m;
 
             stack.Children.Add(CreateThermalLine(
@@ -1414,17 +1414,17 @@ public static class PurchaseInvoiceRenderer
         signGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         signGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-        var supStWrap = new System.Windows.Controls.StackPanel();
-        supStWrap.Children.Add(new System.Windows.Controls.TextBlock { Text = "توقيع المورد", FontSize = 9, FontWeight = System.Windows.FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
-        supStWrap.Children.Add(new System.Windows.Controls.TextBlock { Text = invoice.SupplierName, FontSize = 8, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Foreground = System.Windows.Media.Brushes.Gray });
-        System.Windows.Controls.Grid.SetColumn(supStWrap, 0);
-        signGrid.Children.Add(supStWrap);
+        var supplierSignature = new System.Windows.Controls.StackPanel();
+        supplierSignature.Children.Add(new System.Windows.Controls.TextBlock { Text = "توقيع المورد", FontSize = 9, FontWeight = System.Windows.FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
+        supplierSignature.Children.Add(new System.Windows.Controls.TextBlock { Text = invoice.SupplierName, FontSize = 8, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Foreground = System.Windows.Media.Brushes.Gray });
+        System.Windows.Controls.Grid.SetColumn(supplierSignature, 0);
+        signGrid.Children.Add(supplierSignature);
 
-        var resWrap = new System.Windows.Controls.StackPanel();
-        resWrap.Children.Add(new System.Windows.Controls.TextBlock { Text = "توقيع المستلم", FontSize = 9, FontWeight = System.Windows.FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
-        resWrap.Children.Add(new System.Windows.Controls.TextBlock { Text = "ختم المحل", FontSize = 8, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Foreground = System.Windows.Media.Brushes.Gray });
-        System.Windows.Controls.Grid.SetColumn(resWrap, 1);
-        signGrid.Children.Add(resWrap);
+        var receiverSignature = new System.Windows.Controls.StackPanel();
+        receiverSignature.Children.Add(new System.Windows.Controls.TextBlock { Text = "توقيع المستلم", FontSize = 9, FontWeight = System.Windows.FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
+        receiverSignature.Children.Add(new System.Windows.Controls.TextBlock { Text = "ختم المحل", FontSize = 8, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Foreground = System.Windows.Media.Brushes.Gray });
+        System.Windows.Controls.Grid.SetColumn(receiverSignature, 1);
+        signGrid.Children.Add(receiverSignature);
 
         stack.Children.Add(signGrid);
 

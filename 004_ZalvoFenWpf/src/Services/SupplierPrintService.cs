@@ -90,8 +90,8 @@ public class SupplierPrintService : ISupplierPrintService
     private FrameworkElement CreatePurchaseVisual(string invoiceNumber, string supplierName, DateTime date, decimal totalWeight, decimal totalAmount, decimal paidIQD, decimal paidUSD, decimal paidGold, string storeName, string phone, string currency, string storeLogoBase64)
     {
         Brush darkBrush = (Brush)new BrushConverter().ConvertFrom("#111111");
-        Brush goldBrush = (Brush)new BrushConverter().ConvertFrom("#333333");
-        Brush goldLow = (Brush)new BrushConverter().ConvertFrom("#333333");
+        Brush accentBrush = (Brush)new BrushConverter().ConvertFrom("#333333");
+        Brush accentLightBrush = (Brush)new BrushConverter().ConvertFrom("#333333");
         Brush bgLight = (Brush)new BrushConverter().ConvertFrom("#FFFCF5");
 
         // The fixed width and height define the page size. The content is clipped rather than
@@ -106,14 +106,14 @@ public class SupplierPrintService : ISupplierPrintService
         
         Border outerArtisticThinBorder = new Border
         {
-            BorderBrush = goldLow,
+            BorderBrush = accentLightBrush,
             BorderThickness = new Thickness(1),
             Margin = new Thickness(15)
         };
 
         Border innerArtisticBorder = new Border
         {
-            BorderBrush = goldBrush,
+            BorderBrush = accentBrush,
             BorderThickness = new Thickness(2),
             Margin = new Thickness(4),
             Background = bgLight,
@@ -121,11 +121,11 @@ public class SupplierPrintService : ISupplierPrintService
         };
 
         StackPanel stackPanel = new StackPanel();
-        stackPanel.Children.Add(new TextBlock { Text = "❖", FontSize = 24, Foreground = goldBrush, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0,0,0,5) });
+        stackPanel.Children.Add(new TextBlock { Text = "❖", FontSize = 24, Foreground = accentBrush, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0,0,0,5) });
         stackPanel.Children.Add(new TextBlock { Text = storeName, FontSize = 28, FontWeight = FontWeights.Bold, Foreground = darkBrush, HorizontalAlignment = HorizontalAlignment.Center });
-        stackPanel.Children.Add(new TextBlock { Text = "فاتورة مشتريات ذهب", FontSize = 18, Foreground = goldLow, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0,5,0,20) });
+        stackPanel.Children.Add(new TextBlock { Text = "فاتورة مشتريات ذهب", FontSize = 18, Foreground = accentLightBrush, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0,5,0,20) });
 
-        stackPanel.Children.Add(new Separator { Background = goldBrush, Margin = new Thickness(0,0,0,20) });
+        stackPanel.Children.Add(new Separator { Background = accentBrush, Margin = new Thickness(0,0,0,20) });
 
         stackPanel.Children.Add(new TextBlock { Text = "رقم الفاتورة: " + invoiceNumber, FontSize = 16, Foreground = darkBrush, Margin = new Thickness(0,0,0,5) });
         stackPanel.Children.Add(new TextBlock { Text = $"التاريخ: {date:yyyy/MM/dd HH:mm}", FontSize = 16, Foreground = darkBrush, Margin = new Thickness(0,0,0,20) });
@@ -199,8 +199,8 @@ public class SupplierPrintService : ISupplierPrintService
     private FrameworkElement CreatePaymentVisual(string supplierName, decimal paidIQD, decimal paidUSD, decimal paidGold, DateTime date, string notes, string storeName, string phone, bool isReceiving, string storeLogoBase64)
     {
         Brush darkBrush = (Brush)new BrushConverter().ConvertFrom("#111111");
-        Brush goldBrush = (Brush)new BrushConverter().ConvertFrom("#333333");
-        Brush goldLow = (Brush)new BrushConverter().ConvertFrom("#333333");
+        Brush accentBrush = (Brush)new BrushConverter().ConvertFrom("#333333");
+        Brush accentLightBrush = (Brush)new BrushConverter().ConvertFrom("#333333");
         Brush bgLight = (Brush)new BrushConverter().ConvertFrom("#FFFCF5");
 
         // A6 Size: 559 × 397 points
@@ -214,14 +214,14 @@ public class SupplierPrintService : ISupplierPrintService
         
         Border outerArtisticThinBorder = new Border
         {
-            BorderBrush = goldLow,
+            BorderBrush = accentLightBrush,
             BorderThickness = new Thickness(1),
             Margin = new Thickness(10)
         };
 
         Border innerArtisticBorder = new Border
         {
-            BorderBrush = goldBrush,
+            BorderBrush = accentBrush,
             BorderThickness = new Thickness(2),
             Margin = new Thickness(3),
             Background = bgLight,
@@ -233,11 +233,11 @@ public class SupplierPrintService : ISupplierPrintService
         string fromTo = isReceiving ? "استلمنا من السيد/ة (المورد): " + supplierName : "استلمنا من السيد/ة: " + storeName;
         string payingFor = isReceiving ? "وذلك لحسابنا (محل: " + storeName + ")" : "وذلك لحساب المورد: " + supplierName;
 
-        stackPanel.Children.Add(new TextBlock { Text = "❖", FontSize = 20, Foreground = goldBrush, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0,0,0,5) });
+        stackPanel.Children.Add(new TextBlock { Text = "❖", FontSize = 20, Foreground = accentBrush, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0,0,0,5) });
         stackPanel.Children.Add(new TextBlock { Text = storeName, FontSize = 24, FontWeight = FontWeights.Bold, Foreground = darkBrush, HorizontalAlignment = HorizontalAlignment.Center });
-        stackPanel.Children.Add(new TextBlock { Text = title, FontSize = 16, Foreground = goldLow, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0,5,0,15) });
+        stackPanel.Children.Add(new TextBlock { Text = title, FontSize = 16, Foreground = accentLightBrush, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0,5,0,15) });
 
-        stackPanel.Children.Add(new Separator { Background = goldBrush, Margin = new Thickness(0,0,0,15) });
+        stackPanel.Children.Add(new Separator { Background = accentBrush, Margin = new Thickness(0,0,0,15) });
 
         stackPanel.Children.Add(new TextBlock { Text = $"التاريخ: {date:yyyy/MM/dd HH:mm}", FontSize = 14, Foreground = darkBrush, Margin = new Thickness(0,0,0,10) });
         stackPanel.Children.Add(new TextBlock { Text = fromTo, FontSize = 16, Foreground = darkBrush, Margin = new Thickness(0,0,0,5) });

@@ -303,14 +303,14 @@ public class WpfBarcodePrinterService : IBarcodePrinterService
     /// </summary>
     private static string BuildZpl(GoldItemDto item, StickerLayout layout)
     {
-        const double ZdpiPerMillimeter = 8;
-        int labelWidth = (int)Math.Round(layout.WidthMm * ZdpiPerMillimeter);
-        int labelHeight = (int)Math.Round(layout.HeightMm * ZdpiPerMillimeter);
-        int quietZoneStart = (int)Math.Round(Math.Max(0, layout.LeftMarginMm) * ZdpiPerMillimeter);
+        const double DotsPerMillimeter = 8;
+        int labelWidth = (int)Math.Round(layout.WidthMm * DotsPerMillimeter);
+        int labelHeight = (int)Math.Round(layout.HeightMm * DotsPerMillimeter);
+        int quietZoneStart = (int)Math.Round(Math.Max(0, layout.LeftMarginMm) * DotsPerMillimeter);
         // Unlike the visual, the 10 mm minimum applies before conversion, so the barcode is at
         // least 80 dots.
-        int barcodeWidth = (int)Math.Round(Math.Max(10, layout.BarcodeWidthMm) * ZdpiPerMillimeter);
-        int barcodeToTextGap = (int)Math.Round(Math.Max(0, layout.GapMm) * ZdpiPerMillimeter);
+        int barcodeWidth = (int)Math.Round(Math.Max(10, layout.BarcodeWidthMm) * DotsPerMillimeter);
+        int barcodeToTextGap = (int)Math.Round(Math.Max(0, layout.GapMm) * DotsPerMillimeter);
         int detailX = quietZoneStart + barcodeWidth + barcodeToTextGap;
         int modules = CalculateCode128Modules(item.Barcode);
         // Uses 2-dot modules only when the whole symbol still fits in the column, e.g. 68 modules
@@ -339,23 +339,23 @@ public class WpfBarcodePrinterService : IBarcodePrinterService
         int detailFontFit = Math.Min(detailFont, Math.Max(10, (labelHeight - 12) / Math.Max(1, detailLines.Count)));
         int detailY = Math.Max(6, (labelHeight - (detailFontFit * detailLines.Count)) / 2);
 
-        var details = new System.Text.StringBuilder();
-        details.Append("^XA\n");
+        var zpl = new System.Text.StringBuilder();
+        zpl.Append("^XA\n");
         // ^CI28 sets UTF-8 so non-ASCII barcode or detail text prints correctly.
-        details.Append("^CI28\n");
-        details.Append($"^PW{labelWidth}\n");
-        details.Append($"^LL{labelHeight}\n");
-        details.Append($"^BY{moduleWidth}\n");
+        zpl.Append("^CI28\n");
+        zpl.Append($"^PW{labelWidth}\n");
+        zpl.Append($"^LL{labelHeight}\n");
+        zpl.Append($"^BY{moduleWidth}\n");
         // The barcode's own caption is off (N) and the text is drawn separately below it, centred
         // over the exact barcode width.
-        details.Append($"^FO{barcodeX},{barcodeY}^BCN,{guaranteedBarcodeHeight},N,N,N,A^FD{item.Barcode}^FS\n");
-        details.Append($"^FO{barcodeX},{textY}^FB{barcodeModuleWidth},1,0,C^A0N,{textHeight},{textHeight}^FD{item.Barcode}^FS\n");
+        zpl.Append($"^FO{barcodeX},{barcodeY}^BCN,{guaranteedBarcodeHeight},N,N,N,A^FD{item.Barcode}^FS\n");
+        zpl.Append($"^FO{barcodeX},{textY}^FB{barcodeModuleWidth},1,0,C^A0N,{textHeight},{textHeight}^FD{item.Barcode}^FS\n");
         foreach (string line in detailLines)
         {
-            details.Append($"^FO{detailX},{detailY}^A0N,{detailFontFit},{detailFontFit}^FD{line}^FS\n");
+            zpl.Append($"^FO{detailX},{detailY}^A0N,{detailFontFit},{detailFontFit}^FD{line}^FS\n");
             detailY += detailFontFit;
         }
-        details.Append("^XZ");
-        return details.ToString();
+        zpl.Append("^XZ");
+        return zpl.ToString();
     }
 }

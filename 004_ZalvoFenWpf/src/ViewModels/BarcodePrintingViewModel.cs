@@ -397,7 +397,7 @@ public partial class BarcodePrintingViewModel : ObservableObject
     public System.Windows.GridLength PreviewLeftMarginColumn => new(EffectiveLeftMarginMm * StickerMetrics.DipsPerMm);
     public System.Windows.GridLength PreviewBarcodeColumn => new(EffectiveBarcodeWidthMm * StickerMetrics.DipsPerMm);
     public System.Windows.GridLength PreviewGapColumn => new(EffectiveGapMm * StickerMetrics.DipsPerMm);
-    public System.Windows.GridLength PreviewDetailsColumn => new(90.70866141732284);
+    public System.Windows.GridLength PreviewDetailsColumn => new(24 * StickerMetrics.DipsPerMm);
     public bool HasTail => EffectiveWidthMm > EffectiveLeftMarginMm + EffectiveBarcodeWidthMm + EffectiveGapMm + 24 + 4;
 
     // Barcode height = the slider percentage of the sticker height. Any leftover

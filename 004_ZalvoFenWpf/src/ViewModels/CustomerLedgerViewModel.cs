@@ -240,7 +240,7 @@ namespace ZalvoFen.Wpf.ViewModels
                 Customers = new ObservableCollection<CustomerLedger>(customers);
 
                 // استعلام LINQ واحد: أرصدة العملاء الثلاثة مجمّعة حسب العميل بدل 3 استعلامات ×عدد العملاء
-                var account = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "1200");
+                var account = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.AccountsReceivable);
                 if (account != null)
                 {
                     // One grouped query for all customers on account 1200; lines with no EntityId
@@ -294,7 +294,7 @@ namespace ZalvoFen.Wpf.ViewModels
 
                 await LoadTransactionsAsync();
 
-                var account = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "1200");
+                var account = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.AccountsReceivable);
                 if (account != null)
                 {
                     // حساب الرصيد الحالي (بالعملات الثلاث) من خطوط القيود المنفصلة
@@ -354,7 +354,7 @@ namespace ZalvoFen.Wpf.ViewModels
             _isLoadingTransactions = true;
             try
             {
-                var account = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == "1200");
+                var account = await _unitOfWork.Repository<ChartOfAccount>().Query().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.AccountsReceivable);
                 if (account != null)
                 {
                     var rawLines = await _mediator.Send(new GetGeneralLedgerQuery
@@ -424,14 +424,14 @@ namespace ZalvoFen.Wpf.ViewModels
                     }).ToList();
 
                 // Recalculate running balance for summary view
-                decimal rb = 0m;
+                decimal runningBalance = 0m;
                 // Running balance is recomputed from zero over the grouped rows in their grouped
                 // order, so with a FromDate set it starts at zero rather than at the opening
                 // balance, and only the dinar column gets a running total.
                 foreach (var line in groupedLines)
                 {
-                    rb += (line.DebitIQD - line.CreditIQD);
-                    line.RunningBalanceIQD = rb;
+                    runningBalance += (line.DebitIQD - line.CreditIQD);
+                    line.RunningBalanceIQD = runningBalance;
                 }
 
                 SelectedCustomerTransactions = new ObservableCollection<GeneralLedgerLineDto>(groupedLines);
@@ -724,11 +724,11 @@ namespace ZalvoFen.Wpf.ViewModels
             // The confirmation text shows the dinar side as a signed amount, debit as plus and
             // credit as minus, and is empty when the line has no dinar movement.
             var amountText = line.DebitIQD > 0 ? $"+{line.DebitIQD:N0} د.ع" : line.CreditIQD > 0 ? $"-{line.CreditIQD:N0} د.ع" : string.Empty;
-            var op = $"{line.EntryDate:dd/MM/yyyy} - {line.Description} {amountText} {line.DisplayUsd} {line.DisplayGold}".Trim();
+            var movementDescription = $"{line.EntryDate:dd/MM/yyyy} - {line.Description} {amountText} {line.DisplayUsd} {line.DisplayGold}".Trim();
 
             // The list is reloaded and the customer reselected only when the reversal service
             // reports success.
-            if (await _reversalService.ReverseAsync(line.JournalEntryId, op))
+            if (await _reversalService.ReverseAsync(line.JournalEntryId, movementDescription))
             {
                 var currentId = SelectedCustomer.Id;
                 await LoadCustomersAsync();

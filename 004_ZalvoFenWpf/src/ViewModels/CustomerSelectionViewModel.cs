@@ -18,7 +18,7 @@ namespace ZalvoFen.Wpf.ViewModels
 {
     public class CustomerSelectionViewModel : ObservableObject
     {
-        private const string CustomersAccountCode = "1200";
+        private const string CustomersAccountCode = ZalvoFen.Application.Features.Accounting.AccountCodes.AccountsReceivable;
         private readonly IUnitOfWork _unitOfWork;
         private readonly IMessageBoxService _messageBox;
         private readonly ObservableCollection<CustomerWithBalanceDto> _allCustomers = new();
@@ -182,14 +182,14 @@ namespace ZalvoFen.Wpf.ViewModels
             // The id is captured before the dialog and the reload, because LoadAsync replaces
             // every DTO and the old SelectedItem reference no longer appears in the list.
             var customerId = SelectedItem.Customer.Id;
-            var currentNote = AskNote(SelectedItem.Notes);
-            if (currentNote == null) return; // cancelled
+            var newNote = AskNote(SelectedItem.Notes);
+            if (newNote == null) return; // cancelled
 
             try
             {
                 // A false result means no customer with this id was found. The list is then left
                 // untouched.
-                var saved = await CustomerNotes.SaveAsync(_unitOfWork, customerId, currentNote);
+                var saved = await CustomerNotes.SaveAsync(_unitOfWork, customerId, newNote);
                 if (!saved)
                 {
                     _messageBox.ShowWarning("العميل غير موجود.", "تنبيه");

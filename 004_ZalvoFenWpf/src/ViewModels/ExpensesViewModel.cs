@@ -287,9 +287,9 @@ public partial class ExpensesViewModel : ObservableObject
             ExpenseNotes = string.Empty;
             await LoadExpensesAsync();
         }
-        catch (Exception cze)
+        catch (Exception ex)
         {
-            MessageBox.Show(ZalvoFen.Wpf.Helpers.UserErrorMessages.From(cze, "Expenses.Save"), "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(ZalvoFen.Wpf.Helpers.UserErrorMessages.From(ex, "Expenses.Save"), "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 

@@ -1168,7 +1168,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
             var settlementId = Guid.NewGuid();
             SaveStatus = "جارٍ حفظ التسوية والتحقق من نتيجتها...";
             // معرّف الموظف من الجلسة فقط؛ اسم المستخدم ليس معرّفاً.
-            var approverEmployeeId = Guid.TryParse(_currentUserService.UserId, out var aid) ? aid : Guid.Empty;
+            var approverEmployeeId = Guid.TryParse(_currentUserService.UserId, out var parsedApproverId) ? parsedApproverId : Guid.Empty;
             var receipt = await _mediator.Send(
                 new SettleIndividualInventoryAuditShortageCommand(
                     sessionId,
@@ -1375,7 +1375,7 @@ public partial class InventoryAuditViewModel : ObservableObject, IDisposable
                     ScannedWeight = info.ExpectedWeight,
                     IsWeightMeasured = false
                 };
-                var scanned = await _mediator.Send(scanRequest);
+                await _mediator.Send(scanRequest);
                 var verified = await RefreshProgressAsync();
                 SaveStatus = verified ? "تم حفظ الجرد" : "تم حفظ الجرد؛ تعذر تحديث الملخص";
                 LogMessage($"تم إثبات وجود القطعة: {info.ProductName} ({info.Barcode})");

@@ -329,7 +329,7 @@ namespace ZalvoFen.Wpf.ViewModels
                 }
                 else
                 {
-                    var demeritPercentage = GoldHelper.GetPurity(SelectedKarat);
+                    var purity = GoldHelper.GetPurity(SelectedKarat);
                     
                     // These values are captured before the form is reset, because the reset below
                     // clears the inputs. They are then used to build the barcode-tag data for the
@@ -348,7 +348,7 @@ namespace ZalvoFen.Wpf.ViewModels
                         InputProductName,
                         SelectedItemType,
                         SelectedKarat,
-                        demeritPercentage,
+                        purity,
                         savedGrossWeight,
                         savedNetWeight,
                         savedLabor,
@@ -1076,7 +1076,7 @@ namespace ZalvoFen.Wpf.ViewModels
         private int _selectedKarat = 21;
 
         [ObservableProperty]
-        private decimal _InputStoneWeight = 0;
+        private decimal _inputStoneWeight = 0;
 
         [ObservableProperty]
         private decimal _inputNetWeight = 0;

@@ -169,10 +169,10 @@ namespace ZalvoFen.Wpf.ViewModels
             if (obj is not InvoiceSummaryDto invoice) return false;
             if (string.IsNullOrWhiteSpace(InlineSearchText)) return true;
 
-            var lowerQuery = InlineSearchText.Trim();
-            return (invoice.InvoiceNumber?.Contains(lowerQuery, StringComparison.OrdinalIgnoreCase) == true) ||
-                   (invoice.CustomerName?.Contains(lowerQuery, StringComparison.OrdinalIgnoreCase) == true) ||
-                   (invoice.Phone?.Contains(lowerQuery, StringComparison.OrdinalIgnoreCase) == true);
+            var query = InlineSearchText.Trim();
+            return (invoice.InvoiceNumber?.Contains(query, StringComparison.OrdinalIgnoreCase) == true) ||
+                   (invoice.CustomerName?.Contains(query, StringComparison.OrdinalIgnoreCase) == true) ||
+                   (invoice.Phone?.Contains(query, StringComparison.OrdinalIgnoreCase) == true);
         }
 
         [RelayCommand]
@@ -469,18 +469,18 @@ namespace ZalvoFen.Wpf.ViewModels
 
             if (!string.IsNullOrWhiteSpace(DetailSearchText))
             {
-                var q = DetailSearchText.Trim();
-                matchesText = (item.ProductName?.Contains(q, StringComparison.OrdinalIgnoreCase) == true) ||
-                              (item.Barcode?.Contains(q, StringComparison.OrdinalIgnoreCase) == true) ||
-                              (item.ItemType?.Contains(q, StringComparison.OrdinalIgnoreCase) == true);
+                var query = DetailSearchText.Trim();
+                matchesText = (item.ProductName?.Contains(query, StringComparison.OrdinalIgnoreCase) == true) ||
+                              (item.Barcode?.Contains(query, StringComparison.OrdinalIgnoreCase) == true) ||
+                              (item.ItemType?.Contains(query, StringComparison.OrdinalIgnoreCase) == true);
             }
 
             if (!string.IsNullOrWhiteSpace(WeightSearchText))
             {
                 // Commas become dots so that "12,5" parses as 12.5 under the invariant culture
                 // rather than as a thousands separator.
-                var wq = WeightSearchText.Trim().Replace(',', '.');
-                if (decimal.TryParse(wq, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal filterWeight))
+                var weightQuery = WeightSearchText.Trim().Replace(',', '.');
+                if (decimal.TryParse(weightQuery, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal filterWeight))
                 {
                     // Matches to three decimal places. For example, 12.5 matches a weight of
                     // 12.500 but not 12.510.
@@ -490,7 +490,7 @@ namespace ZalvoFen.Wpf.ViewModels
                 {
                     // Text that does not parse matches as a substring of the weight formatted to
                     // three decimals.
-                    matchesWeight = item.Weight.ToString("N3").Contains(wq);
+                    matchesWeight = item.Weight.ToString("N3").Contains(weightQuery);
                 }
             }
 

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalvoFen.Application.Common.Interfaces;
+using ZalvoFen.Application.Features.Accounting;
 using ZalvoFen.Application.Features.Accounting.Commands;
 using ZalvoFen.Application.Features.Accounting.Queries;
 using ZalvoFen.Domain.Enums;
@@ -165,7 +166,7 @@ namespace ZalvoFen.Wpf.ViewModels
             CalculateTotals();
 
             // Ensure the "Fractional Algebra Differences" account exists for rounding safety
-            var diffAccount = AvailableAccounts.FirstOrDefault(a => a.AccountCode == "5900");
+            var diffAccount = AvailableAccounts.FirstOrDefault(a => a.AccountCode == AccountCodes.RoundingDifferences);
             if (diffAccount == null)
             {
                 System.Windows.MessageBox.Show("حساب فروقات جبر الكسور (5900) غير موجود في شجرة الحسابات!\nلا يمكن حفظ قيد غير متوازن بدون حساب تسوية رسمي.", "خطأ تهيئة", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);

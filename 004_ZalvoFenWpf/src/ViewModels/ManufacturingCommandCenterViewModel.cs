@@ -135,8 +135,7 @@ namespace ZalvoFen.Wpf.ViewModels
             // This is set from the refilled collection, so it matches the order list on screen.
             ActiveOrdersCount = PendingOrders.Count;
 
-            var totalGold = await _mediator.Send(new GetTotalGoldInWorkshopsQuery());
-            TotalGoldInWorkshops = totalGold;
+            TotalGoldInWorkshops = await _mediator.Send(new GetTotalGoldInWorkshopsQuery());
 
             var purchases = await _mediator.Send(new GetUnconvertedPurchasesQuery());
             // The whole collection is replaced here, while the order and bulk lists are cleared
@@ -203,7 +202,7 @@ namespace ZalvoFen.Wpf.ViewModels
                 // This is null when no purchase item is selected.
                 Guid? purchaseItemId = SelectedPurchaseItem?.ItemId;
 
-                decimal decimalPurity = GoldHelper.GetPurity(SendKarat);
+                decimal purity = GoldHelper.GetPurity(SendKarat);
                 // When net gold or stones are entered, the raw weight sent is recalculated as net gold
                 // plus stones, replacing the value that was checked above. For example, 10.5 g gold
                 // plus 1.5 g stone gives 12 g.
@@ -213,7 +212,7 @@ namespace ZalvoFen.Wpf.ViewModels
                     SelectedWorkshop.Id,
                     SendRawWeight,
                     SendKarat,
-                    decimalPurity,
+                    purity,
                     finalFees,
                     SendPaymentMethod,
                     purchaseItemId,
@@ -278,7 +277,7 @@ namespace ZalvoFen.Wpf.ViewModels
             decimal usdRate = settings.UsdToIqdRate > 0 ? settings.UsdToIqdRate : 1500m;
             // Labor is converted to IQD at the rate when the item is added, so every item in the
             // cart holds IQD. Changing the rate later does not affect items already added.
-            decimal moneyToAdd = ReceiveCurrency == "USD" ? ReceiveItemLaborCost * usdRate : ReceiveItemLaborCost;
+            decimal laborCostIqd = ReceiveCurrency == "USD" ? ReceiveItemLaborCost * usdRate : ReceiveItemLaborCost;
 
             var item = new ManufacturingReceiptItemViewModel
             {
@@ -287,7 +286,7 @@ namespace ZalvoFen.Wpf.ViewModels
                 Weight = ReceiveItemWeight,
                 GrossWeight = ReceiveItemGrossWeight,
                 Karat = ReceiveItemKarat,
-                LaborCost = moneyToAdd,
+                LaborCost = laborCostIqd,
                 IsAddToBulk = ReceiveIsAddToBulk,
                 PiecesCount = ReceivePiecesCount,
                 SelectedBulkItem = ReceiveSelectedBulkItem,

@@ -124,10 +124,10 @@ public partial class MissingItemsViewModel : ObservableObject
             // The owner is whichever window is active. It may be null, in which case the dialog
             // has no owner.
             var owner = Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
-            var prompt = _recoveryPrompt!.PromptTrayRecovery(owner, shortage);
-            if (prompt == null) return;
+            var found = _recoveryPrompt!.PromptTrayRecovery(owner, shortage);
+            if (found == null) return;
 
-            var (restorePieces, restoreWeight) = prompt.Value;
+            var (restorePieces, restoreWeight) = found.Value;
             // A count or weight of zero or less ends the method with no change and no message.
             if (restorePieces <= 0 || restoreWeight <= 0) return;
 
@@ -314,8 +314,8 @@ public partial class MissingItemsViewModel : ObservableObject
             catch { }
 
             // A null result means the user cancelled, and nothing is changed.
-            var prompt = PromptTrayRecovery(owner, item, originalPieces, originalWeight);
-            if (prompt == null) return;
+            var found = PromptTrayRecovery(owner, item, originalPieces, originalWeight);
+            if (found == null) return;
 
             IsRecovering = true;
             try
@@ -336,22 +336,22 @@ public partial class MissingItemsViewModel : ObservableObject
                     ? originalPieces
                     : refreshedItem.PieceCount > 0
                         ? refreshedItem.PieceCount
-                        : prompt.Value.Pieces;
+                        : found.Value.Pieces;
                 var finalWeight = originalWeight > 0
                     ? originalWeight
                     : refreshedItem.GrossWeight > 0
                         ? refreshedItem.GrossWeight
-                        : prompt.Value.Weight;
+                        : found.Value.Weight;
                 // The found weight is scaled by the item's stored net/gross ratio. Example: found
                 // 8 g, finalWeight 10, stored net 9.5 gives 8 × 0.95 = 7.6.
-                var finalNetWeight = Math.Round(prompt.Value.Weight * (finalWeight > 0
+                var finalNetWeight = Math.Round(found.Value.Weight * (finalWeight > 0
                     ? (refreshedItem.NetWeight > 0 ? refreshedItem.NetWeight : finalWeight) / finalWeight
                     : 1m), 3);
                 // Anything not found becomes the new shortage. Example: 20 expected and 15 found
                 // leaves 5 pieces; 50 g expected and 38.5 g found leaves 11.5 g. Both values are
                 // clamped at zero.
-                var missingPieces = Math.Max(0, finalPieces - prompt.Value.Pieces);
-                var missingWeight = Math.Max(0m, Math.Round(finalWeight - prompt.Value.Weight, 3));
+                var missingPieces = Math.Max(0, finalPieces - found.Value.Pieces);
+                var missingWeight = Math.Max(0m, Math.Round(finalWeight - found.Value.Weight, 3));
 
                 var connection = _unitOfWork.GetConnection();
                 if (connection != null)
@@ -378,14 +378,14 @@ public partial class MissingItemsViewModel : ObservableObject
                     ";
 
                     var p1 = cmd.CreateParameter(); p1.ParameterName = "@GoldItemId"; p1.Value = refreshedItem.Id; cmd.Parameters.Add(p1);
-                    var p2 = cmd.CreateParameter(); p2.ParameterName = "@Pieces"; p2.Value = prompt.Value.Pieces; cmd.Parameters.Add(p2);
-                    var p3 = cmd.CreateParameter(); p3.ParameterName = "@GrossWeight"; p3.Value = prompt.Value.Weight; cmd.Parameters.Add(p3);
+                    var p2 = cmd.CreateParameter(); p2.ParameterName = "@Pieces"; p2.Value = found.Value.Pieces; cmd.Parameters.Add(p2);
+                    var p3 = cmd.CreateParameter(); p3.ParameterName = "@GrossWeight"; p3.Value = found.Value.Weight; cmd.Parameters.Add(p3);
                     var p4 = cmd.CreateParameter(); p4.ParameterName = "@NetWeight"; p4.Value = finalNetWeight; cmd.Parameters.Add(p4);
                     var p5 = cmd.CreateParameter(); p5.ParameterName = "@UserId"; p5.Value = _currentUser?.UserId ?? "System"; cmd.Parameters.Add(p5);
                     // The log records the expected figures that were used, next to the found
                     // figures, so the shortfall can be rebuilt from the audit row.
                     var p6 = cmd.CreateParameter(); p6.ParameterName = "@OldValues"; p6.Value = $"Missing Tray: {item.Barcode}, OriginalPieces: {finalPieces}, OriginalWeight: {finalWeight}"; cmd.Parameters.Add(p6);
-                    var p7 = cmd.CreateParameter(); p7.ParameterName = "@NewValues"; p7.Value = $"Restored to InVault: {item.ProductName} ({item.Barcode}), FoundPieces: {prompt.Value.Pieces}, FoundWeight: {prompt.Value.Weight}"; cmd.Parameters.Add(p7);
+                    var p7 = cmd.CreateParameter(); p7.ParameterName = "@NewValues"; p7.Value = $"Restored to InVault: {item.ProductName} ({item.Barcode}), FoundPieces: {found.Value.Pieces}, FoundWeight: {found.Value.Weight}"; cmd.Parameters.Add(p7);
 
                     await cmd.ExecuteNonQueryAsync();
 
@@ -464,10 +464,10 @@ public partial class MissingItemsViewModel : ObservableObject
                     // The EF path writes only the item and the log. It does not touch shortages or
                     // audit lines.
                     refreshedItem.UpdateDetails(
-                        grossWeight: prompt.Value.Weight,
+                        grossWeight: found.Value.Weight,
                         netWeight: finalNetWeight,
                         karat: null, purity: null, laborCost: null, stoneCost: null, profitMargin: null, purchasePrice: null,
-                        pieceCount: prompt.Value.Pieces);
+                        pieceCount: found.Value.Pieces);
 
                     refreshedItem.UpdateStatus(LocationStatus.InVault);
                     _unitOfWork.Repository<GoldItem>().Update(refreshedItem);
@@ -478,13 +478,13 @@ public partial class MissingItemsViewModel : ObservableObject
                         TableName = "GoldItems",
                         ActionType = "MissingTrayRestored",
                         OldValues = $"Missing Tray: {item.Barcode}, OriginalPieces: {finalPieces}, OriginalWeight: {finalWeight}",
-                        NewValues = $"Restored to InVault: {item.ProductName} ({item.Barcode}), FoundPieces: {prompt.Value.Pieces}, FoundWeight: {prompt.Value.Weight}"
+                        NewValues = $"Restored to InVault: {item.ProductName} ({item.Barcode}), FoundPieces: {found.Value.Pieces}, FoundWeight: {found.Value.Weight}"
                     };
                     await _unitOfWork.Repository<AuditLog>().AddAsync(log);
                     await _unitOfWork.SaveChangesAsync();
                 }
 
-                RecoveryStatus = $"تمت استعادة الصينية {item.ProductName} ({item.Barcode}) بعدد {prompt.Value.Pieces} قطعة ووزن {prompt.Value.Weight:N2} غ إلى المخزن بنجاح.";
+                RecoveryStatus = $"تمت استعادة الصينية {item.ProductName} ({item.Barcode}) بعدد {found.Value.Pieces} قطعة ووزن {found.Value.Weight:N2} غ إلى المخزن بنجاح.";
                 if (Application.Current != null)
                 {
                     MessageBox.Show(owner, RecoveryStatus, "تم الاسترجاع", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);

@@ -521,14 +521,14 @@ public partial class PurchaseEntryViewModel : ObservableValidator
         _toggleUniformLaborCommand ??= new RelayCommand(() => { IsUniformLaborVisible = !IsUniformLaborVisible; });
 
     // Distribution modes not already covered by the per-item LaborType.
-    public List<string> UniformLaborTypes { get; } = new() { "أجرة الغرام", "أجرة بالقطعة", "أجرة إجمالية موزعة" };
+    public List<string> UniformLaborTypes { get; } = new() { LaborTypePerGram, LaborTypePerPiece, LaborTypeDistributed };
 
     /// <summary>
     /// These strings must match the LaborType constants exactly, because ApplyUniformLabor compares
     /// against those constants. Any type that is neither distributed nor per piece is applied as
     /// per gram.
     /// </summary>
-    [ObservableProperty] private string _selectedUniformLaborType = "أجرة الغرام";
+    [ObservableProperty] private string _selectedUniformLaborType = LaborTypePerGram;
     [ObservableProperty] private decimal _uniformLaborCost = decimal.Zero;
     [ObservableProperty] private string _uniformLaborCurrency = "USD";
 
@@ -608,7 +608,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
             // Calculate individual item costs with correct rounding
             var distributedCosts = new decimal[itemsToUpdate.Count];
             decimal runningSum = 0m;
-            var remainderRemainders = new (int Index, decimal Remainder)[itemsToUpdate.Count];
+            var shareRemainders = new (int Index, decimal Remainder)[itemsToUpdate.Count];
 
             for (int i = 0; i < itemsToUpdate.Count; i++)
             {
@@ -625,7 +625,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
                 runningSum += roundedShare;
                 // The fraction each share lost in rounding is kept with its item's position, so
                 // leftover units can go to the items that lost the most.
-                remainderRemainders[i] = (i, exactShare - roundedShare);
+                shareRemainders[i] = (i, exactShare - roundedShare);
             }
 
             // Fix the rounding remainder so the sum is EXACTLY the original cost
@@ -646,19 +646,19 @@ public partial class PurchaseEntryViewModel : ObservableValidator
                 if (diff > 0)
                 {
                     // Distribute remainder to items with the largest fractional discarded values
-                    Array.Sort(remainderRemainders, (a, b) => b.Remainder.CompareTo(a.Remainder));
+                    Array.Sort(shareRemainders, (a, b) => b.Remainder.CompareTo(a.Remainder));
                 }
                 else
                 {
                     // Distribute remainder to items with the smallest/negative fractional discarded values
-                    Array.Sort(remainderRemainders, (a, b) => a.Remainder.CompareTo(b.Remainder));
+                    Array.Sort(shareRemainders, (a, b) => a.Remainder.CompareTo(b.Remainder));
                 }
 
                 // Each step moves one item by exactly one smallest unit. The index stored with the
                 // remainder maps the sorted order back to its distributedCosts slot.
                 for (int s = 0; s < steps && s < itemsToUpdate.Count; s++)
                 {
-                    int targetIdx = remainderRemainders[s].Index;
+                    int targetIdx = shareRemainders[s].Index;
                     distributedCosts[targetIdx] += step;
                 }
             }
@@ -768,7 +768,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
             return;
         }
         // يُقبل فقط الاسم الذي يُوجَّه إلى حساب المصاريف العام؛ غيره قسم محجوز.
-        if (ZalvoFen.Application.Features.Accounting.ExpenseAccountRouting.ResolveAccountCode(resolvedType) != "5200")
+        if (ZalvoFen.Application.Features.Accounting.ExpenseAccountRouting.ResolveAccountCode(resolvedType) != ZalvoFen.Application.Features.Accounting.AccountCodes.OperatingExpenses)
         {
             ShowNotification($"لا يمكن استخدام الاسم \"{resolvedType}\" لمصاريف الشراء لأنه قسم محجوز. اختر اسماً آخر.", "تنبيه", MessageBoxImage.Warning);
             return;
@@ -964,18 +964,18 @@ public partial class PurchaseEntryViewModel : ObservableValidator
     /// </summary>
     private void ApplyRequiredAmounts()
     {
-        var required = RequiredIQD;
+        var requiredIQD = RequiredIQD;
         var requiredUSD = RequiredUSD;
         // A paid field counts as untouched while it still equals the value last filled in
         // automatically, and only then is it overwritten. Example: required moves from 500,000 to
         // 650,000 while paid still shows 500,000, so paid becomes 650,000. Had the user typed
         // 400,000, it would stay.
-        if (PaidAmountIQD == _lastAutoPaidIQD) PaidAmountIQD = required;
+        if (PaidAmountIQD == _lastAutoPaidIQD) PaidAmountIQD = requiredIQD;
         if (PaidAmountUSD == _lastAutoPaidUSD) PaidAmountUSD = requiredUSD;
         // The auto values are recorded even when the field was not overwritten. A typed amount
         // that happens to equal the current required amount is therefore treated as auto-filled
         // from then on.
-        _lastAutoPaidIQD = required;
+        _lastAutoPaidIQD = requiredIQD;
         _lastAutoPaidUSD = requiredUSD;
 
         foreach (var p in new[]
@@ -1063,8 +1063,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
         decimal invoiceValue = 0;
         foreach (var i in Items)
         {
-            decimal effGold = IsGoldAccountDeal ? 0m : i.Amount;
-            invoiceValue += effGold;
+            invoiceValue += IsGoldAccountDeal ? 0m : i.Amount;
         }
         // TotalAmount holds gold value only and is always 0 in gold-account deals. Labour stays in
         // TotalLaborIQD/USD and enters the due figures separately.
@@ -1447,8 +1446,8 @@ public partial class PurchaseEntryViewModel : ObservableValidator
     private void ResetItemEntry()
     {
         Weight = 0;
-        Amount = 0; // V84 Fix: Reset hidden amount property
-        LaborCost = 0; // V27 Fix: Reset Labor Cost manual entry
+        Amount = 0; // Reset the hidden amount property
+        LaborCost = 0; // Reset the manual labour cost entry
         PieceCount = 1;
         PieceLaborCost = 0;
         GramLaborCost = 0;
@@ -1473,8 +1472,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
 
         try
         {
-            var karat = Karat;
-            var providerPrice = await _goldPriceService.GetCurrentPricePerGramAsync(karat);
+            var providerPrice = await _goldPriceService.GetCurrentPricePerGramAsync(Karat);
 
             // Only the latest request may write the price; an earlier refresh that finishes later
             // stops here.
@@ -1570,7 +1568,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
         bool isPerPiece = IsPerPieceLabor;
         decimal pieceCost = isPerPiece ? PieceLaborCost : decimal.Zero;
 
-        // V84: Capture Amount from Input (Gold Value). In gold-account deals the gold value is always zero.
+        // Capture Amount from Input (Gold Value). In gold-account deals the gold value is always zero.
         decimal assignedValue = IsGoldAccountDeal ? 0m : Amount;
 
         // A piece count of zero is stored as 1. Gold-account deals store a zero gold value
@@ -1739,23 +1737,21 @@ public partial class PurchaseEntryViewModel : ObservableValidator
         try
         {
             var settings = await _mediator.Send(new GetSystemSettingsQuery());
-            var exchangeRate = settings.UsdToIqdRate > 0 ? settings.UsdToIqdRate : 1.0m;
 
             // Inputs from weight
             var inputs = new List<PurchaseItemInput>();
             foreach (var item in Items)
             {
-                decimal karat = GoldHelper.GetPurity(item.Karat);
+                decimal purity = GoldHelper.GetPurity(item.Karat);
 
-                decimal weight = item.Weight;
-                // V84 Fix: Use the explicitly saved Amount (Gold Value).
+                // Use the saved Amount (gold value).
                 // Do not overwrite with Rate * Weight, to avoid double inclusion of labor.
                 // On a gold-account deal the gold value is zero.
                 decimal itemAmount = IsGoldAccountDeal ? 0m : item.Amount;
 
                 // Purity is taken from karat again rather than from the row, and the gold value is
                 // forced to zero for gold-account deals.
-                inputs.Add(new PurchaseItemInput(item.ItemType, item.Karat, karat, weight, itemAmount, item.LaborCost, item.LaborCurrency, item.IsPerPieceLabor, item.PieceCount, item.PieceLaborCost));
+                inputs.Add(new PurchaseItemInput(item.ItemType, item.Karat, purity, item.Weight, itemAmount, item.LaborCost, item.LaborCurrency, item.IsPerPieceLabor, item.PieceCount, item.PieceLaborCost));
             }
 
             // The price sent is the weighted average over all rows: 5 g worth 500 and 10 g worth
@@ -1774,7 +1770,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
             // The paid amounts settle the labour together with the gold value (RequiredIQD/USD
             // include it), so no labour is sent as paid apart from them.
 
-            string newInvoiceId;
+            string invoiceNumber;
             // An update is sent only when both the edit flag and the loaded id are set; otherwise
             // a new invoice is created.
             if (IsEditing && _editingInvoiceId.HasValue)
@@ -1798,7 +1794,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
                 ManualOffsetPure: null
             );
 
-                newInvoiceId = await _mediator.Send(command);
+                invoiceNumber = await _mediator.Send(command);
                 var updMsg = $"✅ <b>تم تحديث فاتورة شراء</b>\nالمورد: <b>{SelectedSupplier.Name}</b>\nنوع التعامل: <b>{SelectedDealType}</b>\nإجمالي الوزن القائم: <code>{TotalWeight:N3}g</code>\nالذهب الخالص (24K): <code>{TotalPureWeight:N3}g</code>\nالإجمالي: <code>{TotalAmount:N2} {InvoiceCurrency}</code>\nالمدفوع: <code>{PaidAmountIQD:N0} د.ع</code> | <code>{PaidAmountUSD:N2} $</code> | <code>{PaidAmountGold:N3}g ({PaidGoldKarat}K)</code>";
                 // The notice goes out after the save has completed. A failed send neither undoes
                 // the save nor skips the print prompt.
@@ -1828,7 +1824,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
 
                 // The command returns the invoice number, which is what the print lookup below
                 // queries by.
-                newInvoiceId = await _mediator.Send(command);
+                invoiceNumber = await _mediator.Send(command);
                 var createMsg = $"✅ <b>تم تسجيل فاتورة شراء جديدة</b>\nالمورد: <b>{SelectedSupplier.Name}</b>\nنوع التعامل: <b>{SelectedDealType}</b>\nإجمالي الوزن القائم: <code>{TotalWeight:N3}g</code>\nالذهب الخالص (24K): <code>{TotalPureWeight:N3}g</code>\nالإجمالي: <code>{TotalAmount:N2} {InvoiceCurrency}</code>\nالمدفوع: <code>{PaidAmountIQD:N0} د.ع</code> | <code>{PaidAmountUSD:N2} $</code> | <code>{PaidAmountGold:N3}g ({PaidGoldKarat}K)</code>";
                 await TrySendTelegramAsync(createMsg);
             }
@@ -1838,7 +1834,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
             {
                 // Fetch details to print (since Create returns only the invoice number)
                 try {
-                   var createdInvoice = await _mediator.Send(new GetPurchaseInvoiceByNumberQuery(newInvoiceId));
+                   var createdInvoice = await _mediator.Send(new GetPurchaseInvoiceByNumberQuery(invoiceNumber));
                    if (createdInvoice != null)
                    {
                        _printService.PrintPurchaseInvoice(createdInvoice, settings);
@@ -1847,7 +1843,7 @@ public partial class PurchaseEntryViewModel : ObservableValidator
                    {
                         // Fallback if fetch fails - basic print
                         _printService.PrintPurchaseInvoice(
-                            newInvoiceId, 
+                            invoiceNumber, 
                             SelectedSupplier.Name, 
                             DateTime.Now, 
                             TotalWeight, 

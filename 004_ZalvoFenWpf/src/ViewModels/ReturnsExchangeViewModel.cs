@@ -73,7 +73,7 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
             {
                 OnPropertyChanging();
                 _customPurchaseGramPrice = value;
-                CalculateTotalsAsync();
+                CalculateTotals();
                 OnPropertyChanged();
             }
         }
@@ -135,7 +135,7 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
             }
 
             ReturnCart.Clear();
-            CalculateTotalsAsync();
+            CalculateTotals();
         }
         catch (Exception)
         {
@@ -157,7 +157,7 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
         {
             var returnItem = new ReturnItemViewModel(item, GlobalAvailableBulkItems);
             ReturnCart.Add(returnItem);
-            CalculateTotalsAsync();
+            CalculateTotals();
         }
     }
 
@@ -165,7 +165,7 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
     public void RemoveFromReturnCart(ReturnItemViewModel item)
     {
         ReturnCart.Remove(item);
-        CalculateTotalsAsync();
+        CalculateTotals();
     }
 
     /// <summary>
@@ -199,7 +199,7 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
     /// Runs synchronously despite its name. It is called after every change to the cart, mode,
     /// discount or gram price so SuggestedRefundAmount stays current.
     /// </summary>
-    private void CalculateTotalsAsync()
+    private void CalculateTotals()
     {
         TotalReturnWeight = ReturnCart.Sum(x => x.Weight);
         
@@ -365,7 +365,7 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
 
             // In scrap mode the confirmed total is split across pieces by original price, then by
             // weight if all prices are zero, else zero. Full mode applies the same discount ratio
-            // as CalculateTotalsAsync, and a ReturnDiscount is shared across the pieces by value.
+            // as CalculateTotals, and a ReturnDiscount is shared across the pieces by value.
             var items = ReturnCart.Select(x => {
                 decimal itemRefund = !IsScrapReturn
                     ? x.TotalPrice
@@ -443,7 +443,7 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
 
     partial void OnIsScrapReturnChanged(bool value)
     {
-        CalculateTotalsAsync();
+        CalculateTotals();
     }
 
     partial void OnReturnModeIndexChanged(int value)
@@ -451,12 +451,12 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
         // Index 0 is scrap and 1 is full refund. Setting IsScrapReturn also triggers a
         // recalculation through its own change handler.
         IsScrapReturn = (value == 0);
-        CalculateTotalsAsync();
+        CalculateTotals();
     }
     
     partial void OnReturnDiscountChanged(decimal value)
     {
-        CalculateTotalsAsync();
+        CalculateTotals();
     }
 
     /// <summary>

@@ -259,12 +259,12 @@ namespace ZalvoFen.Wpf.ViewModels
             {
                 var purchaseId = SelectedPurchaseItem?.ItemId;
                 var bulkItemId = SelectedBulkItem?.Id;
-                var pur = GoldHelper.GetPurity(ConvertKarat);
+                var purity = GoldHelper.GetPurity(ConvertKarat);
 
                 var cmd = new ConvertScrapToInventoryCommand(
                     ConvertProductName,
                     ConvertKarat,
-                    pur,
+                    purity,
                     ConvertWeight,
                     ConvertItemType,
                     ConvertLaborCost,

@@ -4,6 +4,7 @@ using System.Windows.Media;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using ZalvoFen.Application.Features.Accounting;
 using ZalvoFen.Application.Features.Accounting.Queries;
 using ZalvoFen.Application.Features.Suppliers;
 using ZalvoFen.Domain.Entities;
@@ -59,7 +60,7 @@ public partial class SupplierLedgerViewModel : ObservableObject
             // the supplier's id in the query below.
             var control = await _unitOfWork.Repository<ChartOfAccount>()
                 .Query()
-                .FirstOrDefaultAsync(x => x.AccountCode == "2100");
+                .FirstOrDefaultAsync(x => x.AccountCode == AccountCodes.AccountsPayable);
 
             Transactions.Clear();
 

@@ -143,8 +143,8 @@ namespace ZalvoFen.Wpf.ViewModels
                 bool canConnect = await _dbContext.Database.CanConnectAsync();
                 DatabaseStatus = canConnect ? "متصل (Connected)" : "غير متصل (Disconnected)";
                 
-                string dbName = _dbContext.Database.GetDbConnection().DataSource;
-                StorageUsage = $"Host: {dbName} | Provider: SQL Server";
+                string dataSource = _dbContext.Database.GetDbConnection().DataSource;
+                StorageUsage = $"Host: {dataSource} | Provider: SQL Server";
                 
                 var lastBackup = (await _mediator.Send(new ZalvoFen.Application.Features.Settings.GetSystemSettingsQuery())).LastBackup;
                 LastBackupDate = lastBackup?.ToString("yyyy-MM-dd HH:mm") ?? "غير متوفر";

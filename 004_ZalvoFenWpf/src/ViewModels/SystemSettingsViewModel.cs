@@ -39,7 +39,7 @@ namespace ZalvoFen.Wpf.ViewModels
         // ✅ مفاتيح الـ API والربط الخارجي
         [ObservableProperty] private string _lastBackupDate = "غير متوفر";
         [ObservableProperty] private string _goldApiKey = "";
-        [ObservableProperty] private string _GeminiApiKey = "";
+        [ObservableProperty] private string _geminiApiKey = "";
         [ObservableProperty] private decimal _usdToIqdExchangeRate = 1500m;
         private decimal eurToIqdExchangeRate = 1600m;
         [ObservableProperty] private string _telegramBotToken = "";
@@ -133,8 +133,7 @@ namespace ZalvoFen.Wpf.ViewModels
                 // strings are not interchangeable.
                 InvoiceNote = string.IsNullOrWhiteSpace(dto.InvoiceNote) || dto.InvoiceNote.Contains("خطأ") ? "البضاعة المباعة لا ترد ولا تستبدل بعد مرور ثلاثة أيام على الشراء." : dto.InvoiceNote;
 
-                var backupDate = dto.LastBackup;
-                LastBackupDate = backupDate?.ToString("yyyy/MM/dd HH:mm") ?? "غير متوفر";
+                LastBackupDate = dto.LastBackup?.ToString("yyyy/MM/dd HH:mm") ?? "غير متوفر";
 
                 ScaleComPort = dto.ScaleComPort;
                 ScaleBaudRate = dto.ScaleBaudRate;

@@ -382,9 +382,7 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
     [RelayCommand]
     private void SelectCustomer()
     {
-        var unitOfWork = _unitOfWork;
-        var messageBox = new MessageBoxService();
-        var vm = new CustomerSelectionViewModel(unitOfWork, messageBox);
+        var vm = new CustomerSelectionViewModel(_unitOfWork, new MessageBoxService());
 
         // Open Selection Dialog
         var dialog = new ZalvoFen.Wpf.Views.CustomerSelectionDialog
@@ -469,10 +467,9 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
         };
         
         // Set initial PricePerGram from the price entered for the selected karat
-        decimal scrapPrice = CustomPurchaseGramPrice;
         // The row's karat equals SelectedKarat, so the entered price is used as is, with no
         // conversion.
-        item.PricePerGram = Math.Round(scrapPrice, 0);
+        item.PricePerGram = Math.Round(CustomPurchaseGramPrice, 0);
         item.TotalValue = Math.Round(item.Weight * item.PricePerGram, 0);
 
         IncomingScrapCart.Add(item);
@@ -519,10 +516,10 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
             GoldSource: "مشتريات من مورد (جديد)"
         );
         
-        var itemId = await _mediator.Send(cmd);
-        // An empty id from the create command means nothing was created, and the selection is left
+        var newBarcode = await _mediator.Send(cmd);
+        // An empty barcode from the create command means nothing was created, and the selection is left
         // unchanged.
-        if (!string.IsNullOrEmpty(itemId))
+        if (!string.IsNullOrEmpty(newBarcode))
         {
             await LoadBulkItemsInternalAsync();
             // Several trays created for the same karat on the same day share a name.
@@ -959,14 +956,14 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
         }
 
         // Customer Validation
-        var customerList = await _unitOfWork.Repository<ZalvoFen.Domain.Entities.CustomerLedger>().Query()
+        var customer = await _unitOfWork.Repository<ZalvoFen.Domain.Entities.CustomerLedger>().Query()
             .FirstOrDefaultAsync(l => l.CustomerName == CustomerName);
 
         // Any non-cash payment method, or paying less than the absolute net, creates a balance on
         // account. That requires an existing ledger customer.
         if (PaymentMethod != "نقدي" || AmountPaid < Math.Abs(NetBalance))
         {
-            if (customerList == null)
+            if (customer == null)
             {
                 MessageBox.Show("يجب تسجيل اسم العميل (في حال البيع الآجل أو الذمم) بشكل صحيح لاختياره من القائمة.", "تنبيه: حساب العميل غير موجود", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -975,9 +972,9 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
 
         // When a ledger customer matches the name, their id replaces any id chosen earlier in the
         // dialog.
-        if (customerList != null)
+        if (customer != null)
         {
-            CustomerId = customerList.Id;
+            CustomerId = customer.Id;
         }
 
         // Confirmation
@@ -1070,8 +1067,8 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
             }
 
             // Send Telegram alert
-            var studTelegramMessage = $"🔄 <b>عملية تبديل ذهب جديدة</b>\nالزبون: <b>{System.Net.WebUtility.HtmlEncode(finalCustomerName)}</b>\nإجمالي شراء الكسر: <code>{DisplayTotalScrapValue:N0} {DisplayCurrencyName}</code>\nإجمالي المبيعات الجديدة: <code>{DisplayTotalPurchasesValue:N0} {DisplayCurrencyName}</code>\nالرصيد الصافي: <code>{DisplayNetBalance:N0} {DisplayCurrencyName}</code>\nالمبلغ المدفوع: <code>{AmountPaid:N0} {DisplayCurrencyName}</code>";
-            try { await _telegramBotService.SendMessageAsync(studTelegramMessage); } catch (Exception) { }
+            var tradeInTelegramMessage = $"🔄 <b>عملية تبديل ذهب جديدة</b>\nالزبون: <b>{System.Net.WebUtility.HtmlEncode(finalCustomerName)}</b>\nإجمالي شراء الكسر: <code>{DisplayTotalScrapValue:N0} {DisplayCurrencyName}</code>\nإجمالي المبيعات الجديدة: <code>{DisplayTotalPurchasesValue:N0} {DisplayCurrencyName}</code>\nالرصيد الصافي: <code>{DisplayNetBalance:N0} {DisplayCurrencyName}</code>\nالمبلغ المدفوع: <code>{AmountPaid:N0} {DisplayCurrencyName}</code>";
+            try { await _telegramBotService.SendMessageAsync(tradeInTelegramMessage); } catch (Exception) { }
 
             var successMessage = $"تم حفظ عملية تبديل الذهب بنجاح.\nرقم السند: {receiptId}\n\nهل تريد طباعة سند الاستبدال؟";
             

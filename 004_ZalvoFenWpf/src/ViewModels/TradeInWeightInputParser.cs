@@ -55,24 +55,24 @@ public static class TradeInWeightInputParser
         }
         else
         {
-            int serverDecimalIdx = Math.Max(lastDot, lastComma);
-            if (serverDecimalIdx >= 0)
+            int markIdx = Math.Max(lastDot, lastComma);
+            if (markIdx >= 0)
             {
-                char mark = normalized[serverDecimalIdx];
-                int fractionLen = normalized.Length - serverDecimalIdx - 1;
+                char mark = normalized[markIdx];
+                int fractionLen = normalized.Length - markIdx - 1;
 
-                bool markMatchesServerDecimal = decimalSep.Length == 1 && mark == decimalSep[0];
+                bool markMatchesCultureDecimal = decimalSep.Length == 1 && mark == decimalSep[0];
                 // A lone mark counts as grouping only with exactly three digits after it and only
                 // if it is the culture's group separator, so "1,234" means 1234 in an invariant
                 // culture.
-                bool markMatchesServerGroup = groupSep.Length == 1 && mark == groupSep[0] && fractionLen == 3;
+                bool markMatchesCultureGroup = groupSep.Length == 1 && mark == groupSep[0] && fractionLen == 3;
 
-                if (markMatchesServerGroup &&
+                if (markMatchesCultureGroup &&
                     HasValidGrouping(normalized, mark, null))
                 {
                     normalized = normalized.Replace(mark.ToString(), string.Empty, StringComparison.Ordinal);
                 }
-                else if (markMatchesServerDecimal || fractionLen is >= 1 and <= 2)
+                else if (markMatchesCultureDecimal || fractionLen is >= 1 and <= 2)
                 {
                     // The same mark twice without a three-digit tail, as in "1,2,3", is rejected
                     // as ambiguous.

@@ -245,9 +245,9 @@ namespace ZalvoFen.Wpf.ViewModels
                 
                 // Delete old records to sync
                 var existing = await repo.Query().ToListAsync();
-                foreach (var ext in existing)
+                foreach (var record in existing)
                 {
-                    repo.Delete(ext);
+                    repo.Delete(record);
                 }
 
                 // Add new records

@@ -165,7 +165,7 @@ public partial class WholesaleSettlementViewModel : ObservableObject, IRecipient
 
     public ProcessWholesaleSettlementCommand BuildSettlementCommand()
     {
-        bool suppliersOwesGold = SelectedDirection == "تسكير ذهب نطلبه من المورد (لنا)";
+        bool supplierOwesGold = SelectedDirection == "تسكير ذهب نطلبه من المورد (لنا)";
         decimal weightToSend = WeightInGrams;
         // Use exact balance when weight matches displayed balance (avoids rounding dust)
         if (Math.Abs(weightToSend - Math.Abs(SelectedSupplierGoldBalance)) < 0.0001m)
@@ -182,7 +182,7 @@ public partial class WholesaleSettlementViewModel : ObservableObject, IRecipient
             ExchangeRate,
             TotalValue,
             Notes,
-            suppliersOwesGold,
+            supplierOwesGold,
             _weightKarat);
     }
 
@@ -358,9 +358,9 @@ public partial class WholesaleSettlementViewModel : ObservableObject, IRecipient
                 // credit 10 g at 875 gives 8.75 g pure.
                 _exactSupplierGoldBalance = lines.Sum(l =>
                 {
-                    decimal lp = l.Purity > 0 ? l.Purity : 875m;
-                    return Domain.Common.GoldHelper.To24kEquivalent(l.CreditGold, lp)
-                         - Domain.Common.GoldHelper.To24kEquivalent(l.DebitGold,  lp);
+                    decimal purity = l.Purity > 0 ? l.Purity : 875m;
+                    return Domain.Common.GoldHelper.To24kEquivalent(l.CreditGold, purity)
+                         - Domain.Common.GoldHelper.To24kEquivalent(l.DebitGold,  purity);
                 });
 
                 SelectedSupplierGoldBalance = Math.Round(InChosenKarat(_exactSupplierGoldBalance),

@@ -171,7 +171,7 @@ public partial class QuickInventoryAuditWindow : Window
             double printableWidth = printDialog.PrintableAreaWidth > 0 ? printDialog.PrintableAreaWidth : 794; // 794 is A4 width in device-independent units
             double printableHeight = printDialog.PrintableAreaHeight > 0 ? printDialog.PrintableAreaHeight : 1123;
 
-            var viewBox = CreatePrintVisual(printableWidth);
+            var report = CreatePrintVisual(printableWidth);
             
             // Wrap in a Border to measure and arrange it
             var wrapper = new Border
@@ -180,7 +180,7 @@ public partial class QuickInventoryAuditWindow : Window
                 Background = Brushes.White,
                 Padding = new Thickness(25)
             };
-            wrapper.Child = viewBox;
+            wrapper.Child = report;
 
             // The wrapper is never placed in a window, so it must be measured and arranged by
             // hand. Without this it has no size when printed. The height is unbounded so the whole

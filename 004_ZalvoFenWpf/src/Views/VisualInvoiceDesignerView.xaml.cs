@@ -12,7 +12,7 @@ public partial class VisualInvoiceDesignerView : Window
     /// WPF units per millimetre (96 per inch / 25.4). Dividing a drag delta by this turns it into
     /// millimetres, e.g. 37.8 units is 10 mm.
     /// </summary>
-    private const double Pt = 3.7795275590551185;
+    private const double DipsPerMm = 3.7795275590551185;
 
     private VisualInvoiceDesignerViewModel ViewModel => (VisualInvoiceDesignerViewModel)DataContext;
 
@@ -34,12 +34,12 @@ public partial class VisualInvoiceDesignerView : Window
     {
         // The view model receives the delta in millimetres, the same unit as the keyboard steps
         // below.
-        if (ElementOf(sender) is { } el) ViewModel.Move(el, e.HorizontalChange / Pt, e.VerticalChange / Pt);
+        if (ElementOf(sender) is { } el) ViewModel.Move(el, e.HorizontalChange / DipsPerMm, e.VerticalChange / DipsPerMm);
     }
 
     private void ResizeThumb_DragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
     {
-        if (ElementOf(sender) is { } el) ViewModel.Resize(el, e.HorizontalChange / Pt, e.VerticalChange / Pt);
+        if (ElementOf(sender) is { } el) ViewModel.Resize(el, e.HorizontalChange / DipsPerMm, e.VerticalChange / DipsPerMm);
     }
 
     private void Thumb_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)

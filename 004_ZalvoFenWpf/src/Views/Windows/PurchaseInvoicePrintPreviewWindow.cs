@@ -142,7 +142,7 @@ public sealed class PurchaseInvoicePrintPreviewWindow : Window
         _txtZoomLevel = new TextBlock
         {
             Text = "100%",
-            Foreground = (Brush)Brushes.White,
+            Foreground = Brushes.White,
             FontSize = 11.5,
             FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
