@@ -1,8 +1,8 @@
 // Kept out of the build (see ZalvoFen.Application.csproj). RecordPurchaseInvoiceAsync and
 // RefundInvoiceAllocatedPaymentsAsync as written against another data model: purchases in 875
 // grams with phi/raw/workshop-fee weights and combined proprietor suppliers, refunds through bank
-// vouchers. The built AccountingEngine.cs runs PostPurchaseInvoiceAsync (AccountingEngine.6.cs) and
-// ReverseAllocationPostingAsync (AccountingEngine.8.cs) for these two interface methods.
+// vouchers. The built AccountingEngine.cs runs PostPurchaseInvoiceAsync (AccountingEngine.PurchaseInvoice.cs) and
+// ReverseAllocationPostingAsync (AccountingEngine.AllocationRefund.cs) for these two interface methods.
 using System.Collections.Concurrent;
 using System.Data;
 using ZalvoFen.Application.Features.Accounting.Commands;

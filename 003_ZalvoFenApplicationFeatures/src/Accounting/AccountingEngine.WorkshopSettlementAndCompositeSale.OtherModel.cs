@@ -5,9 +5,10 @@ using ZalvoFen.Domain.Repositories;
 namespace ZalvoFen.Application.Features.Accounting;
 
 // Kept out of the build (see ZalvoFen.Application.csproj): these two bodies of
-// AccountingEngine.2.cs were written for another data model (WorkshopDispatch, AYW gold unit,
-// coupon campaigns). AccountingEngine.2.cs now posts them through AccountingEngine.9.cs and
-// AccountingEngine.10.cs, which are written against the live entities.
+// AccountingEngine.WorkshopsStaffRepairsAndTradeIns.cs were written for another data model
+// (WorkshopDispatch, AYW gold unit, coupon campaigns). That file now posts them through
+// AccountingEngine.ManufacturingLaborCloseout.cs and AccountingEngine.CompositeSale.cs, which
+// are written against the live entities.
 public partial class AccountingEngine : IAccountingEngine
 {
     /// <summary>
