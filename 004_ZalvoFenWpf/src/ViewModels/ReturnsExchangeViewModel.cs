@@ -359,9 +359,6 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
             decimal totalCartWeight = ReturnCart.Sum(c => c.Weight);
             decimal totalGross = OriginalInvoice?.TotalAmount ?? 0;
             decimal discount = OriginalInvoice?.DiscountAmount ?? 0;
-            decimal inStockTotal = ReturnCart.Sum(c => totalGross > 0 && discount > 0
-                ? Math.Min(c.TotalPrice, Math.Round(c.TotalPrice * ((totalGross - discount) / totalGross)))
-                : c.TotalPrice);
 
             // In scrap mode the confirmed total is split across pieces by original price, then by
             // weight if all prices are zero, else zero. Full mode applies the same discount ratio
@@ -379,11 +376,6 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
                     itemRefund = Math.Min(x.TotalPrice, adjustedPrice);
                 }
 
-                if (!IsScrapReturn && ReturnDiscount > 0 && inStockTotal > 0)
-                {
-                    itemRefund = SuggestedRefundAmount * (itemRefund / inStockTotal);
-                }
-
                 return new ReturnedItemInfo(
                     x.Id, 
                     IsScrapReturn,
@@ -393,6 +385,10 @@ public partial class ReturnsExchangeViewModel : ObservableValidator
                     x.Weight
                 );
             }).ToList();
+
+            decimal inStockTotal = items.Sum(i => i.RefundAmount);
+            if (!IsScrapReturn && ReturnDiscount > 0 && inStockTotal > 0)
+                items = items.Select(i => i with { RefundAmount = SuggestedRefundAmount * (i.RefundAmount / inStockTotal) }).ToList();
 
             // مطابقة مجموع تفاصيل الأصناف مع الإجمالي النهائي المعروض للتلافي أي ضياع من العملة
             items = MatchItemRefundsToTotal(items, SuggestedRefundAmount);

@@ -62,9 +62,10 @@ public class GetCashFlowQueryHandler : IRequestHandler<GetCashFlowQuery, CashFlo
 
         // Lines of deleted journal entries are left out, so only entries still in force affect the
         // figures.
-        var cashEntries = _unitOfWork.Repository<JournalEntryLine>().Query()
+        var cashLines = _unitOfWork.Repository<JournalEntryLine>().Query()
             .Where(l => !l.JournalEntry.IsDeleted &&
                         cashAccountCodes.Contains(l.Account.AccountCode));
+        var cashEntries = cashLines;
 
         // Both date bounds are inclusive and are tested against the line's CreatedAt value;
         // leaving either bound null leaves that side of the range open.
@@ -98,11 +99,7 @@ public class GetCashFlowQueryHandler : IRequestHandler<GetCashFlowQuery, CashFlo
         decimal startIqd = 0, startUsd = 0, startEur = 0, startGold = 0;
         if (request.FromDate.HasValue)
         {
-            var prior = await _unitOfWork.Repository<JournalEntryLine>().Query()
-                .Where(l => !l.JournalEntry.IsDeleted &&
-                            cashAccountCodes.Contains(l.Account.AccountCode) &&
-                            l.CreatedAt < request.FromDate.Value)
-                .ToListAsync(cancellationToken);
+            var prior = await cashLines.Where(l => l.CreatedAt < request.FromDate.Value).ToListAsync(cancellationToken);
             startIqd = prior.Sum(x => x.DebitIQD - x.CreditIQD);
             startUsd = prior.Sum(x => x.DebitUSD - x.CreditUSD);
             startEur = prior.Sum(x => x.DebitEUR - x.CreditEUR);
