@@ -1,9 +1,12 @@
+using Microsoft.Extensions.DependencyInjection;
+using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Application.Features.Accounting;
 using ZalvoFen.Application.Features.Accounting.Commands;
 using ZalvoFen.Application.Features.Accounting.Queries;
 using ZalvoFen.Application.Features.Expenses;
 using ZalvoFen.Application.Features.Reports;
 using ZalvoFen.Application.Features.Vault;
+using ZalvoFen.Domain.Enums;
 using Xunit;
 using static ZalvoFen.Tests.ShopSetup;
 
@@ -76,6 +79,10 @@ public class ExpenseAndVaultTests
             new ExecuteInternalTransferCommand(1m, "IQD", "درج الكاشير", "درج الكاشير", "x")));
         await RefusedAsync<InvalidOperationException>(() => app.SendAsync(
             new ExecuteInternalTransferCommand(1m, "IQD", "حساب مجهول", "الخزنة الرئيسية", "x")), "غير معروف");
+
+        // A cashier may not see the vault balances.
+        app.Services.GetRequiredService<IUserSession>().StartSession(Guid.NewGuid(), "cashier", UserRole.Cashier);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => app.SendAsync(new GetVaultBalancesQuery()));
     }
 
     [Fact]

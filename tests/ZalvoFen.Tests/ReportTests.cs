@@ -1,9 +1,12 @@
+using Microsoft.Extensions.DependencyInjection;
+using ZalvoFen.Application.Common.Interfaces;
 using ZalvoFen.Application.Features.Accounting.Commands;
 using ZalvoFen.Application.Features.Accounting.Queries;
 using ZalvoFen.Application.Features.Expenses;
 using ZalvoFen.Application.Features.Reports;
 using ZalvoFen.Application.Features.SystemAdmin.Commands;
 using ZalvoFen.Application.Features.Vault;
+using ZalvoFen.Domain.Enums;
 using Xunit;
 using static ZalvoFen.Tests.ShopSetup;
 
@@ -93,6 +96,10 @@ public class ReportTests
 
         var row = Assert.Single(await app.SendAsync(new GetCustomerAgingReportQuery()));
         Assert.Equal(("سعد علي", 250_000m, 0m, "مديونية", 0), (row.CustomerName, row.BalanceIQD, row.BalanceUSD, row.BalanceType, row.DaysAged));
+
+        // A cashier may not see customers' debts.
+        app.Services.GetRequiredService<IUserSession>().StartSession(Guid.NewGuid(), "cashier", UserRole.Cashier);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => app.SendAsync(new GetCustomerAgingReportQuery()));
     }
 
     [Fact]

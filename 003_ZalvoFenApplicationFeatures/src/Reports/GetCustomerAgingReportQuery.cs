@@ -46,6 +46,7 @@ public class GetCustomerAgingReportQueryHandler : IRequestHandler<GetCustomerAgi
 
     public async Task<List<CustomerAgingDto>> Handle(GetCustomerAgingReportQuery request, CancellationToken cancellationToken)
     {
+        _auth.RequireRole(Domain.Enums.UserRole.Accountant);
         var now = DateTime.UtcNow;
         
         // Get Receivables (Customers' debts to us)

@@ -20,6 +20,8 @@ public class GetVaultBalancesQueryHandler : IRequestHandler<GetVaultBalancesQuer
 
     public async Task<Dictionary<string, decimal>> Handle(GetVaultBalancesQuery request, CancellationToken cancellationToken)
     {
+        _auth.RequireRole(ZalvoFen.Domain.Enums.UserRole.Accountant);
+
         // Keyed by the names the transfer screen shows, each read from the account a transfer posts to.
         var names = new[] { "الخزنة الرئيسية", "درج الكاشير", "الحساب البنكي", "كي كارد", "حساب بنكي إضافي 2", "حساب بنكي إضافي 3" };
         var codes = names.Select(ExecuteInternalTransferCommandHandler.GetAccountCode).ToList();
