@@ -90,9 +90,14 @@ public class AccountingTests
         await app.SendAsync(new ProcessManualVaultTransactionCommand(300_000m, "IQD", true, "أخرى", "إيراد صيانة", "الخزنة الرئيسية"));
         await app.SendAsync(new CreateExpenseCommand("نثريات", 100_000m, DateTime.Now, null, "admin", "IQD"));
 
+        // Closing last year leaves this year's income and expenses in place.
+        Assert.True(await app.SendAsync(new CloseFiscalYearCommand((DateTime.Now.Year - 1).ToString())));
+        var income = await app.SendAsync(new GetIncomeStatementQuery());
+        Assert.Equal((300_000m, 100_000m), (income.TotalRevenueIQD, income.TotalExpenseIQD));
+
         Assert.True(await app.SendAsync(new CloseFiscalYearCommand(DateTime.Now.Year.ToString())));
 
-        var income = await app.SendAsync(new GetIncomeStatementQuery());
+        income = await app.SendAsync(new GetIncomeStatementQuery());
         Assert.Equal((0m, 0m), (income.TotalRevenueIQD, income.TotalExpenseIQD));
         var chart = await ChartAsync(app);
         Assert.Equal(200_000m, chart.Single(a => a.AccountCode == "3200").BalanceIQD);

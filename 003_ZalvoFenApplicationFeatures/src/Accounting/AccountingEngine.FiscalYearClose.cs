@@ -16,10 +16,13 @@ public partial class AccountingEngine : IAccountingEngine
             "FiscalYearClosing");
 
         // Balances are debit minus credit for each account, karat and purity, so a negative value
-        // is a credit balance and a positive one a debit balance.
+        // is a credit balance and a positive one a debit balance. Only entries dated before the
+        // next year begins count, so a later year's lines wait for that year's close.
+        var nextYearStart = int.TryParse(fiscalYearId, out var year) ? new DateTime(year + 1, 1, 1) : DateTime.MaxValue;
         var accountBalances = await _unitOfWork
             .Repository<JournalEntryLine>()
             .Query()
+            .Where(x => x.JournalEntry.EntryDate < nextYearStart)
             .Include(x => x.Account)
             .GroupBy(x => new { x.AccountId, x.Account.AccountCode, x.Account.AccountType, x.Karat, x.Purity })
             .Select(g => new
