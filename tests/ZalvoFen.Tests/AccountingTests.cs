@@ -49,7 +49,7 @@ public class AccountingTests
         var command = new RecordOpeningBalanceCommand
         {
             EntryDate = DateTime.Now,
-            Description = "إثبات الأرصدة الافتتاحية وجرد بداية المدة",
+            Description = "جرد بداية المدة",
             Balances =
             {
                 new OpeningBalanceItem { AccountId = Id("1100"), DebitIQD = 5_000_000m },
@@ -63,6 +63,8 @@ public class AccountingTests
         Assert.Equal(5_000_000m, chart.Single(a => a.AccountCode == "1100").BalanceIQD);
         Assert.Equal(100m, chart.Single(a => a.AccountCode == "1300").BalanceGold);
         Assert.Equal(5_000_000m, chart.Single(a => a.AccountCode == "3999").BalanceIQD);
+        // Its description lacks the word "opening", yet the ledger still offers no reversal for it.
+        Assert.False(Assert.Single(await app.SendAsync(new GetGeneralLedgerQuery { AccountId = Id("1100") })).CanReverse);
 
         command.Balances[2].CreditGold = 90m;
         await Assert.ThrowsAsync<InvalidOperationException>(() => app.SendAsync(command));

@@ -76,7 +76,7 @@ public class RecordOpeningBalanceCommandHandler : IRequestHandler<RecordOpeningB
         await _accountingEngine.RecordCustomJournalEntryAsync(
             request.EntryDate,
             "OP-BAL",
-            "الأرصدة الافتتاحية",
+            "OpeningBalance",
             request.Description,
             validBalances,
             cancellationToken
