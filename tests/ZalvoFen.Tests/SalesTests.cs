@@ -82,6 +82,15 @@ public class SalesTests
         Assert.Equal(1_058_000m, edited.GrandTotal);
         Assert.Equal(LocationStatus.Sold, (await app.SendAsync(new GetItemByBarcodeQuery("C-1")))!.LocationStatus);
         Assert.Equal(1_058_000m - 161_250m, await DebtAsync(app, customer));
+
+        // Scrap paid into a tray goes into it once, however often the invoice is edited.
+        var tray = await AddTrayAsync(app, "صينية كسر");
+        var scrap = new List<ScrapPaymentRequest> { new(21, 875m, 2m, 100_000m, tray.Id) };
+        var pendant = await AddPieceAsync(app, "P-1", 2m);
+        var scrapSale = await app.SendAsync(CreditSale("INV-2002", pendant, "علي", 0m) with { ScrapPayments = scrap });
+        await app.SendAsync(new UpdateSaleCommand(scrapSale, [new SaleItemRequest(pendant.Id, WeightSold: 2m)], "علي", "0782", "آجل", ScrapPayments: scrap));
+        tray = await ItemAsync(app, tray.Barcode);
+        Assert.Equal((2m, 1), (tray.NetWeight, tray.PieceCount));
         await AssertJournalBalancesAsync(app);
     }
 

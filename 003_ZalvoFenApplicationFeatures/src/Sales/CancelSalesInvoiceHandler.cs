@@ -334,7 +334,7 @@ public class CancelSalesInvoiceHandler : IRequestHandler<CancelSalesInvoiceComma
     /// Adds back what the movement removed from a bulk tray. Because current values are used,
     /// anything sold from the tray since then is kept out of the result.
     /// </summary>
-    private static void RestoreTray(GoldItem gold, InvoiceStockMovement movement)
+    internal static void RestoreTray(GoldItem gold, InvoiceStockMovement movement)
     {
         // الصينية تعود حصراً إلى أوزانها المسحوبة والتكلفة المسحوبة (ونراقب Count إذا بيع جزء منها لاحقاً).
         decimal restoredNetWeight = gold.NetWeight + movement.NetRemoved;

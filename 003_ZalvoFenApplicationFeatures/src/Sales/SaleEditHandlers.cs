@@ -361,6 +361,20 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
             // The defaults 21 and 875 apply only when no scrap line is counted.
             decimal scrapValue = 0m, totalScrapWeight = 0m; int? scrapKarat = null; decimal scrapPurity = 875m;
             var scrapLines = new List<ScrapLedgerLine>();
+            // Scrap that the previous version put into trays is taken back out first, as
+            // cancelling the invoice would, so each edit adds it to a tray only once.
+            var oldTrayScrapLogs = await _unitOfWork.Repository<AuditLog>().Query()
+                .Where(x => x.TableName == InvoiceStockMovementLog.TableName && x.ActionType == invoice.InvoiceNumber)
+                .ToListAsync(cancellationToken);
+            foreach (var log in oldTrayScrapLogs)
+            {
+                var movement = InvoiceStockMovementLog.Parse(log);
+                if (movement?.Kind != InvoiceStockMovementLog.ScrapIntoTrayKind) continue;
+                var tray = await _unitOfWork.Repository<GoldItem>().GetByIdAsync(movement.ItemId);
+                if (tray != null) CancelSalesInvoiceHandler.RestoreTray(tray, movement);
+                log.SoftDelete();
+                _unitOfWork.Repository<AuditLog>().Update(log);
+            }
             if (request.ScrapPayments != null)
             {
                 foreach (var sp in request.ScrapPayments)
@@ -380,8 +394,11 @@ public class SaleEditHandlers : IRequestHandler<GetSaleForEditQuery, SaleEditDto
                         {
                             if (target.Karat != sp.Karat || Math.Abs(target.Purity - purity) > 0.001m)
                                 throw new InvalidOperationException($"لا يمكن توجيه كسر عيار {sp.Karat} ونقاوة {purity:F3} إلى صينية بعيار {target.Karat} ونقاوة {target.Purity:F3}. يجب توجيهه إلى خزنة الكسر العامة.");
+                            var beforeTarget = InvoiceStockMovementLog.Snapshot(target);
                             target.UpdateDetails(grossWeight: target.GrossWeight + sp.Weight, netWeight: target.NetWeight + sp.Weight, karat: target.Karat, purity: target.Purity, laborCost: target.LaborCost, stoneCost: target.StoneCost, profitMargin: target.ProfitMargin, purchasePrice: target.PurchasePrice, pieceCount: target.PieceCount + sp.PiecesCount);
                             _unitOfWork.Repository<GoldItem>().Update(target);
+                            await _unitOfWork.Repository<AuditLog>().AddAsync(InvoiceStockMovementLog.ToAuditLog(invoice.InvoiceNumber,
+                                InvoiceStockMovementLog.Capture(InvoiceStockMovementLog.ScrapIntoTrayKind, target, beforeTarget, new List<Guid>())));
                             targetAccountId = (await _unitOfWork.Repository<ChartOfAccount>().Query().AsNoTracking().FirstOrDefaultAsync(a => a.AccountCode == AccountCodes.GoldInventory, cancellationToken))?.Id;
                         }
                     }
