@@ -37,30 +37,30 @@ namespace ZalvoFen.Application.Features.Inventory
             if (request.SourceItemIds.Count < 2)
                 throw new ArgumentException("يجب اختيار صنفين على الأقل للدمج.");
 
-            var items = await _unitOfWork.Repository<GoldItem>().Query()
-                .Where(x => request.SourceItemIds.Contains(x.Id))
-                .ToListAsync(ct);
-
-            // Fewer rows than ids means an id was missing or repeated; either way nothing is
-            // merged.
-            if (items.Count != request.SourceItemIds.Count)
-                throw new Exception("بعض الأصناف المحددة غير موجودة.");
-
-            // Validate compatible Karats/Purity
-            if (items.Select(x => x.Karat).Distinct().Count() > 1 ||
-                items.Select(x => x.Purity).Distinct().Count() > 1)
-                throw new ArgumentException("لا يمكن دمج أصناف تختلف في العيار أو النقاوة.");
-
-            // Only items physically in the safe or showcase may be merged, so reserved, lost or
-            // broken stock never folds into a new item.
-            if (items.Any(x => x.LocationStatus != LocationStatus.InSafe && x.LocationStatus != LocationStatus.InShowcase))
-                throw new ArgumentException("لا يمكن دمج أصناف إلا إذا كانت حالتها داخل الخزنة أو المعرض (غير مفقودة، غير محجوزة، وليست كسراً).");
-
-            // All reads above happen before the transaction; the serializable transaction covers
-            // barcode generation and every write below.
+            // The serializable transaction covers the reads and checks, barcode generation and
+            // every write below, so two merges of the same items cannot both pass the checks.
             await _unitOfWork.BeginTransactionAsync(IsolationLevel.Serializable, ct);
             try
             {
+                var items = await _unitOfWork.Repository<GoldItem>().Query()
+                    .Where(x => request.SourceItemIds.Contains(x.Id))
+                    .ToListAsync(ct);
+
+                // Fewer rows than ids means an id was missing or repeated; either way nothing is
+                // merged.
+                if (items.Count != request.SourceItemIds.Count)
+                    throw new Exception("بعض الأصناف المحددة غير موجودة.");
+
+                // Validate compatible Karats/Purity
+                if (items.Select(x => x.Karat).Distinct().Count() > 1 ||
+                    items.Select(x => x.Purity).Distinct().Count() > 1)
+                    throw new ArgumentException("لا يمكن دمج أصناف تختلف في العيار أو النقاوة.");
+
+                // Only items physically in the safe or showcase may be merged, so reserved, lost or
+                // broken stock never folds into a new item.
+                if (items.Any(x => x.LocationStatus != LocationStatus.InSafe && x.LocationStatus != LocationStatus.InShowcase))
+                    throw new ArgumentException("لا يمكن دمج أصناف إلا إذا كانت حالتها داخل الخزنة أو المعرض (غير مفقودة، غير محجوزة، وليست كسراً).");
+
                 decimal totalWeight = items.Sum(x => x.NetWeight);
                 decimal totalGrossWeight = items.Sum(x => x.GrossWeight);
                 // A non-bulk item counts as one piece whatever its PieceCount holds.

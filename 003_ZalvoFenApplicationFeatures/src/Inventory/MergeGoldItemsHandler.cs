@@ -46,27 +46,28 @@ namespace ZalvoFen.Application.Features.Inventory
 
             if (request.SourceItemIds.Count < 2) throw new ArgumentException("يجب اختيار صنفين على الأقل للدمج.");
 
-            var items = await _unitOfWork.Repository<GoldItem>()
-                .Query()
-                .Where(x => request.SourceItemIds.Contains(x.Id))
-                .ToListAsync(ct);
-
-            // Duplicate ids in the request also fail here, since the query returns each item once.
-            if (items.Count != request.SourceItemIds.Count) throw new Exception("بعض الأصناف المحددة غير موجودة.");
-
-            // نظام الأمان (1): تطابق العيار والنقاوة
-            if (items.Select(x => x.Karat).Distinct().Count() > 1 || items.Select(x => x.Purity).Distinct().Count() > 1)
-                throw new ArgumentException("لا يمكن دمج أصناف تختلف في العيار أو النقاوة.");
-
-            // نظام الأمان (2): فحص الحالة
-            if (items.Any(x => x.LocationStatus != LocationStatus.InVault && x.LocationStatus != LocationStatus.InShowroom))
-                throw new ArgumentException("لا يمكن دمج أصناف إلا إذا كانت حالتها داخل الخزنة أو المعرض (غير مفقودة، غير محجوزة، وليست كسراً).");
-
             // Every write below, including ledger and scrap entries, commits or rolls back
-            // together.
+            // together. The items are read inside it, so two merges of the same items cannot both
+            // pass the checks.
             await _unitOfWork.BeginTransactionAsync(IsolationLevel.Serializable, ct);
             try
             {
+                var items = await _unitOfWork.Repository<GoldItem>()
+                    .Query()
+                    .Where(x => request.SourceItemIds.Contains(x.Id))
+                    .ToListAsync(ct);
+
+                // Duplicate ids in the request also fail here, since the query returns each item once.
+                if (items.Count != request.SourceItemIds.Count) throw new Exception("بعض الأصناف المحددة غير موجودة.");
+
+                // نظام الأمان (1): تطابق العيار والنقاوة
+                if (items.Select(x => x.Karat).Distinct().Count() > 1 || items.Select(x => x.Purity).Distinct().Count() > 1)
+                    throw new ArgumentException("لا يمكن دمج أصناف تختلف في العيار أو النقاوة.");
+
+                // نظام الأمان (2): فحص الحالة
+                if (items.Any(x => x.LocationStatus != LocationStatus.InVault && x.LocationStatus != LocationStatus.InShowroom))
+                    throw new ArgumentException("لا يمكن دمج أصناف إلا إذا كانت حالتها داخل الخزنة أو المعرض (غير مفقودة، غير محجوزة، وليست كسراً).");
+
                 // 1. حساب القيم الإجمالية
                 decimal totalNetWeight = items.Sum(x => x.NetWeight);
                 decimal totalGrossWeight = items.Sum(x => x.GrossWeight);
