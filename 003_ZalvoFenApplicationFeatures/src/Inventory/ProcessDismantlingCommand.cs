@@ -41,25 +41,36 @@ public class ProcessDismantlingCommandHandler : IRequestHandler<ProcessDismantli
         // Returning here means nothing is written to the ledger and no save happens.
         if (validItems.Count == 0) return false;
 
-        foreach (var item in validItems)
+        // The pieces and their postings commit or roll back together, so a failed save leaves no
+        // posting for pieces still in stock.
+        await _unitOfWork.BeginTransactionAsync(cancellationToken);
+        try
         {
-            // Dismantled pieces are marked sold, so a repeat request with the same barcodes finds
-            // nothing valid.
-            item.MarkAsSold();
-            _unitOfWork.Repository<GoldItem>().Update(item);
-        }
+            foreach (var item in validItems)
+            {
+                // Dismantled pieces are marked sold, so a repeat request with the same barcodes
+                // finds nothing valid.
+                item.MarkAsSold();
+                _unitOfWork.Repository<GoldItem>().Update(item);
+            }
 
-        // Each posting commits in its own transaction, which also saves the pieces marked sold
-        // above. Each piece's net weight moves from inventory to the scrap vault at its own
-        // karat, and its labour (per gram) and stone value are written off.
-        foreach (var item in validItems)
+            // Each piece's net weight moves from inventory to the scrap vault at its own karat,
+            // and its labour (per gram) and stone value are written off.
+            foreach (var item in validItems)
+            {
+                await _accountingEngine.RecordInventoryToScrapConversionAsync(
+                    item.Barcode, item.NetWeight, item.Karat, item.Purity,
+                    item.LaborCost * item.NetWeight, item.StoneCost, cancellationToken);
+            }
+
+            await _unitOfWork.SaveChangesAsync(cancellationToken);
+            await _unitOfWork.CommitTransactionAsync(cancellationToken);
+        }
+        catch
         {
-            await _accountingEngine.RecordInventoryToScrapConversionAsync(
-                item.Barcode, item.NetWeight, item.Karat, item.Purity,
-                item.LaborCost * item.NetWeight, item.StoneCost, cancellationToken);
+            await _unitOfWork.RollbackTransactionAsync(cancellationToken);
+            throw;
         }
-
-        await _unitOfWork.SaveChangesAsync(cancellationToken);
 
         return true;
     }
