@@ -217,7 +217,7 @@ BEGIN
         FROM dbo.InventoryAuditTrayShortages n WITH(UPDLOCK,HOLDLOCK)
         JOIN dbo.InventoryAuditLines l ON l.Id=n.AuditLineId
         JOIN dbo.GoldItems g WITH(UPDLOCK,HOLDLOCK) ON g.Id=n.GoldItemId
-        WHERE n.AuditLineId=@AuditLineId AND n.RecoveredAt IS NULL AND g.IsDeleted=0 AND g.IsBulkItem=1
+        WHERE n.AuditLineId=@AuditLineId AND n.RecoveredAt IS NULL AND g.IsDeleted=0 AND g.IsBulkItem=1 AND g.RowVersion=@Revision
             AND g.Barcode COLLATE Latin1_General_100_BIN2=l.ItemBarcode COLLATE Latin1_General_100_BIN2;
         IF @GoldItemId IS NULL THROW 51405,N'INVENTORY_AUDIT_TRAY_RECOVERY_STALE',1;
 
