@@ -74,10 +74,8 @@ public class GetItemsByBarcodesQueryHandler : IRequestHandler<GetItemsByBarcodes
             // also runs for items saved with an explicit 0.
             if (netWeight == 0)
             {
-                // Falls back to gross weight minus the item's stone cost amount. The
-                // subtraction mixes a weight with a money amount exactly as written, e.g. weight
-                // 12 and stone cost 2 give 10.
-                netWeight = i.GrossWeight - i.StoneCost;
+                // Falls back to the gross weight; the stone cost is money, not a weight.
+                netWeight = i.GrossWeight;
             }
             // Net weight is clamped so it is never negative.
             return new DismantleItemDto(
