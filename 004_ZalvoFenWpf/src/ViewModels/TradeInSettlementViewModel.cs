@@ -528,7 +528,7 @@ public partial class TradeInSettlementViewModel : ObservableValidator, IDisposab
             if (created != null)
             {
                 InputSelectedBulkItem = created;
-                InputIsAddToBulk = false;
+                InputIsAddToBulk = true;
             }
         }
     }
