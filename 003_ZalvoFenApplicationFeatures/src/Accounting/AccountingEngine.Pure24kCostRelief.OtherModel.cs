@@ -24,7 +24,7 @@ public partial class AccountingEngine : IAccountingEngine
             .GroupBy(x => x.InventoryItemId!.Value)
             .Select(g => new { 
                 ItemId = g.Key, 
-                WeightedCost = g.Sum(l => l.DebitAmount + l.CreditAmount), 
+                WeightedCost = g.Sum(l => l.DebitAmount - l.CreditAmount), 
                 NetPure24k = g.Sum(l => l.Debit24kEq - l.Credit24kEq) 
             })
             .ToListAsync(ct);
@@ -45,8 +45,8 @@ public partial class AccountingEngine : IAccountingEngine
             if (remainingToSell <= 0) break;
 
             decimal qtyToSell = System.Math.Min(remainingToSell, bucket.NetPure24k);
-            // Cost per pure gram is the item's summed money amounts divided by its net pure
-            // weight.
+            // Cost per pure gram is the item's net money amount (debits less credits) divided by
+            // its net pure weight.
             decimal avgCostPerGram = bucket.WeightedCost / bucket.NetPure24k;
             decimal portionCost = qtyToSell * avgCostPerGram;
 
@@ -77,7 +77,7 @@ public partial class AccountingEngine : IAccountingEngine
             }
             else
             {
-                unitTransferQty = lastDebit24k * qtyToSell / bucket.NetPure24k * 1000 / invPur;
+                unitTransferQty = qtyToSell * 1000 / invPur;
                 qtyInInvKt = unitTransferQty;
             }
 
@@ -106,8 +106,8 @@ public partial class AccountingEngine : IAccountingEngine
                     new JournalEntryLine
                     {
                         AccountId = inventoryAccountId,
-                        DebitGold = qtyInInvKt > 0 ? qtyInInvKt : 0,
-                        CreditGold = qtyInInvKt < 0 ? -qtyInInvKt : 0,
+                        DebitGold = qtyInInvKt < 0 ? -qtyInInvKt : 0,
+                        CreditGold = qtyInInvKt > 0 ? qtyInInvKt : 0,
                         Karat = invKt,
                         Purity = invPur,
                         InventoryItemId = bucket.ItemId,
@@ -116,8 +116,8 @@ public partial class AccountingEngine : IAccountingEngine
                     new JournalEntryLine
                     {
                         AccountId = inventoryAccountId,
-                        DebitGold = qtyInInvKt < 0 ? -qtyInInvKt : 0,
-                        CreditGold = qtyInInvKt > 0 ? qtyInInvKt : 0,
+                        DebitGold = qtyInInvKt > 0 ? qtyInInvKt : 0,
+                        CreditGold = qtyInInvKt < 0 ? -qtyInInvKt : 0,
                         Karat = invKt,
                         Purity = invPur,
                         InventoryItemId = null,

@@ -48,9 +48,16 @@ public partial class AccountingEngine : IAccountingEngine
                     $"صافي مصنعيات ورشة صياغة للأمر {order.Barcode}");
             }
 
-            // 2. Tax Liability
+            // 2. Tax Liability: withheld from the workshop's payable
             if (tax > 0)
             {
+                journalEntry.AddLine(
+                    await GetAccountIdAsync("2100", ct),
+                    tax, 0, 0, 0, 0, 0, 0, 0,
+                    21, 875m,
+                    $"ضريبة مستقطعة من أجور الأمر {order.Barcode}",
+                    order.WorkshopId);
+
                 journalEntry.AddLine(
                     await GetAccountIdAsync("2300", ct), // Tax Payable
                     0, tax, 0, 0, 0, 0, 0, 0,
@@ -101,7 +108,7 @@ public partial class AccountingEngine : IAccountingEngine
                         // Positive variance: workshop delivered more gold or received less -> expense
                         journalEntry.AddLine(await GetAccountIdAsync("5310", ct), clearing4CWeight, 0, 0, 0, 0, 0, 0, 0, 21, 875m, $"تسجيل ربح ورشة (أرباح وخسائر دخل) للأمر {order.Barcode}");
                         journalEntry.AddLine(await GetAccountIdAsync("2100", ct), 0, clearing4CWeight, 0, 0, 0, 0, 0, 0, 21, 875m, $"تسجيل ربح ورشة (ذمة الورشة) للأمر {order.Barcode}", order.WorkshopId);
-                        journalEntry.AddLine(await GetAccountIdAsync("1300", ct), clearing4CWeight, 0, 0, 0, 0, 0, clearing4CWeight, 0, clear4CKarat, clear4CPurity, $"تسجيل ربح ورشة (مخزن) للأمر {order.Barcode}");
+                        journalEntry.AddLine(await GetAccountIdAsync("1300", ct), 0, 0, 0, 0, 0, 0, clearing4CWeight, 0, clear4CKarat, clear4CPurity, $"تسجيل ربح ورشة (مخزن) للأمر {order.Barcode}");
                         journalEntry.AddLine(await GetAccountIdAsync("1320", ct), 0, 0, 0, 0, 0, 0, 0, clearing4CWeight, clear4CKarat, clear4CPurity, $"تسجيل ربح ورشة (عهدة) للأمر {order.Barcode}");
                     }
                     else
@@ -582,9 +589,9 @@ public partial class AccountingEngine : IAccountingEngine
                     $"تصفية ذهب الفاصل والمقدم (خصم تراكمي/نجمة) - {invoice.InvoiceNumber}");
 
                 var prepaidCostIqd = prepaidCost * GoldCashPerAyw;
-                // Revenue for the prepaid part is cost scaled by revenue per deferred gram. Cash
-                // and 5400 lines are added only when this beats cost by more than 0.01.
-                var prepaidRevenueIqd = weightDeferred > 0 ? prepaidCostIqd * (currentGoldRevenueIqd ?? totalIQDRevenue) / weightDeferred : 0;
+                // Revenue for the prepaid part is its grams at the revenue per gram posted above.
+                // Cash and 5400 lines are added only when this beats cost by more than 0.01.
+                var prepaidRevenueIqd = currentRevenueAyw > 0 ? weightDeferred * (currentGoldRevenueIqd ?? totalIQDRevenue) / currentRevenueAyw : 0;
                 if (prepaidRevenueIqd > prepaidCostIqd + 0.01m)
                 {
                     journalEntry.AddLine(await GetAccountIdAsync("1100", cancellationToken), prepaidRevenueIqd, 0, 0, 0, weightDeferred * 18.000m, 21, 875m, $"متحصل مبيعات ذهب مقدّم - {invoice.InvoiceNumber}");
